@@ -1,0 +1,8 @@
+using Monsters;
+using ModLoader;
+namespace ModLoaderInterfaces;
+
+public interface IOnMonsterHit : IModCallbackConsumer
+{
+	void OnMonsterHit(IMonster monster, OnHitData data);
+}

@@ -1,0 +1,7 @@
+using Monsters;
+namespace ModLoaderInterfaces;
+
+public interface IOnMonsterSpawned : IModCallbackConsumer
+{
+	void OnMonsterSpawned(IMonster monster);
+}

@@ -1,0 +1,7 @@
+using NPC;
+namespace ModLoaderInterfaces;
+
+public interface IOnNPCDied : IModCallbackConsumer
+{
+	void OnNPCDied(NPCBase npc);
+}

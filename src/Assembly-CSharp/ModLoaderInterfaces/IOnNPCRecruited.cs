@@ -1,0 +1,7 @@
+using NPC;
+namespace ModLoaderInterfaces;
+
+public interface IOnNPCRecruited : IModCallbackConsumer
+{
+	void OnNPCRecruited(NPCBase npc);
+}

@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerAddedToColony : IModCallbackConsumer
+{
+	void OnPlayerAddedToColony(Player player, ColonyGroup colony);
+}

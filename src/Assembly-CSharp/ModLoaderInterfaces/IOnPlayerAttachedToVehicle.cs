@@ -1,0 +1,8 @@
+using MeshedObjects;
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerAttachedToVehicle : IModCallbackConsumer
+{
+	void OnPlayerAttachedToVehicle(Player player, MeshedVehicleDescription vehicle);
+}

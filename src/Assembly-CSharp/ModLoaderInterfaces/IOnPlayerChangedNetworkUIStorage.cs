@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerChangedNetworkUIStorage : IModCallbackConsumer
+{
+	void OnPlayerChangedNetworkUIStorage((Player player, JObject newStorage, string uiName) tuple);
+}

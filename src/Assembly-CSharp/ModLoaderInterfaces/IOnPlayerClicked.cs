@@ -1,0 +1,8 @@
+using Players;
+using Shared;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerClicked : IModCallbackConsumer
+{
+	void OnPlayerClicked(Player player, PlayerClickedData click);
+}

@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerConnectedEarly : IModCallbackConsumer
+{
+	void OnPlayerConnectedEarly(Player player);
+}

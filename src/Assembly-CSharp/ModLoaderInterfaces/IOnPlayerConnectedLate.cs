@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerConnectedLate : IModCallbackConsumer
+{
+	void OnPlayerConnectedLate(Player player);
+}

@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerDeath : IModCallbackConsumer
+{
+	void OnPlayerDeath(Player player);
+}

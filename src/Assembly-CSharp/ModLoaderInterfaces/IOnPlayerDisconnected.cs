@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerDisconnected : IModCallbackConsumer
+{
+	void OnPlayerDisconnected(Player player);
+}

@@ -1,0 +1,7 @@
+using NetworkUI;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerEditedNetworkInputfield : IModCallbackConsumer
+{
+	void OnPlayerEditedNetworkInputfield(InputfieldEditCallbackData data);
+}

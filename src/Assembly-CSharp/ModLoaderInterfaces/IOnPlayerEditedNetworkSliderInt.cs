@@ -1,0 +1,7 @@
+using NetworkUI;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerEditedNetworkSliderInt : IModCallbackConsumer
+{
+	void OnPlayerEditedNetworkSliderInt(SliderIntEditCallbackData data);
+}

@@ -1,0 +1,8 @@
+using Players;
+using ModLoader;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerHit : IModCallbackConsumer
+{
+	void OnPlayerHit(Player player, OnHitData hit);
+}

@@ -1,0 +1,8 @@
+using Players;
+using UnityEngine;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerMoved : IModCallbackConsumer
+{
+	void OnPlayerMoved(Player player, Vector3 oldLocation);
+}

@@ -1,0 +1,7 @@
+using NetworkUI;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerPushedNetworkUIButton : IModCallbackConsumer
+{
+	void OnPlayerPushedNetworkUIButton(ButtonPressCallbackData data);
+}

@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerRemovedFromColony : IModCallbackConsumer
+{
+	void OnPlayerRemovedFromColony(Player player, ColonyGroup colony);
+}

@@ -1,0 +1,7 @@
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerRespawn : IModCallbackConsumer
+{
+	void OnPlayerRespawn(Player player);
+}

@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerSelectedTypePopup : IModCallbackConsumer
+{
+	void OnPlayerSelectedTypePopup(Player player, ushort typeSelected, JToken payload);
+}

@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnPlayerSelectedTypePopupCancel : IModCallbackConsumer
+{
+	void OnPlayerSelectedTypePopupCancel(Player player, JToken payload);
+}

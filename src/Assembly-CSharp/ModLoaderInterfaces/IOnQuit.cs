@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnQuit : IModCallbackConsumer
+{
+	void OnQuit();
+}

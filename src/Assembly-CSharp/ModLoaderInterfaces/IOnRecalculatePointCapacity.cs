@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnRecalculatePointCapacity : IModCallbackConsumer
+{
+	void OnRecalculatePointCapacity(ColonyGroup.PointCapacityData capacityData);
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnRecalculateSanctifiedPointCapacity : IModCallbackConsumer
+{
+	void OnRecalculateSanctifiedPointCapacity(ColonyGroup.SanctifiedPointCapacityData capacityData);
+}

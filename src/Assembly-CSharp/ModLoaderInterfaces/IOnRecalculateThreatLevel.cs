@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnRecalculateThreatLevel : IModCallbackConsumer
+{
+	void OnRecalculateThreatLevel(ColonyGroup colony);
+}

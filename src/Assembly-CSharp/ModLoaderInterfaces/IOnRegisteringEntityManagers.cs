@@ -1,0 +1,7 @@
+using BlockEntities;
+namespace ModLoaderInterfaces;
+
+public interface IOnRegisteringEntityManagers : IModCallbackConsumer
+{
+	void OnRegisteringEntityManagers(IEntityManager[] managers);
+}

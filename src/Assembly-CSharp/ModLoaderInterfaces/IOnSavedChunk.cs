@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnSavedChunk : IModCallbackConsumer
+{
+	void OnSavedChunk(Chunk chunk);
+}

@@ -1,0 +1,7 @@
+using Newtonsoft.Json.Linq;
+namespace ModLoaderInterfaces;
+
+public interface IOnSavingColonyGroup : IModCallbackConsumer
+{
+	void OnSavingColonyGroup(ColonyGroup colony, JObject json);
+}

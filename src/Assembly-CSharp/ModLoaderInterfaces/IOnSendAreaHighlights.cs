@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+using Players;
+namespace ModLoaderInterfaces;
+
+public interface IOnSendAreaHighlights : IModCallbackConsumer
+{
+	void OnSendAreaHighlights(Player player, List<AreaJobTracker.AreaHighlight> highlights, List<ushort> showWhileHoldingTypes);
+}

@@ -1,0 +1,7 @@
+using Statistics;
+namespace ModLoaderInterfaces;
+
+public interface IOnSendingStatisticsData : IModCallbackConsumer
+{
+	void OnSendingStatisticsData(StatisticsManager stats);
+}

@@ -1,0 +1,7 @@
+using ChunkUpdating;
+namespace ModLoaderInterfaces;
+
+public interface IOnShouldKeepChunkLoaded : IModCallbackConsumer
+{
+	void OnShouldKeepChunkLoaded(KeepChunkLoadedData data);
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnStartMainthread : IModCallbackConsumer
+{
+	void OnStartMainthread();
+}

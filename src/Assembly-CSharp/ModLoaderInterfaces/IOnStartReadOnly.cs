@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnStartReadOnly : IModCallbackConsumer
+{
+	void OnStartReadOnly();
+}

@@ -1,0 +1,7 @@
+using ModLoader;
+namespace ModLoaderInterfaces;
+
+public interface IOnTryChangeBlock : IModCallbackConsumer
+{
+	void OnTryChangeBlock(OnTryChangeBlockData data);
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnUpdate : IModCallbackConsumer
+{
+	void OnUpdate();
+}

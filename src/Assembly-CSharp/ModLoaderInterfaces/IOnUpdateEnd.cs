@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnUpdateEnd : IModCallbackConsumer
+{
+	void OnUpdateEnd();
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnUpdateStart : IModCallbackConsumer
+{
+	void OnUpdateStart();
+}

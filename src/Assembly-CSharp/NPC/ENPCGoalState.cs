@@ -1,0 +1,7 @@
+namespace NPC;
+
+public enum ENPCGoalState : byte
+{
+	Invalid,
+	Okay
+}

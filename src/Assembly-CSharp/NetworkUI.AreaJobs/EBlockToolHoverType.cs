@@ -1,0 +1,9 @@
+namespace NetworkUI.AreaJobs;
+
+public enum EBlockToolHoverType
+{
+	GreenIfNPCCanStand,
+	GreenIfMineable,
+	GreenIfConstructionNear,
+	GreenIfWaterNear
+}

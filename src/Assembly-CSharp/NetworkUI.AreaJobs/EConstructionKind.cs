@@ -1,0 +1,9 @@
+namespace NetworkUI.AreaJobs;
+
+public enum EConstructionKind
+{
+	Digger,
+	DiggerSpecial,
+	Builder,
+	BuilderReplace
+}

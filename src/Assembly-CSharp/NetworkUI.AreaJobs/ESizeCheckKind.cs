@@ -1,0 +1,8 @@
+namespace NetworkUI.AreaJobs;
+
+public enum ESizeCheckKind
+{
+	Standard,
+	BlockFarm,
+	Forest
+}

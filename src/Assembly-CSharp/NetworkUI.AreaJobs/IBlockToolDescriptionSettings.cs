@@ -1,0 +1,6 @@
+namespace NetworkUI.AreaJobs;
+
+public interface IBlockToolDescriptionSettings : IToolDescription
+{
+	EBlockToolHoverType HoverType { get; set; }
+}

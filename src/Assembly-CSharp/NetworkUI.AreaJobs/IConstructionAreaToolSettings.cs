@@ -1,0 +1,6 @@
+namespace NetworkUI.AreaJobs;
+
+public interface IConstructionAreaToolSettings : IToolDescription
+{
+	EConstructionKind Kind { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace NetworkUI;
+
+public enum ENetworkUIActionType : byte
+{
+	ButtonCallback,
+	InputFieldCallback,
+	SliderIntCallback
+}

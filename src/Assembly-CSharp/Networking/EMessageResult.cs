@@ -1,0 +1,8 @@
+namespace Networking;
+
+public enum EMessageResult
+{
+	NoMessageMoreLeft,
+	NoMessageDone,
+	Message
+}

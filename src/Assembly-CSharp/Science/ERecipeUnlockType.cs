@@ -1,0 +1,7 @@
+namespace Science;
+
+public enum ERecipeUnlockType : byte
+{
+	Recipe,
+	RecipeGroup
+}

@@ -1,0 +1,9 @@
+namespace Science;
+
+public enum EResearchCompletionReason
+{
+	ProgressCompleted,
+	Loaded,
+	Trade,
+	Cheat
+}

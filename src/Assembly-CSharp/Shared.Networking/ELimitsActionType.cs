@@ -1,0 +1,10 @@
+namespace Shared.Networking;
+
+public enum ELimitsActionType : byte
+{
+	SetLimit,
+	SetPriority,
+	DeleteGroup,
+	RequestJobGroup,
+	SetJobGroup
+}

@@ -1,0 +1,6 @@
+namespace Shared.Networking;
+
+public enum ENotificationActionType : byte
+{
+	DeleteNotification
+}

@@ -1,0 +1,11 @@
+namespace Shared;
+
+public enum EAreaMeshType : byte
+{
+	ThreeD,
+	ThreeDActive,
+	AutoSelect,
+	AutoSelectActive,
+	TwoD,
+	TwoDActive
+}

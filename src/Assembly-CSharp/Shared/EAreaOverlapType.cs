@@ -1,0 +1,9 @@
+namespace Shared;
+
+public enum EAreaOverlapType : byte
+{
+	None,
+	Job,
+	Construction,
+	Any
+}

@@ -1,0 +1,7 @@
+namespace Shared;
+
+public enum EClientCommandType : uint
+{
+	SetActiveColonyName,
+	ProcessPlayerInputMeshed
+}

@@ -1,0 +1,10 @@
+namespace Shared;
+
+public enum ECommandToolServerType
+{
+	Invalid,
+	MinMaxBlocks,
+	AreaTool,
+	BlockTool,
+	ConstructionTool
+}

@@ -1,0 +1,10 @@
+namespace Shared;
+
+public enum EConditionMessageType : byte
+{
+	None,
+	ItemRequirement,
+	ColonistThreshold,
+	ColonyPointRequirement,
+	Skip
+}

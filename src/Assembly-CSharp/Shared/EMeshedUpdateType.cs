@@ -1,0 +1,10 @@
+namespace Shared;
+
+public enum EMeshedUpdateType : byte
+{
+	MoveToInterpolated,
+	Done,
+	Delete,
+	AttachPlayer,
+	DetachPlayer
+}

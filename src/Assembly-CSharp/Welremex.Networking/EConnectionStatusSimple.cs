@@ -1,0 +1,8 @@
+namespace Welremex.Networking;
+
+public enum EConnectionStatusSimple
+{
+	Connected,
+	Disconnected,
+	Connecting
+}

@@ -1,0 +1,10 @@
+namespace Welremex.Networking;
+
+public enum EMessageSendResult
+{
+	Success,
+	MaybeSuccessNoQueue,
+	MaybeSuccessQueuedExternally,
+	NoConnection,
+	MiscFail
+}

@@ -1,0 +1,1520 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Welremex;
+using Welremex.Collections;
+using Welremex.Helpers;
+using UnityEngine;
+using Shared;
+
+[ModLoader.ModManager]
+public static partial class ItemTypesServer
+{
+  public static Dictionary<string, ItemTypesServer.TextureMapping> TextureMappings = new Dictionary<string, ItemTypesServer.TextureMapping>();
+  public static Dictionary<ushort, ItemTypesServer.ItemToolConfigFull> ItemToolConfigs = new Dictionary<ushort, ItemTypesServer.ItemToolConfigFull>();
+  private static FileTable.FileID ItemTypesPackage;
+  private static FileTable.FileID ItemTypesMappingPackage;
+  private static FileTable.FileID PerClientSettingsPackage;
+  private static FileTable.FileID TextureMappingPackage;
+  private static ModLoader.AsyncPatchLoader<ItemTypesServer.TextureMappingPatch> TextureMappingPatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.TextureMappingPatch>();
+  private static ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch> ItemTypePatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch>((Func<IEnumerable<ItemTypesServer.ItemTypePatch>, IOrderedEnumerable<ItemTypesServer.ItemTypePatch>>)(patches => patches.OrderBy<ItemTypesServer.ItemTypePatch, string>((Func<ItemTypesServer.ItemTypePatch, string>)(patch => patch.ItemName)).ThenBy<ItemTypesServer.ItemTypePatch, ItemTypesServer.EItemTypePatchType>((Func<ItemTypesServer.ItemTypePatch, ItemTypesServer.EItemTypePatchType>)(patch => patch.Type)).ThenBy<ItemTypesServer.ItemTypePatch, int>((Func<ItemTypesServer.ItemTypePatch, int>)(patch => patch.Index))));
+  private static ModLoader.AsyncPatchLoader<ItemTypesServer.NPCTexturePatch> NPCTexturePatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.NPCTexturePatch>();
+  private static Dictionary<string, ItemTypesServer.ItemTypeRaw> rawByName = new Dictionary<string, ItemTypesServer.ItemTypeRaw>();
+
+  public static bool IsTool(ushort type) => ItemTypesServer.ItemToolConfigs.ContainsKey(type);
+
+  public static bool IsTool(ItemTypes.ItemType type)
+  {
+    return ItemTypesServer.ItemToolConfigs.ContainsKey(type.ItemIndex);
+  }
+
+  public static ItemTypesServer.ItemToolConfigFull GetToolConfig(ItemTypes.ItemType configuredTool)
+  {
+    ItemTypesServer.ItemToolConfigFull itemToolConfigFull;
+    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool.ItemIndex, out itemToolConfigFull) ? itemToolConfigFull : new ItemTypesServer.ItemToolConfigFull();
+  }
+
+  public static ItemTypesServer.ItemToolConfigFull GetToolConfig(ushort configuredTool)
+  {
+    ItemTypesServer.ItemToolConfigFull itemToolConfigFull;
+    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool, out itemToolConfigFull) ? itemToolConfigFull : new ItemTypesServer.ItemToolConfigFull();
+  }
+
+  public static bool TryGetToolConfig(
+    ItemTypes.ItemType configuredTool,
+    out ItemTypesServer.ItemToolConfigFull config)
+  {
+    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool.ItemIndex, out config);
+  }
+
+  public static bool TryGetToolConfig(
+    ushort configuredTool,
+    out ItemTypesServer.ItemToolConfigFull config)
+  {
+    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool, out config);
+  }
+
+  public static void SetTextureMapping(
+    string key,
+    ItemTypesServer.TextureMapping mapping)
+  {
+    ItemTypesServer.TextureMappings[key] = mapping;
+  }
+
+  public static void QueueTextureMappingFile(string filePath, int index)
+  {
+    ItemTypesServer.TextureMappingPatches.AddPatchAsync((Func<ItemTypesServer.TextureMappingPatch>) (() => new ItemTypesServer.TextureMappingPatch(ItemTypesServer.TextureMappingLoadHelper(filePath), index)));
+  }
+
+  public static void QueueTextureMappingFile(ItemTypesServer.TextureMappingPatch patch)
+  {
+    ItemTypesServer.TextureMappingPatches.AddPatch(patch);
+  }
+
+  public static void MergeTextureMapping(ItemTypesServer.TextureMappingPatch dict)
+  {
+    foreach (KeyValuePair<string, ItemTypesServer.TextureMapping> patch in dict.Patches)
+      ItemTypesServer.TextureMappings[patch.Key] = patch.Value;
+  }
+
+  public static Dictionary<string, ItemTypesServer.TextureMapping> TextureMappingLoadHelper(
+    string jsonPath)
+  {
+    return ItemTypesServer.TextureMappingLoadHelper(jsonPath, JSONHelper.DeserializeToToken(jsonPath) as JObject);
+  }
+
+  public static Dictionary<string, ItemTypesServer.TextureMapping> TextureMappingLoadHelper(
+    string basePath,
+    JObject node)
+  {
+    if (node == null)
+    {
+      Welremex.Log.WriteWarning("Root node was null/non-object for " + basePath);
+      return (Dictionary<string, ItemTypesServer.TextureMapping>) null;
+    }
+    ItemTypesServer.TextureMappingParserSettings settings = new ItemTypesServer.TextureMappingParserSettings(basePath, node["_settings"] as JObject ?? new JObject());
+    Dictionary<string, ItemTypesServer.TextureMapping> mappings = new Dictionary<string, ItemTypesServer.TextureMapping>(Welremex.Math.Max(1, node.Count - 1));
+    foreach (JProperty jproperty in node.Properties().Where<JProperty>((Func<JProperty, bool>) (prop => prop.Name != "_settings")))
+      mappings[jproperty.Name] = new ItemTypesServer.TextureMapping(jproperty.Value as JObject, settings);
+    return mappings;
+  }
+
+  [ModLoader.ModCallback(ModLoader.EModCallbackType.OnAssemblyLoaded, "itemtypesserver.registerjsonfilehandlers")]
+  private static void RegisterJSONFileHandlers(string file)
+  {
+    ModLoader.RegisterJSONFileHandler("addOrOverrideTextureMappingEntries", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueTextureMappingFile(path, index)));
+    ModLoader.RegisterJSONFileHandler("overrideTypeProperties", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueItemTypePatches(path, ItemTypesServer.EItemTypePatchType.OverrideTypeProperties, index)));
+    ModLoader.RegisterJSONFileHandler("addNewTypes", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueItemTypePatches(path, ItemTypesServer.EItemTypePatchType.AddNewTypes, index)));
+    ModLoader.RegisterJSONFileHandler("setColonistTextures", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueNPCTexturePatch(new ItemTypesServer.NPCTexturePatch(index, path, node.GetAsOrDefault<string>("albedo", (string) null), node.GetAsOrDefault<string>("normal", (string) null), node.GetAsOrDefault<string>("special", (string) null)))));
+  }
+
+  [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterSelectedWorld, "welremex.server.applytexturemappingpatches")]
+  [ModLoader.ModDocumentation("Waits for texture mapping patches to load, then merges them.")]
+  private static void ApplyTextureMappingPatches()
+  {
+    ItemTypesServer.TextureMappingPatches.Consume(new Action<ItemTypesServer.TextureMappingPatch>(ItemTypesServer.MergeTextureMapping));
+    ItemTypesServer.TextureMappingPatches = (ModLoader.AsyncPatchLoader<ItemTypesServer.TextureMappingPatch>) null;
+  }
+
+  [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterSelectedWorld, "welremex.server.registertexturemappingtextures", -100f)]
+  [ModLoader.ModCallbackDependsOn("welremex.server.applytexturemappingpatches")]
+  [ModLoader.ModDocumentation("Registers the texture mapping files to load (from the registered texturemappings)")]
+  private static void RegisterTextures()
+  {
+    foreach (string key in ItemTypesServer.TextureMappings.Keys.ToList<string>())
+    {
+      ItemTypesServer.TextureMapping textureMapping = ItemTypesServer.TextureMappings[key];
+      try
+      {
+        textureMapping.Register();
+        ItemTypesServer.TextureMappings[key] = textureMapping;
+      }
+      catch (Exception ex)
+      {
+        Welremex.Log.WriteException<string>("Exception registering texture mapping for {0}", ex, key);
+      }
+    }
+  }
+
+  private static byte[] MakeTextureMappingPackage()
+  {
+    using (ByteBuilder instance1 = ByteBuilder.Get())
+    {
+      using (ByteBuilder instance2 = ByteBuilder.Get())
+      {
+        instance2.Write(ItemTypesServer.TextureMappings.Count);
+        foreach (KeyValuePair<string, ItemTypesServer.TextureMapping> textureMapping in ItemTypesServer.TextureMappings)
+        {
+          instance2.Write(textureMapping.Key);
+          instance2.WriteVariable(textureMapping.Value.AlbedoFile.value);
+          instance2.WriteVariable(textureMapping.Value.EmissiveFile.value);
+          instance2.WriteVariable(textureMapping.Value.HeightFile.value);
+          instance2.WriteVariable(textureMapping.Value.NormalFile.value);
+        }
+        instance1.WriteCompressed(instance2);
+      }
+      return instance1.ToArray();
+    }
+  }
+
+  [ModLoader.ModCallback(ModLoader.EModCallbackType.AddItemTypes, "welremex.server.applymoditempatches")]
+  [ModLoader.ModCallbackDependsOn("parse_starterpack_patches_additemtypes")]
+  [ModLoader.ModCallbackDependsOn("blockgenerator.generateblocks")]
+  [ModLoader.ModDocumentation("Waits for itemtype patches to load, then merges/registers them to the dict")]
+  private static void ApplyPatches(Dictionary<string, ItemTypesServer.ItemTypeRaw> types)
+  {
+    ItemTypesServer.ItemTypePatches.Consume((Action<ItemTypesServer.ItemTypePatch>) (patch =>
+    {
+      switch (patch.Type)
+      {
+        case ItemTypesServer.EItemTypePatchType.OverrideTypeProperties:
+          ItemTypesServer.ItemTypeRaw itemTypeRaw;
+          if (!types.TryGetValue(patch.ItemName, out itemTypeRaw))
+          {
+            Welremex.Log.WriteError("Type " + patch.ItemName + " had patches but is not registered yet");
+            break;
+          }
+          foreach (JProperty child in patch.Data.Properties())
+            itemTypeRaw.description[child.Name] = child.Value.DeepClone();
+          break;
+        case ItemTypesServer.EItemTypePatchType.AddNewTypes:
+          types.Add(patch.ItemName, new ItemTypesServer.ItemTypeRaw(patch.ItemName, patch.Data));
+          break;
+      }
+    }));
+    ItemTypesServer.ItemTypePatches = (ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch>) null;
+  }
+
+  public static void QueueItemTypePatches(
+    string filePath,
+    ItemTypesServer.EItemTypePatchType type,
+    int index)
+  {
+    ItemTypesServer.ItemTypePatches.AddPatchAsync((Func<IEnumerable<ItemTypesServer.ItemTypePatch>>) (() =>
+    {
+      if (!(JSONHelper.DeserializeToToken(filePath) is JObject rootNode) || rootNode.Count == 0)
+      {
+        Welremex.Log.WriteWarning("Patch " + filePath + " not found, wrong json format, or empty");
+        return (IEnumerable<ItemTypesServer.ItemTypePatch>) null;
+      }
+      ItemTypesServer.ResolveRelativePathsOnTypesJSONFullFile(filePath, rootNode);
+      return rootNode.Properties().Select<JProperty, ItemTypesServer.ItemTypePatch>((Func<JProperty, ItemTypesServer.ItemTypePatch>) (pair => new ItemTypesServer.ItemTypePatch(pair.Name, type, pair.Value as JObject, index))).ToArray<ItemTypesServer.ItemTypePatch>();
+    }));
+  }
+
+  public static void QueueItemTypePatch(
+    string itemName,
+    ItemTypesServer.EItemTypePatchType patchType,
+    JObject patchNode,
+    int index)
+  {
+    ItemTypesServer.ItemTypePatches.AddPatch(new ItemTypesServer.ItemTypePatch(itemName, patchType, patchNode, index));
+  }
+
+  public static void ResolveRelativePathsOnTypesJSONFullFile(
+    string filePath,
+    JObject rootNode)
+  {
+    string fileFolder = Path.GetDirectoryName(filePath);
+    foreach (JProperty jproperty in rootNode.Properties())
+      ItemTypesServer.ResolveRelativePathsOnTypesJSONOneType(fileFolder, jproperty.Value as JObject);
+  }
+
+  public static void ResolveRelativePathsOnTypesJSONOneType(
+    string fileFolder,
+    JObject typeNode)
+  {
+    foreach (JProperty jproperty in typeNode.Properties())
+    {
+      switch (jproperty.Name)
+      {
+        case "icon":
+        case "mesh":
+          jproperty.Value = (JToken) IOHelper.SimplifyRelativeDirectory(jproperty.Value as JValue, fileFolder);
+          break;
+      }
+    }
+  }
+
+  public static void QueueNPCTexturePatch(ItemTypesServer.NPCTexturePatch patch)
+  {
+    ItemTypesServer.NPCTexturePatches.AddPatch(patch);
+  }
+
+  [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterSelectedWorld, "registernpctextures", -100f)]
+  private static void RegisterNPCTextures()
+  {
+    ItemTypesServer.NPCTexturePatches.Consume((Action<ItemTypesServer.NPCTexturePatch>) (patch =>
+    {
+      if (patch.Albedo != null)
+        NPC.NPCTypeStandardSettings.AlbedoTexture = patch.Albedo;
+      if (patch.Normal != null)
+        NPC.NPCTypeStandardSettings.NormalTexture = patch.Normal;
+      if (patch.Special == null)
+        return;
+      NPC.NPCTypeStandardSettings.SpecialTexture = patch.Special;
+    }));
+    NPC.NPCTypeStandardSettings.AlbedoTextureID = ServerManager.FileTable.StartLoading(NPC.NPCTypeStandardSettings.AlbedoTexture, Shared.ECachedFileType.NPCTextureGamma);
+    NPC.NPCTypeStandardSettings.NormalTextureID = ServerManager.FileTable.StartLoading(NPC.NPCTypeStandardSettings.NormalTexture, Shared.ECachedFileType.NPCTextureLinear);
+    NPC.NPCTypeStandardSettings.SpecialTextureID = ServerManager.FileTable.StartLoading(NPC.NPCTypeStandardSettings.SpecialTexture, Shared.ECachedFileType.NPCTextureGamma);
+  }
+
+  public static void ReadTypesServer(
+    string worldName,
+    Dictionary<string, int> existingTypeMapping = null)
+  {
+    void TryRegister(ItemTypesServer.ItemTypeRaw raw)
+    {
+      try
+      {
+        ItemTypes.RegisterType(raw.ToType);
+      }
+      catch (Exception ex)
+      {
+        Welremex.Log.WriteException("Exception parsing json from type " + raw.name + ":", ex);
+        Welremex.Log.WriteError("Type json: " + raw.description?.ToString(Formatting.None));
+      }
+    }
+    ItemTypes.IndexLookup.Reset();
+    if (existingTypeMapping != null)
+    {
+      foreach (KeyValuePair<string, int> keyValuePair in existingTypeMapping)
+        ItemTypes.IndexLookup.Register(keyValuePair.Key, (ushort) keyValuePair.Value, true);
+    }
+    ModLoader.Callbacks.AddItemTypes.Invoke(ItemTypesServer.rawByName);
+    Welremex.Log.Write("Mod: AddItemTypes");
+    ModLoader.Callbacks.AfterAddingBaseTypes.Invoke(ItemTypesServer.rawByName);
+    Welremex.Log.Write("Mod: AfterAddingBaseTypes");
+    for (ushort index = 0; index <= ItemTypes.IndexLookup.MaxRegistered; ++index)
+    {
+      if ((int) index != 0)
+      {
+        string key;
+        if (ItemTypes.IndexLookup.TryGetName(index, out key))
+        {
+          if (!ItemTypesServer.rawByName.ContainsKey(key))
+            ItemTypesServer.rawByName[key] = new ItemTypesServer.ItemTypeRaw(key, new JObject()
+            {
+              {
+                "parentType",
+                (JToken) ItemTypesServer.rawByName["missingerror"].name
+              }
+            });
+        }
+        else
+        {
+          Welremex.Log.WriteWarning<string>("Missing item type table number {0}", index.ToString());
+          string itemName = string.Format("_MISSING:{0}:{1}", (object) index, (object) key);
+          ItemTypesServer.rawByName[itemName] = new ItemTypesServer.ItemTypeRaw(itemName, new JObject()
+          {
+            {
+              "parentType",
+              (JToken) ItemTypesServer.rawByName["missingerror"].name
+            }
+          });
+        }
+      }
+    }
+    foreach (string priorityBlockIndex in ServerManager.ServerSettings?.PriorityBlockIndices)
+    {
+      if (ItemTypesServer.rawByName.ContainsKey(priorityBlockIndex))
+        ItemTypes.IndexLookup.GetOrGenerate(priorityBlockIndex);
+    }
+    ServerManager.ServerSettings.PriorityBlockIndices = (List<string>) null;
+    foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>((Func<ItemTypesServer.ItemTypeRaw, bool>) (type => type.IsPlaceable && type.IsSolid)))
+      TryRegister(raw);
+    foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>((Func<ItemTypesServer.ItemTypeRaw, bool>) (type => !type.IsPlaceable || !type.IsSolid)))
+      TryRegister(raw);
+    ItemTypesServer.rawByName = (Dictionary<string, ItemTypesServer.ItemTypeRaw>) null;
+    BlockTypes.BuiltinBlocks.ReadTypes();
+  }
+
+  private static byte[] MakePerClientSettingsPackage()
+  {
+    using (ByteBuilder instance1 = ByteBuilder.Get())
+    {
+      using (ByteBuilder instance2 = ByteBuilder.Get())
+      {
+        JSONHelper.SerializeTokenToMemory(instance2, JSONHelper.DeserializeToToken("gamedata/settings/serverperclient.json"));
+        instance1.WriteCompressed(instance2);
+      }
+      return instance1.ToArray();
+    }
+  }
+
+  private static byte[] MakeItemTypesMappingPackage()
+  {
+    using (ByteBuilder instance1 = ByteBuilder.Get())
+    {
+      using (ByteBuilder instance2 = ByteBuilder.Get())
+      {
+        instance2.WriteVariable(ItemTypes.IndexLookup.IndexLookupTable.Count);
+        foreach (KeyValuePair<ushort, string> indexToName in ItemTypes.IndexLookup.IndexLookupTable)
+        {
+          instance2.WriteVariable(indexToName.Key);
+          instance2.Write(indexToName.Value);
+        }
+        instance1.WriteCompressed(instance2);
+      }
+      return instance1.ToArray();
+    }
+  }
+
+  private static byte[] MakeItemTypesPackage()
+  {
+    void WriteTypes(ByteBuilder b)
+    {
+      ItemTypes.ItemType[] types = ItemTypes._TypeByUShort.Values.ToArray<ItemTypes.ItemType>();
+      b.WriteVariable((uint) types.Length);
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.ItemIndex)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.Write(type.Name)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.MaxStackSize)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.Write(type.LightingTransparency)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.Write((byte) type.PathingImpact)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.DestructionTime)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable((ushort) (byte) type.TypeFlags)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable((ushort) (byte) type.BlockFertility)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable((ushort) (byte) type.RequiredFertilityBelow)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.ColonyPointsMeal)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.SanctifiedPointsMeal)));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        b.Write(type.CustomDataNode != null);
+        if (type.CustomDataNode == null)
+          return;
+        JSONHelper.SerializeTokenToMemory(b, type.CustomDataNode);
+      }));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        b.Write(type.AttachedBehaviours != null);
+        if (type.AttachedBehaviours == null)
+          return;
+        b.WriteVariable(type.AttachedBehaviours.Length);
+        for (int index = 0; index < type.AttachedBehaviours.Length; ++index)
+        {
+          if (type.AttachedBehaviours[index].JSON != null)
+          {
+            b.WriteVariable(0);
+            JSONHelper.SerializeTokenToMemory(b, type.AttachedBehaviours[index].JSON);
+          }
+          else
+          {
+            b.WriteVariable(1);
+            b.Write(type.AttachedBehaviours[index].Identifier);
+          }
+        }
+      }));
+      WriteMeshes();
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.Icon.value)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteOptionalString(type.OnRemoveAudio)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteOptionalString(type.OnPlaceAudio)));
+      ForEachType((Action<ItemTypes.ItemType>) (type => WriteTypeIndexRef(type.ParentType)));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        if (type.RotatedXPlus != null || type.RotatedXMinus != null || type.RotatedZPlus != null || type.RotatedZMinus != null)
+        {
+          b.Write(true);
+          WriteTypeIndexRef(type.RotatedXPlus);
+          WriteTypeIndexRef(type.RotatedXMinus);
+          WriteTypeIndexRef(type.RotatedZPlus);
+          WriteTypeIndexRef(type.RotatedZMinus);
+        }
+        else
+          b.Write(false);
+      }));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        if (type.SideAll != null || type.SideXPlus != null || type.SideXMinus != null || type.SideYPlus != null || type.SideYMinus != null || type.SideZPlus != null || type.SideZMinus != null)
+        {
+          b.Write(true);
+          b.WriteOptionalString(type.SideAll);
+          b.WriteOptionalString(type.SideXPlus);
+          b.WriteOptionalString(type.SideXMinus);
+          b.WriteOptionalString(type.SideYPlus);
+          b.WriteOptionalString(type.SideYMinus);
+          b.WriteOptionalString(type.SideZPlus);
+          b.WriteOptionalString(type.SideZMinus);
+        }
+        else
+          b.Write(false);
+      }));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        if (type.Categories != null)
+        {
+          b.Write(true);
+          b.WriteVariable(type.Categories.Count);
+          for (int index = 0; index < type.Categories.Count; ++index)
+            b.Write(type.Categories[index]);
+        }
+        else
+          b.Write(false);
+      }));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        if ((int) type.Color.r != byte.MaxValue || (int) type.Color.g != byte.MaxValue || (int) type.Color.b != byte.MaxValue)
+        {
+          b.Write(true);
+          b.Write(type.Color.r);
+          b.Write(type.Color.g);
+          b.Write(type.Color.b);
+          b.Write(type.Color.a);
+        }
+        else
+          b.Write(false);
+      }));
+      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      {
+        if (type.OnRemoveItems == null || type.OnRemoveItems.Count <= 0)
+        {
+          b.Write((byte) 0);
+        }
+        else
+        {
+          if (type.OnRemoveItems.Count == 1 && type.OnRemoveItems[0].chance == 1f)
+          {
+            if (type.OnRemoveItems[0].Amount == 1)
+            {
+              if ((int) type.OnRemoveItems[0].Type == (int) type.ItemIndex)
+              {
+                b.Write((byte) 2);
+                return;
+              }
+              b.Write((byte) 3);
+              b.WriteVariable(type.OnRemoveItems[0].Type);
+              return;
+            }
+          }
+          b.Write((byte) 1);
+          b.WriteVariable(type.OnRemoveItems.Count);
+          for (int index = 0; index < type.OnRemoveItems.Count; ++index)
+            type.OnRemoveItems[index].ToBytes(b);
+        }
+      }));
+      WriteColliders();
+
+      void ForEachType(Action<ItemTypes.ItemType> action)
+      {
+        for (int index = 0; index < types.Length; ++index)
+          action(types[index]);
+      }
+
+      void WriteTypeIndexRef(string str)
+      {
+        if (str == null)
+          b.WriteVariable(-1);
+        else
+          b.WriteVariable((int) ItemTypes.IndexLookup.GetIndex(str));
+      }
+
+      void WriteColliders()
+      {
+        Dictionary<Vector3, int> boxIDs = new Dictionary<Vector3, int>();
+        List<Vector3> vector3List = new List<Vector3>();
+        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        {
+          if (type.Colliders != null && type.Colliders.Count > 0)
+          {
+            for (int index = 0; index < type.Colliders.Count; ++index)
+            {
+              ItemTypes.ItemType.Collider collider = type.Colliders[index];
+              if (!boxIDs.ContainsKey(collider.Box.Min))
+              {
+                boxIDs[collider.Box.Min] = vector3List.Count;
+                vector3List.Add(collider.Box.Min);
+              }
+              if (!boxIDs.ContainsKey(collider.Box.Max))
+              {
+                boxIDs[collider.Box.Max] = vector3List.Count;
+                vector3List.Add(collider.Box.Max);
+              }
+            }
+          }
+          if (type.AttachmentProviders.Count > 0)
+          {
+            for (int index = 0; index < type.AttachmentProviders.Count; ++index)
+            {
+              ItemTypes.ItemType.AttachmentProviderCollider attachmentProvider = type.AttachmentProviders[index];
+              if (!boxIDs.ContainsKey(attachmentProvider.Box.Min))
+              {
+                boxIDs[attachmentProvider.Box.Min] = vector3List.Count;
+                vector3List.Add(attachmentProvider.Box.Min);
+              }
+              if (!boxIDs.ContainsKey(attachmentProvider.Box.Max))
+              {
+                boxIDs[attachmentProvider.Box.Max] = vector3List.Count;
+                vector3List.Add(attachmentProvider.Box.Max);
+              }
+            }
+          }
+          if (type.AttachmentRequirements.Count <= 0)
+            return;
+          for (int index = 0; index < type.AttachmentRequirements.Count; ++index)
+          {
+            ItemTypes.ItemType.AttachmentRequirementCollider attachmentRequirement = type.AttachmentRequirements[index];
+            if (!boxIDs.ContainsKey(attachmentRequirement.Box.Min))
+            {
+              boxIDs[attachmentRequirement.Box.Min] = vector3List.Count;
+              vector3List.Add(attachmentRequirement.Box.Min);
+            }
+            if (!boxIDs.ContainsKey(attachmentRequirement.Box.Max))
+            {
+              boxIDs[attachmentRequirement.Box.Max] = vector3List.Count;
+              vector3List.Add(attachmentRequirement.Box.Max);
+            }
+          }
+        }));
+        b.WriteVariable(vector3List.Count);
+        for (int index = 0; index < vector3List.Count; ++index)
+          b.Write(vector3List[index]);
+        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        {
+          if (type.Colliders != null && type.Colliders.Count > 0)
+          {
+            b.Write(true);
+            b.WriteVariable(type.Colliders.Count);
+            for (int index = 0; index < type.Colliders.Count; ++index)
+            {
+              ItemTypes.ItemType.Collider collider = type.Colliders[index];
+              b.WriteVariable(boxIDs[collider.Box.Min]);
+              b.WriteVariable(boxIDs[collider.Box.Max]);
+              b.Write(collider.ImpactsPhysics);
+              b.Write(collider.ImpactsPlayerSelection);
+            }
+          }
+          else
+            b.Write(false);
+        }));
+        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        {
+          if (type.AttachmentProviders.Count > 0)
+          {
+            b.Write(true);
+            b.WriteVariable(type.AttachmentProviders.Count);
+            for (int index = 0; index < type.AttachmentProviders.Count; ++index)
+            {
+              ItemTypes.ItemType.AttachmentProviderCollider attachmentProvider = type.AttachmentProviders[index];
+              b.WriteVariable(boxIDs[attachmentProvider.Box.Min]);
+              b.WriteVariable(boxIDs[attachmentProvider.Box.Max]);
+            }
+          }
+          else
+            b.Write(false);
+        }));
+        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        {
+          if (type.AttachmentRequirements.Count > 0)
+          {
+            b.Write(true);
+            b.WriteVariable(type.AttachmentRequirements.Count);
+            for (int index = 0; index < type.AttachmentRequirements.Count; ++index)
+            {
+              ItemTypes.ItemType.AttachmentRequirementCollider attachmentRequirement = type.AttachmentRequirements[index];
+              b.WriteVariable(boxIDs[attachmentRequirement.Box.Min]);
+              b.WriteVariable(boxIDs[attachmentRequirement.Box.Max]);
+              b.Write(attachmentRequirement.Offset.x);
+              b.Write(attachmentRequirement.Offset.y);
+              b.Write(attachmentRequirement.Offset.z);
+            }
+          }
+          else
+            b.Write(false);
+        }));
+      }
+
+      void WriteMeshes()
+      {
+        Dictionary<Matrix4x4, int> matriceLUT = new Dictionary<Matrix4x4, int>();
+        List<Matrix4x4> matrices = new List<Matrix4x4>();
+        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        {
+          if (type.Mesh == null || matriceLUT.ContainsKey(type.Mesh.MeshRotation))
+            return;
+          matriceLUT[type.Mesh.MeshRotation] = matrices.Count;
+          matrices.Add(type.Mesh.MeshRotation);
+        }));
+        b.WriteVariable(matrices.Count);
+        for (int index = 0; index < matrices.Count; ++index)
+          b.Write(matrices[index]);
+        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        {
+          if (type.Mesh != null)
+          {
+            b.Write(true);
+            b.WriteVariable(type.Mesh.MeshFileID);
+            b.WriteVariable(matriceLUT[type.Mesh.MeshRotation]);
+            b.Write(type.Mesh.FlipXHandedness);
+          }
+          else
+            b.Write(false);
+        }));
+      }
+    }
+    using (ByteBuilder instance1 = ByteBuilder.Get())
+    {
+      using (ByteBuilder instance2 = ByteBuilder.Get())
+      {
+        WriteTypes(instance2);
+        instance1.WriteCompressed(instance2);
+      }
+      return instance1.ToArray();
+    }
+  }
+
+  public static void WriteTo(Players.Player player)
+  {
+    using (ByteBuilder instance = ByteBuilder.Get())
+    {
+      instance.Write(Shared.Networking.ClientMessageType.ReceiveItemTypes);
+      instance.WriteVariable(ItemTypesServer.ItemTypesMappingPackage.value);
+      instance.WriteVariable(ItemTypesServer.ItemTypesPackage.value);
+      instance.WriteVariable(ItemTypesServer.PerClientSettingsPackage.value);
+      instance.WriteVariable(ItemTypesServer.TextureMappingPackage.value);
+      NetworkWrapper.Send(instance, player);
+    }
+  }
+
+  [ModLoader.ModCallback(ModLoader.EModCallbackType.OnItemTypeRegistered, "welremex.server.itemtypesserver")]
+  [ModLoader.ModDocumentation("Registers parents, icons and meshes")]
+  private static void OnRegisteredItemType(ItemTypes.ItemType type)
+  {
+    if (type.ParentType != null)
+      ItemTypes.IndexLookup.GetOrGenerate(type.ParentType);
+    if (type.IconPath != null)
+    {
+      type.IconPath = IOHelper.SimplifyRelativeDirectory(type.IconPath, "");
+      type.Icon = ServerManager.FileTable.StartLoading(type.IconPath, Shared.ECachedFileType.Icon);
+      type.IconPath = (string) null;
+    }
+    if (type.Mesh != null)
+    {
+      type.Mesh.MeshPath = IOHelper.SimplifyRelativeDirectory(type.Mesh.MeshPath, "");
+      Shared.ECachedFileType storageType = type.Mesh.MeshPath.EndsWith(".ply") ? Shared.ECachedFileType.MeshPly : Shared.ECachedFileType.MeshObj;
+      type.Mesh.MeshFileID = ServerManager.FileTable.StartLoading(type.Mesh.MeshPath, storageType).value;
+    }
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideAll);
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideXMinus);
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideXPlus);
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideYMinus);
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideYPlus);
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideZMinus);
+    ItemTypesServer.CheckTypeSideMapping(type.Name, type.SideZPlus);
+  }
+
+  private static void CheckTypeSideMapping(string name, string side)
+  {
+    if (side == null || ItemTypesServer.TextureMappings.ContainsKey(side))
+      return;
+    Welremex.Log.WriteWarning<string, string>("Type {0} has sidemapping {1} but that mapping isn't registered", name, side);
+  }
+
+  public struct ItemToolConfigCore
+  {
+    public int DurabilityMS;
+    public float CraftingSpeed;
+    public ushort ItemTypeIndex;
+    public bool RequiresStockpileItem;
+
+    public bool IsValid => this.ItemTypeIndex > (ushort) 0;
+
+    public ItemTypes.ItemType ItemType => ItemTypes.GetType(this.ItemTypeIndex);
+
+    public ItemToolConfigCore(ushort itemTypeIndex, JObject node)
+    {
+      this.ItemTypeIndex = itemTypeIndex;
+      this.DurabilityMS = node.GetAsOrDefault<int>("durability", 100) * 1000;
+      this.CraftingSpeed = node.GetAsOrDefault<float>("craftingspeed", 1f);
+      this.RequiresStockpileItem = node.GetAsOrDefault<bool>("requiresItem", true);
+    }
+
+    public string ToDebugString()
+    {
+      return string.Format("[Tool: {0}; {1} ms of {2}x speed]", (object) this.ItemType.Name, (object) this.DurabilityMS, (object) this.CraftingSpeed);
+    }
+  }
+
+  public struct ItemToolConfigFull
+  {
+    public ItemTypesServer.ItemToolConfigCore CoreData;
+    public string UnlockHintScienceKey;
+
+    public bool TryGetUnlockHintScienceKey(out Science.ScienceKey key)
+    {
+      if (this.UnlockHintScienceKey == null)
+      {
+        key = new Science.ScienceKey();
+        return false;
+      }
+      key = new Science.ScienceKey(this.UnlockHintScienceKey);
+      if (!key.IsValid)
+      {
+        Welremex.Log.WriteWarning("Tried to get sciencehint " + this.UnlockHintScienceKey + " for tool " + this.CoreData.ItemType.Name + " but couldn't find the science");
+        return false;
+      }
+      return true;
+    }
+
+    public ItemToolConfigFull(ushort itemTypeIndex, JObject node)
+    {
+      this.CoreData = new ItemTypesServer.ItemToolConfigCore(itemTypeIndex, node);
+      JValue scienceHint;
+      if (node.TryGetValue<JValue>("scienceHint", out scienceHint))
+        this.UnlockHintScienceKey = scienceHint.Value<string>();
+      else
+        this.UnlockHintScienceKey = (string) null;
+    }
+  }
+
+  public class Callbacks : ModLoaderInterfaces.IOnItemTypeRegistered, ModLoaderInterfaces.IModCallbackConsumer, ModLoaderInterfaces.IAfterItemTypesDefined
+  {
+    [ModLoader.ModCallback("prepare_network_packets", 10000f)]
+    public void AfterItemTypesDefined()
+    {
+      ItemTypesServer.TextureMappingPackage = ServerManager.FileTable.RegisterBinary(ItemTypesServer.MakeTextureMappingPackage());
+      ItemTypesServer.PerClientSettingsPackage = ServerManager.FileTable.RegisterBinary(ItemTypesServer.MakePerClientSettingsPackage());
+      ItemTypesServer.ItemTypesMappingPackage = ServerManager.FileTable.RegisterBinary(ItemTypesServer.MakeItemTypesMappingPackage());
+      ItemTypesServer.ItemTypesPackage = ServerManager.FileTable.RegisterBinary(ItemTypesServer.MakeItemTypesPackage());
+    }
+
+    [ModLoader.ModCallback("register_tools")]
+    public void OnItemTypeRegistered(ItemTypes.ItemType type)
+    {
+      JObject node;
+      if (!type.HasBehaviour("tool", out node))
+        return;
+      ItemTypesServer.ItemToolConfigs[type.ItemIndex] = new ItemTypesServer.ItemToolConfigFull(type.ItemIndex, node);
+    }
+  }
+
+  public struct TextureMapping
+  {
+    public string AlbedoPath;
+    public string NormalPath;
+    public string EmissivePath;
+    public string HeightPath;
+    public FileTable.FileID AlbedoFile;
+    public FileTable.FileID NormalFile;
+    public FileTable.FileID EmissiveFile;
+    public FileTable.FileID HeightFile;
+
+    public bool IsDefault()
+    {
+      return this.AlbedoPath.EndsWith("error.png") && this.NormalPath.EndsWith("neutral.png") && this.EmissivePath.EndsWith("neutral.png") && this.HeightPath.EndsWith("neutral.png");
+    }
+
+    public TextureMapping(JObject node)
+      : this(node, ItemTypesServer.TextureMappingParserSettings.DefaultSettings)
+    {
+    }
+
+    public TextureMapping(JObject node, ItemTypesServer.TextureMappingParserSettings settings)
+    {
+      this = new ItemTypesServer.TextureMapping();
+      ItemTypesServer.TextureMapping.ResolveKey(settings, node, "albedo", ref this.AlbedoPath, settings.FolderAlbedo, settings.DefaultAlbedo);
+      ItemTypesServer.TextureMapping.ResolveKey(settings, node, "emissive", ref this.EmissivePath, settings.FolderEmissive, settings.DefaultEmissive);
+      ItemTypesServer.TextureMapping.ResolveKey(settings, node, "height", ref this.HeightPath, settings.FolderHeight, settings.DefaultHeight);
+      ItemTypesServer.TextureMapping.ResolveKey(settings, node, "normal", ref this.NormalPath, settings.FolderNormal, settings.DefaultNormal);
+    }
+
+    public void Register()
+    {
+      if (!this.AlbedoPath.StartsWith("."))
+        this.AlbedoPath = IOHelper.SimplifyRelativeDirectory(this.AlbedoPath, "");
+      if (!this.EmissivePath.StartsWith("."))
+        this.EmissivePath = IOHelper.SimplifyRelativeDirectory(this.EmissivePath, "");
+      if (!this.HeightPath.StartsWith("."))
+        this.HeightPath = IOHelper.SimplifyRelativeDirectory(this.HeightPath, "");
+      if (!this.NormalPath.StartsWith("."))
+        this.NormalPath = IOHelper.SimplifyRelativeDirectory(this.NormalPath, "");
+      this.AlbedoFile = ServerManager.FileTable.StartLoading(this.AlbedoPath, Shared.ECachedFileType.BlockTextureAlbedo);
+      this.EmissiveFile = ServerManager.FileTable.StartLoading(this.EmissivePath, Shared.ECachedFileType.BlockTextureSpecial2);
+      this.HeightFile = ServerManager.FileTable.StartLoading(this.HeightPath, Shared.ECachedFileType.BlockTextureSpecial1);
+      this.NormalFile = ServerManager.FileTable.StartLoading(this.NormalPath, Shared.ECachedFileType.BlockTextureNormal);
+      this.AlbedoPath = (string) null;
+      this.EmissivePath = (string) null;
+      this.HeightPath = (string) null;
+      this.NormalPath = (string) null;
+    }
+
+    private static void ResolveKey(
+      ItemTypesServer.TextureMappingParserSettings settings,
+      JObject node,
+      string key,
+      ref string pathResult,
+      string folder,
+      string defaultFile)
+    {
+      JToken obj;
+      if (node.TryGetValue(key, out obj))
+      {
+        string directory = obj.Value<string>();
+        if (!directory.EndsWith(".png") && !directory.EndsWith(".jpg") && !directory.EndsWith(".jpeg"))
+          directory = Path.GetFullPath(string.Format("{0}{1}{2}", (object) folder, (object) directory, (object) settings.FileExtension)).Replace(Environment.CurrentDirectory, ".");
+        else
+          directory = IOHelper.SimplifyRelativeDirectory(directory, settings.JSONFolder);
+        pathResult = directory;
+      }
+      else
+        pathResult = defaultFile;
+    }
+  }
+
+  public class TextureMappingParserSettings
+  {
+    public string DefaultAlbedo;
+    public string FolderAlbedo;
+    public string DefaultEmissive;
+    public string FolderEmissive;
+    public string FileExtension;
+    public string DefaultHeight;
+    public string FolderHeight;
+    public string DefaultNormal;
+    public string FolderNormal;
+    public string JSONFolder;
+    private static ItemTypesServer.TextureMappingParserSettings defaultSettings;
+
+    public static ItemTypesServer.TextureMappingParserSettings DefaultSettings
+    {
+      get
+      {
+        if (ItemTypesServer.TextureMappingParserSettings.defaultSettings == null)
+          ItemTypesServer.TextureMappingParserSettings.defaultSettings = new ItemTypesServer.TextureMappingParserSettings("", new JObject()
+          {
+            {
+              "defaultAlbedo",
+              (JToken) "gamedata/textures/materials/blocks/albedo/error.png"
+            },
+            {
+              "defaultEmissive",
+              (JToken) "gamedata/textures/materials/blocks/emissiveMaskAlpha/neutral.png"
+            },
+            {
+              "defaultHeight",
+              (JToken) "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/neutral.png"
+            },
+            {
+              "defaultNormal",
+              (JToken) "gamedata/textures/materials/blocks/normal/neutral.png"
+            },
+            {
+              "folderAlbedo",
+              (JToken) "gamedata/textures/materials/blocks/albedo/"
+            },
+            {
+              "folderEmissive",
+              (JToken) "gamedata/textures/materials/blocks/emissiveMaskAlpha/"
+            },
+            {
+              "folderHeight",
+              (JToken) "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/"
+            },
+            {
+              "folderNormal",
+              (JToken) "gamedata/textures/materials/blocks/normal/"
+            },
+            {
+              "fileExtension",
+              (JToken) ".png"
+            }
+          });
+        return ItemTypesServer.TextureMappingParserSettings.defaultSettings;
+      }
+    }
+
+    public TextureMappingParserSettings()
+    {
+    }
+
+    public TextureMappingParserSettings(string jsonPath, JObject settings)
+    {
+      this.FileExtension = settings.GetAsOrDefault<string>("fileExtension", ".png");
+      if (!string.IsNullOrEmpty(jsonPath))
+        this.JSONFolder = Path.GetDirectoryName(jsonPath);
+      else
+        this.JSONFolder = "";
+      this.FolderAlbedo = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("folderAlbedo", "./"), this.JSONFolder);
+      this.FolderEmissive = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("folderEmissive", "./"), this.JSONFolder);
+      this.FolderHeight = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("folderHeight", "./"), this.JSONFolder);
+      this.FolderNormal = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("folderNormal", "./"), this.JSONFolder);
+      this.DefaultAlbedo = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("defaultAlbedo", "gamedata/textures/materials/blocks/albedo/error.png"), this.JSONFolder);
+      this.DefaultEmissive = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("defaultEmissive", "gamedata/textures/materials/blocks/emissiveMaskAlpha/neutral.png"), this.JSONFolder);
+      this.DefaultHeight = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("defaultHeight", "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/neutral.png"), this.JSONFolder);
+      this.DefaultNormal = IOHelper.SimplifyRelativeDirectory(settings.GetAsOrDefault<string>("defaultNormal", "gamedata/textures/materials/blocks/normal/neutral.png"), this.JSONFolder);
+    }
+  }
+
+  public class ItemTypeRaw
+  {
+    public string name;
+    public JObject description;
+
+    public bool IsDestructible => this.PropertyOrDefault<bool>("isDestructible", true);
+
+    public bool IsRotatable => this.PropertyOrDefault<bool>("isRotatable", false, false);
+
+    public ItemTypes.ItemType.ItemMeshSettings Mesh
+    {
+      get
+      {
+        string path = this.PropertyOrDefault<string>("mesh", (string) null);
+        if (string.IsNullOrWhiteSpace(path))
+          return (ItemTypes.ItemType.ItemMeshSettings) null;
+        ItemTypes.ItemType.ItemMeshSettings itemMeshSettings = new ItemTypes.ItemType.ItemMeshSettings()
+        {
+          MeshPath = path
+        };
+        Vector3 offset = Vector3.zero;
+        Vector3 scale = Vector3.one;
+        Quaternion rotation = Quaternion.identity;
+        JObject property;
+        if (this.TryGetProperty<JObject>("meshRotationEuler", out property, false))
+        {
+          Vector3 euler = Vector3.zero;
+          euler.x = property.GetAsOrDefault<float>("x", 0.0f);
+          euler.y = property.GetAsOrDefault<float>("y", 0.0f);
+          euler.z = property.GetAsOrDefault<float>("z", 0.0f);
+          rotation = Quaternion.Euler(euler);
+        }
+        if (this.TryGetProperty<JObject>("meshOffset", out property, false))
+        {
+          offset.x = property.GetAsOrDefault<float>("x", 0.0f);
+          offset.y = property.GetAsOrDefault<float>("y", 0.0f);
+          offset.z = property.GetAsOrDefault<float>("z", 0.0f);
+        }
+        if (this.TryGetProperty<JObject>("meshScale", out property, false))
+        {
+          scale.x = property.GetAsOrDefault<float>("x", 1f);
+          scale.y = property.GetAsOrDefault<float>("y", 1f);
+          scale.z = property.GetAsOrDefault<float>("z", 1f);
+        }
+        itemMeshSettings.MeshRotation = Matrix4x4.TRS(offset, rotation, scale);
+        itemMeshSettings.FlipXHandedness = this.PropertyOrDefault<bool>("meshFlipX", true);
+        return itemMeshSettings;
+      }
+    }
+
+    public string Icon => this.PropertyOrDefault<string>("icon", (string) null);
+
+    public bool IsSolid => this.PropertyOrDefault<bool>("isSolid", true);
+
+    public ItemTypes.EFertileState BlockFertility => (ItemTypes.EFertileState) (byte) this.PropertyOrDefault<int>("blockFertility", 0);
+
+    public ItemTypes.EFertileState RequiredFertilityBelow => (ItemTypes.EFertileState) (byte) this.PropertyOrDefault<int>("requiredFertilityBelow", 0);
+
+    public bool IsPlaceable => this.PropertyOrDefault<bool>("isPlaceable", true);
+
+    public bool NeedsBase => this.PropertyOrDefault<bool>("needsBase", false);
+
+    public bool GetCanBuildUpon(bool isSolid, bool hasMesh)
+    {
+      JValue property;
+      return !this.TryGetProperty<JValue>("canBuildUpon", out property) ? isSolid && !hasMesh : property.Value<bool>();
+    }
+
+    public ushort MaxStackSize
+    {
+      get
+      {
+        int stackSize = this.PropertyOrDefault<int>("maxStackSize", 50);
+        if (stackSize > (int) ushort.MaxValue)
+        {
+          Welremex.Log.WriteWarning(string.Format("Lowered stack size for type {0} to {1}, {2} is not supported", (object) this.name, (object) ushort.MaxValue, (object) stackSize));
+          stackSize = (int) ushort.MaxValue;
+        }
+        return (ushort) stackSize;
+      }
+    }
+
+    public byte LightingTransparency
+    {
+      get
+      {
+        JToken property;
+        return this.TryGetProperty<JToken>("lightingTransparency", out property) ? property.Value<byte>() : (this.IsSolid ? (byte) 0 : byte.MaxValue);
+      }
+    }
+
+    public string ParentType => this.PropertyOrDefault<string>("parentType", (string) null, false);
+
+    public string OnRemoveAudio => this.PropertyOrDefault<string>("onRemoveAudio", (string) null);
+
+    public string OnPlaceAudio => this.PropertyOrDefault<string>("onPlaceAudio", (string) null);
+
+    public int DestructionTime => this.PropertyOrDefault<int>("destructionTime", 400);
+
+    public ItemTypes.EPathingImpact PathingImpact
+    {
+      get
+      {
+        JValue property1;
+        if (this.TryGetProperty<JValue>("pathingImpact", out property1))
+          return property1.ToObject<ItemTypes.EPathingImpact>();
+        JValue property2;
+        return this.TryGetProperty<JValue>("blocksPathing", out property2) ? (property2.Value<bool>() ? ItemTypes.EPathingImpact.AsSolid : ItemTypes.EPathingImpact.AsAir) : (!this.IsSolid ? ItemTypes.EPathingImpact.AsAir : ItemTypes.EPathingImpact.AsSolid);
+      }
+    }
+
+    public ushort ColonyPointsMeal => this.PropertyOrDefault<ushort>("colonyPointsMeal", (ushort) 0, false);
+
+    public ushort SanctifiedPointsMeal => this.PropertyOrDefault<ushort>("sanctifiedPointsMeal", (ushort) 0, false);
+
+    public List<string> Categories
+    {
+      get
+      {
+        JArray property;
+        if (this.TryGetProperty<JArray>("categories", out property, false))
+        {
+          List<string> categories = new List<string>();
+          for (int index = 0; index < property.Count; ++index)
+            categories.Add(property[index].Value<string>());
+          return categories;
+        }
+        return (List<string>) null;
+      }
+    }
+
+    public StructList<ItemTypes.ItemType.AttachmentProviderCollider> AttachmentProviders
+    {
+      get
+      {
+        JToken property1;
+        if (this.TryGetProperty<JToken>("attachmentProviders", out property1))
+        {
+          try
+          {
+            if (property1 is JArray property2)
+            {
+              StructList<ItemTypes.ItemType.AttachmentProviderCollider> attachmentProviders = new StructList<ItemTypes.ItemType.AttachmentProviderCollider>(property2.Count);
+              for (int index = 0; index < property2.Count; ++index)
+              {
+                if (property2[index] is JObject jobject)
+                  attachmentProviders.Add(new ItemTypes.ItemType.AttachmentProviderCollider(jobject));
+              }
+              return attachmentProviders;
+            }
+          }
+          catch (Exception ex)
+          {
+            Welremex.Log.WriteException<string>("Exception reading attachmentProviders of type {0}", ex, this.name);
+          }
+        }
+        return new StructList<ItemTypes.ItemType.AttachmentProviderCollider>();
+      }
+    }
+
+    public StructList<ItemTypes.ItemType.AttachmentRequirementCollider> AttachmentRequirements
+    {
+      get
+      {
+        JToken property1;
+        if (this.TryGetProperty<JToken>("attachmentRequirements", out property1))
+        {
+          try
+          {
+            if (property1 is JArray property2)
+            {
+              StructList<ItemTypes.ItemType.AttachmentRequirementCollider> attachmentRequirements = new StructList<ItemTypes.ItemType.AttachmentRequirementCollider>(property2.Count);
+              for (int index = 0; index < property2.Count; ++index)
+              {
+                if (property2[index] is JObject jobject)
+                  attachmentRequirements.Add(new ItemTypes.ItemType.AttachmentRequirementCollider(jobject));
+              }
+              return attachmentRequirements;
+            }
+          }
+          catch (Exception ex)
+          {
+            Welremex.Log.WriteException<string>("Exception reading attachmentRequirements of type {0}", ex, this.name);
+          }
+        }
+        return new StructList<ItemTypes.ItemType.AttachmentRequirementCollider>();
+      }
+    }
+
+    public List<ItemTypes.ItemType.Collider> Colliders
+    {
+      get
+      {
+        JToken property1;
+        if (this.TryGetProperty<JToken>("colliders", out property1))
+        {
+          try
+          {
+            if (property1 is JArray property2)
+            {
+              List<ItemTypes.ItemType.Collider> colliders = new List<ItemTypes.ItemType.Collider>(property2.Count);
+              for (int index = 0; index < property2.Count; ++index)
+              {
+                if (property2[index] is JObject jobject)
+                  colliders.Add(new ItemTypes.ItemType.Collider(jobject));
+              }
+              return colliders;
+            }
+            if (property1 is JObject jobject1)
+            {
+              JArray property3 = jobject1["boxes"] as JArray;
+              bool asOrDefault1 = jobject1.GetAsOrDefault<bool>("collidePlayer", true);
+              bool asOrDefault2 = jobject1.GetAsOrDefault<bool>("collideSelection", true);
+              List<ItemTypes.ItemType.Collider> colliders = new List<ItemTypes.ItemType.Collider>(property3.Count);
+              for (int index = 0; index < property3.Count; ++index)
+              {
+                if (property3[index] is JObject jobject2)
+                {
+                  ItemTypes.ItemType.Collider collider = new ItemTypes.ItemType.Collider(jobject2);
+                  collider.ImpactsPhysics = asOrDefault1;
+                  collider.ImpactsPlayerSelection = asOrDefault2;
+                  colliders.Add(collider);
+                }
+              }
+              return colliders;
+            }
+          }
+          catch (Exception ex)
+          {
+            Welremex.Log.WriteException<string>("Exception reading boxColliders of type {0}", ex, this.name);
+          }
+        }
+        return (List<ItemTypes.ItemType.Collider>) null;
+      }
+    }
+
+    public Color32 Color
+    {
+      get
+      {
+        Color32 result;
+        return Welremex.Math.TryParseColor(this.PropertyOrDefault<string>("color", "#FFFFFF"), out result) ? (Color32) ((UnityEngine.Color) result).linear : (Color32) UnityEngine.Color.white;
+      }
+    }
+
+    public ushort ItemIndex => !(this.name == "air") ? ItemTypes.IndexLookup.GetOrGenerate(this.name) : (ushort) 0;
+
+    public JObject CustomDataNode
+    {
+      get
+      {
+        ItemTypesServer.ItemTypeRaw parent;
+        ItemTypesServer.ItemTypeRaw itemTypeRaw = this;
+        do
+        {
+          parent = itemTypeRaw;
+          if (parent.description.ContainsKey("customData"))
+            return parent.description["customData"] as JObject;
+        }
+        while (parent.TryGetParent(out itemTypeRaw));
+        return (JObject) null;
+      }
+    }
+
+    public JArray Behaviours
+    {
+      get
+      {
+        ItemTypesServer.ItemTypeRaw parent;
+        ItemTypesServer.ItemTypeRaw itemTypeRaw = this;
+        do
+        {
+          parent = itemTypeRaw;
+          if (parent.description.ContainsKey("attachBehaviour"))
+            return parent.description["attachBehaviour"] as JArray;
+        }
+        while (parent.TryGetParent(out itemTypeRaw));
+        return (JArray) null;
+      }
+    }
+
+    public string RotatedXPlus
+    {
+      get => this.PropertyOrDefault<string>("rotatablex+", (string) null, false);
+      set => this.description["rotatablex+"] = (JToken) value;
+    }
+
+    public string RotatedXMinus
+    {
+      get => this.PropertyOrDefault<string>("rotatablex-", (string) null, false);
+      set => this.description["rotatablex-"] = (JToken) value;
+    }
+
+    public string RotatedZPlus
+    {
+      get => this.PropertyOrDefault<string>("rotatablez+", (string) null, false);
+      set => this.description["rotatablez+"] = (JToken) value;
+    }
+
+    public string RotatedZMinus
+    {
+      get => this.PropertyOrDefault<string>("rotatablez-", (string) null, false);
+      set => this.description["rotatablez-"] = (JToken) value;
+    }
+
+    public string SideAll
+    {
+      get
+      {
+        int depth;
+        if (!this.TryGetPropertyDepth("sideall", out depth))
+          return (string) null;
+        ItemTypesServer.ItemTypeRaw current = this;
+        for (; depth > 0; --depth)
+          current = ItemTypesServer.rawByName[current.description.Value<string>((object) "parentType")];
+        string str = current.description.Value<string>((object) "sideall");
+        if (str == "SELF")
+          str = current.name;
+        return str;
+      }
+    }
+
+    public List<ItemTypes.ItemTypeDrops> OnRemoveItems
+    {
+      get
+      {
+        int depth = int.MaxValue;
+        int num;
+        if (this.TryGetPropertyDepth("onRemoveType", out num))
+          depth = Welremex.Math.Min(depth, num);
+        if (this.TryGetPropertyDepth("onRemoveAmount", out num))
+          depth = Welremex.Math.Min(depth, num);
+        if (this.TryGetPropertyDepth("onRemoveChance", out num))
+          depth = Welremex.Math.Min(depth, num);
+        if (this.TryGetPropertyDepth("onRemove", out num))
+          depth = Welremex.Math.Min(depth, num);
+        ItemTypesServer.ItemTypeRaw parent = this;
+        if (depth == int.MaxValue)
+        {
+          ItemTypesServer.ItemTypeRaw itemTypeRaw;
+          while (parent.TryGetParent(out itemTypeRaw))
+            parent = itemTypeRaw;
+          return new List<ItemTypes.ItemTypeDrops>()
+          {
+            new ItemTypes.ItemTypeDrops(parent.ItemIndex, 1, 1f)
+          };
+        }
+        while (depth > 0)
+        {
+          parent = ItemTypesServer.rawByName[parent.description.Value<string>((object) "parentType")];
+          --depth;
+        }
+        JArray property;
+        if (parent.description.TryGetValue<JArray>("onRemove", out property))
+        {
+          List<ItemTypes.ItemTypeDrops> onRemoveItems = new List<ItemTypes.ItemTypeDrops>(property.Count);
+          foreach (JToken child in property.Children())
+          {
+            if (child is JObject jobject)
+              onRemoveItems.Add(new ItemTypes.ItemTypeDrops(ItemTypes.IndexLookup.GetOrGenerate(jobject.Value<string>((object) "type")), jobject.GetAsOrDefault<int>("amount", 1), jobject.GetAsOrDefault<float>("chance", 1f)));
+          }
+          return onRemoveItems;
+        }
+        string itemName = parent.PropertyOrDefault<string>("onRemoveType", parent.name, false);
+        try
+        {
+          ItemTypes.ItemTypeDrops itemTypeDrops = new ItemTypes.ItemTypeDrops(ItemTypesServer.rawByName[itemName].ItemIndex, parent.PropertyOrDefault<int>("onRemoveAmount", 1, false), parent.PropertyOrDefault<float>("onRemoveChance", 1f, false));
+          if ((int) itemTypeDrops.Amount > 0)
+            return new List<ItemTypes.ItemTypeDrops>()
+            {
+              itemTypeDrops
+            };
+        }
+        catch (Exception ex)
+        {
+          Log.WriteException("Can't get parent type " + itemName + " for type " + this.name, ex);
+        }
+        return new List<ItemTypes.ItemTypeDrops>();
+      }
+    }
+
+    public string GetUVSide(string key)
+    {
+      int depth;
+      if (!this.TryGetPropertyDepth("sideall", out depth))
+        depth = int.MaxValue;
+      return this.TryGetPropertyDepth(key, out int depth1) && depth1 <= depth ? this.PropertyOrDefault<string>(key, (string) null) : (string) null;
+    }
+
+    private T PropertyOrDefault<T>(string name, T defaultProperty, bool recursion = true)
+    {
+      JToken property;
+      return this.TryGetProperty<JToken>(name, out property, recursion) ? property.Value<T>() : defaultProperty;
+    }
+
+    private bool TryGetPropertyDepth(string name, out int depth)
+    {
+      ItemTypesServer.ItemTypeRaw itemTypeRaw = this;
+      depth = 0;
+      while (!itemTypeRaw.description.ContainsKey(name))
+      {
+        if (!itemTypeRaw.TryGetParent(out itemTypeRaw))
+          return false;
+        ++depth;
+      }
+      return true;
+    }
+
+    private bool TryGetProperty<T>(string name, out T property, bool recursion = true) where T : JToken
+    {
+      ItemTypesServer.ItemTypeRaw current = this;
+      while (!current.description.TryGetValue<T>(name, out property))
+      {
+        if (!recursion || !current.TryGetParent(out current))
+        {
+          property = default (T);
+          return false;
+        }
+      }
+      return true;
+    }
+
+    public bool TryGetParent(out ItemTypesServer.ItemTypeRaw parent)
+    {
+      string parentName = this.description.Value<string>((object) "parentType");
+      if (parentName != null)
+      {
+        if (ItemTypesServer.rawByName.TryGetValue(parentName, out parent))
+          return true;
+        Welremex.Log.WriteWarning("Could not find parent " + parentName + " for type " + this.name);
+        parent = (ItemTypesServer.ItemTypeRaw) null;
+        return false;
+      }
+      parent = (ItemTypesServer.ItemTypeRaw) null;
+      return false;
+    }
+
+    public ItemTypeRaw(string itemName, JObject description)
+    {
+      this.name = itemName;
+      this.description = description;
+    }
+
+    public ItemTypeRaw(string itemName, ItemTypesServer.ItemTypeRaw parent)
+    {
+      this.name = itemName;
+      this.description = new JObject()
+      {
+        {
+          "parentType",
+          (JToken) parent.name
+        }
+      };
+    }
+
+    public ItemTypes.ItemType ToType
+    {
+      get
+      {
+        ItemTypes.ItemType type = new ItemTypes.ItemType();
+        type.ItemIndex = this.ItemIndex;
+        type.Name = this.name;
+        type.LightingTransparency = this.LightingTransparency;
+        type.TypeFlags = ItemTypes.ItemTypeFlags.None;
+        type.TypeFlags |= this.IsDestructible ? ItemTypes.ItemTypeFlags.isDestructible : ItemTypes.ItemTypeFlags.None;
+        type.TypeFlags |= this.IsRotatable ? ItemTypes.ItemTypeFlags.isRotatable : ItemTypes.ItemTypeFlags.None;
+        type.TypeFlags |= this.IsSolid ? ItemTypes.ItemTypeFlags.isSolid : ItemTypes.ItemTypeFlags.None;
+        type.TypeFlags |= this.IsPlaceable ? ItemTypes.ItemTypeFlags.isPlaceable : ItemTypes.ItemTypeFlags.None;
+        type.TypeFlags |= this.NeedsBase ? ItemTypes.ItemTypeFlags.needsBase : ItemTypes.ItemTypeFlags.None;
+        type.BlockFertility = this.BlockFertility;
+        type.RequiredFertilityBelow = this.RequiredFertilityBelow;
+        type.PathingImpact = this.PathingImpact;
+        type.ColonyPointsMeal = this.ColonyPointsMeal;
+        type.SanctifiedPointsMeal = this.SanctifiedPointsMeal;
+        type.MaxStackSize = this.MaxStackSize;
+        type.Mesh = this.Mesh;
+        type.IconPath = this.Icon;
+        type.OnRemoveAudio = this.OnRemoveAudio;
+        type.OnPlaceAudio = this.OnPlaceAudio;
+        type.DestructionTime = this.DestructionTime;
+        type.SetCustomDataNode(this.CustomDataNode);
+        type.SetBehaviours(this.Behaviours);
+        type.ParentType = this.ParentType;
+        type.RotatedXPlus = this.RotatedXPlus;
+        type.RotatedXMinus = this.RotatedXMinus;
+        type.RotatedZPlus = this.RotatedZPlus;
+        type.RotatedZMinus = this.RotatedZMinus;
+        type.SideAll = this.SideAll;
+        type.SideXPlus = this.GetUVSide("sidex+");
+        type.SideXMinus = this.GetUVSide("sidex-");
+        type.SideYPlus = this.GetUVSide("sidey+");
+        type.SideYMinus = this.GetUVSide("sidey-");
+        type.SideZPlus = this.GetUVSide("sidez+");
+        type.SideZMinus = this.GetUVSide("sidez-");
+        type.Color = this.Color;
+        type.OnRemoveItems = this.OnRemoveItems;
+        type.Colliders = this.Colliders;
+        type.Categories = this.Categories;
+        type.TypeFlags |= this.GetCanBuildUpon(type.IsSolid, type.Mesh != null) ? ItemTypes.ItemTypeFlags.canBuildUpon : ItemTypes.ItemTypeFlags.None;
+        type.AttachmentProviders = this.AttachmentProviders;
+        type.AttachmentRequirements = this.AttachmentRequirements;
+        return type;
+      }
+    }
+  }
+
+  public struct ItemTypePatch : ModLoader.IPatch
+  {
+    public ItemTypesServer.EItemTypePatchType Type;
+    public JObject Data;
+    public string ItemName;
+
+    public int Index { get; }
+
+    public ItemTypePatch(
+      string itemName,
+      ItemTypesServer.EItemTypePatchType type,
+      JObject data,
+      int index)
+    {
+      this.ItemName = itemName;
+      this.Type = type;
+      this.Data = data;
+      this.Index = index;
+    }
+  }
+
+  public enum EItemTypePatchType
+  {
+    AddNewTypes,
+    OverrideTypeProperties,
+  }
+
+  public struct NPCTexturePatch : ModLoader.IPatch
+  {
+    public string Albedo;
+    public string Normal;
+    public string Special;
+
+    public int Index { get; }
+
+    public NPCTexturePatch(int index, string folder, string albedo, string normal, string special)
+    {
+      this.Albedo = albedo;
+      if (this.Albedo != null)
+        this.Albedo = Path.Combine(folder, albedo);
+      this.Normal = normal;
+      if (this.Normal != null)
+        this.Normal = Path.Combine(folder, normal);
+      this.Special = special;
+      if (this.Special != null)
+        this.Special = Path.Combine(folder, special);
+      this.Index = index;
+    }
+  }
+
+  public struct TextureMappingPatch : ModLoader.IPatch
+  {
+    private readonly int _ind;
+    public Dictionary<string, ItemTypesServer.TextureMapping> Patches;
+
+    public readonly int Index => this._ind;
+
+    public TextureMappingPatch(
+      Dictionary<string, ItemTypesServer.TextureMapping> patches,
+      int index)
+    {
+      this._ind = index;
+      this.Patches = patches;
+    }
+  }
+}

@@ -1,0 +1,20 @@
+using Players;
+using Server.Constants;
+using Server.NetworkComms;
+using Server.NetworkMessageHandlers;
+using Server.Versions;
+using Shared;
+using UnityEngine;
+using static Shared.BlockCollider;
+
+namespace BlockTypes
+{
+	public static partial class BuiltinBlocks
+	{
+		private static void Helper(ref ItemTypes.ItemType type, ref ushort index, string name)
+		{
+			type = ItemTypes.GetType(name);
+			index = type.ItemIndex;
+		}
+	}
+}

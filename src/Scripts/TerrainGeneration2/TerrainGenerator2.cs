@@ -1,0 +1,3151 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using BlockTypes;
+using Welremex;
+using Welremex.Collections;
+using Welremex.Collections.Native;
+using Welremex.Jobs;
+using Welremex.Noise;
+using Unity.Burst;
+using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
+using Unity.Jobs;
+using Unity.Jobs.LowLevel.Unsafe;
+using Unity.Mathematics;
+using Unity.Profiling;
+using Random = Unity.Mathematics.Random;
+namespace TerrainGeneration2
+{
+	public partial class TerrainGenerator2 : ITerrainGenerator2, ITerrainGenerator
+	{
+		public const ushort TERRAIN_HEIGHT_DEFAULT = 166;
+
+		public const ushort TERRAIN_WATER_LEVEL = 164;
+
+		public const int SPAWN_RADIUS = 8;
+
+		public const int SPAWN_MIN = 56;
+
+		public const int SPAWN_MAX = 72;
+
+		public const int CHUNK_SIZE = 16;
+
+		public const int CHUNK_SIZE_BITS = 4;
+
+		public const int CHUNKS_PER_TILE = 8;
+
+		public const int TILES_PER_META_TILE = 32;
+
+		public const int META_TILE_SIZE = 4096;
+
+		public const int META_TILE_MASK_TO_LOCAL_POS = 4095;
+
+		public const int META_TILE_MASK_TO_META_POS = -4096;
+
+		public const int TILE_SIZE = 128;
+
+		public const int TILE_MASK = -128;
+
+		public const int HEIGHTMAP_LENGTH = 64;
+
+		public const float META_TILE_RADIUS = 2048f;
+
+		public const float ISLAND_RADIUS_MIN = 1228.8f;
+
+		public const float ISLAND_RADIUS_RELAXED = 1638.4f;
+
+		public const float ISLAND_RADIUS_MAX = 1843.2f;
+
+		public const float ISLAND_CORNER_MIN = 819.19995f;
+
+		public const float ISLAND_CORNER_MAX = 3276.8f;
+
+		public const float ISLAND_CORNER_MIN_RELAXED = 409.59998f;
+
+		public const float ISLAND_CORNER_MAX_RELAXED = 3686.4f;
+
+		public const int DEPTH_STONE_DARK = 12;
+
+		public const int DEPTH_STONE = 3;
+
+		public const int DEPTH_HEATH_SAND = 9;
+
+		public TerrainGeneratorSettings Settings;
+
+		private FunctionPointerHelper<Action> FinalizeChunksJobPtr;
+
+		private readonly int Seed;
+
+		private StructList<Chunk> QueuedChunks = new StructList<Chunk>(100);
+
+		private StructList<Chunk> QueuedChunksNext = new StructList<Chunk>(100);
+
+		private Hashmap<MetaTileLocation, MetaTileTracker> MetaTiles = new Hashmap<MetaTileLocation, MetaTileTracker>(4);
+
+		private Hashmap<TileLocation, TileTracker> Tiles = new Hashmap<TileLocation, TileTracker>(4);
+
+		private UnsafeNativeList<JobHandle, UnsafePersistentAllocator> TileJobs = new UnsafeNativeList<JobHandle, UnsafePersistentAllocator>(10);
+
+		private JobHandle terrainGenHandle;
+
+		public int GetSeed()
+		{
+			return Seed;
+		}
+
+		public TerrainGenerator2(int seed)
+		{
+			Seed = seed;
+			FinalizeChunksJobPtr = new FunctionPointerHelper<Action>(FinalizeChunks);
+			SetSettings(TerrainGeneratorSettings.New());
+		}
+
+		public void SetSettings(TerrainGeneratorSettings settings)
+		{
+			if (settings.CacheMaxTileRegenerationPerTick <= 0)
+			{
+				settings.CacheMaxTileRegenerationPerTick = JobsUtility.JobWorkerCount;
+			}
+			Settings = settings;
+		}
+
+		public void OnQuit()
+		{
+			terrainGenHandle.Complete();
+			for (int i = 0; i < TileJobs.Count; i++)
+			{
+				TileJobs[i].Complete();
+			}
+			TileJobs.Dispose();
+			Hashmap<TileLocation, TileTracker>.ValueEnumerator valueEnumerator = Tiles.GetValueEnumerator();
+			while (valueEnumerator.MoveNext())
+			{
+				valueEnumerator.Current.Dispose();
+			}
+			Hashmap<MetaTileLocation, MetaTileTracker>.ValueEnumerator valueEnumerator2 = MetaTiles.GetValueEnumerator();
+			while (valueEnumerator2.MoveNext())
+			{
+				valueEnumerator2.Current.Dispose();
+			}
+			FinalizeChunksJobPtr.Dispose();
+		}
+
+		public Vector3Int GetDefaultSpawnLocation()
+		{
+			for (int i = 0; i < 5; i++)
+			{
+				int minIncl = Welremex.Random.Next(56, 72);
+				int minIncl2 = Welremex.Random.Next(56, 72);
+				Vector3Int? vector3Int = FindSpawnPosition(minIncl, minIncl2);
+				if (vector3Int.HasValue || i == 4)
+				{
+					return vector3Int.Value;
+				}
+			}
+			throw new NotSupportedException("should've returned last loop result");
+		}
+
+		public Vector3Int? FindSpawnPosition(int x, int z)
+		{
+			x += 2048;
+			z += 2048;
+			Vector3Int vector3Int = new Vector3Int(x, 0, z).ToChunk();
+			MetaTileLocation position = MetaTileLocation.FromChunk((int3)vector3Int);
+			int index;
+			if (!MetaTiles.TryFindInternalEntryIndex(position, out index))
+			{
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(position);
+				metaTileTracker.SetupJob(this);
+				MetaTiles.Insert(position, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(position, out index);
+			}
+			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
+			reference.GeneratorJob.Complete();
+			reference.LastFrameUsed = UnityEngine.Time.frameCount;
+			TileLocation position2 = TileLocation.FromChunk((int3)vector3Int);
+			TileTracker value;
+			if (!Tiles.TryGetValue(position2, out value))
+			{
+				value = TileTracker.New(position2, reference.Tile);
+				value.SetupTileCreationJob(this, ref reference);
+				Tiles.Insert(position2, value);
+			}
+			value.LastFrameUsed = UnityEngine.Time.frameCount;
+			value.GeneratorJob.Complete();
+			if (value.FindSpawnPosition(x, z, out var position3))
+			{
+				position3.x -= 2048;
+				position3.z -= 2048;
+				return position3;
+			}
+			return null;
+		}
+
+		public void GetLocationData(Vector3Int position, out float basicTerrainHeight, out float temperature, out float moisture, out ushort leavesType, out ushort logType)
+		{
+			int x = position.x + 2048;
+			int num = position.z + 2048;
+			Vector3Int position2 = new Vector3Int(x, 0, num);
+			MetaTileLocation position3 = MetaTileLocation.FromChunk((int3)position2.ToChunk());
+			int index;
+			if (!MetaTiles.TryFindInternalEntryIndex(position3, out index))
+			{
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(position3);
+				metaTileTracker.SetupJob(this);
+				MetaTiles.Insert(position3, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(position3, out index);
+			}
+			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
+			reference.GeneratorJob.Complete();
+			reference.LastFrameUsed = UnityEngine.Time.frameCount;
+			int2 metaPos = math.int2(x, num) - reference.Position.Value;
+			ref MetaTile refRO = ref reference.Tile.GetRef();
+			basicTerrainHeight = MetaTile.FeatureMainIsland.SampleHeight(ref refRO, metaPos);
+			Tile.Generator.GetFoliageData(ref refRO, ref TerrainBlockTypes.Get(), in metaPos, basicTerrainHeight, 0, out temperature, out moisture, out var temperateLeavesType, out var treeMask);
+			ref TerrainBlockTypes reference2 = ref TerrainBlockTypes.Get();
+			if (Tile.Generator.CanBeTemperate(treeMask, temperature, out var rescaledTemperature))
+			{
+				logType = reference2.logTemperate;
+				leavesType = temperateLeavesType;
+			}
+			else if (Tile.Generator.CanBeTaiga(temperature, treeMask, out rescaledTemperature))
+			{
+				logType = reference2.logTaiga;
+				leavesType = reference2.leavesTaiga;
+			}
+			else if (Tile.Generator.CanBeTropic(temperature, treeMask, out rescaledTemperature))
+			{
+				logType = reference2.logTemperate;
+				leavesType = temperateLeavesType;
+			}
+			else
+			{
+				logType = reference2.logTaiga;
+				leavesType = reference2.leavesTaiga;
+			}
+		}
+
+		public void GetLocationData(Vector3Int position, out float basicTerrainHeight, out float temperature, out float moisture, out ushort leavesType, out ushort logType, out float treeHeight)
+		{
+			int x = position.x + 2048;
+			int num = position.z + 2048;
+			Vector3Int position2 = new Vector3Int(x, 0, num);
+			MetaTileLocation position3 = MetaTileLocation.FromChunk((int3)position2.ToChunk());
+			int index;
+			if (!MetaTiles.TryFindInternalEntryIndex(position3, out index))
+			{
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(position3);
+				metaTileTracker.SetupJob(this);
+				MetaTiles.Insert(position3, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(position3, out index);
+			}
+			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
+			reference.GeneratorJob.Complete();
+			reference.LastFrameUsed = UnityEngine.Time.frameCount;
+			int2 metaPos = math.int2(x, num) - reference.Position.Value;
+			ref MetaTile refRO = ref reference.Tile.GetRef();
+			basicTerrainHeight = MetaTile.FeatureMainIsland.SampleHeight(ref refRO, metaPos);
+			Tile.Generator.GetFoliageData(ref refRO, ref TerrainBlockTypes.Get(), in metaPos, basicTerrainHeight, 0, out temperature, out moisture, out var temperateLeavesType, out var treeMask);
+			Random rand = new Random((uint)position.GetHashCode());
+			float treeRoll = 0.0f;
+			bool flag = Tile.Generator.TryAddTemperate(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var height, out var treeChance);
+			bool flag2 = Tile.Generator.TryAddTaiga(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var height2, out var chanceTree);
+			bool flag3 = Tile.Generator.TryAddTropic(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var height3, out var treeChance2);
+			int num2 = -1;
+			float num3 = 0.0f;
+			float num4 = 0.0f;
+			if (flag3)
+			{
+				num2 = 2;
+				num3 = height3;
+				num4 = rand.NextFloat(treeChance2);
+			}
+			if (flag2)
+			{
+				float num5 = rand.NextFloat(chanceTree);
+				if (num5 > num4 || num2 == -1)
+				{
+					num2 = 1;
+					num3 = height2;
+					num4 = num5;
+				}
+			}
+			if (flag)
+			{
+				float num6 = rand.NextFloat(treeChance);
+				if (num6 > num4 || num2 == -1)
+				{
+					num2 = 0;
+					num3 = height;
+					num4 = num6;
+				}
+			}
+			ref TerrainBlockTypes reference2 = ref TerrainBlockTypes.Get();
+			switch (num2)
+			{
+			case 0:
+				logType = reference2.logTemperate;
+				leavesType = temperateLeavesType;
+				treeHeight = num3;
+				break;
+			case 1:
+				logType = reference2.logTaiga;
+				leavesType = reference2.leavesTaiga;
+				treeHeight = num3;
+				break;
+			case 2:
+				logType = reference2.logTemperate;
+				leavesType = temperateLeavesType;
+				treeHeight = num3;
+				break;
+			default:
+				logType = reference2.logTemperate;
+				leavesType = temperateLeavesType;
+				treeHeight = rand.NextFloat(4f, 6f);
+				break;
+			}
+		}
+
+		public void GetMetaBiomeLocations(Vector3Int position, List<BiomeLocation> results)
+		{
+			int arg = position.x + 2048;
+			int y = position.z + 2048;
+			Vector3Int vector3Int = new Vector3Int(arg, 0, y);
+			Vector3Int chunk = vector3Int.ToChunk();
+			MetaTileLocation position2 = MetaTileLocation.FromChunk((int3)chunk);
+			if (!MetaTiles.TryFindInternalEntryIndex(position2, out var index))
+			{
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(position2);
+				metaTileTracker.SetupJob(this);
+				MetaTiles.Insert(position2, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(position2, out index);
+			}
+			MetaTileLocalPosition metaTileLocalPosition = MetaTileLocalPosition.FromChunk((int3)chunk);
+			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
+			reference.GeneratorJob.Complete();
+			reference.LastFrameUsed = UnityEngine.Time.frameCount;
+			ref MetaTile refRO = ref reference.Tile.GetRef();
+			for (int i = 0; i < refRO.Fens.Count; i++)
+			{
+				ref MetaTile.FeatureFen reference2 = ref refRO.Fens.GetRef(i);
+				results.Add(new BiomeLocation
+				{
+					Minimum = reference2.PositionMin - 2048f,
+					Maximum = reference2.PositionMax - 2048f,
+					Type = EBiomeType.Marsh,
+					RoughHeight = 166f
+				});
+			}
+			for (int j = 0; j < refRO.Heaths.Count; j++)
+			{
+				ref MetaTile.FeatureHeath reference3 = ref refRO.Heaths.GetRef(j);
+				results.Add(new BiomeLocation
+				{
+					Minimum = reference3.PositionMin - 2048f,
+					Maximum = reference3.PositionMax - 2048f,
+					Type = EBiomeType.Heath,
+					RoughHeight = 166f
+				});
+			}
+			for (int k = 0; k < refRO.Hills.Length; k++)
+			{
+				ref MetaTile.FeatureHill reference4 = ref refRO.Hills.GetRef(k);
+				results.Add(new BiomeLocation
+				{
+					Minimum = reference4.PositionMin - 2048f,
+					Maximum = reference4.PositionMax - 2048f,
+					Type = EBiomeType.Mountain,
+					RoughHeight = 166f + reference4.HeightOffset
+				});
+			}
+			for (int l = 0; l < refRO.BigTrees.Count; l++)
+			{
+				ref MetaTile.FeatureBigTree reference5 = ref refRO.BigTrees.GetRef(l);
+				results.Add(new BiomeLocation
+				{
+					Minimum = reference5.Position - 2048,
+					Maximum = reference5.Position - 2048,
+					Type = EBiomeType.BigTree,
+					RoughHeight = 166f
+				});
+			}
+			float2 pos = metaTileLocalPosition.Value;
+			for (int m = 0; m < refRO.Rivers.Count; m++)
+			{
+				ref MetaTile.FeatureRiver reference6 = ref refRO.Rivers.GetRef(m);
+				float2 position3 = reference6.Positions[0].Position;
+				float num = math.distancesq(position3, pos);
+				for (int n = 1; n < reference6.Positions.Count; n++)
+				{
+					float2 position4 = reference6.Positions[n].Position;
+					float num2 = math.distancesq(pos, position4);
+					if (num2 < num)
+					{
+						position3 = position4;
+						num = num2;
+					}
+				}
+				results.Add(new BiomeLocation
+				{
+					Minimum = position3 - 2048f,
+					Maximum = position3 - 2048f,
+					Type = EBiomeType.River,
+					RoughHeight = 166f
+				});
+			}
+			for (int num3 = 0; num3 < results.Count; num3++)
+			{
+				BiomeLocation value = results[num3];
+				value.Minimum += (float2)position2.Value;
+				value.Maximum += (float2)position2.Value;
+				results[num3] = value;
+			}
+		}
+
+		public static Vector3Int GetShiftedPosition(Vector3Int position)
+		{
+			Vector3Int result = default(Vector3Int);
+			result.x = position.x + 2048;
+			result.y = position.y;
+			result.z = position.z + 2048;
+			return result;
+		}
+
+		public void OnEndMainThread()
+		{
+			if (QueuedChunks.Count <= 0)
+			{
+				return;
+			}
+			while (MetaTiles.Count > Settings.CacheMaximumMetaTiles)
+			{
+				MetaTileLocation? metaTileLocation = null;
+				int num = 0;
+				Hashmap<MetaTileLocation, MetaTileTracker>.RawEnumerator rawEnumerator = MetaTiles.GetRawEnumerator();
+				while (rawEnumerator.MoveNext())
+				{
+					int lastFrameUsed = rawEnumerator.CurrentValue.LastFrameUsed;
+					if (!metaTileLocation.HasValue || lastFrameUsed < num)
+					{
+						num = lastFrameUsed;
+						metaTileLocation = rawEnumerator.CurrentKey;
+					}
+				}
+				if (!metaTileLocation.HasValue)
+				{
+					break;
+				}
+				if (MetaTiles.Remove(metaTileLocation.Value, out var value))
+				{
+					value.Dispose();
+				}
+			}
+			while (Tiles.Count > Settings.CacheMaxTiles)
+			{
+				TileLocation? tileLocation = null;
+				int num2 = 0;
+				Hashmap<TileLocation, TileTracker>.RawEnumerator rawEnumerator2 = Tiles.GetRawEnumerator();
+				while (rawEnumerator2.MoveNext())
+				{
+					int lastFrameUsed2 = rawEnumerator2.CurrentValue.LastFrameUsed;
+					if (!tileLocation.HasValue || lastFrameUsed2 < num2)
+					{
+						num2 = lastFrameUsed2;
+						tileLocation = rawEnumerator2.CurrentKey;
+					}
+				}
+				if (!tileLocation.HasValue)
+				{
+					break;
+				}
+				if (Tiles.Remove(tileLocation.Value, out var value2))
+				{
+					value2.Dispose();
+				}
+			}
+			QueuedChunksNext.Clear();
+			int num3 = 0;
+			for (int i = 0; i < QueuedChunks.Count; i++)
+			{
+				Chunk chunk = QueuedChunks.GetAt(i);
+				Vector3Int shiftedPosition = GetShiftedPosition(chunk.Position);
+				MetaTileLocation position = MetaTileLocation.FromChunk((int3)shiftedPosition);
+				if (!MetaTiles.TryFindInternalEntryIndex(position, out var index))
+				{
+					MetaTileTracker metaTileTracker = MetaTileTracker.New(position);
+					metaTileTracker.SetupJob(this);
+					MetaTiles.Insert(position, metaTileTracker);
+					MetaTiles.TryFindInternalEntryIndex(position, out index);
+				}
+				ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
+				reference.LastFrameUsed = UnityEngine.Time.frameCount;
+				TileLocation position2 = TileLocation.FromChunk((int3)shiftedPosition);
+				if (!Tiles.TryGetValue(position2, out var value3))
+				{
+					if (num3 >= Settings.CacheMaxTileRegenerationPerTick)
+					{
+						QueuedChunksNext.Add(chunk);
+						continue;
+					}
+					num3++;
+					value3 = TileTracker.New(position2, reference.Tile);
+					value3.SetupTileCreationJob(this, ref reference);
+					Tiles.Insert(position2, value3);
+				}
+				value3.AddChunk(chunk);
+				value3.LastFrameUsed = UnityEngine.Time.frameCount;
+			}
+			QueuedChunks.Clear();
+			UnsafeNativeHelper.Swap(ref QueuedChunks, ref QueuedChunksNext);
+			JobHandle.ScheduleBatchedJobs();
+		}
+
+		public void OnStartReadOnly()
+		{
+			TileJobs.Clear();
+			Hashmap<TileLocation, TileTracker>.RawEnumerator rawEnumerator = Tiles.GetRawEnumerator();
+			while (rawEnumerator.MoveNext())
+			{
+				rawEnumerator.CurrentValue.TrySetupChunkGenerationJob(ref TileJobs);
+			}
+			if (TileJobs.Count > 0)
+			{
+				UnsafeNativeArray<JobHandle, UnsafePersistentAllocator>.BorrowedNativeSlice borrowedNativeSlice = TileJobs.BorrowNativeSlice();
+				terrainGenHandle = new FinalizeTerrainChunks(FinalizeChunksJobPtr).Schedule(JobHandle.CombineDependencies(borrowedNativeSlice.Slice));
+				borrowedNativeSlice.Dispose();
+				JobHandle.ScheduleBatchedJobs();
+			}
+		}
+
+		public void OnEndReadOnly()
+		{
+			terrainGenHandle.Complete();
+		}
+
+		private void FinalizeChunks()
+		{
+			Hashmap<TileLocation, TileTracker>.RawEnumerator rawEnumerator = Tiles.GetRawEnumerator();
+			while (rawEnumerator.MoveNext())
+			{
+				rawEnumerator.CurrentValue.CompleteProcessing();
+			}
+		}
+
+		public void QueueChunk(Chunk chunk)
+		{
+			QueuedChunks.Add(chunk);
+		}
+
+		private static Random SetupRandom(int2 position, int manualSeed, int seed)
+		{
+			return new Random(math.hash(math.int4(position, manualSeed, seed)));
+		}
+
+		private static float2 RandomFloat2Direction(ref Random rand)
+		{
+			float value = rand.NextFloat() * math.PI * 2f;
+			return math.float2(ApproxCos(value), ApproxSin(value));
+		}
+
+		private static float Angle(float2 a, float2 b)
+		{
+			float x = a.y * b.x - a.x * b.y;
+			float x2 = math.dot(a, b);
+			return ApproxAtan2(x, x2);
+		}
+
+		private static float2 Rotate(float2 vec, float rad)
+		{
+			float value = ApproxCos(0f - rad);
+			float value2 = ApproxSin(0f - rad);
+			return math.float2(vec.x * value - vec.y * value2, vec.x * value2 + vec.y * value);
+		}
+
+		private static float ApproxAtan2(float x, float y)
+		{
+			bool flag = math.abs(x) < math.abs(y);
+			float num = (flag ? x : y) / (flag ? y : x);
+			float num2 = ApproxAtan(num);
+			num2 = (flag ? ((num >= 0f) ? 1.5707964f : -1.5707964f) - num2 : num2);
+			if (x < 0f)
+			{
+				num2 += ((y >= 0f) ? math.PI : (-math.PI));
+			}
+			return num2;
+		}
+
+		private static float ApproxAtan(float x)
+		{
+			float num = 0.99997723f;
+			float num2 = -0.33262348f;
+			float num3 = 0.19354346f;
+			float num4 = -0.11643287f;
+			float num5 = 0.05265332f;
+			float num6 = -0.0117212f;
+			float num7 = x * x;
+			return x * (num + num7 * (num2 + num7 * (num3 + num7 * (num4 + num7 * (num5 + num7 * num6)))));
+		}
+
+		private static float ApproxSin(float x)
+		{
+			if (x < -3.1415927f)
+			{
+				x += 6.2831855f;
+			}
+			else if (x > 3.1415927f)
+			{
+				x -= 6.2831855f;
+			}
+			if (x < 0f)
+			{
+				return 1.2732395f * x + 0.4052847f * x * x;
+			}
+			return 1.2732395f * x - 0.4052847f * x * x;
+		}
+
+		private static float ApproxCos(float x)
+		{
+			x += 1.5707964f;
+			if (x > 6.2831855f)
+			{
+				x -= 6.2831855f;
+			}
+			return ApproxSin(x);
+		}
+
+		private struct ProcessTerrainChunks : IJob
+		{
+			private FunctionPointerPip<Action<int>> functionPtr;
+
+			private int jobIndex;
+
+			public ProcessTerrainChunks(FunctionPointerHelper<Action<int>> ProcessTerrainChunksPtr, int jobIndex)
+			{
+				functionPtr = ProcessTerrainChunksPtr.PointerPip;
+				this.jobIndex = jobIndex;
+			}
+
+			public void Execute()
+			{
+				functionPtr.GetDelegate()(jobIndex);
+			}
+		}
+
+		private struct FinalizeTerrainChunks : IJob
+		{
+			private FunctionPointerPip<Action> functionPtr;
+
+			public FinalizeTerrainChunks(FunctionPointerHelper<Action> jobPtr)
+			{
+				functionPtr = jobPtr.PointerPip;
+			}
+
+			public void Execute()
+			{
+				functionPtr.GetDelegate()();
+			}
+		}
+
+		public partial struct Tile
+		{
+			public TileHeightMap HeightMap;
+
+			public PostProcessBlocks PostBlocks;
+
+			public ushort MaxRelevantHeight;
+
+			public ushort MinRelevantHeight;
+
+			public ref TileHeightMapChunk GetChunk(Vector3Int chunkPosition)
+			{
+				int2 @int = (math.int2(chunkPosition.x, chunkPosition.z) & 0x7F) >> 4;
+				return ref HeightMap.Chunks.GetRef(@int.x * 8 + @int.y);
+			}
+
+			public ref TileHeightMapChunk GetChunk(int x, int z)
+			{
+				int2 @int = (math.int2(x, z) & 0x7F) >> 4;
+				return ref HeightMap.Chunks.GetRef(@int.x * 8 + @int.y);
+			}
+
+			public void Dispose()
+			{
+				HeightMap.Dispose();
+				PostBlocks.Dispose();
+			}
+
+			[BurstCompile(OptimizeFor = OptimizeFor.Performance)]
+			public partial struct Generator : IJob
+			{
+				public UnsafeReference<MetaTile, UnsafePersistentAllocator> MetaTile;
+
+				public UnsafeReference<Tile, UnsafePersistentAllocator> Tile;
+
+				public TileLocation Position;
+
+				public MetaTileLocation MetaPosition;
+
+				public int Seed;
+
+				public TerrainBlockTypes BlockTypes;
+
+				public ProfilerMarker SampleDrawMainIsland;
+
+				public ProfilerMarker SampleDrawRivers;
+
+				public ProfilerMarker SampleDrawHills;
+
+				public ProfilerMarker SampleDrawHeaths;
+
+				public ProfilerMarker SampleDrawFen;
+
+				public ProfilerMarker SampleDrawTrees;
+
+				public ProfilerMarker SampleDrawPostprocess;
+
+				public ProfilerMarker SampleDrawOres;
+
+				public ProfilerMarker SampleDrawBigTrees;
+
+				private const float TEMP_MIN = -10f;
+
+				private const float TEMP_MAX = 34f;
+
+				private const float MASK_MIN_FOR_TEMPERATE_TREE = -0.7f;
+
+				private const float MASK_MIN_FOR_TAIGA = -0.6f;
+
+				public void Execute()
+				{
+					ref Tile reference = ref Tile.GetRef();
+					reference.HeightMap = TileHeightMap.New();
+					reference.PostBlocks = PostProcessBlocks.New();
+					ref MetaTile reference2 = ref MetaTile.GetRef();
+					TerrainGenerator2.MetaTile.FeatureMainIsland.Draw(ref reference2, Position.ToMetaTileLocalPosition(), ref reference.HeightMap);
+					for (int i = 0; i < reference2.Fens.Count; i++)
+					{
+						reference2.Fens.GetRef(i).OverlapDraw(ref reference2, Position, ref reference.HeightMap);
+					}
+					UnsafeNativeArray<float2, UnsafePersistentAllocator> RiverNodePositions = new UnsafeNativeArray<float2, UnsafePersistentAllocator>(23, NativeArrayOptions.UninitializedMemory);
+					for (int j = 0; j < reference2.Rivers.Count; j++)
+					{
+						reference2.Rivers.GetRef(j).OverlapDraw(Position, ref reference.HeightMap, ref RiverNodePositions);
+					}
+					RiverNodePositions.Dispose();
+					for (int k = 0; k < reference2.Hills.Length; k++)
+					{
+						reference2.Hills.GetRef(k).OverlapDraw(ref reference2, Position, ref reference.HeightMap);
+					}
+					for (int l = 0; l < reference2.Heaths.Count; l++)
+					{
+						reference2.Heaths.GetRef(l).OverlapDraw(ref reference2, Position, ref reference.HeightMap);
+					}
+					FlattenSpawn(Position, ref reference);
+					ResolveTrees(Position, Seed, ref BlockTypes, ref reference.HeightMap, ref reference.PostBlocks, ref reference2);
+					ResolveOres(Position, Seed, ref BlockTypes, ref reference.HeightMap, ref reference.PostBlocks);
+					ResolveBigTrees(Position.ToMetaTileLocalPosition(), ref BlockTypes, ref reference, ref reference.PostBlocks, ref reference2, Seed);
+					ProcessHeightBounds(ref reference);
+				}
+
+				private static void FlattenSpawn(TileLocation position, ref Tile tile)
+				{
+					if (math.any(2048 != position.ToMetaTileLocalPosition().Value))
+					{
+						return;
+					}
+					int num = 32;
+					int num2 = 80;
+					for (int i = num; i <= num2; i += 16)
+					{
+						for (int j = num; j <= num2; j += 16)
+						{
+							ref TileHeightMapChunk chunk = ref tile.GetChunk(i, j);
+							for (int k = 0; k < 16; k++)
+							{
+								for (int l = 0; l < 16; l++)
+								{
+									int num3 = i + k;
+									int num4 = j + l;
+									int num5 = ((num3 >= 56) ? ((num3 <= 72) ? 0 : (num3 - 72)) : (56 - num3));
+									int num6 = ((num4 >= 56) ? ((num4 <= 72) ? 0 : (num4 - 72)) : (56 - num4));
+									int num7 = ((num5 <= num6) ? num6 : num5);
+									ref float heightRef = ref chunk.GetHeight(chunk.GetIndex(k, l));
+									float a = math.max(166f, heightRef);
+									float value = Welremex.Math.SCurvePow3(math.saturate((float)(-num7 + 15) / 15f));
+									heightRef = math.lerp(heightRef, a, value);
+								}
+							}
+						}
+					}
+				}
+
+				private static void ResolveOres(TileLocation tilePos, int seed, ref TerrainBlockTypes types, ref TileHeightMap heightMap, ref PostProcessBlocks postBlocks)
+				{
+					Random random = SetupRandom(tilePos.Value, 9139583, seed);
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int num = -1;
+					for (int i = 0; i < 128; i += 16)
+					{
+						for (int j = 0; j < 128; j += 16)
+						{
+							num++;
+							ref TileHeightMapChunk reference = ref chunks.GetRef(num);
+							int2 key = math.int2(i, j);
+							if (!postBlocks.PerColumnBlocks.TryFindInternalEntryIndex(key, out var index))
+							{
+								PostProcessColumn value = new PostProcessColumn(286);
+								index = postBlocks.PerColumnBlocks.InsertNewInline(ref key, ref value);
+							}
+							ref PostProcessColumn reference2 = ref postBlocks.PerColumnBlocks.GetInternalValueRef(index);
+							for (int k = 0; k < 16; k++)
+							{
+								for (int l = 0; l < 16; l++)
+								{
+									int index2 = reference.GetIndex(k, l);
+									ref byte terrainTypeRef = ref reference.GetTerrainType(index2);
+									int num2 = (int)(reference.GetHeight(index2) + 0.5f) + 1;
+									uint num3 = random.NextUInt();
+									uint num4 = num3 & 0x3FF;
+									ushort blockType;
+									int num5;
+									if (num4 < 255)
+									{
+										blockType = types.infiniteclay;
+										num5 = ((num4 < 123) ? 15 : 16);
+									}
+									else if (num4 < 765)
+									{
+										blockType = types.infinitecopper;
+										num5 = ((num4 < 510) ? 15 : 16);
+									}
+									else
+									{
+										blockType = types.infiniteiron;
+										num5 = ((num4 < 888) ? 22 : 23);
+									}
+									reference2.Add(k, num2 - num5, l, blockType);
+									if (terrainTypeRef <= 6)
+									{
+										continue;
+									}
+									num4 = (num3 & 0xFFC00) >> 10;
+									switch (terrainTypeRef)
+									{
+									case 7:
+										if (num4 < 204)
+										{
+											blockType = types.infinitetin;
+											num5 = ((num4 < 102) ? 22 : 23);
+											reference2.Add(k, num2 - num5, l, blockType);
+											continue;
+										}
+										if (num4 >= 408)
+										{
+											continue;
+										}
+										blockType = types.infinitegold;
+										num5 = ((num4 < 306) ? 29 : 30);
+										reference2.Add(k, num2 - num5, l, blockType);
+										continue;
+									case 11:
+										if (num4 < 204 || num4 >= 408)
+										{
+											continue;
+										}
+										blockType = types.infinitelead;
+										num5 = ((num4 < 102) ? 22 : 23);
+										reference2.Add(k, num2 - num5, l, blockType);
+										continue;
+									case 8:
+									case 9:
+									case 10:
+										break;
+									default:
+										continue;
+									}
+									if (num4 < 204)
+									{
+										blockType = types.infinitesulfur;
+										num5 = ((num4 < 102) ? 29 : 30);
+										reference2.Add(k, num2 - num5, l, blockType);
+									}
+								}
+							}
+						}
+					}
+				}
+
+				private static void ResolveBigTrees(MetaTileLocalPosition tilePos, ref TerrainBlockTypes types, ref Tile tile, ref PostProcessBlocks postBlocks, ref MetaTile metaTile, int seed)
+				{
+					for (int i = 0; i < metaTile.BigTrees.Count; i++)
+					{
+						ref MetaTile.FeatureBigTree reference = ref metaTile.BigTrees.GetRef(i);
+						if (math.any(reference.Position < tilePos.Value | reference.Position >= tilePos.Value + 128))
+						{
+							continue;
+						}
+						int2 @int = reference.Position & -16;
+						int2 int2 = reference.Position & 0xF;
+						ref TileHeightMapChunk chunk = ref tile.GetChunk(@int.x, @int.y);
+						float height = chunk.GetHeight(chunk.GetIndex(int2.x, int2.y));
+						reference.Draw(tilePos, ref postBlocks, (int)(height + 0.5f), types.logTemperate);
+						Random random = SetupRandom(tilePos.Value, 7127 * i, seed);
+						int num = (int)(reference.BottomRadius + 0.5f) + 10;
+						int2 int3 = math.max(reference.Position - num - tilePos.Value, (int2)0);
+						int2 int4 = math.min(reference.Position + num - tilePos.Value, (int2)127);
+						int2 int5 = int3 & -16;
+						int2 int6 = int4 & -16;
+						for (int j = int5.x; j <= int6.x; j += 16)
+						{
+							for (int k = int5.y; k <= int6.y; k += 16)
+							{
+								int2 int7 = math.int2(j, k);
+								ref TileHeightMapChunk chunk2 = ref tile.GetChunk(j, k);
+								int2 int8 = math.max(int7, int3) - int7;
+								int2 int9 = math.min(int7 + 16 - 1, int4) - int7;
+								if (!postBlocks.PerColumnBlocks.TryFindInternalEntryIndex(int7, out var index))
+								{
+									PostProcessColumn value = new PostProcessColumn(286);
+									index = postBlocks.PerColumnBlocks.InsertNewInline(ref int7, ref value);
+								}
+								ref PostProcessColumn reference2 = ref postBlocks.PerColumnBlocks.GetInternalValueRef(index);
+								for (int l = int8.x; l <= int9.x; l++)
+								{
+									for (int m = int8.y; m <= int9.y; m++)
+									{
+										uint num2 = random.NextUInt() & 0x3FF;
+										int num3;
+										ushort blockType;
+										if (num2 < 409)
+										{
+											blockType = types.infinitecoal;
+											num3 = ((num2 < 205) ? 22 : 23);
+										}
+										else
+										{
+											if (num2 >= 818)
+											{
+												continue;
+											}
+											blockType = types.infinitezinc;
+											num3 = ((num2 < 614) ? 22 : 23);
+										}
+										int num4 = (int)(chunk2.GetHeight(chunk2.GetIndex(l, m)) + 0.5f) + 1;
+										reference2.Add(l, num4 - num3, m, blockType);
+									}
+								}
+							}
+						}
+					}
+				}
+
+				private static void ResolveTrees(TileLocation tilePos, int seed, ref TerrainBlockTypes types, ref TileHeightMap heightMap, ref PostProcessBlocks postBlocks, ref MetaTile metaTile)
+				{
+					Random tileRand = SetupRandom(tilePos.Value, 8459189, seed);
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int num = -1;
+					int cX = 0;
+					while (cX < 128)
+					{
+						int cY = 0;
+						while (cY < 128)
+						{
+							num++;
+							ref TileHeightMapChunk reference = ref chunks.GetRef(num);
+							int2 chunkPosMetaLocal = tilePos.ToMetaTileLocalPosition().Value + math.int2(cX, cY);
+							for (int x = 0; x < 16; x++)
+							{
+								for (int z = 0; z < 16; z++)
+								{
+									int index = reference.GetIndex(x, z);
+									ref byte terrainTypeRef = ref reference.GetTerrainType(index);
+									if (terrainTypeRef == 7)
+									{
+										continue;
+									}
+									float height = reference.GetHeight(index);
+									int baseY = (int)(height + 0.5f);
+									if (baseY <= 164)
+									{
+										continue;
+									}
+									switch (terrainTypeRef)
+									{
+									case 8:
+									case 10:
+										TryAddPalmTree(ref metaTile, ref types, ref postBlocks, ref tileRand, cX, cY, chunkPosMetaLocal, x, z, baseY, height);
+										break;
+									default:
+										TryAddNormalTree(ref metaTile, ref terrainTypeRef, ref types, ref postBlocks, ref tileRand, cX, cY, chunkPosMetaLocal, x, z, baseY, height);
+										break;
+									}
+								}
+							}
+							cY += 16;
+						}
+						cX += 16;
+					}
+				}
+
+				[MethodImpl(MethodImplOptions.AggressiveInlining)]
+				[BurstCompile]
+				public static void GetFoliageData(ref MetaTile metaTile, ref TerrainBlockTypes types, in int2 position, float height, byte terrainType, out float temperature, out float moisture, out ushort temperateLeavesType, out float treeMask)
+				{
+					float4 @float = MathNoise.snoise4x((Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.xy, (Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.yz, (Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.zw, (Unity.Mathematics.float2)position * 0.001f + metaTile.RandomOffset1.wx);
+					float4 float2 = MathNoise.snoise4x((position + @float.xy * 50f) * 0.0003f + metaTile.RandomOffset2.xy, (position + @float.xz * 50f) * 0.0003f + metaTile.RandomOffset2.yz, (position + @float.yx * 50f) * 0.003f + metaTile.RandomOffset2.zw, (position + @float.zy * 50f) * 0.003f + metaTile.RandomOffset2.wx);
+					if (terrainType == 9)
+					{
+						moisture = 0.6f;
+						temperature = 0.7f;
+					}
+					else if (terrainType == 11)
+					{
+						moisture = 0.6f;
+						temperature = 0.5f;
+					}
+					else
+					{
+						temperature = math.remap(-1f, 1f, 0.4f, 1.05f, float2.x);
+						moisture = math.remap(-1f, 1f, 0.4f, 1.05f, float2.y);
+					}
+					treeMask = float2.z;
+					float num = height - 166f;
+					moisture = math.saturate(moisture - (num - 10f) * 0.008f);
+					temperature = math.saturate(temperature - num * 0.008f);
+					float num2 = @float.w * 0.8f + float2.w * 0.2f;
+					temperateLeavesType = GetTemperateTreeType(num2, position, ref types);
+				}
+
+				public static void ResolveTerrainType(float temperature, float moisture, ref byte terrainType)
+				{
+					if (terrainType == 9)
+					{
+						return;
+					}
+					if (terrainType == 11)
+					{
+						return;
+					}
+					if (temperature <= math.unlerp(-10f, 34f, -4f))
+					{
+						terrainType = 5;
+						return;
+					}
+					float num = math.remap(0f, 1f, 0.5f, 1f, temperature) * math.remap(0f, 1f, 0.5f, 1f, moisture);
+					if (num < 0.5f)
+					{
+						terrainType = 1;
+					}
+					else if (num < 0.7f)
+					{
+						terrainType = 2;
+					}
+					else if (num < 0.85f)
+					{
+						terrainType = 3;
+					}
+					else
+					{
+						terrainType = 4;
+					}
+				}
+
+				public static bool CanBeTropic(float temperature, float treemask, out float rescaledTemperature)
+				{
+					rescaledTemperature = 0f;
+					if (treemask < -0.7f)
+					{
+						return false;
+					}
+					float num = math.unlerp(-10f, 34f, 25f);
+					float num2 = math.unlerp(-10f, 34f, 40f);
+					if (temperature < num || temperature >= num2)
+					{
+						return false;
+					}
+					rescaledTemperature = math.remap(num, num2, -1f, 1f, temperature);
+					return true;
+				}
+
+				[MethodImpl(MethodImplOptions.AggressiveInlining)]
+				public static bool TryAddTropic(float temperature, float moisture, ref Random rand, float treemask, ref float treeRoll, float treeScale, out float height, out float treeChance)
+				{
+					height = 0f;
+					if (!CanBeTropic(temperature, treemask, out var rescaledTemperature))
+					{
+						treeChance = 0f;
+						return false;
+					}
+					rescaledTemperature = 1f - math.abs(rescaledTemperature);
+					float num = (moisture - 0.25f) * 1.3333334f;
+					float num2 = rescaledTemperature * 0.07f;
+					treeChance = num * num2 * treeScale;
+					if (treeChance < treeRoll)
+					{
+						treeRoll -= treeChance;
+						return false;
+					}
+					float num3 = ((!(treemask > 0.3f)) ? math.remap(-0.7f, 0.3f, 0f, 1f, treemask) : 1f);
+					float num4 = 2f;
+					float num5 = 2f + moisture * 20f;
+					height = 0.5f * (rand.NextFloat(num4, num5) + rand.NextFloat(num4, num5)) * num3 * treeScale;
+					return true;
+				}
+
+				public static bool CanBeTemperate(float treemask, float temperature, out float rescaledTemperature)
+				{
+					rescaledTemperature = 0f;
+					if (treemask < -0.7f)
+					{
+						return false;
+					}
+					float num = math.unlerp(-10f, 34f, 7f);
+					float num2 = math.unlerp(-10f, 34f, 30f);
+					if (temperature < num || temperature >= num2)
+					{
+						return false;
+					}
+					rescaledTemperature = math.remap(num, num2, -1f, 1f, temperature);
+					return true;
+				}
+
+				[MethodImpl(MethodImplOptions.AggressiveInlining)]
+				public static bool TryAddTemperate(float temperature, float moisture, ref Random rand, float treemask, ref float treeRoll, float treeScale, out float height, out float treeChance)
+				{
+					height = 0f;
+					if (!CanBeTemperate(treemask, temperature, out var rescaledTemperature))
+					{
+						treeChance = 0f;
+						return false;
+					}
+					rescaledTemperature = 1f - math.abs(rescaledTemperature);
+					float num = (moisture - 0.25f) * 1.3333334f;
+					float num2 = rescaledTemperature * 0.04f;
+					treeChance = num * num2 * treeScale;
+					if (treeRoll > treeChance)
+					{
+						treeRoll -= treeChance;
+						return false;
+					}
+					float num3 = ((!(treemask > 0f)) ? math.remap(-0.7f, 0f, 0f, 1f, treemask) : 1f);
+					float num4 = 2f;
+					float num5 = 2f + moisture * 12f;
+					height = 0.5f * (rand.NextFloat(num4, num5) + rand.NextFloat(num4, num5)) * num3 * treeScale;
+					return true;
+				}
+
+				public static ushort GetTemperateTreeType(float treechoice, int2 position, ref TerrainBlockTypes types)
+				{
+					float num = (float)(math.hash(position) & 0xFFFFFF) / 1.6777215E+07f;
+					if (treechoice < -0.8f)
+					{
+						float num2 = (1f - math.unlerp(-1f, -0.8f, treechoice)) * 0.6f + 0.3f;
+						if (num < num2)
+						{
+							return types.leavesCherry;
+						}
+					}
+					else if (treechoice < 0f)
+					{
+						float num3 = (0f - treechoice) * 0.3f + 0.1f;
+						if (num < num3)
+						{
+							return types.leavesTemperateLight;
+						}
+						num3 += (treechoice + 1f) * 0.3f + 0.1f;
+						if (num < num3)
+						{
+							return types.leavesTemperateDark;
+						}
+					}
+					else if (treechoice <= 0.8f)
+					{
+						float num4 = 0.2f - math.unlerp(0f, 0.8f, treechoice) * 0.2f;
+						if (num < num4)
+						{
+							return types.leavesTemperateDark;
+						}
+						if (num < num4 + num4)
+						{
+							return types.leavesTemperateLight;
+						}
+					}
+					else
+					{
+						float num5 = math.unlerp(0.8f, 1f, treechoice) * 0.3f;
+						if (num < num5)
+						{
+							return types.leavesTemperateOrange;
+						}
+						if (num < num5 + num5)
+						{
+							return types.leavesTemperateRed;
+						}
+						if (num < num5 + num5 + num5)
+						{
+							return types.leavesTemperateYellow;
+						}
+					}
+					return types.leavesTemperate;
+				}
+
+				public static bool CanBeTaiga(float temperature, float treemask, out float rescaledTemperature)
+				{
+					rescaledTemperature = 0f;
+					if (treemask < -0.6f)
+					{
+						return false;
+					}
+					float num = math.unlerp(-10f, 34f, -5f);
+					float num2 = math.unlerp(-10f, 34f, 12f);
+					if (temperature < num || temperature >= num2)
+					{
+						return false;
+					}
+					rescaledTemperature = math.remap(num, num2, -1f, 1f, temperature);
+					return true;
+				}
+
+				[MethodImpl(MethodImplOptions.AggressiveInlining)]
+				public static bool TryAddTaiga(float temperature, float moisture, ref Random rand, float treemask, ref float treeRoll, float treeScale, out float height, out float chanceTree)
+				{
+					height = 0f;
+					if (!CanBeTaiga(temperature, treemask, out var rescaledTemperature))
+					{
+						chanceTree = 0f;
+						return false;
+					}
+					rescaledTemperature = 1f - math.abs(rescaledTemperature);
+					float num = (moisture - 0.25f) * 1.3333334f;
+					float num2 = rescaledTemperature * 0.03f;
+					chanceTree = num * num2 * treeScale;
+					if (chanceTree < treeRoll)
+					{
+						treeRoll -= chanceTree;
+						return false;
+					}
+					float num3 = ((!(treemask > 0.2f)) ? math.remap(-0.6f, 0.2f, 0f, 1f, treemask) : 1f);
+					float num4 = 2f;
+					float num5 = 2f + moisture * 12f;
+					height = 0.5f * (rand.NextFloat(num4, num5) + rand.NextFloat(num4, num5)) * num3 * treeScale;
+					return true;
+				}
+
+				[MethodImpl(MethodImplOptions.AggressiveInlining)]
+				internal static void TryAddPalmTree(ref MetaTile metaTile, ref TerrainBlockTypes types, ref PostProcessBlocks postBlocks, ref Random tileRand, int cX, int cY, int2 chunkPosMetaLocal, int x, int z, int baseY, float height)
+				{
+					Unity.Mathematics.float2 @float = chunkPosMetaLocal + math.int2(x, z);
+					float4 float2 = MathNoise.snoise4x((Unity.Mathematics.float2)@float * 0.005f + metaTile.RandomOffset8.xy, (Unity.Mathematics.float2)@float * 0.01f + metaTile.RandomOffset8.yz, (Unity.Mathematics.float2)@float * 0.1f + metaTile.RandomOffset8.zw, default(Unity.Mathematics.float2));
+					int num = cX + x;
+					int num2 = cY + z;
+					int3 int2 = math.int3(num, baseY + 1, num2);
+					int num3 = 0;
+					int num4 = 0;
+					if (float2.x >= 0f)
+					{
+						num3 = ((float2.z > 0.7f) ? 40 : 6);
+					}
+					if (float2.y >= 0.5f)
+					{
+						num4 = ((float2.z > 0.5f) ? 500 : 4);
+					}
+					uint num5 = tileRand.NextUInt();
+					if ((int)(num5 & 0xFFF) < num3)
+					{
+						num5 >>= 12;
+						ushort num6 = ((num5 & 0xF) switch
+						{
+							0u => types.leavesTemperateLight, 
+							1u => types.leavesTemperateLight, 
+							2u => types.leavesTemperateDark, 
+							3u => types.leavesTemperateDark, 
+							_ => types.leavesTemperate, 
+						});
+						num5 >>= 4;
+						float num7 = (float)(num5 & 0x3F) * 0.015873017f * 5f + 3.5f;
+						SpawnTemperate<PostProcessBlocks, FitCheck>(int2, ref postBlocks, types.logTemperate, num6, types.grassHeathPurple, num7);
+					}
+					if ((int)(tileRand.NextUInt() & 0xFFF) < num4)
+					{
+						postBlocks.AddBlock(int2, types.leavesTemperate);
+					}
+				}
+
+				[MethodImpl(MethodImplOptions.AggressiveInlining)]
+				internal static void TryAddNormalTree(ref MetaTile metaTile, ref byte terrainType, ref TerrainBlockTypes types, ref PostProcessBlocks postBlocks, ref Random tileRand, int cX, int cY, int2 chunkPosMetaLocal, int x, int z, int baseY, float height)
+				{
+					GetFoliageData(ref metaTile, ref types, chunkPosMetaLocal + math.int2(x, z), height, terrainType, out var temperature, out var moisture, out var temperateLeavesType, out var treeMask);
+					ResolveTerrainType(temperature, moisture, ref terrainType);
+					float treeRoll = tileRand.NextFloat();
+					float treeScale = 1f;
+					float num = height + 1.5f - 164f;
+					if (num >= 0f && num < 1.5f)
+					{
+						treeScale = (1.5f - num) * 0.6666667f;
+					}
+					int num2 = cX + x;
+					int num3 = cY + z;
+					int3 int5 = math.int3(num2, baseY + 1, num3);
+					if (TryAddTemperate(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var height2, out var _))
+					{
+						if (height2 >= 1f)
+						{
+							SpawnTemperate<PostProcessBlocks, FitCheck>(int5, ref postBlocks, types.logTemperate, temperateLeavesType, types.berryBush, height2);
+						}
+					}
+					else if (TryAddTaiga(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var height3, out var _))
+					{
+						if (height3 >= 1f)
+						{
+							SpawnTaiga<PostProcessBlocks, FitCheck>(int5, ref postBlocks, types.logTaiga, types.leavesTaiga, height3);
+						}
+					}
+					else if (TryAddTropic(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var height4, out var _) && height4 >= 1f)
+					{
+						SpawnTemperate<PostProcessBlocks, FitCheck>(int5, ref postBlocks, types.logTemperate, temperateLeavesType, types.berryBush, height4);
+					}
+				}
+
+				public struct FitCheck : IFitCheck
+				{
+					public bool Fits(int2 p, int treeradius)
+					{
+						return math.all(p > treeradius & p < 128 - (treeradius + 1));
+					}
+				}
+
+				public struct FitCheckDummy : IFitCheck
+				{
+					public bool Fits(int2 p, int treeradius)
+					{
+						return true;
+					}
+				}
+
+				public interface IFitCheck
+				{
+					bool Fits(int2 p, int treeradius);
+				}
+			}
+		}
+
+		public interface IEditCache
+		{
+			protected struct CirclePoint
+			{
+				public int3 Offset;
+
+				public float Radius;
+
+				public CirclePoint(int3 offset, float radius)
+				{
+					Offset = offset;
+					Radius = radius;
+				}
+			}
+
+			public const float MAX_CIRCLE_RADIUS = 3.3f;
+
+			protected static readonly CirclePoint[] CirclePoints;
+
+			void AddBlockCircle(int3 midpoint, float radius, ushort blockType);
+
+			void AddBlockPillar(int3 pillarBase, int height, ushort blockType);
+
+			void AddBlock(int3 v, ushort blockType);
+
+			static IEditCache()
+			{
+				CirclePoints = new CirclePoint[]
+				{
+					new CirclePoint(math.int3(0, 0, 0), 0.2f),
+					new CirclePoint(math.int3(-1, 0, 0), 1f),
+					new CirclePoint(math.int3(1, 0, 0), 1f),
+					new CirclePoint(math.int3(0, 0, -1), 1f),
+					new CirclePoint(math.int3(0, 0, 1), 1f),
+					new CirclePoint(math.int3(-1, 0, -1), 1.41f),
+					new CirclePoint(math.int3(-1, 0, 1), 1.41f),
+					new CirclePoint(math.int3(1, 0, -1), 1.41f),
+					new CirclePoint(math.int3(1, 0, 1), 1.41f),
+					new CirclePoint(math.int3(-2, 0, 0), 2f),
+					new CirclePoint(math.int3(2, 0, 0), 2f),
+					new CirclePoint(math.int3(0, 0, -2), 2f),
+					new CirclePoint(math.int3(0, 0, 2), 2f),
+					new CirclePoint(math.int3(-2, 0, -1), 2.15f),
+					new CirclePoint(math.int3(1, 0, -2), 2.15f),
+					new CirclePoint(math.int3(2, 0, 1), 2.15f),
+					new CirclePoint(math.int3(-1, 0, 2), 2.15f),
+					new CirclePoint(math.int3(-2, 0, 1), 2.3f),
+					new CirclePoint(math.int3(-1, 0, -2), 2.3f),
+					new CirclePoint(math.int3(2, 0, -1), 2.3f),
+					new CirclePoint(math.int3(1, 0, 2), 2.3f),
+					new CirclePoint(math.int3(-2, 0, -2), 2.82f),
+					new CirclePoint(math.int3(-2, 0, 2), 2.82f),
+					new CirclePoint(math.int3(2, 0, -2), 2.82f),
+					new CirclePoint(math.int3(2, 0, 2), 2.82f),
+					new CirclePoint(math.int3(-3, 0, 0), 3f),
+					new CirclePoint(math.int3(3, 0, 0), 3f),
+					new CirclePoint(math.int3(0, 0, -3), 3f),
+					new CirclePoint(math.int3(0, 0, 3), 3f),
+					new CirclePoint(math.int3(-3, 0, -1), 3.15f),
+					new CirclePoint(math.int3(1, 0, -3), 3.15f),
+					new CirclePoint(math.int3(3, 0, 1), 3.15f),
+					new CirclePoint(math.int3(-1, 0, 3), 3.15f),
+					new CirclePoint(math.int3(-3, 0, 1), 3.3f),
+					new CirclePoint(math.int3(-1, 0, -3), 3.3f),
+					new CirclePoint(math.int3(3, 0, -1), 3.3f),
+					new CirclePoint(math.int3(1, 0, 3), 3.3f)
+				};
+			}
+		}
+
+		public class PostProcessBlocksManaged : IEditCache
+		{
+			public Hashmap<int3, ushort> Edits = new Hashmap<int3, ushort>(10);
+
+			public void AddBlockCircle(int3 midpoint, float radius, ushort blockType)
+			{
+				for (int i = 0; i < IEditCache.CirclePoints.Length; i++)
+				{
+					if (IEditCache.CirclePoints[i].Radius > radius)
+					{
+						break;
+					}
+					AddBlock(midpoint + IEditCache.CirclePoints[i].Offset, blockType);
+				}
+			}
+
+			public void AddBlockPillar(int3 pillarBase, int height, ushort blockType)
+			{
+				for (int i = 0; i < height; i++)
+				{
+					AddBlock(pillarBase + math.int3(0, i, 0), blockType);
+				}
+			}
+
+			public void AddBlock(int3 v, ushort blockType)
+			{
+				Edits.Insert(v, blockType);
+			}
+		}
+
+		public struct PostProcessBlocks : IEditCache
+		{
+			public UnsafeNativeDictionary<int2, PostProcessColumn, UnsafeInt2Hasher, UnsafePersistentAllocator> PerColumnBlocks;
+
+			public static PostProcessBlocks New()
+			{
+				return new PostProcessBlocks
+				{
+					PerColumnBlocks = new UnsafeNativeDictionary<int2, PostProcessColumn, UnsafeInt2Hasher, UnsafePersistentAllocator>(10)
+				};
+			}
+
+			public void Dispose()
+			{
+				UnsafeNativeDictionary<int2, PostProcessColumn, UnsafeInt2Hasher, UnsafePersistentAllocator>.EnumeratorRaw enumeratorRaw = PerColumnBlocks.GetEnumeratorRaw();
+				while (enumeratorRaw.MoveNext())
+				{
+					enumeratorRaw.GetCurrentValue().Dispose();
+				}
+				PerColumnBlocks.Dispose();
+			}
+
+			public void AddBlockCircle(int3 midpoint, float radius, ushort blockType)
+			{
+				for (int num = 0; num < IEditCache.CirclePoints.Length; num++)
+				{
+					if (IEditCache.CirclePoints[num].Radius > radius)
+					{
+						break;
+					}
+					AddBlock(midpoint + IEditCache.CirclePoints[num].Offset, blockType);
+				}
+			}
+
+			public void AddBlockPillar(int3 pillarBase, int height, ushort blockType)
+			{
+				for (int i = 0; i < height; i++)
+				{
+					AddBlock(pillarBase + math.int3(0, i, 0), blockType);
+				}
+			}
+
+			public void AddBlock(int3 v, ushort blockType)
+			{
+				int2 @int = v.xz & -16;
+				int2 int2 = v.xz & 0xF;
+				if (PerColumnBlocks.TryFindInternalEntryIndex(@int, out var index))
+				{
+					PerColumnBlocks.GetInternalValueRef(index).Add(int2.x, v.y, int2.y, blockType);
+					return;
+				}
+				PostProcessColumn value = new PostProcessColumn(int2.x, v.y, int2.y, blockType);
+				PerColumnBlocks.InsertNewInline(ref @int, ref value);
+			}
+
+			public bool Exists(Vector3Int tileLocalBlockPos)
+			{
+				int2 key = math.int2(tileLocalBlockPos.x & -16, tileLocalBlockPos.z & -16);
+				if (PerColumnBlocks.TryFindInternalEntryIndex(key, out var index))
+				{
+					ref PostProcessColumn internalValueRef = ref PerColumnBlocks.GetInternalValueRef(index);
+					int num = tileLocalBlockPos.x & 0xF;
+					int num2 = tileLocalBlockPos.z & 0xF;
+					for (int i = 0; i < internalValueRef.Blocks.Count; i++)
+					{
+						ref PostProcessBlock @ref = ref internalValueRef.Blocks.GetRef(i);
+						if (@ref.x == num && @ref.z == num2 && @ref.y == tileLocalBlockPos.y)
+						{
+							return true;
+						}
+					}
+				}
+				return false;
+			}
+		}
+
+		public struct PostProcessColumn
+		{
+			public const int DEFAULT_SIZE = 286;
+
+			public UnsafeNativeList<PostProcessBlock, UnsafePersistentAllocator> Blocks;
+
+			public PostProcessColumn(int capacity)
+			{
+				Blocks = new UnsafeNativeList<PostProcessBlock, UnsafePersistentAllocator>(capacity);
+			}
+
+			public PostProcessColumn(int x, int y, int z, ushort type)
+			{
+				Blocks = new UnsafeNativeList<PostProcessBlock, UnsafePersistentAllocator>(286);
+				Blocks.PrepareAddNoResize() = new PostProcessBlock
+				{
+					x = (byte)x,
+					y = (ushort)y,
+					z = (byte)z,
+					Type = type
+				};
+			}
+
+			public void Add(int x, int y, int z, ushort type)
+			{
+				Blocks.PrepareAdd() = new PostProcessBlock
+				{
+					x = (byte)x,
+					y = (ushort)y,
+					z = (byte)z,
+					Type = type
+				};
+			}
+
+			public void Dispose()
+			{
+				Blocks.Dispose();
+			}
+		}
+
+		public struct TileHeightMap
+		{
+			public UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> Chunks;
+
+			public static TileHeightMap New()
+			{
+				return new TileHeightMap
+				{
+					Chunks = new UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator>(64, NativeArrayOptions.UninitializedMemory)
+				};
+			}
+
+			public void Dispose()
+			{
+				Chunks.Dispose();
+			}
+		}
+
+		public unsafe partial struct TileHeightMapChunk
+		{
+			public const int HEIGHTS_LENGTH = 256;
+
+			public fixed float Heights[256];
+
+			public fixed byte TerrainTypes[256];
+
+			public int GetIndex(int x, int z)
+			{
+				return x * 16 + z;
+			}
+		}
+
+		private struct MetaTileTracker
+		{
+			public MetaTileLocation Position;
+
+			public UnsafeReference<MetaTile, UnsafePersistentAllocator> Tile;
+
+			public JobHandle GeneratorJob;
+
+			public int LastFrameUsed;
+
+			public static MetaTileTracker New(MetaTileLocation position)
+			{
+				return new MetaTileTracker
+				{
+					Position = position,
+					Tile = new UnsafeReference<MetaTile, UnsafePersistentAllocator>(NativeArrayOptions.UninitializedMemory)
+				};
+			}
+
+			public void SetupJob(TerrainGenerator2 generator)
+			{
+				ref MetaTileTracker reference = ref this;
+				MetaTile.Generator jobData = new MetaTile.Generator
+				{
+					Seed = generator.Seed,
+					Tile = Tile,
+					Position = Position,
+					Types = TerrainBlockTypes.Get()
+				};
+				reference.GeneratorJob = jobData.Schedule();
+			}
+
+			public void Dispose()
+			{
+				GeneratorJob.Complete();
+				Tile.GetRef().Dispose();
+				Tile.Dispose();
+			}
+		}
+
+		public struct MetaTile
+		{
+			public const float OFFSET_SCALE = 300f;
+
+			public float4 RandomOffset0;
+
+			public float4 RandomOffset1;
+
+			public float4 RandomOffset2;
+
+			public float4 RandomOffset3;
+
+			public float4 RandomOffset4;
+
+			public float4 RandomOffset5;
+
+			public float4 RandomOffset6;
+
+			public float4 RandomOffset7;
+
+			public float4 RandomOffset8;
+
+			public UnsafeNativeArray<FeatureHill, UnsafePersistentAllocator> Hills;
+
+			public UnsafeNativeList<FeatureHeath, UnsafePersistentAllocator> Heaths;
+
+			public UnsafeNativeList<FeatureFen, UnsafePersistentAllocator> Fens;
+
+			public UnsafeNativeList<FeatureRiver, UnsafePersistentAllocator> Rivers;
+
+			public UnsafeNativeList<FeatureBigTree, UnsafePersistentAllocator> BigTrees;
+
+			public void Dispose()
+			{
+				Hills.Dispose();
+				Heaths.Dispose();
+				Fens.Dispose();
+				for (int i = 0; i < Rivers.Count; i++)
+				{
+					Rivers.GetRef(i).Positions.Dispose();
+				}
+				Rivers.Dispose();
+				BigTrees.Dispose();
+			}
+
+			[BurstCompile]
+			public struct Generator : IJob
+			{
+				public UnsafeReference<MetaTile, UnsafePersistentAllocator> Tile;
+
+				public MetaTileLocation Position;
+
+				public int Seed;
+
+				public TerrainBlockTypes Types;
+
+				public void Execute()
+				{
+					ref MetaTile reference = ref Tile.GetRef();
+					Random rand = SetupRandom(Position.Value, 13441451, Seed);
+					reference.RandomOffset0 = rand.NextFloat4(300f);
+					reference.RandomOffset1 = rand.NextFloat4(300f);
+					reference.RandomOffset2 = rand.NextFloat4(300f);
+					reference.RandomOffset3 = rand.NextFloat4(300f);
+					reference.RandomOffset4 = rand.NextFloat4(300f);
+					reference.RandomOffset5 = rand.NextFloat4(300f);
+					reference.RandomOffset6 = rand.NextFloat4(300f);
+					reference.RandomOffset7 = rand.NextFloat4(300f);
+					reference.RandomOffset8 = rand.NextFloat4(300f);
+					int count = rand.NextInt(3, 5);
+					reference.Hills = new UnsafeNativeArray<FeatureHill, UnsafePersistentAllocator>(count, NativeArrayOptions.UninitializedMemory);
+					CreateHills(ref reference, ref rand);
+					int capacity = rand.NextInt(3, 5);
+					reference.Heaths = new UnsafeNativeList<FeatureHeath, UnsafePersistentAllocator>(capacity);
+					CreateHeaths(ref reference, ref rand);
+					int capacity2 = rand.NextInt(3, 5);
+					reference.Fens = new UnsafeNativeList<FeatureFen, UnsafePersistentAllocator>(capacity2);
+					CreateFens(ref reference, ref rand);
+					reference.Rivers = new UnsafeNativeList<FeatureRiver, UnsafePersistentAllocator>(20);
+					CreateRivers(ref reference, ref rand);
+					int capacity3 = rand.NextInt(3, 7);
+					reference.BigTrees = new UnsafeNativeList<FeatureBigTree, UnsafePersistentAllocator>(capacity3);
+					CreateBigTrees(ref reference, ref Types, ref rand);
+				}
+
+				internal static void CreateHills(ref MetaTile tile, ref Random rand)
+				{
+					for (int i = 0; i < tile.Hills.Length;)
+					{
+						ref FeatureHill reference = ref tile.Hills.GetRef(i);
+						float value = rand.NextFloat(400f, 1000f);
+						float value2 = rand.NextFloat(400f, 500f);
+						float heightOffset = rand.NextFloat(100f, 150f);
+						if (rand.NextBool())
+						{
+							UnsafeNativeHelper.Swap(ref value, ref value2);
+						}
+						float2 @float = math.float2(value, value2);
+						float2 float2 = 0.7692308f * (rand.NextFloat2() + rand.NextFloat2() * 0.3f);
+						float2 float3 = math.lerp(819.19995f, 3276.8f - @float, float2);
+						float2 float4 = float3 + @float;
+						BoundsPipBurst2D bounds = new BoundsPipBurst2D(float3, float4);
+						BoundsPipBurst2D other = new BoundsPipBurst2D(2054f, 2170f);
+						if (!bounds.Intersects(other))
+						{
+							reference = new FeatureHill
+							{
+								HeightOffset = heightOffset,
+								PositionMin = float3,
+								PositionMax = float4
+							};
+							i++;
+						}
+					}
+				}
+
+				internal static void CreateHeaths(ref MetaTile tile, ref Random rand)
+				{
+					int i = 0;
+					while (tile.Heaths.Count < tile.Heaths.Capacity)
+					{
+						float value = rand.NextFloat(350f, 450f);
+						float value2 = rand.NextFloat(400f, 550f);
+						if (rand.NextBool())
+						{
+							UnsafeNativeHelper.Swap(ref value, ref value2);
+						}
+						float2 @float = math.float2(value, value2);
+						float2 float2 = math.lerp(409.59998f, 3686.4f - @float, rand.NextFloat2());
+						float2 float3 = float2 + @float;
+						BoundsPipBurst2D bounds = new BoundsPipBurst2D(float2, float3);
+						BoundsPipBurst2D other = new BoundsPipBurst2D(2054f, 2170f);
+						bool flag = bounds.Intersects(other);
+						if (!flag)
+						{
+							for (int j = 0; j < tile.Hills.Length; j++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D = new BoundsPipBurst2D(tile.Hills.GetRef(j).PositionMin - 50f, tile.Hills.GetRef(j).PositionMax + 50f);
+								if (boundsPipBurst2D.Intersects(bounds))
+								{
+									flag = true;
+									break;
+								}
+							}
+						}
+						if (!flag)
+						{
+							for (int k = 0; k < tile.Heaths.Count; k++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D2 = new BoundsPipBurst2D(tile.Heaths.GetRef(k).PositionMin - 500f, tile.Heaths.GetRef(k).PositionMax + 500f);
+								if (boundsPipBurst2D2.Intersects(bounds))
+								{
+									flag = true;
+									break;
+								}
+							}
+						}
+						if (flag)
+						{
+							i += 2;
+							if (i == 50)
+							{
+								break;
+							}
+							continue;
+						}
+						float heightOffsetConstant = rand.NextFloat(5f, 15f);
+						float heightOffsetScale = rand.NextFloat(5f, 10f);
+						tile.Heaths.Add(new FeatureHeath
+						{
+							HeightOffsetConstant = heightOffsetConstant,
+							HeightOffsetScale = heightOffsetScale,
+							PositionMin = float2,
+							PositionMax = float3
+						});
+						i = 0;
+					}
+				}
+
+				internal static void CreateFens(ref MetaTile tile, ref Random rand)
+				{
+					int i = 0;
+					while (tile.Fens.Count < tile.Fens.Capacity)
+					{
+						float value = rand.NextFloat(350f, 450f);
+						float value2 = rand.NextFloat(400f, 550f);
+						if (rand.NextBool())
+						{
+							UnsafeNativeHelper.Swap(ref value, ref value2);
+						}
+						float2 @float = math.float2(value, value2);
+						float2 float2 = math.lerp(409.59998f, 3686.4f - @float, rand.NextFloat2());
+						float2 float3 = float2 + @float;
+						BoundsPipBurst2D bounds = new BoundsPipBurst2D(float2, float3);
+						BoundsPipBurst2D other = new BoundsPipBurst2D(2054f, 2170f);
+						bool flag = bounds.Intersects(other);
+						if (!flag)
+						{
+							for (int j = 0; j < tile.Fens.Count; j++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D = new BoundsPipBurst2D(tile.Fens.GetRef(j).PositionMin - 500f, tile.Fens.GetRef(j).PositionMax + 500f);
+								if (boundsPipBurst2D.Intersects(bounds))
+								{
+									flag = true;
+									break;
+								}
+							}
+						}
+						if (!flag)
+						{
+							for (int k = 0; k < tile.Hills.Length; k++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D2 = new BoundsPipBurst2D(tile.Hills.GetRef(k).PositionMin - 50f, tile.Hills.GetRef(k).PositionMax + 50f);
+								if (boundsPipBurst2D2.Intersects(bounds))
+								{
+									flag = true;
+									break;
+								}
+							}
+						}
+						if (!flag)
+						{
+							for (int l = 0; l < tile.Heaths.Count; l++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D3 = new BoundsPipBurst2D(tile.Heaths.GetRef(l).PositionMin - 50f, tile.Heaths.GetRef(l).PositionMax + 50f);
+								if (boundsPipBurst2D3.Intersects(bounds))
+								{
+									flag = true;
+									break;
+								}
+							}
+						}
+						if (!flag)
+						{
+							tile.Fens.Add(new FeatureFen
+							{
+								PositionMin = float2,
+								PositionMax = float3
+							});
+							i = 0;
+							continue;
+						}
+						i += 2;
+						if (i == 50)
+						{
+							break;
+						}
+					}
+				}
+
+				internal static void CreateRivers(ref MetaTile tile, ref Random rand)
+				{
+					for (int i = 0; i < tile.Hills.Length; i++)
+					{
+						ref FeatureHill reference = ref tile.Hills.GetRef(i);
+						int num;
+						float num2 = rand.NextFloat();
+						num = ((!(num2 < 0.4f)) ? ((!(num2 < 0.85f)) ? ((!(num2 < 0.97f)) ? 4 : 3) : 2) : 1);
+						for (int j = 0; j < num; j++)
+						{
+							float2 @float = math.lerp(reference.PositionMin, reference.PositionMax, rand.NextFloat(0.2f, 0.8f));
+							float2 float2 = @float;
+							float2 float3 = RandomFloat2Direction(ref rand);
+							float outwardPressure = rand.NextFloat(0.125f, 0.25f);
+							float widthRoll = rand.NextFloat();
+							FeatureRiver value = new FeatureRiver
+							{
+								WidthWater = math.lerp(2f, 5f, widthRoll * widthRoll),
+								WidthLerp = rand.NextFloat(10f, 20f),
+								Positions = new UnsafeNativeList<FeatureRiver.RiverPosition, UnsafePersistentAllocator>(2)
+							};
+							value.Positions.Add(new FeatureRiver.RiverPosition(@float));
+							for (int k = 0; k < 100; k++)
+							{
+								(float2, float2, float) tuple = Simulate(ref rand, float2, @float, float3, outwardPressure, ref tile);
+								float2 item = tuple.Item1;
+								float2 item2 = tuple.Item2;
+								float item3 = tuple.Item3;
+								for (int l = 1; l < 15; l++)
+								{
+									(float2, float2, float) tuple2 = Simulate(ref rand, float2, @float, float3, outwardPressure, ref tile);
+									float2 item4 = tuple2.Item1;
+									float2 item5 = tuple2.Item2;
+									float item6 = tuple2.Item3;
+									if (item6 < item3)
+									{
+										item = item4;
+										item2 = item5;
+										item3 = item6;
+									}
+								}
+								value.Positions.Add(new FeatureRiver.RiverPosition(item));
+								@float = item;
+								float3 = item2;
+								if (math.cmax(math.abs(@float - 2048f)) > 1843.2f)
+								{
+									break;
+								}
+							}
+							value.PostProcess();
+							tile.Rivers.Add(value);
+						}
+					}
+				}
+
+				internal static (float2 pos, float2 dir, float heightDist) Simulate(ref Random rand, float2 posStart, float2 pos, float2 dir, float outwardPressure, ref MetaTile tile)
+				{
+					float num = rand.NextFloat(30f, 70f);
+					float y = rand.NextFloat(-math.PI * 0.3f, math.PI * 0.3f);
+					if (math.any(pos != posStart))
+					{
+						float2 vec = math.normalize(pos - posStart);
+						float a = Angle(dir, vec);
+						y = math.lerp(y, a, outwardPressure);
+					}
+					dir = Rotate(dir, y);
+					ProcessHills(pos, num, ref dir, ref tile.Hills);
+					ProcessHeaths(pos, num, ref dir, ref tile.Heaths);
+					ProcessBorders(pos, num, ref dir);
+					pos += dir * num;
+					float item = FeatureMainIsland.SampleHeight(ref tile, pos) - 166f;
+					return (pos: pos, dir: dir, heightDist: item);
+				}
+
+				internal static void ProcessBorders(float2 pos, float segmentLength, ref float2 dir)
+				{
+					float2 @float = pos + dir * segmentLength;
+					float2 float2 = 2064f;
+					float2 float3 = 2160f;
+					if (math.any(float2 >= @float))
+					{
+						return;
+					}
+					if (math.any(float3 <= @float))
+					{
+						return;
+					}
+					float2 float4 = math.lerp(float2, float3, 0.5f);
+					float2 float5 = math.normalizesafe(pos - float4);
+					dir = math.normalizesafe(math.lerp(dir, float5, 0.3f));
+				}
+
+				internal static void ProcessHills(float2 pos, float segmentLength, ref float2 dir, ref UnsafeNativeArray<FeatureHill, UnsafePersistentAllocator> hills)
+				{
+					float2 @float = pos + dir * segmentLength;
+					for (int i = 0; i < hills.Length; i++)
+					{
+						ref FeatureHill reference = ref hills.GetRef(i);
+						float2 float2 = reference.PositionMin - 20f;
+						float2 float3 = reference.PositionMax + 20f;
+						if (!math.any(float2 >= @float) && !math.any(float3 <= @float))
+						{
+							float2 float4 = math.lerp(float2, float3, 0.5f);
+							float2 float5 = math.normalizesafe(pos - float4);
+							dir = math.normalizesafe(math.lerp(dir, float5, 0.2f));
+							@float = pos + dir * segmentLength;
+						}
+					}
+				}
+
+				internal static void ProcessHeaths(float2 pos, float segmentLength, ref float2 dir, ref UnsafeNativeList<FeatureHeath, UnsafePersistentAllocator> heaths)
+				{
+					float2 @float = pos + dir * segmentLength;
+					for (int i = 0; i < heaths.Count; i++)
+					{
+						ref FeatureHeath reference = ref heaths.GetRef(i);
+						float2 float2 = reference.PositionMin - 80f;
+						float2 float3 = reference.PositionMax + 80f;
+						if (!math.any(float2 >= @float) && !math.any(float3 <= @float))
+						{
+							float2 float4 = math.lerp(float2, float3, 0.5f);
+							float2 float5 = math.normalizesafe(pos - float4);
+							dir = math.normalizesafe(math.lerp(dir, float5, 0.6f));
+							@float = pos + dir * segmentLength;
+						}
+					}
+				}
+
+				internal static void CreateBigTrees(ref MetaTile tile, ref TerrainBlockTypes types, ref Random rand)
+				{
+					for (int i = 0; i < tile.BigTrees.Capacity; i++)
+					{
+						int2 value = default(int2);
+						float num = 200f;
+						for (int j = 0; j < 50; j++)
+						{
+							int2 int2 = math.int2(rand.NextFloat2(409.59998f, 3686.4f) / 128f);
+							float2 float2 = rand.NextFloat2(15f, 113f);
+							float2 float3 = int2 * 128 + float2;
+							float num2 = float.MaxValue;
+							BoundsPipBurst2D boundsPipBurst2D = new BoundsPipBurst2D(2054f, 2170f);
+							if (boundsPipBurst2D.Contains(float3))
+							{
+								continue;
+							}
+							for (int k = 0; k < tile.BigTrees.Count; k++)
+							{
+								float2 a = tile.BigTrees.GetRef(k).Position;
+								num2 = math.min(num2, math.csum(math.abs(a - float3)) * 0.5f);
+							}
+							if (num2 < num || FeatureMainIsland.SampleHeight(ref tile, float3) <= 166f)
+							{
+								continue;
+							}
+							for (int l = 0; l < tile.Fens.Count; l++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D2 = new BoundsPipBurst2D(tile.Fens.GetRef(l).PositionMin, tile.Fens.GetRef(l).PositionMax);
+								num2 = math.min(num2, boundsPipBurst2D2.ManhattenDistance(float3));
+							}
+							if (num2 < num)
+							{
+								continue;
+							}
+							for (int m = 0; m < tile.Hills.Length; m++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D3 = new BoundsPipBurst2D(tile.Hills.GetRef(m).PositionMin, tile.Hills.GetRef(m).PositionMax);
+								num2 = math.min(num2, boundsPipBurst2D3.ManhattenDistance(float3));
+							}
+							if (num2 < num)
+							{
+								continue;
+							}
+							for (int n = 0; n < tile.Heaths.Count; n++)
+							{
+								BoundsPipBurst2D boundsPipBurst2D4 = new BoundsPipBurst2D(tile.Heaths.GetRef(n).PositionMin, tile.Heaths.GetRef(n).PositionMax);
+								num2 = math.min(num2, boundsPipBurst2D4.ManhattenDistance(float3));
+							}
+							if (num2 >= num)
+							{
+								int num3 = 0;
+								while (true)
+								{
+									if (num3 < tile.Rivers.Count)
+									{
+										ref FeatureRiver reference = ref tile.Rivers.GetRef(num3);
+										for (int num4 = 0; num4 < reference.Positions.Count; num4++)
+										{
+											float2 @float = reference.Positions.GetRef(num4).Position;
+											num2 = math.min(num2, math.csum(math.abs(@float - float3)));
+										}
+										if (num2 < num)
+										{
+											break;
+										}
+										num3++;
+										continue;
+									}
+									num = num2;
+									value = math.int2(float3);
+									break;
+								}
+							}
+						}
+						if (!(num <= 200f))
+						{
+							FeatureBigTree value2 = default(FeatureBigTree);
+							value2.Setup(ref tile, ref types, value, rand);
+							tile.BigTrees.Add(value2);
+						}
+					}
+				}
+			}
+
+			public struct FeatureMainIsland
+			{
+				private const float ISLAND_WATER_DEPTH = 8f;
+
+				public static void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
+				{
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int index = -1;
+					for (int i = 0; i < 128; i += 16)
+					{
+						for (int j = 0; j < 128; j += 16)
+						{
+							float2 @float = math.int2(i, j) + tileMin.Value;
+							ref TileHeightMapChunk reference = ref chunks.GetRef(++index);
+							int num = -1;
+							for (int k = 0; k < 16; k++)
+							{
+								for (int l = 0; l < 16; l++)
+								{
+									float2 position = @float + math.float2(k, l);
+									float height = SampleHeight(ref metaTile, position);
+									reference.GetHeight(++num) = height;
+								}
+							}
+							for (int m = 0; m < 256; m++)
+							{
+								reference.GetTerrainType(m) = 0;
+							}
+						}
+					}
+				}
+
+				public static float SampleHeight(ref MetaTile metaTile, float2 position)
+				{
+					float4 @float = MathNoise.snoise4x(position * 0.003f + metaTile.RandomOffset5.xy, position * 0.003f + metaTile.RandomOffset5.yz, position * 0.003f + metaTile.RandomOffset5.zw, position * 0.001f + metaTile.RandomOffset5.wx);
+					float4 float2 = MathNoise.snoise4x((position + @float.xy * 50f) * 0.0023f + metaTile.RandomOffset6.xy, (position + @float.yz * 50f) * 0.0041f + metaTile.RandomOffset6.yz, (position + @float.zx * 50f) * 0.0079f + metaTile.RandomOffset6.zw, (position + @float.xz * 50f) * 0.00127f + metaTile.RandomOffset6.wx);
+					float value = math.dot(float2, math.float4(1f, 0.5f, 0.25f, 0f));
+					value = math.unlerp(-1.75f, 1.75f, value);
+					value *= value;
+					value *= value;
+					float num = 2f * (math.max(0.5f, float2.w) - 0.5f);
+					num = math.lerp(num, 0f, math.saturate(4f * (value - 0.25f)));
+					float value2 = math.cmax(math.abs(position - 2048f));
+					float value3 = 1f - math.unlerp(1228.8f, 1843.2f, math.clamp(value2, 1228.8f, 1843.2f));
+					float num2 = -8f;
+					float num3 = value * 90f + num * -10f;
+					if (num3 < -3f)
+					{
+						num3 = (num3 + 3f) * 0.1f - 3f;
+					}
+					float y = math.lerp(num2, num3, value3);
+					return 166f + y;
+				}
+			}
+
+			public struct FeatureRiver
+			{
+				public const int NODE_COUNT_PER_SEGMENT_MAX = 23;
+
+				public const int NODE_COUNT_PER_SEGMENT_MIN = 10;
+
+				public const float SEGMENT_LENGTH_MIN = 30f;
+
+				public const float SEGMENT_LENGTH_MAX = 70f;
+
+				public UnsafeNativeList<RiverPosition, UnsafePersistentAllocator> Positions;
+
+				public float WidthWater;
+
+				public float WidthLerp;
+
+				public void OverlapDraw(TileLocation tilePos, ref TileHeightMap heightMap, ref UnsafeNativeArray<float2, UnsafePersistentAllocator> RiverNodePositions)
+				{
+					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
+					float2 @float = metaTileLocalPosition.Value;
+					float2 float2 = (float2)metaTileLocalPosition.Value + 128f;
+					float num = WidthWater + WidthLerp;
+					BoundsPipBurst2D bounds = new BoundsPipBurst2D(@float - num, float2 + num);
+					for (int i = 0; i < Positions.Count - 1; i++)
+					{
+						ref RiverPosition reference = ref Positions.GetRef(i);
+						ref RiverPosition reference2 = ref Positions.GetRef(i + 1);
+						float2 float3 = reference2.Position - reference.Position;
+						float num2 = math.length(float3);
+						float3 /= num2;
+						RayPip2D ray = new RayPip2D(reference.Position, float3);
+						if (bounds.IntersectsRay(ray, out var tminOut) && !(tminOut > num2 + num))
+						{
+							Draw(ref reference, ref reference2, metaTileLocalPosition, ref heightMap, ref RiverNodePositions);
+						}
+					}
+				}
+
+				private void Draw(ref RiverPosition a, ref RiverPosition b, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap, ref UnsafeNativeArray<float2, UnsafePersistentAllocator> RiverNodePositions)
+				{
+					int num = (int)math.remap(30f, 70f, 10f, 23f, math.distance(a.Position, b.Position));
+					num = math.clamp(num, 10, 23);
+					for (int i = 0; i < num; i++)
+					{
+						float num2 = (float)i / (float)(num - 1);
+						float num3 = math.distance(a.Position, b.Position);
+						float2 @float = a.Position + a.Direction * num3 * num2;
+						float2 float2 = b.Position - b.Direction * num3 * (1f - num2);
+						float2 value = math.lerp(@float, float2, Welremex.Math.SCurvePow3(num2));
+						RiverNodePositions[i] = value;
+					}
+					float num4 = WidthWater + WidthLerp;
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int num5 = -1;
+					float num6 = 1.45f * (num4 + 16f);
+					float num7 = num6 * num6;
+					for (int j = 0; j < 128; j += 16)
+					{
+						for (int k = 0; k < 128; k += 16)
+						{
+							num5++;
+							float2 pos = math.int2(j, k) + tileMin.Value;
+							float2 float3 = pos + 8f;
+							if (!(ApproxNodeDistsq(ref RiverNodePositions, num, float3) >= num7))
+							{
+								ref TileHeightMapChunk reference = ref chunks.GetRef(num5);
+								for (int l = 0; l < 16; l++)
+								{
+									for (int m = 0; m < 16; m++)
+									{
+										float2 position = pos + math.float2(l, m);
+										float num8 = math.sqrt(ApproxNodeDistsq(ref RiverNodePositions, num, position));
+										if (!(num8 > num4))
+										{
+											float num9 = 161f;
+											int index = reference.GetIndex(l, m);
+											ref float heightRef = ref reference.GetHeight(index);
+											if (num8 < WidthWater)
+											{
+												heightRef = num9;
+											}
+											else
+											{
+												float num10 = Welremex.Math.SCurvePow3(math.unlerp(WidthWater, num4, num8));
+												heightRef = math.lerp(num9, heightRef, num10);
+											}
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+
+				public void PostProcess()
+				{
+					if (Positions.Count > 2)
+					{
+						int index = Positions.Count - 1;
+						Positions.GetRef(0).Direction = math.normalize(Positions.GetRef(1).Position - Positions.GetRef(0).Position);
+						Positions.GetRef(index).Direction = math.normalize(Positions.GetRef(index).Position - Positions.GetRef(index - 1).Position);
+					}
+					for (int i = 1; i < Positions.Count - 1; i++)
+					{
+						Positions.GetRef(i).Direction = math.normalize(Positions.GetRef(i + 1).Position - Positions.GetRef(i - 1).Position);
+					}
+				}
+
+				internal static float ApproxNodeDistsq(ref UnsafeNativeArray<float2, UnsafePersistentAllocator> positions, int nodeCount, float2 position)
+				{
+					float num = math.distancesq(positions[0], position);
+					for (int i = 1; i < nodeCount; i++)
+					{
+						float num2 = math.distancesq(positions[i], position);
+						if (num2 < num)
+						{
+							num = num2;
+						}
+					}
+					return num;
+				}
+
+				public struct RiverPosition
+				{
+					public float2 Position;
+
+					public float2 Direction;
+
+					public RiverPosition(float2 pos)
+					{
+						Position = pos;
+						Direction = default(float2);
+					}
+				}
+			}
+
+			public struct FeatureBigTree
+			{
+				public int2 Position;
+
+				public float Height;
+
+				public float TopRadius;
+
+				public float BottomRadius;
+
+				public float BranchMinHeight;
+
+				public float BranchInterval;
+
+				public Random RandomSeeder;
+
+				public ushort LeavesType;
+
+				public void Setup(ref MetaTile metaTile, ref TerrainBlockTypes types, int2 position, Random rand)
+				{
+					Position = position;
+					Height = rand.NextFloat(40f, 60f);
+					TopRadius = rand.NextFloat(1.2f, 1.6f);
+					BottomRadius = rand.NextFloat(2.5f, 3.5f);
+					BranchMinHeight = rand.NextFloat(0.35f, 0.5f) * Height;
+					BranchInterval = rand.NextFloat(6f, 8f);
+					RandomSeeder = rand;
+					float height = FeatureMainIsland.SampleHeight(ref metaTile, position);
+					Tile.Generator.GetFoliageData(ref metaTile, ref types, in position, height, 0, out var _, out var _, out LeavesType, out var _);
+				}
+
+				public void Draw(MetaTileLocalPosition tilePos, ref PostProcessBlocks postBlocks, int positionY, ushort logType)
+				{
+					int3 @int = math.int3(Position.x - tilePos.Value.x, positionY, Position.y - tilePos.Value.y);
+					float num = BranchMinHeight;
+					Random random = RandomSeeder;
+					do
+					{
+						float num2 = math.remap(0f, Height, BottomRadius, TopRadius, num);
+						int num3 = random.NextInt(2, 5);
+						if (num >= Height)
+						{
+							num3 = 4;
+						}
+						float2 @float = RandomFloat2Direction(ref random);
+						for (int i = 0; i < num3; i++)
+						{
+							float num4 = random.NextFloat(2f, 3.3f);
+							if (num >= Height)
+							{
+								num4 *= 0.75f;
+							}
+							float num5 = num2 + random.NextFloat(2f, num4);
+							float2 float2 = i switch
+							{
+								0 => @float, 
+								1 => 0f - @float, 
+								2 => math.float2(0f - @float.y, @float.x), 
+								_ => math.float2(@float.y, 0f - @float.x), 
+							};
+							int3 int2 = @int + math.int3(0, (int)num, 0) + math.int3(math.float3(float2.x, 0f, float2.y) * num5 + 0.5f);
+							for (int j = 0 - (int)num4; j <= (int)(num4 + 0.5f); j++)
+							{
+								float num7 = math.unlerp(0f - num4, num4, j);
+								num7 = num7 * 2f - 1f;
+								float y = math.sqrt(1f - num7 * num7) * num4;
+								postBlocks.AddBlockCircle(int2 + math.int3(0, j, 0), y, LeavesType);
+							}
+							postBlocks.AddBlock(int2, logType);
+						}
+						if (num >= Height)
+						{
+							break;
+						}
+						num = math.min(num + BranchInterval, Height);
+					}
+					while (true);
+					for (int k = 0; k < Height; k++)
+					{
+						float num6 = math.remap(0f, Height, BottomRadius, TopRadius, k);
+						postBlocks.AddBlockCircle(@int + math.int3(0, k, 0), num6, logType);
+					}
+					for (int l = -8; l < 0; l++)
+					{
+						postBlocks.AddBlockCircle(@int + math.int3(0, l, 0), math.lerp(0.5f, BottomRadius, math.unlerp(-8f, 0f, l)), logType);
+					}
+				}
+			}
+
+			public struct FeatureFen
+			{
+				public float2 PositionMin;
+
+				public float2 PositionMax;
+
+				public void OverlapDraw(ref MetaTile metaTile, TileLocation tilePos, ref TileHeightMap heightMap)
+				{
+					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
+					if (math.all((float2)metaTileLocalPosition.Value + 128f >= PositionMin & (float2)metaTileLocalPosition.Value <= PositionMax))
+					{
+						Draw(ref metaTile, metaTileLocalPosition, ref heightMap);
+					}
+				}
+
+				private void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
+				{
+					int2 @int = (math.int2(math.floor(PositionMin)) - 16) + 1;
+					int2 int2 = (math.int2(math.ceil(PositionMax)) + 16) - 1;
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int index = -1;
+					for (int i = 0; i < 128; i += 16)
+					{
+						for (int j = 0; j < 128; j += 16)
+						{
+							index++;
+							int2 @int2 = math.int2(i, j) + tileMin.Value;
+							if (math.any(@int2 < @int | @int2 > int2))
+							{
+								continue;
+							}
+							ref TileHeightMapChunk reference = ref chunks.GetRef(index);
+							for (int k = 0; k < 16; k++)
+							{
+								for (int l = 0; l < 16; l++)
+								{
+									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)@int2 + math.float2(k, l);
+									if (math.any(@float < PositionMin | @float > PositionMax))
+									{
+										continue;
+									}
+									float4 float2 = MathNoise.snoise4x(@float * 0.02f + metaTile.RandomOffset7.xy, @float * 0.01f + metaTile.RandomOffset7.yz, @float * 0.007f + metaTile.RandomOffset7.zw, @float * 0.007f + metaTile.RandomOffset7.wx);
+									float num = math.lerp(20f, 100f, math.remap(-1f, 1f, 0f, 1f, float2.z * 0.5f + float2.w * 0.5f));
+									float num2 = math.cmin(math.abs(@float.xyxy - math.float4(PositionMin, PositionMax)));
+									num2 = math.unlerp(0f, num, num2);
+									float num3 = math.saturate(num2);
+									float value = num3 * num3;
+									float num4 = float2.x;
+									float num5 = 164.15f + num4;
+									float num6 = 164.5f + (num4 + 0.3f) * 1.5f;
+									float result = math.lerp(num5, num6, math.saturate((num4 + 0.2f) * 5f + 0.5f));
+									float num7 = 1f - math.saturate(6f * math.abs(0.5f * float2.y + 0.5f * float2.z) - 0.2f);
+									result = math.lerp(result, 163f, num7);
+									int index2 = reference.GetIndex(k, l);
+									ref float heightRef = ref reference.GetHeight(index2);
+									heightRef = math.lerp(heightRef, result, value);
+									if (value > 0.8f)
+									{
+										reference.GetTerrainType(index2) = 11;
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+
+			public struct FeatureHeath
+			{
+				public float2 PositionMin;
+
+				public float2 PositionMax;
+
+				public float HeightOffsetConstant;
+
+				public float HeightOffsetScale;
+
+				public void OverlapDraw(ref MetaTile metaTile, TileLocation tilePos, ref TileHeightMap heightMap)
+				{
+					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
+					if (math.all((float2)metaTileLocalPosition.Value + 128f >= PositionMin & (float2)metaTileLocalPosition.Value <= PositionMax))
+					{
+						Draw(ref metaTile, metaTileLocalPosition, ref heightMap);
+					}
+				}
+
+				private void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
+				{
+					int2 @int = (math.int2(math.floor(PositionMin)) - 16) + 1;
+					int2 int2 = (math.int2(math.ceil(PositionMax)) + 16) - 1;
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int index = -1;
+					for (int i = 0; i < 128; i += 16)
+					{
+						for (int j = 0; j < 128; j += 16)
+						{
+							index++;
+							int2 @int2 = math.int2(i, j) + tileMin.Value;
+							if (math.any(@int2 < @int | @int2 > int2))
+							{
+								continue;
+							}
+							ref TileHeightMapChunk reference = ref chunks.GetRef(index);
+							for (int k = 0; k < 16; k++)
+							{
+								for (int l = 0; l < 16; l++)
+								{
+									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)@int2 + math.float2(k, l);
+									if (math.any(@float < PositionMin | @float > PositionMax))
+									{
+										continue;
+									}
+									float4 float2 = MathNoise.snoise4x(@float * 0.003f + metaTile.RandomOffset7.xy, @float * 0.005f + metaTile.RandomOffset7.yz, @float * 0.007f + metaTile.RandomOffset7.zw, @float * 0.007f + metaTile.RandomOffset7.wx);
+									float num = math.lerp(20f, 100f, math.remap(-1f, 1f, 0f, 1f, float2.z * 0.5f + float2.w * 0.5f));
+									float num2 = math.cmin(math.abs(@float.xyxy - math.float4(PositionMin, PositionMax)));
+									num2 = math.unlerp(0f, num, num2);
+									float num3 = math.saturate(num2);
+									float value = num3 * num3;
+									float num4 = float2.x;
+									float num5 = HeightOffsetConstant + HeightOffsetScale * num4;
+									float num6 = 166f + num5;
+									int index2 = reference.GetIndex(k, l);
+									ref float heightRef = ref reference.GetHeight(index2);
+									heightRef = math.lerp(heightRef, num6, value);
+									if (!(value > 0.8f))
+									{
+										continue;
+									}
+									float num7 = value * float2.y;
+									float num8 = num7 - 0.5f;
+									float num9 = 0f - num7 - 0.5f;
+									float z = float2.z;
+									byte b = (byte)((num8 > num9) ? ((!(num8 > z)) ? 9 : 8) : ((!(num9 > z)) ? 9 : 10));
+									reference.GetTerrainType(index2) = b;
+								}
+							}
+						}
+					}
+				}
+			}
+
+			public struct FeatureHill
+			{
+				public float2 PositionMin;
+
+				public float2 PositionMax;
+
+				public float HeightOffset;
+
+				public void OverlapDraw(ref MetaTile metaTile, TileLocation tilePos, ref TileHeightMap heightMap)
+				{
+					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
+					if (math.all((float2)metaTileLocalPosition.Value + 128f >= PositionMin & (float2)metaTileLocalPosition.Value <= PositionMax))
+					{
+						Draw(ref metaTile, metaTileLocalPosition, ref heightMap);
+					}
+				}
+
+				private void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
+				{
+					int2 @int = (math.int2(math.floor(PositionMin)) - 16) + 1;
+					int2 int2 = (math.int2(math.ceil(PositionMax)) + 16) - 1;
+					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
+					int index = -1;
+					for (int i = 0; i < 128; i += 16)
+					{
+						for (int j = 0; j < 128; j += 16)
+						{
+							index++;
+							int2 @int2 = math.int2(i, j) + tileMin.Value;
+							if (math.any(@int2 < @int | @int2 > int2))
+							{
+								continue;
+							}
+							ref TileHeightMapChunk reference = ref chunks.GetRef(index);
+							for (int k = 0; k < 16; k++)
+							{
+								for (int l = 0; l < 16; l++)
+								{
+									float2 @float = (float2)@int2 + math.float2(k, l);
+									if (math.any(@float < PositionMin | @float > PositionMax))
+									{
+										continue;
+									}
+									float num = math.dot(MathNoise.snoise4x(@float * 0.003f + metaTile.RandomOffset3.xy, @float * 0.01f + metaTile.RandomOffset3.yz, default(float2), default(float2)), math.float4(1f, 0.1f, 0f, 0f));
+									float num2 = math.dot(MathNoise.snoise4x(@float * 0.01f + metaTile.RandomOffset3.zw, @float * 0.02f + metaTile.RandomOffset3.wx, @float * 0.04f + metaTile.RandomOffset4.xy, default(float2)), math.float4(0.5f, 0.4f, 0.1f, 0f));
+									num2 = 0.5f * (num2 + 1f);
+									float num3 = Welremex.Math.SCurvePow3(math.saturate(math.cmin(math.abs(@float.xyxy - math.float4(PositionMin, PositionMax))) * (2f / 700f)));
+									num3 = Welremex.Math.SCurvePow3(num3);
+									num3 = math.min(1f, num3 * num2 + num3);
+									float num4 = math.remap(-1.1f, 1.1f, 0.5f, 1f, num);
+									float num5 = HeightOffset * num4;
+									float num6 = 166f + num5;
+									int index2 = reference.GetIndex(k, l);
+									ref float heightRef = ref reference.GetHeight(index2);
+									heightRef = math.lerp(heightRef, num6, num3);
+									if (num3 > 0.98f)
+									{
+										reference.GetTerrainType(index2) = 7;
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private class TileTracker
+		{
+			public TileLocation Position;
+
+			public UnsafeReference<MetaTile, UnsafePersistentAllocator> MetaTile;
+
+			public UnsafeReference<Tile, UnsafePersistentAllocator> Tile;
+
+			public List<Chunk> Chunks;
+
+			public JobHandle GeneratorJob;
+
+			public FunctionPointerHelper<Action<int>> ProcessChunkJobPtr;
+
+			public int LastFrameUsed;
+
+			private static ProfilerMarker SampleDrawMainIsland = new ProfilerMarker("DrawMainIsland");
+
+			private static ProfilerMarker SampleDrawRivers = new ProfilerMarker("DrawRivers");
+
+			private static ProfilerMarker SampleDrawHills = new ProfilerMarker("DrawHills");
+
+			private static ProfilerMarker SampleDrawHeaths = new ProfilerMarker("DrawHeaths");
+
+			private static ProfilerMarker SampleDrawTrees = new ProfilerMarker("DrawTrees");
+
+			private static ProfilerMarker SampleDrawPostprocess = new ProfilerMarker("DrawPostprocess");
+
+			private static ProfilerMarker SampleDrawOres = new ProfilerMarker("DrawOres");
+
+			private static ProfilerMarker SampleDrawFen = new ProfilerMarker("DrawFen");
+
+			private static ProfilerMarker SampleDrawBigTrees = new ProfilerMarker("DrawBigTrees");
+
+			private static ProfilerMarker SampleFillChunk = new ProfilerMarker("FillChunk");
+
+			private UnsafeNativeArray<ushort, UnsafePersistentAllocator> TempChunkData;
+
+			private const int FILL_CHUNKS_JOB_COUNT = 3;
+
+			public void AddChunk(Chunk chunk)
+			{
+				Chunks.Add(chunk);
+			}
+
+			public static TileTracker New(TileLocation position, UnsafeReference<MetaTile, UnsafePersistentAllocator> metaTile)
+			{
+				TileTracker tileTracker = new TileTracker
+				{
+					Position = position,
+					Tile = new UnsafeReference<Tile, UnsafePersistentAllocator>(NativeArrayOptions.UninitializedMemory),
+					MetaTile = metaTile,
+					Chunks = new List<Chunk>(),
+					TempChunkData = new UnsafeNativeArray<ushort, UnsafePersistentAllocator>(12288, NativeArrayOptions.UninitializedMemory)
+				};
+				tileTracker.ProcessChunkJobPtr = new FunctionPointerHelper<Action<int>>(tileTracker.ProcessChunks);
+				return tileTracker;
+			}
+
+			public void SetupTileCreationJob(TerrainGenerator2 generator, ref MetaTileTracker metaTile)
+			{
+				GeneratorJob = new Tile.Generator
+				{
+					Seed = generator.Seed,
+					Tile = Tile,
+					Position = Position,
+					MetaPosition = metaTile.Position,
+					MetaTile = metaTile.Tile,
+					BlockTypes = TerrainBlockTypes.Get(),
+					SampleDrawHills = SampleDrawHills,
+					SampleDrawHeaths = SampleDrawHeaths,
+					SampleDrawFen = SampleDrawFen,
+					SampleDrawMainIsland = SampleDrawMainIsland,
+					SampleDrawPostprocess = SampleDrawPostprocess,
+					SampleDrawRivers = SampleDrawRivers,
+					SampleDrawTrees = SampleDrawTrees,
+					SampleDrawOres = SampleDrawOres,
+					SampleDrawBigTrees = SampleDrawBigTrees
+				}.Schedule(metaTile.GeneratorJob);
+			}
+
+			public void Dispose()
+			{
+				GeneratorJob.Complete();
+				Tile.GetRef().Dispose();
+				Tile.Dispose();
+				ProcessChunkJobPtr.Dispose();
+				TempChunkData.Dispose();
+			}
+
+			public void TrySetupChunkGenerationJob(ref UnsafeNativeList<JobHandle, UnsafePersistentAllocator> handles)
+			{
+				if (Chunks.Count <= 0)
+				{
+					return;
+				}
+				for (int i = 0; i < 3; i++)
+				{
+					handles.Add(new ProcessTerrainChunks(ProcessChunkJobPtr, i).Schedule(GeneratorJob));
+				}
+			}
+
+			private void ProcessChunks(int jobIndex)
+			{
+				ref Tile reference = ref Tile.GetRef();
+				for (int i = jobIndex; i < Chunks.Count; i += 3)
+				{
+					Chunk chunk = Chunks[i];
+					if (chunk.DataState != Chunk.ChunkDataState.QueuedTerrainManager)
+					{
+						Welremex.Log.WriteWarning("Unexpected unqueued chunk in terrainmanager");
+					}
+					else
+					{
+						FillChunk(chunk, ref reference, jobIndex);
+					}
+				}
+			}
+
+			public void CompleteProcessing()
+			{
+				if (Chunks.Count <= 0)
+				{
+					return;
+				}
+				ChunkUpdating.KeepChunkLoadedData keepChunkLoadedData = ChunkUpdating.loadedDataPool.Get();
+				for (int i = 0; i < Chunks.Count; i++)
+				{
+					Chunk chunk = Chunks[i];
+					int priority;
+					bool flag = ChunkUpdating.ShouldKeepChunkLoadedBulk(keepChunkLoadedData, chunk, ChunkUpdating.KeepChunkLoadedData.EChunkLoadedSource.LoadedGenerator, out priority);
+					chunk.DataState = (flag ? Chunk.ChunkDataState.ReadDataReadyFinalizeQueued : Chunk.ChunkDataState.ReadDataReadyCanFinalize);
+					if (flag)
+					{
+						ServerManager.ChunkQueue.EnqueueChunkCompleteLoad(chunk);
+					}
+					else
+					{
+						ChunkUpdating.Add(chunk.Position, priority);
+					}
+				}
+				ChunkUpdating.loadedDataPool.Return(keepChunkLoadedData);
+				Chunks.Clear();
+			}
+
+			protected unsafe void FillChunk(Chunk chunk, ref Tile tile, int jobIndex)
+			{
+				Vector3Int shiftedPosition = GetShiftedPosition(chunk.Position);
+				int maxHeight = math.max(164, (int)tile.MaxRelevantHeight);
+				if (shiftedPosition.y > maxHeight)
+				{
+					chunk.Data = Chunk.ChunkDataDeduplicator.Get(0);
+					return;
+				}
+				TerrainBlockTypes blockTypes = TerrainBlockTypes.Get();
+				if (shiftedPosition.y == 0)
+				{
+					chunk.Data = Chunk.ChunkDataDeduplicator.Get(blockTypes.infinitestone);
+					return;
+				}
+				if (shiftedPosition.y + 15 < tile.MinRelevantHeight)
+				{
+					chunk.Data = Chunk.ChunkDataDeduplicator.Get(blockTypes.stoneDarkType);
+					return;
+				}
+				int3 chunkPosition = (int3)shiftedPosition;
+				ushort* data = TempChunkData.GetPointer() + jobIndex * 16 * 16 * 16;
+				Bursted.FillChunk(ref chunkPosition, data, ref tile.GetChunk(shiftedPosition), ref blockTypes, ref tile.PostBlocks);
+				chunk.SetData(data);
+			}
+
+			[BurstCompile]
+			private static class Bursted
+			{
+				[BurstCompile]
+				public static unsafe void FillChunk(ref int3 chunkPosition, ushort* data, ref TileHeightMapChunk tileChunk, ref TerrainBlockTypes blockTypes, ref PostProcessBlocks postBlocks)
+				{
+					for (int i = 0; i < 16; i++)
+					{
+						for (int j = 0; j < 16; j++)
+						{
+							int num = j + chunkPosition.y;
+							for (int k = 0; k < 16; k++)
+							{
+								int index = tileChunk.GetIndex(i, k);
+								ushort num2 = (ushort)(tileChunk.GetHeight(index) + 0.5f);
+								byte b = tileChunk.GetTerrainType(index);
+								ushort num3 = 0;
+								ushort blockType;
+								switch (b)
+								{
+								default:
+									if (num < num2)
+									{
+										if (num + 12 < num2)
+										{
+											num3 = blockTypes.stoneDarkType;
+										}
+										else if (num + 3 < num2)
+										{
+											num3 = blockTypes.stoneType;
+										}
+										else if (b == 5)
+										{
+											num3 = blockTypes.stoneType;
+										}
+										else if (b == 6)
+										{
+											num3 = blockTypes.sandType;
+										}
+										else
+										{
+											num3 = blockTypes.dirtType;
+										}
+										break;
+									}
+									if (num == num2)
+									{
+										if (num2 > 164)
+										{
+											switch (b)
+											{
+											case 6:
+												blockType = blockTypes.sandType;
+												break;
+											case 5:
+												blockType = blockTypes.stoneType;
+												break;
+											case 1:
+												blockType = blockTypes.grassdry;
+												break;
+											case 2:
+												blockType = blockTypes.grassmid;
+												break;
+											case 3:
+												blockType = blockTypes.grasswet;
+												break;
+											case 4:
+												blockType = blockTypes.grassmax;
+												break;
+											default:
+												blockType = blockTypes.grassmax;
+												break;
+											}
+											num3 = blockType;
+											break;
+										}
+										num3 = blockTypes.sandType;
+									}
+									else if (num <= 164)
+									{
+										num3 = blockTypes.waterType;
+									}
+									break;
+								case 7:
+									if (num == num2)
+									{
+										num3 = blockTypes.snow;
+									}
+									else if (num < num2)
+									{
+										if (num + 12 < num2)
+										{
+											num3 = blockTypes.stoneDarkType;
+										}
+										else
+										{
+											num3 = blockTypes.stoneType;
+										}
+									}
+									break;
+								case 8:
+									if (num == num2)
+									{
+										num3 = blockTypes.sandType;
+									}
+									else if (num < num2)
+									{
+										if (num + 12 < num2)
+										{
+											num3 = blockTypes.stoneDarkType;
+										}
+										else if (num + 9 < num2)
+										{
+											num3 = blockTypes.infinitesilicasand;
+										}
+										else
+										{
+											num3 = blockTypes.sandType;
+										}
+									}
+									else if (num <= 164)
+									{
+										num3 = blockTypes.waterType;
+									}
+									break;
+								case 9:
+								case 10:
+									if (num == num2)
+									{
+										switch (b)
+										{
+										case 9:
+											blockType = blockTypes.grassHeath;
+											break;
+										case 10:
+											blockType = blockTypes.grassHeathPurple;
+											break;
+										default:
+											blockType = blockTypes.sandType;
+											break;
+										}
+										num3 = blockType;
+									}
+									else if (num < num2)
+									{
+										if (num + 12 < num2)
+										{
+											num3 = blockTypes.stoneDarkType;
+										}
+										else if (num + 3 < num2)
+										{
+											num3 = blockTypes.stoneType;
+										}
+										else
+										{
+											num3 = blockTypes.dirtHeathType;
+										}
+									}
+									else if (num <= 164)
+									{
+										num3 = blockTypes.waterType;
+									}
+									break;
+								case 11:
+									if (num < num2)
+									{
+										if (num + 12 < num2)
+										{
+											num3 = blockTypes.stoneDarkType;
+										}
+										else if (num + 3 < num2)
+										{
+											num3 = blockTypes.stoneType;
+										}
+										else
+										{
+											num3 = blockTypes.dirtFenType;
+										}
+									}
+									else if (num == num2)
+									{
+										num3 = blockTypes.grassFen;
+									}
+									else if (num <= 164)
+									{
+										num3 = blockTypes.waterType;
+									}
+									break;
+								}
+								data[i * 16 * 16 + j * 16 + k] = num3;
+							}
+						}
+					}
+					if (!postBlocks.PerColumnBlocks.TryGetValue(chunkPosition.xz & 0x7F, out var value))
+					{
+						return;
+					}
+					int num4 = chunkPosition.y;
+					int num5 = num4 + 16;
+					for (int l = 0; l < value.Blocks.Count; l++)
+					{
+						ref PostProcessBlock reference = ref value.Blocks.GetRef(l);
+						if (reference.y >= num4 && reference.y < num5)
+						{
+							data[reference.x * 16 * 16 + (reference.y - num4) * 16 + reference.z] = reference.Type;
+						}
+					}
+				}
+			}
+
+			public bool FindSpawnPosition(int worldX, int worldZ, out Vector3Int position)
+			{
+				ref Tile reference = ref Tile.GetRef();
+				ref TileHeightMapChunk chunk = ref reference.GetChunk(worldX, worldZ);
+				int num = (int)(chunk.GetHeight(chunk.GetIndex(worldX & 0xF, worldZ & 0xF)) + 1.5f);
+				position = new Vector3Int(worldX, num, worldZ);
+				Vector3Int vector3Int = default(Vector3Int);
+				vector3Int.x = worldX & 0x7F;
+				vector3Int.y = num;
+				vector3Int.z = worldZ & 0x7F;
+				Vector3Int position2 = vector3Int;
+				if (reference.PostBlocks.Exists(position2))
+				{
+					return false;
+				}
+				if (reference.PostBlocks.Exists(position2.Add(0, 1, 0)))
+				{
+					return false;
+				}
+				return true;
+			}
+		}
+
+		public struct TerrainBlockTypes
+		{
+			public ushort waterType;
+
+			public ushort sandType;
+
+			public ushort stoneType;
+
+			public ushort dirtType;
+
+			public ushort dirtFenType;
+
+			public ushort dirtHeathType;
+
+			public ushort stoneDarkType;
+
+			public ushort logTemperate;
+
+			public ushort logTaiga;
+
+			public ushort leavesTemperate;
+
+			public ushort leavesTaiga;
+
+			public ushort leavesTemperateLight;
+
+			public ushort leavesTemperateDark;
+
+			public ushort leavesTemperateRed;
+
+			public ushort leavesTemperateOrange;
+
+			public ushort leavesTemperateYellow;
+
+			public ushort leavesCherry;
+
+			public ushort snow;
+
+			public ushort berryBush;
+
+			public ushort grassdry;
+
+			public ushort grassmid;
+
+			public ushort grasswet;
+
+			public ushort grassmax;
+
+			public ushort grassHeath;
+
+			public ushort grassHeathPurple;
+
+			public ushort grassFen;
+
+			public ushort infiniteclay;
+
+			public ushort infinitecopper;
+
+			public ushort infiniteiron;
+
+			public ushort infinitetin;
+
+			public ushort infinitegold;
+
+			public ushort infinitecoal;
+
+			public ushort infinitestone;
+
+			public ushort infinitesulfur;
+
+			public ushort infinitesilicasand;
+
+			public ushort infinitelead;
+
+			public ushort infinitezinc;
+
+			private static TerrainBlockTypes CachedTypes;
+
+			private static bool HasCache;
+
+			public static void EnsureHasCache()
+			{
+				if (!HasCache)
+				{
+					CachedTypes = new TerrainBlockTypes
+					{
+						waterType = BlockTypes.BuiltinBlocks.Indices.water,
+						sandType = BlockTypes.BuiltinBlocks.Indices.sand,
+						stoneDarkType = BlockTypes.BuiltinBlocks.Indices.darkstone,
+						dirtType = BlockTypes.BuiltinBlocks.Indices.dirt,
+						dirtFenType = BlockTypes.BuiltinBlocks.Indices.dirtfen,
+						dirtHeathType = BlockTypes.BuiltinBlocks.Indices.dirtheath,
+						stoneType = BlockTypes.BuiltinBlocks.Indices.stoneblock,
+						logTemperate = BlockTypes.BuiltinBlocks.Indices.logtemperate,
+						logTaiga = BlockTypes.BuiltinBlocks.Indices.logtaiga,
+						leavesTemperate = BlockTypes.BuiltinBlocks.Indices.leavestemperate,
+						leavesTaiga = BlockTypes.BuiltinBlocks.Indices.leavestaiga,
+						grassHeath = BlockTypes.BuiltinBlocks.Indices.grassheath,
+						grassFen = BlockTypes.BuiltinBlocks.Indices.grassfen,
+						grassHeathPurple = BlockTypes.BuiltinBlocks.Indices.grassheathpurple,
+						grassdry = BlockTypes.BuiltinBlocks.Indices.grassdry,
+						grassmid = BlockTypes.BuiltinBlocks.Indices.grassmid,
+						grasswet = BlockTypes.BuiltinBlocks.Indices.grasswet,
+						grassmax = BlockTypes.BuiltinBlocks.Indices.grassmax,
+						snow = BlockTypes.BuiltinBlocks.Indices.snow,
+						leavesTemperateDark = BlockTypes.BuiltinBlocks.Indices.leavesgreendark,
+						leavesTemperateLight = BlockTypes.BuiltinBlocks.Indices.leavesgreenlight,
+						berryBush = BlockTypes.BuiltinBlocks.Indices.berrybush,
+						leavesTemperateOrange = BlockTypes.BuiltinBlocks.Indices.leavesfallorange,
+						leavesTemperateYellow = BlockTypes.BuiltinBlocks.Indices.leavesfallyellow,
+						leavesTemperateRed = BlockTypes.BuiltinBlocks.Indices.leavesfallred,
+						leavesCherry = BlockTypes.BuiltinBlocks.Indices.cherryblossom,
+						infiniteclay = BlockTypes.BuiltinBlocks.Indices.infiniteclay,
+						infinitecopper = BlockTypes.BuiltinBlocks.Indices.infinitecopper,
+						infiniteiron = BlockTypes.BuiltinBlocks.Indices.infiniteiron,
+						infinitegold = BlockTypes.BuiltinBlocks.Indices.infinitegold,
+						infinitetin = BlockTypes.BuiltinBlocks.Indices.infinitetin,
+						infinitecoal = BlockTypes.BuiltinBlocks.Indices.infinitecoal,
+						infinitestone = BlockTypes.BuiltinBlocks.Indices.infinitestone,
+						infinitesulfur = BlockTypes.BuiltinBlocks.Indices.infinitesulfur,
+						infinitesilicasand = BlockTypes.BuiltinBlocks.Indices.infinitesilicasand,
+						infinitelead = BlockTypes.BuiltinBlocks.Indices.infinitelead,
+						infinitezinc = BlockTypes.BuiltinBlocks.Indices.infinitezinc
+					};
+					HasCache = true;
+				}
+			}
+
+			public static ref TerrainBlockTypes Get()
+			{
+				EnsureHasCache();
+				return ref CachedTypes;
+			}
+		}
+
+		public static class ETerrainType
+		{
+			public const byte DEFAULT = 0;
+
+			public const byte NORMAL_COLD_DRY = 1;
+
+			public const byte NORMAL_COLD_MID = 2;
+
+			public const byte NORMAL_COLD_WET = 3;
+
+			public const byte NORMAL_HOT_MID = 4;
+
+			public const byte NORMAL_ARCTIC = 5;
+
+			public const byte NORMAL_DESERT = 6;
+
+			public const byte MAX_NORMAL = 6;
+
+			public const byte ORE_HILL = 7;
+
+			public const byte HEATH_SAND = 8;
+
+			public const byte HEATH_GRASS = 9;
+
+			public const byte HEATH_PURPLE = 10;
+
+			public const byte FEN_GRASS = 11;
+		}
+
+		public struct PostProcessBlock
+		{
+			public byte x;
+
+			public ushort y;
+
+			public byte z;
+
+			public ushort Type;
+		}
+	}
+}
