@@ -114,7 +114,7 @@ namespace Welremex {
 		/// Returns an array of planes to test containment of volumes against the camera frustum. 
 		/// </summary>
 		public static UnityEngine.Plane[] BorrowMainCameraFrameFrustrumPlanes() {
-			if (Time.frameCount != FrustrumPlaneFrame) {
+			if (UnityEngine.Time.frameCount != FrustrumPlaneFrame) {
 				if (CameraMain == null) {
 					CameraMain = Camera.main;
 					if (CameraMain == null) {
@@ -122,7 +122,7 @@ namespace Welremex {
 					}
 				}
 				CalculateFrustumPlanes(FrustrumPlanes, CameraMain);
-				FrustrumPlaneFrame = Time.frameCount;
+				FrustrumPlaneFrame = UnityEngine.Time.frameCount;
 			}
 			return FrustrumPlanes;
 		}

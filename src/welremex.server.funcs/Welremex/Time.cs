@@ -1,5 +1,5 @@
 using System;
-using ModLoader;
+using static ModLoader;
 using System.Diagnostics;
 
 namespace Welremex
