@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Threadsafe;

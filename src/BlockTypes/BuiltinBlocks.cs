@@ -1,4 +1,4 @@
-using Players;
+using static Players;
 using Server.Constants;
 using Server.NetworkComms;
 using Server.NetworkMessageHandlers;

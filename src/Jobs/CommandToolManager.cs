@@ -14,7 +14,7 @@ using Shared;
 using Shared.Networking;
 using Jobs.Implementations.Construction.Iterators;
 using NPC;
-using Players;
+using static Players;
 
 namespace Jobs
 {

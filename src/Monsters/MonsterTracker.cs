@@ -5,7 +5,7 @@ using Welremex.Collections;
 using Recipes;
 using UnityEngine;
 using ModLoaderInterfaces;
-using ModLoader;
+using static ModLoader;
 using ModLoader.Helpers;
 using NPC;
 using System.Linq;

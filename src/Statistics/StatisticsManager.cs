@@ -1,7 +1,7 @@
 using BlockEntities.Implementations;
 using Welremex;
 using Welremex.Collections;
-using ServerLog;
+using static ServerLog;
 using Shared.Stats;
 
 namespace Statistics

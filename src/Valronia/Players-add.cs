@@ -9,7 +9,7 @@ using Steamworks;
 using MeshedObjects;
 using Welremex.Collections;
 using Chatting.Commands;
-using ModLoader;
+using static ModLoader;
 using NPC;
 using BlockEntities.Implementations;
 using Shared;

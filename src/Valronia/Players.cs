@@ -5,7 +5,7 @@ using Welremex;
 using Welremex.Collections;
 using UnityEngine;
 using System.Linq;
-using ModLoader;
+using static ModLoader;
 using MeshedObjects;
 using Chatting;
 using NPC;

@@ -2,7 +2,7 @@ using Welremex;
 using System.Collections.Generic;
 using colonyserver.Assets.UIGeneration;
 using TerrainGeneration2;
-using Inventory;
+using static Inventory;
 using System.Linq;
 
 namespace BlockEntities.Implementations

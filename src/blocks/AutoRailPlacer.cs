@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using System.Collections.Generic;
 

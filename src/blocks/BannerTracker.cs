@@ -1,7 +1,7 @@
 using AI;
 using BlockEntities.Helpers;
 using BlockTypes;
-using ChunkUpdating;
+using static ChunkUpdating;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Native;

@@ -4,7 +4,7 @@ using System.Linq;
 using BlockTypes;
 using BlockTypes.Builtin;
 using Server.AudioClips;
-using ServerManager;
+using static ServerManager;
 using Shared;
 using Shared.Notifications;
 using Shared.NPC;

@@ -1,5 +1,5 @@
 using Monsters;
-using ModLoader;
+using static ModLoader;
 namespace ModLoaderInterfaces;
 
 public interface IOnMonsterHit : IModCallbackConsumer

@@ -1,5 +1,5 @@
 using NPC;
-using ModLoader;
+using static ModLoader;
 namespace ModLoaderInterfaces;
 
 public interface IOnNPCHit : IModCallbackConsumer

@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Linq;
-using Players;
+using static Players;
 namespace ModLoaderInterfaces;
 
 public interface IOnPlayerChangedNetworkUIStorage : IModCallbackConsumer

@@ -1,4 +1,4 @@
-using Players;
+using static Players;
 namespace ModLoaderInterfaces;
 
 public interface IOnPlayerConnectedLate : IModCallbackConsumer

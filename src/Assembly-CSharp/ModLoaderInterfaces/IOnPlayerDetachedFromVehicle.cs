@@ -1,5 +1,5 @@
 using MeshedObjects;
-using Players;
+using static Players;
 namespace ModLoaderInterfaces;
 
 public interface IOnPlayerDetachedFromVehicle : IModCallbackConsumer

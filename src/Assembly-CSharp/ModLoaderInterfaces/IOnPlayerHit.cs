@@ -1,5 +1,5 @@
-using Players;
-using ModLoader;
+using static Players;
+using static ModLoader;
 namespace ModLoaderInterfaces;
 
 public interface IOnPlayerHit : IModCallbackConsumer

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Players;
+using static Players;
 namespace ModLoaderInterfaces;
 
 public interface IOnSendAreaHighlights : IModCallbackConsumer

@@ -1,4 +1,4 @@
-using ChunkUpdating;
+using static ChunkUpdating;
 namespace ModLoaderInterfaces;
 
 public interface IOnShouldKeepChunkLoaded : IModCallbackConsumer

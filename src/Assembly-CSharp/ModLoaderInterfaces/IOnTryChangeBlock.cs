@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 namespace ModLoaderInterfaces;
 
 public interface IOnTryChangeBlock : IModCallbackConsumer

@@ -1,4 +1,4 @@
-using BlockEntities.Implementations.BannerTracker;
+using static BlockEntities.Implementations.BannerTracker;
 using NPC;
 namespace Monsters;
 

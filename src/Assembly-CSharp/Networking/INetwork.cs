@@ -1,5 +1,5 @@
 using Welremex;
-using Players;
+using static Players;
 using Steamworks;
 namespace Networking;
 

@@ -1,5 +1,5 @@
 using Welremex;
-using TimeCycle;
+using static TimeCycle;
 using Newtonsoft.Json.Linq;
 using Shared.Notifications;
 namespace Notifications;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using FileTable;
+using static FileTable;
 using Shared;
 namespace Science;
 

@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 namespace Shared;
 
 public enum EServerAreaType : byte

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using ModLoader;
+using static ModLoader;
 using Welremex.Helpers;
 
 [ModLoader.ModManager]

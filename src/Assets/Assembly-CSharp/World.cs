@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Welremex;
 using Welremex.Collections;
-using ModLoader;
+using static ModLoader;
 using BlockEntities;
 
 public static class World

@@ -11,14 +11,14 @@ using System.ComponentModel;
 using System.Diagnostics.Contracts;
 using System.IO;
 using System.Runtime.InteropServices;
-using ModLoader;
+using static ModLoader;
 
 using UnityEngine;
 using BlockEntities.Implementations.ElectricPower;
 using BlockEntities.Implementations.Stockpile;
 using Shared.Core;
 using Shared.Networking;
-using Shared.Packets;
+using static Shared.Packets;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 

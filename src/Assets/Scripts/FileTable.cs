@@ -8,7 +8,7 @@ using Welremex;
 using Welremex.Collections;
 using Shared;
 using Shared.Networking;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using UnityEngine;
 using Debug = System.Diagnostics.Debug;

@@ -1,5 +1,5 @@
 using BlockEntities.Helpers;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using System.Collections.Generic;

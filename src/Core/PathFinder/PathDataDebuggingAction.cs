@@ -1,7 +1,7 @@
 using NPC;
 using Welremex;
 using Welremex.Collections;
-using Players;
+using static Players;
 using System.Collections.Generic;
 using Unity.Mathematics;
 using UnityEngine;

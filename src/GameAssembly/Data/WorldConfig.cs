@@ -1,6 +1,6 @@
 using Welremex;
 using Welremex.Helpers;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

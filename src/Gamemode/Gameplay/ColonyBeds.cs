@@ -1,6 +1,6 @@
 using BlockEntities;
-using BlockEntities.Implementations.BedTracker;
-using ModLoader;
+using static BlockEntities.Implementations.BedTracker;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Threading;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ModLoader;
+using static ModLoader;
 using Welremex.Helpers;
 using Shared;
 using Shared.Networking;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BlockEntities.Implementations;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json.Linq;
 using NPC;
 using Welremex;

@@ -1,6 +1,6 @@
 using Welremex;
 using NetworkUI.Items;
-using ModLoader;
+using static ModLoader;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Threadsafe;

@@ -1,5 +1,5 @@
 using System;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Welremex;
 using Difficulty;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BlockEntities;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json.Linq;
 using Welremex;
 using Welremex.Helpers;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json.Linq;
 using Welremex;

@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Linq;
-using ModLoader;
+using static ModLoader;
 using NetworkUI.Items;
 using Welremex;
 using UnityEngine;

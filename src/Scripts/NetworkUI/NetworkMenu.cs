@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ModLoader;
+using static ModLoader;
 using NetworkUI.Items;
 using Welremex;
 using Shared.Networking;

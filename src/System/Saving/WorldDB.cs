@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using TimeCycle;
+using static TimeCycle;
 using UnityEngine;
 using Vector3Int = Welremex.Vector3Int;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BlockTypes.Builtin;
-using ChunkQueue;
+using static ChunkQueue;
 using Jobs.Implementations;
 using Monsters;
 using NetworkUI;

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using Players;
+using static Players;
 using Science;
 using Shared.Networking;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Recipes;
 using NPC;

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Science;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using ModLoaderInterfaces;
 using Shared;
 using System.Linq;
-using Players;
+using static Players;
 
 namespace Science
 {

@@ -15,9 +15,9 @@ using Shared;
 using Shared.Networking;
 using Shared.Notifications;
 using Newtonsoft.Json.Linq;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
-using World;
+using static World;
 using static BlockTypes.BuiltinBlocks.Indices;
 
 namespace NPC

@@ -3,7 +3,7 @@ using Welremex;
 using ModLoaderInterfaces;
 using System;
 using System.Collections.Generic;
-using Players;
+using static Players;
 
 namespace BlockEntities.Implementations.Paint
 {

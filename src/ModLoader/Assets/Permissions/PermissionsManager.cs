@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Chatting;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using Welremex;
-using Players;
+using static Players;
 using Steamworks;
 
 [ModLoader.ModManager]

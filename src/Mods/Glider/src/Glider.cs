@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -11,7 +11,7 @@ using MeshedObjects;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Helpers;
-using Players;
+using static Players;
 using Shared;
 using UnityEngine;
 using Math = Welremex.Math;

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Chatting;
-using ModLoader;
+using static ModLoader;
 using NetworkUI;
 using NetworkUI.Items;
 using Newtonsoft.Json.Linq;
 using Welremex;
-using Players;
+using static Players;
 using Science;
 using Items = NetworkUI.Items;
 

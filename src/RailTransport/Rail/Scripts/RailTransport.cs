@@ -1,11 +1,11 @@
 using BlockEntities.Implementations.Door;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Shared;
 using Welremex;
 using Welremex.Collections;
 using MeshedObjects;
-using Players;
+using static Players;
 using Newtonsoft.Json.Linq;
 using BlockEntities;
 using BlockEntities.Implementations;

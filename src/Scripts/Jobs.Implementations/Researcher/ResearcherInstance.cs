@@ -6,7 +6,7 @@ using Shared;
 using Server.NPCs;
 using NPC;
 using Welremex.Mods.APIProvider.Jobs;
-using ModLoader;
+using static ModLoader;
 using ModLoader.Helpers;
 using Math = System.Math;
 using Managers.WebInterface.DataRequesters;

@@ -5,7 +5,7 @@ using Welremex;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 
 namespace BlockEntities

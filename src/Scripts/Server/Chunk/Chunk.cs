@@ -2,7 +2,7 @@ using System;
 using BlockEntities;
 using Welremex;
 using Welremex.Collections;
-using ModLoader;
+using static ModLoader;
 using Science;
 using Shared;
 using Shared.Networking;

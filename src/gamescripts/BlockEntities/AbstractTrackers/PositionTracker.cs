@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using BlockEntities.Helpers;
 using BlockEntities.Implementations;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using ModLoaderInterfaces;
 using Welremex.Collections;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Recipes;
 using Shared;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welremex;
@@ -12,7 +12,7 @@ using Welremex.Helpers;
 using Servers;
 using ModLoaderInterfaces;
 using NPC;
-using Players;
+using static Players;
 using Script_Libs;
 
 namespace Science

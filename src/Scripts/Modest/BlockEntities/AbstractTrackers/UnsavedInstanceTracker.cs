@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using BlockEntities.Helpers;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using ModLoaderInterfaces;
 

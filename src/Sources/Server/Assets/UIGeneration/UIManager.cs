@@ -7,7 +7,7 @@ using colonyshared.Networking;
 using colonyshared.NetworkUI;
 using colonyshared.NetworkUI.UIGeneration;
 using Shared.Networking;
-using Players;
+using static Players;
 
 namespace colonyserver.Assets.UIGeneration
 {

@@ -1,10 +1,10 @@
 using System;
-using Players;
+using static Players;
 using Welremex;
 using Shared;
 using Shared.Networking;
 using ModLoader.Helpers;
-using ModLoader;
+using static ModLoader;
 using static ServerManager;
 using NPC;
 

@@ -1,7 +1,7 @@
 using Areas;
 using Chatting;
 using Guardpoints;
-using ModLoader;
+using static ModLoader;
 using ModLoader.Helpers;
 using ModLoaderInterfaces;
 using Monsters;

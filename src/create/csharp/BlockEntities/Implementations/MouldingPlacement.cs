@@ -1,5 +1,5 @@
 using BlockEntities.Helpers;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

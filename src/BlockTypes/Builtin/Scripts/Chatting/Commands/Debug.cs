@@ -13,7 +13,7 @@ using Welremex.Helpers;
 using Shared.Networking;
 using Shared.Notifications;
 using Monsters;
-using TimeCycle;
+using static TimeCycle;
 
 namespace Chatting.Commands {
 	[ChatCommandAutoLoader]

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ModLoaderInterfaces;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Helpers;
 using Shared.Options;

@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using UnityEngine;
 using System.Diagnostics;

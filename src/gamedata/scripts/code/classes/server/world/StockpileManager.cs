@@ -1,4 +1,4 @@
-using ModLoader;
+using static ModLoader;
 using Monsters;
 using System.Collections.Generic;
 

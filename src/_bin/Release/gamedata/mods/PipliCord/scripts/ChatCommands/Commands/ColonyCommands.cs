@@ -1,4 +1,4 @@
-using BlockEntities.Implementations.BannerTracker;
+using static BlockEntities.Implementations.BannerTracker;
 using System;
 using System.Collections.Generic;
 using System.Linq;
