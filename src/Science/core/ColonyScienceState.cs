@@ -193,7 +193,7 @@ namespace Science
         /// <param name="researchable">Researchable being completed.</param>
         public void OnCompletedSendMessages(EResearchCompletionReason reason, IResearchable researchable)
         {
-            if (reason == EResearchCompletionReason.Clicked || reason == EResearchCompletionReason.Trade)
+            if (reason == EResearchCompletionReason.ProgressCompleted || reason == EResearchCompletionReason.Trade)
             {
                 Colony.NotificationManager.TriggerResearchCompleteNotification(researchable.AssignedKey);
                 for (int i = 0; i < Colony.Owners.Count; i++)

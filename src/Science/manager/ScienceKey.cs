@@ -1,5 +1,6 @@
 using Welremex;
 using System;
+using System.Collections.Generic;
 
 namespace Science
 {

@@ -62,14 +62,13 @@ namespace Science
 
             public void WriteTo(ByteBuilder b)
             {
-                b
-                    .WriteVariable(AssignedKey.Index)
-                    .Write(GetKey())
-                    .Write(float.MaxValue)
-                    .WriteVariable(0u)
-                    .WriteVariable(0)
-                    .Write((byte)0)
-                    .WriteVariable(0u);
+                b.WriteVariable(AssignedKey.Index);
+                b.Write(GetKey());
+                b.Write(float.MaxValue);
+                b.WriteVariable(0u);
+                b.WriteVariable(0);
+                b.Write((byte)0);
+                b.WriteVariable(0u);
             }
         }
     }

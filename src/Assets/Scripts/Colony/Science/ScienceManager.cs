@@ -175,13 +175,13 @@ namespace Science
                     index = index,
                     patchType = patchType,
 
-                    key = node.GetAsOrDefault<string>("key"),
+                    key = node.GetAsOrDefault<string>("key", null),
                 };
 
                 switch (patchType) {
                     case ESciencePatchType.AddScience:
                     case ESciencePatchType.AddOrOverrideScience: {
-                        patch.icon = node.GetAsOrDefault<string>("icon");
+                        patch.icon = node.GetAsOrDefault<string>("icon", null);
 
                         if (node.TryGetAs<int>("colonistCount", out var colonistCount))
                         {
@@ -211,7 +211,7 @@ namespace Science
                         if (node.TryGetValue("itemRequirements", out var itemRequirementsNode))
                         {
                             patch.itemRequirements = ((JArray)itemRequirementsNode).Children().Cast<JObject>().Select(item => new InventoryItemUnresolved(
-                                        item.GetAsOrDefault<string>("type"),
+                                        item.GetAsOrDefault<string>("type", null),
                                         item.GetAsOrDefault<int>("amount", 1)
                                     )
                             ).ToArray();

@@ -323,7 +323,7 @@ public static partial class ItemTypesServer
       if (ItemTypesServer.rawByName.ContainsKey(priorityBlockIndex))
         ItemTypes.IndexLookup.GetOrGenerate(priorityBlockIndex);
     }
-    ServerManager.ServerSettings.PriorityBlockIndices = (List<string>) null;
+    ServerManager.ServerSettings.PriorityBlockIndices = (string[]) null;
     foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>((Func<ItemTypesServer.ItemTypeRaw, bool>) (type => type.IsPlaceable && type.IsSolid)))
       TryRegister(raw);
     foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>((Func<ItemTypesServer.ItemTypeRaw, bool>) (type => !type.IsPlaceable || !type.IsSolid)))

@@ -1,0 +1,8 @@
+namespace Networking
+{
+	public enum ItemIndex
+	{
+		CommandTool = Inventory.INVENTORY_SIZE,
+		BannerTool
+	}
+}

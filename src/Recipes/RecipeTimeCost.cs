@@ -1,0 +1,6 @@
+namespace Recipes
+{
+	public static class RecipeTimeCost
+	{
+	}
+}
