@@ -1,0 +1,9 @@
+namespace Jobs
+{
+	public enum ENPCJobPathingProblemDescription : byte
+	{
+		NoPathToJob,
+		NoPathToStockpile,
+		JobLocationOccupied
+	}
+}

@@ -1,0 +1,8 @@
+namespace Jobs
+{
+	public enum ENPCJobPathingProblemResult : byte
+	{
+		ShowPathError,
+		QuickRetryNewLocation
+	}
+}

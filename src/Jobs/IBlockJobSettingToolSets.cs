@@ -1,0 +1,7 @@
+namespace Jobs
+{
+	public interface IBlockJobSettingToolSets
+	{
+		ToolSet GetClientShownToolSet(BlockJobInstance instance);
+	}
+}

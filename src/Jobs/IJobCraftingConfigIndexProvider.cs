@@ -1,0 +1,7 @@
+namespace Jobs
+{
+	public interface IJobCraftingConfigIndexProvider
+	{
+		ushort CraftingConfigIndex { get; set; }
+	}
+}

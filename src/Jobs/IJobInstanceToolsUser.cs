@@ -1,0 +1,9 @@
+namespace Jobs
+{
+	public interface IJobInstanceToolsUser
+	{
+		ref JobInstanceTools GetJobInstanceTools();
+
+		ToolSet GetClientShownToolSet();
+	}
+}
