@@ -1,0 +1,10 @@
+namespace Jobs.Implementations.Researcher
+{
+	public enum EResearcherTarget : byte
+	{
+		Default,
+		Searching,
+		Found,
+		NoneFound
+	}
+}

@@ -1,0 +1,9 @@
+namespace Jobs.Implementations.Wisteria
+{
+	public enum ETarget : byte
+	{
+		Default,
+		Searching,
+		Found
+	}
+}
