@@ -11,7 +11,7 @@ using Unity.Mathematics;
 using UnityEngine;
 
 namespace Jobs.Implementations {
-    [WebInterfaceData.Requests(typeof(ItemTypesServer.ItemType), "itemtypes")]
+    [WebInterfaceData.Requests(typeof(ItemTypes.ItemType), "itemtypes")]
     [ModLoader.ModManager]
     public class TrapFixerJobSettings : BlockJobSettingsSpawnableDefault<TrapFixerInstance> {
         public static int RoughMaxRange = 40;

@@ -7,6 +7,7 @@ using static TimeCycle;
 
 using static Shared.Notifications.NPCDeath;
 using static ModLoader;
+using ModLoaderInterfaces;
 
 using NPC;
 

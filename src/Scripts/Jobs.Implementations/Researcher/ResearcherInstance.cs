@@ -14,7 +14,7 @@ using NetworkUI.Items;
 
 namespace Jobs.Implementations.Researcher
 {
-    [WebInterfaceData.Requests(typeof(ItemTypesServer.ItemType), "itemtypes")]
+    [WebInterfaceData.Requests(typeof(ItemTypes.ItemType), "itemtypes")]
     [ModManager]
     public class ResearcherInstance : BlockJobInstance, IJobCraftingConfigIndexProvider, IJobInstanceToolsUser
     {

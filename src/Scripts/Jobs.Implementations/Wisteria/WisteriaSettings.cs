@@ -13,7 +13,7 @@ using Shared.Stats.RequestIndicators;
 using UnityEngine;
 
 namespace Jobs.Implementations.Wisteria {
-    [WebInterfaceData.Requests(typeof(ItemTypesServer.ItemType), "itemtypes")]
+    [WebInterfaceData.Requests(typeof(ItemTypes.ItemType), "itemtypes")]
     public class WisteriaSettings : BlockJobSettingsSpawnableDefault<WisteriaFarmerInstance> {
         public static int RoughMaxRange = 40;
         public LandmarkType WisteriaLandmark;
