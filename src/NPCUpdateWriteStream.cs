@@ -177,7 +177,7 @@ namespace Networking
 			lastRotation = 0;
 
 			queuedBytes.Reset();
-			queuedBytes.Write(Shared.Networking.ClientMessageType.NPC);
+			queuedBytes.Write(Shared.Networking.ClientMessageType.NPCStream);
 			queuedBytes.WriteVariable(centralPosition);
 		}
 

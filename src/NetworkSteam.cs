@@ -896,7 +896,7 @@ namespace Networking
         {
             using (var packetReader = ByteReader.Get(data.Array, 0, data.Length))
             {
-                Shared.Networking.ServerMessageType type = Shared.Networking.ServerMessageType.None;
+                Shared.Networking.ServerMessageType type = default;
                 try
                 {
                     type = packetReader.ReadServerMessageType();
@@ -1094,7 +1094,7 @@ namespace Networking
                             //request a password from them
                             using (ByteBuilder writer = ByteBuilder.Get())
                             {
-                                writer.Write((ushort)Shared.Networking.ClientMessageType.ServerRequestPassword);
+                                writer.Write((ushort)Shared.Networking.ClientMessageType.RequestPassword);
                                 InternalSendPacket(connectionState, writer);
                             }
                             return;

@@ -76,7 +76,7 @@ namespace Networking
             {
                 using (var builder = ByteBuilder.Get())
                 {
-                    builder.Write(ClientMessageType.RCON);
+                    builder.Write(ClientMessageType.RCONPacket);
                     builder.Write(OUT_PACKET_PASS_DENY);
                     connection.TrySendPacket(builder.Array, builder.Length);
                 }
@@ -95,7 +95,7 @@ namespace Networking
                 Authenticateds.Add(connection);
             using (var builder = ByteBuilder.Get())
             {
-                builder.Write(ClientMessageType.RCON);
+                builder.Write(ClientMessageType.RCONPacket);
                 builder.Write(OUT_PACKET_PASS_ACCEPT);
                 connection.TrySendPacket(builder.Array, builder.Length);
             }
@@ -140,7 +140,7 @@ namespace Networking
         {
             using (var builder = ByteBuilder.Get())
             {
-                builder.Write(ClientMessageType.RCON);
+                builder.Write(ClientMessageType.RCONPacket);
                 builder.Write(OUT_PACKET_LOG);
                 builder.Write(text);
                 wrapper.TrySendPacket(builder.Array, builder.Length);

@@ -180,7 +180,7 @@ namespace Chatting.Commands
         {
             MeshedObjectManager.Detach(player);
             using (var builder = ByteBuilder.Get()) {
-                builder.Write(Shared.Networking.ClientMessageType.SetPositionAndRotation);
+                builder.Write(Shared.Networking.ClientMessageType.ReceivePosition);
                 builder.Write(position);
                 NetworkWrapper.Send(builder, player);
             }
@@ -196,7 +196,7 @@ namespace Chatting.Commands
         {
             MeshedObjectManager.Detach(player);
             using (var builder = ByteBuilder.Get()) {
-                builder.Write(Shared.Networking.ClientMessageType.SetPositionAndRotationEuler);
+                builder.Write(Shared.Networking.ClientMessageType.ReceivePositionRotation);
                 builder.Write(position);
                 builder.Write(rotation);
                 NetworkWrapper.Send(builder, player);

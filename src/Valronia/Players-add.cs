@@ -91,7 +91,7 @@ public static partial class Players
     private static void AssignSingleplayerID()
     {
 
-        if (ServerManager.SaveManager.WorldDataBase.TryGetWorldKeyValue("singleplayer_playerid", out var value))
+        if (ServerManager.SaveManager.WorldDataBase.TryGetWorldKeyValue("singleplayer_playerid", out JToken value))
         {
             Singleplayer = new PlayerID(new PlayerIDShort(value.Value<int>()), default);
         }
@@ -105,7 +105,7 @@ public static partial class Players
     private static void AssignServerID()
     {
 
-        if (ServerManager.SaveManager.WorldDataBase.TryGetWorldKeyValue("server_playerid", out var value))
+        if (ServerManager.SaveManager.WorldDataBase.TryGetWorldKeyValue("server_playerid", out JToken value))
         {
             PlayerIDShort serverPlayerID = new(value.Value<int>());
             if (playerDatabaseDict.TryGetValue(serverPlayerID, out var serverPlayer) && serverPlayer.ID.HasSteamID)
@@ -183,7 +183,7 @@ public static partial class Players
     public static void SendNames(Player sendToPlayer)
     {
         using var packet = ByteBuilder.Get();
-        packet.Write(ClientMessageType.PlayerName);
+        packet.Write(ClientMessageType.SetNetworkedName);
         for (int i = 0; i < playersConnected.Count; i++)
         {
             var player = playersConnected[i];
@@ -410,7 +410,7 @@ public static partial class Players
         player.Health = 0;
         AudioManager.SendAudioToNearbyExcept(player.Position, "grunt", player);
 
-        player.Inventory.Clear(sendToPlayer: true);
+        player.Inventory.Clear(sendUpdate: true);
 
         for (int i = 0; i < playersConnected.Count; i += 1)
         {
@@ -532,7 +532,7 @@ public static partial class Players
         {
             Log.Write("Connected player: {0} ({1})", player.Name, id.ToStringReadable());
         }
-        player.LastNetworkActivity = Time.SecondsSinceStartDoubleThisFrame;
+        player.LastNetworkActivity = Welremex.Time.SecondsSinceStartDoubleThisFrame;
 
         player.ConnectionState = EConnectionState.Connecting;
         player.PauseRequestState = false;
@@ -550,7 +550,7 @@ public static partial class Players
         {
             using (var packet = ByteBuilder.Get())
             {
-                packet.Write(ClientMessageType.ConnectionReady);
+                packet.Write(ClientMessageType.OnDisconnect);
                 NetworkWrapper.Send(packet.ToArray(), player);
             }
         }
@@ -731,12 +731,12 @@ public static partial class Players
         UnityEngine.Vector3 force = data.PlayerAimDirection.normalized * PUNCHFORCE;
         if (MonsterTracker.TryGetMonsterByID(hit, out var monster))
         {
-            monster.OnHit(damage, force, player, OnHitData.EHitSourceType.Player);
+            monster.OnHit(damage, force, player, OnHitData.EHitSourceType.PlayerClick);
             AudioManager.SendAudio(monster.PositionToAimFor, "punch");
         }
         else if (NPCTracker.TryGetNPC(hit, out var npc))
         {
-            npc.OnHit(damage, force, player, OnHitData.EHitSourceType.Player);
+            npc.OnHit(damage, force, player, OnHitData.EHitSourceType.PlayerClick);
             AudioManager.SendAudio(npc.Position.Vector, "punch");
         }
     }

@@ -199,7 +199,7 @@ public static partial class Players
 
             using (var packet = ByteBuilder.Get())
             {
-                packet.Write(ClientMessageType.PlayerPositionRotation);
+                packet.Write(ClientMessageType.PlayerUpdate);
                 packet.WriteVariable(ID.ID.ID);
                 packet.Write(playerNPCType);
                 packet.Write(position);
@@ -425,7 +425,7 @@ public static partial class Players
                 ColonyGroup group = ColonyGroups[i];
                 for (int j = 0; j < group.Colonies.Count; j++)
                 {
-                    ref Colony colony = ref group.Colonies[j];
+                    ref Colony colony = ref group.Colonies.GetAt(j);
                     if (colony != null && colony.Banners.Count > 0)
                     {
                         int distance = colony.Banners.GetClosestDistance(VoxelPosition);
@@ -480,7 +480,7 @@ public static partial class Players
             }
             using (var packet = ByteBuilder.Get())
             {
-                packet.Write(ClientMessageType.SetColonies);
+                packet.Write(ClientMessageType.ColonyData);
 
                 packet.WriteVariable(8);// data version number
                 packet.WriteVariable(ColonyGroups.Count);
@@ -488,7 +488,7 @@ public static partial class Players
                 for (int i = 0; i < ColonyGroups.Count; i++)
                 {
                     ref ColonyGroup group = ref ColonyGroups.GetAt(i);
-                    group.GetFullData(packet, client: this);
+                    group.GetFullData(packet, player: this);
                     totalCount += group.Colonies.Count;
                 }
                 packet.WriteVariable(totalCount);
@@ -512,7 +512,7 @@ public static partial class Players
         {
             using (var packet = ByteBuilder.Get())
             {
-                packet.Write(ClientMessageType.PlayerInventoryStockpileSet);
+                packet.Write(ClientMessageType.StockpileInventoryUpdate);
                 Inventory.GetBytes(packet);
 
                 if (stockpile == null)
@@ -533,7 +533,7 @@ public static partial class Players
             {
                 using (var packet = ByteBuilder.Get())
                 {
-                    packet.Write(ClientMessageType.HealthPacket);
+                    packet.Write(ClientMessageType.SetPlayerHealth);
                     packet.Write(health);
                     packet.Write(HealthMax);
                     NetworkWrapper.Send(packet, this);
@@ -599,7 +599,7 @@ public static partial class Players
             {
                 using (var packet = ByteBuilder.Get())
                 {
-                    packet.Write(ClientMessageType.PlayerCheatState);
+                    packet.Write(ClientMessageType.SetCheatState);
                     packet.Write(areAchievementsDisabled);
                     packet.Write(hasEnabledCheats);
                     packet.Write(hasFlightMode);

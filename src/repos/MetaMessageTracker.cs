@@ -53,7 +53,7 @@ namespace Networking
         public MetaMessageTracker(Action<byte[], int, Players.Player> sendMessageAction)
         {
             this.sendMessageAction = sendMessageAction;
-            this.metaMessages = new Welremex.Collections.SortedList<Players.Player, MetaMessage>(5, null);
+            this.metaMessages = new Welremex.Collections.SortedList<Players.Player, MetaMessage>(5);
         }
 
         public void Flush()

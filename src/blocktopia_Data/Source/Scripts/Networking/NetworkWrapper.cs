@@ -165,7 +165,7 @@ public static class NetworkWrapper
                 Players.SetName(sender, data);
                 using (ByteBuilder byteBuilder2 = ByteBuilder.Get())
                 {
-                    byteBuilder2.Write(ClientMessageType.UpdatePlayerName);
+                    byteBuilder2.Write(ClientMessageType.SetNetworkedName);
                     byteBuilder2.WriteVariable(sender.ID.ID.ID);
                     byteBuilder2.Write(sender.Name);
                     Players.SendToAllBut(byteBuilder2, sender);
@@ -203,7 +203,7 @@ public static class NetworkWrapper
 
                 using (ByteBuilder byteBuilder3 = ByteBuilder.Get())
                 {
-                    byteBuilder3.Write(ClientMessageType.LoadingFinished);
+                    byteBuilder3.Write(ClientMessageType.LoadingFinalized);
                     Send(byteBuilder3, sender);
                 }
                 break;
@@ -313,7 +313,7 @@ public static class NetworkWrapper
         if (NPCTracker.TryGetNPC(id, out var npc))
             using (var msg = ByteBuilder.Get())
             {
-                msg.Write(ClientMessageType.RequestNPCName);
+                msg.Write(ClientMessageType.ReceiveNPCName);
                 msg.WriteVariable(id.id);
                 msg.Write(npc.Name);
                 Send(msg, player);
@@ -439,7 +439,7 @@ public static class NetworkWrapper
             result = Network.TryGetMessage(out connection, out messageBytes);
             if (result != EMessageResult.Message)
             {
-                if (result == EMessageResult.Other)
+                if (result == EMessageResult.NoMessageMoreLeft)
                     continue;
                 break;
             }

@@ -145,7 +145,7 @@ namespace Welremex.Networking
             if (!connectionClosed)
             {
                 connectionClosed = true;
-                queuedPackets.Clear(clearFast: false);//who cares about performance now? this expects we'll disconnect and delete sockets...
+                queuedPackets.Clear();//who cares about performance now? this expects we'll disconnect and delete sockets...
                 SteamNetworking.Instance.CloseConnection(this.connection, reason, null, true);
             }
         }

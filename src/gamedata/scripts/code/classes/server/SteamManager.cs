@@ -205,7 +205,7 @@ public static class SteamManager
                     SteamGameServer.SetDedicatedServer(false);
                     SteamGameServer.SetAdvertiseServerActive(NewNetworkType == EServerNetworkType.SteamOnline);
                     SteamGameServer.LogOnAnonymous();
-                    ModLoader.ModLoader.AdvertiseMods();
+                    ModLoader.AdvertiseMods();
                     ThreadManager.InvokeOnMainThread(() => NetworkWrapper.SetType(NewNetworkType));
                 }
                 else

@@ -1,0 +1,9 @@
+namespace Shared
+{
+	public enum SelectionType : ushort
+	{
+		MakeArea,
+		MakeAreaWithSubArgument,
+		AreaDeletion
+	}
+}
