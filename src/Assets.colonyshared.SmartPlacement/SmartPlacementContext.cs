@@ -1,0 +1,9 @@
+using Welremex;
+
+namespace Assets.colonyshared.SmartPlacement
+{
+	public struct SmartPlacementContext
+	{
+		public Vector3Int MainPosition;
+	}
+}
