@@ -471,7 +471,7 @@ namespace BlockEntities.Implementations.Door
                 if (data.TypeNew == BlockTypes.BuiltinBlocks.Types.air)
                     return;
 
-                if (data.CallbackState != ModLoader.OnTryChangeBlockData.ECallbackState.Okay)
+                if (data.CallbackState != ModLoader.OnTryChangeBlockData.ECallbackState.Default)
                     return;
 
                 if (World.TryGetEntity<DoorInstance>(data.Position.Add(0, -1, 0), out var door))

@@ -20,8 +20,8 @@ namespace BlockEntities.Implementations
     public LandmarkType TreeLandmarkType;
 
     [ModLoader.ModCallback("wisteriatree_register")]
-    [ModLoader.ModCallbackProvidesFor(new string[] {"welremex.blocknpcs.registerjobs"})]
-    [ModLoader.ModCallbackDependsOn(new string[] {"create_servermanager_trackers"})]
+    [ModLoader.ModCallbackProvidesFor("welremex.blocknpcs.registerjobs")]
+    [ModLoader.ModCallbackDependsOn("create_servermanager_trackers")]
     public void AfterItemTypesDefined()
     {
       this.TreeSettings = new Dictionary<ItemTypes.ItemType, WisteriaTreeRegistration.TreeSetting>();

@@ -16,7 +16,7 @@ using Shared;
 using BlockEntities.Helpers;
 using NPC;
 using UnityEngine;
-using Color = NetworkUI.Items.Color;
+using Color = UnityEngine.Color;
 using Vector3Int = Welremex.Vector3Int;
 
 namespace BlockEntities.Implementations
@@ -422,7 +422,7 @@ namespace BlockEntities.Implementations
                     AddLabel(string.Format(Localization.GetSentence(player.LastKnownLocale, "failsafe.futurewave"), (float) (damage * FRACTION_NEXT_WAVE) / wavePotential));
                     AddLabel("");
                     AddLabel(string.Format(Localization.GetSentence(player.LastKnownLocale, "failsafe.wave"), $"{waveThreat:0.#}", GetString(wavePotential)));
-                    menu.Items.Add(new ButtonCallback("failsafe.trigger", new LabelData("failsafe.trigger", ELabelAlignment.Default, 16, LabelData.ELocalizationType.ForceLocalized), -1, 30, ButtonCallback.EOnClickActions.CLOSE, null, 0f, 0f, points > 0));
+                    menu.Items.Add(new ButtonCallback("failsafe.trigger", new LabelData("failsafe.trigger", ELabelAlignment.Default, 16, LabelData.ELocalizationType.ForceLocalized), -1, 30, ButtonCallback.EOnClickActions.ClosePopup, null, 0f, 0f, points > 0));
                 }
                 NetworkMenuManager.SendServerPopup(player, menu);
             }

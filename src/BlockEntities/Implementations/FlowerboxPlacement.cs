@@ -50,7 +50,7 @@ namespace BlockEntities.Implementations
         [ModLoader.ModCallbackAttribute("use_smart_flowerbox")]
         public void OnPlayerClicked(Players.Player player, PlayerClickedData click)
         {
-            if (click.ConsumedType != PlayerClickedData.EConsumedType.None && 
+            if (click.ConsumedType != PlayerClickedData.EConsumedType.Not && 
                 click.ConsumedType != PlayerClickedData.EConsumedType.InvalidBuild) return;
             if (click.HitType != PlayerClickedData.EHitType.Block) return;
             if (click.ClickType != PlayerClickedData.EClickType.Right) return;
@@ -62,7 +62,7 @@ namespace BlockEntities.Implementations
             var voxel = click.GetVoxelHit();
             
             // Validate if it's even possible
-            if (!World.TryGetTypeAt(voxel.PositionBuild, out var previous)) return;
+            if (!World.TryGetTypeAt(voxel.PositionBuild, out ItemTypes.ItemType previous)) return;
             if (previous.ItemIndex != 0) return;
             
             ItemTypes.ItemType tryType;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BlockEntities.Helpers;
+using Welremex;
 
 namespace BlockEntities.Implementations;
 

@@ -2,6 +2,7 @@ using BlockEntities.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Welremex;
 
 namespace BlockEntities.Implementations
 {

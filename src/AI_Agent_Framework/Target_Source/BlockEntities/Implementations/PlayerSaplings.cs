@@ -150,7 +150,7 @@ namespace BlockEntities.Implementations
 				for(int i = 2; i < height; i++)
 				{
 					//check for weird tree shapes
-					if(World.TryGetTypeAt(blockPosition.Add(0, i, 0), out var type) && type != BlockTypes.BuiltinBlocks.Types.air && !type.HasBehaviour("leaves"))
+					if(World.TryGetTypeAt(blockPosition.Add(0, i, 0), out ItemTypes.ItemType type) && type != BlockTypes.BuiltinBlocks.Types.air && !type.HasBehaviour("leaves"))
 					{
 						height = Math.Max(i - 0.5f, 3.5f);
 						break;

@@ -231,7 +231,7 @@ namespace BlockEntities.Implementations
                     if (lockboxes.StoragePerColonyGroup.TryGetValue(colony.ColonyID, out var val))
                     {
                         if (val.TotalThreat <= 0) continue;
-                        colony.ColonyThreat.AddThreatLevel(val.TotalThreat);
+                        colony.ColonyThreat.AddThreatLevel(val.TotalThreat, 0f);
                     }
                 }
             }

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Welremex;
 
 namespace BlockEntities.Implementations
 {
@@ -73,7 +74,7 @@ namespace BlockEntities.Implementations
         [ModCallback("use_smart_moulding")]
         public void OnPlayerClicked(Players.Player player, Shared.PlayerClickedData click)
         {
-            if (click.ConsumedType != Shared.PlayerClickedData.EConsumedType.NotConsumed)
+            if (click.ConsumedType != Shared.PlayerClickedData.EConsumedType.Not)
                 return;
             if (click.HitType != Shared.PlayerClickedData.EHitType.Block)
                 return;
@@ -85,11 +86,11 @@ namespace BlockEntities.Implementations
             var blockHit = click.GetVoxelHit();
             void CheckOutsideCornerAdd(Welremex.Vector3Int forward, Welremex.Vector3Int side)
             {
-                if (!World.TryGetTypeAt(blockHit.PositionBuild + side, out var cornerType))
+                if (!World.TryGetTypeAt(blockHit.PositionBuild + side, out ItemTypes.ItemType cornerType))
                     return;
                 if (cornerType.ItemIndex != 0)
                     return;
-                if (!World.TryGetTypeAt(blockHit.PositionBuild + side + forward, out var checkType))
+                if (!World.TryGetTypeAt(blockHit.PositionBuild + side + forward, out ItemTypes.ItemType checkType))
                     return;
                 if (moulding.TopSide.ContainsByReference(checkType, out var cornerIndex))
                 {
@@ -235,7 +236,7 @@ namespace BlockEntities.Implementations
                     ServerManager.TryChangeBlock(blockHit.PositionBuild + side, cornerType, newc, player, ESetBlockFlags.Default);
                 }
             }
-            if (World.TryGetTypeAt(blockHit.PositionBuild, out var selected))
+            if (World.TryGetTypeAt(blockHit.PositionBuild, out ItemTypes.ItemType selected))
             {
                 if (player.Inventory.GetAmount(click.TypeSelected) <= 0)
                     return;
@@ -400,7 +401,7 @@ namespace BlockEntities.Implementations
                 if (MouldTypes.Contains(data.NewType))
                     return;
                 var pos = data.UpdatePosition;
-                if (World.TryGetTypeAt(pos.Add(1, 0, 0), out var check) && MouldTypes.Contains(check))
+                if (World.TryGetTypeAt(pos.Add(1, 0, 0), out ItemTypes.ItemType check) && MouldTypes.Contains(check))
                     return;
                 if (World.TryGetTypeAt(pos.Add(-1, 0, 0), out check) && MouldTypes.Contains(check))
                     return;

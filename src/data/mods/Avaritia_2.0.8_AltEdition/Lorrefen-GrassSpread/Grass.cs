@@ -45,7 +45,7 @@ namespace BlockEntities.Implementations
                         entry.SpreadStraight = jObject.GetAsOrDefault("spreadStraight", defaultValue: true);
                         entry.RequireAirAbove = jObject.GetAsOrDefault("requireAirAbove", defaultValue: true);
                         entry.SpreadInDirtFarm = jObject.GetAsOrDefault("spreadInDirtFarm", defaultValue: true);
-                        Grasses.Add(in entry);
+                        Grasses.Add(ref entry);
                     }
                     catch (Exception e)
                     {
@@ -105,11 +105,11 @@ namespace BlockEntities.Implementations
             }
             bool AirCheck(Vector3Int p)
             {
-                return World.TryGetTypeAt(p, out var type) && (type.PathingImpactAsAir || type.LightingTransparency > 128);
+                return World.TryGetTypeAt(p, out ItemTypes.ItemType type) && (type.PathingImpactAsAir || type.LightingTransparency > 128);
             }
             
             Vector3Int sidePos = position + offset;
-            if (config.SpreadStraight && World.TryGetTypeAt(sidePos, out var sideBlock) && config.TargetTypes.ContainsByReference(sideBlock))
+            if (config.SpreadStraight && World.TryGetTypeAt(sidePos, out ItemTypes.ItemType sideBlock) && config.TargetTypes.ContainsByReference(sideBlock))
             {
                 if (!config.RequireAirAbove || AirCheck(sidePos.Add(0, 1, 0)))
                 {
@@ -149,7 +149,7 @@ namespace BlockEntities.Implementations
         {
             public void AfterItemTypesDefined()
             {
-                if (ServerManager.SaveManager.WorldDataBase.TryGetWorldKeyValue("grassspread", out var bytes))
+                if (ServerManager.SaveManager.WorldDataBase.TryGetWorldKeyValue("grassspread", out ByteBuilder bytes))
                 {
                     using (ByteReader byteReader = ByteReader.Get(bytes.Array, 0, bytes.Length))
                     {
@@ -199,7 +199,7 @@ namespace BlockEntities.Implementations
                         break;
                     }
                     Vector3Int location = locationsToCheck.ExtractValueMin();
-                    if (!World.TryGetTypeAt(location, out var result))
+                    if (!World.TryGetTypeAt(location, out ItemTypes.ItemType result))
                     {
                         locationsToCheck.Add(key + (double)Welremex.Random.NextFloat(3f, 7f), location);
                         continue;

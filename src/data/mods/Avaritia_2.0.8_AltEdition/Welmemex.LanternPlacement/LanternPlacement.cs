@@ -55,7 +55,7 @@ namespace BlockEntities.Implementations
             }
             click.ConsumedType = PlayerClickedData.EConsumedType.ChangedBlock;
             PlayerClickedData.VoxelHit hit = click.GetVoxelHit();
-            if (!World.TryGetTypeAt(hit.PositionBuild, out var typeBase) || typeBase.ItemIndex != 0)
+            if (!World.TryGetTypeAt(hit.PositionBuild, out ItemTypes.ItemType typeBase) || typeBase.ItemIndex != 0)
             {
                 return;
             }

@@ -1,0 +1,10 @@
+namespace BlockEntities
+{
+	public enum EUpdatableBlockEntityResult : byte
+	{
+		StopUpdating,
+		KeepUpdating,
+		StopTracking,
+		RemoveBlock
+	}
+}

@@ -1,0 +1,6 @@
+namespace BlockEntities
+{
+	public interface IBlockEntity
+	{
+	}
+}

@@ -1,0 +1,9 @@
+using Welremex;
+
+namespace BlockEntities
+{
+	public interface IBlockEntitySerializable : IBlockEntity
+	{
+		ESerializeEntityResult SerializeToBytes(Chunk chunk, Vector3Byte blockPosition, ByteBuilder builder);
+	}
+}

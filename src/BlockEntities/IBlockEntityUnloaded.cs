@@ -1,0 +1,9 @@
+using Welremex;
+
+namespace BlockEntities
+{
+	public interface IBlockEntityUnloaded : IBlockEntity
+	{
+		void OnUnloaded(Vector3Int blockPosition);
+	}
+}

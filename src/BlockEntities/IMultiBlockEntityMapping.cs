@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace BlockEntities
+{
+	public interface IMultiBlockEntityMapping
+	{
+		IEnumerable<ItemTypes.ItemType> TypesToRegister { get; }
+	}
+}

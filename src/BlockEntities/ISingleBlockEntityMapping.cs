@@ -1,0 +1,7 @@
+namespace BlockEntities
+{
+	public interface ISingleBlockEntityMapping
+	{
+		ItemTypes.ItemType TypeToRegister { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace BlockEntities
+{
+	public interface IUpdatedAdjacentType
+	{
+		void OnUpdateAdjacent(AdjacentUpdateData data);
+	}
+}
