@@ -4,6 +4,7 @@ using Recipes;
 using Shared;
 using static Recipes.RecipeTimeCost;
 using System.Runtime.CompilerServices;
+using Jobs;
 
 namespace DebugState
 {

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using BlockEntities;
 using Unity.Jobs;
 using Unity.Profiling;
+using Math = System.Math;
 
 namespace Saving
 {

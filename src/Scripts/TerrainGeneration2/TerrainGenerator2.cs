@@ -2387,8 +2387,8 @@ namespace TerrainGeneration2
 						for (int j = 0; j < 128; j += 16)
 						{
 							index++;
-							int2 @int2 = math.int2(i, j) + tileMin.Value;
-							if (math.any(@int2 < @int | @int2 > int2))
+							int2 int3 = math.int2(i, j) + tileMin.Value;
+							if (math.any(int3 < @int | int3 > int2))
 							{
 								continue;
 							}
@@ -2397,7 +2397,7 @@ namespace TerrainGeneration2
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)@int2 + math.float2(k, l);
+									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)int3 + math.float2(k, l);
 									if (math.any(@float < PositionMin | @float > PositionMax))
 									{
 										continue;
@@ -2458,8 +2458,8 @@ namespace TerrainGeneration2
 						for (int j = 0; j < 128; j += 16)
 						{
 							index++;
-							int2 @int2 = math.int2(i, j) + tileMin.Value;
-							if (math.any(@int2 < @int | @int2 > int2))
+							int2 int3 = math.int2(i, j) + tileMin.Value;
+							if (math.any(int3 < @int | int3 > int2))
 							{
 								continue;
 							}
@@ -2468,7 +2468,7 @@ namespace TerrainGeneration2
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)@int2 + math.float2(k, l);
+									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)int3 + math.float2(k, l);
 									if (math.any(@float < PositionMin | @float > PositionMax))
 									{
 										continue;
@@ -2530,8 +2530,8 @@ namespace TerrainGeneration2
 						for (int j = 0; j < 128; j += 16)
 						{
 							index++;
-							int2 @int2 = math.int2(i, j) + tileMin.Value;
-							if (math.any(@int2 < @int | @int2 > int2))
+							int2 int3 = math.int2(i, j) + tileMin.Value;
+							if (math.any(int3 < @int | int3 > int2))
 							{
 								continue;
 							}
@@ -2540,7 +2540,7 @@ namespace TerrainGeneration2
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									float2 @float = (float2)@int2 + math.float2(k, l);
+									float2 @float = (float2)int3 + math.float2(k, l);
 									if (math.any(@float < PositionMin | @float > PositionMax))
 									{
 										continue;

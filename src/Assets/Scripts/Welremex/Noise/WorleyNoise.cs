@@ -21,8 +21,8 @@ namespace Welremex.Noise
         {
             float minDist = 10;
 
-            int centerX = (int)Math.Floor(x);
-            int centerY = (int)Math.Floor(y);
+            int centerX = (int)System.Math.Floor(x);
+            int centerY = (int)System.Math.Floor(y);
 
             float remainderX = x - centerX;
             float remainderY = y - centerY;

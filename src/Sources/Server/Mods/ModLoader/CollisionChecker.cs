@@ -3,6 +3,7 @@ using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using UnityEngine;
+using Time = Welremex.Time;
 
 namespace Transport
 {
@@ -11,8 +12,8 @@ namespace Transport
     {
         public static readonly List<CollisionSource> CollisionSources = new List<CollisionSource>();
 
-        private static readonly SortedList<Vector3Int, SortedList<Vector3Byte, Collider>> Colliders =
-            new SortedList<Vector3Int, SortedList<Vector3Byte, Collider>>(10);
+        private static readonly Welremex.Collections.SortedList<Vector3Int, Welremex.Collections.SortedList<Vector3Byte, Collider>> Colliders =
+            new Welremex.Collections.SortedList<Vector3Int, Welremex.Collections.SortedList<Vector3Byte, Collider>>(10);
 
         private static Transform RootTransform;
 
@@ -125,7 +126,7 @@ namespace Transport
             var chunkKey = position & ~127;
             var blockKey = new Vector3Byte(position & 127);
             int chunkIndex;
-            SortedList<Vector3Byte, Collider> collidersChunk;
+            Welremex.Collections.SortedList<Vector3Byte, Collider> collidersChunk;
             int blockIndex;
 
             if (Colliders.Contains(chunkKey, out chunkIndex))
@@ -139,7 +140,7 @@ namespace Transport
             }
             else
             {
-                collidersChunk = new SortedList<Vector3Byte, Collider>(5);
+                collidersChunk = new Welremex.Collections.SortedList<Vector3Byte, Collider>(5);
                 Colliders.Add(chunkKey, collidersChunk, chunkIndex);
                 blockIndex = 0;
             }

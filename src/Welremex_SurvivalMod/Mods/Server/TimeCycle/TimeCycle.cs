@@ -237,7 +237,7 @@ public static class TimeCycle
     [ModCallbackDependsOn("load_worldsettings")]
     static void Initialize()
     {
-        timeGameSpan.Value = TimeSpan.FromTicks(WorldSettings.Time);
+        timeGameSpan.Value = TimeSpan.FromTicks(ServerManager.WorldSettings.Time);
 
         TotalNightLength = GameTimeSpan.FromGameHours(Settings.DayTimeStart + 24 - Settings.DayTimeEnd);
         TotalDayLength = GameTimeSpan.FromGameHours(Settings.DayTimeEnd - Settings.DayTimeStart);

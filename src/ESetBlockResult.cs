@@ -1,0 +1,6 @@
+public enum ESetBlockResult
+{
+	Success,
+	ChunkNotReady,
+	UnexpectedOldType
+}

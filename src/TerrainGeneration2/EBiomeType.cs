@@ -1,0 +1,11 @@
+namespace TerrainGeneration2
+{
+	public enum EBiomeType
+	{
+		Marsh,
+		Heath,
+		Mountain,
+		BigTree,
+		River
+	}
+}
