@@ -18,6 +18,8 @@ namespace Welremex.Collections.Native
 
 		public int Capacity => data.Length;
 
+		public bool IsAllocated => data.IsAllocated;
+
 		public T this[int index] => data[index];
 
 		public ref T GetRef(int index)
@@ -29,18 +31,41 @@ namespace Welremex.Collections.Native
 		{
 			if (count == data.Length)
 			{
-				var grown = new UnsafeNativeArray<T, TAlloc>(Math.Max(count * 2, 4), NativeArrayOptions.UninitializedMemory);
-				if (count > 0)
-				{
-					data.CopyTo(grown, 0, count, 0);
-				}
-				data.Dispose();
-				data = grown;
+				SetCapacity(Math.Max(count * 2, 4));
 			}
 			return ref data.GetRef(count++);
 		}
 
+		public ref T PrepareAddNoResize()
+		{
+			return ref data.GetRef(count++);
+		}
+
+		public void EnsureSpareCapacity(int spare)
+		{
+			if (count + spare > data.Length)
+			{
+				SetCapacity(Math.Max(count + spare, data.Length * 2));
+			}
+		}
+
+		private void SetCapacity(int capacity)
+		{
+			var grown = new UnsafeNativeArray<T, TAlloc>(capacity, NativeArrayOptions.UninitializedMemory);
+			if (count > 0)
+			{
+				data.CopyTo(grown, 0, count, 0);
+			}
+			data.Dispose();
+			data = grown;
+		}
+
 		public void Add(T value)
+		{
+			PrepareAdd() = value;
+		}
+
+		public void Add(ref T value)
 		{
 			PrepareAdd() = value;
 		}
@@ -73,6 +98,51 @@ namespace Welremex.Collections.Native
 		public int BinarySearch<TComp>(ref T value) where TComp : IUnsafeComparer<T>
 		{
 			return data.BinarySearch<TComp>(0, count, ref value);
+		}
+
+		public bool Contains<TEquals>(ref T value) where TEquals : struct, IUnsafeEquals<T>
+		{
+			return Contains<TEquals>(ref value, out _);
+		}
+
+		public bool Contains<TEquals>(ref T value, out int index) where TEquals : struct, IUnsafeEquals<T>
+		{
+			TEquals equals = default(TEquals);
+			for (int i = 0; i < count; i++)
+			{
+				if (equals.Equals(ref data.GetRef(i), ref value))
+				{
+					index = i;
+					return true;
+				}
+			}
+			index = -1;
+			return false;
+		}
+
+		public void SortUnstable<TComp>(TComp comparer) where TComp : IUnsafeComparer<T>
+		{
+			data.SortUnstable(0, count, comparer);
+		}
+
+		public UnsafeNativeArray<T, TAlloc> ToArray()
+		{
+			var result = new UnsafeNativeArray<T, TAlloc>(count, NativeArrayOptions.UninitializedMemory);
+			if (count > 0)
+			{
+				data.CopyTo(result, 0, count, 0);
+			}
+			return result;
+		}
+
+		public UnsafeNativeArray<T, TAlloc>.BorrowedNativeSlice BorrowNativeSlice()
+		{
+			return data.BorrowNativeSlice(0, count);
+		}
+
+		public unsafe bool EqualPointer(UnsafeNativeList<T, TAlloc> other)
+		{
+			return data.GetPointer() == other.data.GetPointer();
 		}
 
 		public void Clear()

@@ -1,8 +1,10 @@
 using System;
+using Unity.Mathematics;
+using UnityEngine;
 
 namespace Welremex
 {
-	public struct Vector3Int : IEquatable<Vector3Int>
+	public struct Vector3Int : IEquatable<Vector3Int>, IComparable<Vector3Int>
 	{
 		public int x;
 		public int y;
@@ -25,6 +27,89 @@ namespace Welremex
 			this.z = z;
 		}
 
+		public Vector3Int(Vector3 position)
+		{
+			x = Math.FloorToInt(position.x + 0.5f);
+			y = Math.FloorToInt(position.y + 0.5f);
+			z = Math.FloorToInt(position.z + 0.5f);
+		}
+
+		public Vector3Int(int3 position)
+		{
+			x = position.x;
+			y = position.y;
+			z = position.z;
+		}
+
+		public Vector3 Vector => new Vector3(x, y, z);
+
+		public bool IsChunk => ((x | y | z) & 15) == 0;
+
+		public int MaxPartAbs => Math.Max(Math.Abs(x), Math.Max(Math.Abs(y), Math.Abs(z)));
+
+		public int MinPartAbs => Math.Min(Math.Abs(x), Math.Min(Math.Abs(y), Math.Abs(z)));
+
+		public int SumAbs => Math.Abs(x) + Math.Abs(y) + Math.Abs(z);
+
+		public float SqrMagnitudeFloat => (float)x * x + (float)y * y + (float)z * z;
+
+		public Vector3Int Add(int dx, int dy, int dz)
+		{
+			return new Vector3Int(x + dx, y + dy, z + dz);
+		}
+
+		public Vector3Int ToChunk()
+		{
+			return new Vector3Int(x & -16, y & -16, z & -16);
+		}
+
+		public static int3 ToChunk(int3 position)
+		{
+			return new int3(position.x & -16, position.y & -16, position.z & -16);
+		}
+
+		public Vector3Byte ToChunkLocal()
+		{
+			return new Vector3Byte(x & 15, y & 15, z & 15);
+		}
+
+		public Vector3Byte ToChunkLocal(Vector3Int chunk)
+		{
+			return new Vector3Byte(x - chunk.x, y - chunk.y, z - chunk.z);
+		}
+
+		public static int GetChunkLocalIndex(int3 position)
+		{
+			return ((position.x & 15) << 8) | ((position.y & 15) << 4) | (position.z & 15);
+		}
+
+		public Vector3Int ToRegion()
+		{
+			return new Vector3Int(x >> 6, y >> 6, z >> 6);
+		}
+
+		public int3 ToInt3()
+		{
+			return new int3(x, y, z);
+		}
+
+		public int CompareTo(Vector3Int other)
+		{
+			if (x != other.x)
+			{
+				return x < other.x ? -1 : 1;
+			}
+			if (y != other.y)
+			{
+				return y < other.y ? -1 : 1;
+			}
+			if (z != other.z)
+			{
+				return z < other.z ? -1 : 1;
+			}
+			return 0;
+		}
+
 		public static Vector3Int Min(Vector3Int a, Vector3Int b)
 		{
 			return new Vector3Int(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
@@ -35,9 +120,24 @@ namespace Welremex
 			return new Vector3Int(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 		}
 
+		public static implicit operator int3(Vector3Int v)
+		{
+			return new int3(v.x, v.y, v.z);
+		}
+
+		public static implicit operator Vector3Int(int3 v)
+		{
+			return new Vector3Int(v.x, v.y, v.z);
+		}
+
 		public static Vector3Int operator +(Vector3Int a, Vector3Int b)
 		{
 			return new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z);
+		}
+
+		public static Vector3Int operator +(Vector3Int a, int b)
+		{
+			return new Vector3Int(a.x + b, a.y + b, a.z + b);
 		}
 
 		public static Vector3Int operator -(Vector3Int a, Vector3Int b)
@@ -45,9 +145,49 @@ namespace Welremex
 			return new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
 		}
 
+		public static Vector3Int operator -(Vector3Int a, int b)
+		{
+			return new Vector3Int(a.x - b, a.y - b, a.z - b);
+		}
+
+		public static Vector3Int operator *(Vector3Int a, int b)
+		{
+			return new Vector3Int(a.x * b, a.y * b, a.z * b);
+		}
+
 		public static Vector3Int operator /(Vector3Int a, int b)
 		{
 			return new Vector3Int(a.x / b, a.y / b, a.z / b);
+		}
+
+		public static Vector3Int operator &(Vector3Int a, int b)
+		{
+			return new Vector3Int(a.x & b, a.y & b, a.z & b);
+		}
+
+		public static Vector3Int operator >>(Vector3Int a, int b)
+		{
+			return new Vector3Int(a.x >> b, a.y >> b, a.z >> b);
+		}
+
+		public static bool operator >=(Vector3Int a, Vector3Int b)
+		{
+			return a.x >= b.x && a.y >= b.y && a.z >= b.z;
+		}
+
+		public static bool operator <=(Vector3Int a, Vector3Int b)
+		{
+			return a.x <= b.x && a.y <= b.y && a.z <= b.z;
+		}
+
+		public static bool operator >(Vector3Int a, Vector3Int b)
+		{
+			return a.x > b.x && a.y > b.y && a.z > b.z;
+		}
+
+		public static bool operator <(Vector3Int a, Vector3Int b)
+		{
+			return a.x < b.x && a.y < b.y && a.z < b.z;
 		}
 
 		public static bool operator ==(Vector3Int a, Vector3Int b)

@@ -5,7 +5,7 @@ using Unity.Collections.LowLevel.Unsafe;
 
 namespace Welremex.Collections.Native
 {
-	public struct UnsafeReference<T, TAlloc> : IDisposable
+	public partial struct UnsafeReference<T, TAlloc> : IDisposable
 		where T : unmanaged
 		where TAlloc : struct, IUnsafeAllocator
 	{
