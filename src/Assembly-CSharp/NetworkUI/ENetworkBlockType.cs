@@ -4,10 +4,12 @@ public enum ENetworkBlockType : byte
 {
 	End,
 	LocalStorage,
+	HorizontalSplit = 2,
 	Label = 3,
 	Toggle,
 	EmptySpace,
 	Line,
+	DropDown = 7,
 	DropdownNoLabel = 8,
 	ToggleNoLabel,
 	ItemIcon,

@@ -138,12 +138,12 @@ namespace NetworkUI
                 this.Items[i].Serialize(bb);
             }
 
-            bb.Write((byte)ENetworkBlockType.EndMenu);
+            bb.Write((byte)ENetworkBlockType.End);
         }
 
         public void SerializeStorage(ByteBuilder b)
         {
-            b.Write(ServerMessageType.NetworkUI_Storage_Changed);
+            b.Write(ServerMessageType.ReceiveChangedNetworkUIStorage);
             b.Write(this.Identifier);
             JSONHelper.SerializeTokenToMemory(b, this.LocalStorage);
         }
@@ -167,7 +167,7 @@ namespace NetworkUI
                 ENetworkBlockType blockType = (ENetworkBlockType) reader.ReadU8();
                 try
                 {
-                    if (blockType == ENetworkBlockType.EndMenu)
+                    if (blockType == ENetworkBlockType.End)
                     {
                         break;
                     }

@@ -21,7 +21,7 @@ namespace NetworkUI.Items{
             }
         }
         public DropDown(string label, string storageIndexer, List<string> options
-        ) : this(new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.EverythingElse), storageIndexer, options, 30, 4, 2){ }
+        ) : this(new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.Sentence), storageIndexer, options, 30, 4, 2){ }
         
         public DropDown(LabelData label, string storageIndexer, List<string> options, 
         int height=30, int marginHorizontal=4, int marginVertical=2)
@@ -39,7 +39,7 @@ namespace NetworkUI.Items{
         }
 
         public DropDown SetHeight(int height){ Height = height; return this; }
-        public DropDown SetLabel(string label){ Label = new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.EverythingElse); return this; }
+        public DropDown SetLabel(string label){ Label = new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.Sentence); return this; }
         public DropDown SetLabel(LabelData label){ Label = label; return this; }
         public DropDown AddOption(string option){ Options.Add(option); return this; }
         public DropDown AddOptions(IList<string> options){ Options.AddRange(options); return this; }
@@ -57,7 +57,7 @@ namespace NetworkUI.Items{
         public SpawnResult Spawn(NetworkMenu rootMenu, RectTransform rectParent, float insetTop, float insetSide, float width) => throw new System.NotSupportedException("DropDown is sent as a HorizontalRow and is never spawned directly");
     }
 
-    [NetworkUIBlockType((byte)ENetworkBlockType.DropDownNoLabel)]
+    [NetworkUIBlockType((byte)ENetworkBlockType.DropdownNoLabel)]
     public class DropDownNoLabel : IItem{
         public List<string> Options;
         public string StorageIndexer;
@@ -79,7 +79,7 @@ namespace NetworkUI.Items{
         }
 
         public void Serialize(ByteBuilder b){
-            b.Write((byte)ENetworkBlockType.DropDownNoLabel);
+            b.Write((byte)ENetworkBlockType.DropdownNoLabel);
             b.WriteVariable(Height);
             b.Write(StorageIndexer);
             b.Write(Width);

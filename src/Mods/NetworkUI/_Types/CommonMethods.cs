@@ -32,7 +32,7 @@ namespace NetworkUI.Items{
             BackgroundRT.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, size);
             BackgroundRT.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 0, size);
 
-            var toggle = newToggleGO.GetComponent<Toggle>();
+            var toggle = newToggleGO.GetComponent<UnityEngine.UI.Toggle>();
             toggle.isOn = rootMenu.LocalStorage.Value<bool>(StorageIndexer);
             if (rootMenu.IsInteractive) toggle.onValueChanged.AddListener(delegate(bool state){
                 if (rootMenu.LocalStorage.Value<bool>(StorageIndexer) != state){

@@ -587,7 +587,7 @@ namespace Transport.Rail
 
 		void TransportManager.ITransportVehicle.OnClicked(Player sender, PlayerClickedData click)
 		{
-			if (click.ConsumedType != PlayerClickedData.EConsumedType.None)
+			if (click.ConsumedType != PlayerClickedData.EConsumedType.Not)
 				return;
 
 			click.ConsumedType = PlayerClickedData.EConsumedType.UsedAsTool;

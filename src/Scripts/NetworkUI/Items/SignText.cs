@@ -66,7 +66,7 @@ namespace NetworkUI
 			
 			public static void SendTextPacket(Welremex.Vector3Int position, string text, Config config, ByteBuilder b)
 			{
-				b.Write(ClientMessageType.NetworkUI_SetClientText);
+				b.Write(ClientMessageType.SignTextSet);
 				b.WriteVariable(position);
 				b.Write(text);
 				config.WriteTo(b);
@@ -74,7 +74,7 @@ namespace NetworkUI
 			
 			public static void ClearTextPacket(ByteBuilder b, Welremex.Vector3Int position)
 			{
-				b.Write(ClientMessageType.NetworkUI_ClearClientText);
+				b.Write(ClientMessageType.SignTextClear);
 				b.WriteVariable(position);
 			}
 

@@ -63,7 +63,7 @@ namespace Assets.UIGeneration
 				(new Label("colonymanagement.managejobs.column_total"), 60),
 				(new Label("colonymanagement.managejobs.column_enabled"), 390),
 				(new Label("colonymanagement.managejobs.column_unfilled"), 60)
-			}) {ExternalMarginHorizontal = 10};
+			}) {InsetLeft = 10};
 			contentTable.Header = new BackgroundColor(rowHeaders, -1, -1, 0f, 0f, 4f, 4f, Table.HEADER_COLOR); //roll your own headers
 			contentTable.Rows = new List<IItem>();
 			if (jobs != null)
@@ -92,7 +92,7 @@ namespace Assets.UIGeneration
 						(slider, 390),
 						(new Label(new LabelData(unfilled > 0 ? $"<color=#ff2323>{unfilled}</color>": "-", ELabelAlignment.Default, 16, LabelData.ELocalizationType.None), ROW_HEIGHT), 60)
 					};
-					contentTable.Rows.Add(new BackgroundColor(new HorizontalRow(rowContent, ROW_HEIGHT) { ExternalMarginHorizontal = 10 }, -1, 20, 0f, 0f, 4f, 4f, Table.ITEM_BG_COLOR));
+					contentTable.Rows.Add(new BackgroundColor(new HorizontalRow(rowContent, ROW_HEIGHT) { InsetLeft = 10 }, -1, 20, 0f, 0f, 4f, 4f, Table.ITEM_BG_COLOR));
 				}
 			}
 		}

@@ -233,7 +233,7 @@ namespace Transport
 
         public struct VehicleSettingsPatch : ModLoader.IPatch
         {
-            public readonly int Index;
+            public int Index { get; }
             public JArray Data;
             public string FilePath;
 

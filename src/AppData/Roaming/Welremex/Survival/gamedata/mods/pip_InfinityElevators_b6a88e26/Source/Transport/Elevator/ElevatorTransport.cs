@@ -322,7 +322,7 @@ namespace Transport.Elevator
 
         void TransportManager.ITransportVehicle.OnClicked(Player sender, PlayerClickedData click)
         {
-            if (click.ConsumedType != PlayerClickedData.EConsumedType.NotConsumed) return;
+            if (click.ConsumedType != PlayerClickedData.EConsumedType.Not) return;
             click.ConsumedType = PlayerClickedData.EConsumedType.UsedAsTool;
 
             if (!ElevatorManager.Instance.TryGetGatewayConfig(GatewayType, out GatewayConfig config)) return;

@@ -1,0 +1,8 @@
+namespace Transport.Elevator
+{
+	public struct ColliderDirectionTrigger
+	{
+		public int colliderIndex;
+		public ETriggerType type;
+	}
+}

@@ -1,0 +1,12 @@
+namespace Transport.Elevator
+{
+	public enum EELevatorDirection
+	{
+		Up,
+		Down,
+		XForward,
+		XBack,
+		ZForward,
+		ZBack
+	}
+}

@@ -1,0 +1,7 @@
+namespace Transport.Elevator
+{
+	public struct ShaftConfig
+	{
+		public ShaftFilterID FilterID;
+	}
+}

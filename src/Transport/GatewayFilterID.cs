@@ -1,0 +1,7 @@
+namespace Transport
+{
+	public struct GatewayFilterID
+	{
+		public int Value;
+	}
+}

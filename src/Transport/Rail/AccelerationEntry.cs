@@ -1,0 +1,8 @@
+namespace Transport.Rail
+{
+	public struct AccelerationEntry
+	{
+		public float Speed;
+		public float Acceleration;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Transport
+{
+	public struct ShaftFilterID
+	{
+		public int Value;
+	}
+}

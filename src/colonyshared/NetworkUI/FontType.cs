@@ -1,0 +1,7 @@
+namespace colonyshared.NetworkUI
+{
+	public enum FontType : byte
+	{
+		AverageSans
+	}
+}

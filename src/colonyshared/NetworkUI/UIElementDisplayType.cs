@@ -1,0 +1,8 @@
+namespace colonyshared.NetworkUI
+{
+	public enum UIElementDisplayType : byte
+	{
+		Global,
+		Colony
+	}
+}

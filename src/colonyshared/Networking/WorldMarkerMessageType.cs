@@ -1,0 +1,11 @@
+namespace colonyshared.Networking
+{
+	public enum WorldMarkerMessageType : byte
+	{
+		AddorUpdateWorldMarker,
+		AddorUpdateUIImage,
+		AddorUpdateUILabel,
+		AddedWorldMarker,
+		RemovedWorldMarker
+	}
+}

@@ -1,0 +1,9 @@
+namespace colonyshared.Networking
+{
+	public enum WorldMarkerUpdateTypes : byte
+	{
+		WorldMarker,
+		UIImage,
+		UILabel
+	}
+}
