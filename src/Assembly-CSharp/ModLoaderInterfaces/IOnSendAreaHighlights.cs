@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Jobs;
 using static Players;
 namespace ModLoaderInterfaces;
 

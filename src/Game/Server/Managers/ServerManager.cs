@@ -744,8 +744,8 @@ public static class ServerManager {
                                 requestData.TypeNew.ItemIndex,
                                 requestData.RequestOrigin.AsPlayer);
                             break;
-                        case OnTryChangeBlockData.ECallbackOrigin.Unknown:
-                        case OnTryChangeBlockData.ECallbackOrigin.OnClientRequest:
+                        case OnTryChangeBlockData.ECallbackOrigin.ClientScript:
+                        case OnTryChangeBlockData.ECallbackOrigin.ClientPlayerManual:
                             SendBlockChange(
                                 requestData.Position,
                                 requestData.TypeNew.ItemIndex);

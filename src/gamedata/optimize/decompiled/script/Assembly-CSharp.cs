@@ -616,7 +616,7 @@ public static class ModLoader
 
 		public static ModLoader.ModCallbackHandler<NetworkUI.ButtonPressCallbackData> OnPlayerPushedNetworkUIButton;
 
-		public static ModLoader.ModCallbackHandler<Players.Player, List<AreaJobTracker.AreaHighlight>, List<ushort>> OnSendAreaHighlights;
+		public static ModLoader.ModCallbackHandler<Players.Player, List<Jobs.AreaJobTracker.AreaHighlight>, List<ushort>> OnSendAreaHighlights;
 
 		public static ModLoader.ModCallbackHandler<Players.Player, Colony, Colony> OnActiveColonyChanges;
 

@@ -1,0 +1,11 @@
+public enum EServerChangeBlockResult : byte
+{
+	None,
+	Success,
+	ChunkNotReady,
+	UnexpectedOldType,
+	CancelledByCallback,
+	IsRestricted,
+	IsNotClaimed,
+	PlayerNotInColony
+}

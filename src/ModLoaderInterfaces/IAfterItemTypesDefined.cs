@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IAfterItemTypesDefined : IModCallbackConsumer
+{
+	void AfterItemTypesDefined();
+}

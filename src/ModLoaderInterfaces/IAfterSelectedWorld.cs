@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IAfterSelectedWorld : IModCallbackConsumer
+{
+	void AfterSelectedWorld();
+}

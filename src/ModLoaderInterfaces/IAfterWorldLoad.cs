@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IAfterWorldLoad : IModCallbackConsumer
+{
+	void AfterWorldLoad();
+}

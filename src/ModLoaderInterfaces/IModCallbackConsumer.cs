@@ -1,0 +1,5 @@
+namespace ModLoaderInterfaces;
+
+public interface IModCallbackConsumer
+{
+}

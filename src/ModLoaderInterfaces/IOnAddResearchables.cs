@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnAddResearchables : IModCallbackConsumer
+{
+	void OnAddResearchables();
+}

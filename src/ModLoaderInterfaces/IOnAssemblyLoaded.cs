@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnAssemblyLoaded : IModCallbackConsumer
+{
+	void OnAssemblyLoaded(string path);
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnAutoSaveWorld : IModCallbackConsumer
+{
+	void OnAutoSaveWorld();
+}

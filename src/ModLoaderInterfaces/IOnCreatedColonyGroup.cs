@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnCreatedColonyGroup : IModCallbackConsumer
+{
+	void OnCreatedColonyGroup(ColonyGroup colony);
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnEndMainthread : IModCallbackConsumer
+{
+	void OnEndMainthread();
+}

@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnEndReadOnly : IModCallbackConsumer
+{
+	void OnEndReadOnly();
+}

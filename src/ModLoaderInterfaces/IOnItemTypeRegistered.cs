@@ -1,0 +1,6 @@
+namespace ModLoaderInterfaces;
+
+public interface IOnItemTypeRegistered : IModCallbackConsumer
+{
+	void OnItemTypeRegistered(ItemTypes.ItemType type);
+}

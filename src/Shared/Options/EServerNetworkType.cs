@@ -1,0 +1,11 @@
+namespace Shared.Options;
+
+public enum EServerNetworkType
+{
+	Invalid,
+	Singleplayer,
+	LocalHost,
+	SteamOnline,
+	SteamNonPublic,
+	SteamListen
+}

@@ -1,0 +1,6 @@
+namespace Shared.Options;
+
+public class LoadWorldOptions
+{
+	public string WorldName;
+}
