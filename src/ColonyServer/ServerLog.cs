@@ -51,7 +51,7 @@ public class ServerLog : MonoBehaviour
 
     private void Start()
     {
-        ShouldLog = !Application.isBatchMode;
+        ShouldLog = !UnityEngine.Application.isBatchMode;
 
         if (!ShouldLog)
         {

@@ -112,7 +112,7 @@ public class UnityServerSetupIMGUI : MonoBehaviour
         GUILayout.Space(20);
         if (GUILayout.Button("Generate a world"))
         {
-            if (ServerManager.ServerManager.CheckServerLock())
+            if (ServerManager.CheckServerLock())
             {
                 MenuState = EMenuState.GenerateWorld;
                 HostingSettings.Serialize();
@@ -120,7 +120,7 @@ public class UnityServerSetupIMGUI : MonoBehaviour
         }
         else if (GUILayout.Button("Load a world"))
         {
-            if (ServerManager.ServerManager.CheckServerLock())
+            if (ServerManager.CheckServerLock())
             {
                 MenuState = EMenuState.SelectWorld;
                 HostingSettings.Serialize();
@@ -230,7 +230,7 @@ public class UnityServerSetupIMGUI : MonoBehaviour
         if (MenuState != EMenuState.ModSettings) return;
         if (ModLoadingState == null)
         {
-            ModLoadingState = ModLoader.ModLoader.GetModSettings("gamedata/savegames/" + WorldName + "/", null).Result;
+            ModLoadingState = ModLoader.GetModSettings("gamedata/savegames/" + WorldName + "/", null).Result;
         }
 
         GUILayout.Box($"Mod settings\nWorld: {WorldName}");
@@ -262,11 +262,11 @@ public class UnityServerSetupIMGUI : MonoBehaviour
             {
                 if (NewWorldOptions != null)
                 {
-                    success = ServerManager.ServerManager.InitializeNewWorld(NewWorldOptions, HostingSettings.NetworkType, ModLoadingState);
+                    success = ServerManager.InitializeNewWorld(NewWorldOptions, HostingSettings.NetworkType, ModLoadingState);
                 }
                 else if (LoadWorldOptions != null)
                 {
-                    success = ServerManager.ServerManager.InitializeLoadWorld(LoadWorldOptions, HostingSettings.NetworkType, ModLoadingState);
+                    success = ServerManager.InitializeLoadWorld(LoadWorldOptions, HostingSettings.NetworkType, ModLoadingState);
                 }
 
                 if (success)
@@ -276,7 +276,7 @@ public class UnityServerSetupIMGUI : MonoBehaviour
                     LoadWorldOptions = null;
                     LoadWorldList = null;
                     ModLoadingState = null;
-                    ServerManager.ServerManager.InitializeNetwork(HostingSettings.NetworkType);
+                    ServerManager.InitializeNetwork(HostingSettings.NetworkType);
                     MenuState = EMenuState.WorldActive;
                     IngameMenu.SetActive(true);
                 }

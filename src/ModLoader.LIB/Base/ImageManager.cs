@@ -33,7 +33,7 @@ namespace Welremex
 
       using (ByteBuilder packet = ByteBuilder.Get())
       {
-        packet.Write(ClientMessageType.ImageDefinition);
+        packet.Write(ClientMessageType.ImageSettings);
         using (ByteBuilder json = ByteBuilder.Get())
         {
           JSONHelper.SerializeToMemory(json, ImageList);

@@ -432,7 +432,7 @@ namespace DebugState
                             {
                                 int amountNeeded = manual.ItemsIn.Where(item => item.Node == node).Sum(item => item.Amount);
 
-                                maxpoints = Math.Max(points / (float)amountNeeded, maxpoints);
+                                maxpoints = System.Math.Max(points / (float)amountNeeded, maxpoints);
                             }
                         }
                     }

@@ -104,7 +104,7 @@ namespace Welremex.UI
                 entry.Data = default(TData);
             }
 
-            this._items.Clear(true);
+            this._items.Clear();
             this._maxSpawnedEntry = int.MinValue;
             this._minSpawnedEntry = int.MaxValue;
             this._totalHeight = 0;

@@ -173,7 +173,7 @@ public class UnityWrapper : MonoBehaviour
 			Welremex.Application.OnQuit(0, new Action(NetworkWrapper.Close), "Closing network wrapper");
 			Welremex.Application.OnQuit(0, delegate
 			{
-				ModLoader.Callbacks.OnQuit();
+				ModLoader.Callbacks.OnQuit.Invoke();
 			}, "OnQuit");
 			ServerManager.ServerSettings = serverSettingsTask.Result;
 			UnsafeUtility.SetLeakDetectionMode(ServerManager.ServerSettings.LeakDetectionMode);
@@ -346,7 +346,7 @@ public class UnityWrapper : MonoBehaviour
 	{
 		if (ModLoader.Callbacks.OnApplicationFocus != null)
 		{
-			ModLoader.Callbacks.OnApplicationFocus(focus);
+			ModLoader.Callbacks.OnApplicationFocus.Invoke(focus);
 		}
 	}
 
@@ -354,18 +354,18 @@ public class UnityWrapper : MonoBehaviour
 	{
 		if (ModLoader.Callbacks.OnApplicationPause != null)
 		{
-			ModLoader.Callbacks.OnApplicationPause(pause);
+			ModLoader.Callbacks.OnApplicationPause.Invoke(pause);
 		}
 	}
 
 	private void LateUpdate()
 	{
-		ModLoader.Callbacks.OnLateUpdate();
+		ModLoader.Callbacks.OnLateUpdate.Invoke();
 	}
 
 	private void FixedUpdate()
 	{
-		ModLoader.Callbacks.OnFixedUpdate();
+		ModLoader.Callbacks.OnFixedUpdate.Invoke();
 	}
 
 	[SerializeField]
@@ -402,9 +402,9 @@ public class UnityWrapper : MonoBehaviour
 			}
 			else
 			{
-				ModLoader.Callbacks.OnUpdateStart();
-				ModLoader.Callbacks.OnUpdate();
-				ModLoader.Callbacks.OnUpdateEnd();
+				ModLoader.Callbacks.OnUpdateStart.Invoke();
+				ModLoader.Callbacks.OnUpdate.Invoke();
+				ModLoader.Callbacks.OnUpdateEnd.Invoke();
 			}
 		}
 		catch (Exception exception)

@@ -382,7 +382,7 @@ namespace Chatting.Commands {
 		}
 
 		public static void PrintBlockHere(Players.Player player, Vector3Int position) {
-			if (World.TryGetTypeAt(position, out var type)) {
+			if (World.TryGetTypeAt(position, out ItemTypes.ItemType type)) {
 				Chat.Send(player, $"Standing at {position} type {type.Name}");
 				if (World.TryGetEntity(position, out BlockJobInstance blockEntity)) {
 					Chat.Send(player, $"Job owned by {blockEntity.Owner?.DebugName ?? "<null>"}, npcID: {blockEntity.NPC?.ID.id ?? -1}");
