@@ -50,6 +50,16 @@ namespace Welremex
 			return new Vector3Int(a.x / b, a.y / b, a.z / b);
 		}
 
+		public static implicit operator Unity.Mathematics.int3(Vector3Int v)
+		{
+			return new Unity.Mathematics.int3(v.x, v.y, v.z);
+		}
+
+		public static implicit operator Vector3Int(Unity.Mathematics.int3 v)
+		{
+			return new Vector3Int(v.x, v.y, v.z);
+		}
+
 		public static bool operator ==(Vector3Int a, Vector3Int b)
 		{
 			return a.x == b.x && a.y == b.y && a.z == b.z;

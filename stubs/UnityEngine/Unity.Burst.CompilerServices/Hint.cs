@@ -1,4 +1,4 @@
-// Stand-in for Unity's Unity.Burst.CompilerServices.Hint: branch hints, which return the condition unchanged.
+// Stand-in for Unity's Unity.Burst.CompilerServices.Hint: branch hints and assumptions for the compiler; conditions pass through unchanged.
 namespace Unity.Burst.CompilerServices
 {
 	public static class Hint
@@ -11,6 +11,10 @@ namespace Unity.Burst.CompilerServices
 		public static bool Unlikely(bool condition)
 		{
 			return condition;
+		}
+
+		public static void Assume(bool condition)
+		{
 		}
 	}
 }

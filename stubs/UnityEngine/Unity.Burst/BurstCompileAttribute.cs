@@ -6,5 +6,6 @@ namespace Unity.Burst
 	[AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method)]
 	public class BurstCompileAttribute : Attribute
 	{
+		public OptimizeFor OptimizeFor { get; set; }
 	}
 }

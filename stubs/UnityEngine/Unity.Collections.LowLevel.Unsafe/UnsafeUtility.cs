@@ -1,5 +1,6 @@
-// Stand-in for Unity's Unity.Collections.LowLevel.Unsafe.UnsafeUtility: native memory over NativeMemory and Buffer, the members this server calls.
+// Stand-in for Unity's Unity.Collections.LowLevel.Unsafe.UnsafeUtility: native memory over NativeMemory and Buffer, counting live allocations while leak detection is on.
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using SystemUnsafe = System.Runtime.CompilerServices.Unsafe;
 
@@ -11,6 +12,28 @@ namespace Unity.Collections.LowLevel.Unsafe
 		{
 			public byte dummy;
 			public T data;
+		}
+
+		private static readonly ConcurrentDictionary<IntPtr, long> s_LiveAllocations = new ConcurrentDictionary<IntPtr, long>();
+		private static NativeLeakDetectionMode s_LeakDetectionMode = NativeLeakDetectionMode.Enabled;
+
+		public static void SetLeakDetectionMode(NativeLeakDetectionMode value)
+		{
+			s_LeakDetectionMode = value;
+			if (value == NativeLeakDetectionMode.Disabled)
+			{
+				s_LiveAllocations.Clear();
+			}
+		}
+
+		public static int CheckForLeaks()
+		{
+			return s_LiveAllocations.Count;
+		}
+
+		public static ref T AsRef<T>(void* ptr) where T : struct
+		{
+			return ref SystemUnsafe.AsRef<T>(ptr);
 		}
 
 		public static int SizeOf<T>() where T : struct
@@ -53,7 +76,12 @@ namespace Unity.Collections.LowLevel.Unsafe
 			{
 				throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
 			}
-			return NativeMemory.AlignedAlloc((nuint)size, (nuint)alignment);
+			void* memory = NativeMemory.AlignedAlloc((nuint)size, (nuint)alignment);
+			if (s_LeakDetectionMode != NativeLeakDetectionMode.Disabled)
+			{
+				s_LiveAllocations[(IntPtr)memory] = size;
+			}
+			return memory;
 		}
 
 		public static void FreeTracked(void* memory, Allocator allocator)
@@ -62,6 +90,7 @@ namespace Unity.Collections.LowLevel.Unsafe
 			{
 				return;
 			}
+			s_LiveAllocations.TryRemove((IntPtr)memory, out long size);
 			NativeMemory.AlignedFree(memory);
 		}
 	}

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Application: the log events this server listens to.
+// Stand-in for Unity's UnityEngine.Application: the player's facts and log events; Quit is recorded for the player program, which ends its loop.
 using System;
 
 namespace UnityEngine
@@ -10,6 +10,50 @@ namespace UnityEngine
 		public static event LogCallback logMessageReceived;
 
 		public static event LogCallback logMessageReceivedThreaded;
+
+		public static event Action quitRequested;
+
+		public static bool isQuitRequested { get; private set; }
+
+		public static int targetFrameRate { get; set; } = -1;
+
+		public static bool isBatchMode
+		{
+			get
+			{
+				return true;
+			}
+		}
+
+		public static string unityVersion
+		{
+			get
+			{
+				return "none (stand-in on .NET " + Environment.Version + ")";
+			}
+		}
+
+		public static RuntimePlatform platform
+		{
+			get
+			{
+				if (OperatingSystem.IsWindows())
+				{
+					return RuntimePlatform.WindowsPlayer;
+				}
+				if (OperatingSystem.IsMacOS())
+				{
+					return RuntimePlatform.OSXPlayer;
+				}
+				return RuntimePlatform.LinuxPlayer;
+			}
+		}
+
+		public static void Quit()
+		{
+			isQuitRequested = true;
+			quitRequested?.Invoke();
+		}
 
 		internal static void CallLogCallbacks(string condition, string stackTrace, LogType type)
 		{

@@ -9,7 +9,31 @@ namespace UnityEngine
 		public Bounds(Vector3 center, Vector3 size)
 		{
 			m_Center = center;
-			m_Extents = new Vector3(size.x * 0.5f, size.y * 0.5f, size.z * 0.5f);
+			m_Extents = size * 0.5f;
+		}
+
+		public Vector3 center
+		{
+			get
+			{
+				return m_Center;
+			}
+			set
+			{
+				m_Center = value;
+			}
+		}
+
+		public Vector3 size
+		{
+			get
+			{
+				return m_Extents * 2f;
+			}
+			set
+			{
+				m_Extents = value * 0.5f;
+			}
 		}
 
 		public Vector3 min

@@ -11,6 +11,8 @@ namespace UnityEngine
 			}
 		}
 
+		public RenderingPath renderingPath { get; set; }
+
 		public Matrix4x4 projectionMatrix { get; set; }
 
 		public Matrix4x4 worldToCameraMatrix { get; set; }

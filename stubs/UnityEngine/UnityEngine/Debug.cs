@@ -10,6 +10,11 @@ namespace UnityEngine
 			Write(ToText(message), string.Empty, LogType.Log);
 		}
 
+		public static void LogFormat(string format, params object[] args)
+		{
+			Write(string.Format(format, args), string.Empty, LogType.Log);
+		}
+
 		public static void LogWarning(object message)
 		{
 			Write(ToText(message), string.Empty, LogType.Warning);

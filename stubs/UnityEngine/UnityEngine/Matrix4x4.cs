@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-	public struct Matrix4x4
+	public struct Matrix4x4 : IEquatable<Matrix4x4>
 	{
 		public float m00;
 		public float m10;
@@ -59,6 +59,14 @@ namespace UnityEngine
 			}
 		}
 
+		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+		{
+			Vector3 xAxis = q * new Vector3(s.x, 0f, 0f);
+			Vector3 yAxis = q * new Vector3(0f, s.y, 0f);
+			Vector3 zAxis = q * new Vector3(0f, 0f, s.z);
+			return new Matrix4x4(new Vector4(xAxis.x, xAxis.y, xAxis.z, 0f), new Vector4(yAxis.x, yAxis.y, yAxis.z, 0f), new Vector4(zAxis.x, zAxis.y, zAxis.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
+		}
+
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
 		{
 			Matrix4x4 r;
@@ -79,6 +87,21 @@ namespace UnityEngine
 			r.m32 = a.m30 * b.m02 + a.m31 * b.m12 + a.m32 * b.m22 + a.m33 * b.m32;
 			r.m33 = a.m30 * b.m03 + a.m31 * b.m13 + a.m32 * b.m23 + a.m33 * b.m33;
 			return r;
+		}
+
+		public bool Equals(Matrix4x4 other)
+		{
+			return GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1)) && GetColumn(2).Equals(other.GetColumn(2)) && GetColumn(3).Equals(other.GetColumn(3));
+		}
+
+		public override bool Equals(object other)
+		{
+			return other is Matrix4x4 matrix && Equals(matrix);
+		}
+
+		public override int GetHashCode()
+		{
+			return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
 		}
 	}
 }

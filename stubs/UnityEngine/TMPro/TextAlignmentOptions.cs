@@ -1,0 +1,16 @@
+// Stand-in for Unity's TMPro.TextAlignmentOptions: where TextMesh Pro text sits in its rectangle.
+namespace TMPro
+{
+	public enum TextAlignmentOptions
+	{
+		TopLeft = 257,
+		Top = 258,
+		TopRight = 260,
+		Left = 513,
+		Center = 514,
+		Right = 516,
+		BottomLeft = 1025,
+		Bottom = 1026,
+		BottomRight = 1028
+	}
+}
