@@ -530,12 +530,12 @@ namespace Monsters
                     return EDecisionResult.ResetDecision;
                 }
 
-                zombie.OnHit(NPCReturnPunchDamage, goalNPC, OnHitData.EHitSourceType.NPCPunchHit);
+                zombie.OnHit(NPCReturnPunchDamage, goalNPC, OnHitData.EHitSourceType.NPC);
                 if (!IsValid) //we could have ouselves died
                     return EDecisionResult.Discard;
 
                 AudioManager.SendAudio(zombie.Position.Vector, "punch");
-                goalNPC.OnHit(zombie.monsterSettings.punchDamage, zombie, OnHitData.EHitSourceType.MonsterPunch);
+                goalNPC.OnHit(zombie.monsterSettings.punchDamage, zombie, OnHitData.EHitSourceType.Monster);
 
                 if (!goalNPC.IsValid)
                     goalNPC = null;
@@ -919,7 +919,7 @@ namespace Monsters
                 PathingGoal goal
             )
             {
-                float walkDist = AI.PathFinder.EstimatedWalkDistance(zombie.position, flowField.Center);
+                float walkDist = AI.PathFinder.EstimatedWalkDistance(zombie.position, (Vector3Int)flowField.Center);
                 if (walkDist >= currentPathDistance)
                     return;
 
@@ -1167,9 +1167,7 @@ namespace Monsters
                     Vector3Int prevTargetStep = zombie.Position;
 
                     var canMove = context.NavWorld.CanMove(prevTargetStep, targetStep);
-                    if( canMove == AI.NavWorld.ECanMoveResult.Success ||
-                        canMove == AI.NavWorld.ECanMoveResult.SuccessOnNavmeshMoveFail ||
-                        canMove == AI.NavWorld.ECanMoveResult.FailOnNotFoundButNavmeshFind )
+                    if( canMove == AI.NavWorld.ECanMoveResult.Yes )
                     {
                         newPosition = targetStep;
                         newIndex = nextIndex;

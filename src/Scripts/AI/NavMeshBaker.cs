@@ -58,7 +58,7 @@ namespace AI
                 if (canGoUp)
                 {
                     GetPathingImpact(goalNode.x, goalNode.y + 2, goalNode.z, out var twoAbove, ref context);
-                    if (twoAbove == ItemTypes.EPathingImpact.AsOpenToFreeness)
+                    if (twoAbove == ItemTypes.EPathingImpact.AsAir)
                     {
                         context.navConnections.Add(new NavMeshConnectionLocal(localNode, goalNode.Add(0, 1, 0)));
                     }
@@ -94,7 +94,7 @@ namespace AI
         private static void TryMoveDown(Vector3Byte localNode, Vector3Byte goalNode, ref NativeContext context)
         {
             GetPathingImpact(goalNode.x, goalNode.y + 2, goalNode.z, out var twoAbove, ref context);
-            if (twoAbove == ItemTypes.EPathingImpact.AsOpenToFreeness)
+            if (twoAbove == ItemTypes.EPathingImpact.AsAir)
             {
                 SampleCanStandAtNeighbourPosition(goalNode.x, goalNode.y, goalNode.z, out var result, ref context);
                 if (result)
@@ -135,7 +135,7 @@ namespace AI
             }
             private unsafe static void InternalBakeMesh(ref NativeContext context, ref PathingImpactChunk mainChunk)
             {
-                if (mainChunk.IsAllSameValue && mainChunk.SameValue != ItemTypes.EPathingImpact.AsOpenToFreeness)
+                if (mainChunk.IsAllSameValue && mainChunk.SameValue != ItemTypes.EPathingImpact.AsAir)
                 {
                     context.Result = ENavMeshBakeResult.AllSolid;
                     return;
@@ -167,7 +167,7 @@ namespace AI
                 {
                     if (context.MainPosition.y == 0)
                     {
-                        context.isFreeYN.SetAll(value: true);
+                        context.isFreeYN.SetAll(state: true);
                     }
                     else
                     {
@@ -203,7 +203,7 @@ namespace AI
                 UnsafeNativeArray<ushort, UnsafeDummyAllocator> isUntouchableYN = context.isUntouchableYN.Data.BorrowInterpretedAs<ushort>();
                 UnsafeNativeArray<ushort, UnsafeDummyAllocator> canFitPlayer = context.canFitPlayer.Data.BorrowInterpretedAs<ushort>();
                 UnsafeNativeArray<ushort, UnsafeDummyAllocator> canStandPlayer = context.canStandPlayer.Data.BorrowInterpretedAs<ushort>();
-                context.processedNodes.SetAll(value: false);
+                context.processedNodes.SetAll(state: false);
                 for (int x = 0; x < 16; x++)
                 {
                     int mainRow = x * 16;

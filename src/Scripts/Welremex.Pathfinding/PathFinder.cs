@@ -1570,7 +1570,8 @@ namespace AI
                         int insertIndex = path.positions.Count;
                         while (true)
                         {
-                            path.positions.Insert(insertIndex, position.ToWorld(dataList.ChunkPosition));
+                            int3 worldPosition = position.ToWorld(dataList.ChunkPosition);
+                            path.positions.Insert(insertIndex, ref worldPosition);
                             if (previous.x == -128)
                             {
                                 break;
@@ -1877,7 +1878,7 @@ namespace AI
             
             public LandmarkFilter()
             {
-                this.thisPin = GCHandle.Alloc(this, GCHandleType.Pinned);
+                this.thisPin = GCHandle.Alloc(this, GCHandleType.Normal);
                 this.dlg = new InternalLandmarkFilterDelegate(this.InternalCallFilter);
                 this.Delegate = new FunctionPointer<InternalLandmarkFilterDelegate>(Marshal.GetFunctionPointerForDelegate<InternalLandmarkFilterDelegate>(this.dlg));
             }
