@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BlockTypes.Builtin;
 using Newtonsoft.Json.Linq;
 using Welremex;
 using Science;

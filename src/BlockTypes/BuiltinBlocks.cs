@@ -1,8 +1,4 @@
 using static Players;
-using Server.Constants;
-using Server.NetworkComms;
-using Server.NetworkMessageHandlers;
-using Server.Versions;
 using Shared;
 using UnityEngine;
 using static Shared.BlockCollider;

@@ -6,7 +6,6 @@ using Recipes;
 using UnityEngine;
 using ModLoaderInterfaces;
 using static ModLoader;
-using ModLoader.Helpers;
 using NPC;
 using System.Linq;
 using Vector3Int = Welremex.Vector3Int;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using BlockTypes.Builtin;
 using NPC;
 using Welremex;
 using Welremex.Collections;

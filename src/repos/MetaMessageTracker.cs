@@ -1,5 +1,4 @@
 using Welremex;
-using Server.NPCs;
 using Shared;
 using Shared.Networking;
 using System;

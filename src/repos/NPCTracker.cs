@@ -2,28 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BlockTypes;
-using BlockTypes.Builtin;
-using Server.AudioClips;
 using static ServerManager;
 using Shared;
 using Shared.Notifications;
-using Shared.NPC;
-using Shared.Progression;
-using Shared.SoundManager;
-using Shared.WorldParticles;
 using Steamworks;
 using Welremex;
 using Welremex.Collections;
-using Welremex.Debugging;
 using Welremex.Threading;
 using UnityEngine;
-using WorldGeneration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BeginWarpQueue = System.Collections.Generic.HashSet<Welremex.Vector3Int>;
 using BlockToChangeMap = System.Collections.Generic.Dictionary<ushort, System.Collections.Generic.List<Welremex.Vector3Int>>;
 using FileID = FileTable.FileID;
-using HoldAction = System.ValueTuple<ServerManager.TimeCycle.DayAndNight, float, NPC.NPCBase>;
 using Vector3Int = Welremex.Vector3Int;
 namespace NPC
 {

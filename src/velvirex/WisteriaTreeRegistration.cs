@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using AI;
 using BlockEntities;
-using Jobs.Implementations.Machines;
 using ModLoaderInterfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPC;
 using Welremex;
-using Welremex.JSON;
 using Recipes;
 
 namespace BlockEntities.Implementations

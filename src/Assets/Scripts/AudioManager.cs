@@ -1,5 +1,4 @@
 using Welremex;
-using Welremex.JSON;
 using Welremex.Helpers;
 using BlockTypes;
 using System.Linq;
@@ -14,9 +13,6 @@ using System.Runtime.InteropServices;
 using static ModLoader;
 
 using UnityEngine;
-using BlockEntities.Implementations.ElectricPower;
-using BlockEntities.Implementations.Stockpile;
-using Shared.Core;
 using Shared.Networking;
 using static Shared.Packets;
 using Newtonsoft.Json.Linq;

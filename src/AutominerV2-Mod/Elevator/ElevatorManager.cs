@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using static ModLoader;
-using ModLoader.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welremex;

@@ -1,4 +1,3 @@
-using APIProvider.AI;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Native;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BlockTypes.Builtin;
 using static ChunkQueue;
 using Jobs.Implementations;
 using Monsters;
@@ -9,13 +8,11 @@ using NetworkUI;
 using NPC;
 using Welremex;
 using Welremex.Collections;
-using Welremex.JSON;
 using Recipes;
 using Science;
 using Shared;
 using Shared.Networking;
 using Steamworks;
-using Text;
 
 namespace Chatting
 {

@@ -10,7 +10,6 @@ using Vector3 = UnityEngine.Vector3;
 using Vector3Int = Welremex.Vector3Int;
 using Random = Welremex.Random;
 using Time = Welremex.Time;
-using Server;
 using Shared;
 using Shared.Networking;
 using Shared.Notifications;

@@ -21,7 +21,6 @@ using TerrainGeneration2;
 using Unity.Collections;
 using UnityEngine;
 using static ChunkUpdating;
-using Jobs.Implementations.Defenses;
 using Notifications;
 using Vector3Int = Welremex.Vector3Int;
 using Random = Welremex.Random;

@@ -6,14 +6,10 @@ namespace BlockEntities.Helpers
     using Welremex;
     using Welremex.Collections;
     using Welremex.Collections.Native;
-    using Welremex.LitJson;
-    using Server;
     using Welremex.Threading;
     using NetworkUI;
     using Random = System.Random;
     using Math = Welremex.Math;
-    using Welremex.Mods.LandClaiming.Implementation;
-    using Welremex.LowLevelNetworking.Serialization;
     using System.Runtime.CompilerServices;
 
 

@@ -4,13 +4,10 @@ namespace BlockEntities.Helpers
     using System.Collections.Generic;
     using Welremex;
     using Welremex.Collections;
-    using Server;
     using Welremex.Threading;
     using NetworkUI;
     using Random = System.Random;
     using Math = Welremex.Math;
-    using Welremex.Mods.LandClaiming.Implementation;
-    using Welremex.LowLevelNetworking.Serialization;
 
     public class PositionTracker
     {

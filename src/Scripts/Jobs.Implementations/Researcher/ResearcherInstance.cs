@@ -1,13 +1,9 @@
 using AI;
-using AI.B3;
 using Chatting.Commands;
 using Welremex;
 using Shared;
-using Server.NPCs;
 using NPC;
-using Welremex.Mods.APIProvider.Jobs;
 using static ModLoader;
-using ModLoader.Helpers;
 using Math = System.Math;
 using Managers.WebInterface.DataRequesters;
 using NetworkUI.Items;

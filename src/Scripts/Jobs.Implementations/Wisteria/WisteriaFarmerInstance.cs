@@ -1,8 +1,6 @@
 using AI;
-using AI.B3;
 using NPC;
 using Welremex;
-using Server.NPCs;
 using Shared;
 using Unity.Mathematics;
 

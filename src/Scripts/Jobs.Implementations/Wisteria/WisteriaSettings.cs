@@ -7,9 +7,7 @@ using BlockEntities;
 using Managers.WebInterface.DataRequesters;
 using NetworkUI.Items;
 using Welremex;
-using Server.NPCs;
 using Shared;
-using Shared.Stats.RequestIndicators;
 using UnityEngine;
 
 namespace Jobs.Implementations.Wisteria {

@@ -8,13 +8,10 @@ using Shared;
 using Shared.Networking;
 using Unity.Burst;
 using Unity.Mathematics;
-using ModLoader.Defs;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using Welremex.Threading;
 using System.Threading;
-using Shared.BlockEntities;
 using BlockEntities.Implementations;
-using Welremex.JSON;
 using Recipes;
 using Saving;
 

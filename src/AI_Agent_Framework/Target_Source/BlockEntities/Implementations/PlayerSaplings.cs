@@ -2,7 +2,6 @@ using BlockEntities.Implementations;
 using ModLoaderInterfaces;
 using Newtonsoft.Json.Linq;
 using Welremex;
-using Welremex.JSON;
 using static TerrainGeneration2.TerrainGenerator2;
 using static TerrainGeneration2.TerrainGenerator2.Tile;
 

@@ -6,7 +6,6 @@ using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Native;
 using Math = Welremex.Math;
-using Welremex.JSON;
 using Welremex.Jobs;
 using Welremex.Threading;
 using Recipes;

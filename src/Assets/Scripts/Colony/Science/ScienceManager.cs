@@ -9,11 +9,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welremex;
 using Welremex.Helpers;
-using Servers;
 using ModLoaderInterfaces;
 using NPC;
 using static Players;
-using Script_Libs;
 
 namespace Science
 {

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Helpers;
-using Welremex.JSON;
 using Welremex.LZ4;
 using Shared;
 using UnityEngine;

@@ -3,7 +3,6 @@ using static Players;
 using Welremex;
 using Shared;
 using Shared.Networking;
-using ModLoader.Helpers;
 using static ModLoader;
 using static ServerManager;
 using NPC;

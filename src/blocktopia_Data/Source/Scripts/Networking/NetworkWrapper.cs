@@ -1,8 +1,5 @@
-using Areas;
 using Chatting;
-using Guardpoints;
 using static ModLoader;
-using ModLoader.Helpers;
 using ModLoaderInterfaces;
 using Monsters;
 using NetworkUI;
@@ -14,7 +11,6 @@ using Welremex.Collections;
 using Shared;
 using Shared.Networking;
 using Shared.Options;
-using Simulation;
 using Statistics;
 using System;
 using System.Collections.Generic;
