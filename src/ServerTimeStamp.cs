@@ -15,6 +15,13 @@ public struct ServerTimeStamp : IEquatable<ServerTimeStamp>, IComparable<ServerT
 
 	public long TimeSinceThis => ServerTime.MillisecondsSinceStart - Milliseconds;
 
+	public long TimeTillThis => Milliseconds - ServerTime.MillisecondsSinceStart;
+
+	public void EnsureAtMost(long millisecondsFromNow)
+	{
+		Milliseconds = Math.Min(Milliseconds, ServerTime.MillisecondsSinceStart + millisecondsFromNow);
+	}
+
 	public ServerTimeStamp Add(long milliseconds)
 	{
 		return new ServerTimeStamp(Milliseconds + milliseconds);

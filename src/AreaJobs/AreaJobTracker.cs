@@ -700,7 +700,7 @@ namespace Jobs
           }
 
           var areaPatches = root_node.Children()
-            .Select(token =>
+            .Select<JToken, IAreaJobPatch>(token =>
              {
                if (!(token is JObject node))
                {

@@ -68,7 +68,7 @@ namespace Jobs
                         {
                             Width=600
                         }, 500)
-                    }, rowYOffset: 0, localOffsetX: 0, localOffsetY: 0, rowHeight: 35));
+                    }, Height: 35, insetLeft: 0, insetTop: 0));
 
 
                 menu.Items.Add(new EmptySpace(10));
@@ -317,7 +317,7 @@ namespace Jobs
 
         public void OnPlayerClicked(Player player, PlayerClickedData click)
         {
-            if (click.ConsumedType == PlayerClickedData.EType.Unityblock &&
+            if (click.ConsumedType == PlayerClickedData.EConsumedType.Not &&
                 click.TypeSelected == BuiltinBlocks.Indices.commandtool)
             {
                 SendMainMenu(player);
@@ -333,7 +333,7 @@ namespace Jobs
         {
             using (ByteBuilder message = ByteBuilder.Get())
             {
-                message.Write(ClientMessageType.StartCommandToolSelection);
+                message.Write(ClientMessageType.CommandToolSelection);
                 message.WriteVariable(3); //BlockToolDescriptionSettings
                 message.Write(JSONHelper.SerializeToMemory(data)); //serializes data to memory
                 NetworkWrapper.Send(message, player);  //sends the built message to client
@@ -344,7 +344,7 @@ namespace Jobs
         {
             using (ByteBuilder message = ByteBuilder.Get())
             {
-                message.Write(ClientMessageType.StartCommandToolSelection);
+                message.Write(ClientMessageType.CommandToolSelection);
                 message.WriteVariable(2); //AreaToolDescriptionSettings
                 message.Write(JSONHelper.SerializeToMemory(data)); //serializes data to memory
                 NetworkWrapper.Send(message, player);  //sends the built message to client
@@ -355,7 +355,7 @@ namespace Jobs
         {
             using (ByteBuilder message = ByteBuilder.Get())
             {
-                message.Write(ClientMessageType.StartCommandToolSelection);
+                message.Write(ClientMessageType.CommandToolSelection);
                 message.WriteVariable(4); //ConstructionAreaToolSettings
                 message.Write(JSONHelper.SerializeToMemory(data)); //serializes data to memory
                 NetworkWrapper.Send(message, player);  //sends the built message to client
@@ -430,7 +430,7 @@ namespace Jobs
                     {
                         Width=600
                     }, 500)
-                }, rowYOffset: 0, localOffsetX: 0, localOffsetY: 0, rowHeight: 35));
+                }, Height: 35, insetLeft: 0, insetTop: 0));
             }
             else
             {
@@ -514,7 +514,7 @@ namespace Jobs
             {
                 (m, 330),
                 (cb, 100)
-            }, rowHeight: -1, rowYOffset: 4));
+            }, Height: -1, insetTop: 4));
 
             menu.Items.Add(new EmptySpace(20));
 
@@ -528,7 +528,7 @@ namespace Jobs
                 (GetButtonTool(player, CommandToolManager.AreaType.DIGGERAREA, CommandToolManager.LocalizationKey.DIGGERAREA, buttonWidth), buttonWidth),
                 (new Label(new LabelData("", ELabelAlignment.Default, 16, LabelData.ELocalizationType.Localize)) { Width = categoryWidth }, categoryWidth),
                 (GetButtonTool(player, CommandToolManager.AreaType.BUILDERAREA, CommandToolManager.LocalizationKey.BUILDERAREA, buttonWidth), buttonWidth)
-            }, rowHeight: 45));
+            }, Height: 45));
             menu.Items.Add(new EmptySpace(10));
             menu.Items.Add(new HorizontalRow(new List<(IItem, int)>()
             {
@@ -536,13 +536,13 @@ namespace Jobs
                 (GetButtonTool(player, CommandToolManager.AreaType.DIGGERSPECIAL, CommandToolManager.LocalizationKey.DIGGERSPECIAL, buttonWidth), buttonWidth),
                 (new Label(new LabelData("", ELabelAlignment.Default, 16, LabelData.ELocalizationType.Localize)) { Width = categoryWidth }, categoryWidth),
                 (GetButtonTool(player, "welremex.builderreplacer", "popup.tooljob.builderreplacer", buttonWidth), buttonWidth)
-            }, rowHeight: 45));
+            }, Height: 45));
             menu.Items.Add(new EmptySpace(10));
             menu.Items.Add(new HorizontalRow(new List<(IItem, int)>()
             {
                 (new Label(new LabelData("", ELabelAlignment.Default, 16, LabelData.ELocalizationType.Localize)) { Width = space1Width + categoryWidth + buttonWidth + 58 }, space1Width + categoryWidth + buttonWidth + 58),
                 (GetButtonTool(player, CommandToolManager.AreaType.CONSTRUCTIONJOB, CommandToolManager.LocalizationKey.CONSTRUCTIONJOB, buttonWidth / 3 * 2), buttonWidth / 3 * 2)
-            }, rowHeight: 45));
+            }, Height: 45));
 
             ModLoader.Callbacks.OnConstructCommandTool.Invoke(player, menu, "popup.tooljob.construction");
             NetworkMenuManager.SendServerPopup(player, menu);
@@ -558,7 +558,7 @@ namespace Jobs
                         (buttons[1], 125),
                         (buttons[2], 125),
                         (buttons[3], 125)
-                    }, rowHeight: 45));
+                    }, Height: 45));
         }
 
         public static void GenerateThreeColumnCenteredRow(NetworkMenu menu, params IItem[] buttons)
@@ -570,7 +570,7 @@ namespace Jobs
                         (buttons[0] ?? new EmptySpace(), 125),
                         (buttons[1] ?? new EmptySpace(), 125),
                         (buttons[2] ?? new EmptySpace(), 125)
-                    }, rowHeight: 45));
+                    }, Height: 45));
         }
 
         public static void GenerateTwoColumnCenteredRow(NetworkMenu menu, params IItem[] buttons)
@@ -582,7 +582,7 @@ namespace Jobs
                         (buttons[0], 200),
                         (new Label(new LabelData("", ELabelAlignment.Default, 16, LabelData.ELocalizationType.Localize)) { Width = 10 }, 10),
                         (buttons[1], 200)
-                    }, rowHeight: 45));
+                    }, Height: 45));
         }
 
         private static IItem[] Resize(IItem[] buttons, int minLength, int width)

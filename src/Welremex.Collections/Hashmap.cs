@@ -117,6 +117,22 @@ namespace Welremex.Collections
 			}
 		}
 
+		public TValue this[TKey key]
+		{
+			get
+			{
+				if (TryFindInternalEntryIndex(key, out int index))
+				{
+					return entries[index].Value;
+				}
+				throw new KeyNotFoundException();
+			}
+			set
+			{
+				Insert(key, value);
+			}
+		}
+
 		public ValueEnumerator GetValueEnumerator()
 		{
 			return new ValueEnumerator(this);

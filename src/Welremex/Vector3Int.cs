@@ -34,6 +34,13 @@ namespace Welremex
 			z = Math.FloorToInt(position.z + 0.5f);
 		}
 
+		public Vector3Int(float x, float y, float z)
+		{
+			this.x = Math.FloorToInt(x + 0.5f);
+			this.y = Math.FloorToInt(y + 0.5f);
+			this.z = Math.FloorToInt(z + 0.5f);
+		}
+
 		public Vector3Int(int3 position)
 		{
 			x = position.x;

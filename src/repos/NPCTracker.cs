@@ -135,7 +135,7 @@ namespace NPC
                     NPCTracker.Add(npc);
                 }
             }
-            var groups = ColonyTracker.ColonyGroupsByID.GetValueEnumerator();
+            var groups = ServerManager.ColonyTracker.ColonyGroupsByID.GetValueEnumerator();
             while (groups.MoveNext())
             {
                 groups.Current.RecalculateThreat();
@@ -178,11 +178,11 @@ namespace NPC
             Vector3Int max = (posi + Vector3Int.one * range).ToChunk();
             double closestSqrMag = range * range;
 
-            for (int x = min.x; x <= max.x; x += ServerManager.WorldConstants.ChunkSizeX)
+            for (int x = min.x; x <= max.x; x += 16)
             {
-                for (int y = min.y; y <= max.y; y += ServerManager.WorldConstants.ChunkSizeY)
+                for (int y = min.y; y <= max.y; y += 16)
                 {
-                    for (int z = min.z; z <= max.z; z += ServerManager.WorldConstants.ChunkSizeZ)
+                    for (int z = min.z; z <= max.z; z += 16)
                     {
                         if (npcListByChunk.TryGetValue(new Vector3Int(x, y, z), out List<NPCBase> value))
                         {

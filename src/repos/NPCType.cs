@@ -88,7 +88,7 @@ namespace NPC
             {
                 using (var outerBuilder = ByteBuilder.Get())
                 {
-                    outerBuilder.Write(Shared.Networking.ClientMessageType.NPCTypes);
+                    outerBuilder.Write(Shared.Networking.ClientMessageType.ReceiveNPCTypes);
                     using (var innerBuilder = ByteBuilder.Get())
                     {
                         innerBuilder.WriteVariable(NPCTypeStandardSettings.AlbedoTextureID.value);

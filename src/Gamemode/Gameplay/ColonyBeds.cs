@@ -206,7 +206,7 @@ public class ColonyBeds
         }
     }
 
-    private static ThreadedObjectPool<List<(int distance, int index)>> ClosestChunksPool = new(init:null, maxStored:30, onReturn: list => list.Clear());
+    private static ThreadedObjectPool<List<(int distance, int index)>> ClosestChunksPool = new(constructor:null, maxCapacity:30, resetter: list => list.Clear());
     
     public bool TryClaimClosestUnused(
         Vector3Int position, out Vector3Int bedPosition, out Bed bed,

@@ -161,7 +161,8 @@ namespace BlockEntities
         public EntityPositionCallbackManager()
         {
             //Reserve 0 for null, the first registration is on 1.
-            Delegates = new StructList<OnNPCAt>(5) {null};
+            Delegates = new StructList<OnNPCAt>(5);
+            Delegates.Add(null);
             Native.GetRef() = NativeData.New();
         }
 

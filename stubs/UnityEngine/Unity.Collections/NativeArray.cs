@@ -61,6 +61,16 @@ namespace Unity.Collections
 			}
 		}
 
+		public T[] ToArray()
+		{
+			T[] array = new T[m_Length];
+			for (int i = 0; i < m_Length; i++)
+			{
+				array[i] = Unsafe.Add(ref Unsafe.AsRef<T>(m_Buffer), i);
+			}
+			return array;
+		}
+
 		public void Dispose()
 		{
 			if (m_Buffer != null && m_AllocatorLabel > Allocator.None)

@@ -145,6 +145,11 @@ namespace Unity.Mathematics
 			return 1f / x;
 		}
 
+		public static float ceil(float x)
+		{
+			return (float)System.Math.Ceiling(x);
+		}
+
 		public static float cos(float x)
 		{
 			return (float)System.Math.Cos(x);

@@ -17,6 +17,11 @@ namespace UnityEngine
 			}
 		}
 
+		public static void DestroyImmediate(Object obj)
+		{
+			Destroy(obj);
+		}
+
 		public static T Instantiate<T>(T original, Transform parent) where T : Object
 		{
 			if (original == null)

@@ -143,7 +143,7 @@ namespace NPC
 
 			using (var builder = ByteBuilder.Get())
 			{
-				builder.Write(ClientMessageType.RenameNPC);
+				builder.Write(ClientMessageType.ReceiveNPCName);
 				builder.WriteVariable(ID.id);
 				builder.Write(newName);
 				Players.SendToNearby(Position, builder, NPCNames.UpdateSendRadius);

@@ -478,7 +478,7 @@ public static class ServerManager {
         {
             if (newType.NeedsBase)
             {
-                if (!World.TryGetTypeAt(position.Add(0, -1, 0), out var below))
+                if (!World.TryGetTypeAt(position.Add(0, -1, 0), out ItemTypes.ItemType below))
                     return false;
 
                 return below.ProvidesAttachment(new BoundsPip(new Vector3(-0.49f, 0.49f, -0.49f), new Vector3(0.49f, 0.51f, 0.49f)));
@@ -493,7 +493,7 @@ public static class ServerManager {
             BoundsPip test = require.Box;
             test.Shift(new Vector3(-require.Offset.x, -require.Offset.y, -require.Offset.z));
 
-            if (!World.TryGetTypeAt(require.Offset.ToWorld(position), out var neighbor))
+            if (!World.TryGetTypeAt(require.Offset.ToWorld(position), out ItemTypes.ItemType neighbor))
                 return false;
 
             if (!neighbor.ProvidesAttachment(test))

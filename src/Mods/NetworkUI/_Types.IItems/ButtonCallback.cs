@@ -14,7 +14,7 @@ namespace NetworkUI.Items{
         public EOnClickActions OnClickActions;
         public JToken ButtonPayload;
         private static GameObject PrefabButton;
-        public enum EOnClickActions : byte{ None, ClosePopup, DisableAllInteractive }
+        public enum EOnClickActions : byte{ None, ClosePopup, DisableAllInteractive, RaiseEvent = None, Nothing = None, CloseAndCallback = ClosePopup }
         public bool TriggerHoverCallback { get; set; }
         public bool Enabled = true;
 

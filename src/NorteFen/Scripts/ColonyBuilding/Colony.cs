@@ -168,7 +168,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
       this.Followers.RemoveAt(this.Followers.Count - 1);
     }
     this.Statistics.Clear();
-    AreaJobTracker.ClearAreas(this);
+    Jobs.AreaJobTracker.ClearAreas(this);
     this.Name = "";
     this.UpdateScore();
   }
@@ -418,7 +418,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
       (Player, ServerTimeStamp) tuple = Colony.LastSends[index];
       if ((long) tuple.Item2.TimeSinceThis > Colony.SiegeModeAudioCooldown)
       {
-        Colony.LastSends.RemoveSwapback<(Player, ServerTimeStamp)>(index--);
+        Colony.LastSends.RemoveSwapback(index--);
       }
       else
       {

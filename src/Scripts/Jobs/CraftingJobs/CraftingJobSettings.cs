@@ -186,7 +186,7 @@ namespace Jobs
                         state.SetCooldown(0.2, 0.4);
                         break;
                     case Recipes.Recipe.RecipeMatchType.AllDone:
-                    case Recipes.Recipe.RecipeMatchType.MissingItems:
+                    case Recipes.Recipe.RecipeMatchType.FoundMissingRequirements:
                         if (!state.Inventory.IsEmpty)
                         {
                             instance.ShouldTakeItems = true;
@@ -289,7 +289,7 @@ namespace Jobs
                         }
                         break;
                     case Recipes.Recipe.RecipeMatchType.AllDone:
-                    case Recipes.Recipe.RecipeMatchType.MissingItems:
+                    case Recipes.Recipe.RecipeMatchType.FoundMissingRequirements:
                         instance.SelectedRecipeCount = 0;
                         break;
                 }

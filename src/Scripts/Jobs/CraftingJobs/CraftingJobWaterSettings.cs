@@ -139,7 +139,7 @@ namespace Jobs
                     }
                     break;
                 case Recipes.Recipe.RecipeMatchType.AllDone:
-                case Recipes.Recipe.RecipeMatchType.MissingItems:
+                case Recipes.Recipe.RecipeMatchType.FoundMissingRequirements:
                     if (!state.Inventory.IsEmpty)
                     {
                         instance.ShouldTakeItems = true;

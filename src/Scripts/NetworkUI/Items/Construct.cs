@@ -21,7 +21,9 @@ namespace NetworkUI
             None,
             Sentence,
             Type,
-            TypeUse
+            TypeUse,
+            Localize = Sentence,
+            ForceLocalized = Sentence
         }
         
         public Color color;

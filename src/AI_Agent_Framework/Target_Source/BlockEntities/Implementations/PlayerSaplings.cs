@@ -123,14 +123,14 @@ namespace BlockEntities.Implementations
 				{
 					generator2.GetLocationData(blockPosition,
 						out float _,	out float _, out float _,
-						out logType, out leafType, out height
+						out leafType, out logType, out height
 					);
 				}
 				else
 				{
 					ServerManager.TerrainGenerator.GetLocationData(blockPosition,
 						out float _, out float _, out float _,
-						out logType, out leafType
+						out leafType, out logType
 					);
 				}
 				if(height < Tracker.Config.HeightMin)

@@ -86,6 +86,11 @@ public struct BlockChangeRequestOrigin
         return false;
     }
 
+    public static BlockChangeRequestOrigin AutomaticWorldGen()
+    {
+        return new BlockChangeRequestOrigin(EType.Misc);
+    }
+
     public static implicit operator BlockChangeRequestOrigin(Players.Player player)
     {
         return new BlockChangeRequestOrigin(player);

@@ -1,0 +1,9 @@
+using System;
+
+namespace Jobs
+{
+	[AttributeUsage(AttributeTargets.Class, Inherited = false)]
+	public class AreaJobDefinitionAutoLoaderAttribute : Attribute
+	{
+	}
+}

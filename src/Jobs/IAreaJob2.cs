@@ -1,0 +1,11 @@
+using Shared;
+
+namespace Jobs
+{
+	public interface IAreaJob2 : IAreaJob
+	{
+		EAreaOverlapType OverlapTypeSource { get; }
+
+		EAreaOverlapType OverlapTypeAllowed { get; }
+	}
+}

@@ -1,0 +1,9 @@
+using Newtonsoft.Json.Linq;
+
+namespace Jobs
+{
+	public interface IAreaJobSubArguments
+	{
+		void SetArgument(JObject args);
+	}
+}
