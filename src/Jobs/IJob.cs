@@ -12,6 +12,8 @@ namespace Jobs
 
 		bool IsValid { get; }
 
+		bool ShouldTakeItems { get; }
+
 		float NPCShopGameHourMinimum { get; }
 
 		float NPCShopGameHourMaximum { get; }

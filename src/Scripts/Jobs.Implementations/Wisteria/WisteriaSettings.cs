@@ -110,7 +110,7 @@ namespace Jobs.Implementations.Wisteria {
             }
             // Check the tree at the target
             var targetPos = farmerInstance.Target.BlockPosition;
-            if (!World.TryGetTypeAt(targetPos, out var type)) {
+            if (!World.TryGetTypeAt(targetPos, out ItemTypes.ItemType type)) {
                 state.SetCooldown(8, 12);
                 return;
             }

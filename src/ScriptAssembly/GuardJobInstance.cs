@@ -1,0 +1,8 @@
+using Jobs;
+
+namespace ScriptAssembly
+{
+	public class GuardJobInstance : BlockJobInstance
+	{
+	}
+}
