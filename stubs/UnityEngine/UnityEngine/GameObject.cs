@@ -46,7 +46,7 @@ namespace UnityEngine
 
 		public int layer { get; set; }
 
-		internal bool activeInHierarchy
+		public bool activeInHierarchy
 		{
 			get
 			{
