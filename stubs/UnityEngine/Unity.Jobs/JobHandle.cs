@@ -27,12 +27,13 @@ namespace Unity.Jobs
 		{
 		}
 
-		public static JobHandle CombineDependencies(NativeSlice<JobHandle> jobs)
+		public static unsafe JobHandle CombineDependencies(NativeSlice<JobHandle> jobs)
 		{
+			JobHandle* handles = (JobHandle*)jobs.m_Buffer;
 			Task[] tasks = new Task[jobs.Length];
 			for (int i = 0; i < tasks.Length; i++)
 			{
-				tasks[i] = jobs[i].GetTask();
+				tasks[i] = handles[i].GetTask();
 			}
 			return Start(Task.WhenAll(tasks));
 		}
