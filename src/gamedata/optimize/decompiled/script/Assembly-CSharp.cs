@@ -2137,7 +2137,7 @@ public static class ModLoader
 						"Could not sort callback for type ",
 						type,
 						" properly, likely a loop in them. One of them: ",
-						descriptions[0].Name,
+						descriptions[nodes[0].ArrayIndex].Name,
 						". Inserting that one anyway."
 					}));
 					node3 = nodes[0];
