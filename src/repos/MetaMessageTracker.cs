@@ -122,6 +122,7 @@ namespace Networking
                     data = ByteBuilder.Get()
                 };
                 this.metaMessages.Add(goal, new_messages, index);
+                index = ~index;
             }
             var messages = this.metaMessages.GetValueAtIndex(index);
             if (!messages.CanFit(dataLength))
