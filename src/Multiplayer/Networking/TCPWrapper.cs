@@ -247,6 +247,11 @@ namespace Welremex.Networking
 						// Not enough for header, don't read it
 						if (Client.Available < 4)
 						{
+							// Readable with nothing to read: the other side closed the connection
+							if (Client.Available == 0 && Client.Poll(0, SelectMode.SelectRead))
+							{
+								return ESocketReadResult.Disconnected;
+							}
 							return ESocketReadResult.NoResult;
 						}
 						
