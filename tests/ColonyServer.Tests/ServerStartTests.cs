@@ -37,6 +37,19 @@ namespace ColonyServer.Tests
 			return false;
 		}
 
+		private static byte[] ReadFrame(NetworkStream stream)
+		{
+			byte[] length = ReadExactly(stream, 4);
+			return ReadExactly(stream, BitConverter.ToInt32(length, 0));
+		}
+
+		private static byte[] ReadExactly(NetworkStream stream, int count)
+		{
+			byte[] buffer = new byte[count];
+			stream.ReadExactly(buffer, 0, count);
+			return buffer;
+		}
+
 		private static string Snapshot(StringBuilder log)
 		{
 			lock (log)
@@ -62,7 +75,7 @@ namespace ColonyServer.Tests
 			return false;
 		}
 
-		private static string Run(string world, string seed, bool save)
+		private static string Run(string world, string seed, bool save, Action<Process, StringBuilder, Stopwatch> whileRunning = null)
 		{
 			Assert.True(WaitForFreePort(), "127.0.0.1:" + LocalHostPort + " stayed taken by another process");
 			var start = new ProcessStartInfo("dotnet")
@@ -99,6 +112,7 @@ namespace ColonyServer.Tests
 				try
 				{
 					Assert.True(WaitForLine(process, log, "Completed loading near-banner chunks queued from startup", clock), Snapshot(log));
+					whileRunning?.Invoke(process, log, clock);
 					if (save)
 					{
 						process.StandardInput.WriteLine("/save");
@@ -169,6 +183,43 @@ namespace ColonyServer.Tests
 				JObject loaded = ReadWorldRow(Path.Combine(worldFolder, "world.sqlite3"));
 				Assert.Equal(42, (int)loaded["seed"]);
 				Assert.True(JToken.DeepEquals(made["spawnPosition"], loaded["spawnPosition"]));
+			}
+			finally
+			{
+				if (Directory.Exists(worldFolder))
+				{
+					Directory.Delete(worldFolder, true);
+				}
+			}
+		}
+
+		[Fact]
+		public void APlayerJoinsOverTCPAndLeaves()
+		{
+			string world = "test-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+			string worldFolder = Path.Combine(Folder, "gamedata", "savegames", world);
+			try
+			{
+				string text = Run(world, "42", false, (process, log, clock) =>
+				{
+					using (var client = new TcpClient())
+					{
+						client.Connect(IPAddress.Loopback, LocalHostPort);
+						client.ReceiveTimeout = 30000;
+						NetworkStream stream = client.GetStream();
+						Assert.Equal(new byte[] { 0x34, 0, 0, 0, 0 }, ReadFrame(stream));
+						Assert.True(WaitForLine(process, log, "Connected player:", clock), Snapshot(log));
+						stream.Write(new byte[] { 5, 0, 0, 0, 0x02, 0x40, 0, 0, 0 });
+						byte[] frame;
+						do
+						{
+							frame = ReadFrame(stream);
+						}
+						while (frame[0] != 47);
+					}
+					Assert.True(WaitForLine(process, log, "Disconnected player:", clock), Snapshot(log));
+				});
+				Assert.Contains("RCON connection authentication from", text);
 			}
 			finally
 			{
