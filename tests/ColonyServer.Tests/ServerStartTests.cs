@@ -75,7 +75,7 @@ namespace ColonyServer.Tests
 			return false;
 		}
 
-		private static string Run(string world, string seed, bool save, Action<Process, StringBuilder, Stopwatch> whileRunning = null)
+		private static string Run(string world, string seed, bool save, Action<Process, StringBuilder, Stopwatch> whileRunning = null, params string[] extraArguments)
 		{
 			Assert.True(WaitForFreePort(), "127.0.0.1:" + LocalHostPort + " stayed taken by another process");
 			var start = new ProcessStartInfo("dotnet")
@@ -87,6 +87,10 @@ namespace ColonyServer.Tests
 				UseShellExecute = false
 			};
 			foreach (string argument in new[] { Path.Combine(Folder, "UnityPlayer.dll"), "+server.world", world, "+server.networktype", "LocalHost", "+server.seed", seed })
+			{
+				start.ArgumentList.Add(argument);
+			}
+			foreach (string argument in extraArguments)
 			{
 				start.ArgumentList.Add(argument);
 			}
@@ -194,7 +198,7 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void APlayerJoinsOverTCPAndLeaves()
+		public void APlayerJoinsOverTCPRunsARemoteCommandAndLeaves()
 		{
 			string world = "test-" + Guid.NewGuid().ToString("N").Substring(0, 12);
 			string worldFolder = Path.Combine(Folder, "gamedata", "savegames", world);
@@ -216,9 +220,11 @@ namespace ColonyServer.Tests
 							frame = ReadFrame(stream);
 						}
 						while (frame[0] != 47);
+						stream.Write(new byte[] { 10, 0, 0, 0, 0x23, 1, 0, 0, 0, 4, (byte)'/', (byte)'t', (byte)'p', (byte)'s' });
+						Assert.True(WaitForLine(process, log, "[]: /tps", clock), Snapshot(log));
 					}
 					Assert.True(WaitForLine(process, log, "Disconnected player:", clock), Snapshot(log));
-				});
+				}, "+server.rconpassword", "secret");
 				Assert.Contains("RCON connection authentication from", text);
 			}
 			finally
