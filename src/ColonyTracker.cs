@@ -8,6 +8,15 @@ using Welremex.Collections;
 
 public class ColonyTracker
 {
+	public class Callbacks : ModLoaderInterfaces.IOnUpdate, ModLoaderInterfaces.IModCallbackConsumer
+	{
+		[ModLoader.ModCallback("welremex.server.colonytracker.update")]
+		public void OnUpdate()
+		{
+			ServerManager.ColonyTracker?.Update();
+		}
+	}
+
 	public Hashmap<ColonyID, Colony> ColoniesByID { get; } = new Hashmap<ColonyID, Colony>(16);
 
 	public Hashmap<ColonyGroupID, ColonyGroup> ColonyGroupsByID { get; } = new Hashmap<ColonyGroupID, ColonyGroup>(16);
@@ -110,6 +119,14 @@ public class ColonyTracker
 		ColonyGroupsByID[group.ColonyGroupID] = group;
 		colonyGroups.Add(group);
 		nextColonyGroupID = System.Math.Max(nextColonyGroupID, group.ColonyGroupID.Value + 1);
+	}
+
+	public void Update()
+	{
+		for (int i = 0; i < colonyGroups.Count; i++)
+		{
+			colonyGroups[i].Update();
+		}
 	}
 
 	public void Load()

@@ -352,6 +352,10 @@ public static partial class Players
     public static bool ShouldKeepChunkAlive(Vector3Int chunk)
     {
         int range = ChunkUpdating.PlayerLoadedMaxRange + 20;
+        if (Server.HasValue && (GetPlayer(Server.Value).VoxelPosition - chunk).MaxPartAbs <= range)
+        {
+            return true;
+        }
         for (int i = 0; i < playersConnected.Count; i++)
         {
             if ((playersConnected[i].VoxelPosition - chunk).MaxPartAbs <= range)

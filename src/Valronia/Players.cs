@@ -322,7 +322,7 @@ public static partial class Players
             if (Players.IsServerID(id))
             {
                 player.Inventory = new Inventory(player);
-                player.Position = default;
+                player.Position = ServerManager.GetSpawnPoint().Position.Vector;
             }
             else
             {

@@ -226,6 +226,7 @@ namespace BlockEntities.Implementations
                     colony.AddBanner(banner);
                 }
                 requestOrigin.AsPlayer.SendColonies();
+                requestOrigin.AsPlayer.RecalculateActiveColony();
             }
         }
 

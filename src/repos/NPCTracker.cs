@@ -140,6 +140,7 @@ namespace NPC
             {
                 groups.Current.RecalculateThreat();
             }
+            Log.Write(string.Format("Loaded {0} NPCs", Count));
         }
 
         public interface INPCIterator { void IterateNPC(NPCBase npc); }

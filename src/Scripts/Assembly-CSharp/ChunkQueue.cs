@@ -533,7 +533,8 @@ public class ChunkQueue
     }
 
     public class Callbacks : ModLoaderInterfaces.IOnPlayerConnectedEarly, ModLoaderInterfaces.IModCallbackConsumer,
-        ModLoaderInterfaces.IOnPlayerMoved, ModLoaderInterfaces.IAfterSelectedWorld, ModLoaderInterfaces.IOnUpdate
+        ModLoaderInterfaces.IOnPlayerMoved, ModLoaderInterfaces.IAfterSelectedWorld, ModLoaderInterfaces.IOnUpdate,
+        ModLoaderInterfaces.IAfterWorldLoad
     {
         [ModCallback("allocate_chunkqueue")]
         public void AfterSelectedWorld()
@@ -545,6 +546,12 @@ public class ChunkQueue
         public void OnPlayerConnectedEarly(Players.Player player)
         {
             OnPlayerMoved(player, new UnityEngine.Vector3(0.0f, -100000f, 0.0f));
+        }
+
+        [ModCallback("welremex.server.loadserversurroundings")]
+        public void AfterWorldLoad()
+        {
+            OnPlayerConnectedEarly(Players.GetPlayer(Players.GetServerID()));
         }
 
         [ModCallback("welremex.server.loadsurroundings")]
