@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace BlockTypes
 {
@@ -8,9 +9,10 @@ namespace BlockTypes
 		{
 			foreach (FieldInfo typeField in typeof(Types).GetFields(BindingFlags.Public | BindingFlags.Static))
 			{
+				string name = Regex.Replace(typeField.Name, "([xyz])([pn])$", match => match.Groups[1].Value + (match.Groups[2].Value == "p" ? "+" : "-"));
 				ItemTypes.ItemType type = null;
 				ushort index = 0;
-				Helper(ref type, ref index, typeField.Name);
+				Helper(ref type, ref index, name);
 				typeField.SetValue(null, type);
 				typeof(Indices).GetField(typeField.Name).SetValue(null, index);
 			}
