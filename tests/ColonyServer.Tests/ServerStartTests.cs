@@ -235,5 +235,40 @@ namespace ColonyServer.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void AColonyWithNPCsAndAMonsterWaveIsSavedAndLoaded()
+		{
+			string world = "test-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+			string worldFolder = Path.Combine(Folder, "gamedata", "savegames", world);
+			try
+			{
+				string first = Run(world, "42", true, (process, log, clock) =>
+				{
+					process.StandardInput.WriteLine("/disableachievements");
+					Thread.Sleep(TimeSpan.FromSeconds(45));
+					clock.Restart();
+					process.StandardInput.WriteLine("/debug generatecolony 5");
+					Assert.True(WaitForLine(process, log, "Added 5 npcs", clock), Snapshot(log));
+					process.StandardInput.WriteLine("/debug simplewave 2");
+					Assert.True(WaitForLine(process, log, "[]: /debug simplewave 2", clock), Snapshot(log));
+					Thread.Sleep(TimeSpan.FromSeconds(5));
+					clock.Restart();
+				});
+				Assert.Contains("Created banner", first);
+				Assert.DoesNotContain("Colony with 0 banners", first);
+
+				string second = Run(world, "42", false);
+				Assert.Contains("Loaded 1 colonies in 1 colony groups", second);
+				Assert.Contains("Loaded 5 NPCs", second);
+			}
+			finally
+			{
+				if (Directory.Exists(worldFolder))
+				{
+					Directory.Delete(worldFolder, true);
+				}
+			}
+		}
 	}
 }
