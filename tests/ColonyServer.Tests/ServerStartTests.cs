@@ -246,7 +246,7 @@ namespace ColonyServer.Tests
 				string first = Run(world, "42", true, (process, log, clock) =>
 				{
 					process.StandardInput.WriteLine("/disableachievements");
-					Thread.Sleep(TimeSpan.FromSeconds(45));
+					Thread.Sleep(TimeSpan.FromSeconds(45 * Math.Max(1, 4 / Environment.ProcessorCount)));
 					clock.Restart();
 					process.StandardInput.WriteLine("/debug generatecolony 5");
 					Assert.True(WaitForLine(process, log, "Added 5 npcs", clock), Snapshot(log));
