@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Shared.Networking;
+using Welremex;
+using Xunit;
+
+namespace ColonyServer.Tests
+{
+	public sealed partial class TestClient : IDisposable
+	{
+		public readonly List<KeyValuePair<ClientMessageType, byte[]>> Received = new List<KeyValuePair<ClientMessageType, byte[]>>();
+
+		public readonly Dictionary<string, ushort> TypeByName = new Dictionary<string, ushort>();
+
+		private readonly TcpClient tcp = new TcpClient { NoDelay = true };
+
+		private readonly NetworkStream stream;
+
+		private int mappingFile = -1;
+
+		private byte[] file;
+
+		private int fileFill;
+
+		private int fileId;
+
+		public TestClient()
+		{
+			tcp.Connect(IPAddress.Loopback, ServerProcess.LocalHostPort);
+			stream = tcp.GetStream();
+			new Thread(ReadLoop) { IsBackground = true }.Start();
+		}
+
+		public void Send(ServerMessageType type, Action<ByteBuilder> body)
+		{
+			using (ByteBuilder builder = ByteBuilder.Get())
+			{
+				builder.Write(type);
+				body(builder);
+				byte[] frame = new byte[4 + builder.Length];
+				BitConverter.TryWriteBytes(frame.AsSpan(), builder.Length);
+				Buffer.BlockCopy(builder.Array, 0, frame, 4, builder.Length);
+				lock (tcp)
+				{
+					stream.Write(frame);
+				}
+			}
+		}
+
+		public int Mark()
+		{
+			lock (Received)
+			{
+				return Received.Count;
+			}
+		}
+
+		public byte[] WaitFor(ClientMessageType type, Func<ByteReader, bool> match = null, double seconds = 30, int from = 0)
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (clock.Elapsed < TimeSpan.FromSeconds(seconds))
+			{
+				lock (Received)
+				{
+					for (int i = from; i < Received.Count; i++)
+					{
+						if (Received[i].Key != type)
+						{
+							continue;
+						}
+						if (match == null)
+						{
+							return Received[i].Value;
+						}
+						using (ByteReader reader = ByteReader.Get(Received[i].Value))
+						{
+							reader.ReadClientMessageType();
+							if (match(reader))
+							{
+								return Received[i].Value;
+							}
+						}
+					}
+				}
+				Thread.Sleep(50);
+			}
+			return null;
+		}
+
+		public void Join()
+		{
+			int from = Mark();
+			Send(ServerMessageType.RequestLoadingData, builder => { });
+			Assert.NotNull(WaitFor(ClientMessageType.LoadingFinalized, null, 30, from));
+			Send(ServerMessageType.ClientFileTableDifference, builder =>
+			{
+				builder.WriteVariable(1);
+				using (ByteBuilder inner = ByteBuilder.Get())
+				{
+					inner.WriteVariable(mappingFile);
+					builder.WriteCompressed(inner);
+				}
+			});
+			Stopwatch clock = Stopwatch.StartNew();
+			while (Count(TypeByName) == 0 && clock.Elapsed < TimeSpan.FromSeconds(15))
+			{
+				Thread.Sleep(50);
+			}
+			Send(ServerMessageType.RequestWorld, builder => builder.Write(64));
+			Assert.NotNull(WaitFor(ClientMessageType.SetPositionRotationHealth, null, 30, from));
+		}
+
+		public void Dispose()
+		{
+			tcp.Close();
+		}
+
+		private static int Count(Dictionary<string, ushort> names)
+		{
+			lock (names)
+			{
+				return names.Count;
+			}
+		}
+
+		private void ReadLoop()
+		{
+			byte[] head = new byte[4];
+			try
+			{
+				while (true)
+				{
+					stream.ReadExactly(head, 0, 4);
+					byte[] data = new byte[BitConverter.ToInt32(head, 0)];
+					stream.ReadExactly(data, 0, data.Length);
+					Handle(data);
+				}
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		private void Handle(byte[] data)
+		{
+			ClientMessageType type;
+			using (ByteReader reader = ByteReader.Get(data))
+			{
+				type = reader.ReadClientMessageType();
+				if (type == ClientMessageType.MetaMessage)
+				{
+					using (ByteReader batch = reader.ReadCompressed())
+					{
+						uint length;
+						while ((length = batch.ReadVariableUInt()) != 0)
+						{
+							Handle(batch.ReadBytes((int)length));
+						}
+					}
+					return;
+				}
+				if (type == ClientMessageType.ReceiveItemTypes)
+				{
+					mappingFile = reader.ReadVariableInt();
+				}
+				else if (type == ClientMessageType.FileTableDataPacket)
+				{
+					reader.ReadVariableUInt();
+					if (reader.ReadVariableUInt() == 0)
+					{
+						file = new byte[reader.ReadVariableUInt()];
+						reader.ReadU64();
+						reader.ReadU64();
+						fileId = reader.ReadVariableInt();
+						fileFill = 0;
+					}
+					fileFill += reader.ReadBytes(file, fileFill, file.Length - fileFill);
+					if (fileFill == file.Length && fileId == mappingFile)
+					{
+						ReadMapping(file);
+					}
+				}
+			}
+			lock (Received)
+			{
+				Received.Add(new KeyValuePair<ClientMessageType, byte[]>(type, data));
+			}
+		}
+
+		private void ReadMapping(byte[] mapping)
+		{
+			using (ByteReader reader = ByteReader.Get(mapping))
+			using (ByteReader names = reader.ReadCompressed())
+			{
+				int count = names.ReadVariableInt();
+				lock (TypeByName)
+				{
+					for (int i = 0; i < count; i++)
+					{
+						ushort index = names.ReadVariableUShort();
+						TypeByName[names.ReadString()] = index;
+					}
+				}
+			}
+		}
+	}
+}
