@@ -717,6 +717,8 @@ namespace Jobs
                      return new SimpleFarmPatch(index, node);
                    case EPatchType.blockFarm:
                      return new BlockFarmPatch(index, node);
+                   case EPatchType.construction:
+                     return new AreaJobDefinitionPatch(index, node, n => new Jobs.Implementations.Construction.ConstructionAreaDefinition(n));
                  }
                  Log.WriteWarning(string.Format("Unexpected area job patch type {0}", patch_type));
                }
@@ -739,6 +741,7 @@ namespace Jobs
       {
         simpleFarm,
         blockFarm,
+        construction,
       }
 
       public interface IAreaJobPatch : ModLoader.IPatch

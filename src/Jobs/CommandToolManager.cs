@@ -21,9 +21,25 @@ namespace Jobs
     [ModLoader.ModManager]
     public class CommandToolManager : IOnPlayerClicked, IModCallbackConsumer, IOnPlayerPushedNetworkUIButton, IOnConstructTooltipUI
     {
-        public class ConstructionMenuHelper : IOnPlayerDisconnected, IModCallbackConsumer, IOnPlayerPushedNetworkUIButton
+        public class ConstructionMenuHelper : IOnPlayerDisconnected, IModCallbackConsumer, IOnPlayerPushedNetworkUIButton, IOnPlayerSelectedTypePopup
         {
             private static Dictionary<Player, EShape> ConfiguredShapes = new Dictionary<Player, EShape>();
+            private static Dictionary<Player, JObject> SelectedTypes = new Dictionary<Player, JObject>();
+
+            public static void AddSelectedTypes(Player player, JObject args)
+            {
+                if (SelectedTypes.TryGetValue(player, out var types))
+                    foreach (var pair in types)
+                        if (!args.ContainsKey(pair.Key))
+                            args[pair.Key] = pair.Value;
+            }
+
+            public void OnPlayerSelectedTypePopup(Player player, ushort typeSelected, JToken payload)
+            {
+                if (!SelectedTypes.TryGetValue(player, out var types))
+                    SelectedTypes[player] = types = new JObject();
+                types[payload?.Value<string>("key") ?? "type"] = ItemTypes.GetType(typeSelected).Name;
+            }
 
             public static EShape GetShape(Player player)
             {
@@ -35,6 +51,7 @@ namespace Jobs
             public void OnPlayerDisconnected(Player player)
             {
                 ConfiguredShapes.Remove(player);
+                SelectedTypes.Remove(player);
             }
 
             public void OnPlayerPushedNetworkUIButton(ButtonPressCallbackData data)

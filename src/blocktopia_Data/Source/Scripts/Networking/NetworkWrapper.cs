@@ -349,6 +349,7 @@ public static class NetworkWrapper
 
                 if (!arg.ContainsKey("shape"))
                     arg["shape"] = (int)Jobs.CommandToolManager.ConstructionMenuHelper.GetShape(player);
+                Jobs.CommandToolManager.ConstructionMenuHelper.AddSelectedTypes(player, arg);
 
                 AreaJobTracker.CreateNewAreaJob(jobname2, arg, colony2, p4, p5);
                 break;
