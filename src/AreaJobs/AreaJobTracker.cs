@@ -719,6 +719,10 @@ namespace Jobs
                      return new BlockFarmPatch(index, node);
                    case EPatchType.construction:
                      return new AreaJobDefinitionPatch(index, node, n => new Jobs.Implementations.Construction.ConstructionAreaDefinition(n));
+                   case EPatchType.forester:
+                     return new AreaJobDefinitionPatch(index, node, n => new ForesterAreaJobDefinition(n));
+                   case EPatchType.constructionJob:
+                     return new AreaJobDefinitionPatch(index, node, n => new Jobs.Implementations.Construction.ConstructionJobDefinition(n));
                  }
                  Log.WriteWarning(string.Format("Unexpected area job patch type {0}", patch_type));
                }
@@ -742,6 +746,8 @@ namespace Jobs
         simpleFarm,
         blockFarm,
         construction,
+        forester,
+        constructionJob,
       }
 
       public interface IAreaJobPatch : ModLoader.IPatch

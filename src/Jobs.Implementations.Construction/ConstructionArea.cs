@@ -61,19 +61,25 @@ namespace Jobs.Implementations.Construction
 			Chatting.Chat.Send(Owner.ColonyGroup.Owners, message);
 		}
 
-		public override void OnNPCAtJob(ref NPCBase.NPCState state)
+		public override JobLocation GetJobLocation()
 		{
-			if (positionSub == Vector3Int.invalidPos && state.Inventory.IsEmpty)
+			if (positionSub == Vector3Int.invalidPos)
 			{
 				CalculateSubPosition();
-				if (positionSub == Vector3Int.invalidPos)
-				{
-					state.JobIsDone = true;
-					AreaJobTracker.RemoveJob(this);
-					return;
-				}
 			}
-			base.OnNPCAtJob(ref state);
+			if (positionSub != Vector3Int.invalidPos)
+			{
+				return new JobLocation(positionSub, true);
+			}
+			if (NPC == null || NPC.Inventory.IsEmpty)
+			{
+				AreaJobTracker.RemoveJob(this);
+			}
+			else
+			{
+				ShouldTakeItems = true;
+			}
+			return new JobLocation(Vector3Int.invalidPos, false);
 		}
 
 		public bool TryGetWorkPosition(out Vector3Int position, out ushort type)
