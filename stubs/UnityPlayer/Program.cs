@@ -48,6 +48,7 @@ public static class Program
 			while (nextFixedUpdate <= frameStart)
 			{
 				Call(scripts, "FixedUpdate");
+				Physics.Simulate(Time.fixedDeltaTime);
 				nextFixedUpdate += Time.fixedDeltaTime;
 			}
 			while (typedLines.TryDequeue(out string line))

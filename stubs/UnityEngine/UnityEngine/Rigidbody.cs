@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Rigidbody: a physics body; the server runs no physics simulation, it only keeps what is set.
+// Stand-in for Unity's UnityEngine.Rigidbody: a physics body; it keeps what is set, and Physics.Simulate moves it by its velocity.
 namespace UnityEngine
 {
 	public sealed class Rigidbody : Component
