@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using Shared;
+using Shared.Networking;
+using UnityEngine;
+using Welremex;
+using Vector3Int = Welremex.Vector3Int;
+
+namespace ColonyServer.Tests
+{
+	public sealed partial class TestClient
+	{
+		public Vector3Int JoinPosition()
+		{
+			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
+			{
+				reader.ReadClientMessageType();
+				return new Vector3Int(reader.ReadVector3Single());
+			}
+		}
+
+		public void ChangeBlock(Vector3Int position, ushort oldType, ushort newType)
+		{
+			Send(ServerMessageType.ChangeBlock, builder =>
+			{
+				builder.Write((byte)0);
+				builder.Write(position);
+				builder.Write(oldType);
+				builder.Write(newType);
+				PlayerClickedData click = PlayerClickedData.PoolGet();
+				click.PlayerEyePosition = position.Vector + Vector3.up;
+				click.PlayerAimDirection = -Vector3.up;
+				click.TypeSelected = click.TypeToBuild = newType;
+				click.ClickType = PlayerClickedData.EClickType.Right;
+				click.WriteTo(builder);
+				PlayerClickedData.PoolReturn(click);
+			});
+		}
+
+		public void RightClick(Vector3Int position, ushort typeHit, int colliderIndex)
+		{
+			Send(ServerMessageType.PlayerClicked, builder =>
+			{
+				PlayerClickedData click = PlayerClickedData.PoolGet();
+				PlayerClickedData.VoxelHit hit = new PlayerClickedData.VoxelHit();
+				hit.SetData(1f, position, VoxelSide.yPlus, typeHit, colliderIndex);
+				click.SetHit(hit);
+				click.PlayerEyePosition = position.Vector + Vector3.up;
+				click.PlayerAimDirection = -Vector3.up;
+				click.ClickType = PlayerClickedData.EClickType.Right;
+				click.ConsumedType = PlayerClickedData.EConsumedType.Reserved;
+				click.WriteTo(builder);
+				PlayerClickedData.PoolReturn(click);
+			});
+		}
+
+		public List<KeyValuePair<int, Vector3>> MeshedObjectMoves(int from)
+		{
+			List<KeyValuePair<int, Vector3>> moves = new List<KeyValuePair<int, Vector3>>();
+			lock (Received)
+			{
+				for (int i = from; i < Received.Count; i++)
+				{
+					if (Received[i].Key != ClientMessageType.MeshedObjectUpdate)
+					{
+						continue;
+					}
+					using (ByteReader reader = ByteReader.Get(Received[i].Value))
+					{
+						reader.ReadClientMessageType();
+						int id = reader.ReadVariableInt();
+						reader.ReadVariableUShort();
+						if (!reader.ReadBool())
+						{
+							moves.Add(new KeyValuePair<int, Vector3>(id, reader.ReadVector3Single()));
+						}
+					}
+				}
+			}
+			return moves;
+		}
+	}
+}
