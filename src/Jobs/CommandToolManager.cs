@@ -56,6 +56,7 @@ namespace Jobs
             public static void SendShapeSelectMenu(Player player)
             {
                 NetworkMenu menu = new NetworkMenu();
+                menu.Identifier = "commandtool";
                 menu.LocalStorage.SetAs("header", Localization.GetType(player.LastKnownLocale, BuiltinBlocks.Types.commandtool));
                 menu.Width = 600;
                 menu.Height = 360;
@@ -416,6 +417,7 @@ namespace Jobs
         public static NetworkMenu GenerateMenuBase(Player player, bool showBackButton, int margin = 10)
         {
             NetworkMenu menu = new NetworkMenu();
+            menu.Identifier = "commandtool";
             menu.LocalStorage.SetAs("header", Localization.GetType(player.LastKnownLocale, BuiltinBlocks.Types.commandtool));
             menu.Width = 600;
             menu.Height = 360;

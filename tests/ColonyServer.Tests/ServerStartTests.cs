@@ -4,6 +4,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Networking;
 using SQLitePCL;
+using Vector3Int = Welremex.Vector3Int;
 using Xunit;
 
 namespace ColonyServer.Tests
@@ -83,6 +84,10 @@ namespace ColonyServer.Tests
 						Assert.NotNull(client.WaitFor(ClientMessageType.RCONPacket, reader => reader.ReadS32() == 0));
 						Assert.True(server.WaitFor("Connected player:"), server.Log);
 						client.Join();
+						Vector3Int above = client.Position().Add(0, 2, 0);
+						Assert.True(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
+						Assert.False(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
+						Assert.Equal("commandtool", client.ClickHolding(client.TypeByName["commandtool"]));
 						client.Send(ServerMessageType.RCONPacket, builder =>
 						{
 							builder.Write(1);

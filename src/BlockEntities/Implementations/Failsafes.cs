@@ -373,6 +373,7 @@ namespace BlockEntities.Implementations
                 
                 // Don't style it
                 NetworkMenu menu = new NetworkMenu();
+                menu.Identifier = "failsafe";
                 void AddLabel(string str) => menu.Items.Add(new Label(str));
                 
                 menu.Width = 480;

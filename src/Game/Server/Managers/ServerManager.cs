@@ -520,7 +520,7 @@ public static class ServerManager {
                     finalResult = false;
                 else
                 {
-                    if(requestData.CallbackOrigin == OnTryChangeBlockData.ECallbackOrigin.Server && 
+                    if(requestData.CallbackOrigin != OnTryChangeBlockData.ECallbackOrigin.Server && 
                         requestData.TypeOld.ItemIndex != 0 &&
                         requestData.TypeNew.ItemIndex == 0)
                     {
@@ -539,7 +539,7 @@ public static class ServerManager {
                 finalResult = false;
 
             // send the final result to the client
-            if (requestData.CallbackOrigin == OnTryChangeBlockData.ECallbackOrigin.Server)
+            if (requestData.CallbackOrigin != OnTryChangeBlockData.ECallbackOrigin.Server)
             {
                 using (var message = ByteBuilder.Get())
                 {
