@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Shared;
 using Shared.Networking;
@@ -10,33 +9,6 @@ namespace ColonyServer.Tests
 {
 	public sealed partial class TestClient
 	{
-		public Vector3Int JoinPosition()
-		{
-			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
-			{
-				reader.ReadClientMessageType();
-				return new Vector3Int(reader.ReadVector3Single());
-			}
-		}
-
-		public void ChangeBlock(Vector3Int position, ushort oldType, ushort newType)
-		{
-			Send(ServerMessageType.ChangeBlock, builder =>
-			{
-				builder.Write((byte)0);
-				builder.Write(position);
-				builder.Write(oldType);
-				builder.Write(newType);
-				PlayerClickedData click = PlayerClickedData.PoolGet();
-				click.PlayerEyePosition = position.Vector + Vector3.up;
-				click.PlayerAimDirection = -Vector3.up;
-				click.TypeSelected = click.TypeToBuild = newType;
-				click.ClickType = PlayerClickedData.EClickType.Right;
-				click.WriteTo(builder);
-				PlayerClickedData.PoolReturn(click);
-			});
-		}
-
 		public void RightClick(Vector3Int position, ushort typeHit, int colliderIndex)
 		{
 			Send(ServerMessageType.PlayerClicked, builder =>

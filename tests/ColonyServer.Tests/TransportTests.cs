@@ -22,12 +22,12 @@ namespace ColonyServer.Tests
 			Server = new ServerProcess(world, "42");
 			Client = new TestClient();
 			Client.Join();
-			Base = Client.JoinPosition().Add(0, 25, 0);
+			Base = Client.Position().Add(0, 25, 0);
 		}
 
 		public void Place(int x, int y, int z, string type)
 		{
-			Client.ChangeBlock(Base.Add(x, y, z), 0, Client.TypeByName[type]);
+			Assert.True(Client.ChangeBlock(Base.Add(x, y, z), 0, Client.TypeByName[type]), type);
 		}
 
 		public void Click(int x, int y, int z, string type, int colliderIndex)
