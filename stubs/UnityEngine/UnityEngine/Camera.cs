@@ -1,13 +1,13 @@
-// Stand-in for Unity's UnityEngine.Camera: the members this server calls; a server has no camera.
+// Stand-in for Unity's UnityEngine.Camera: the members this server calls; Camera.main is the scene's first active camera, which draws nothing.
 namespace UnityEngine
 {
-	public class Camera
+	public class Camera : Behaviour
 	{
 		public static Camera main
 		{
 			get
 			{
-				return null;
+				return FindObjectOfType<Camera>(false);
 			}
 		}
 
