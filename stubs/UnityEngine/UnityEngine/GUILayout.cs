@@ -1,10 +1,31 @@
-// Stand-in for Unity's UnityEngine.GUILayout: immediate-mode GUI calls; a server shows no GUI, so no button is ever pressed and fields keep their values.
+// Stand-in for Unity's UnityEngine.GUILayout: immediate-mode GUI calls; a server shows no GUI, so a button is pressed and a text field typed into only by Click and Type, other fields keep their values.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
 	public static class GUILayout
 	{
+		private static readonly List<string> s_Clicks = new List<string>();
+		private static readonly Dictionary<string, string> s_Typed = new Dictionary<string, string>();
+		private static string s_LastLabel;
+
+		public static void Click(string buttonText)
+		{
+			lock (s_Clicks)
+			{
+				s_Clicks.Add(buttonText);
+			}
+		}
+
+		public static void Type(string labelText, string text)
+		{
+			lock (s_Typed)
+			{
+				s_Typed[labelText] = text;
+			}
+		}
+
 		public sealed class AreaScope : IDisposable
 		{
 			public AreaScope(Rect screenRect)
@@ -60,6 +81,7 @@ namespace UnityEngine
 
 		public static void Label(string text)
 		{
+			s_LastLabel = text;
 		}
 
 		public static void Box(string text)
@@ -72,7 +94,10 @@ namespace UnityEngine
 
 		public static bool Button(string text)
 		{
-			return false;
+			lock (s_Clicks)
+			{
+				return s_Clicks.Remove(text);
+			}
 		}
 
 		public static bool Toggle(bool value, string text)
@@ -82,7 +107,10 @@ namespace UnityEngine
 
 		public static string TextField(string text)
 		{
-			return text;
+			lock (s_Typed)
+			{
+				return s_LastLabel != null && s_Typed.Remove(s_LastLabel, out string typed) ? typed : text;
+			}
 		}
 
 		public static string TextField(string text, int maxLength)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.ImageConversion: image file encoding, written here for PNG as plain RGBA or BGRA pixels.
+// Stand-in for Unity's UnityEngine.ImageConversion: image file encoding, written here for PNG from RGBA pixels or from the ARGB pixels of ARGB32 textures, whose graphicsFormat here is B8G8R8A8_UNorm.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -29,10 +29,10 @@ namespace UnityEngine
 					long target = rowStart + 1 + column * 4;
 					if (format == GraphicsFormat.B8G8R8A8_UNorm)
 					{
-						raw[target] = source[2];
-						raw[target + 1] = source[1];
-						raw[target + 2] = source[0];
-						raw[target + 3] = source[3];
+						raw[target] = source[1];
+						raw[target + 1] = source[2];
+						raw[target + 2] = source[3];
+						raw[target + 3] = source[0];
 					}
 					else
 					{

@@ -1,5 +1,6 @@
-// Stand-in for Unity's UnityEngine.Texture2D: a 2D image held as pixels in memory; the server decodes no image files.
+// Stand-in for Unity's UnityEngine.Texture2D: a 2D image held as pixels in memory; LoadImage decodes PNG and other image files with StbImageSharp.
 using System;
+using StbImageSharp;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine.Experimental.Rendering;
@@ -34,7 +35,15 @@ namespace UnityEngine
 
 		public bool LoadImage(byte[] data)
 		{
-			return false;
+			ImageResult image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
+			width = image.Width;
+			height = image.Height;
+			m_Pixels = new Color[width * height];
+			for (int i = 0; i < m_Pixels.Length; i++)
+			{
+				m_Pixels[i] = new Color32(image.Data[i * 4], image.Data[i * 4 + 1], image.Data[i * 4 + 2], image.Data[i * 4 + 3]);
+			}
+			return true;
 		}
 
 		public void SetPixels(Color[] colors)
