@@ -72,6 +72,50 @@ namespace DebugState
 
             public void CheckCanResearch(StackData data, Science.IResearchable researchable, StringBuilder log)
             {
+                List<string> missing = this.GetMissing(researchable, data);
+                if (missing.Count == 0)
+                {
+                    log.AppendLine("Research " + researchable.GetKey() + " can be reached");
+                }
+                else
+                {
+                    log.AppendLine("Research " + researchable.GetKey() + " cannot be reached: missing " + string.Join(", ", missing));
+                }
+            }
+
+            public List<string> GetMissing(Science.IResearchable researchable, StackData data)
+            {
+                List<string> missing = new List<string>();
+                if (researchable.TryGetCondition(out Science.ScienceDependenciesCondition dependencies))
+                {
+                    foreach (string dependency in dependencies.Dependencies)
+                    {
+                        if (!this.ReachedResearchables.Any(res => res.GetKey() == dependency))
+                        {
+                            missing.Add("research " + dependency);
+                        }
+                    }
+                }
+                if (researchable.TryGetCondition(out Science.StockpileItemsCondition items))
+                {
+                    foreach (InventoryItem item in items.Items)
+                    {
+                        ItemTypes.ItemType type = ItemTypes.GetType(item.Type);
+                        if (!this.ReachedTypes.Contains(type))
+                        {
+                            if (data == null)
+                            {
+                                missing.Add("item " + type.Name);
+                            }
+                            else
+                            {
+                                string[] makers = data.AllRecipes.Where(recipe => recipe.Results.Any(result => result.Type == item.Type)).Select(recipe => recipe.Name).ToArray();
+                                missing.Add("item " + type.Name + " (" + (makers.Length == 0 ? "no recipe makes it" : "made by " + string.Join(", ", makers)) + ")");
+                            }
+                        }
+                    }
+                }
+                return missing;
             }
 
             public void LogState(StringBuilder b, Science.IResearchable researchable)
@@ -85,7 +129,19 @@ namespace DebugState
 
             public void GatherUnlocksRecursively(Science.IResearchable res, Action<ReachableState, Science.IResearchable> OnUnlock, StringBuilder b, int loglevel = 0)
             {
-
+                if (!this.ReachedResearchables.Add(res))
+                {
+                    return;
+                }
+                this.UnlockRecipes(res, b, loglevel);
+                OnUnlock?.Invoke(this, res);
+                foreach (Science.IResearchable next in ServerManager.ScienceManager.ScienceKeyToResearchableMapping.Values)
+                {
+                    if (!this.ReachedResearchables.Contains(next) && this.GetMissing(next, null).Count == 0)
+                    {
+                        this.GatherUnlocksRecursively(next, OnUnlock, b, loglevel);
+                    }
+                }
             }
 
             public void UnlockRecipes(Science.IResearchable res, StringBuilder b, int loglevel = 0)
@@ -230,6 +286,41 @@ namespace DebugState
 
         public static void CheckReachableStates()
         {
+            StackData stack = new StackData();
+            Task task = Task.Run(() =>
+            {
+                using (stack)
+                {
+                    StringBuilder b = new StringBuilder();
+                    ReachableState state = GetInitialState(b, 1);
+                    foreach (Science.IResearchable res in stack.AllResearch)
+                    {
+                        if (!state.ReachedResearchables.Contains(res) && state.GetMissing(res, null).Count == 0)
+                        {
+                            state.GatherUnlocksRecursively(res, (reached, research) => b.AppendLine("Reached research " + research.GetKey()), b, 1);
+                        }
+                    }
+                    foreach (Science.IResearchable res in stack.AllResearch)
+                    {
+                        state.CheckCanResearch(stack, res, b);
+                    }
+                    foreach (Recipes.Recipe recipe in stack.AllRecipes)
+                    {
+                        if (state.ReachedRecipes.Contains(recipe))
+                        {
+                            b.AppendLine("Recipe " + recipe.Name + " can be reached");
+                        }
+                        else
+                        {
+                            b.AppendLine("Recipe " + recipe.Name + " cannot be reached: research progress " + state.ResearchProgress.GetValueOrDefault(recipe) + " of " + recipe.RequiredResearchCount);
+                        }
+                    }
+                    state.CheckCanMake(b);
+                    state.LogState(b, null);
+                    stack.Log(b);
+                }
+            });
+            WaitTask(stack, task);
         }
 
         private static void WaitTask(StackData stack, Task task)
