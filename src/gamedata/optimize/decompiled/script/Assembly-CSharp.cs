@@ -771,6 +771,7 @@ public static class ModLoader
 
 		public static void GenerateDocumentation()
 		{
+			Welremex.Helpers.IOHelper.CreateDirectoryFromFile("gamedata/help/mod_callbacks.md");
 			using (StreamWriter writer = new StreamWriter("gamedata/help/mod_callbacks.md", false, Encoding.UTF8))
 			{
 				foreach (ModLoader.ModCallbackHandlerBase handler in ModLoader.CallbackHandlers.Values)
