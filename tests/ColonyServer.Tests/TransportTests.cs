@@ -20,9 +20,18 @@ namespace ColonyServer.Tests
 		{
 			string world = ServerProcess.NewWorld();
 			Server = new ServerProcess(world, "42");
-			Client = new TestClient();
-			Client.Join();
-			Base = Client.Position().Add(0, 25, 0);
+			try
+			{
+				Client = new TestClient();
+				Client.Join();
+				Base = Client.Position().Add(0, 25, 0);
+			}
+			catch
+			{
+				Server.Dispose();
+				ServerProcess.DeleteWorld(world);
+				throw;
+			}
 		}
 
 		public void Place(int x, int y, int z, string type)
