@@ -73,6 +73,7 @@ namespace Jobs
             public static void SendShapeSelectMenu(Player player)
             {
                 NetworkMenu menu = new NetworkMenu();
+                menu.Identifier = "commandtool";
                 menu.LocalStorage.SetAs("header", Localization.GetType(player.LastKnownLocale, BuiltinBlocks.Types.commandtool));
                 menu.Width = 600;
                 menu.Height = 360;
@@ -433,6 +434,7 @@ namespace Jobs
         public static NetworkMenu GenerateMenuBase(Player player, bool showBackButton, int margin = 10)
         {
             NetworkMenu menu = new NetworkMenu();
+            menu.Identifier = "commandtool";
             menu.LocalStorage.SetAs("header", Localization.GetType(player.LastKnownLocale, BuiltinBlocks.Types.commandtool));
             menu.Width = 600;
             menu.Height = 360;
