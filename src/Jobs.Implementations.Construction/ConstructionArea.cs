@@ -69,7 +69,7 @@ namespace Jobs.Implementations.Construction
 			}
 			if (positionSub != Vector3Int.invalidPos)
 			{
-				return new JobLocation(positionSub, true);
+				return new JobLocation(new Vector3Int(Minimum.x - 1, Maximum.y + 1, Minimum.z - 1), true);
 			}
 			if (NPC == null || NPC.Inventory.IsEmpty)
 			{

@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Shared.Networking;
+using Welremex;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+namespace ColonyServer.Tests
+{
+	public sealed class ConstructionServer : IDisposable
+	{
+		public ServerProcess Server;
+		public TestClient Client;
+		public readonly Vector3Int Base;
+
+		public ConstructionServer()
+		{
+			string world = ServerProcess.NewWorld();
+			Server = new ServerProcess(world, "42");
+			try
+			{
+				Client = new TestClient();
+				Client.Join();
+				Client.KeepAlive();
+				Base = Client.Position();
+				Say("/disableachievements");
+				Client.Say("/debug generatecolony 7");
+				Assert.True(Server.WaitFor("Added 7 npcs"), Server.Log);
+				Say("/debug resetresearch");
+				Client.MakeArea("welremex.digger", At(-6, -2, -4), At(-5, -1, -3));
+				Assert.True(Server.WaitFor("Area not made; research welremex.constructiondigger first"), Server.Log);
+				Say("/debug researchall");
+				Client.MakeArea("welremex.digger", At(-30, -9, -30), At(-20, 0, -21));
+				Assert.True(Server.WaitFor("Area not made; its 1100 blocks are more than the colony's limit of 1000"), Server.Log);
+
+				Client.MakeArea("welremex.digger", At(-6, -2, -4), At(-5, -1, -3));
+				Client.SelectType("planks");
+				Client.MakeArea("welremex.builder", At(-6, 0, -8), At(-5, 0, -7), "{}");
+				Assert.True(Client.ChangeBlock(At(-9, 0, -3), 0, Client.TypeByName["planks"]));
+				Client.SelectType("dirt");
+				Client.MakeArea("welremex.diggerspecial", At(-10, -1, -4), At(-9, 0, -3), "{}");
+				Client.SelectType("planks");
+				Client.SelectType("dirt", "{\"key\": \"replacetype\"}");
+				Client.MakeArea("welremex.builderreplacer", At(-10, -1, -8), At(-9, -1, -7), "{}");
+				Client.Say("/loot logtemperate 4");
+				Assert.True(Server.WaitFor("Added 4 times logtemperate"), Server.Log);
+				for (int y = 0; y < 4; y++)
+				{
+					Assert.True(Client.ChangeBlock(At(-16, y, -16), 0, Client.TypeByName["logtemperate"]));
+				}
+				Client.MakeArea("welremex.temperateforest", At(-16, 0, -16), At(-12, 0, -12));
+				Client.MakeArea("welremex.digger", At(-28, -6, -8), At(-21, -1, -1));
+				Client.MakeArea("constructionjob", At(18, 0, -4), At(18, 0, -4));
+				Client.SelectType("dirt");
+				Client.MakeArea("welremex.diggerspecial", At(18, -1, -8), At(19, -1, -7), "{}");
+				Say("/debug setsimspeed 3");
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
+		}
+
+		public Vector3Int At(int x, int y, int z)
+		{
+			return Base.Add(x, y, z);
+		}
+
+		public void Say(string line)
+		{
+			int from = Server.Mark();
+			Client.Say(line);
+			Assert.True(Server.WaitFor("]: " + line, 30, from), Server.Log);
+		}
+
+		public int AreaIndex(Vector3Int min, bool present, int from = 0, double seconds = 90)
+		{
+			return Client.WaitForIndex(ClientMessageType.SendAreas, reader => TestClient.ReadAreas(reader).Any(area => area.min == min) == present, seconds, from);
+		}
+
+		public int BlockChangeIn(Vector3Int min, Vector3Int max, string typePrefix, double seconds, int from)
+		{
+			return Client.WaitForIndex(ClientMessageType.SetBlock, reader =>
+			{
+				reader.ReadU8();
+				Vector3Int p = reader.ReadVariableVector3Int();
+				ushort type = reader.ReadVariableUShort();
+				return p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z && Client.TypeByName.Any(pair => pair.Value == type && pair.Key.StartsWith(typePrefix));
+			}, seconds, from);
+		}
+
+		public (Vector3Int min, int id, int npcType) Area(Vector3Int min, int from = 0)
+		{
+			using (ByteReader reader = ByteReader.Get(Client.Received[AreaIndex(min, true, from)].Value))
+			{
+				reader.ReadClientMessageType();
+				return TestClient.ReadAreas(reader).First(area => area.min == min);
+			}
+		}
+
+		public int Restart()
+		{
+			TestClient before = Client;
+			before.Dispose();
+			Server.Stop(true);
+			Server.Dispose();
+			Server = new ServerProcess(Server.World, "42");
+			Client = new TestClient();
+			lock (Client.Received)
+			{
+				Client.Received.InsertRange(0, before.Received);
+			}
+			Client.Join();
+			Client.KeepAlive();
+			return before.Received.Count;
+		}
+
+		public void Dispose()
+		{
+			Client?.Dispose();
+			try
+			{
+				if (!Server.Process.HasExited)
+				{
+					Server.Stop(false);
+				}
+			}
+			finally
+			{
+				Server.Dispose();
+				ServerProcess.DeleteWorld(Server.World);
+			}
+		}
+	}
+
+	public class ByNameOrderer : ITestCaseOrderer
+	{
+		public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+		{
+			return testCases.OrderBy(testCase => testCase.TestMethod.Method.Name);
+		}
+	}
+
+	[Collection("Server")]
+	[TestCaseOrderer("ColonyServer.Tests.ByNameOrderer", "ColonyServer.Tests")]
+	public class ConstructionAreaTests : IClassFixture<ConstructionServer>
+	{
+		private readonly ConstructionServer run;
+
+		public ConstructionAreaTests(ConstructionServer run)
+		{
+			this.run = run;
+		}
+
+		[Fact]
+		public void A_AnAreaOverTheColonysLimitOrBeforeItsResearchIsRefused()
+		{
+			Assert.NotNull(run.Client.WaitFor(ClientMessageType.Chat, reader => reader.ReadString() == "Area not made; research welremex.constructiondigger first", 1));
+			Assert.NotNull(run.Client.WaitFor(ClientMessageType.Chat, reader => reader.ReadString().StartsWith("Area not made; its 1100 blocks"), 1));
+			Assert.Equal(-1, run.AreaIndex(run.At(-30, -9, -30), true, 0, 1));
+		}
+
+		[Fact]
+		public void C_TheDiggerDigsItsAreaTopDownAndCarriesTheDirtToTheStockpile()
+		{
+			int top = run.Client.WaitForBlock(run.At(-6, -1, -4), "air");
+			int below = run.Client.WaitForBlock(run.At(-6, -2, -4), "air");
+			Assert.InRange(top, 0, below);
+			Assert.True(run.AreaIndex(run.At(-6, -2, -4), false, run.AreaIndex(run.At(-6, -2, -4), true)) >= 0);
+			Assert.True(run.Client.Stock("dirt") > 0);
+		}
+
+		[Fact]
+		public void D_TheBuilderFillsItsAreaWithTheChosenTypeFromTheStockpile()
+		{
+			Assert.True(run.Client.WaitForBlock(run.At(-5, 0, -7), "planks") >= 0);
+			Assert.True(run.Client.Stock("planks") < 50);
+		}
+
+		[Fact]
+		public void E_TheSpecialDiggerDigsOnlyTheChosenType()
+		{
+			Assert.True(run.Client.WaitForBlock(run.At(-10, -1, -4), "air") >= 0);
+			Assert.True(run.AreaIndex(run.At(-10, -1, -4), false, run.AreaIndex(run.At(-10, -1, -4), true)) >= 0);
+			Assert.Equal(-1, run.Client.WaitForBlock(run.At(-9, 0, -3), "air", 1, run.Client.WaitForBlock(run.At(-9, 0, -3), "planks")));
+		}
+
+		[Fact]
+		public void F_TheReplacerReplacesTheChosenTypeByTheOther()
+		{
+			Assert.True(run.Client.WaitForBlock(run.At(-10, -1, -8), "planks") >= 0);
+		}
+
+		[Fact]
+		public void G_TheForesterFellsTheGrownTreeIntoTheStockpileAndPlantsSaplings()
+		{
+			Assert.True(run.Client.WaitForBlock(run.At(-16, 3, -16), "air") >= 0);
+			Assert.True(run.BlockChangeIn(run.At(-16, 0, -16), run.At(-12, 0, -12), "sapling", 60, 0) >= 0);
+			Assert.True(run.Client.WaitForIndex(ClientMessageType.StockpileInventoryUpdate, reader => run.Client.Stock("logtemperate") == 4, 60) >= 0);
+		}
+
+		[Fact]
+		public void H_AConstructorAtItsSiteWorksAConstructionAreaNearItWithoutAnNPCOfItsOwn()
+		{
+			Assert.NotNull(run.Client.WaitFor(ClientMessageType.ColonyData, reader => reader.ReadVariableInt() == 6 && reader.ReadVariableInt() > 0 && reader.ReadVariableInt() > 0 && reader.ReadVariableInt() < 0, 1));
+			Assert.True(run.Client.WaitForBlock(run.At(19, -1, -7), "air") >= 0);
+			Assert.True(run.AreaIndex(run.At(18, -1, -8), false, run.AreaIndex(run.At(18, -1, -8), true)) >= 0);
+		}
+
+		[Fact]
+		public void B_AnAreaSurvivesASaveAndARestartAndDeletingItStopsItsJob()
+		{
+			Vector3Int min = run.At(-28, -6, -8);
+			Vector3Int max = run.At(-21, -1, -1);
+			Assert.True(run.BlockChangeIn(min, max, "air", 60, 0) >= 0);
+			int id = run.Area(min).id;
+			int restarted = run.Restart();
+			Assert.True(run.BlockChangeIn(min, max, "air", 60, restarted) >= 0);
+			int from = run.Client.Mark();
+			run.Client.DeleteArea(id);
+			int gone = run.AreaIndex(min, false, from);
+			System.Threading.Thread.Sleep(3000);
+			Assert.Equal(-1, run.BlockChangeIn(min, max, "", 1, gone));
+		}
+	}
+}
