@@ -20,10 +20,14 @@ namespace ColonyServer.Tests
 				using (TestClient bob = new TestClient())
 				{
 					alice.JoinLan(76561197960265729, "alice");
-					Vector3Int p = alice.Position;
+					Vector3Int p = alice.Position();
+					Vector3Int sky = p.Add(0, 20, 0);
+					ushort dirt = alice.TypeByName["dirt"];
 
 					int from = alice.Mark();
-					alice.ChangeBlock(p.Add(2, 0, 0), "air", "banner");
+					Assert.False(alice.ChangeBlock(p.Add(100000, 0, 0), 0, alice.TypeByName["banner"]));
+					Assert.Null(alice.WaitFor(ClientMessageType.SetNetworkUI, null, 0.1, from));
+					Assert.False(alice.ChangeBlock(p, 0, alice.TypeByName["banner"]));
 					alice.WaitForText(ClientMessageType.SetNetworkUI, "bannerplacement.newcolony", from);
 					alice.PushButton("bannerplacement.newcolony", "{}", "{}");
 					alice.WaitForText(ClientMessageType.SetNetworkUI, "colonystartsettings.start", from);
@@ -32,15 +36,19 @@ namespace ColonyServer.Tests
 					ushort planks = alice.TypeByName["planks"];
 					Assert.NotNull(alice.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, planks) == 50, 30, from));
 
-					alice.ChangeBlock(p.Add(3, 0, 3), "air", "bedz+");
-					alice.ChangeBlock(p.Add(4, 0, 3), "air", "bedz+");
+					for (int x = 3; x <= 4; x++)
+					{
+						Assert.True(alice.ChangeBlock(sky.Add(x, 0, 3), 0, dirt));
+						Assert.True(alice.ChangeBlock(sky.Add(x, 0, 4), 0, dirt));
+						Assert.True(alice.ChangeBlock(sky.Add(x, 1, 3), 0, alice.TypeByName["bedz+"]));
+					}
 					Assert.NotNull(alice.WaitFor(ClientMessageType.ColonyData, reader => TestClient.ColonyDataValue(reader, 4) == 2, 30, from));
 					alice.PushButton("managejobs.recruit", "{}", "{\"colonyID\":1}");
 					Assert.NotNull(alice.WaitFor(ClientMessageType.ColonyData, reader => TestClient.ColonyDataValue(reader, 6) == 1, 30, from));
 					alice.PushButton("managejobs.autorecruit", "{}", "{\"colonyID\":1}");
 					alice.WaitForText(ClientMessageType.SetNetworkUI, "autorecruit_on", from);
-					alice.ChangeBlock(p.Add(-2, 0, -2), "air", "jobblockcrafter");
-					alice.ChangeBlock(p.Add(-3, 0, -2), "air", "jobblockcrafter");
+					Assert.True(alice.ChangeBlock(sky.Add(-2, 0, -2), 0, alice.TypeByName["jobblockcrafter"]));
+					Assert.True(alice.ChangeBlock(sky.Add(-3, 0, -2), 0, alice.TypeByName["jobblockcrafter"]));
 					Assert.NotNull(alice.WaitFor(ClientMessageType.ColonyData, reader => TestClient.ColonyDataValue(reader, 6) == 2, 30, from));
 
 					server.Command("/addpermission debug.points alice");
@@ -57,7 +65,7 @@ namespace ColonyServer.Tests
 
 					bob.JoinLan(76561197960265730, "bob");
 					int fromBob = bob.Mark();
-					bob.ChangeBlock(bob.Position.Add(-4, 0, 4), "air", "banner");
+					Assert.False(bob.ChangeBlock(sky.Add(-4, 0, 4), 0, bob.TypeByName["banner"]));
 					bob.WaitForText(ClientMessageType.SetNetworkUI, "bannerplacement.newcolony", fromBob);
 					bob.PushButton("bannerplacement.newcolony", "{}", "{}");
 					bob.WaitForText(ClientMessageType.SetNetworkUI, "colonystartsettings.start", fromBob);

@@ -1,7 +1,5 @@
 using System.Text;
-using Shared;
 using Shared.Networking;
-using UnityEngine;
 using Welremex;
 using Xunit;
 
@@ -9,8 +7,6 @@ namespace ColonyServer.Tests
 {
 	public sealed partial class TestClient
 	{
-		public Welremex.Vector3Int Position;
-
 		public void JoinLan(ulong steamID, string name)
 		{
 			Send(ServerMessageType.InitialPacket, builder =>
@@ -25,32 +21,7 @@ namespace ColonyServer.Tests
 			Send(ServerMessageType.SteamTicket, builder => builder.Write(-1));
 			Assert.NotNull(WaitFor(ClientMessageType.ConnectionAccepted));
 			Join();
-			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
-			{
-				reader.ReadClientMessageType();
-				Position = new Welremex.Vector3Int(reader.ReadVector3Single());
-			}
 			Send(ServerMessageType.SetName, builder => builder.Write(name));
-		}
-
-		public void ChangeBlock(Welremex.Vector3Int position, string typeOld, string typeNew)
-		{
-			ushort oldType = typeOld == "air" ? (ushort)0 : TypeByName[typeOld];
-			ushort newType = typeNew == "air" ? (ushort)0 : TypeByName[typeNew];
-			Send(ServerMessageType.ChangeBlock, builder =>
-			{
-				builder.Write((byte)0);
-				builder.Write(position);
-				builder.Write(oldType);
-				builder.Write(newType);
-				PlayerClickedData click = PlayerClickedData.PoolGet();
-				click.PlayerEyePosition = new Vector3(Position.x, Position.y + 1.6f, Position.z);
-				click.PlayerAimDirection = new Vector3(0, -1, 0);
-				click.TypeSelected = click.TypeToBuild = newType;
-				click.ClickType = PlayerClickedData.EClickType.Right;
-				click.WriteTo(builder);
-				PlayerClickedData.PoolReturn(click);
-			});
 		}
 
 		public void RequestUI(string identifier)
