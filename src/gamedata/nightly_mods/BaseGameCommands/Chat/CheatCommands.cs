@@ -20,10 +20,11 @@ namespace Chatting.Commands
 				if (splits[0] == "/stopserver")
 				{
 					if (!PermissionsManager.CheckAndWarnPermission(id, (PermissionsManager.Permission)"server.stop", false))
-						return false;
+						return true;
 
 					Welremex.Log.WriteWarning("Stopping due to /stopserver");
 					Welremex.Application.QueueKill();
+					return true;
 				}
 			}
 
