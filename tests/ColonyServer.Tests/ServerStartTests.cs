@@ -88,6 +88,8 @@ namespace ColonyServer.Tests
 						Assert.True(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
 						Assert.False(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
 						Assert.Equal("commandtool", client.ClickHolding(client.TypeByName["commandtool"]));
+						Assert.True(double.Parse(client.Chat("/tps", "Ticks per second: ").Substring(18)) > 1);
+						Assert.NotNull(client.Chat("/nosuchcommand", "Unknown command"));
 						client.Send(ServerMessageType.RCONPacket, builder =>
 						{
 							builder.Write(1);
@@ -98,6 +100,7 @@ namespace ColonyServer.Tests
 					Assert.True(server.WaitFor("Disconnected player:"), server.Log);
 				}, "+server.rconpassword", "secret");
 				Assert.Contains("RCON connection authentication from", text);
+				Assert.Contains("[]: /stopserver", text);
 			}
 			finally
 			{

@@ -25,7 +25,7 @@ namespace Welremex
 		/// <summary>
 		/// Uses the Stopwatch ElapsedTicks. Use only if you know what you are doing. You probably want Milliseconds or float seconds.
 		/// </summary>
-		public static long TicksSinceStart => startTimer.ElapsedTicks;
+		public static long TicksSinceStart => startTimer.Elapsed.Ticks;
 		#endregion
 
 		// INFO: Part of the mod callback system
