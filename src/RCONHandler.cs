@@ -129,7 +129,7 @@ namespace Networking
                 var pos = player.VoxelPosition;
                 if (index == 0)
                     SendLog(connection, "Connected players -> index: name | id | [x, y, z]");
-                SendLog(connection, $"{index++} | {player.Name} | {player.ID} | [{pos.x}, {pos.y}, {pos.z}]");
+                SendLog(connection, $"{index++} | {player.Name} | {player.ID.ToStringReadable()} | [{pos.x}, {pos.y}, {pos.z}]");
             }
 
             if (index == 0)
