@@ -183,6 +183,8 @@ namespace BlockEntities.Implementations
                     {
                         Positions.TryAdd(blockPosition, banner);
                         banner.Colony.AddBanner(banner);
+                        for (int i = 0; i < banner.Colony.ColonyGroup.Owners.Count; i++)
+                            banner.Colony.ColonyGroup.Owners[i].RecalculateActiveColony();
                     }
                 }
                 return;
@@ -192,6 +194,8 @@ namespace BlockEntities.Implementations
             {
                 Positions.TryAdd(blockPosition, banner2);
                 banner2.Colony.AddBanner(banner2);
+                for (int i = 0; i < banner2.Colony.ColonyGroup.Owners.Count; i++)
+                    banner2.Colony.ColonyGroup.Owners[i].RecalculateActiveColony();
             }
         }
 
