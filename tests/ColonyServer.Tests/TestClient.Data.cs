@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Shared;
+using Shared.Networking;
+using Welremex;
+using Xunit;
+
+namespace ColonyServer.Tests
+{
+	public sealed partial class TestClient
+	{
+		public sealed class SentType
+		{
+			public readonly List<string> Behaviours = new List<string>();
+
+			public readonly List<string> Categories = new List<string>();
+		}
+
+		public void Chat(string text)
+		{
+			Send(ServerMessageType.Chat, builder => builder.Write(text));
+		}
+
+		public Vector3Int Position()
+		{
+			byte[] data = WaitFor(ClientMessageType.SetPositionRotationHealth);
+			using (ByteReader reader = ByteReader.Get(data))
+			{
+				reader.ReadClientMessageType();
+				UnityEngine.Vector3 position = reader.ReadVector3Single();
+				return new Vector3Int((int)System.Math.Floor(position.x), (int)System.Math.Floor(position.y), (int)System.Math.Floor(position.z));
+			}
+		}
+
+		public void Place(Vector3Int position, string type)
+		{
+			ushort index = TypeByName[type];
+			Send(ServerMessageType.ChangeBlock, builder =>
+			{
+				builder.Write((byte)0);
+				builder.Write(position);
+				builder.Write((ushort)0);
+				builder.Write(index);
+				PlayerClickedData click = PlayerClickedData.PoolGet();
+				click.PlayerEyePosition = new UnityEngine.Vector3(position.x, position.y + 1.6f, position.z);
+				click.PlayerAimDirection = new UnityEngine.Vector3(0, -1, 0);
+				click.TypeSelected = click.TypeToBuild = index;
+				click.ClickType = PlayerClickedData.EClickType.Right;
+				click.WriteTo(builder);
+				PlayerClickedData.PoolReturn(click);
+			});
+		}
+
+		public bool WaitForBlock(Vector3Int position, string type, double seconds)
+		{
+			ushort index = TypeByName[type];
+			return WaitFor(ClientMessageType.SetBlock, reader => reader.ReadU8() == 0 && reader.ReadVariableVector3Int() == position && reader.ReadVariableUShort() == index, seconds) != null;
+		}
+
+		public Dictionary<string, SentType> ItemTypesAsSent()
+		{
+			int typesFile;
+			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.ReceiveItemTypes)))
+			{
+				reader.ReadClientMessageType();
+				reader.ReadVariableInt();
+				typesFile = reader.ReadVariableInt();
+			}
+			Send(ServerMessageType.ClientFileTableDifference, builder =>
+			{
+				builder.WriteVariable(1);
+				using (ByteBuilder inner = ByteBuilder.Get())
+				{
+					inner.WriteVariable(typesFile);
+					builder.WriteCompressed(inner);
+				}
+			});
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!(fileId == typesFile && file != null && fileFill == file.Length))
+			{
+				Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the item types file did not arrive");
+				Thread.Sleep(50);
+			}
+			var types = new Dictionary<string, SentType>();
+			using (ByteReader package = ByteReader.Get(file))
+			using (ByteReader reader = package.ReadCompressed())
+			{
+				int count = (int)reader.ReadVariableUInt();
+				var sent = new SentType[count];
+				for (int i = 0; i < count; i++)
+				{
+					reader.ReadVariableUShort();
+					sent[i] = new SentType();
+				}
+				for (int i = 0; i < count; i++)
+				{
+					types[reader.ReadString()] = sent[i];
+				}
+				Each(count, () => reader.ReadVariableUShort());
+				Each(count * 2, () => reader.ReadU8());
+				Each(count, () => reader.ReadVariableInt());
+				Each(count * 5, () => reader.ReadVariableUShort());
+				for (int i = 0; i < count; i++)
+				{
+					if (reader.ReadBool())
+					{
+						JSONHelper.DeserializeToToken(reader);
+					}
+				}
+				for (int i = 0; i < count; i++)
+				{
+					if (reader.ReadBool())
+					{
+						int behaviours = reader.ReadVariableInt();
+						for (int j = 0; j < behaviours; j++)
+						{
+							sent[i].Behaviours.Add(reader.ReadVariableInt() == 0 ? JSONHelper.DeserializeToToken(reader).Value<string>("id") : reader.ReadString());
+						}
+					}
+				}
+				int matrices = reader.ReadVariableInt();
+				for (int i = 0; i < matrices; i++)
+				{
+					reader.ReadMatrix4x4();
+				}
+				for (int i = 0; i < count; i++)
+				{
+					if (reader.ReadBool())
+					{
+						reader.ReadVariableInt();
+						reader.ReadVariableInt();
+						reader.ReadBool();
+					}
+				}
+				Each(count, () => reader.ReadVariableInt());
+				Each(count * 2, () => reader.ReadOptionalString());
+				Each(count, () => reader.ReadVariableInt());
+				for (int i = 0; i < count; i++)
+				{
+					if (reader.ReadBool())
+					{
+						for (int j = 0; j < 4; j++)
+						{
+							reader.ReadVariableInt();
+						}
+					}
+				}
+				for (int i = 0; i < count; i++)
+				{
+					if (reader.ReadBool())
+					{
+						for (int j = 0; j < 7; j++)
+						{
+							reader.ReadOptionalString();
+						}
+					}
+				}
+				for (int i = 0; i < count; i++)
+				{
+					if (reader.ReadBool())
+					{
+						int categories = reader.ReadVariableInt();
+						for (int j = 0; j < categories; j++)
+						{
+							sent[i].Categories.Add(reader.ReadString());
+						}
+					}
+				}
+			}
+			return types;
+		}
+
+		private static void Each(int count, Action read)
+		{
+			for (int i = 0; i < count; i++)
+			{
+				read();
+			}
+		}
+	}
+}
