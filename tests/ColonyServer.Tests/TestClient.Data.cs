@@ -24,17 +24,6 @@ namespace ColonyServer.Tests
 			Send(ServerMessageType.Chat, builder => builder.Write(text));
 		}
 
-		public Vector3Int Position()
-		{
-			byte[] data = WaitFor(ClientMessageType.SetPositionRotationHealth);
-			using (ByteReader reader = ByteReader.Get(data))
-			{
-				reader.ReadClientMessageType();
-				UnityEngine.Vector3 position = reader.ReadVector3Single();
-				return new Vector3Int((int)System.Math.Floor(position.x), (int)System.Math.Floor(position.y), (int)System.Math.Floor(position.z));
-			}
-		}
-
 		public void Place(Vector3Int position, string type)
 		{
 			ushort index = TypeByName[type];

@@ -9,38 +9,6 @@ namespace ColonyServer.Tests
 {
 	public sealed partial class TestClient
 	{
-		public Vector3Int Position()
-		{
-			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
-			{
-				reader.ReadClientMessageType();
-				return new Vector3Int(reader.ReadVector3Single());
-			}
-		}
-
-		public bool ChangeBlock(Vector3Int position, ushort oldType, ushort newType)
-		{
-			int from = Mark();
-			Send(ServerMessageType.ChangeBlock, builder =>
-			{
-				builder.Write((byte)0);
-				builder.Write(position);
-				builder.Write(oldType);
-				builder.Write(newType);
-				PlayerClickedData click = PlayerClickedData.PoolGet();
-				click.TypeSelected = click.TypeToBuild = newType;
-				click.WriteTo(builder);
-				PlayerClickedData.PoolReturn(click);
-			});
-			byte[] answer = WaitFor(ClientMessageType.ServerBlockChangeAccepted, null, 30, from);
-			Assert.NotNull(answer);
-			using (ByteReader reader = ByteReader.Get(answer))
-			{
-				reader.ReadU16();
-				return reader.ReadBool();
-			}
-		}
-
 		public string Chat(string line, string answerStart)
 		{
 			int from = Mark();

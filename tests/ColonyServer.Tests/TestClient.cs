@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Shared;
 using Shared.Networking;
 using Welremex;
 using Xunit;
+using Vector3Int = Welremex.Vector3Int;
 
 namespace ColonyServer.Tests
 {
@@ -89,6 +91,38 @@ namespace ColonyServer.Tests
 				Thread.Sleep(50);
 			}
 			return null;
+		}
+
+		public Vector3Int Position()
+		{
+			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
+			{
+				reader.ReadClientMessageType();
+				return new Vector3Int(reader.ReadVector3Single());
+			}
+		}
+
+		public bool ChangeBlock(Vector3Int position, ushort oldType, ushort newType)
+		{
+			int from = Mark();
+			Send(ServerMessageType.ChangeBlock, builder =>
+			{
+				builder.Write((byte)0);
+				builder.Write(position);
+				builder.Write(oldType);
+				builder.Write(newType);
+				PlayerClickedData click = PlayerClickedData.PoolGet();
+				click.TypeSelected = click.TypeToBuild = newType;
+				click.WriteTo(builder);
+				PlayerClickedData.PoolReturn(click);
+			});
+			byte[] answer = WaitFor(ClientMessageType.ServerBlockChangeAccepted, null, 30, from);
+			Assert.NotNull(answer);
+			using (ByteReader reader = ByteReader.Get(answer))
+			{
+				reader.ReadU16();
+				return reader.ReadBool();
+			}
 		}
 
 		public void Join()
