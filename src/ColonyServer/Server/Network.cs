@@ -76,6 +76,7 @@ namespace Networking
 		public void Close()
 		{
 			Reset();
+			listener?.Stop();
 		}
 
 		public void Send(byte[] data, int dataLength, Players.Player? goal, bool bypassMeta)

@@ -56,6 +56,7 @@ public static class NetworkWrapper
             default:
                 throw new ArgumentException("", "type");
         }
+        Welremex.Application.OnQuit(100, Close, "Closing network");
 
         ModLoader.Callbacks.AfterNetworkSetup.Invoke();
         Log.Write("Mod: AfterNetworkSetup");
