@@ -170,6 +170,7 @@ public class ColonyTracker
 			group.Colonies.Add(colony);
 			long? creationTicks = data.Json.Value<long?>("creationdate");
 			colony.CreationDate = creationTicks.HasValue ? TimeCycle.GameTimeSpan.FromGameTicks(creationTicks.Value) : group.CreationDate;
+			colony.MonsterSpawnData = Monsters.ColonyMonsterData.CreateFromColonyJSON(data.Json);
 			Register(colony);
 			loadedColonies.Add((colony, data.Json));
 		}
@@ -210,6 +211,7 @@ public class ColonyTracker
 			{
 				{ "creationdate", colony.CreationDate.Value.Ticks }
 			};
+			colony.MonsterSpawnData.SerializeToColonyJSON(json);
 			ModLoader.Callbacks.OnSavingColony.Invoke(colony, json);
 			db.SaveColony(colony.ColonyID.Value, colony.Name, json, colony.ColonyGroup.ColonyGroupID);
 		}
@@ -241,6 +243,7 @@ public class ColonyTracker
 			{ "healthregenspeed", group.HealthRegenSpeed },
 			{ "bannersaferadius", group.BannerSafeRadius }
 		};
+		group.DifficultySetting.SerializeToColonyJSON(json);
 		if (group.ScienceData.SaveJSON(out JObject science))
 		{
 			json["science"] = science;
@@ -277,5 +280,6 @@ public class ColonyTracker
 		group.HealthRegenMax = json.Value<float?>("healthregenmax") ?? group.HealthRegenMax;
 		group.HealthRegenSpeed = json.Value<float?>("healthregenspeed") ?? group.HealthRegenSpeed;
 		group.BannerSafeRadius = json.Value<int?>("bannersaferadius") ?? 0;
+		group.DifficultySetting = new Difficulty.ColonyGroupDifficulty(json, ServerManager.ServerSettings.DifficultyOptions);
 	}
 }

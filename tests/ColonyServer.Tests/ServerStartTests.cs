@@ -21,13 +21,14 @@ namespace ColonyServer.Tests
 			}
 		}
 
-		private static JObject ReadWorldRow(string path)
+		private static JObject ReadWorldRow(string path, string query = "SELECT value FROM world WHERE key='world'", string change = null)
 		{
 			Batteries.Init();
 			Assert.Equal(raw.SQLITE_OK, raw.sqlite3_open(path, out sqlite3 db));
 			try
 			{
-				Assert.Equal(raw.SQLITE_OK, raw.sqlite3_prepare_v2(db, "SELECT value FROM world WHERE key='world'", out sqlite3_stmt statement));
+				Assert.True(change == null || raw.sqlite3_exec(db, change) == raw.SQLITE_OK, raw.sqlite3_errmsg(db).utf8_to_string());
+				Assert.Equal(raw.SQLITE_OK, raw.sqlite3_prepare_v2(db, query, out sqlite3_stmt statement));
 				using (statement)
 				{
 					Assert.Equal(raw.SQLITE_ROW, raw.sqlite3_step(statement));
@@ -126,9 +127,18 @@ namespace ColonyServer.Tests
 				Assert.Contains("Created banner", first);
 				Assert.DoesNotContain("Colony with 0 banners", first);
 
-				string second = Run(world, "42", false);
+				string database = Path.Combine(ServerProcess.WorldFolder(world), "world.sqlite3");
+				Assert.NotNull(ReadWorldRow(database, "SELECT json FROM colonies")["monsterData"]);
+				ReadWorldRow(database, "SELECT json FROM colonygroups", "UPDATE colonygroups SET json = json_set(json, '$.Difficulty', json('{\"Key\":\"Hard\",\"IsLocked\":true}'))");
+
+				string second = Run(world, "42", true, server => server.Command("/debug colonypoints 99"));
 				Assert.Contains("Loaded 1 colonies in 1 colony groups", second);
 				Assert.Contains("Loaded 5 NPCs", second);
+				JObject group = ReadWorldRow(database, "SELECT json_set(json, '$.points', points) FROM colonygroups");
+				Assert.Equal("Hard", (string)group["Difficulty"]["Key"]);
+				Assert.True((bool)group["Difficulty"]["IsLocked"]);
+				Assert.Equal(99, (long)group["points"]);
+				Assert.NotNull(ReadWorldRow(database, "SELECT json FROM colonies")["monsterData"]);
 			}
 			finally
 			{
