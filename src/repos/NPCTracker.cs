@@ -121,7 +121,8 @@ namespace NPC
         {
             foreach (NPCBase npc in npcAll.Values)
             {
-                SaveManager.WorldDataBase.SaveNPC(npc);
+                if (npc.IsValid)
+                    SaveManager.WorldDataBase.SaveNPC(npc);
             }
         }
 
