@@ -1,9 +1,7 @@
 using Shared;
 using Shared.Networking;
-using UnityEngine;
 using Welremex;
 using Xunit;
-using Vector3Int = Welremex.Vector3Int;
 
 namespace ColonyServer.Tests
 {
