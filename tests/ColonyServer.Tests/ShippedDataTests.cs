@@ -28,9 +28,8 @@ namespace ColonyServer.Tests
 				Client.Join();
 				Position = Client.Position();
 				Server.Command("/setgroup admin tester");
-				Client.Chat("/disableachievements");
-				Assert.True(Server.WaitFor("[tester]: /disableachievements"), Server.Log);
-				Client.Chat("/debug generatecolony 5");
+				Assert.NotNull(Client.Chat("/disableachievements", ""));
+				Client.Send(ServerMessageType.Chat, builder => builder.Write("/debug generatecolony 5"));
 				Assert.True(Server.WaitFor("Added 5 npcs"), Server.Log);
 			}
 
@@ -76,8 +75,8 @@ namespace ColonyServer.Tests
 		{
 			Vector3Int desk = run.Position.Add(4, 0, 4);
 			Vector3Int bookcase = run.Position.Add(6, 0, 4);
-			run.Client.Place(desk, "researcherdeskx+");
-			run.Client.Place(bookcase, "bookcasefilledx+");
+			Assert.True(run.Client.ChangeBlock(desk, 0, run.Client.TypeByName["researcherdeskx+"]));
+			Assert.True(run.Client.ChangeBlock(bookcase, 0, run.Client.TypeByName["bookcasefilledx+"]));
 			Assert.True(run.Client.WaitForBlock(bookcase, "bookcase2x+", 60), run.Server.Log);
 		}
 	}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Shared;
 using Shared.Networking;
 using Welremex;
 using Xunit;
@@ -17,41 +16,6 @@ namespace ColonyServer.Tests
 			public readonly List<string> Behaviours = new List<string>();
 
 			public readonly List<string> Categories = new List<string>();
-		}
-
-		public void Chat(string text)
-		{
-			Send(ServerMessageType.Chat, builder => builder.Write(text));
-		}
-
-		public Vector3Int Position()
-		{
-			byte[] data = WaitFor(ClientMessageType.SetPositionRotationHealth);
-			using (ByteReader reader = ByteReader.Get(data))
-			{
-				reader.ReadClientMessageType();
-				UnityEngine.Vector3 position = reader.ReadVector3Single();
-				return new Vector3Int((int)System.Math.Floor(position.x), (int)System.Math.Floor(position.y), (int)System.Math.Floor(position.z));
-			}
-		}
-
-		public void Place(Vector3Int position, string type)
-		{
-			ushort index = TypeByName[type];
-			Send(ServerMessageType.ChangeBlock, builder =>
-			{
-				builder.Write((byte)0);
-				builder.Write(position);
-				builder.Write((ushort)0);
-				builder.Write(index);
-				PlayerClickedData click = PlayerClickedData.PoolGet();
-				click.PlayerEyePosition = new UnityEngine.Vector3(position.x, position.y + 1.6f, position.z);
-				click.PlayerAimDirection = new UnityEngine.Vector3(0, -1, 0);
-				click.TypeSelected = click.TypeToBuild = index;
-				click.ClickType = PlayerClickedData.EClickType.Right;
-				click.WriteTo(builder);
-				PlayerClickedData.PoolReturn(click);
-			});
 		}
 
 		public bool WaitForBlock(Vector3Int position, string type, double seconds)
