@@ -118,7 +118,11 @@ namespace ColonyServer.Tests
 				string first = Run(world, "42", true, server =>
 				{
 					server.Send("/disableachievements");
-					Thread.Sleep(TimeSpan.FromSeconds(45 * Math.Max(1, 4 / Environment.ProcessorCount)));
+					using (var client = new TestClient())
+					{
+						client.Join();
+						client.WaitForChunksLoaded();
+					}
 					server.Send("/debug generatecolony 5");
 					Assert.True(server.WaitFor("Added 5 npcs"), server.Log);
 					server.Command("/debug simplewave 2");

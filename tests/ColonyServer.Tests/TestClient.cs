@@ -148,6 +148,16 @@ namespace ColonyServer.Tests
 			Assert.NotNull(WaitFor(ClientMessageType.SetPositionRotationHealth, null, 30, from));
 		}
 
+		public void WaitForChunksLoaded()
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!Chat("/debug void", "queueInitialDone:").EndsWith("chunkPrioQueue:0, chunkMiscQueue:0"))
+			{
+				Assert.True(clock.Elapsed < TimeSpan.FromSeconds(120), "the chunks around the player stayed queued");
+				Thread.Sleep(500);
+			}
+		}
+
 		public void Dispose()
 		{
 			tcp.Close();
