@@ -29,6 +29,7 @@ namespace ColonyServer.Tests
 				Position = Client.Position();
 				Server.Command("/setgroup admin tester");
 				Assert.NotNull(Client.Chat("/disableachievements", ""));
+				Client.WaitForChunksLoaded();
 				Client.Send(ServerMessageType.Chat, builder => builder.Write("/debug generatecolony 5"));
 				Assert.True(Server.WaitFor("Added 5 npcs"), Server.Log);
 			}
