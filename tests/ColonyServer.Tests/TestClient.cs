@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Shared;
 using Shared.Networking;
 using Welremex;
 using Xunit;
+using Vector3Int = Welremex.Vector3Int;
 
 namespace ColonyServer.Tests
 {
@@ -91,6 +93,38 @@ namespace ColonyServer.Tests
 			return null;
 		}
 
+		public Vector3Int Position()
+		{
+			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
+			{
+				reader.ReadClientMessageType();
+				return new Vector3Int(reader.ReadVector3Single());
+			}
+		}
+
+		public bool ChangeBlock(Vector3Int position, ushort oldType, ushort newType)
+		{
+			int from = Mark();
+			Send(ServerMessageType.ChangeBlock, builder =>
+			{
+				builder.Write((byte)0);
+				builder.Write(position);
+				builder.Write(oldType);
+				builder.Write(newType);
+				PlayerClickedData click = PlayerClickedData.PoolGet();
+				click.TypeSelected = click.TypeToBuild = newType;
+				click.WriteTo(builder);
+				PlayerClickedData.PoolReturn(click);
+			});
+			byte[] answer = WaitFor(ClientMessageType.ServerBlockChangeAccepted, null, 30, from);
+			Assert.NotNull(answer);
+			using (ByteReader reader = ByteReader.Get(answer))
+			{
+				reader.ReadU16();
+				return reader.ReadBool();
+			}
+		}
+
 		public void Join()
 		{
 			int from = Mark();
@@ -112,6 +146,16 @@ namespace ColonyServer.Tests
 			}
 			Send(ServerMessageType.RequestWorld, builder => builder.Write(64));
 			Assert.NotNull(WaitFor(ClientMessageType.SetPositionRotationHealth, null, 30, from));
+		}
+
+		public void WaitForChunksLoaded()
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!Chat("/debug void", "queueInitialDone:").EndsWith("chunkPrioQueue:0, chunkMiscQueue:0"))
+			{
+				Assert.True(clock.Elapsed < TimeSpan.FromSeconds(120), "the chunks around the player stayed queued");
+				Thread.Sleep(500);
+			}
 		}
 
 		public void Dispose()
