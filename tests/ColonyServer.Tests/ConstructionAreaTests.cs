@@ -44,9 +44,9 @@ namespace ColonyServer.Tests
 				Client.SelectType("planks");
 				Client.SelectType("dirt", "{\"key\": \"replacetype\"}");
 				Client.MakeArea("welremex.builderreplacer", At(-10, -1, -8), At(-9, -1, -7), "{}");
-				Client.Say("/loot logtemperate 4");
-				Assert.True(Server.WaitFor("Added 4 times logtemperate"), Server.Log);
-				for (int y = 0; y < 4; y++)
+				Client.Say("/loot logtemperate 3");
+				Assert.True(Server.WaitFor("Added 3 times logtemperate"), Server.Log);
+				for (int y = 0; y < 3; y++)
 				{
 					Assert.True(Client.ChangeBlock(At(-16, y, -16), 0, Client.TypeByName["logtemperate"]));
 				}
@@ -197,9 +197,9 @@ namespace ColonyServer.Tests
 		[Fact]
 		public void G_TheForesterFellsTheGrownTreeIntoTheStockpileAndPlantsSaplings()
 		{
-			Assert.True(run.Client.WaitForBlock(run.At(-16, 3, -16), "air") >= 0);
+			Assert.True(run.Client.WaitForBlock(run.At(-16, 2, -16), "air") >= 0);
 			Assert.True(run.BlockChangeIn(run.At(-16, 0, -16), run.At(-12, 0, -12), "sapling", 60, 0) >= 0);
-			Assert.True(run.Client.WaitForIndex(ClientMessageType.StockpileInventoryUpdate, reader => run.Client.Stock("logtemperate") == 4, 60) >= 0);
+			Assert.True(run.Client.WaitForIndex(ClientMessageType.StockpileInventoryUpdate, reader => run.Client.Stock("logtemperate") == 3, 60) >= 0);
 		}
 
 		[Fact]
