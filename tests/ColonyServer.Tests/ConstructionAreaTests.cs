@@ -51,7 +51,7 @@ namespace ColonyServer.Tests
 					Assert.True(Client.ChangeBlock(At(-16, y, -16), 0, Client.TypeByName["logtemperate"]));
 				}
 				Client.MakeArea("welremex.temperateforest", At(-16, 0, -16), At(-12, 0, -12));
-				Client.MakeArea("welremex.digger", At(-28, -6, -8), At(-21, -1, -1));
+				Client.MakeArea("welremex.digger", At(-4, -6, -12), At(1, -1, -7));
 				Client.MakeArea("constructionjob", At(18, 0, -4), At(18, 0, -4));
 				Client.SelectType("dirt");
 				Client.MakeArea("welremex.diggerspecial", At(18, -1, -8), At(19, -1, -7), "{}");
@@ -164,7 +164,7 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void C_TheDiggerDigsItsAreaTopDownAndCarriesTheDirtToTheStockpile()
+		public void B_TheDiggerDigsItsAreaTopDownAndCarriesTheDirtToTheStockpile()
 		{
 			int top = run.Client.WaitForBlock(run.At(-6, -1, -4), "air");
 			int below = run.Client.WaitForBlock(run.At(-6, -2, -4), "air");
@@ -174,14 +174,14 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void D_TheBuilderFillsItsAreaWithTheChosenTypeFromTheStockpile()
+		public void C_TheBuilderFillsItsAreaWithTheChosenTypeFromTheStockpile()
 		{
 			Assert.True(run.Client.WaitForBlock(run.At(-5, 0, -7), "planks") >= 0);
 			Assert.True(run.Client.Stock("planks") < 50);
 		}
 
 		[Fact]
-		public void E_TheSpecialDiggerDigsOnlyTheChosenType()
+		public void D_TheSpecialDiggerDigsOnlyTheChosenType()
 		{
 			Assert.True(run.Client.WaitForBlock(run.At(-10, -1, -4), "air") >= 0);
 			Assert.True(run.AreaIndex(run.At(-10, -1, -4), false, run.AreaIndex(run.At(-10, -1, -4), true)) >= 0);
@@ -189,13 +189,13 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void F_TheReplacerReplacesTheChosenTypeByTheOther()
+		public void E_TheReplacerReplacesTheChosenTypeByTheOther()
 		{
 			Assert.True(run.Client.WaitForBlock(run.At(-10, -1, -8), "planks") >= 0);
 		}
 
 		[Fact]
-		public void G_TheForesterFellsTheGrownTreeIntoTheStockpileAndPlantsSaplings()
+		public void F_TheForesterFellsTheGrownTreeIntoTheStockpileAndPlantsSaplings()
 		{
 			Assert.True(run.Client.WaitForBlock(run.At(-16, 2, -16), "air") >= 0);
 			Assert.True(run.BlockChangeIn(run.At(-16, 0, -16), run.At(-12, 0, -12), "sapling", 60, 0) >= 0);
@@ -203,7 +203,7 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void H_AConstructorAtItsSiteWorksAConstructionAreaNearItWithoutAnNPCOfItsOwn()
+		public void G_AConstructorAtItsSiteWorksAConstructionAreaNearItWithoutAnNPCOfItsOwn()
 		{
 			Assert.NotNull(run.Client.WaitFor(ClientMessageType.ColonyData, reader => reader.ReadVariableInt() == 6 && reader.ReadVariableInt() > 0 && reader.ReadVariableInt() > 0 && reader.ReadVariableInt() < 0, 1));
 			Assert.True(run.Client.WaitForBlock(run.At(19, -1, -7), "air") >= 0);
@@ -211,10 +211,10 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void B_AnAreaSurvivesASaveAndARestartAndDeletingItStopsItsJob()
+		public void H_AnAreaSurvivesASaveAndARestartAndDeletingItStopsItsJob()
 		{
-			Vector3Int min = run.At(-28, -6, -8);
-			Vector3Int max = run.At(-21, -1, -1);
+			Vector3Int min = run.At(-4, -6, -12);
+			Vector3Int max = run.At(1, -1, -7);
 			Assert.True(run.BlockChangeIn(min, max, "air", 60, 0) >= 0);
 			int id = run.Area(min).id;
 			int restarted = run.Restart();
