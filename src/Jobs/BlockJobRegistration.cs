@@ -5,6 +5,7 @@ using Jobs.Implementations;
 using Jobs.Implementations.Researcher;
 using Jobs.Implementations.Wisteria;
 using Newtonsoft.Json.Linq;
+using ScriptAssembly;
 using Welremex;
 
 namespace Jobs
@@ -13,6 +14,7 @@ namespace Jobs
 	{
 		public const string CRAFTING = "craftingjob";
 		public const string CRAFTING_WATER = "craftingjobwater";
+		public const string GUARD = "guard";
 
 		[ModLoader.ModCallback("welremex.blocknpcs.registerjobs")]
 		[ModLoader.ModCallbackDependsOn("create_servermanager_trackers")]
@@ -47,6 +49,10 @@ namespace Jobs
 							settings = new CraftingJobRotatedSettings(type, npcType, timeBetweenHauls, GetTools(node), onCraftedAudio);
 						}
 						managers.Add(new BlockJobManager<CraftingJobInstance>(settings));
+					}
+					else if (IsDeclaredOn(type, GUARD, out node))
+					{
+						managers.Add(new BlockJobManager<GuardJobInstance>(new GuardJobSettings(type, node)));
 					}
 				}
 				catch (Exception e)

@@ -1,4 +1,5 @@
 using BlockEntities.Implementations;
+using ScriptAssembly;
 using Shared;
 using Welremex;
 using static BlockTypes.BuiltinBlocks.Indices;
@@ -149,7 +150,7 @@ namespace NPC
 
 		public bool AllowGoalChange<T>() where T : INPCGoal
 		{
-			return !TimeCycle.ShouldSleep || typeof(T) == typeof(GoalNPCShop);
+			return !TimeCycle.ShouldSleep || typeof(T) == typeof(GoalNPCShop) || npc?.Job is GuardJobInstance;
 		}
 	}
 }

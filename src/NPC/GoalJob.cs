@@ -3,6 +3,7 @@ using System.Threading;
 using AI;
 using BlockEntities.Implementations;
 using Jobs;
+using ScriptAssembly;
 using Shared;
 using Welremex;
 using static BlockTypes.BuiltinBlocks.Indices;
@@ -58,7 +59,7 @@ namespace NPC
 		public void OnNPCUpdate(NPCBase npc)
 		{
 			this.npc = npc;
-			if (TimeCycle.ShouldSleep)
+			if (TimeCycle.ShouldSleep && !(npc.Job is GuardJobInstance))
 			{
 				npc.SetGoal<GoalBed>();
 				if (npc.ActiveGoal != this)
