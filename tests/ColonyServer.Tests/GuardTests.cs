@@ -1,0 +1,54 @@
+using System;
+using System.Threading;
+using Shared.Networking;
+using Welremex;
+using Xunit;
+
+namespace ColonyServer.Tests
+{
+	[Collection("Server")]
+	public class GuardTests
+	{
+		[Fact]
+		public void AGuardShootsAMonsterWithArrowsFromTheStockpile()
+		{
+			string world = ServerProcess.NewWorld();
+			try
+			{
+				using (var server = new ServerProcess(world, "42"))
+				{
+					server.Send("/disableachievements");
+					Thread.Sleep(TimeSpan.FromSeconds(45 * System.Math.Max(1, 4 / Environment.ProcessorCount)));
+					server.Send("/debug generatecolony 2");
+					Assert.True(server.WaitFor("Added 2 npcs"), server.Log);
+					using var client = new TestClient();
+					client.Send(ServerMessageType.SetName, builder => builder.Write("Guardian"));
+					client.Join();
+					Vector3Int position = client.Position();
+					ushort arrow = client.TypeByName["copperarrow"];
+					int from = client.Mark();
+					server.Command("/colony addowner Guardian");
+					server.Command("/loot copperarrow 5 Guardian");
+					byte[] looted = client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.InventorySlot(reader, arrow) >= 0, 30, from);
+					Assert.NotNull(looted);
+					using (ByteReader reader = ByteReader.Get(looted))
+					{
+						reader.ReadClientMessageType();
+						client.InventoryToStockpile(TestClient.InventorySlot(reader, arrow), "copperarrow", 5);
+					}
+					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) == 5, 30, from));
+					from = client.Mark();
+					client.ChangeBlock(position.Add(-4, 0, -4), "air", "guardbowdayjob");
+					server.Command("/debug setsimspeed 3");
+					server.Command("/debug simplewave 3");
+					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 150, from));
+					server.Stop(false);
+				}
+			}
+			finally
+			{
+				ServerProcess.DeleteWorld(world);
+			}
+		}
+	}
+}
