@@ -10,7 +10,7 @@ namespace ColonyServer.Tests
 	public class GuardTests
 	{
 		[Fact]
-		public void AGuardShootsAMonsterWithArrowsFromTheStockpile()
+		public void ANightGuardShootsAMonsterWithArrowsFromTheStockpile()
 		{
 			string world = ServerProcess.NewWorld();
 			try
@@ -34,14 +34,15 @@ namespace ColonyServer.Tests
 					using (ByteReader reader = ByteReader.Get(looted))
 					{
 						reader.ReadClientMessageType();
-						client.InventoryToStockpile(TestClient.InventorySlot(reader, arrow), "copperarrow", 5);
+						client.InventoryToStockpile(TestClient.InventorySlot(reader, arrow), arrow, 5);
 					}
 					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) == 5, 30, from));
 					from = client.Mark();
-					client.ChangeBlock(position.Add(-4, 0, -4), "air", "guardbowdayjob");
+					server.Command("/time night");
+					Assert.True(client.ChangeBlock(position.Add(-4, 0, -4), 0, client.TypeByName["guardbownightjob"]));
 					server.Command("/debug setsimspeed 3");
 					server.Command("/debug simplewave 3");
-					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 150, from));
+					Assert.True(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 150, from) != null, server.Log);
 					server.Stop(false);
 				}
 			}
