@@ -42,7 +42,7 @@ namespace ColonyServer.Tests
 					Assert.True(client.ChangeBlock(position.Add(-4, 0, -4), 0, client.TypeByName["guardbownightjob"]));
 					server.Command("/debug setsimspeed 3");
 					server.Command("/debug simplewave 3");
-					Assert.True(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 150, from) != null, server.Log);
+					Assert.True(client.WaitForWithHeartBeats(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 180, from) != null, server.Log);
 					server.Stop(false);
 				}
 			}
