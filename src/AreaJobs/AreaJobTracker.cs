@@ -717,6 +717,12 @@ namespace Jobs
                      return new SimpleFarmPatch(index, node);
                    case EPatchType.blockFarm:
                      return new BlockFarmPatch(index, node);
+                   case EPatchType.construction:
+                     return new AreaJobDefinitionPatch(index, node, n => new Jobs.Implementations.Construction.ConstructionAreaDefinition(n));
+                   case EPatchType.forester:
+                     return new AreaJobDefinitionPatch(index, node, n => new ForesterAreaJobDefinition(n));
+                   case EPatchType.constructionJob:
+                     return new AreaJobDefinitionPatch(index, node, n => new Jobs.Implementations.Construction.ConstructionJobDefinition(n));
                  }
                  Log.WriteWarning(string.Format("Unexpected area job patch type {0}", patch_type));
                }
@@ -739,6 +745,9 @@ namespace Jobs
       {
         simpleFarm,
         blockFarm,
+        construction,
+        forester,
+        constructionJob,
       }
 
       public interface IAreaJobPatch : ModLoader.IPatch
