@@ -1,5 +1,3 @@
-using System;
-using System.Threading;
 using Shared.Networking;
 using Welremex;
 using Xunit;
@@ -18,12 +16,12 @@ namespace ColonyServer.Tests
 				using (var server = new ServerProcess(world, "42"))
 				{
 					server.Send("/disableachievements");
-					Thread.Sleep(TimeSpan.FromSeconds(45 * System.Math.Max(1, 4 / Environment.ProcessorCount)));
-					server.Send("/debug generatecolony 2");
-					Assert.True(server.WaitFor("Added 2 npcs"), server.Log);
 					using var client = new TestClient();
 					client.Send(ServerMessageType.SetName, builder => builder.Write("Guardian"));
 					client.Join();
+					client.WaitForChunksLoaded();
+					server.Send("/debug generatecolony 2");
+					Assert.True(server.WaitFor("Added 2 npcs"), server.Log);
 					Vector3Int position = client.Position();
 					ushort arrow = client.TypeByName["copperarrow"];
 					int from = client.Mark();
