@@ -121,6 +121,10 @@ namespace ColonyServer.Tests
 		public void Dispose()
 		{
 			Client?.Dispose();
+			if (Server == null)
+			{
+				return;
+			}
 			try
 			{
 				if (!Server.Process.HasExited)
