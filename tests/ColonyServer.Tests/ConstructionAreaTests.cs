@@ -115,6 +115,7 @@ namespace ColonyServer.Tests
 			}
 			Client.Join();
 			Client.KeepAlive();
+			Say("/time day");
 			return before.Received.Count;
 		}
 
