@@ -85,8 +85,9 @@ namespace ColonyServer.Tests
 						Assert.NotNull(client.WaitFor(ClientMessageType.RCONPacket, reader => reader.ReadS32() == 0));
 						Assert.True(server.WaitFor("Connected player:"), server.Log);
 						client.Join();
+						client.WaitForChunksLoaded();
 						Vector3Int above = client.Position().Add(0, 2, 0);
-						Assert.True(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
+						Assert.True(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]), server.Log);
 						Assert.False(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
 						Assert.Equal("commandtool", client.ClickHolding(client.TypeByName["commandtool"]));
 						Assert.True(double.Parse(client.Chat("/tps", "Ticks per second: ").Substring(18)) > 1);
