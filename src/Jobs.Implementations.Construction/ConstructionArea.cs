@@ -153,33 +153,13 @@ namespace Jobs.Implementations.Construction
 			}
 		}
 
-		protected override void CalculateSubPosition()
+		protected override Vector3Int PositionAt(int index, int sizeX, int sizeZ)
 		{
-			positionSub = Vector3Int.invalidPos;
-			int sizeX = Maximum.x - Minimum.x + 1;
-			int sizeY = Maximum.y - Minimum.y + 1;
-			int sizeZ = Maximum.z - Minimum.z + 1;
-			if (sizeX <= 0 || sizeY <= 0 || sizeZ <= 0)
-			{
-				return;
-			}
-			int count = sizeX * sizeY * sizeZ;
-			for (int i = 0; i < count; i++)
-			{
-				int index = (positionCursor + i) % count;
-				int layer = index / (sizeX * sizeZ);
-				Vector3Int position = new Vector3Int(Minimum.x + index % sizeX, ConstructionDefinition.Digs ? Maximum.y - layer : Minimum.y + layer, Minimum.z + index / sizeX % sizeZ);
-				if (!InShape(position) || !World.TryGetTypeAt(position, out ushort type) || !CanWorkAt(position, type))
-				{
-					continue;
-				}
-				positionCursor = (index + 1) % count;
-				positionSub = position;
-				return;
-			}
+			int layer = index / (sizeX * sizeZ);
+			return new Vector3Int(Minimum.x + index % sizeX, ConstructionDefinition.Digs ? Maximum.y - layer : Minimum.y + layer, Minimum.z + index / sizeX % sizeZ);
 		}
 
-		protected bool InShape(Vector3Int position)
+		protected override bool IsCandidatePosition(Vector3Int position)
 		{
 			int x = position.x;
 			int z = position.z;

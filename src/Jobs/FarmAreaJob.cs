@@ -179,7 +179,7 @@ namespace Jobs
 			for (int i = 0; i < count; i++)
 			{
 				int index = (positionCursor + i) % count;
-				Vector3Int position = Minimum.Add(index % sizeX, index / (sizeX * sizeZ), index / sizeX % sizeZ);
+				Vector3Int position = PositionAt(index, sizeX, sizeZ);
 				if (!IsCandidatePosition(position) || !World.TryGetTypeAt(position, out ushort type) || !CanWorkAt(position, type))
 				{
 					continue;
@@ -188,6 +188,11 @@ namespace Jobs
 				positionSub = position;
 				return;
 			}
+		}
+
+		protected virtual Vector3Int PositionAt(int index, int sizeX, int sizeZ)
+		{
+			return Minimum.Add(index % sizeX, index / (sizeX * sizeZ), index / sizeX % sizeZ);
 		}
 
 		protected virtual bool IsCandidatePosition(Vector3Int position)
