@@ -33,15 +33,7 @@ namespace ColonyServer.Tests
 				reader.ReadVariableInt();
 				typesFile = reader.ReadVariableInt();
 			}
-			Send(ServerMessageType.ClientFileTableDifference, builder =>
-			{
-				builder.WriteVariable(1);
-				using (ByteBuilder inner = ByteBuilder.Get())
-				{
-					inner.WriteVariable(typesFile);
-					builder.WriteCompressed(inner);
-				}
-			});
+			RequestFile(typesFile);
 			Stopwatch clock = Stopwatch.StartNew();
 			while (!(fileId == typesFile && file != null && fileFill == file.Length))
 			{

@@ -125,20 +125,25 @@ namespace ColonyServer.Tests
 			}
 		}
 
-		public void Join()
+		public void RequestFile(int id)
 		{
-			int from = Mark();
-			Send(ServerMessageType.RequestLoadingData, builder => { });
-			Assert.NotNull(WaitFor(ClientMessageType.LoadingFinalized, null, 30, from));
 			Send(ServerMessageType.ClientFileTableDifference, builder =>
 			{
 				builder.WriteVariable(1);
 				using (ByteBuilder inner = ByteBuilder.Get())
 				{
-					inner.WriteVariable(mappingFile);
+					inner.WriteVariable(id);
 					builder.WriteCompressed(inner);
 				}
 			});
+		}
+
+		public void Join()
+		{
+			int from = Mark();
+			Send(ServerMessageType.RequestLoadingData, builder => { });
+			Assert.NotNull(WaitFor(ClientMessageType.LoadingFinalized, null, 30, from));
+			RequestFile(mappingFile);
 			Stopwatch clock = Stopwatch.StartNew();
 			while (Count(TypeByName) == 0 && clock.Elapsed < TimeSpan.FromSeconds(15))
 			{
