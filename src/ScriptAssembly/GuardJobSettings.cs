@@ -94,7 +94,7 @@ namespace ScriptAssembly
 				ServerManager.Effects.SetEffected(target.ID, ServerTimeSpan.FromSeconds(count));
 				for (int i = 1; i <= count; i++)
 				{
-					ThreadManager.InvokeOnMainThread(() => target.OnHit(tickDamage, instance, ModLoader.OnHitData.EHitSourceType.DamageTick), i);
+					ThreadManager.InvokeOnMainThread(() => target.OnHit(tickDamage, instance, ModLoader.OnHitData.EHitSourceType.DamageTick), i / ServerTime.GoalSimSpeed);
 				}
 			}
 			state.SetIndicator(IndicatorState.NewItemIndicator(CooldownShot, ShootItem[0].Type), true);

@@ -1,3 +1,4 @@
+using System.Linq;
 using Shared.Networking;
 using Welremex;
 using Xunit;
@@ -8,7 +9,7 @@ namespace ColonyServer.Tests
 	public class GuardTests
 	{
 		[Fact]
-		public void ANightGuardShootsAMonsterWithArrowsFromTheStockpile()
+		public void ANightGuardShootsAMonsterWithArrowsAndADayPoisonGuardPoisonsEachMonsterOnce()
 		{
 			string world = ServerProcess.NewWorld();
 			try
@@ -19,6 +20,7 @@ namespace ColonyServer.Tests
 					using var client = new TestClient();
 					client.Send(ServerMessageType.SetName, builder => builder.Write("Guardian"));
 					client.Join();
+					client.KeepAlive();
 					client.WaitForChunksLoaded();
 					server.Send("/debug generatecolony 2");
 					Assert.True(server.WaitFor("Added 2 npcs"), server.Log);
@@ -26,21 +28,37 @@ namespace ColonyServer.Tests
 					ushort arrow = client.TypeByName["copperarrow"];
 					int from = client.Mark();
 					server.Command("/colony addowner Guardian");
+					ushort dart = client.TypeByName["poisondart"];
 					server.Command("/loot copperarrow 5 Guardian");
-					byte[] looted = client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.InventorySlot(reader, arrow) >= 0, 30, from);
+					server.Command("/loot poisondart 10 Guardian");
+					byte[] looted = client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.InventorySlot(reader, dart) >= 0, 30, from);
 					Assert.NotNull(looted);
 					using (ByteReader reader = ByteReader.Get(looted))
 					{
 						reader.ReadClientMessageType();
 						client.InventoryToStockpile(TestClient.InventorySlot(reader, arrow), arrow, 5);
 					}
-					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) == 5, 30, from));
+					using (ByteReader reader = ByteReader.Get(looted))
+					{
+						reader.ReadClientMessageType();
+						client.InventoryToStockpile(TestClient.InventorySlot(reader, dart), dart, 10);
+					}
+					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) == 5 && client.Stock("poisondart") == 10, 30, from));
 					from = client.Mark();
 					server.Command("/time night");
 					Assert.True(client.ChangeBlock(position.Add(-4, 0, -4), 0, client.TypeByName["guardbownightjob"]));
 					server.Command("/debug setsimspeed 3");
 					server.Command("/debug simplewave 3");
-					Assert.True(client.WaitForWithHeartBeats(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 180, from) != null, server.Log);
+					Assert.True(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 180, from) != null, server.Log);
+
+					from = client.Mark();
+					server.Command("/time day");
+					Assert.True(client.ChangeBlock(position.Add(4, 0, -4), 0, client.TypeByName["guardpoison"]));
+					server.Command("/debug simplewave 2");
+					Assert.True(TestClient.WaitUntil(() => client.Monsters(from).Health.Values.Any(health => health.Count >= 4), 240), server.Log);
+					Assert.Contains(client.Monsters(from).Health.Values, health => health.Zip(health.Skip(1), (before, after) => after < before).All(lower => lower));
+					Assert.True(TestClient.WaitUntil(() => 10 - client.Stock("poisondart") <= client.Monsters(from).Health.Count, 5), client.Stock("poisondart") + " darts left");
+					Assert.True(client.Stock("poisondart") < 10);
 					server.Stop(false);
 				}
 			}

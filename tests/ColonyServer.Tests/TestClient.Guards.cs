@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Shared;
 using Shared.Networking;
 using Welremex;
@@ -51,6 +52,140 @@ namespace ColonyServer.Tests
 				}
 			}
 			return found;
+		}
+
+		public sealed class SeenMonsters
+		{
+			public readonly Dictionary<int, Vector3Int> Positions = new Dictionary<int, Vector3Int>();
+
+			public readonly Dictionary<int, Vector3Int> Died = new Dictionary<int, Vector3Int>();
+
+			public readonly Dictionary<int, List<float>> Health = new Dictionary<int, List<float>>();
+		}
+
+		public SeenMonsters Monsters(int from)
+		{
+			HashSet<ushort> monsterTypes = new HashSet<ushort>();
+			using (ByteReader packet = ByteReader.Get(WaitFor(ClientMessageType.ReceiveNPCTypes)))
+			{
+				packet.ReadClientMessageType();
+				using (ByteReader reader = packet.ReadCompressed())
+				{
+					reader.ReadVariableInt();
+					reader.ReadVariableInt();
+					reader.ReadVariableInt();
+					int count = reader.ReadS32();
+					for (int i = 0; i < count; i++)
+					{
+						ushort type = reader.ReadU16();
+						reader.ReadString();
+						if (reader.ReadU8() == 0)
+						{
+							reader.ReadF32();
+							reader.ReadU32();
+							reader.ReadU32();
+							reader.ReadVariableUInt();
+						}
+						else
+						{
+							monsterTypes.Add(type);
+							reader.ReadF32();
+							reader.ReadVariableUInt();
+						}
+						reader.ReadF32();
+					}
+				}
+			}
+			SeenMonsters seen = new SeenMonsters();
+			lock (Received)
+			{
+				for (int i = 0; i < Received.Count; i++)
+				{
+					using (ByteReader reader = ByteReader.Get(Received[i].Value))
+					{
+						reader.ReadClientMessageType();
+						if (Received[i].Key == ClientMessageType.NPCStream)
+						{
+							ReadNPCStream(reader, monsterTypes, seen, i >= from);
+						}
+						else if (i >= from && Received[i].Key == ClientMessageType.NPCIndicator && reader.ReadU8() == 2)
+						{
+							int id = reader.ReadVariableInt();
+							reader.ReadF32();
+							if (seen.Positions.ContainsKey(id))
+							{
+								if (!seen.Health.TryGetValue(id, out List<float> health))
+								{
+									seen.Health[id] = health = new List<float>();
+								}
+								health.Add(reader.ReadF32());
+							}
+						}
+					}
+				}
+			}
+			return seen;
+		}
+
+		private static void ReadNPCStream(ByteReader reader, HashSet<ushort> monsterTypes, SeenMonsters seen, bool recordDeaths)
+		{
+			Vector3Int central = reader.ReadVariableVector3Int();
+			int id = 0;
+			ushort type = 0;
+			while (true)
+			{
+				byte header = reader.ReadU8();
+				int kind = header & 0xF8;
+				if (kind == 0xF8)
+				{
+					return;
+				}
+				if (kind == 0)
+				{
+					if ((header & 2) != 0)
+					{
+						type = reader.ReadVariableUShort();
+					}
+					id += reader.ReadVariableInt();
+					Vector3Int offset = reader.ReadVariableVector3Int();
+					if ((header & 1) != 0)
+					{
+						reader.ReadS8();
+					}
+					if ((header & 4) != 0)
+					{
+						reader.ReadU8();
+					}
+					if (monsterTypes.Contains(type))
+					{
+						seen.Positions[id] = central + offset;
+					}
+				}
+				else if (kind == 8)
+				{
+					ushort fullType = reader.ReadVariableUShort();
+					id += reader.ReadVariableInt();
+					Vector3Int position = new Vector3Int(reader.ReadVector3Single());
+					reader.ReadU32();
+					reader.ReadU8();
+					if (monsterTypes.Contains(fullType))
+					{
+						seen.Positions[id] = position;
+					}
+				}
+				else
+				{
+					id += reader.ReadVariableInt();
+					if (kind == 32)
+					{
+						reader.ReadVariableVector3Int();
+					}
+					if (kind != 16 && recordDeaths && seen.Positions.TryGetValue(id, out Vector3Int position))
+					{
+						seen.Died[id] = position;
+					}
+				}
+			}
 		}
 	}
 }

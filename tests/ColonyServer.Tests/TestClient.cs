@@ -153,6 +153,20 @@ namespace ColonyServer.Tests
 			Assert.NotNull(WaitFor(ClientMessageType.SetPositionRotationHealth, null, 30, from));
 		}
 
+		public static bool WaitUntil(Func<bool> done, double seconds)
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!done())
+			{
+				if (clock.Elapsed > TimeSpan.FromSeconds(seconds))
+				{
+					return false;
+				}
+				Thread.Sleep(250);
+			}
+			return true;
+		}
+
 		public void WaitForChunksLoaded()
 		{
 			Stopwatch clock = Stopwatch.StartNew();

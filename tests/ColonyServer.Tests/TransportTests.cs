@@ -106,19 +106,29 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void ARailCartRunsFromGatewayToGatewayThroughARailGate()
+		public void ARailCartRunsThroughARailGateAJunctionACornerAndASlopeToTheOtherGatewayAndBack()
 		{
 			run.Place(0, 0, 4, "elevatorhorizontalx+");
 			run.Place(1, 0, 4, "elevatorshafthorizontalx+");
 			run.Place(2, 0, 4, "elevatorshafthorizontalx-");
 			run.Place(3, 0, 4, "railgatex+");
-			run.Place(4, 0, 4, "elevatorshafthorizontalx+");
-			run.Place(5, 0, 4, "elevatorhorizontalx-");
-			Vector3 end = run.Base.Add(5, 0, 4).Vector;
+			run.Place(4, 0, 4, "elevatorshafthorizontal3wayx+");
+			run.Place(4, 0, 5, "elevatorshafthorizontal90x-");
+			run.Place(5, 0, 5, "elevatorshaftdiagonalx+");
+			run.Place(6, 1, 5, "elevatorhorizontalx-");
+			Vector3 start = run.Base.Add(0, 0, 4).Vector;
+			Vector3 corner = run.Base.Add(4, 0, 5).Vector;
+			Vector3 top = run.Base.Add(6, 1, 5).Vector;
 
 			int from = run.Client.Mark();
 			run.Click(0, 0, 4, "elevatorhorizontalx+", 0);
-			run.WaitForMoves(from, run.Base.Add(0, 0, 4).Vector, moves => moves.Any(move => move.Value == end));
+			List<KeyValuePair<int, Vector3>> there = run.WaitForMoves(from, start, moves => moves.Any(move => move.Value.x == top.x && move.Value.z == top.z && move.Value.y >= top.y));
+			Assert.Contains(there, move => move.Value == corner);
+
+			from = run.Client.Mark();
+			run.Click(6, 1, 5, "elevatorhorizontalx-", 0);
+			List<KeyValuePair<int, Vector3>> back = run.WaitForMoves(from, top, moves => moves.Any(move => move.Value == start));
+			Assert.Contains(back, move => move.Value == corner);
 		}
 
 		[Fact]
