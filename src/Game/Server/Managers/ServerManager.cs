@@ -556,7 +556,7 @@ public static class ServerManager {
 
                 // if the result is failed, try to reset the client's local state
                 // also do this if a mod view
-                if (requestData.CallbackState == ModLoader.OnTryChangeBlockData.ECallbackState.Cancelled)
+                if (!finalResult || requestData.CallbackState == ModLoader.OnTryChangeBlockData.ECallbackState.Cancelled)
                 {
                     using (var message = ByteBuilder.Get())
                     {
