@@ -538,6 +538,7 @@ public static partial class Players
         }
         player.LastNetworkActivity = Welremex.Time.SecondsSinceStartDoubleThisFrame;
 
+        player.ChangeActiveColony(null);
         player.ConnectionState = EConnectionState.Connecting;
         player.PauseRequestState = false;
         playersConnected.Add(player);

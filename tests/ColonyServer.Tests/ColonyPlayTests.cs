@@ -90,6 +90,7 @@ namespace ColonyServer.Tests
 					Assert.Contains("Loaded 2 colonies in 2 colony groups", server.Log);
 					Assert.Contains("Loaded 2 NPCs", server.Log);
 					alice.JoinLan(76561197960265729, "alice");
+					Assert.NotNull(alice.WaitFor(ClientMessageType.GetScienceMask));
 					int from = alice.Mark();
 					alice.RequestUI("pointupgrades");
 					alice.WaitForText(ClientMessageType.SetNetworkUI, "Cost: 2500", from);
