@@ -211,7 +211,7 @@ namespace Jobs
 			{
 				return true;
 			}
-			return type == stages[0] && IsFertile(position, FarmDefinition.RequiredFertility);
+			return type == global::BlockTypes.BuiltinBlocks.Indices.air && IsFertile(position, FarmDefinition.RequiredFertility);
 		}
 
 		protected virtual void WorkAt(ref NPCBase.NPCState state, Vector3Int position, ushort type)
@@ -219,7 +219,7 @@ namespace Jobs
 			ushort[] stages = FarmDefinition.Stages;
 			if (type == stages[stages.Length - 1])
 			{
-				if (ServerManager.TryChangeBlock(position, type, stages[0], Owner, ESetBlockFlags.DefaultAudio) != EServerChangeBlockResult.Success)
+				if (ServerManager.TryChangeBlock(position, type, global::BlockTypes.BuiltinBlocks.Indices.air, Owner, ESetBlockFlags.DefaultAudio) != EServerChangeBlockResult.Success)
 				{
 					state.SetCooldown(1.0, 2.0);
 					return;
@@ -227,12 +227,12 @@ namespace Jobs
 				Gather(ref state, position, ItemTypes.GetType(type));
 				return;
 			}
-			if (ServerManager.TryChangeBlock(position, type, stages[1], Owner, ESetBlockFlags.DefaultAudio) != EServerChangeBlockResult.Success)
+			if (ServerManager.TryChangeBlock(position, type, stages[0], Owner, ESetBlockFlags.DefaultAudio) != EServerChangeBlockResult.Success)
 			{
 				state.SetCooldown(1.0, 2.0);
 				return;
 			}
-			state.SetIndicator(IndicatorState.NewItemIndicator(Random.NextFloat(1.5f, 2.5f), stages[1]));
+			state.SetIndicator(IndicatorState.NewItemIndicator(Random.NextFloat(1.5f, 2.5f), stages[0]));
 		}
 
 		protected void Gather(ref NPCBase.NPCState state, Vector3Int position, ItemTypes.ItemType gatheredType)

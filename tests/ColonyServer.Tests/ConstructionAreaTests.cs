@@ -26,8 +26,8 @@ namespace ColonyServer.Tests
 				Client.KeepAlive();
 				Base = Client.Position();
 				Say("/disableachievements");
-				Client.Say("/debug generatecolony 7");
-				Assert.True(Server.WaitFor("Added 7 npcs"), Server.Log);
+				Client.Say("/debug generatecolony 8");
+				Assert.True(Server.WaitFor("Added 8 npcs"), Server.Log);
 				Say("/debug resetresearch");
 				Client.MakeArea("welremex.digger", At(-6, -2, -4), At(-5, -1, -3));
 				Assert.True(Server.WaitFor("Area not made; research welremex.constructiondigger first"), Server.Log);
@@ -51,6 +51,7 @@ namespace ColonyServer.Tests
 					Assert.True(Client.ChangeBlock(At(-16, y, -16), 0, Client.TypeByName["logtemperate"]));
 				}
 				Client.MakeArea("welremex.temperateforest", At(-16, 0, -16), At(-12, 0, -12));
+				Client.MakeArea("welremex.wheatfarm", At(6, 0, 6), At(8, 0, 8));
 				Client.MakeArea("welremex.digger", At(-4, -6, -12), At(1, -1, -7));
 				Client.MakeArea("constructionjob", At(18, 0, -4), At(18, 0, -4));
 				Client.SelectType("dirt");
@@ -205,6 +206,12 @@ namespace ColonyServer.Tests
 			Assert.True(run.Client.WaitForBlock(run.At(-16, 2, -16), "air") >= 0);
 			Assert.True(run.BlockChangeIn(run.At(-16, 0, -16), run.At(-12, 0, -12), "sapling", 60, 0) >= 0);
 			Assert.True(run.Client.WaitForIndex(ClientMessageType.StockpileInventoryUpdate, reader => run.Client.Stock("logtemperate") == 3, 60) >= 0);
+		}
+
+		[Fact]
+		public void F_TheWheatFarmerPlantsWheatOnTheFertileGround()
+		{
+			Assert.True(run.BlockChangeIn(run.At(6, 0, 6), run.At(8, 0, 8), "wheatstage1", 60, 0) >= 0);
 		}
 
 		[Fact]
