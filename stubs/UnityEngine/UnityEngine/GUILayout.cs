@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.GUILayout: immediate-mode GUI calls; a server shows no GUI, so a button is pressed and a text field typed into only by Click and Type, other fields keep their values.
+// Stand-in for Unity's UnityEngine.GUILayout: immediate-mode GUI calls; a server shows no GUI, so a button or toggle is pressed and a text field typed into only by Click and Type, other fields keep their values.
 using System;
 using System.Collections.Generic;
 
@@ -102,7 +102,10 @@ namespace UnityEngine
 
 		public static bool Toggle(bool value, string text)
 		{
-			return value;
+			lock (s_Clicks)
+			{
+				return s_Clicks.Remove(text) ? !value : value;
+			}
 		}
 
 		public static string TextField(string text)
@@ -115,12 +118,13 @@ namespace UnityEngine
 
 		public static string TextField(string text, int maxLength)
 		{
-			return text;
+			string typed = TextField(text);
+			return typed.Length > maxLength ? typed.Substring(0, maxLength) : typed;
 		}
 
 		public static string PasswordField(string password, char maskChar)
 		{
-			return password;
+			return TextField(password);
 		}
 
 		public static float HorizontalSlider(float value, float leftValue, float rightValue)
