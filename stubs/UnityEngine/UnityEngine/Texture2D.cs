@@ -35,7 +35,15 @@ namespace UnityEngine
 
 		public bool LoadImage(byte[] data)
 		{
-			ImageResult image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
+			ImageResult image;
+			try
+			{
+				image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 			width = image.Width;
 			height = image.Height;
 			m_Pixels = new Color[width * height];
