@@ -214,10 +214,10 @@ namespace BlockEntities.Implementations
                         colony = ServerManager.ColonyTracker.Get(colonyID);
                         break;
                     case ValueTuple<string, StarterPacks.StarterPack> tuple:
-                        colony = ServerManager.ColonyTracker.CreateNew(requestOrigin.AsPlayer, tuple.Item1 ?? "Missing Name", tuple.Item2);
+                        colony = ServerManager.ColonyTracker.CreateNew(requestOrigin.AsPlayer, string.IsNullOrWhiteSpace(tuple.Item1) ? "Missing Name" : tuple.Item1, tuple.Item2);
                         break;
                     case ValueTuple<string, ColonyGroup> tuple:
-                        colony = ServerManager.ColonyTracker.CreateNew(tuple.Item1 ?? "Missing Name", tuple.Item2);
+                        colony = ServerManager.ColonyTracker.CreateNew(string.IsNullOrWhiteSpace(tuple.Item1) ? "Missing Name" : tuple.Item1, tuple.Item2);
                         break;
                     default:
                         Log.WriteWarning("Placed banner without payload or non-int payload in requestorigin - unsupported");
