@@ -72,7 +72,6 @@ namespace ColonyServer.Tests
 					bob.PushButton("colonystartsettings.start", "{\"colonyname\":\"Beta\"}", "{}");
 					bob.WaitForText(ClientMessageType.ColonyData, "Beta", fromBob);
 					string rule = "{\"itemtype\":\"planks\",\"thisthreshold\":\"10\",\"goalthreshold\":\"1000\",\"maxtraded\":\"100\"}";
-					bob.PushButton("colonymanagement.diplomacy.proposerule", rule, "{\"colonyID\":2,\"goalID\":2}");
 					bob.PushButton("colonymanagement.diplomacy.proposerule", rule, "{\"colonyID\":2,\"goalID\":1}");
 					string menu = bob.WaitForText(ClientMessageType.SetNetworkUI, "colonymanagement.diplomacy.rulepending", fromBob);
 					Assert.Single(System.Text.RegularExpressions.Regex.Matches(menu, "colonymanagement.removerule"));

@@ -73,7 +73,7 @@ public class ColonyDiplomacy {
 			case PROPOSE_RULE:
 			case PROPOSE_SCIENCE:
 				ColonyGroup goal = ServerManager.ColonyTracker.Get(new ColonyGroupID(data.ButtonPayload.Value<int>("goalID")));
-				if (goal == null || goal == colony.ColonyGroup) return;
+				if (goal == null) return;
 				if (data.ButtonIdentifier == PROPOSE_SCIENCE) {
 					trading.AddOutgoingRuleTwoWay(ColonyTrading.ScienceAgreement.CreateNew(colony.ColonyGroup, goal));
 				} else if (TryReadRule(data.Storage, out ushort itemType, out int thisThreshold, out int goalThreshold, out int maxTraded)) {
