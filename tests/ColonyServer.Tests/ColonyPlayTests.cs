@@ -72,7 +72,6 @@ namespace ColonyServer.Tests
 					bob.PushButton("colonystartsettings.start", "{\"colonyname\":\"Beta\"}", "{}");
 					bob.WaitForText(ClientMessageType.ColonyData, "Beta", fromBob);
 					string rule = "{\"itemtype\":\"planks\",\"thisthreshold\":\"10\",\"goalthreshold\":\"1000\",\"maxtraded\":\"100\"}";
-					bob.PushButton("colonymanagement.diplomacy.proposerule", rule, "{\"colonyID\":2,\"goalID\":2}");
 					bob.PushButton("colonymanagement.diplomacy.proposerule", rule, "{\"colonyID\":2,\"goalID\":1}");
 					string menu = bob.WaitForText(ClientMessageType.SetNetworkUI, "colonymanagement.diplomacy.rulepending", fromBob);
 					Assert.Single(System.Text.RegularExpressions.Regex.Matches(menu, "colonymanagement.removerule"));
@@ -90,6 +89,7 @@ namespace ColonyServer.Tests
 					Assert.Contains("Loaded 2 colonies in 2 colony groups", server.Log);
 					Assert.Contains("Loaded 2 NPCs", server.Log);
 					alice.JoinLan(76561197960265729, "alice");
+					Assert.NotNull(alice.WaitFor(ClientMessageType.GetScienceMask));
 					int from = alice.Mark();
 					alice.RequestUI("pointupgrades");
 					alice.WaitForText(ClientMessageType.SetNetworkUI, "Cost: 2500", from);
