@@ -26,7 +26,7 @@ namespace ColonyServer.Tests
 				Client.KeepAlive();
 				Base = Client.Position();
 				Say("/disableachievements");
-				Client.Say("/debug generatecolony 8");
+				Client.Send(ServerMessageType.Chat, builder => builder.Write("/debug generatecolony 8"));
 				Assert.True(Server.WaitFor("Added 8 npcs"), Server.Log);
 				Say("/debug resetresearch");
 				Client.MakeArea("welremex.digger", At(-6, -2, -4), At(-5, -1, -3));
@@ -44,7 +44,7 @@ namespace ColonyServer.Tests
 				Client.SelectType("planks");
 				Client.SelectType("dirt", "{\"key\": \"replacetype\"}");
 				Client.MakeArea("welremex.builderreplacer", At(-10, -1, -8), At(-9, -1, -7), "{}");
-				Client.Say("/loot logtemperate 3");
+				Client.Send(ServerMessageType.Chat, builder => builder.Write("/loot logtemperate 3"));
 				Assert.True(Server.WaitFor("Added 3 times logtemperate"), Server.Log);
 				for (int y = 0; y < 3; y++)
 				{
@@ -73,7 +73,7 @@ namespace ColonyServer.Tests
 		public void Say(string line)
 		{
 			int from = Server.Mark();
-			Client.Say(line);
+			Client.Send(ServerMessageType.Chat, builder => builder.Write(line));
 			Assert.True(Server.WaitFor("]: " + line, 30, from), Server.Log);
 		}
 
@@ -123,22 +123,7 @@ namespace ColonyServer.Tests
 		public void Dispose()
 		{
 			Client?.Dispose();
-			if (Server == null)
-			{
-				return;
-			}
-			try
-			{
-				if (!Server.Process.HasExited)
-				{
-					Server.Stop(false);
-				}
-			}
-			finally
-			{
-				Server.Dispose();
-				ServerProcess.DeleteWorld(Server.World);
-			}
+			Server?.StopAndDeleteWorld();
 		}
 	}
 

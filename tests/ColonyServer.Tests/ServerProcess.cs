@@ -152,6 +152,22 @@ namespace ColonyServer.Tests
 			return text;
 		}
 
+		public void StopAndDeleteWorld()
+		{
+			try
+			{
+				if (!Process.HasExited)
+				{
+					Stop(false);
+				}
+			}
+			finally
+			{
+				Dispose();
+				DeleteWorld(World);
+			}
+		}
+
 		public void Dispose()
 		{
 			if (!Process.HasExited)

@@ -37,15 +37,7 @@ namespace ColonyServer.Tests
 			public void Dispose()
 			{
 				Client.Dispose();
-				try
-				{
-					Server.Stop(false);
-				}
-				finally
-				{
-					Server.Dispose();
-					ServerProcess.DeleteWorld(World);
-				}
+				Server.StopAndDeleteWorld();
 			}
 		}
 
@@ -78,7 +70,7 @@ namespace ColonyServer.Tests
 			Vector3Int bookcase = run.Position.Add(6, 0, 4);
 			Assert.True(run.Client.ChangeBlock(desk, 0, run.Client.TypeByName["researcherdeskx+"]));
 			Assert.True(run.Client.ChangeBlock(bookcase, 0, run.Client.TypeByName["bookcasefilledx+"]));
-			Assert.True(run.Client.WaitForBlock(bookcase, "bookcase2x+", 60), run.Server.Log);
+			Assert.True(run.Client.WaitForBlock(bookcase, "bookcase2x+") >= 0, run.Server.Log);
 		}
 	}
 }

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Networking;
 using Welremex;
@@ -9,42 +7,6 @@ namespace ColonyServer.Tests
 {
 	public sealed partial class TestClient
 	{
-		public void KeepAlive()
-		{
-			UnityEngine.Vector3 position;
-			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
-			{
-				reader.ReadClientMessageType();
-				position = reader.ReadVector3Single();
-			}
-			new Thread(() =>
-			{
-				try
-				{
-					while (true)
-					{
-						Thread.Sleep(10000);
-						Send(ServerMessageType.UpdatePlayerPosition, builder =>
-						{
-							builder.Write(position);
-							builder.WriteVariable(0u);
-							builder.WriteVariable(0u);
-							builder.WriteVariable(0u);
-							builder.Write(false);
-						});
-					}
-				}
-				catch (Exception)
-				{
-				}
-			}) { IsBackground = true }.Start();
-		}
-
-		public void Say(string line)
-		{
-			Send(ServerMessageType.Chat, builder => builder.Write(line));
-		}
-
 		public void MakeArea(string job, Vector3Int min, Vector3Int max, string arguments = null)
 		{
 			Send(ServerMessageType.SelectionMade, builder =>
@@ -79,32 +41,6 @@ namespace ColonyServer.Tests
 			});
 		}
 
-		public int WaitForBlock(Vector3Int position, string type, double seconds = 60, int from = 0)
-		{
-			ushort index = TypeByName[type];
-			return WaitForIndex(ClientMessageType.SetBlock, reader =>
-			{
-				reader.ReadU8();
-				return reader.ReadVariableVector3Int() == position && reader.ReadVariableUShort() == index;
-			}, seconds, from);
-		}
-
-		public int WaitForIndex(ClientMessageType type, Func<ByteReader, bool> match, double seconds = 60, int from = 0)
-		{
-			byte[] found = WaitFor(type, match, seconds, from);
-			lock (Received)
-			{
-				for (int i = from; i < Received.Count; i++)
-				{
-					if (Received[i].Value == found)
-					{
-						return i;
-					}
-				}
-			}
-			return -1;
-		}
-
 		public static List<(Vector3Int min, int id, int npcType)> ReadAreas(ByteReader reader)
 		{
 			List<(Vector3Int min, int id, int npcType)> areas = new List<(Vector3Int min, int id, int npcType)>();
@@ -132,41 +68,22 @@ namespace ColonyServer.Tests
 
 		public int Stock(string type)
 		{
-			ushort index = TypeByName[type];
-			int amount = 0;
+			byte[] last = null;
 			lock (Received)
 			{
 				foreach (KeyValuePair<ClientMessageType, byte[]> message in Received)
 				{
-					if (message.Key != ClientMessageType.StockpileInventoryUpdate)
+					if (message.Key == ClientMessageType.StockpileInventoryUpdate)
 					{
-						continue;
-					}
-					using (ByteReader reader = ByteReader.Get(message.Value))
-					{
-						reader.ReadClientMessageType();
-						for (int i = 0; i < 8; i++)
-						{
-							reader.ReadVariableUShort();
-							reader.ReadVariableUInt();
-						}
-						reader.ReadVariableUShort();
-						reader.ReadVariableUInt();
-						uint count = reader.ReadVariableUInt();
-						amount = 0;
-						for (int i = 0; i < count; i++)
-						{
-							ushort item = reader.ReadVariableUShort();
-							uint itemAmount = reader.ReadVariableUInt();
-							if (item == index)
-							{
-								amount = (int)itemAmount;
-							}
-						}
+						last = message.Value;
 					}
 				}
 			}
-			return amount;
+			using (ByteReader reader = ByteReader.Get(last))
+			{
+				reader.ReadClientMessageType();
+				return StockpileAmount(reader, TypeByName[type]);
+			}
 		}
 	}
 }

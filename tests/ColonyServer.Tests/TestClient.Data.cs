@@ -18,12 +18,6 @@ namespace ColonyServer.Tests
 			public readonly List<string> Categories = new List<string>();
 		}
 
-		public bool WaitForBlock(Vector3Int position, string type, double seconds)
-		{
-			ushort index = TypeByName[type];
-			return WaitFor(ClientMessageType.SetBlock, reader => reader.ReadU8() == 0 && reader.ReadVariableVector3Int() == position && reader.ReadVariableUShort() == index, seconds) != null;
-		}
-
 		public Dictionary<string, SentType> ItemTypesAsSent()
 		{
 			int typesFile;

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Shared;
 using Shared.Networking;
@@ -24,20 +23,6 @@ namespace ColonyServer.Tests
 				builder.WriteVariable(amount);
 				builder.WriteVariable((int)ItemManagementAction.EAction.InventoryToStockpile);
 			});
-		}
-
-		public byte[] WaitForWithHeartBeats(ClientMessageType type, Func<ByteReader, bool> match, double seconds, int from)
-		{
-			for (double waited = 0; waited < seconds; waited += 5)
-			{
-				Send(ServerMessageType.ReceiveHeartBeat, builder => builder.Write(Environment.TickCount64 / 1000.0));
-				byte[] data = WaitFor(type, match, 5, from);
-				if (data != null)
-				{
-					return data;
-				}
-			}
-			return null;
 		}
 
 		public static int InventorySlot(ByteReader update, ushort type)

@@ -153,6 +153,63 @@ namespace ColonyServer.Tests
 			Assert.NotNull(WaitFor(ClientMessageType.SetPositionRotationHealth, null, 30, from));
 		}
 
+		public void KeepAlive()
+		{
+			UnityEngine.Vector3 position;
+			using (ByteReader reader = ByteReader.Get(WaitFor(ClientMessageType.SetPositionRotationHealth)))
+			{
+				reader.ReadClientMessageType();
+				position = reader.ReadVector3Single();
+			}
+			new Thread(() =>
+			{
+				try
+				{
+					while (true)
+					{
+						Thread.Sleep(10000);
+						Send(ServerMessageType.UpdatePlayerPosition, builder =>
+						{
+							builder.Write(position);
+							builder.WriteVariable(0u);
+							builder.WriteVariable(0u);
+							builder.WriteVariable(0u);
+							builder.Write(false);
+						});
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}) { IsBackground = true }.Start();
+		}
+
+		public int WaitForBlock(Vector3Int position, string type, double seconds = 60, int from = 0)
+		{
+			ushort index = TypeByName[type];
+			return WaitForIndex(ClientMessageType.SetBlock, reader =>
+			{
+				reader.ReadU8();
+				return reader.ReadVariableVector3Int() == position && reader.ReadVariableUShort() == index;
+			}, seconds, from);
+		}
+
+		public int WaitForIndex(ClientMessageType type, Func<ByteReader, bool> match, double seconds = 60, int from = 0)
+		{
+			byte[] found = WaitFor(type, match, seconds, from);
+			lock (Received)
+			{
+				for (int i = from; i < Received.Count; i++)
+				{
+					if (Received[i].Value == found)
+					{
+						return i;
+					}
+				}
+			}
+			return -1;
+		}
+
 		public static bool WaitUntil(Func<bool> done, double seconds)
 		{
 			Stopwatch clock = Stopwatch.StartNew();

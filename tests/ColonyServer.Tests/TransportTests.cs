@@ -62,15 +62,7 @@ namespace ColonyServer.Tests
 		public void Dispose()
 		{
 			Client.Dispose();
-			try
-			{
-				Server.Stop(false);
-			}
-			finally
-			{
-				Server.Dispose();
-				ServerProcess.DeleteWorld(Server.World);
-			}
+			Server.StopAndDeleteWorld();
 		}
 	}
 
