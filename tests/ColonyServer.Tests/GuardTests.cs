@@ -43,13 +43,15 @@ namespace ColonyServer.Tests
 						reader.ReadClientMessageType();
 						client.InventoryToStockpile(TestClient.InventorySlot(reader, dart), dart, 10);
 					}
-					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) == 5 && client.Stock("poisondart") == 10, 30, from));
+					Assert.NotNull(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => client.Stock("copperarrow") == 5 && client.Stock("poisondart") == 10, 30, from));
 					from = client.Mark();
 					server.Command("/time night");
-					Assert.True(client.ChangeBlock(position.Add(-4, 0, -4), 0, client.TypeByName["guardbownightjob"]));
+					Vector3Int bowGuard = position.Add(-4, 0, -4);
+					Assert.True(client.ChangeBlock(bowGuard, 0, client.TypeByName["guardbownightjob"]));
 					server.Command("/debug setsimspeed 3");
 					server.Command("/debug simplewave 3");
 					Assert.True(client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.StockpileAmount(reader, arrow) < 5, 180, from) != null, server.Log);
+					Assert.True(TestClient.WaitUntil(() => client.Monsters(from).Died.Values.Any(dead => (dead - position).MaxPartAbs > 10 && (dead - bowGuard).MaxPartAbs <= 30), 60), server.Log);
 
 					from = client.Mark();
 					server.Command("/time day");

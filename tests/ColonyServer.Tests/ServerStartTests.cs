@@ -130,13 +130,13 @@ namespace ColonyServer.Tests
 					server.Send("/debug generatecolony 5");
 					Assert.True(server.WaitFor("Added 5 npcs"), server.Log);
 					server.Command("/debug simplewave 2");
-					Thread.Sleep(TimeSpan.FromSeconds(5));
 				});
 				Assert.Contains("Created banner", first);
 				Assert.DoesNotContain("Colony with 0 banners", first);
 
 				string database = Path.Combine(ServerProcess.WorldFolder(world), "world.sqlite3");
-				Assert.NotNull(ReadWorldRow(database, "SELECT json FROM colonies")["monsterData"]);
+				JObject wave = (JObject)ReadWorldRow(database, "SELECT json FROM colonies")["monsterData"];
+				Assert.Equal(2, (int)wave["spawns"][0]["count"]);
 				ReadWorldRow(database, "SELECT json FROM colonygroups", "UPDATE colonygroups SET json = json_set(json, '$.Difficulty', json('{\"Key\":\"Hard\",\"IsLocked\":true}'))");
 
 				string second = Run(world, "42", true, server => server.Command("/debug colonypoints 99"));
@@ -146,7 +146,12 @@ namespace ColonyServer.Tests
 				Assert.Equal("Hard", (string)group["Difficulty"]["Key"]);
 				Assert.True((bool)group["Difficulty"]["IsLocked"]);
 				Assert.Equal(99, (long)group["points"]);
-				Assert.NotNull(ReadWorldRow(database, "SELECT json FROM colonies")["monsterData"]);
+				JObject loaded = (JObject)ReadWorldRow(database, "SELECT json FROM colonies")["monsterData"];
+				Assert.Equal((long)wave["expiration"], (long)loaded["expiration"]);
+				foreach (string key in new[] { "start", "end", "count", "type" })
+				{
+					Assert.Equal((long)wave["spawns"][0][key], (long)loaded["spawns"][0][key]);
+				}
 			}
 			finally
 			{
