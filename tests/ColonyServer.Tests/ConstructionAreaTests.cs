@@ -93,6 +93,24 @@ namespace ColonyServer.Tests
 			}, seconds, from);
 		}
 
+		public (int index, int npc) NPCSeen(Func<int, ushort, bool> match, double seconds, int from)
+		{
+			int npc = -1;
+			int index = Client.WaitForIndex(ClientMessageType.NPCStream, reader =>
+			{
+				foreach ((int kind, int id, ushort type, Vector3Int position) in TestClient.NPCStreamRecords(reader))
+				{
+					if (kind < 16 && match(id, type))
+					{
+						npc = id;
+						return true;
+					}
+				}
+				return false;
+			}, seconds, from);
+			return (index, npc);
+		}
+
 		public (Vector3Int min, int id, int npcType) Area(Vector3Int min, int from = 0)
 		{
 			using (ByteReader reader = ByteReader.Get(Client.Received[AreaIndex(min, true, from)].Value))
@@ -213,13 +231,17 @@ namespace ColonyServer.Tests
 			Vector3Int min = run.At(-4, -6, -12);
 			Vector3Int max = run.At(1, -1, -7);
 			Assert.True(run.BlockChangeIn(min, max, "air", 60, 0) >= 0);
-			int id = run.Area(min).id;
+			(Vector3Int min, int id, int npcType) area = run.Area(min);
 			int restarted = run.Restart();
-			Assert.True(run.BlockChangeIn(min, max, "air", 60, restarted) >= 0);
+			Assert.True(run.AreaIndex(min, true, restarted, 120) >= 0, "the digger's area was not loaded after the restart\n" + run.Server.Log);
+			(int taken, int digger) = run.NPCSeen((npc, type) => type == area.npcType, 120, restarted);
+			Assert.True(taken >= 0, "no NPC took the digger's job after the restart\n" + run.Server.Log);
+			Assert.True(run.BlockChangeIn(min, max, "air", 180, restarted) >= 0, "the digger did not dig after the restart\n" + run.Server.Log);
 			int from = run.Client.Mark();
-			run.Client.DeleteArea(id);
-			int gone = run.AreaIndex(min, false, from);
-			System.Threading.Thread.Sleep(3000);
+			run.Client.DeleteArea(area.id);
+			int gone = run.AreaIndex(min, false, from, 120);
+			Assert.True(gone >= 0, "the deleted area was still sent\n" + run.Server.Log);
+			Assert.True(run.NPCSeen((npc, type) => npc == digger && type != area.npcType, 120, gone).index >= 0, "the digger kept its job after its area was deleted\n" + run.Server.Log);
 			Assert.Equal(-1, run.BlockChangeIn(min, max, "", 1, gone));
 		}
 	}
