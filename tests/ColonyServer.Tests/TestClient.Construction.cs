@@ -66,59 +66,6 @@ namespace ColonyServer.Tests
 			return areas;
 		}
 
-		public static List<(int kind, int id, ushort type, Vector3Int position)> NPCStreamRecords(ByteReader reader)
-		{
-			List<(int kind, int id, ushort type, Vector3Int position)> records = new List<(int kind, int id, ushort type, Vector3Int position)>();
-			Vector3Int central = reader.ReadVariableVector3Int();
-			int id = 0;
-			ushort type = 0;
-			while (true)
-			{
-				byte header = reader.ReadU8();
-				int kind = header & 0xF8;
-				if (kind == 0xF8)
-				{
-					return records;
-				}
-				if (kind == 0)
-				{
-					if ((header & 2) != 0)
-					{
-						type = reader.ReadVariableUShort();
-					}
-					id += reader.ReadVariableInt();
-					Vector3Int offset = reader.ReadVariableVector3Int();
-					if ((header & 1) != 0)
-					{
-						reader.ReadS8();
-					}
-					if ((header & 4) != 0)
-					{
-						reader.ReadU8();
-					}
-					records.Add((kind, id, type, central + offset));
-				}
-				else if (kind == 8)
-				{
-					ushort fullType = reader.ReadVariableUShort();
-					id += reader.ReadVariableInt();
-					Vector3Int position = new Vector3Int(reader.ReadVector3Single());
-					reader.ReadU32();
-					reader.ReadU8();
-					records.Add((kind, id, fullType, position));
-				}
-				else
-				{
-					id += reader.ReadVariableInt();
-					if (kind == 32)
-					{
-						reader.ReadVariableVector3Int();
-					}
-					records.Add((kind, id, 0, Vector3Int.invalidPos));
-				}
-			}
-		}
-
 		public int Stock(string type)
 		{
 			byte[] last = null;

@@ -91,7 +91,17 @@ namespace ColonyServer.Tests
 						reader.ReadClientMessageType();
 						if (Received[i].Key == ClientMessageType.NPCStream)
 						{
-							ReadNPCStream(reader, monsterTypes, seen, i >= from);
+							foreach ((int kind, int id, ushort type, Vector3Int position) in NPCStreamRecords(reader))
+							{
+								if (kind < 16 && monsterTypes.Contains(type))
+								{
+									seen.Positions[id] = position;
+								}
+								else if (kind >= 24 && i >= from && seen.Positions.TryGetValue(id, out Vector3Int last))
+								{
+									seen.Died[id] = last;
+								}
+							}
 						}
 						else if (i >= from && Received[i].Key == ClientMessageType.NPCIndicator && reader.ReadU8() == 2)
 						{
@@ -112,8 +122,9 @@ namespace ColonyServer.Tests
 			return seen;
 		}
 
-		private static void ReadNPCStream(ByteReader reader, HashSet<ushort> monsterTypes, SeenMonsters seen, bool recordDeaths)
+		public static List<(int kind, int id, ushort type, Vector3Int position)> NPCStreamRecords(ByteReader reader)
 		{
+			List<(int kind, int id, ushort type, Vector3Int position)> records = new List<(int kind, int id, ushort type, Vector3Int position)>();
 			Vector3Int central = reader.ReadVariableVector3Int();
 			int id = 0;
 			ushort type = 0;
@@ -123,7 +134,7 @@ namespace ColonyServer.Tests
 				int kind = header & 0xF8;
 				if (kind == 0xF8)
 				{
-					return;
+					return records;
 				}
 				if (kind == 0)
 				{
@@ -141,10 +152,7 @@ namespace ColonyServer.Tests
 					{
 						reader.ReadU8();
 					}
-					if (monsterTypes.Contains(type))
-					{
-						seen.Positions[id] = central + offset;
-					}
+					records.Add((kind, id, type, central + offset));
 				}
 				else if (kind == 8)
 				{
@@ -153,10 +161,7 @@ namespace ColonyServer.Tests
 					Vector3Int position = new Vector3Int(reader.ReadVector3Single());
 					reader.ReadU32();
 					reader.ReadU8();
-					if (monsterTypes.Contains(fullType))
-					{
-						seen.Positions[id] = position;
-					}
+					records.Add((kind, id, fullType, position));
 				}
 				else
 				{
@@ -165,10 +170,7 @@ namespace ColonyServer.Tests
 					{
 						reader.ReadVariableVector3Int();
 					}
-					if (kind != 16 && recordDeaths && seen.Positions.TryGetValue(id, out Vector3Int position))
-					{
-						seen.Died[id] = position;
-					}
+					records.Add((kind, id, 0, Vector3Int.invalidPos));
 				}
 			}
 		}
