@@ -73,7 +73,10 @@ namespace Jobs.Implementations.Construction
 			}
 			if (NPC == null || NPC.Inventory.IsEmpty)
 			{
-				AreaJobTracker.RemoveJob(this);
+				if (IsLoaded)
+				{
+					AreaJobTracker.RemoveJob(this);
+				}
 			}
 			else
 			{
@@ -81,6 +84,8 @@ namespace Jobs.Implementations.Construction
 			}
 			return new JobLocation(Vector3Int.invalidPos, false);
 		}
+
+		public bool IsLoaded => World.TryGetTypeAt(Minimum, out ushort _) && World.TryGetTypeAt(Maximum, out ushort _);
 
 		public bool TryGetWorkPosition(out Vector3Int position, out ushort type)
 		{

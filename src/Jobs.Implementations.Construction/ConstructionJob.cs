@@ -33,7 +33,10 @@ namespace Jobs.Implementations.Construction
 				ConstructionArea area = (ConstructionArea)found;
 				if (!area.TryGetWorkPosition(out Vector3Int position, out ushort type))
 				{
-					AreaJobTracker.RemoveJob(area);
+					if (area.IsLoaded)
+					{
+						AreaJobTracker.RemoveJob(area);
+					}
 					state.SetCooldown(0.2, 0.4);
 					return;
 				}
