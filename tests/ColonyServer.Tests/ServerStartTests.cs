@@ -86,12 +86,12 @@ namespace ColonyServer.Tests
 						Assert.True(server.WaitFor("Connected player:"), server.Log);
 						client.Join();
 						client.WaitForChunksLoaded();
-						Vector3Int above = client.Position().Add(0, 2, 0);
+						Vector3Int above = client.Position().Add(0, 20, 0);
 						Assert.True(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]), server.Log);
 						Assert.False(client.ChangeBlock(above, client.TypeByName["air"], client.TypeByName["planks"]));
 						int from = client.Mark();
-						Assert.False(client.ChangeBlock(above.Add(0, 18, 0), client.TypeByName["dirt"], client.TypeByName["planks"]));
-						Assert.True(client.WaitForBlock(above.Add(0, 18, 0), "air", 30, from) >= 0, server.Log);
+						Assert.False(client.ChangeBlock(above.Add(1, 0, 0), client.TypeByName["dirt"], client.TypeByName["planks"]));
+						Assert.True(client.WaitForBlock(above.Add(1, 0, 0), "air", 30, from) >= 0, server.Log);
 						Assert.Equal("commandtool", client.ClickHolding(client.TypeByName["commandtool"]));
 						Assert.True(double.Parse(client.Chat("/tps", "Ticks per second: ").Substring(18)) > 1);
 						Assert.NotNull(client.Chat("/nosuchcommand", "Unknown command"));
