@@ -9,18 +9,19 @@ namespace ColonyServer.Tests
 {
 	public sealed partial class TestClient
 	{
-		public void RightClick(Vector3Int position, ushort typeHit, int colliderIndex)
+		public void RightClick(Vector3Int position, ushort typeHit, int colliderIndex, ushort holding = 0, VoxelSide side = VoxelSide.yPlus, PlayerClickedData.EConsumedType consumed = PlayerClickedData.EConsumedType.Reserved)
 		{
 			Send(ServerMessageType.PlayerClicked, builder =>
 			{
 				PlayerClickedData click = PlayerClickedData.PoolGet();
 				PlayerClickedData.VoxelHit hit = new PlayerClickedData.VoxelHit();
-				hit.SetData(1f, position, VoxelSide.yPlus, typeHit, colliderIndex);
+				hit.SetData(1f, position, side, typeHit, colliderIndex);
 				click.SetHit(hit);
+				click.TypeSelected = click.TypeToBuild = holding;
 				click.PlayerEyePosition = position.Vector + Vector3.up;
 				click.PlayerAimDirection = -Vector3.up;
 				click.ClickType = PlayerClickedData.EClickType.Right;
-				click.ConsumedType = PlayerClickedData.EConsumedType.Reserved;
+				click.ConsumedType = consumed;
 				click.WriteTo(builder);
 				PlayerClickedData.PoolReturn(click);
 			});
