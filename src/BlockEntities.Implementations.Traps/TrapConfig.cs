@@ -1,3 +1,6 @@
+using Monsters;
+using Welremex;
+
 namespace BlockEntities.Implementations.Traps
 {
 	public class TrapConfig
@@ -11,5 +14,8 @@ namespace BlockEntities.Implementations.Traps
 		public float Damage;
 		public float ReloadTimeSeconds;
 		public float HitSpeedMultiplier;
+		public MonsterTracker.EMonsterFilter Filter;
+		public Vector3Int Direction;
+		public int Range;
 	}
 }

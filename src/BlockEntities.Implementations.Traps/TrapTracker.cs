@@ -114,7 +114,7 @@ namespace BlockEntities.Implementations.Traps
 
 			public bool AllowLowNeighbourAccess => true;
 
-			public bool AllowTopAccess => false;
+			public bool AllowTopAccess => true;
 
 			public IEnumerable<ItemTypes.ItemType> GetItemTypesToBindTo() => Tracker.TypesToRegister;
 		}
@@ -127,6 +127,7 @@ namespace BlockEntities.Implementations.Traps
 			public void AfterItemTypesDefined()
 			{
 				TrapTracker tracker = new TrapTracker();
+				Dictionary<string, TrapConfig> configs = new Dictionary<string, TrapConfig>();
 				foreach (ItemTypes.ItemType type in ItemTypes._TypeByUShort.Values.ToList())
 				{
 					if (!type.HasBehaviour(BEHAVIOUR, out JObject node))
@@ -135,24 +136,46 @@ namespace BlockEntities.Implementations.Traps
 					}
 					try
 					{
-						tracker.Configs.Add(new TrapConfig
+						string trapName = node.Value<string>("trapName");
+						if (!configs.TryGetValue(trapName, out TrapConfig config))
 						{
-							TrapName = type.Name,
-							TrapEmptyType = ItemTypes.GetType(node.GetAsOrDefault("empty", type.Name)).ItemIndex,
-							TrapPartialType = ItemTypes.GetType(node.Value<string>("partial")).ItemIndex,
-							TrapLoadedType = ItemTypes.GetType(node.Value<string>("loaded")).ItemIndex,
-							AmmoType = node.TryGetValue("ammoType", out JToken ammo) ? ItemTypes.GetType(ammo.Value<string>()).ItemIndex : (ushort)0,
-							AmmoMax = node.GetAsOrDefault("ammoMax", 1),
-							Damage = node.GetAsOrDefault("damage", 0f),
-							ReloadTimeSeconds = node.GetAsOrDefault("reloadTime", 0f),
-							HitSpeedMultiplier = node.GetAsOrDefault("hitSpeedMultiplier", 1f)
-						});
+							configs[trapName] = config = new TrapConfig { TrapName = trapName };
+						}
+						switch (node.Value<string>("trapPart"))
+						{
+							case "loaded":
+								config.TrapLoadedType = type.ItemIndex;
+								break;
+							case "partial":
+								config.TrapPartialType = type.ItemIndex;
+								break;
+							default:
+								JObject settings = (JObject)node["trapConfig"];
+								config.TrapEmptyType = type.ItemIndex;
+								config.AmmoType = settings.TryGetValue("ammoType", out JToken ammo) ? ItemTypes.GetType(ammo.Value<string>()).ItemIndex : (ushort)0;
+								config.AmmoMax = settings.GetAsOrDefault("ammoMax", 1);
+								config.Damage = settings.GetAsOrDefault("damage", 0f);
+								config.ReloadTimeSeconds = settings.GetAsOrDefault("reloadTime", 0f);
+								config.HitSpeedMultiplier = settings.GetAsOrDefault("hitSpeedMultiplier", 1f);
+								config.Filter = settings.TryGetValue("filter", out JToken filter) ? filter.ValueEnum<Monsters.MonsterTracker.EMonsterFilter>() : Monsters.MonsterTracker.EMonsterFilter.Any;
+								config.Range = settings.GetAsOrDefault("range", 1);
+								config.Direction = settings.GetAsOrDefault("style", "Floor") switch
+								{
+									"SidewaysXP" => new Vector3Int(1, 0, 0),
+									"SidewaysXN" => new Vector3Int(-1, 0, 0),
+									"SidewaysZP" => new Vector3Int(0, 0, 1),
+									"SidewaysZN" => new Vector3Int(0, 0, -1),
+									_ => new Vector3Int(0, 1, 0)
+								};
+								break;
+						}
 					}
 					catch (Exception e)
 					{
 						Log.WriteException("Error parsing trap config for type " + type.Name, e);
 					}
 				}
+				tracker.Configs.AddRange(configs.Values);
 				tracker.TrapLandmark = ServerManager.PathingManager.LandmarkManager.RegisterLandmark(new TrapLandmarkSettings
 				{
 					Tracker = tracker,

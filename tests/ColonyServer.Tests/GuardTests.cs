@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Shared.Networking;
 using Welremex;
@@ -9,7 +10,7 @@ namespace ColonyServer.Tests
 	public class GuardTests
 	{
 		[Fact]
-		public void ANightGuardShootsAMonsterWithArrowsAndADayPoisonGuardPoisonsEachMonsterOnce()
+		public void ANightGuardShootsAMonsterWithArrowsADayPoisonGuardPoisonsEachMonsterOnceAndATrapSpendsItsChargeOnAMonster()
 		{
 			string world = ServerProcess.NewWorld();
 			try
@@ -61,6 +62,37 @@ namespace ColonyServer.Tests
 					Assert.Contains(client.Monsters(from).Health.Values, health => health.Zip(health.Skip(1), (before, after) => after < before).All(lower => lower));
 					Assert.True(TestClient.WaitUntil(() => 10 - client.Stock("poisondart") <= client.Monsters(from).Health.Count, 5), client.Stock("poisondart") + " darts left");
 					Assert.True(client.Stock("poisondart") < 10);
+
+					from = client.Mark();
+					Assert.True(client.ChangeBlock(position.Add(4, 0, -4), client.TypeByName["guardpoison"], 0));
+					ushort charge = client.TypeByName["gunpowdertrap_loaded"];
+					HashSet<Vector3Int> ring = new HashSet<Vector3Int>();
+					for (int i = -8; i <= 8; i++)
+					{
+						ring.UnionWith(new[] { position.Add(i, -1, -8), position.Add(i, -1, 8), position.Add(-8, -1, i), position.Add(8, -1, i) });
+					}
+					foreach (Vector3Int ground in ring)
+					{
+						int placing = client.Mark();
+						if (!client.ChangeBlock(ground, 0, charge))
+						{
+							ushort groundType = 0;
+							Assert.NotNull(client.WaitFor(ClientMessageType.SetBlock, reader =>
+							{
+								reader.ReadU8();
+								groundType = reader.ReadVariableVector3Int() == ground ? reader.ReadVariableUShort() : (ushort)0;
+								return groundType != 0;
+							}, 30, placing));
+							client.ChangeBlock(ground, groundType, charge);
+						}
+					}
+					ushort spent = client.TypeByName["gunpowdertrap"];
+					server.Command("/debug simplewave 3");
+					Assert.True(client.WaitForIndex(ClientMessageType.SetBlock, reader =>
+					{
+						reader.ReadU8();
+						return ring.Contains(reader.ReadVariableVector3Int()) && reader.ReadVariableUShort() == spent;
+					}, 180, from) >= 0, server.Log);
 					server.Stop(false);
 				}
 			}
