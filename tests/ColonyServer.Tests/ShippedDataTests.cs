@@ -144,20 +144,32 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void JobBlocksJoinTheColonysJobsAndTheWisteriaFarmerHarvestsItsTree()
+		public void JobBlocksJoinTheColonysJobsTheWisteriaFarmerHarvestsItsTreeAndTheWaterGathererFillsPots()
 		{
 			Vector3Int plant = run.Position.Add(-6, 0, -4);
+			Vector3Int gatherer = run.Position.Add(4, 0, -4);
+			ushort pot = run.Client.TypeByName["potempty"];
 			int from = run.Client.Mark();
+			Assert.NotNull(run.Client.Chat("/loot potempty 20", "Added 20 times potempty"));
+			byte[] looted = run.Client.WaitFor(ClientMessageType.StockpileInventoryUpdate, reader => TestClient.InventorySlot(reader, pot) >= 0, 30, from);
+			Assert.NotNull(looted);
+			using (ByteReader reader = ByteReader.Get(looted))
+			{
+				reader.ReadClientMessageType();
+				run.Client.InventoryToStockpile(TestClient.InventorySlot(reader, pot), pot, 20);
+			}
+			Assert.True(run.Client.ChangeBlock(gatherer.Add(1, -1, 0), run.Client.TypeByName["dirt"], run.Client.TypeByName["water"]));
 			Assert.True(run.Client.ChangeBlock(run.Position.Add(-4, 0, -4), 0, run.Client.TypeByName["wisteriajobx+"]));
 			Assert.True(run.Client.ChangeBlock(plant, 0, run.Client.TypeByName["wisteriaplant"]));
 			Assert.True(run.Client.ChangeBlock(run.Position.Add(-4, 0, 4), 0, run.Client.TypeByName["trapfixerx+"]));
-			Assert.True(run.Client.ChangeBlock(run.Position.Add(4, 0, -4), 0, run.Client.TypeByName["watergathererx+"]));
+			Assert.True(run.Client.ChangeBlock(gatherer, 0, run.Client.TypeByName["watergathererx+"]));
 			run.Client.RequestUI("colonymanagement.managejobs");
 			string jobs = run.Client.WaitForText(ClientMessageType.SetNetworkUI, "managejobs.recruit", from);
 			Assert.Contains("Wisteria farmer", jobs);
 			Assert.Contains("Trap fixer", jobs);
 			Assert.Contains("Water gatherer", jobs);
 			Assert.True(run.Client.WaitForBlock(plant, "wisteriaplantempty", 60, from) >= 0, run.Server.Log);
+			Assert.True(TestClient.WaitUntil(() => run.Client.Stock("potwater") > 0, 120), run.Client.Stock("potempty") + " of 20 empty pots left, no water pot");
 		}
 
 		[Fact]
