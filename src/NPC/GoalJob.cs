@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using AI;
+using BlockEntities.Helpers;
 using BlockEntities.Implementations;
 using Jobs;
 using ScriptAssembly;
@@ -13,6 +14,8 @@ namespace NPC
 	public class GoalJob : INPCGoal
 	{
 		private const int PathRequestTimeoutMS = 10000;
+
+		private static readonly InstanceTracker<CrateTracker.Crate>.WhereConditionWithData<Colony> IsColonyCrate = (Vector3Int position, CrateTracker.Crate crate, ref Colony colony) => CrateTracker.FilterLandmarkToColony(colony, crate);
 
 		private NPCBase npc;
 
@@ -106,7 +109,14 @@ namespace NPC
 					npc.state.SetIndicator(IndicatorState.NewMissingItemIndicator(Welremex.Random.NextFloat(8f, 12f), banner), true);
 					return;
 				}
-				StartMoving(npc, EDestination.Stockpile, closest.Position, true);
+				Vector3Int stockpile = closest.Position;
+				Colony colony = npc.Colony;
+				CrateTracker crates = ServerManager.BlockEntityTracker?.CrateTracker;
+				if (crates != null && crates.Positions.TryGetClosestWhere(npc.Position, IsColonyCrate, ref colony, out Vector3Int found, out CrateTracker.Crate _, (stockpile - npc.Position).MaxPartAbs))
+				{
+					stockpile = found;
+				}
+				StartMoving(npc, EDestination.Stockpile, stockpile, true);
 				return;
 			}
 			JobLocation location = job.GetJobLocation();

@@ -144,7 +144,7 @@ namespace ColonyServer.Tests
 		}
 
 		[Fact]
-		public void JobBlocksJoinTheColonysJobsTheWisteriaFarmerHarvestsItsTreeAndTheWaterGathererFillsPots()
+		public void JobBlocksJoinTheColonysJobsTheWisteriaFarmerHarvestsItsTreeAndTheWaterGathererLeavesItsPotsInTheCrateBesideIt()
 		{
 			Vector3Int plant = run.Position.Add(-6, 0, -4);
 			Vector3Int gatherer = run.Position.Add(4, 0, -4);
@@ -159,6 +159,7 @@ namespace ColonyServer.Tests
 				run.Client.InventoryToStockpile(TestClient.InventorySlot(reader, pot), pot, 20);
 			}
 			Assert.True(run.Client.ChangeBlock(gatherer.Add(1, -1, 0), run.Client.TypeByName["dirt"], run.Client.TypeByName["water"]));
+			Assert.True(run.Client.ChangeBlock(gatherer.Add(0, 0, -1), 0, run.Client.TypeByName["crate"]));
 			Assert.True(run.Client.ChangeBlock(run.Position.Add(-4, 0, -4), 0, run.Client.TypeByName["wisteriajobx+"]));
 			Assert.True(run.Client.ChangeBlock(plant, 0, run.Client.TypeByName["wisteriaplant"]));
 			Assert.True(run.Client.ChangeBlock(run.Position.Add(-4, 0, 4), 0, run.Client.TypeByName["trapfixerx+"]));
@@ -169,7 +170,21 @@ namespace ColonyServer.Tests
 			Assert.Contains("Trap fixer", jobs);
 			Assert.Contains("Water gatherer", jobs);
 			Assert.True(run.Client.WaitForBlock(plant, "wisteriaplantempty", 60, from) >= 0, run.Server.Log);
+			int npc = -1;
+			int working = run.Client.WaitForIndex(ClientMessageType.NPCIndicator, reader =>
+			{
+				if (reader.ReadU8() != 0)
+				{
+					return false;
+				}
+				npc = reader.ReadVariableInt();
+				reader.ReadU8();
+				reader.ReadF32();
+				return reader.ReadVariableUShort() == run.Client.TypeByName["potwater"];
+			}, 60, from);
+			Assert.True(working >= 0, "the water gatherer filled no pot");
 			Assert.True(TestClient.WaitUntil(() => run.Client.Stock("potwater") > 0, 120), run.Client.Stock("potempty") + " of 20 empty pots left, no water pot");
+			Assert.All(NPCPositions(npc, working), position => Assert.True((position - gatherer).MaxPartAbs <= 1, "the water gatherer took its pots to " + position + ", not to the crate beside it"));
 		}
 
 		[Fact]
@@ -242,6 +257,26 @@ namespace ColonyServer.Tests
 				reader.ReadVariableInt();
 				return reader.ReadVariableLong();
 			}
+		}
+
+		private List<Vector3Int> NPCPositions(int npc, int from)
+		{
+			List<Vector3Int> positions = new List<Vector3Int>();
+			lock (run.Client.Received)
+			{
+				for (int i = from; i < run.Client.Received.Count; i++)
+				{
+					if (run.Client.Received[i].Key == ClientMessageType.NPCStream)
+					{
+						using (ByteReader reader = ByteReader.Get(run.Client.Received[i].Value))
+						{
+							reader.ReadClientMessageType();
+							positions.AddRange(TestClient.NPCStreamRecords(reader).Where(record => record.kind < 16 && record.id == npc).Select(record => record.position));
+						}
+					}
+				}
+			}
+			return positions;
 		}
 
 		private string FailsafeMenu(Vector3Int failsafe)
