@@ -248,7 +248,7 @@ namespace Welremex.Networking
 						if (Client.Available < 4)
 						{
 							// Readable with nothing to read: the other side closed the connection
-							if (Client.Available == 0 && Client.Poll(0, SelectMode.SelectRead))
+							if (Client.Poll(0, SelectMode.SelectRead) && Client.Available == 0)
 							{
 								return ESocketReadResult.Disconnected;
 							}
