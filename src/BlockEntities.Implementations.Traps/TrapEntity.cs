@@ -9,7 +9,7 @@ namespace BlockEntities.Implementations.Traps
 		public Colony Owner;
 		public TrapConfig Config;
 		public int CurrentAmmo;
-		public ServerTimeStamp NextUsable;
+		private ServerTimeStamp NextUsable;
 		private StructList<Vector3Int> Positions;
 
 		private ServerTimeSpan UpdateDelay = ServerTimeSpan.FromRandom(150, 250);
