@@ -131,7 +131,7 @@ namespace Transport.Elevator
 
         private void SetPlayerInputSpeed(float newSpeed, float realDeltaTime)
         {
-            if (Speed == newSpeed) return;
+            if (Speed == newSpeed && UpdateDelayMS > 0) return;
 
             newSpeed = Mathf.Clamp(newSpeed, Settings.SpeedMin, Settings.SpeedMax);
             newSpeed = Mathf.MoveTowards(
@@ -188,6 +188,7 @@ namespace Transport.Elevator
                                 );
                             LastSendRealTime = Time.SecondsSinceStartDoubleThisFrame;
                             NextUpdate = NextUpdate.Add((long)UpdateDelayMS);
+                            toUpdate = BlocksPerUpdate;
                         }
                         break;
                     case EMoveResult.SuccessGateway:
