@@ -91,6 +91,10 @@ public class FileTable : IDisposable {
 			try {
 				FileTable.ContentHash.fileInfo.SetPath(path);
 				fileLength = fileInfo.Length;
+				if (fileLength == 0) {
+					GetHash(new byte[0], out hash0, out hash1);
+					return;
+				}
 				using (var handle = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, fileLength, MemoryMappedFileAccess.Read)) {
 					using (var stream = handle.CreateViewStream(0, fileLength, MemoryMappedFileAccess.Read)) {
 						GetHash(stream, out hash0, out hash1);
@@ -411,7 +415,7 @@ public class FileTable : IDisposable {
 			this.AssetDidntMakePacket();
 			return;
 		}
-		StructList<int> fileIds = new StructList<int>(count);
+		StructList<int> fileIds = new StructList<int>(System.Math.Min(count, ReferencedContentHashesByFileID.Count + 1));
 		using (var reader = packet.ReadCompressed()) {
 			for (int i = 0; i < count; i++) {
 				fileIds.Add(reader.ReadVariableInt());
@@ -490,6 +494,11 @@ public class FileTable : IDisposable {
 	//for that, only StartLoad*-methods will; or you are expected to do it yourself
 
 	public int GetFileID(string path) {
+		if (!PathToFullPathMapping.TryGetValue(path, out string fullPath)) {
+			fullPath = System.IO.Path.GetFullPath (path);
+		}
+		path = fullPath;
+
 		if (this.ReferencedContentHashesByPath.TryGetValue(path, out ContentHash contentHash)) {
 			return contentHash.FileID;
 		}
