@@ -693,7 +693,9 @@ namespace NPC
 					NetworkWrapper.NPCUpdates.SendRemoval(ID, Position);
 
 				this.ActiveGoal.Clear();
-				ClearJob();
+				if (Job != null && Job.IsValid)
+					Job.SetNPC(null);
+				Job = null;
 				this.NPCType = new NPCType(0);
 				this.Colony.RemoveNPC(this); // we assume here the only way to die is to be 'removed'
 				this.Colony = null;
