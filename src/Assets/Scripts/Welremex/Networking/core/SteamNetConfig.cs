@@ -30,7 +30,7 @@ namespace Welremex.Networking
         [DefaultValue(0)]
         public int FakePacketDuplicatingTime = 0;
         [DefaultValue(SocketWrapper.MAX_SIZE)]
-        public int SendBufferSize;
+        public int SendBufferSize = SocketWrapper.MAX_SIZE;
         [DefaultValue(0)]
         public int SendRateMin = 0;
         [DefaultValue(0)]
