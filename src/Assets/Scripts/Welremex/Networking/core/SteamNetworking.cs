@@ -111,7 +111,7 @@ namespace Welremex.Networking
 
             public HSteamNetConnection ConnectByIPAddress(SteamNetworkingIPAddr addr, int nOptions, SteamNetworkingConfigValue_t[] pOptions)
             {
-                return SteamGameServerNetworkingSockets.ConnectByIPAddress(ref addr, 0, null);
+                return SteamGameServerNetworkingSockets.ConnectByIPAddress(ref addr, nOptions, pOptions);
             }
 
             public EResult FlushMessagesOnConnection(HSteamNetConnection hConn)
@@ -155,7 +155,7 @@ namespace Welremex.Networking
 
             public HSteamNetConnection ConnectByIPAddress(SteamNetworkingIPAddr addr, int nOptions, SteamNetworkingConfigValue_t[] pOptions)
             {
-                return SteamNetworkingSockets.ConnectByIPAddress(ref addr, 0, null);
+                return SteamNetworkingSockets.ConnectByIPAddress(ref addr, nOptions, pOptions);
             }
 
             public EResult FlushMessagesOnConnection(HSteamNetConnection hConn)
