@@ -839,7 +839,7 @@ public static partial class ItemTypesServer
         if (parentType.TryGetValue<JObject>("meshScale", out meshScale))
         {
           Vector3 v = new Vector3(meshScale.GetAsOrDefault<float>("x", 1f), meshScale.GetAsOrDefault<float>("y", 1f), meshScale.GetAsOrDefault<float>("z", 1f));
-          Vector3 vector3 = typeRotation * v;
+          Vector3 vector3 = v;
           result["meshScale"] = (JToken) new JObject()
           {
             {
