@@ -464,7 +464,7 @@ namespace BlockEntities.Implementations
                         for (int i = 0; i < outpostFailsafes.Failsafes.Count; i++)
                         {
                             ref var pair = ref outpostFailsafes.Failsafes.GetAt(i);
-                            capacityData.Capacity += pair.Item1.PointStorage;
+                            capacityData.Capacity += pair.Item2 * pair.Item1.PointStorage;
                         }
                     }
                 }
