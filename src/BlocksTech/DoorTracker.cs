@@ -445,14 +445,14 @@ namespace BlockEntities.Implementations.Door
                     if (player.ActiveColony != null)
                     {
                         door = new DoorInstance(player.ActiveColony, type, ItemTypes.GetType(voxel.TypeHit), false);
-                        tracker.Doors[voxel.BlockHit] = door;
+                        tracker.RegisterDoor(voxel.BlockHit, door);
                         World.TryGetChunk(voxel.BlockHit.ToChunk(), out var chunk);
                         chunk.GetOrAllocateEntities().Add(voxel.BlockHit, door);
                     }
                     else
                     {
                         door = new DoorInstance(null, type, ItemTypes.GetType(voxel.TypeHit), false);
-                        tracker.Doors[voxel.BlockHit] = door;
+                        tracker.RegisterDoor(voxel.BlockHit, door);
                         World.TryGetChunk(voxel.BlockHit.ToChunk(), out var chunk);
                         chunk.GetOrAllocateEntities().Add(voxel.BlockHit, door);
                     }
