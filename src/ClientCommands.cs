@@ -39,7 +39,7 @@ public class ClientCommands
 	{
 		float deltaTime = data.ReadF32();
 		int count = data.ReadVariableInt();
-		SortedList<EInputKey, float> keyTimes = new SortedList<EInputKey, float>(count);
+		SortedList<EInputKey, float> keyTimes = new SortedList<EInputKey, float>();
 		for (int i = 0; i < count; i++)
 		{
 			EInputKey key = (EInputKey)data.ReadVariableUInt();
