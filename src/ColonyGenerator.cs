@@ -148,6 +148,7 @@ namespace DebugState
                         i++;
                         if (i >= desiredBerryFarmers)
                         {
+                            AreaJobTracker.SendData(colony);
                             return;
                         }
                     }
