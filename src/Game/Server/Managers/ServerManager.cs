@@ -917,6 +917,7 @@ public static class ServerManager {
         catch (Exception e)
         {
             Log.WriteException(e);
+            return false;
         }
         ModLoader.Callbacks.AfterItemTypesDefined.Invoke();
         Log.Write("Mod: AfterItemTypesDefined");
