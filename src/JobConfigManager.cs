@@ -148,7 +148,7 @@ public class JobConfigManager
 		private static Dictionary<RecipeKey, int> ReadValues(ByteReader data)
 		{
 			int count = data.ReadVariableInt();
-			Dictionary<RecipeKey, int> values = new Dictionary<RecipeKey, int>(count);
+			Dictionary<RecipeKey, int> values = new Dictionary<RecipeKey, int>();
 			for (int i = 0; i < count; i++)
 			{
 				RecipeKey key = new RecipeKey(data.ReadVariableUInt());
