@@ -279,12 +279,12 @@ namespace Welremex {
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int FloorToInt(double a) {
-			return a >= 0.0 ? (int)a : (int)(a - 1);
+			return (int)System.Math.Floor(a);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int FloorToInt(float a) {
-			return a >= 0.0 ? (int)a : (int)(a - 1);
+			return (int)System.Math.Floor(a);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
