@@ -148,7 +148,7 @@ namespace Welremex
     public static void Insert<T>(this T[] array, T item, int index, int arrayLength = -1)
     {
       if (arrayLength == -1)
-        arrayLength = array.Length;
+        arrayLength = array.Length - 1;
 
       // Make room to insert the item at the desired index.
       // After this operation the items at index and either index + 1 or index must have the same value.
@@ -179,7 +179,7 @@ namespace Welremex
     public static void Insert<T>(this T[] array, T item1, T item2, int index, int arrayLength = -1)
     {
       if (arrayLength == -1)
-        arrayLength = array.Length;
+        arrayLength = array.Length - 2;
 
       // Make room to insert the items at the desired index.
       // After this operation the items at index and index + 1 must have the same value.
