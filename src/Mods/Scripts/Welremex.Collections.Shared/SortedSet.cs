@@ -323,7 +323,19 @@ namespace Welremex.Collections
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void Insert(int index, T item)
 		{
-			items.Insert(item, index, -1);
+			if (count == items.Length)
+			{
+				Grow();
+			}
+			if (index < count)
+			{
+				items.Insert(item, index, count);
+			}
+			else
+			{
+				items[index] = item;
+			}
+			count++;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
