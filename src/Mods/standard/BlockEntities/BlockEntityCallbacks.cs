@@ -222,7 +222,7 @@ namespace BlockEntities
         {
             try
             {
-                if (iteration.DataOffset != data.nextOffset)
+                if (data.nextOffset < iteration.DataOffset || data.nextOffset >= iteration.DataOffset + iteration.DataCount)
                 {
                     Internal_ChunkLoadedDelegate(ref iteration, ref data.callbacks);
                     return;
