@@ -413,7 +413,10 @@ namespace Welremex.Networking
 					{
 						if(toWrite.QueueClose)
 						{
-							AllWrappers.RemoveAt(index);
+							lock(AllWrappers)
+							{
+								AllWrappers.Remove(toWrite);
+							}
 							toWrite.clientReader.Close();
 							toWrite.clientReader = null;
 							Buffers.Return(toWrite.writeBuffer);
@@ -436,8 +439,13 @@ namespace Welremex.Networking
 								toWrite.IO_Completed(null, toWrite.tcpSocketArgs);
 							}
 						}
-						catch (Exception)
+						catch (Exception ex)
 						{
+							Log.WriteException("Closing socket due to send exception", ex);
+							toWrite.QueueClose = true;
+							Buffers.Return(toWrite.BufferBeingFlushed);
+							toWrite.BufferBeingFlushed = null;
+							toWrite.tcpSocketArgsLocked.Exit();
 						}
 					}
 				}
@@ -478,6 +486,8 @@ namespace Welremex.Networking
 								Log.Write(string.Format("Closing socket due to error; {0}", e.SocketError));
 								wrapper.QueueClose = true;
 							}
+							Buffers.Return(wrapper.BufferBeingFlushed);
+							wrapper.BufferBeingFlushed = null;
 							wrapper.tcpSocketArgsLocked.Exit();
 						}
 						else
