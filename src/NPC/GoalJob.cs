@@ -250,9 +250,10 @@ namespace NPC
 			job = npc.Job;
 			Reset();
 			npc.state.JobIsDone = true;
-			if (previous != null && previous != job)
+			if (previous != job)
 			{
-				previous.OnGoalChanged(this, null);
+				previous?.OnGoalChanged(this, null);
+				job?.OnGoalChanged(null, this);
 			}
 		}
 
