@@ -829,6 +829,8 @@ namespace Networking
                                 else
                                 {
                                     Log.WriteWarning("Disconnecting steamID with no player object?");
+                                    state.Close();
+                                    connectionStates.RemoveAt(i);
                                 }
                             }
                             else
