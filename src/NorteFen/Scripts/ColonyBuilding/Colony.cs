@@ -324,7 +324,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
 
   public void Update()
   {
-    if (this.Banners.Count == 0)
+    if (this.Banners.Count == 0 && (this.Followers == null || this.Followers.Count == 0))
       return;
     int count = this.Followers.Count;
     if (this.InSiegeMode)
