@@ -205,7 +205,8 @@ namespace AI
                     if (nodes.Contains(ref chunkLocalPositionv2, out int mainNodeArrayIndex))
                     {
                         ENavMeshNodeConnection nodeConnections = nodes.GetValueAtIndex(mainNodeArrayIndex);
-                        if (((nodeConnections & connectionChangeValue) == connectionChangeValue))
+                        ENavMeshNodeConnection directionMask = TryTranslateToEnum(int3(attemptedMovement.x, 1, attemptedMovement.z)).Value;
+                        if (((nodeConnections & directionMask) == connectionChangeValue))
                         {
                             return ECanMoveResult.Yes;
                         }
