@@ -271,6 +271,7 @@ namespace Transport.Rail
 								}
 								if (nextSend-- == 1)
 								{
+									nextSend = BlocksPerUpdate;
 									SendUpdate();
 									LastSendRealTime = Time.SecondsSinceStartDoubleThisFrame;
 									NextUpdate = NextUpdate.Add(UpdateDelayMS);
