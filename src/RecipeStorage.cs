@@ -110,7 +110,7 @@ namespace Recipes
             foreach (KeyValuePair<string, int> pair in mapping)
             {
                 RecipeKey key = new RecipeKey((uint)pair.Value);
-                this.NextRecipeKey = Welremex.Math.Max(key.Index, this.NextRecipeKey + 1);
+                this.NextRecipeKey = Welremex.Math.Max(key.Index + 1, this.NextRecipeKey);
                 this.RecipeKeys[pair.Key] = key;
             }
         }
