@@ -97,7 +97,14 @@ namespace ScriptAssembly
 					ThreadManager.InvokeOnMainThread(() => target.OnHit(tickDamage, instance, ModLoader.OnHitData.EHitSourceType.DamageTick), i / ServerTime.GoalSimSpeed);
 				}
 			}
-			state.SetIndicator(IndicatorState.NewItemIndicator(CooldownShot, ShootItem[0].Type), true);
+			if (ShootItem.Count > 0)
+			{
+				state.SetIndicator(IndicatorState.NewItemIndicator(CooldownShot, ShootItem[0].Type), true);
+			}
+			else
+			{
+				state.SetCooldown(CooldownShot, CooldownShot);
+			}
 		}
 	}
 }

@@ -101,7 +101,7 @@ namespace DebugState
                                 .Select(obj => obj as BlockJobManager<GuardJobInstance>)
                                 .Where(obj => obj != null)
                                 .Select(manager => manager.Settings as GuardJobSettings)
-                                .Where(obj => obj != null)
+                                .Where(obj => obj != null && obj.ShootItem.Count > 0)
                                 .Select(settings => new DamagingItem()
                                 {
                                     Damage = GetDamage(settings),
