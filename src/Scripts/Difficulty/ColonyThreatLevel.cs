@@ -20,8 +20,8 @@ namespace Difficulty
         
         private EState threatState;
 
-        public float? ThreatLevel => threatState == EState.Ready ? threatLevel : 0f;
-        public float? ThreatWeight => threatState == EState.Ready ? threatWeight : 0f;
+        public float? ThreatLevel => threatState == EState.Ready ? threatLevel : (float?)null;
+        public float? ThreatWeight => threatState == EState.Ready ? threatWeight : (float?)null;
         
         // return is float instead of float? only because nullable types and unsafe types can't be used together
         // unsafe as in unchecked null, not as in c# insecure keyword
