@@ -21,9 +21,11 @@ namespace Jobs.Implementations.Wisteria {
         public WisteriaSettings() {
             if (!ServerManager.PathingManager.LandmarkManager.TryGetLandmarkType("wisteriatree", out BlockEntities.Implementations.WisteriaTreeRegistration.WisteriaTreeLandmarkSettings landmarkSettings)) {
                 Log.WriteWarning("WisteriaFarmer couldn't find wisteriatree landmarktype");
+                TreeSettings = new Dictionary<ItemTypes.ItemType, BlockEntities.Implementations.WisteriaTreeRegistration.TreeSetting>();
+            } else {
+                WisteriaLandmark = landmarkSettings.Registration.TreeLandmarkType;
+                TreeSettings = landmarkSettings.Registration.TreeSettings;
             }
-            WisteriaLandmark = landmarkSettings.Registration.TreeLandmarkType;
-            TreeSettings = landmarkSettings.Registration.TreeSettings;
             BlockTypes = ItemTypes._TypeByUShort
                 .Values
                 .Where(type => type.HasBehaviour("wisteriafarmer") || (type.ParentItemType?.HasBehaviour("wisteriafarmer") ?? false))
