@@ -116,6 +116,7 @@ namespace Jobs
                         ShowCrafting(ref state, instance.SelectedRecipeProgress, instance.SelectedRecipe.Cooldown, trueProgress, tickProgress, instance, instance.SelectedRecipe.Results);
                         instance.SelectedRecipeProgress += trueProgress;
                     }
+                    state.JobIsDone = false;
                 }
                 else if(instance.SelectedRecipeCount > 0 && instance.SelectedRecipe.IsPossible(colony, state.Inventory, groupEntry))
                 {
