@@ -63,7 +63,12 @@ namespace NetworkUI.Items
 			Rows = new List<IItem>(rowCount);
 			for (int i = 0; i < rowCount; i++)
 			{
-				Rows.Add(NetworkMenu.DeserializeItem((ENetworkBlockType)r.ReadU8(), r));
+				IItem row = NetworkMenu.DeserializeItem((ENetworkBlockType)r.ReadU8(), r);
+				if (row == null)
+				{
+					break;
+				}
+				Rows.Add(row);
 			}
 			return this;
 		}

@@ -178,7 +178,13 @@ namespace NetworkUI
                         continue;
                     }
 
-                    result.Items.Add(DeserializeItem(blockType, reader));
+                    IItem item = DeserializeItem(blockType, reader);
+                    if (item == null)
+                    {
+                        break;
+                    }
+
+                    result.Items.Add(item);
                 }
                 catch (Exception e)
                 {

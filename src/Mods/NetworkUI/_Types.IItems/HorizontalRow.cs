@@ -50,6 +50,7 @@ namespace NetworkUI.Items{
                 int width = reader.ReadVariableInt();
                 var itemResult = (ENetworkBlockType)reader.ReadU8();
                 var item = NetworkMenu.DeserializeItem(itemResult, reader);
+                if (item == null) break;
                 Items.Add((item, width));
             }
             return this;
