@@ -626,6 +626,7 @@ public class Chunk
 				{
 					//and it's in the range of the current item, so let's do our magic
 					items.GetAt(iItem).TypeFound = storage[i + 1];
+					items.GetAt(iItem).Result = World.WorldMultiSampleData.EResult.Success;
 
 					//next item
 					iItem++;
