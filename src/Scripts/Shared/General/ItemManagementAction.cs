@@ -166,7 +166,7 @@ namespace Shared
 					}
 					break;
 				case EAction.InventoryToStockpile:
-					if (inventory.GetAt(SourceIndex).Contains(SourceItem))
+					if (inventory.GetAt(SourceIndex).Contains(ActionItem))
 					{
 						if (stockpile != null)
 						{
