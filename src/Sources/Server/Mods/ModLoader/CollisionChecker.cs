@@ -233,7 +233,7 @@ namespace Transport
             {
                 if (source != null)
                 {
-                    if (source.LastBoundsMin <= position && source.LastBoundsMax >= position)
+                    if (CollisionSources.Contains(source) && source.LastBoundsMin <= position && source.LastBoundsMax >= position)
                     {
                         return true;
                     }
