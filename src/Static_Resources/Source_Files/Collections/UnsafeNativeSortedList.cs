@@ -55,7 +55,8 @@ namespace Welremex.Collections.Native
 		/// </summary>
 		public ref TVal GetValue(ref TKey key)
 		{
-			Contains(ref key, out int idx);
+			if (!Contains(ref key, out int idx))
+				throw new System.Collections.Generic.KeyNotFoundException();
 
 			return ref vals.GetRef(idx);
 		}
