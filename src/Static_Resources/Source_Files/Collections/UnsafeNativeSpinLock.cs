@@ -29,7 +29,7 @@ namespace Welremex.Collections.Native
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void Exit()
 		{
-			state = 0;
+			System.Threading.Volatile.Write(ref state, 0);
 		}
 	}
 }

@@ -36,7 +36,7 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void Exit()
 		{
-			state = 0;
+			Volatile.Write(ref state, 0);
 		}
 
 		private void EnterSpin()
