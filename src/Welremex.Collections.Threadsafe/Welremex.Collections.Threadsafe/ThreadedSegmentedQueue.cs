@@ -93,6 +93,12 @@ namespace Welremex.Collections.Threadsafe
                     Thread.MemoryBarrier();
                     result = items[readIndex];
 
+                    if (source.Head != this)
+                    {
+                        result = default(T);
+                        return false;
+                    }
+
                     if (readIndex == Interlocked.CompareExchange(ref NextReadIndex, readIndex + 1, readIndex))
                     {
                         break;
