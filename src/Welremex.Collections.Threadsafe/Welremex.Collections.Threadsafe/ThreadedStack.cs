@@ -29,6 +29,8 @@ namespace Welremex.Collections.Threadsafe
                 spinLock.Enter(ref taken);
                 try
                 {
+                    if (value < count)
+                        throw new ArgumentOutOfRangeException(nameof(value));
                     SetCapacity_Internal(value);
                 }
                 finally
