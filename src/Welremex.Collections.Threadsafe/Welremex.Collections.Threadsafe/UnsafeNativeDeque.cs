@@ -11,7 +11,9 @@ namespace Welremex.Collections.Native
 
         public UnsafeNativeDeque(int capacity)
         {
-            this.data = new UnsafeNativeArray<T, TAlloc>(capacity, NativeArrayOptions.UninitializedMemory);
+            int size = 1;
+            while (size < capacity) size <<= 1;
+            this.data = new UnsafeNativeArray<T, TAlloc>(size, NativeArrayOptions.UninitializedMemory);
             this.head = 0;
             this.tail = 0;
         }
