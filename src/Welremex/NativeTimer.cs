@@ -23,7 +23,8 @@ namespace Welremex {
 
 		public double ElapsedMillisecondsF64 {
 			get {
-				return ElapsedTicks / (Stopwatch.Frequency / 1000.0);
+				var ratio = ProfilerUnsafeUtility.TimestampToNanosecondsConversionRatio;
+				return ElapsedTicks * ((double)ratio.Numerator / ratio.Denominator) / 1000000.0;
 			}
 		}
 
