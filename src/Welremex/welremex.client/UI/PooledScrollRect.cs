@@ -229,7 +229,7 @@ namespace Welremex.UI
                         var entry = _items[i];
                         entry.GameObject
                             .GetComponent<RectTransform>()
-                            .SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, entry.GameObjectOffset - removedEntryHeight, entry.ItemHeight);
+                            .SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, entry.GameObjectOffset - removedEntryHeight - marginBetweenItems, entry.ItemHeight);
                     }
                 }
 
