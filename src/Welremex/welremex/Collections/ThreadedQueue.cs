@@ -99,7 +99,7 @@ namespace Welremex.Collections.Threadsafe
             {
                 if (this.count == this.data.Length)
                 {
-                    this.SetCapacity_Internal(this.data.Length * 2);
+                    this.SetCapacity_Internal(System.Math.Max(1, this.data.Length * 2));
                 }
 
                 this.data[this.tail] = item;
