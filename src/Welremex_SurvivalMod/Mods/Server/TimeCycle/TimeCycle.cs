@@ -108,7 +108,7 @@ public static class TimeCycle
 
         public TimeSpan GetRealTimeSpan()
         {
-            return TimeSpan.FromTicks((long)(Value.Ticks * Settings.GameTimeScale));
+            return TimeSpan.FromTicks((long)(Value.Ticks / Settings.GameTimeScale));
         }
 
         public GameTimeSpan TimeSince(GameTimeSpan other)
@@ -282,7 +282,7 @@ public static class TimeCycle
 
         TimeTillSunRise = GameTimeSpan.FromGameHours(settings.DayTimeStart - TimeOfDayHours + (TimeOfDayHours <= settings.DayTimeStart ? 0 : 24));
         TimeTillSunSet = GameTimeSpan.FromGameHours(settings.DayTimeEnd - TimeOfDayHours + (TimeOfDayHours <= settings.DayTimeEnd ? 0 : 24));
-        TimeSinceSunRise = GameTimeSpan.FromGameHours(Settings.DayTimeStart - TimeOfDayHours + (TimeOfDayHours <= Settings.DayTimeStart ? 24 : 0 + 4));
-        TimeSinceSunSet = GameTimeSpan.FromGameHours(Settings.DayTimeEnd - TimeOfDayHours + (TimeOfDayHours <= Settings.DayTimeEnd ? 24 : 0 + 0));
+        TimeSinceSunRise = GameTimeSpan.FromGameHours(TimeOfDayHours - Settings.DayTimeStart + (TimeOfDayHours >= Settings.DayTimeStart ? 0 : 24));
+        TimeSinceSunSet = GameTimeSpan.FromGameHours(TimeOfDayHours - Settings.DayTimeEnd + (TimeOfDayHours >= Settings.DayTimeEnd ? 0 : 24));
     }
 }
