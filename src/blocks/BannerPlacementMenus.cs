@@ -114,7 +114,10 @@ namespace BlockEntities.Implementations
                     }
                     else if (ItemTypes.TryGetType(packType, out ItemTypes.ItemType kit) && StarterPacks.Manager.ItemPacks.TryGetValue(kit, out StarterPacks.StarterPack pack) && Pending.ContainsKey(player) && player.Inventory.TryRemove(kit.ItemIndex))
                     {
-                        Place(player, (name, pack));
+                        if (!Place(player, (name, pack)))
+                        {
+                            player.Inventory.TryAdd(kit.ItemIndex);
+                        }
                     }
                     break;
                 case START_OUTPOST:
@@ -126,16 +129,18 @@ namespace BlockEntities.Implementations
             }
         }
 
-        static void Place(Players.Player player, object payload)
+        static bool Place(Players.Player player, object payload)
         {
             if (!Pending.Remove(player, out var pending))
             {
-                return;
+                return false;
             }
             if (ServerManager.TryChangeBlock(pending.position, pending.typeOld, pending.typeNew, new BlockChangeRequestOrigin(player, payload), ESetBlockFlags.DefaultAudio) == EServerChangeBlockResult.Success)
             {
                 ServerManager.SendBlockChange(pending.position, pending.typeNew.ItemIndex);
+                return true;
             }
+            return false;
         }
     }
 }
