@@ -212,6 +212,11 @@ namespace BlockEntities.Implementations
                 {
                     case ColonyID colonyID:
                         colony = ServerManager.ColonyTracker.Get(colonyID);
+                        if (colony == null)
+                        {
+                            Log.WriteWarning($"Placed banner with colonyID: {colonyID} but that did not exist");
+                            return;
+                        }
                         break;
                     case ValueTuple<string, StarterPacks.StarterPack> tuple:
                         colony = ServerManager.ColonyTracker.CreateNew(requestOrigin.AsPlayer, string.IsNullOrWhiteSpace(tuple.Item1) ? "Missing Name" : tuple.Item1, tuple.Item2);
