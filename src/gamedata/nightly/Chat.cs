@@ -362,7 +362,7 @@ namespace Chatting
 							continue;
 						}
 						// dont trigger if we're in a quoted token
-						else if (lastTokenEndChar == '\0')
+						else if (lastTokenEndChar == '\0' && index == lastIndex)
 						{
 							lastTokenEndChar = chatItem[index];
 							index++;
