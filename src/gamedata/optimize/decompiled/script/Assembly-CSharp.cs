@@ -502,7 +502,7 @@ public static class ModLoader
 					continue;
 				}
 				Action<string, int, JObject> handler;
-				if (ModLoader.JSONFilesCallbacks.TryGetValue(context.FileType, out handler))
+				if (context.FileType != null && ModLoader.JSONFilesCallbacks.TryGetValue(context.FileType, out handler))
 				{
 					try
 					{
