@@ -249,6 +249,7 @@ namespace BlockEntities
                 {
                     return;
                 }
+                data.Registrations.RemoveNoReturn(registrationID);
 
                 //This can throw a warning, so let's be sure that it is properly registered.
                 if (!data.Positions.TryFindInternalEntryIndex(registration.Position, out var index))
