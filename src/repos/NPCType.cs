@@ -39,7 +39,7 @@ namespace NPC
             if (NPCTypes.TryGetValue(this, out INPCTypeSettings settingsInterface))
             {
                 settings = settingsInterface as T;
-                return true;
+                return settings != null;
             }
             settings = default(T);
             return false;
