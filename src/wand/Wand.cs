@@ -126,7 +126,7 @@ namespace Chatting.Commands {
                 SetupMapping();
 
                 Vector3Int size = maxInclusive - minInclusive + Vector3Int.one;
-                int count = size.x * size.y * size.z;
+                long count = (long)size.x * size.y * size.z;
 
                 result = null;
                 
