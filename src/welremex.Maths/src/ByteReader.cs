@@ -150,6 +150,7 @@ namespace Welremex
     {
       for (; count > 0 && !this.AtEnd; count--)
       {
+        this.bufferIndex++;
       }
     }
 
