@@ -26,50 +26,50 @@ namespace Welremex
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int Next()
 		{
-			return randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].Next();
+			return randoms[(uint)Interlocked.Increment(ref index) % Size].Next();
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int Next(int max)
 		{
-			return randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].Next(max);
+			return randoms[(uint)Interlocked.Increment(ref index) % Size].Next(max);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static int Next(int min, int max)
 		{
-			return randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].Next(min, max);
+			return randoms[(uint)Interlocked.Increment(ref index) % Size].Next(min, max);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static long NextLong()
 		{
-			System.Random r = randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size];
+			System.Random r = randoms[(uint)Interlocked.Increment(ref index) % Size];
 			return ((long)r.Next() << 32) | (long)r.Next();
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static bool NextBool()
 		{
-			return randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].Next() > (int.MaxValue >> 1);
+			return randoms[(uint)Interlocked.Increment(ref index) % Size].Next() > (int.MaxValue >> 1);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static double NextDouble()
 		{
-			return randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].NextDouble();
+			return randoms[(uint)Interlocked.Increment(ref index) % Size].NextDouble();
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static double NextDouble(double min, double max)
 		{
-			return (randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].NextDouble() * (max - min)) + min;
+			return (randoms[(uint)Interlocked.Increment(ref index) % Size].NextDouble() * (max - min)) + min;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static float NextFloat()
 		{
-			return (float)randoms[System.Math.Abs(Interlocked.Increment(ref index)) % Size].NextDouble();
+			return (float)randoms[(uint)Interlocked.Increment(ref index) % Size].NextDouble();
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
