@@ -114,5 +114,39 @@ namespace ColonyServer.Tests
 				Directory.Delete(folder, true);
 			}
 		}
+
+		[Fact]
+		public unsafe void EntityDataOfLaterBlocksInARunReachesThemWhenTheRunsFirstBlockHasNone()
+		{
+			var blocks = new ushort[4096];
+			blocks[10] = blocks[11] = blocks[12] = 5;
+			var chunk = new Chunk(new Vector3Int(16, 0, 32));
+			fixed (ushort* ptr = blocks)
+			{
+				chunk.SetData(ptr);
+			}
+			var callbacks = new BlockEntityCallbacks();
+			callbacks.RegisteredCallbackTypes = new ERegisteredEventTypes[8];
+			callbacks.RegisteredCallbackTypes[5] = ERegisteredEventTypes.OnLoadWithData;
+			var loaded = new List<int>();
+			var events = new Welremex.Collections.StructList<Delegates.OnLoadWithDataDelegate>(1);
+			events.Add((loadedChunk, position, type, data) => loaded.Add(data == null ? -1 : data.ReadU8()));
+			callbacks.LoadedWithDataEvents[5] = events;
+
+			using (ByteBuilder entityData = ByteBuilder.Get())
+			{
+				entityData.WriteVariable((ushort)11);
+				entityData.WriteVariable(1u);
+				entityData.Write((byte)7);
+				entityData.WriteVariable((ushort)1);
+				entityData.WriteVariable(1u);
+				entityData.Write((byte)8);
+				using (ByteReader reader = ByteReader.Get(entityData.ToArray()))
+				{
+					callbacks.TriggerOnChunkLoad(chunk, reader);
+				}
+			}
+			Assert.Equal(new[] { -1, 7, 8 }, loaded);
+		}
 	}
 }
