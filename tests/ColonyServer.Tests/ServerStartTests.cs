@@ -95,6 +95,7 @@ namespace ColonyServer.Tests
 						Assert.Equal("commandtool", client.ClickHolding(client.TypeByName["commandtool"]));
 						Assert.True(double.Parse(client.Chat("/tps", "Ticks per second: ").Substring(18)) > 1);
 						Assert.NotNull(client.Chat("/nosuchcommand", "Unknown command"));
+						Assert.Equal("Could not parse O'Brien as a player or SteamID64", client.Chat("/loot planks 1 O'Brien", "Could not parse "));
 						client.Send(ServerMessageType.RCONPacket, builder =>
 						{
 							builder.Write(1);
