@@ -118,15 +118,15 @@ namespace TerrainGeneration2
 				TileJobs[i].Complete();
 			}
 			TileJobs.Dispose();
-			Hashmap<TileLocation, TileTracker>.ValueEnumerator valueEnumerator = Tiles.GetValueEnumerator();
-			while (valueEnumerator.MoveNext())
+			Hashmap<TileLocation, TileTracker>.ValueEnumerator tileEnumerator = Tiles.GetValueEnumerator();
+			while (tileEnumerator.MoveNext())
 			{
-				valueEnumerator.Current.Dispose();
+				tileEnumerator.Current.Dispose();
 			}
-			Hashmap<MetaTileLocation, MetaTileTracker>.ValueEnumerator valueEnumerator2 = MetaTiles.GetValueEnumerator();
-			while (valueEnumerator2.MoveNext())
+			Hashmap<MetaTileLocation, MetaTileTracker>.ValueEnumerator metaTileEnumerator = MetaTiles.GetValueEnumerator();
+			while (metaTileEnumerator.MoveNext())
 			{
-				valueEnumerator2.Current.Dispose();
+				metaTileEnumerator.Current.Dispose();
 			}
 			FinalizeChunksJobPtr.Dispose();
 		}
@@ -135,12 +135,12 @@ namespace TerrainGeneration2
 		{
 			for (int i = 0; i < 5; i++)
 			{
-				int minIncl = Welremex.Random.Next(56, 72);
-				int minIncl2 = Welremex.Random.Next(56, 72);
-				Vector3Int? vector3Int = FindSpawnPosition(minIncl, minIncl2);
-				if (vector3Int.HasValue || i == 4)
+				int spawnX = Welremex.Random.Next(56, 72);
+				int spawnZ = Welremex.Random.Next(56, 72);
+				Vector3Int? spawnPosition = FindSpawnPosition(spawnX, spawnZ);
+				if (spawnPosition.HasValue || i == 4)
 				{
-					return vector3Int.Value;
+					return spawnPosition.Value;
 				}
 			}
 			throw new NotSupportedException("should've returned last loop result");
@@ -150,34 +150,34 @@ namespace TerrainGeneration2
 		{
 			x += 2048;
 			z += 2048;
-			Vector3Int vector3Int = new Vector3Int(x, 0, z).ToChunk();
-			MetaTileLocation position = MetaTileLocation.FromChunk((int3)vector3Int);
+			Vector3Int chunkPosition = new Vector3Int(x, 0, z).ToChunk();
+			MetaTileLocation metaTileLocation = MetaTileLocation.FromChunk((int3)chunkPosition);
 			int index;
-			if (!MetaTiles.TryFindInternalEntryIndex(position, out index))
+			if (!MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index))
 			{
-				MetaTileTracker metaTileTracker = MetaTileTracker.New(position);
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(metaTileLocation);
 				metaTileTracker.SetupJob(this);
-				MetaTiles.Insert(position, metaTileTracker);
-				MetaTiles.TryFindInternalEntryIndex(position, out index);
+				MetaTiles.Insert(metaTileLocation, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index);
 			}
-			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
-			reference.GeneratorJob.Complete();
-			reference.LastFrameUsed = UnityEngine.Time.frameCount;
-			TileLocation position2 = TileLocation.FromChunk((int3)vector3Int);
-			TileTracker value;
-			if (!Tiles.TryGetValue(position2, out value))
+			ref MetaTileTracker metaTile = ref MetaTiles.UnsafeGetValue(index);
+			metaTile.GeneratorJob.Complete();
+			metaTile.LastFrameUsed = UnityEngine.Time.frameCount;
+			TileLocation tileLocation = TileLocation.FromChunk((int3)chunkPosition);
+			TileTracker tileTracker;
+			if (!Tiles.TryGetValue(tileLocation, out tileTracker))
 			{
-				value = TileTracker.New(position2, reference.Tile);
-				value.SetupTileCreationJob(this, ref reference);
-				Tiles.Insert(position2, value);
+				tileTracker = TileTracker.New(tileLocation, metaTile.Tile);
+				tileTracker.SetupTileCreationJob(this, ref metaTile);
+				Tiles.Insert(tileLocation, tileTracker);
 			}
-			value.LastFrameUsed = UnityEngine.Time.frameCount;
-			value.GeneratorJob.Complete();
-			if (value.FindSpawnPosition(x, z, out var position3))
+			tileTracker.LastFrameUsed = UnityEngine.Time.frameCount;
+			tileTracker.GeneratorJob.Complete();
+			if (tileTracker.FindSpawnPosition(x, z, out var spawnPosition))
 			{
-				position3.x -= 2048;
-				position3.z -= 2048;
-				return position3;
+				spawnPosition.x -= 2048;
+				spawnPosition.z -= 2048;
+				return spawnPosition;
 			}
 			return null;
 		}
@@ -185,122 +185,122 @@ namespace TerrainGeneration2
 		public void GetLocationData(Vector3Int position, out float basicTerrainHeight, out float temperature, out float moisture, out ushort leavesType, out ushort logType)
 		{
 			int x = position.x + 2048;
-			int num = position.z + 2048;
-			Vector3Int position2 = new Vector3Int(x, 0, num);
-			MetaTileLocation position3 = MetaTileLocation.FromChunk((int3)position2.ToChunk());
+			int z = position.z + 2048;
+			Vector3Int shiftedPosition = new Vector3Int(x, 0, z);
+			MetaTileLocation metaTileLocation = MetaTileLocation.FromChunk((int3)shiftedPosition.ToChunk());
 			int index;
-			if (!MetaTiles.TryFindInternalEntryIndex(position3, out index))
+			if (!MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index))
 			{
-				MetaTileTracker metaTileTracker = MetaTileTracker.New(position3);
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(metaTileLocation);
 				metaTileTracker.SetupJob(this);
-				MetaTiles.Insert(position3, metaTileTracker);
-				MetaTiles.TryFindInternalEntryIndex(position3, out index);
+				MetaTiles.Insert(metaTileLocation, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index);
 			}
-			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
-			reference.GeneratorJob.Complete();
-			reference.LastFrameUsed = UnityEngine.Time.frameCount;
-			int2 metaPos = math.int2(x, num) - reference.Position.Value;
-			ref MetaTile refRO = ref reference.Tile.GetRef();
+			ref MetaTileTracker metaTile = ref MetaTiles.UnsafeGetValue(index);
+			metaTile.GeneratorJob.Complete();
+			metaTile.LastFrameUsed = UnityEngine.Time.frameCount;
+			int2 metaPos = math.int2(x, z) - metaTile.Position.Value;
+			ref MetaTile refRO = ref metaTile.Tile.GetRef();
 			basicTerrainHeight = MetaTile.FeatureMainIsland.SampleHeight(ref refRO, metaPos);
 			Tile.Generator.GetFoliageData(ref refRO, ref TerrainBlockTypes.Get(), in metaPos, basicTerrainHeight, 0, out temperature, out moisture, out var temperateLeavesType, out var treeMask);
-			ref TerrainBlockTypes reference2 = ref TerrainBlockTypes.Get();
+			ref TerrainBlockTypes blockTypes = ref TerrainBlockTypes.Get();
 			if (Tile.Generator.CanBeTemperate(treeMask, temperature, out var rescaledTemperature))
 			{
-				logType = reference2.logTemperate;
+				logType = blockTypes.logTemperate;
 				leavesType = temperateLeavesType;
 			}
 			else if (Tile.Generator.CanBeTaiga(temperature, treeMask, out rescaledTemperature))
 			{
-				logType = reference2.logTaiga;
-				leavesType = reference2.leavesTaiga;
+				logType = blockTypes.logTaiga;
+				leavesType = blockTypes.leavesTaiga;
 			}
 			else if (Tile.Generator.CanBeTropic(temperature, treeMask, out rescaledTemperature))
 			{
-				logType = reference2.logTemperate;
+				logType = blockTypes.logTemperate;
 				leavesType = temperateLeavesType;
 			}
 			else
 			{
-				logType = reference2.logTaiga;
-				leavesType = reference2.leavesTaiga;
+				logType = blockTypes.logTaiga;
+				leavesType = blockTypes.leavesTaiga;
 			}
 		}
 
 		public void GetLocationData(Vector3Int position, out float basicTerrainHeight, out float temperature, out float moisture, out ushort leavesType, out ushort logType, out float treeHeight)
 		{
 			int x = position.x + 2048;
-			int num = position.z + 2048;
-			Vector3Int position2 = new Vector3Int(x, 0, num);
-			MetaTileLocation position3 = MetaTileLocation.FromChunk((int3)position2.ToChunk());
+			int z = position.z + 2048;
+			Vector3Int shiftedPosition = new Vector3Int(x, 0, z);
+			MetaTileLocation metaTileLocation = MetaTileLocation.FromChunk((int3)shiftedPosition.ToChunk());
 			int index;
-			if (!MetaTiles.TryFindInternalEntryIndex(position3, out index))
+			if (!MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index))
 			{
-				MetaTileTracker metaTileTracker = MetaTileTracker.New(position3);
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(metaTileLocation);
 				metaTileTracker.SetupJob(this);
-				MetaTiles.Insert(position3, metaTileTracker);
-				MetaTiles.TryFindInternalEntryIndex(position3, out index);
+				MetaTiles.Insert(metaTileLocation, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index);
 			}
-			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
-			reference.GeneratorJob.Complete();
-			reference.LastFrameUsed = UnityEngine.Time.frameCount;
-			int2 metaPos = math.int2(x, num) - reference.Position.Value;
-			ref MetaTile refRO = ref reference.Tile.GetRef();
+			ref MetaTileTracker metaTile = ref MetaTiles.UnsafeGetValue(index);
+			metaTile.GeneratorJob.Complete();
+			metaTile.LastFrameUsed = UnityEngine.Time.frameCount;
+			int2 metaPos = math.int2(x, z) - metaTile.Position.Value;
+			ref MetaTile refRO = ref metaTile.Tile.GetRef();
 			basicTerrainHeight = MetaTile.FeatureMainIsland.SampleHeight(ref refRO, metaPos);
 			Tile.Generator.GetFoliageData(ref refRO, ref TerrainBlockTypes.Get(), in metaPos, basicTerrainHeight, 0, out temperature, out moisture, out var temperateLeavesType, out var treeMask);
 			Random rand = new Random((uint)position.GetHashCode());
 			float treeRoll = 0.0f;
-			bool flag = Tile.Generator.TryAddTemperate(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var height, out var treeChance);
-			bool flag2 = Tile.Generator.TryAddTaiga(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var height2, out var chanceTree);
-			bool flag3 = Tile.Generator.TryAddTropic(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var height3, out var treeChance2);
-			int num2 = -1;
-			float num3 = 0.0f;
-			float num4 = 0.0f;
-			if (flag3)
+			bool hasTemperate = Tile.Generator.TryAddTemperate(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var temperateHeight, out var temperateChance);
+			bool hasTaiga = Tile.Generator.TryAddTaiga(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var taigaHeight, out var taigaChance);
+			bool hasTropic = Tile.Generator.TryAddTropic(temperature, moisture, ref rand, treeMask, ref treeRoll, 1f, out var tropicHeight, out var tropicChance);
+			int chosenTree = -1;
+			float chosenHeight = 0.0f;
+			float chosenRoll = 0.0f;
+			if (hasTropic)
 			{
-				num2 = 2;
-				num3 = height3;
-				num4 = rand.NextFloat(treeChance2);
+				chosenTree = 2;
+				chosenHeight = tropicHeight;
+				chosenRoll = rand.NextFloat(tropicChance);
 			}
-			if (flag2)
+			if (hasTaiga)
 			{
-				float num5 = rand.NextFloat(chanceTree);
-				if (num5 > num4 || num2 == -1)
+				float taigaRoll = rand.NextFloat(taigaChance);
+				if (taigaRoll > chosenRoll || chosenTree == -1)
 				{
-					num2 = 1;
-					num3 = height2;
-					num4 = num5;
+					chosenTree = 1;
+					chosenHeight = taigaHeight;
+					chosenRoll = taigaRoll;
 				}
 			}
-			if (flag)
+			if (hasTemperate)
 			{
-				float num6 = rand.NextFloat(treeChance);
-				if (num6 > num4 || num2 == -1)
+				float temperateRoll = rand.NextFloat(temperateChance);
+				if (temperateRoll > chosenRoll || chosenTree == -1)
 				{
-					num2 = 0;
-					num3 = height;
-					num4 = num6;
+					chosenTree = 0;
+					chosenHeight = temperateHeight;
+					chosenRoll = temperateRoll;
 				}
 			}
-			ref TerrainBlockTypes reference2 = ref TerrainBlockTypes.Get();
-			switch (num2)
+			ref TerrainBlockTypes blockTypes = ref TerrainBlockTypes.Get();
+			switch (chosenTree)
 			{
 			case 0:
-				logType = reference2.logTemperate;
+				logType = blockTypes.logTemperate;
 				leavesType = temperateLeavesType;
-				treeHeight = num3;
+				treeHeight = chosenHeight;
 				break;
 			case 1:
-				logType = reference2.logTaiga;
-				leavesType = reference2.leavesTaiga;
-				treeHeight = num3;
+				logType = blockTypes.logTaiga;
+				leavesType = blockTypes.leavesTaiga;
+				treeHeight = chosenHeight;
 				break;
 			case 2:
-				logType = reference2.logTemperate;
+				logType = blockTypes.logTemperate;
 				leavesType = temperateLeavesType;
-				treeHeight = num3;
+				treeHeight = chosenHeight;
 				break;
 			default:
-				logType = reference2.logTemperate;
+				logType = blockTypes.logTemperate;
 				leavesType = temperateLeavesType;
 				treeHeight = rand.NextFloat(4f, 6f);
 				break;
@@ -309,63 +309,63 @@ namespace TerrainGeneration2
 
 		public void GetMetaBiomeLocations(Vector3Int position, List<BiomeLocation> results)
 		{
-			int arg = position.x + 2048;
-			int y = position.z + 2048;
-			Vector3Int vector3Int = new Vector3Int(arg, 0, y);
-			Vector3Int chunk = vector3Int.ToChunk();
-			MetaTileLocation position2 = MetaTileLocation.FromChunk((int3)chunk);
-			if (!MetaTiles.TryFindInternalEntryIndex(position2, out var index))
+			int x = position.x + 2048;
+			int z = position.z + 2048;
+			Vector3Int shiftedPosition = new Vector3Int(x, 0, z);
+			Vector3Int chunk = shiftedPosition.ToChunk();
+			MetaTileLocation metaTileLocation = MetaTileLocation.FromChunk((int3)chunk);
+			if (!MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out var index))
 			{
-				MetaTileTracker metaTileTracker = MetaTileTracker.New(position2);
+				MetaTileTracker metaTileTracker = MetaTileTracker.New(metaTileLocation);
 				metaTileTracker.SetupJob(this);
-				MetaTiles.Insert(position2, metaTileTracker);
-				MetaTiles.TryFindInternalEntryIndex(position2, out index);
+				MetaTiles.Insert(metaTileLocation, metaTileTracker);
+				MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index);
 			}
 			MetaTileLocalPosition metaTileLocalPosition = MetaTileLocalPosition.FromChunk((int3)chunk);
-			ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
-			reference.GeneratorJob.Complete();
-			reference.LastFrameUsed = UnityEngine.Time.frameCount;
-			ref MetaTile refRO = ref reference.Tile.GetRef();
+			ref MetaTileTracker metaTile = ref MetaTiles.UnsafeGetValue(index);
+			metaTile.GeneratorJob.Complete();
+			metaTile.LastFrameUsed = UnityEngine.Time.frameCount;
+			ref MetaTile refRO = ref metaTile.Tile.GetRef();
 			for (int i = 0; i < refRO.Fens.Count; i++)
 			{
-				ref MetaTile.FeatureFen reference2 = ref refRO.Fens.GetRef(i);
+				ref MetaTile.FeatureFen fen = ref refRO.Fens.GetRef(i);
 				results.Add(new BiomeLocation
 				{
-					Minimum = reference2.PositionMin - 2048f,
-					Maximum = reference2.PositionMax - 2048f,
+					Minimum = fen.PositionMin - 2048f,
+					Maximum = fen.PositionMax - 2048f,
 					Type = EBiomeType.Marsh,
 					RoughHeight = 166f
 				});
 			}
 			for (int j = 0; j < refRO.Heaths.Count; j++)
 			{
-				ref MetaTile.FeatureHeath reference3 = ref refRO.Heaths.GetRef(j);
+				ref MetaTile.FeatureHeath heath = ref refRO.Heaths.GetRef(j);
 				results.Add(new BiomeLocation
 				{
-					Minimum = reference3.PositionMin - 2048f,
-					Maximum = reference3.PositionMax - 2048f,
+					Minimum = heath.PositionMin - 2048f,
+					Maximum = heath.PositionMax - 2048f,
 					Type = EBiomeType.Heath,
 					RoughHeight = 166f
 				});
 			}
 			for (int k = 0; k < refRO.Hills.Length; k++)
 			{
-				ref MetaTile.FeatureHill reference4 = ref refRO.Hills.GetRef(k);
+				ref MetaTile.FeatureHill hill = ref refRO.Hills.GetRef(k);
 				results.Add(new BiomeLocation
 				{
-					Minimum = reference4.PositionMin - 2048f,
-					Maximum = reference4.PositionMax - 2048f,
+					Minimum = hill.PositionMin - 2048f,
+					Maximum = hill.PositionMax - 2048f,
 					Type = EBiomeType.Mountain,
-					RoughHeight = 166f + reference4.HeightOffset
+					RoughHeight = 166f + hill.HeightOffset
 				});
 			}
 			for (int l = 0; l < refRO.BigTrees.Count; l++)
 			{
-				ref MetaTile.FeatureBigTree reference5 = ref refRO.BigTrees.GetRef(l);
+				ref MetaTile.FeatureBigTree bigTree = ref refRO.BigTrees.GetRef(l);
 				results.Add(new BiomeLocation
 				{
-					Minimum = reference5.Position - 2048,
-					Maximum = reference5.Position - 2048,
+					Minimum = bigTree.Position - 2048,
+					Maximum = bigTree.Position - 2048,
 					Type = EBiomeType.BigTree,
 					RoughHeight = 166f
 				});
@@ -373,33 +373,33 @@ namespace TerrainGeneration2
 			float2 pos = metaTileLocalPosition.Value;
 			for (int m = 0; m < refRO.Rivers.Count; m++)
 			{
-				ref MetaTile.FeatureRiver reference6 = ref refRO.Rivers.GetRef(m);
-				float2 position3 = reference6.Positions[0].Position;
-				float num = math.distancesq(position3, pos);
-				for (int n = 1; n < reference6.Positions.Count; n++)
+				ref MetaTile.FeatureRiver river = ref refRO.Rivers.GetRef(m);
+				float2 closestPosition = river.Positions[0].Position;
+				float closestDistSq = math.distancesq(closestPosition, pos);
+				for (int n = 1; n < river.Positions.Count; n++)
 				{
-					float2 position4 = reference6.Positions[n].Position;
-					float num2 = math.distancesq(pos, position4);
-					if (num2 < num)
+					float2 nodePosition = river.Positions[n].Position;
+					float distSq = math.distancesq(pos, nodePosition);
+					if (distSq < closestDistSq)
 					{
-						position3 = position4;
-						num = num2;
+						closestPosition = nodePosition;
+						closestDistSq = distSq;
 					}
 				}
 				results.Add(new BiomeLocation
 				{
-					Minimum = position3 - 2048f,
-					Maximum = position3 - 2048f,
+					Minimum = closestPosition - 2048f,
+					Maximum = closestPosition - 2048f,
 					Type = EBiomeType.River,
 					RoughHeight = 166f
 				});
 			}
-			for (int num3 = 0; num3 < results.Count; num3++)
+			for (int i = 0; i < results.Count; i++)
 			{
-				BiomeLocation value = results[num3];
-				value.Minimum += (float2)position2.Value;
-				value.Maximum += (float2)position2.Value;
-				results[num3] = value;
+				BiomeLocation location = results[i];
+				location.Minimum += (float2)metaTileLocation.Value;
+				location.Maximum += (float2)metaTileLocation.Value;
+				results[i] = location;
 			}
 		}
 
@@ -420,81 +420,81 @@ namespace TerrainGeneration2
 			}
 			while (MetaTiles.Count > Settings.CacheMaximumMetaTiles)
 			{
-				MetaTileLocation? metaTileLocation = null;
-				int num = 0;
-				Hashmap<MetaTileLocation, MetaTileTracker>.RawEnumerator rawEnumerator = MetaTiles.GetRawEnumerator();
-				while (rawEnumerator.MoveNext())
+				MetaTileLocation? oldestMetaTileLocation = null;
+				int oldestFrame = 0;
+				Hashmap<MetaTileLocation, MetaTileTracker>.RawEnumerator metaTileEnumerator = MetaTiles.GetRawEnumerator();
+				while (metaTileEnumerator.MoveNext())
 				{
-					int lastFrameUsed = rawEnumerator.CurrentValue.LastFrameUsed;
-					if (!metaTileLocation.HasValue || lastFrameUsed < num)
+					int lastFrameUsed = metaTileEnumerator.CurrentValue.LastFrameUsed;
+					if (!oldestMetaTileLocation.HasValue || lastFrameUsed < oldestFrame)
 					{
-						num = lastFrameUsed;
-						metaTileLocation = rawEnumerator.CurrentKey;
+						oldestFrame = lastFrameUsed;
+						oldestMetaTileLocation = metaTileEnumerator.CurrentKey;
 					}
 				}
-				if (!metaTileLocation.HasValue)
+				if (!oldestMetaTileLocation.HasValue)
 				{
 					break;
 				}
-				if (MetaTiles.Remove(metaTileLocation.Value, out var value))
+				if (MetaTiles.Remove(oldestMetaTileLocation.Value, out var removedMetaTile))
 				{
-					value.Dispose();
+					removedMetaTile.Dispose();
 				}
 			}
 			while (Tiles.Count > Settings.CacheMaxTiles)
 			{
-				TileLocation? tileLocation = null;
-				int num2 = 0;
-				Hashmap<TileLocation, TileTracker>.RawEnumerator rawEnumerator2 = Tiles.GetRawEnumerator();
-				while (rawEnumerator2.MoveNext())
+				TileLocation? oldestTileLocation = null;
+				int oldestFrame = 0;
+				Hashmap<TileLocation, TileTracker>.RawEnumerator tileEnumerator = Tiles.GetRawEnumerator();
+				while (tileEnumerator.MoveNext())
 				{
-					int lastFrameUsed2 = rawEnumerator2.CurrentValue.LastFrameUsed;
-					if (!tileLocation.HasValue || lastFrameUsed2 < num2)
+					int lastFrameUsed = tileEnumerator.CurrentValue.LastFrameUsed;
+					if (!oldestTileLocation.HasValue || lastFrameUsed < oldestFrame)
 					{
-						num2 = lastFrameUsed2;
-						tileLocation = rawEnumerator2.CurrentKey;
+						oldestFrame = lastFrameUsed;
+						oldestTileLocation = tileEnumerator.CurrentKey;
 					}
 				}
-				if (!tileLocation.HasValue)
+				if (!oldestTileLocation.HasValue)
 				{
 					break;
 				}
-				if (Tiles.Remove(tileLocation.Value, out var value2))
+				if (Tiles.Remove(oldestTileLocation.Value, out var removedTile))
 				{
-					value2.Dispose();
+					removedTile.Dispose();
 				}
 			}
 			QueuedChunksNext.Clear();
-			int num3 = 0;
+			int tilesCreated = 0;
 			for (int i = 0; i < QueuedChunks.Count; i++)
 			{
 				Chunk chunk = QueuedChunks.GetAt(i);
 				Vector3Int shiftedPosition = GetShiftedPosition(chunk.Position);
-				MetaTileLocation position = MetaTileLocation.FromChunk((int3)shiftedPosition);
-				if (!MetaTiles.TryFindInternalEntryIndex(position, out var index))
+				MetaTileLocation metaTileLocation = MetaTileLocation.FromChunk((int3)shiftedPosition);
+				if (!MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out var index))
 				{
-					MetaTileTracker metaTileTracker = MetaTileTracker.New(position);
+					MetaTileTracker metaTileTracker = MetaTileTracker.New(metaTileLocation);
 					metaTileTracker.SetupJob(this);
-					MetaTiles.Insert(position, metaTileTracker);
-					MetaTiles.TryFindInternalEntryIndex(position, out index);
+					MetaTiles.Insert(metaTileLocation, metaTileTracker);
+					MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index);
 				}
-				ref MetaTileTracker reference = ref MetaTiles.UnsafeGetValue(index);
-				reference.LastFrameUsed = UnityEngine.Time.frameCount;
-				TileLocation position2 = TileLocation.FromChunk((int3)shiftedPosition);
-				if (!Tiles.TryGetValue(position2, out var value3))
+				ref MetaTileTracker metaTile = ref MetaTiles.UnsafeGetValue(index);
+				metaTile.LastFrameUsed = UnityEngine.Time.frameCount;
+				TileLocation tileLocation = TileLocation.FromChunk((int3)shiftedPosition);
+				if (!Tiles.TryGetValue(tileLocation, out var tileTracker))
 				{
-					if (num3 >= Settings.CacheMaxTileRegenerationPerTick)
+					if (tilesCreated >= Settings.CacheMaxTileRegenerationPerTick)
 					{
 						QueuedChunksNext.Add(chunk);
 						continue;
 					}
-					num3++;
-					value3 = TileTracker.New(position2, reference.Tile);
-					value3.SetupTileCreationJob(this, ref reference);
-					Tiles.Insert(position2, value3);
+					tilesCreated++;
+					tileTracker = TileTracker.New(tileLocation, metaTile.Tile);
+					tileTracker.SetupTileCreationJob(this, ref metaTile);
+					Tiles.Insert(tileLocation, tileTracker);
 				}
-				value3.AddChunk(chunk);
-				value3.LastFrameUsed = UnityEngine.Time.frameCount;
+				tileTracker.AddChunk(chunk);
+				tileTracker.LastFrameUsed = UnityEngine.Time.frameCount;
 			}
 			QueuedChunks.Clear();
 			UnsafeNativeHelper.Swap(ref QueuedChunks, ref QueuedChunksNext);
@@ -511,9 +511,9 @@ namespace TerrainGeneration2
 			}
 			if (TileJobs.Count > 0)
 			{
-				UnsafeNativeArray<JobHandle, UnsafePersistentAllocator>.BorrowedNativeSlice borrowedNativeSlice = TileJobs.BorrowNativeSlice();
-				terrainGenHandle = new FinalizeTerrainChunks(FinalizeChunksJobPtr).Schedule(JobHandle.CombineDependencies(borrowedNativeSlice.Slice));
-				borrowedNativeSlice.Dispose();
+				UnsafeNativeArray<JobHandle, UnsafePersistentAllocator>.BorrowedNativeSlice tileJobsSlice = TileJobs.BorrowNativeSlice();
+				terrainGenHandle = new FinalizeTerrainChunks(FinalizeChunksJobPtr).Schedule(JobHandle.CombineDependencies(tileJobsSlice.Slice));
+				tileJobsSlice.Dispose();
 				JobHandle.ScheduleBatchedJobs();
 			}
 		}
@@ -544,47 +544,47 @@ namespace TerrainGeneration2
 
 		private static float2 RandomFloat2Direction(ref Random rand)
 		{
-			float value = rand.NextFloat() * math.PI * 2f;
-			return math.float2(ApproxCos(value), ApproxSin(value));
+			float angle = rand.NextFloat() * math.PI * 2f;
+			return math.float2(ApproxCos(angle), ApproxSin(angle));
 		}
 
 		private static float Angle(float2 a, float2 b)
 		{
-			float x = a.y * b.x - a.x * b.y;
-			float x2 = math.dot(a, b);
-			return ApproxAtan2(x, x2);
+			float cross = a.y * b.x - a.x * b.y;
+			float dot = math.dot(a, b);
+			return ApproxAtan2(cross, dot);
 		}
 
 		private static float2 Rotate(float2 vec, float rad)
 		{
-			float value = ApproxCos(0f - rad);
-			float value2 = ApproxSin(0f - rad);
-			return math.float2(vec.x * value - vec.y * value2, vec.x * value2 + vec.y * value);
+			float cos = ApproxCos(0f - rad);
+			float sin = ApproxSin(0f - rad);
+			return math.float2(vec.x * cos - vec.y * sin, vec.x * sin + vec.y * cos);
 		}
 
 		private static float ApproxAtan2(float x, float y)
 		{
-			bool flag = math.abs(x) < math.abs(y);
-			float num = (flag ? x : y) / (flag ? y : x);
-			float num2 = ApproxAtan(num);
-			num2 = (flag ? ((num >= 0f) ? 1.5707964f : -1.5707964f) - num2 : num2);
+			bool absXSmaller = math.abs(x) < math.abs(y);
+			float ratio = (absXSmaller ? x : y) / (absXSmaller ? y : x);
+			float angle = ApproxAtan(ratio);
+			angle = (absXSmaller ? ((ratio >= 0f) ? 1.5707964f : -1.5707964f) - angle : angle);
 			if (x < 0f)
 			{
-				num2 += ((y >= 0f) ? math.PI : (-math.PI));
+				angle += ((y >= 0f) ? math.PI : (-math.PI));
 			}
-			return num2;
+			return angle;
 		}
 
 		private static float ApproxAtan(float x)
 		{
-			float num = 0.99997723f;
-			float num2 = -0.33262348f;
-			float num3 = 0.19354346f;
-			float num4 = -0.11643287f;
-			float num5 = 0.05265332f;
-			float num6 = -0.0117212f;
-			float num7 = x * x;
-			return x * (num + num7 * (num2 + num7 * (num3 + num7 * (num4 + num7 * (num5 + num7 * num6)))));
+			float a1 = 0.99997723f;
+			float a3 = -0.33262348f;
+			float a5 = 0.19354346f;
+			float a7 = -0.11643287f;
+			float a9 = 0.05265332f;
+			float a11 = -0.0117212f;
+			float xSquared = x * x;
+			return x * (a1 + xSquared * (a3 + xSquared * (a5 + xSquared * (a7 + xSquared * (a9 + xSquared * a11)))));
 		}
 
 		private static float ApproxSin(float x)
