@@ -659,14 +659,14 @@ namespace TerrainGeneration2
 
 			public ref TileHeightMapChunk GetChunk(Vector3Int chunkPosition)
 			{
-				int2 @int = (math.int2(chunkPosition.x, chunkPosition.z) & 0x7F) >> 4;
-				return ref HeightMap.Chunks.GetRef(@int.x * 8 + @int.y);
+				int2 chunkCoords = (math.int2(chunkPosition.x, chunkPosition.z) & 0x7F) >> 4;
+				return ref HeightMap.Chunks.GetRef(chunkCoords.x * 8 + chunkCoords.y);
 			}
 
 			public ref TileHeightMapChunk GetChunk(int x, int z)
 			{
-				int2 @int = (math.int2(x, z) & 0x7F) >> 4;
-				return ref HeightMap.Chunks.GetRef(@int.x * 8 + @int.y);
+				int2 chunkCoords = (math.int2(x, z) & 0x7F) >> 4;
+				return ref HeightMap.Chunks.GetRef(chunkCoords.x * 8 + chunkCoords.y);
 			}
 
 			public void Dispose()
@@ -718,34 +718,34 @@ namespace TerrainGeneration2
 
 				public void Execute()
 				{
-					ref Tile reference = ref Tile.GetRef();
-					reference.HeightMap = TileHeightMap.New();
-					reference.PostBlocks = PostProcessBlocks.New();
-					ref MetaTile reference2 = ref MetaTile.GetRef();
-					TerrainGenerator2.MetaTile.FeatureMainIsland.Draw(ref reference2, Position.ToMetaTileLocalPosition(), ref reference.HeightMap);
-					for (int i = 0; i < reference2.Fens.Count; i++)
+					ref Tile tile = ref Tile.GetRef();
+					tile.HeightMap = TileHeightMap.New();
+					tile.PostBlocks = PostProcessBlocks.New();
+					ref MetaTile metaTile = ref MetaTile.GetRef();
+					TerrainGenerator2.MetaTile.FeatureMainIsland.Draw(ref metaTile, Position.ToMetaTileLocalPosition(), ref tile.HeightMap);
+					for (int i = 0; i < metaTile.Fens.Count; i++)
 					{
-						reference2.Fens.GetRef(i).OverlapDraw(ref reference2, Position, ref reference.HeightMap);
+						metaTile.Fens.GetRef(i).OverlapDraw(ref metaTile, Position, ref tile.HeightMap);
 					}
 					UnsafeNativeArray<float2, UnsafePersistentAllocator> RiverNodePositions = new UnsafeNativeArray<float2, UnsafePersistentAllocator>(23, NativeArrayOptions.UninitializedMemory);
-					for (int j = 0; j < reference2.Rivers.Count; j++)
+					for (int j = 0; j < metaTile.Rivers.Count; j++)
 					{
-						reference2.Rivers.GetRef(j).OverlapDraw(Position, ref reference.HeightMap, ref RiverNodePositions);
+						metaTile.Rivers.GetRef(j).OverlapDraw(Position, ref tile.HeightMap, ref RiverNodePositions);
 					}
 					RiverNodePositions.Dispose();
-					for (int k = 0; k < reference2.Hills.Length; k++)
+					for (int k = 0; k < metaTile.Hills.Length; k++)
 					{
-						reference2.Hills.GetRef(k).OverlapDraw(ref reference2, Position, ref reference.HeightMap);
+						metaTile.Hills.GetRef(k).OverlapDraw(ref metaTile, Position, ref tile.HeightMap);
 					}
-					for (int l = 0; l < reference2.Heaths.Count; l++)
+					for (int l = 0; l < metaTile.Heaths.Count; l++)
 					{
-						reference2.Heaths.GetRef(l).OverlapDraw(ref reference2, Position, ref reference.HeightMap);
+						metaTile.Heaths.GetRef(l).OverlapDraw(ref metaTile, Position, ref tile.HeightMap);
 					}
-					FlattenSpawn(Position, ref reference);
-					ResolveTrees(Position, Seed, ref BlockTypes, ref reference.HeightMap, ref reference.PostBlocks, ref reference2);
-					ResolveOres(Position, Seed, ref BlockTypes, ref reference.HeightMap, ref reference.PostBlocks);
-					ResolveBigTrees(Position.ToMetaTileLocalPosition(), ref BlockTypes, ref reference, ref reference.PostBlocks, ref reference2, Seed);
-					ProcessHeightBounds(ref reference);
+					FlattenSpawn(Position, ref tile);
+					ResolveTrees(Position, Seed, ref BlockTypes, ref tile.HeightMap, ref tile.PostBlocks, ref metaTile);
+					ResolveOres(Position, Seed, ref BlockTypes, ref tile.HeightMap, ref tile.PostBlocks);
+					ResolveBigTrees(Position.ToMetaTileLocalPosition(), ref BlockTypes, ref tile, ref tile.PostBlocks, ref metaTile, Seed);
+					ProcessHeightBounds(ref tile);
 				}
 
 				private static void FlattenSpawn(TileLocation position, ref Tile tile)
@@ -754,26 +754,26 @@ namespace TerrainGeneration2
 					{
 						return;
 					}
-					int num = 32;
-					int num2 = 80;
-					for (int i = num; i <= num2; i += 16)
+					int spawnAreaMin = 32;
+					int spawnAreaMax = 80;
+					for (int i = spawnAreaMin; i <= spawnAreaMax; i += 16)
 					{
-						for (int j = num; j <= num2; j += 16)
+						for (int j = spawnAreaMin; j <= spawnAreaMax; j += 16)
 						{
 							ref TileHeightMapChunk chunk = ref tile.GetChunk(i, j);
 							for (int k = 0; k < 16; k++)
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									int num3 = i + k;
-									int num4 = j + l;
-									int num5 = ((num3 >= 56) ? ((num3 <= 72) ? 0 : (num3 - 72)) : (56 - num3));
-									int num6 = ((num4 >= 56) ? ((num4 <= 72) ? 0 : (num4 - 72)) : (56 - num4));
-									int num7 = ((num5 <= num6) ? num6 : num5);
+									int x = i + k;
+									int z = j + l;
+									int distX = ((x >= 56) ? ((x <= 72) ? 0 : (x - 72)) : (56 - x));
+									int distZ = ((z >= 56) ? ((z <= 72) ? 0 : (z - 72)) : (56 - z));
+									int dist = ((distX <= distZ) ? distZ : distX);
 									ref float heightRef = ref chunk.GetHeight(chunk.GetIndex(k, l));
-									float a = math.max(166f, heightRef);
-									float value = Welremex.Math.SCurvePow3(math.saturate((float)(-num7 + 15) / 15f));
-									heightRef = math.lerp(heightRef, a, value);
+									float raisedHeight = math.max(166f, heightRef);
+									float blend = Welremex.Math.SCurvePow3(math.saturate((float)(-dist + 15) / 15f));
+									heightRef = math.lerp(heightRef, raisedHeight, blend);
 								}
 							}
 						}
@@ -784,78 +784,78 @@ namespace TerrainGeneration2
 				{
 					Random random = SetupRandom(tilePos.Value, 9139583, seed);
 					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
-					int num = -1;
+					int chunkIndex = -1;
 					for (int i = 0; i < 128; i += 16)
 					{
 						for (int j = 0; j < 128; j += 16)
 						{
-							num++;
-							ref TileHeightMapChunk reference = ref chunks.GetRef(num);
+							chunkIndex++;
+							ref TileHeightMapChunk chunk = ref chunks.GetRef(chunkIndex);
 							int2 key = math.int2(i, j);
 							if (!postBlocks.PerColumnBlocks.TryFindInternalEntryIndex(key, out var index))
 							{
-								PostProcessColumn value = new PostProcessColumn(286);
-								index = postBlocks.PerColumnBlocks.InsertNewInline(ref key, ref value);
+								PostProcessColumn newColumn = new PostProcessColumn(286);
+								index = postBlocks.PerColumnBlocks.InsertNewInline(ref key, ref newColumn);
 							}
-							ref PostProcessColumn reference2 = ref postBlocks.PerColumnBlocks.GetInternalValueRef(index);
+							ref PostProcessColumn column = ref postBlocks.PerColumnBlocks.GetInternalValueRef(index);
 							for (int k = 0; k < 16; k++)
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									int index2 = reference.GetIndex(k, l);
-									ref byte terrainTypeRef = ref reference.GetTerrainType(index2);
-									int num2 = (int)(reference.GetHeight(index2) + 0.5f) + 1;
-									uint num3 = random.NextUInt();
-									uint num4 = num3 & 0x3FF;
+									int cellIndex = chunk.GetIndex(k, l);
+									ref byte terrainTypeRef = ref chunk.GetTerrainType(cellIndex);
+									int surfaceY = (int)(chunk.GetHeight(cellIndex) + 0.5f) + 1;
+									uint randomBits = random.NextUInt();
+									uint oreRoll = randomBits & 0x3FF;
 									ushort blockType;
-									int num5;
-									if (num4 < 255)
+									int depth;
+									if (oreRoll < 255)
 									{
 										blockType = types.infiniteclay;
-										num5 = ((num4 < 123) ? 15 : 16);
+										depth = ((oreRoll < 123) ? 15 : 16);
 									}
-									else if (num4 < 765)
+									else if (oreRoll < 765)
 									{
 										blockType = types.infinitecopper;
-										num5 = ((num4 < 510) ? 15 : 16);
+										depth = ((oreRoll < 510) ? 15 : 16);
 									}
 									else
 									{
 										blockType = types.infiniteiron;
-										num5 = ((num4 < 888) ? 22 : 23);
+										depth = ((oreRoll < 888) ? 22 : 23);
 									}
-									reference2.Add(k, num2 - num5, l, blockType);
+									column.Add(k, surfaceY - depth, l, blockType);
 									if (terrainTypeRef <= 6)
 									{
 										continue;
 									}
-									num4 = (num3 & 0xFFC00) >> 10;
+									oreRoll = (randomBits & 0xFFC00) >> 10;
 									switch (terrainTypeRef)
 									{
 									case 7:
-										if (num4 < 204)
+										if (oreRoll < 204)
 										{
 											blockType = types.infinitetin;
-											num5 = ((num4 < 102) ? 22 : 23);
-											reference2.Add(k, num2 - num5, l, blockType);
+											depth = ((oreRoll < 102) ? 22 : 23);
+											column.Add(k, surfaceY - depth, l, blockType);
 											continue;
 										}
-										if (num4 >= 408)
+										if (oreRoll >= 408)
 										{
 											continue;
 										}
 										blockType = types.infinitegold;
-										num5 = ((num4 < 306) ? 29 : 30);
-										reference2.Add(k, num2 - num5, l, blockType);
+										depth = ((oreRoll < 306) ? 29 : 30);
+										column.Add(k, surfaceY - depth, l, blockType);
 										continue;
 									case 11:
-										if (num4 < 204 || num4 >= 408)
+										if (oreRoll < 204 || oreRoll >= 408)
 										{
 											continue;
 										}
 										blockType = types.infinitelead;
-										num5 = ((num4 < 102) ? 22 : 23);
-										reference2.Add(k, num2 - num5, l, blockType);
+										depth = ((oreRoll < 102) ? 22 : 23);
+										column.Add(k, surfaceY - depth, l, blockType);
 										continue;
 									case 8:
 									case 9:
@@ -864,11 +864,11 @@ namespace TerrainGeneration2
 									default:
 										continue;
 									}
-									if (num4 < 204)
+									if (oreRoll < 204)
 									{
 										blockType = types.infinitesulfur;
-										num5 = ((num4 < 102) ? 29 : 30);
-										reference2.Add(k, num2 - num5, l, blockType);
+										depth = ((oreRoll < 102) ? 29 : 30);
+										column.Add(k, surfaceY - depth, l, blockType);
 									}
 								}
 							}
@@ -880,59 +880,59 @@ namespace TerrainGeneration2
 				{
 					for (int i = 0; i < metaTile.BigTrees.Count; i++)
 					{
-						ref MetaTile.FeatureBigTree reference = ref metaTile.BigTrees.GetRef(i);
-						if (math.any(reference.Position < tilePos.Value | reference.Position >= tilePos.Value + 128))
+						ref MetaTile.FeatureBigTree bigTree = ref metaTile.BigTrees.GetRef(i);
+						if (math.any(bigTree.Position < tilePos.Value | bigTree.Position >= tilePos.Value + 128))
 						{
 							continue;
 						}
-						int2 @int = reference.Position & -16;
-						int2 int2 = reference.Position & 0xF;
-						ref TileHeightMapChunk chunk = ref tile.GetChunk(@int.x, @int.y);
-						float height = chunk.GetHeight(chunk.GetIndex(int2.x, int2.y));
-						reference.Draw(tilePos, ref postBlocks, (int)(height + 0.5f), types.logTemperate);
+						int2 treeChunkPos = bigTree.Position & -16;
+						int2 treeLocalPos = bigTree.Position & 0xF;
+						ref TileHeightMapChunk treeChunk = ref tile.GetChunk(treeChunkPos.x, treeChunkPos.y);
+						float height = treeChunk.GetHeight(treeChunk.GetIndex(treeLocalPos.x, treeLocalPos.y));
+						bigTree.Draw(tilePos, ref postBlocks, (int)(height + 0.5f), types.logTemperate);
 						Random random = SetupRandom(tilePos.Value, 7127 * i, seed);
-						int num = (int)(reference.BottomRadius + 0.5f) + 10;
-						int2 int3 = math.max(reference.Position - num - tilePos.Value, (int2)0);
-						int2 int4 = math.min(reference.Position + num - tilePos.Value, (int2)127);
-						int2 int5 = int3 & -16;
-						int2 int6 = int4 & -16;
-						for (int j = int5.x; j <= int6.x; j += 16)
+						int oreRadius = (int)(bigTree.BottomRadius + 0.5f) + 10;
+						int2 areaMin = math.max(bigTree.Position - oreRadius - tilePos.Value, (int2)0);
+						int2 areaMax = math.min(bigTree.Position + oreRadius - tilePos.Value, (int2)127);
+						int2 chunkMin = areaMin & -16;
+						int2 chunkMax = areaMax & -16;
+						for (int j = chunkMin.x; j <= chunkMax.x; j += 16)
 						{
-							for (int k = int5.y; k <= int6.y; k += 16)
+							for (int k = chunkMin.y; k <= chunkMax.y; k += 16)
 							{
-								int2 int7 = math.int2(j, k);
-								ref TileHeightMapChunk chunk2 = ref tile.GetChunk(j, k);
-								int2 int8 = math.max(int7, int3) - int7;
-								int2 int9 = math.min(int7 + 16 - 1, int4) - int7;
-								if (!postBlocks.PerColumnBlocks.TryFindInternalEntryIndex(int7, out var index))
+								int2 chunkOrigin = math.int2(j, k);
+								ref TileHeightMapChunk chunk = ref tile.GetChunk(j, k);
+								int2 localMin = math.max(chunkOrigin, areaMin) - chunkOrigin;
+								int2 localMax = math.min(chunkOrigin + 16 - 1, areaMax) - chunkOrigin;
+								if (!postBlocks.PerColumnBlocks.TryFindInternalEntryIndex(chunkOrigin, out var index))
 								{
-									PostProcessColumn value = new PostProcessColumn(286);
-									index = postBlocks.PerColumnBlocks.InsertNewInline(ref int7, ref value);
+									PostProcessColumn newColumn = new PostProcessColumn(286);
+									index = postBlocks.PerColumnBlocks.InsertNewInline(ref chunkOrigin, ref newColumn);
 								}
-								ref PostProcessColumn reference2 = ref postBlocks.PerColumnBlocks.GetInternalValueRef(index);
-								for (int l = int8.x; l <= int9.x; l++)
+								ref PostProcessColumn column = ref postBlocks.PerColumnBlocks.GetInternalValueRef(index);
+								for (int l = localMin.x; l <= localMax.x; l++)
 								{
-									for (int m = int8.y; m <= int9.y; m++)
+									for (int m = localMin.y; m <= localMax.y; m++)
 									{
-										uint num2 = random.NextUInt() & 0x3FF;
-										int num3;
+										uint oreRoll = random.NextUInt() & 0x3FF;
+										int depth;
 										ushort blockType;
-										if (num2 < 409)
+										if (oreRoll < 409)
 										{
 											blockType = types.infinitecoal;
-											num3 = ((num2 < 205) ? 22 : 23);
+											depth = ((oreRoll < 205) ? 22 : 23);
 										}
 										else
 										{
-											if (num2 >= 818)
+											if (oreRoll >= 818)
 											{
 												continue;
 											}
 											blockType = types.infinitezinc;
-											num3 = ((num2 < 614) ? 22 : 23);
+											depth = ((oreRoll < 614) ? 22 : 23);
 										}
-										int num4 = (int)(chunk2.GetHeight(chunk2.GetIndex(l, m)) + 0.5f) + 1;
-										reference2.Add(l, num4 - num3, m, blockType);
+										int surfaceY = (int)(chunk.GetHeight(chunk.GetIndex(l, m)) + 0.5f) + 1;
+										column.Add(l, surfaceY - depth, m, blockType);
 									}
 								}
 							}
@@ -944,27 +944,27 @@ namespace TerrainGeneration2
 				{
 					Random tileRand = SetupRandom(tilePos.Value, 8459189, seed);
 					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
-					int num = -1;
+					int chunkIndex = -1;
 					int cX = 0;
 					while (cX < 128)
 					{
 						int cY = 0;
 						while (cY < 128)
 						{
-							num++;
-							ref TileHeightMapChunk reference = ref chunks.GetRef(num);
+							chunkIndex++;
+							ref TileHeightMapChunk chunk = ref chunks.GetRef(chunkIndex);
 							int2 chunkPosMetaLocal = tilePos.ToMetaTileLocalPosition().Value + math.int2(cX, cY);
 							for (int x = 0; x < 16; x++)
 							{
 								for (int z = 0; z < 16; z++)
 								{
-									int index = reference.GetIndex(x, z);
-									ref byte terrainTypeRef = ref reference.GetTerrainType(index);
+									int index = chunk.GetIndex(x, z);
+									ref byte terrainTypeRef = ref chunk.GetTerrainType(index);
 									if (terrainTypeRef == 7)
 									{
 										continue;
 									}
-									float height = reference.GetHeight(index);
+									float height = chunk.GetHeight(index);
 									int baseY = (int)(height + 0.5f);
 									if (baseY <= 164)
 									{
@@ -992,8 +992,8 @@ namespace TerrainGeneration2
 				[BurstCompile]
 				public static void GetFoliageData(ref MetaTile metaTile, ref TerrainBlockTypes types, in int2 position, float height, byte terrainType, out float temperature, out float moisture, out ushort temperateLeavesType, out float treeMask)
 				{
-					float4 @float = MathNoise.snoise4x((Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.xy, (Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.yz, (Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.zw, (Unity.Mathematics.float2)position * 0.001f + metaTile.RandomOffset1.wx);
-					float4 float2 = MathNoise.snoise4x((position + @float.xy * 50f) * 0.0003f + metaTile.RandomOffset2.xy, (position + @float.xz * 50f) * 0.0003f + metaTile.RandomOffset2.yz, (position + @float.yx * 50f) * 0.003f + metaTile.RandomOffset2.zw, (position + @float.zy * 50f) * 0.003f + metaTile.RandomOffset2.wx);
+					float4 warpNoise = MathNoise.snoise4x((Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.xy, (Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.yz, (Unity.Mathematics.float2)position * 0.003f + metaTile.RandomOffset1.zw, (Unity.Mathematics.float2)position * 0.001f + metaTile.RandomOffset1.wx);
+					float4 climateNoise = MathNoise.snoise4x((position + warpNoise.xy * 50f) * 0.0003f + metaTile.RandomOffset2.xy, (position + warpNoise.xz * 50f) * 0.0003f + metaTile.RandomOffset2.yz, (position + warpNoise.yx * 50f) * 0.003f + metaTile.RandomOffset2.zw, (position + warpNoise.zy * 50f) * 0.003f + metaTile.RandomOffset2.wx);
 					if (terrainType == 9)
 					{
 						moisture = 0.6f;
@@ -1006,15 +1006,15 @@ namespace TerrainGeneration2
 					}
 					else
 					{
-						temperature = math.remap(-1f, 1f, 0.4f, 1.05f, float2.x);
-						moisture = math.remap(-1f, 1f, 0.4f, 1.05f, float2.y);
+						temperature = math.remap(-1f, 1f, 0.4f, 1.05f, climateNoise.x);
+						moisture = math.remap(-1f, 1f, 0.4f, 1.05f, climateNoise.y);
 					}
-					treeMask = float2.z;
-					float num = height - 166f;
-					moisture = math.saturate(moisture - (num - 10f) * 0.008f);
-					temperature = math.saturate(temperature - num * 0.008f);
-					float num2 = @float.w * 0.8f + float2.w * 0.2f;
-					temperateLeavesType = GetTemperateTreeType(num2, position, ref types);
+					treeMask = climateNoise.z;
+					float heightAboveDefault = height - 166f;
+					moisture = math.saturate(moisture - (heightAboveDefault - 10f) * 0.008f);
+					temperature = math.saturate(temperature - heightAboveDefault * 0.008f);
+					float treeChoice = warpNoise.w * 0.8f + climateNoise.w * 0.2f;
+					temperateLeavesType = GetTemperateTreeType(treeChoice, position, ref types);
 				}
 
 				public static void ResolveTerrainType(float temperature, float moisture, ref byte terrainType)
@@ -1032,16 +1032,16 @@ namespace TerrainGeneration2
 						terrainType = 5;
 						return;
 					}
-					float num = math.remap(0f, 1f, 0.5f, 1f, temperature) * math.remap(0f, 1f, 0.5f, 1f, moisture);
-					if (num < 0.5f)
+					float lushness = math.remap(0f, 1f, 0.5f, 1f, temperature) * math.remap(0f, 1f, 0.5f, 1f, moisture);
+					if (lushness < 0.5f)
 					{
 						terrainType = 1;
 					}
-					else if (num < 0.7f)
+					else if (lushness < 0.7f)
 					{
 						terrainType = 2;
 					}
-					else if (num < 0.85f)
+					else if (lushness < 0.85f)
 					{
 						terrainType = 3;
 					}
@@ -1058,13 +1058,13 @@ namespace TerrainGeneration2
 					{
 						return false;
 					}
-					float num = math.unlerp(-10f, 34f, 25f);
-					float num2 = math.unlerp(-10f, 34f, 40f);
-					if (temperature < num || temperature >= num2)
+					float minTemperature = math.unlerp(-10f, 34f, 25f);
+					float maxTemperature = math.unlerp(-10f, 34f, 40f);
+					if (temperature < minTemperature || temperature >= maxTemperature)
 					{
 						return false;
 					}
-					rescaledTemperature = math.remap(num, num2, -1f, 1f, temperature);
+					rescaledTemperature = math.remap(minTemperature, maxTemperature, -1f, 1f, temperature);
 					return true;
 				}
 
@@ -1078,18 +1078,18 @@ namespace TerrainGeneration2
 						return false;
 					}
 					rescaledTemperature = 1f - math.abs(rescaledTemperature);
-					float num = (moisture - 0.25f) * 1.3333334f;
-					float num2 = rescaledTemperature * 0.07f;
-					treeChance = num * num2 * treeScale;
+					float moistureFactor = (moisture - 0.25f) * 1.3333334f;
+					float temperatureFactor = rescaledTemperature * 0.07f;
+					treeChance = moistureFactor * temperatureFactor * treeScale;
 					if (treeChance < treeRoll)
 					{
 						treeRoll -= treeChance;
 						return false;
 					}
-					float num3 = ((!(treemask > 0.3f)) ? math.remap(-0.7f, 0.3f, 0f, 1f, treemask) : 1f);
-					float num4 = 2f;
-					float num5 = 2f + moisture * 20f;
-					height = 0.5f * (rand.NextFloat(num4, num5) + rand.NextFloat(num4, num5)) * num3 * treeScale;
+					float maskScale = ((!(treemask > 0.3f)) ? math.remap(-0.7f, 0.3f, 0f, 1f, treemask) : 1f);
+					float minHeight = 2f;
+					float maxHeight = 2f + moisture * 20f;
+					height = 0.5f * (rand.NextFloat(minHeight, maxHeight) + rand.NextFloat(minHeight, maxHeight)) * maskScale * treeScale;
 					return true;
 				}
 
@@ -1100,13 +1100,13 @@ namespace TerrainGeneration2
 					{
 						return false;
 					}
-					float num = math.unlerp(-10f, 34f, 7f);
-					float num2 = math.unlerp(-10f, 34f, 30f);
-					if (temperature < num || temperature >= num2)
+					float minTemperature = math.unlerp(-10f, 34f, 7f);
+					float maxTemperature = math.unlerp(-10f, 34f, 30f);
+					if (temperature < minTemperature || temperature >= maxTemperature)
 					{
 						return false;
 					}
-					rescaledTemperature = math.remap(num, num2, -1f, 1f, temperature);
+					rescaledTemperature = math.remap(minTemperature, maxTemperature, -1f, 1f, temperature);
 					return true;
 				}
 
@@ -1120,69 +1120,69 @@ namespace TerrainGeneration2
 						return false;
 					}
 					rescaledTemperature = 1f - math.abs(rescaledTemperature);
-					float num = (moisture - 0.25f) * 1.3333334f;
-					float num2 = rescaledTemperature * 0.04f;
-					treeChance = num * num2 * treeScale;
+					float moistureFactor = (moisture - 0.25f) * 1.3333334f;
+					float temperatureFactor = rescaledTemperature * 0.04f;
+					treeChance = moistureFactor * temperatureFactor * treeScale;
 					if (treeRoll > treeChance)
 					{
 						treeRoll -= treeChance;
 						return false;
 					}
-					float num3 = ((!(treemask > 0f)) ? math.remap(-0.7f, 0f, 0f, 1f, treemask) : 1f);
-					float num4 = 2f;
-					float num5 = 2f + moisture * 12f;
-					height = 0.5f * (rand.NextFloat(num4, num5) + rand.NextFloat(num4, num5)) * num3 * treeScale;
+					float maskScale = ((!(treemask > 0f)) ? math.remap(-0.7f, 0f, 0f, 1f, treemask) : 1f);
+					float minHeight = 2f;
+					float maxHeight = 2f + moisture * 12f;
+					height = 0.5f * (rand.NextFloat(minHeight, maxHeight) + rand.NextFloat(minHeight, maxHeight)) * maskScale * treeScale;
 					return true;
 				}
 
 				public static ushort GetTemperateTreeType(float treechoice, int2 position, ref TerrainBlockTypes types)
 				{
-					float num = (float)(math.hash(position) & 0xFFFFFF) / 1.6777215E+07f;
+					float roll = (float)(math.hash(position) & 0xFFFFFF) / 1.6777215E+07f;
 					if (treechoice < -0.8f)
 					{
-						float num2 = (1f - math.unlerp(-1f, -0.8f, treechoice)) * 0.6f + 0.3f;
-						if (num < num2)
+						float cherryChance = (1f - math.unlerp(-1f, -0.8f, treechoice)) * 0.6f + 0.3f;
+						if (roll < cherryChance)
 						{
 							return types.leavesCherry;
 						}
 					}
 					else if (treechoice < 0f)
 					{
-						float num3 = (0f - treechoice) * 0.3f + 0.1f;
-						if (num < num3)
+						float threshold = (0f - treechoice) * 0.3f + 0.1f;
+						if (roll < threshold)
 						{
 							return types.leavesTemperateLight;
 						}
-						num3 += (treechoice + 1f) * 0.3f + 0.1f;
-						if (num < num3)
+						threshold += (treechoice + 1f) * 0.3f + 0.1f;
+						if (roll < threshold)
 						{
 							return types.leavesTemperateDark;
 						}
 					}
 					else if (treechoice <= 0.8f)
 					{
-						float num4 = 0.2f - math.unlerp(0f, 0.8f, treechoice) * 0.2f;
-						if (num < num4)
+						float darkChance = 0.2f - math.unlerp(0f, 0.8f, treechoice) * 0.2f;
+						if (roll < darkChance)
 						{
 							return types.leavesTemperateDark;
 						}
-						if (num < num4 + num4)
+						if (roll < darkChance + darkChance)
 						{
 							return types.leavesTemperateLight;
 						}
 					}
 					else
 					{
-						float num5 = math.unlerp(0.8f, 1f, treechoice) * 0.3f;
-						if (num < num5)
+						float fallChance = math.unlerp(0.8f, 1f, treechoice) * 0.3f;
+						if (roll < fallChance)
 						{
 							return types.leavesTemperateOrange;
 						}
-						if (num < num5 + num5)
+						if (roll < fallChance + fallChance)
 						{
 							return types.leavesTemperateRed;
 						}
-						if (num < num5 + num5 + num5)
+						if (roll < fallChance + fallChance + fallChance)
 						{
 							return types.leavesTemperateYellow;
 						}
@@ -1197,13 +1197,13 @@ namespace TerrainGeneration2
 					{
 						return false;
 					}
-					float num = math.unlerp(-10f, 34f, -5f);
-					float num2 = math.unlerp(-10f, 34f, 12f);
-					if (temperature < num || temperature >= num2)
+					float minTemperature = math.unlerp(-10f, 34f, -5f);
+					float maxTemperature = math.unlerp(-10f, 34f, 12f);
+					if (temperature < minTemperature || temperature >= maxTemperature)
 					{
 						return false;
 					}
-					rescaledTemperature = math.remap(num, num2, -1f, 1f, temperature);
+					rescaledTemperature = math.remap(minTemperature, maxTemperature, -1f, 1f, temperature);
 					return true;
 				}
 
@@ -1217,44 +1217,44 @@ namespace TerrainGeneration2
 						return false;
 					}
 					rescaledTemperature = 1f - math.abs(rescaledTemperature);
-					float num = (moisture - 0.25f) * 1.3333334f;
-					float num2 = rescaledTemperature * 0.03f;
-					chanceTree = num * num2 * treeScale;
+					float moistureFactor = (moisture - 0.25f) * 1.3333334f;
+					float temperatureFactor = rescaledTemperature * 0.03f;
+					chanceTree = moistureFactor * temperatureFactor * treeScale;
 					if (chanceTree < treeRoll)
 					{
 						treeRoll -= chanceTree;
 						return false;
 					}
-					float num3 = ((!(treemask > 0.2f)) ? math.remap(-0.6f, 0.2f, 0f, 1f, treemask) : 1f);
-					float num4 = 2f;
-					float num5 = 2f + moisture * 12f;
-					height = 0.5f * (rand.NextFloat(num4, num5) + rand.NextFloat(num4, num5)) * num3 * treeScale;
+					float maskScale = ((!(treemask > 0.2f)) ? math.remap(-0.6f, 0.2f, 0f, 1f, treemask) : 1f);
+					float minHeight = 2f;
+					float maxHeight = 2f + moisture * 12f;
+					height = 0.5f * (rand.NextFloat(minHeight, maxHeight) + rand.NextFloat(minHeight, maxHeight)) * maskScale * treeScale;
 					return true;
 				}
 
 				[MethodImpl(MethodImplOptions.AggressiveInlining)]
 				internal static void TryAddPalmTree(ref MetaTile metaTile, ref TerrainBlockTypes types, ref PostProcessBlocks postBlocks, ref Random tileRand, int cX, int cY, int2 chunkPosMetaLocal, int x, int z, int baseY, float height)
 				{
-					Unity.Mathematics.float2 @float = chunkPosMetaLocal + math.int2(x, z);
-					float4 float2 = MathNoise.snoise4x((Unity.Mathematics.float2)@float * 0.005f + metaTile.RandomOffset8.xy, (Unity.Mathematics.float2)@float * 0.01f + metaTile.RandomOffset8.yz, (Unity.Mathematics.float2)@float * 0.1f + metaTile.RandomOffset8.zw, default(Unity.Mathematics.float2));
-					int num = cX + x;
-					int num2 = cY + z;
-					int3 int2 = math.int3(num, baseY + 1, num2);
-					int num3 = 0;
-					int num4 = 0;
-					if (float2.x >= 0f)
+					Unity.Mathematics.float2 metaLocalPos = chunkPosMetaLocal + math.int2(x, z);
+					float4 noise = MathNoise.snoise4x(metaLocalPos * 0.005f + metaTile.RandomOffset8.xy, metaLocalPos * 0.01f + metaTile.RandomOffset8.yz, metaLocalPos * 0.1f + metaTile.RandomOffset8.zw, default(Unity.Mathematics.float2));
+					int tileX = cX + x;
+					int tileZ = cY + z;
+					int3 treeBase = math.int3(tileX, baseY + 1, tileZ);
+					int treeOdds = 0;
+					int bushOdds = 0;
+					if (noise.x >= 0f)
 					{
-						num3 = ((float2.z > 0.7f) ? 40 : 6);
+						treeOdds = ((noise.z > 0.7f) ? 40 : 6);
 					}
-					if (float2.y >= 0.5f)
+					if (noise.y >= 0.5f)
 					{
-						num4 = ((float2.z > 0.5f) ? 500 : 4);
+						bushOdds = ((noise.z > 0.5f) ? 500 : 4);
 					}
-					uint num5 = tileRand.NextUInt();
-					if ((int)(num5 & 0xFFF) < num3)
+					uint randomBits = tileRand.NextUInt();
+					if ((int)(randomBits & 0xFFF) < treeOdds)
 					{
-						num5 >>= 12;
-						ushort num6 = ((num5 & 0xF) switch
+						randomBits >>= 12;
+						ushort leavesType = ((randomBits & 0xF) switch
 						{
 							0u => types.leavesTemperateLight, 
 							1u => types.leavesTemperateLight, 
@@ -1262,13 +1262,13 @@ namespace TerrainGeneration2
 							3u => types.leavesTemperateDark, 
 							_ => types.leavesTemperate, 
 						});
-						num5 >>= 4;
-						float num7 = (float)(num5 & 0x3F) * 0.015873017f * 5f + 3.5f;
-						SpawnTemperate<PostProcessBlocks, FitCheck>(int2, ref postBlocks, types.logTemperate, num6, types.grassHeathPurple, num7);
+						randomBits >>= 4;
+						float treeHeight = (float)(randomBits & 0x3F) * 0.015873017f * 5f + 3.5f;
+						SpawnTemperate<PostProcessBlocks, FitCheck>(treeBase, ref postBlocks, types.logTemperate, leavesType, types.grassHeathPurple, treeHeight);
 					}
-					if ((int)(tileRand.NextUInt() & 0xFFF) < num4)
+					if ((int)(tileRand.NextUInt() & 0xFFF) < bushOdds)
 					{
-						postBlocks.AddBlock(int2, types.leavesTemperate);
+						postBlocks.AddBlock(treeBase, types.leavesTemperate);
 					}
 				}
 
@@ -1279,31 +1279,31 @@ namespace TerrainGeneration2
 					ResolveTerrainType(temperature, moisture, ref terrainType);
 					float treeRoll = tileRand.NextFloat();
 					float treeScale = 1f;
-					float num = height + 1.5f - 164f;
-					if (num >= 0f && num < 1.5f)
+					float heightAboveWater = height + 1.5f - 164f;
+					if (heightAboveWater >= 0f && heightAboveWater < 1.5f)
 					{
-						treeScale = (1.5f - num) * 0.6666667f;
+						treeScale = (1.5f - heightAboveWater) * 0.6666667f;
 					}
-					int num2 = cX + x;
-					int num3 = cY + z;
-					int3 int5 = math.int3(num2, baseY + 1, num3);
-					if (TryAddTemperate(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var height2, out var _))
+					int tileX = cX + x;
+					int tileZ = cY + z;
+					int3 treeBase = math.int3(tileX, baseY + 1, tileZ);
+					if (TryAddTemperate(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var temperateHeight, out var _))
 					{
-						if (height2 >= 1f)
+						if (temperateHeight >= 1f)
 						{
-							SpawnTemperate<PostProcessBlocks, FitCheck>(int5, ref postBlocks, types.logTemperate, temperateLeavesType, types.berryBush, height2);
+							SpawnTemperate<PostProcessBlocks, FitCheck>(treeBase, ref postBlocks, types.logTemperate, temperateLeavesType, types.berryBush, temperateHeight);
 						}
 					}
-					else if (TryAddTaiga(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var height3, out var _))
+					else if (TryAddTaiga(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var taigaHeight, out var _))
 					{
-						if (height3 >= 1f)
+						if (taigaHeight >= 1f)
 						{
-							SpawnTaiga<PostProcessBlocks, FitCheck>(int5, ref postBlocks, types.logTaiga, types.leavesTaiga, height3);
+							SpawnTaiga<PostProcessBlocks, FitCheck>(treeBase, ref postBlocks, types.logTaiga, types.leavesTaiga, taigaHeight);
 						}
 					}
-					else if (TryAddTropic(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var height4, out var _) && height4 >= 1f)
+					else if (TryAddTropic(temperature, moisture, ref tileRand, treeMask, ref treeRoll, treeScale, out var tropicHeight, out var _) && tropicHeight >= 1f)
 					{
-						SpawnTemperate<PostProcessBlocks, FitCheck>(int5, ref postBlocks, types.logTemperate, temperateLeavesType, types.berryBush, height4);
+						SpawnTemperate<PostProcessBlocks, FitCheck>(treeBase, ref postBlocks, types.logTemperate, temperateLeavesType, types.berryBush, tropicHeight);
 					}
 				}
 
