@@ -1454,13 +1454,13 @@ namespace TerrainGeneration2
 
 			public void AddBlockCircle(int3 midpoint, float radius, ushort blockType)
 			{
-				for (int num = 0; num < IEditCache.CirclePoints.Length; num++)
+				for (int i = 0; i < IEditCache.CirclePoints.Length; i++)
 				{
-					if (IEditCache.CirclePoints[num].Radius > radius)
+					if (IEditCache.CirclePoints[i].Radius > radius)
 					{
 						break;
 					}
-					AddBlock(midpoint + IEditCache.CirclePoints[num].Offset, blockType);
+					AddBlock(midpoint + IEditCache.CirclePoints[i].Offset, blockType);
 				}
 			}
 
@@ -1474,15 +1474,15 @@ namespace TerrainGeneration2
 
 			public void AddBlock(int3 v, ushort blockType)
 			{
-				int2 @int = v.xz & -16;
-				int2 int2 = v.xz & 0xF;
-				if (PerColumnBlocks.TryFindInternalEntryIndex(@int, out var index))
+				int2 columnKey = v.xz & -16;
+				int2 localPos = v.xz & 0xF;
+				if (PerColumnBlocks.TryFindInternalEntryIndex(columnKey, out var index))
 				{
-					PerColumnBlocks.GetInternalValueRef(index).Add(int2.x, v.y, int2.y, blockType);
+					PerColumnBlocks.GetInternalValueRef(index).Add(localPos.x, v.y, localPos.y, blockType);
 					return;
 				}
-				PostProcessColumn value = new PostProcessColumn(int2.x, v.y, int2.y, blockType);
-				PerColumnBlocks.InsertNewInline(ref @int, ref value);
+				PostProcessColumn newColumn = new PostProcessColumn(localPos.x, v.y, localPos.y, blockType);
+				PerColumnBlocks.InsertNewInline(ref columnKey, ref newColumn);
 			}
 
 			public bool Exists(Vector3Int tileLocalBlockPos)
@@ -1490,13 +1490,13 @@ namespace TerrainGeneration2
 				int2 key = math.int2(tileLocalBlockPos.x & -16, tileLocalBlockPos.z & -16);
 				if (PerColumnBlocks.TryFindInternalEntryIndex(key, out var index))
 				{
-					ref PostProcessColumn internalValueRef = ref PerColumnBlocks.GetInternalValueRef(index);
-					int num = tileLocalBlockPos.x & 0xF;
-					int num2 = tileLocalBlockPos.z & 0xF;
-					for (int i = 0; i < internalValueRef.Blocks.Count; i++)
+					ref PostProcessColumn column = ref PerColumnBlocks.GetInternalValueRef(index);
+					int localX = tileLocalBlockPos.x & 0xF;
+					int localZ = tileLocalBlockPos.z & 0xF;
+					for (int i = 0; i < column.Blocks.Count; i++)
 					{
-						ref PostProcessBlock @ref = ref internalValueRef.Blocks.GetRef(i);
-						if (@ref.x == num && @ref.z == num2 && @ref.y == tileLocalBlockPos.y)
+						ref PostProcessBlock block = ref column.Blocks.GetRef(i);
+						if (block.x == localX && block.z == localZ && block.y == tileLocalBlockPos.y)
 						{
 							return true;
 						}
@@ -1599,7 +1599,7 @@ namespace TerrainGeneration2
 
 			public void SetupJob(TerrainGenerator2 generator)
 			{
-				ref MetaTileTracker reference = ref this;
+				ref MetaTileTracker tracker = ref this;
 				MetaTile.Generator jobData = new MetaTile.Generator
 				{
 					Seed = generator.Seed,
@@ -1607,7 +1607,7 @@ namespace TerrainGeneration2
 					Position = Position,
 					Types = TerrainBlockTypes.Get()
 				};
-				reference.GeneratorJob = jobData.Schedule();
+				tracker.GeneratorJob = jobData.Schedule();
 			}
 
 			public void Dispose()
@@ -1676,58 +1676,58 @@ namespace TerrainGeneration2
 
 				public void Execute()
 				{
-					ref MetaTile reference = ref Tile.GetRef();
+					ref MetaTile tile = ref Tile.GetRef();
 					Random rand = SetupRandom(Position.Value, 13441451, Seed);
-					reference.RandomOffset0 = rand.NextFloat4(300f);
-					reference.RandomOffset1 = rand.NextFloat4(300f);
-					reference.RandomOffset2 = rand.NextFloat4(300f);
-					reference.RandomOffset3 = rand.NextFloat4(300f);
-					reference.RandomOffset4 = rand.NextFloat4(300f);
-					reference.RandomOffset5 = rand.NextFloat4(300f);
-					reference.RandomOffset6 = rand.NextFloat4(300f);
-					reference.RandomOffset7 = rand.NextFloat4(300f);
-					reference.RandomOffset8 = rand.NextFloat4(300f);
-					int count = rand.NextInt(3, 5);
-					reference.Hills = new UnsafeNativeArray<FeatureHill, UnsafePersistentAllocator>(count, NativeArrayOptions.UninitializedMemory);
-					CreateHills(ref reference, ref rand);
-					int capacity = rand.NextInt(3, 5);
-					reference.Heaths = new UnsafeNativeList<FeatureHeath, UnsafePersistentAllocator>(capacity);
-					CreateHeaths(ref reference, ref rand);
-					int capacity2 = rand.NextInt(3, 5);
-					reference.Fens = new UnsafeNativeList<FeatureFen, UnsafePersistentAllocator>(capacity2);
-					CreateFens(ref reference, ref rand);
-					reference.Rivers = new UnsafeNativeList<FeatureRiver, UnsafePersistentAllocator>(20);
-					CreateRivers(ref reference, ref rand);
-					int capacity3 = rand.NextInt(3, 7);
-					reference.BigTrees = new UnsafeNativeList<FeatureBigTree, UnsafePersistentAllocator>(capacity3);
-					CreateBigTrees(ref reference, ref Types, ref rand);
+					tile.RandomOffset0 = rand.NextFloat4(300f);
+					tile.RandomOffset1 = rand.NextFloat4(300f);
+					tile.RandomOffset2 = rand.NextFloat4(300f);
+					tile.RandomOffset3 = rand.NextFloat4(300f);
+					tile.RandomOffset4 = rand.NextFloat4(300f);
+					tile.RandomOffset5 = rand.NextFloat4(300f);
+					tile.RandomOffset6 = rand.NextFloat4(300f);
+					tile.RandomOffset7 = rand.NextFloat4(300f);
+					tile.RandomOffset8 = rand.NextFloat4(300f);
+					int hillCount = rand.NextInt(3, 5);
+					tile.Hills = new UnsafeNativeArray<FeatureHill, UnsafePersistentAllocator>(hillCount, NativeArrayOptions.UninitializedMemory);
+					CreateHills(ref tile, ref rand);
+					int heathCount = rand.NextInt(3, 5);
+					tile.Heaths = new UnsafeNativeList<FeatureHeath, UnsafePersistentAllocator>(heathCount);
+					CreateHeaths(ref tile, ref rand);
+					int fenCount = rand.NextInt(3, 5);
+					tile.Fens = new UnsafeNativeList<FeatureFen, UnsafePersistentAllocator>(fenCount);
+					CreateFens(ref tile, ref rand);
+					tile.Rivers = new UnsafeNativeList<FeatureRiver, UnsafePersistentAllocator>(20);
+					CreateRivers(ref tile, ref rand);
+					int bigTreeCount = rand.NextInt(3, 7);
+					tile.BigTrees = new UnsafeNativeList<FeatureBigTree, UnsafePersistentAllocator>(bigTreeCount);
+					CreateBigTrees(ref tile, ref Types, ref rand);
 				}
 
 				internal static void CreateHills(ref MetaTile tile, ref Random rand)
 				{
 					for (int i = 0; i < tile.Hills.Length;)
 					{
-						ref FeatureHill reference = ref tile.Hills.GetRef(i);
-						float value = rand.NextFloat(400f, 1000f);
-						float value2 = rand.NextFloat(400f, 500f);
+						ref FeatureHill hill = ref tile.Hills.GetRef(i);
+						float sizeX = rand.NextFloat(400f, 1000f);
+						float sizeY = rand.NextFloat(400f, 500f);
 						float heightOffset = rand.NextFloat(100f, 150f);
 						if (rand.NextBool())
 						{
-							UnsafeNativeHelper.Swap(ref value, ref value2);
+							UnsafeNativeHelper.Swap(ref sizeX, ref sizeY);
 						}
-						float2 @float = math.float2(value, value2);
-						float2 float2 = 0.7692308f * (rand.NextFloat2() + rand.NextFloat2() * 0.3f);
-						float2 float3 = math.lerp(819.19995f, 3276.8f - @float, float2);
-						float2 float4 = float3 + @float;
-						BoundsPipBurst2D bounds = new BoundsPipBurst2D(float3, float4);
-						BoundsPipBurst2D other = new BoundsPipBurst2D(2054f, 2170f);
-						if (!bounds.Intersects(other))
+						float2 size = math.float2(sizeX, sizeY);
+						float2 placement = 0.7692308f * (rand.NextFloat2() + rand.NextFloat2() * 0.3f);
+						float2 positionMin = math.lerp(819.19995f, 3276.8f - size, placement);
+						float2 positionMax = positionMin + size;
+						BoundsPipBurst2D bounds = new BoundsPipBurst2D(positionMin, positionMax);
+						BoundsPipBurst2D spawnBounds = new BoundsPipBurst2D(2054f, 2170f);
+						if (!bounds.Intersects(spawnBounds))
 						{
-							reference = new FeatureHill
+							hill = new FeatureHill
 							{
 								HeightOffset = heightOffset,
-								PositionMin = float3,
-								PositionMax = float4
+								PositionMin = positionMin,
+								PositionMax = positionMax
 							};
 							i++;
 						}
@@ -1736,49 +1736,49 @@ namespace TerrainGeneration2
 
 				internal static void CreateHeaths(ref MetaTile tile, ref Random rand)
 				{
-					int i = 0;
+					int failedTries = 0;
 					while (tile.Heaths.Count < tile.Heaths.Capacity)
 					{
-						float value = rand.NextFloat(350f, 450f);
-						float value2 = rand.NextFloat(400f, 550f);
+						float sizeX = rand.NextFloat(350f, 450f);
+						float sizeY = rand.NextFloat(400f, 550f);
 						if (rand.NextBool())
 						{
-							UnsafeNativeHelper.Swap(ref value, ref value2);
+							UnsafeNativeHelper.Swap(ref sizeX, ref sizeY);
 						}
-						float2 @float = math.float2(value, value2);
-						float2 float2 = math.lerp(409.59998f, 3686.4f - @float, rand.NextFloat2());
-						float2 float3 = float2 + @float;
-						BoundsPipBurst2D bounds = new BoundsPipBurst2D(float2, float3);
-						BoundsPipBurst2D other = new BoundsPipBurst2D(2054f, 2170f);
-						bool flag = bounds.Intersects(other);
-						if (!flag)
+						float2 size = math.float2(sizeX, sizeY);
+						float2 positionMin = math.lerp(409.59998f, 3686.4f - size, rand.NextFloat2());
+						float2 positionMax = positionMin + size;
+						BoundsPipBurst2D bounds = new BoundsPipBurst2D(positionMin, positionMax);
+						BoundsPipBurst2D spawnBounds = new BoundsPipBurst2D(2054f, 2170f);
+						bool blocked = bounds.Intersects(spawnBounds);
+						if (!blocked)
 						{
 							for (int j = 0; j < tile.Hills.Length; j++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D = new BoundsPipBurst2D(tile.Hills.GetRef(j).PositionMin - 50f, tile.Hills.GetRef(j).PositionMax + 50f);
-								if (boundsPipBurst2D.Intersects(bounds))
+								BoundsPipBurst2D hillBounds = new BoundsPipBurst2D(tile.Hills.GetRef(j).PositionMin - 50f, tile.Hills.GetRef(j).PositionMax + 50f);
+								if (hillBounds.Intersects(bounds))
 								{
-									flag = true;
+									blocked = true;
 									break;
 								}
 							}
 						}
-						if (!flag)
+						if (!blocked)
 						{
 							for (int k = 0; k < tile.Heaths.Count; k++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D2 = new BoundsPipBurst2D(tile.Heaths.GetRef(k).PositionMin - 500f, tile.Heaths.GetRef(k).PositionMax + 500f);
-								if (boundsPipBurst2D2.Intersects(bounds))
+								BoundsPipBurst2D heathBounds = new BoundsPipBurst2D(tile.Heaths.GetRef(k).PositionMin - 500f, tile.Heaths.GetRef(k).PositionMax + 500f);
+								if (heathBounds.Intersects(bounds))
 								{
-									flag = true;
+									blocked = true;
 									break;
 								}
 							}
 						}
-						if (flag)
+						if (blocked)
 						{
-							i += 2;
-							if (i == 50)
+							failedTries += 2;
+							if (failedTries == 50)
 							{
 								break;
 							}
@@ -1790,78 +1790,78 @@ namespace TerrainGeneration2
 						{
 							HeightOffsetConstant = heightOffsetConstant,
 							HeightOffsetScale = heightOffsetScale,
-							PositionMin = float2,
-							PositionMax = float3
+							PositionMin = positionMin,
+							PositionMax = positionMax
 						});
-						i = 0;
+						failedTries = 0;
 					}
 				}
 
 				internal static void CreateFens(ref MetaTile tile, ref Random rand)
 				{
-					int i = 0;
+					int failedTries = 0;
 					while (tile.Fens.Count < tile.Fens.Capacity)
 					{
-						float value = rand.NextFloat(350f, 450f);
-						float value2 = rand.NextFloat(400f, 550f);
+						float sizeX = rand.NextFloat(350f, 450f);
+						float sizeY = rand.NextFloat(400f, 550f);
 						if (rand.NextBool())
 						{
-							UnsafeNativeHelper.Swap(ref value, ref value2);
+							UnsafeNativeHelper.Swap(ref sizeX, ref sizeY);
 						}
-						float2 @float = math.float2(value, value2);
-						float2 float2 = math.lerp(409.59998f, 3686.4f - @float, rand.NextFloat2());
-						float2 float3 = float2 + @float;
-						BoundsPipBurst2D bounds = new BoundsPipBurst2D(float2, float3);
-						BoundsPipBurst2D other = new BoundsPipBurst2D(2054f, 2170f);
-						bool flag = bounds.Intersects(other);
-						if (!flag)
+						float2 size = math.float2(sizeX, sizeY);
+						float2 positionMin = math.lerp(409.59998f, 3686.4f - size, rand.NextFloat2());
+						float2 positionMax = positionMin + size;
+						BoundsPipBurst2D bounds = new BoundsPipBurst2D(positionMin, positionMax);
+						BoundsPipBurst2D spawnBounds = new BoundsPipBurst2D(2054f, 2170f);
+						bool blocked = bounds.Intersects(spawnBounds);
+						if (!blocked)
 						{
 							for (int j = 0; j < tile.Fens.Count; j++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D = new BoundsPipBurst2D(tile.Fens.GetRef(j).PositionMin - 500f, tile.Fens.GetRef(j).PositionMax + 500f);
-								if (boundsPipBurst2D.Intersects(bounds))
+								BoundsPipBurst2D fenBounds = new BoundsPipBurst2D(tile.Fens.GetRef(j).PositionMin - 500f, tile.Fens.GetRef(j).PositionMax + 500f);
+								if (fenBounds.Intersects(bounds))
 								{
-									flag = true;
+									blocked = true;
 									break;
 								}
 							}
 						}
-						if (!flag)
+						if (!blocked)
 						{
 							for (int k = 0; k < tile.Hills.Length; k++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D2 = new BoundsPipBurst2D(tile.Hills.GetRef(k).PositionMin - 50f, tile.Hills.GetRef(k).PositionMax + 50f);
-								if (boundsPipBurst2D2.Intersects(bounds))
+								BoundsPipBurst2D hillBounds = new BoundsPipBurst2D(tile.Hills.GetRef(k).PositionMin - 50f, tile.Hills.GetRef(k).PositionMax + 50f);
+								if (hillBounds.Intersects(bounds))
 								{
-									flag = true;
+									blocked = true;
 									break;
 								}
 							}
 						}
-						if (!flag)
+						if (!blocked)
 						{
 							for (int l = 0; l < tile.Heaths.Count; l++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D3 = new BoundsPipBurst2D(tile.Heaths.GetRef(l).PositionMin - 50f, tile.Heaths.GetRef(l).PositionMax + 50f);
-								if (boundsPipBurst2D3.Intersects(bounds))
+								BoundsPipBurst2D heathBounds = new BoundsPipBurst2D(tile.Heaths.GetRef(l).PositionMin - 50f, tile.Heaths.GetRef(l).PositionMax + 50f);
+								if (heathBounds.Intersects(bounds))
 								{
-									flag = true;
+									blocked = true;
 									break;
 								}
 							}
 						}
-						if (!flag)
+						if (!blocked)
 						{
 							tile.Fens.Add(new FeatureFen
 							{
-								PositionMin = float2,
-								PositionMax = float3
+								PositionMin = positionMin,
+								PositionMax = positionMax
 							});
-							i = 0;
+							failedTries = 0;
 							continue;
 						}
-						i += 2;
-						if (i == 50)
+						failedTries += 2;
+						if (failedTries == 50)
 						{
 							break;
 						}
@@ -1872,126 +1872,126 @@ namespace TerrainGeneration2
 				{
 					for (int i = 0; i < tile.Hills.Length; i++)
 					{
-						ref FeatureHill reference = ref tile.Hills.GetRef(i);
-						int num;
-						float num2 = rand.NextFloat();
-						num = ((!(num2 < 0.4f)) ? ((!(num2 < 0.85f)) ? ((!(num2 < 0.97f)) ? 4 : 3) : 2) : 1);
-						for (int j = 0; j < num; j++)
+						ref FeatureHill hill = ref tile.Hills.GetRef(i);
+						int riverCount;
+						float countRoll = rand.NextFloat();
+						riverCount = ((!(countRoll < 0.4f)) ? ((!(countRoll < 0.85f)) ? ((!(countRoll < 0.97f)) ? 4 : 3) : 2) : 1);
+						for (int j = 0; j < riverCount; j++)
 						{
-							float2 @float = math.lerp(reference.PositionMin, reference.PositionMax, rand.NextFloat(0.2f, 0.8f));
-							float2 float2 = @float;
-							float2 float3 = RandomFloat2Direction(ref rand);
+							float2 pos = math.lerp(hill.PositionMin, hill.PositionMax, rand.NextFloat(0.2f, 0.8f));
+							float2 posStart = pos;
+							float2 dir = RandomFloat2Direction(ref rand);
 							float outwardPressure = rand.NextFloat(0.125f, 0.25f);
 							float widthRoll = rand.NextFloat();
-							FeatureRiver value = new FeatureRiver
+							FeatureRiver river = new FeatureRiver
 							{
 								WidthWater = math.lerp(2f, 5f, widthRoll * widthRoll),
 								WidthLerp = rand.NextFloat(10f, 20f),
 								Positions = new UnsafeNativeList<FeatureRiver.RiverPosition, UnsafePersistentAllocator>(2)
 							};
-							value.Positions.Add(new FeatureRiver.RiverPosition(@float));
+							river.Positions.Add(new FeatureRiver.RiverPosition(pos));
 							for (int k = 0; k < 100; k++)
 							{
-								(float2, float2, float) tuple = Simulate(ref rand, float2, @float, float3, outwardPressure, ref tile);
-								float2 item = tuple.Item1;
-								float2 item2 = tuple.Item2;
-								float item3 = tuple.Item3;
+								(float2, float2, float) best = Simulate(ref rand, posStart, pos, dir, outwardPressure, ref tile);
+								float2 bestPos = best.Item1;
+								float2 bestDir = best.Item2;
+								float bestHeightDist = best.Item3;
 								for (int l = 1; l < 15; l++)
 								{
-									(float2, float2, float) tuple2 = Simulate(ref rand, float2, @float, float3, outwardPressure, ref tile);
-									float2 item4 = tuple2.Item1;
-									float2 item5 = tuple2.Item2;
-									float item6 = tuple2.Item3;
-									if (item6 < item3)
+									(float2, float2, float) candidate = Simulate(ref rand, posStart, pos, dir, outwardPressure, ref tile);
+									float2 candidatePos = candidate.Item1;
+									float2 candidateDir = candidate.Item2;
+									float candidateHeightDist = candidate.Item3;
+									if (candidateHeightDist < bestHeightDist)
 									{
-										item = item4;
-										item2 = item5;
-										item3 = item6;
+										bestPos = candidatePos;
+										bestDir = candidateDir;
+										bestHeightDist = candidateHeightDist;
 									}
 								}
-								value.Positions.Add(new FeatureRiver.RiverPosition(item));
-								@float = item;
-								float3 = item2;
-								if (math.cmax(math.abs(@float - 2048f)) > 1843.2f)
+								river.Positions.Add(new FeatureRiver.RiverPosition(bestPos));
+								pos = bestPos;
+								dir = bestDir;
+								if (math.cmax(math.abs(pos - 2048f)) > 1843.2f)
 								{
 									break;
 								}
 							}
-							value.PostProcess();
-							tile.Rivers.Add(value);
+							river.PostProcess();
+							tile.Rivers.Add(river);
 						}
 					}
 				}
 
 				internal static (float2 pos, float2 dir, float heightDist) Simulate(ref Random rand, float2 posStart, float2 pos, float2 dir, float outwardPressure, ref MetaTile tile)
 				{
-					float num = rand.NextFloat(30f, 70f);
-					float y = rand.NextFloat(-math.PI * 0.3f, math.PI * 0.3f);
+					float segmentLength = rand.NextFloat(30f, 70f);
+					float turnAngle = rand.NextFloat(-math.PI * 0.3f, math.PI * 0.3f);
 					if (math.any(pos != posStart))
 					{
 						float2 vec = math.normalize(pos - posStart);
-						float a = Angle(dir, vec);
-						y = math.lerp(y, a, outwardPressure);
+						float outwardAngle = Angle(dir, vec);
+						turnAngle = math.lerp(turnAngle, outwardAngle, outwardPressure);
 					}
-					dir = Rotate(dir, y);
-					ProcessHills(pos, num, ref dir, ref tile.Hills);
-					ProcessHeaths(pos, num, ref dir, ref tile.Heaths);
-					ProcessBorders(pos, num, ref dir);
-					pos += dir * num;
-					float item = FeatureMainIsland.SampleHeight(ref tile, pos) - 166f;
-					return (pos: pos, dir: dir, heightDist: item);
+					dir = Rotate(dir, turnAngle);
+					ProcessHills(pos, segmentLength, ref dir, ref tile.Hills);
+					ProcessHeaths(pos, segmentLength, ref dir, ref tile.Heaths);
+					ProcessBorders(pos, segmentLength, ref dir);
+					pos += dir * segmentLength;
+					float heightDist = FeatureMainIsland.SampleHeight(ref tile, pos) - 166f;
+					return (pos: pos, dir: dir, heightDist: heightDist);
 				}
 
 				internal static void ProcessBorders(float2 pos, float segmentLength, ref float2 dir)
 				{
-					float2 @float = pos + dir * segmentLength;
-					float2 float2 = 2064f;
-					float2 float3 = 2160f;
-					if (math.any(float2 >= @float))
+					float2 nextPos = pos + dir * segmentLength;
+					float2 avoidMin = 2064f;
+					float2 avoidMax = 2160f;
+					if (math.any(avoidMin >= nextPos))
 					{
 						return;
 					}
-					if (math.any(float3 <= @float))
+					if (math.any(avoidMax <= nextPos))
 					{
 						return;
 					}
-					float2 float4 = math.lerp(float2, float3, 0.5f);
-					float2 float5 = math.normalizesafe(pos - float4);
-					dir = math.normalizesafe(math.lerp(dir, float5, 0.3f));
+					float2 avoidCenter = math.lerp(avoidMin, avoidMax, 0.5f);
+					float2 away = math.normalizesafe(pos - avoidCenter);
+					dir = math.normalizesafe(math.lerp(dir, away, 0.3f));
 				}
 
 				internal static void ProcessHills(float2 pos, float segmentLength, ref float2 dir, ref UnsafeNativeArray<FeatureHill, UnsafePersistentAllocator> hills)
 				{
-					float2 @float = pos + dir * segmentLength;
+					float2 nextPos = pos + dir * segmentLength;
 					for (int i = 0; i < hills.Length; i++)
 					{
-						ref FeatureHill reference = ref hills.GetRef(i);
-						float2 float2 = reference.PositionMin - 20f;
-						float2 float3 = reference.PositionMax + 20f;
-						if (!math.any(float2 >= @float) && !math.any(float3 <= @float))
+						ref FeatureHill hill = ref hills.GetRef(i);
+						float2 hillMin = hill.PositionMin - 20f;
+						float2 hillMax = hill.PositionMax + 20f;
+						if (!math.any(hillMin >= nextPos) && !math.any(hillMax <= nextPos))
 						{
-							float2 float4 = math.lerp(float2, float3, 0.5f);
-							float2 float5 = math.normalizesafe(pos - float4);
-							dir = math.normalizesafe(math.lerp(dir, float5, 0.2f));
-							@float = pos + dir * segmentLength;
+							float2 hillCenter = math.lerp(hillMin, hillMax, 0.5f);
+							float2 away = math.normalizesafe(pos - hillCenter);
+							dir = math.normalizesafe(math.lerp(dir, away, 0.2f));
+							nextPos = pos + dir * segmentLength;
 						}
 					}
 				}
 
 				internal static void ProcessHeaths(float2 pos, float segmentLength, ref float2 dir, ref UnsafeNativeList<FeatureHeath, UnsafePersistentAllocator> heaths)
 				{
-					float2 @float = pos + dir * segmentLength;
+					float2 nextPos = pos + dir * segmentLength;
 					for (int i = 0; i < heaths.Count; i++)
 					{
-						ref FeatureHeath reference = ref heaths.GetRef(i);
-						float2 float2 = reference.PositionMin - 80f;
-						float2 float3 = reference.PositionMax + 80f;
-						if (!math.any(float2 >= @float) && !math.any(float3 <= @float))
+						ref FeatureHeath heath = ref heaths.GetRef(i);
+						float2 heathMin = heath.PositionMin - 80f;
+						float2 heathMax = heath.PositionMax + 80f;
+						if (!math.any(heathMin >= nextPos) && !math.any(heathMax <= nextPos))
 						{
-							float2 float4 = math.lerp(float2, float3, 0.5f);
-							float2 float5 = math.normalizesafe(pos - float4);
-							dir = math.normalizesafe(math.lerp(dir, float5, 0.6f));
-							@float = pos + dir * segmentLength;
+							float2 heathCenter = math.lerp(heathMin, heathMax, 0.5f);
+							float2 away = math.normalizesafe(pos - heathCenter);
+							dir = math.normalizesafe(math.lerp(dir, away, 0.6f));
+							nextPos = pos + dir * segmentLength;
 						}
 					}
 				}
@@ -2000,82 +2000,82 @@ namespace TerrainGeneration2
 				{
 					for (int i = 0; i < tile.BigTrees.Capacity; i++)
 					{
-						int2 value = default(int2);
-						float num = 200f;
+						int2 bestPosition = default(int2);
+						float bestDistance = 200f;
 						for (int j = 0; j < 50; j++)
 						{
-							int2 int2 = math.int2(rand.NextFloat2(409.59998f, 3686.4f) / 128f);
-							float2 float2 = rand.NextFloat2(15f, 113f);
-							float2 float3 = int2 * 128 + float2;
-							float num2 = float.MaxValue;
-							BoundsPipBurst2D boundsPipBurst2D = new BoundsPipBurst2D(2054f, 2170f);
-							if (boundsPipBurst2D.Contains(float3))
+							int2 tileCoords = math.int2(rand.NextFloat2(409.59998f, 3686.4f) / 128f);
+							float2 offsetInTile = rand.NextFloat2(15f, 113f);
+							float2 candidate = tileCoords * 128 + offsetInTile;
+							float minDistance = float.MaxValue;
+							BoundsPipBurst2D spawnBounds = new BoundsPipBurst2D(2054f, 2170f);
+							if (spawnBounds.Contains(candidate))
 							{
 								continue;
 							}
 							for (int k = 0; k < tile.BigTrees.Count; k++)
 							{
-								float2 a = tile.BigTrees.GetRef(k).Position;
-								num2 = math.min(num2, math.csum(math.abs(a - float3)) * 0.5f);
+								float2 otherTreePosition = tile.BigTrees.GetRef(k).Position;
+								minDistance = math.min(minDistance, math.csum(math.abs(otherTreePosition - candidate)) * 0.5f);
 							}
-							if (num2 < num || FeatureMainIsland.SampleHeight(ref tile, float3) <= 166f)
+							if (minDistance < bestDistance || FeatureMainIsland.SampleHeight(ref tile, candidate) <= 166f)
 							{
 								continue;
 							}
 							for (int l = 0; l < tile.Fens.Count; l++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D2 = new BoundsPipBurst2D(tile.Fens.GetRef(l).PositionMin, tile.Fens.GetRef(l).PositionMax);
-								num2 = math.min(num2, boundsPipBurst2D2.ManhattenDistance(float3));
+								BoundsPipBurst2D fenBounds = new BoundsPipBurst2D(tile.Fens.GetRef(l).PositionMin, tile.Fens.GetRef(l).PositionMax);
+								minDistance = math.min(minDistance, fenBounds.ManhattenDistance(candidate));
 							}
-							if (num2 < num)
+							if (minDistance < bestDistance)
 							{
 								continue;
 							}
 							for (int m = 0; m < tile.Hills.Length; m++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D3 = new BoundsPipBurst2D(tile.Hills.GetRef(m).PositionMin, tile.Hills.GetRef(m).PositionMax);
-								num2 = math.min(num2, boundsPipBurst2D3.ManhattenDistance(float3));
+								BoundsPipBurst2D hillBounds = new BoundsPipBurst2D(tile.Hills.GetRef(m).PositionMin, tile.Hills.GetRef(m).PositionMax);
+								minDistance = math.min(minDistance, hillBounds.ManhattenDistance(candidate));
 							}
-							if (num2 < num)
+							if (minDistance < bestDistance)
 							{
 								continue;
 							}
 							for (int n = 0; n < tile.Heaths.Count; n++)
 							{
-								BoundsPipBurst2D boundsPipBurst2D4 = new BoundsPipBurst2D(tile.Heaths.GetRef(n).PositionMin, tile.Heaths.GetRef(n).PositionMax);
-								num2 = math.min(num2, boundsPipBurst2D4.ManhattenDistance(float3));
+								BoundsPipBurst2D heathBounds = new BoundsPipBurst2D(tile.Heaths.GetRef(n).PositionMin, tile.Heaths.GetRef(n).PositionMax);
+								minDistance = math.min(minDistance, heathBounds.ManhattenDistance(candidate));
 							}
-							if (num2 >= num)
+							if (minDistance >= bestDistance)
 							{
-								int num3 = 0;
+								int riverIndex = 0;
 								while (true)
 								{
-									if (num3 < tile.Rivers.Count)
+									if (riverIndex < tile.Rivers.Count)
 									{
-										ref FeatureRiver reference = ref tile.Rivers.GetRef(num3);
-										for (int num4 = 0; num4 < reference.Positions.Count; num4++)
+										ref FeatureRiver river = ref tile.Rivers.GetRef(riverIndex);
+										for (int nodeIndex = 0; nodeIndex < river.Positions.Count; nodeIndex++)
 										{
-											float2 @float = reference.Positions.GetRef(num4).Position;
-											num2 = math.min(num2, math.csum(math.abs(@float - float3)));
+											float2 nodePosition = river.Positions.GetRef(nodeIndex).Position;
+											minDistance = math.min(minDistance, math.csum(math.abs(nodePosition - candidate)));
 										}
-										if (num2 < num)
+										if (minDistance < bestDistance)
 										{
 											break;
 										}
-										num3++;
+										riverIndex++;
 										continue;
 									}
-									num = num2;
-									value = math.int2(float3);
+									bestDistance = minDistance;
+									bestPosition = math.int2(candidate);
 									break;
 								}
 							}
 						}
-						if (!(num <= 200f))
+						if (!(bestDistance <= 200f))
 						{
-							FeatureBigTree value2 = default(FeatureBigTree);
-							value2.Setup(ref tile, ref types, value, rand);
-							tile.BigTrees.Add(value2);
+							FeatureBigTree bigTree = default(FeatureBigTree);
+							bigTree.Setup(ref tile, ref types, bestPosition, rand);
+							tile.BigTrees.Add(bigTree);
 						}
 					}
 				}
