@@ -2093,21 +2093,21 @@ namespace TerrainGeneration2
 					{
 						for (int j = 0; j < 128; j += 16)
 						{
-							float2 @float = math.int2(i, j) + tileMin.Value;
-							ref TileHeightMapChunk reference = ref chunks.GetRef(++index);
-							int num = -1;
+							float2 chunkOrigin = math.int2(i, j) + tileMin.Value;
+							ref TileHeightMapChunk chunk = ref chunks.GetRef(++index);
+							int cellIndex = -1;
 							for (int k = 0; k < 16; k++)
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									float2 position = @float + math.float2(k, l);
+									float2 position = chunkOrigin + math.float2(k, l);
 									float height = SampleHeight(ref metaTile, position);
-									reference.GetHeight(++num) = height;
+									chunk.GetHeight(++cellIndex) = height;
 								}
 							}
 							for (int m = 0; m < 256; m++)
 							{
-								reference.GetTerrainType(m) = 0;
+								chunk.GetTerrainType(m) = 0;
 							}
 						}
 					}
@@ -2115,24 +2115,24 @@ namespace TerrainGeneration2
 
 				public static float SampleHeight(ref MetaTile metaTile, float2 position)
 				{
-					float4 @float = MathNoise.snoise4x(position * 0.003f + metaTile.RandomOffset5.xy, position * 0.003f + metaTile.RandomOffset5.yz, position * 0.003f + metaTile.RandomOffset5.zw, position * 0.001f + metaTile.RandomOffset5.wx);
-					float4 float2 = MathNoise.snoise4x((position + @float.xy * 50f) * 0.0023f + metaTile.RandomOffset6.xy, (position + @float.yz * 50f) * 0.0041f + metaTile.RandomOffset6.yz, (position + @float.zx * 50f) * 0.0079f + metaTile.RandomOffset6.zw, (position + @float.xz * 50f) * 0.00127f + metaTile.RandomOffset6.wx);
-					float value = math.dot(float2, math.float4(1f, 0.5f, 0.25f, 0f));
-					value = math.unlerp(-1.75f, 1.75f, value);
-					value *= value;
-					value *= value;
-					float num = 2f * (math.max(0.5f, float2.w) - 0.5f);
-					num = math.lerp(num, 0f, math.saturate(4f * (value - 0.25f)));
-					float value2 = math.cmax(math.abs(position - 2048f));
-					float value3 = 1f - math.unlerp(1228.8f, 1843.2f, math.clamp(value2, 1228.8f, 1843.2f));
-					float num2 = -8f;
-					float num3 = value * 90f + num * -10f;
-					if (num3 < -3f)
+					float4 warpNoise = MathNoise.snoise4x(position * 0.003f + metaTile.RandomOffset5.xy, position * 0.003f + metaTile.RandomOffset5.yz, position * 0.003f + metaTile.RandomOffset5.zw, position * 0.001f + metaTile.RandomOffset5.wx);
+					float4 heightNoise = MathNoise.snoise4x((position + warpNoise.xy * 50f) * 0.0023f + metaTile.RandomOffset6.xy, (position + warpNoise.yz * 50f) * 0.0041f + metaTile.RandomOffset6.yz, (position + warpNoise.zx * 50f) * 0.0079f + metaTile.RandomOffset6.zw, (position + warpNoise.xz * 50f) * 0.00127f + metaTile.RandomOffset6.wx);
+					float elevation = math.dot(heightNoise, math.float4(1f, 0.5f, 0.25f, 0f));
+					elevation = math.unlerp(-1.75f, 1.75f, elevation);
+					elevation *= elevation;
+					elevation *= elevation;
+					float depression = 2f * (math.max(0.5f, heightNoise.w) - 0.5f);
+					depression = math.lerp(depression, 0f, math.saturate(4f * (elevation - 0.25f)));
+					float centerDistance = math.cmax(math.abs(position - 2048f));
+					float islandMask = 1f - math.unlerp(1228.8f, 1843.2f, math.clamp(centerDistance, 1228.8f, 1843.2f));
+					float seaHeight = -8f;
+					float landHeight = elevation * 90f + depression * -10f;
+					if (landHeight < -3f)
 					{
-						num3 = (num3 + 3f) * 0.1f - 3f;
+						landHeight = (landHeight + 3f) * 0.1f - 3f;
 					}
-					float y = math.lerp(num2, num3, value3);
-					return 166f + y;
+					float heightOffset = math.lerp(seaHeight, landHeight, islandMask);
+					return 166f + heightOffset;
 				}
 			}
 
@@ -2154,73 +2154,73 @@ namespace TerrainGeneration2
 
 				public void OverlapDraw(TileLocation tilePos, ref TileHeightMap heightMap, ref UnsafeNativeArray<float2, UnsafePersistentAllocator> RiverNodePositions)
 				{
-					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
-					float2 @float = metaTileLocalPosition.Value;
-					float2 float2 = (float2)metaTileLocalPosition.Value + 128f;
-					float num = WidthWater + WidthLerp;
-					BoundsPipBurst2D bounds = new BoundsPipBurst2D(@float - num, float2 + num);
+					MetaTileLocalPosition tileMin = tilePos.ToMetaTileLocalPosition();
+					float2 tileMinPos = tileMin.Value;
+					float2 tileMaxPos = (float2)tileMin.Value + 128f;
+					float riverWidth = WidthWater + WidthLerp;
+					BoundsPipBurst2D bounds = new BoundsPipBurst2D(tileMinPos - riverWidth, tileMaxPos + riverWidth);
 					for (int i = 0; i < Positions.Count - 1; i++)
 					{
-						ref RiverPosition reference = ref Positions.GetRef(i);
-						ref RiverPosition reference2 = ref Positions.GetRef(i + 1);
-						float2 float3 = reference2.Position - reference.Position;
-						float num2 = math.length(float3);
-						float3 /= num2;
-						RayPip2D ray = new RayPip2D(reference.Position, float3);
-						if (bounds.IntersectsRay(ray, out var tminOut) && !(tminOut > num2 + num))
+						ref RiverPosition current = ref Positions.GetRef(i);
+						ref RiverPosition next = ref Positions.GetRef(i + 1);
+						float2 segmentDir = next.Position - current.Position;
+						float segmentLength = math.length(segmentDir);
+						segmentDir /= segmentLength;
+						RayPip2D ray = new RayPip2D(current.Position, segmentDir);
+						if (bounds.IntersectsRay(ray, out var tminOut) && !(tminOut > segmentLength + riverWidth))
 						{
-							Draw(ref reference, ref reference2, metaTileLocalPosition, ref heightMap, ref RiverNodePositions);
+							Draw(ref current, ref next, tileMin, ref heightMap, ref RiverNodePositions);
 						}
 					}
 				}
 
 				private void Draw(ref RiverPosition a, ref RiverPosition b, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap, ref UnsafeNativeArray<float2, UnsafePersistentAllocator> RiverNodePositions)
 				{
-					int num = (int)math.remap(30f, 70f, 10f, 23f, math.distance(a.Position, b.Position));
-					num = math.clamp(num, 10, 23);
-					for (int i = 0; i < num; i++)
+					int nodeCount = (int)math.remap(30f, 70f, 10f, 23f, math.distance(a.Position, b.Position));
+					nodeCount = math.clamp(nodeCount, 10, 23);
+					for (int i = 0; i < nodeCount; i++)
 					{
-						float num2 = (float)i / (float)(num - 1);
-						float num3 = math.distance(a.Position, b.Position);
-						float2 @float = a.Position + a.Direction * num3 * num2;
-						float2 float2 = b.Position - b.Direction * num3 * (1f - num2);
-						float2 value = math.lerp(@float, float2, Welremex.Math.SCurvePow3(num2));
-						RiverNodePositions[i] = value;
+						float t = (float)i / (float)(nodeCount - 1);
+						float segmentLength = math.distance(a.Position, b.Position);
+						float2 fromStart = a.Position + a.Direction * segmentLength * t;
+						float2 fromEnd = b.Position - b.Direction * segmentLength * (1f - t);
+						float2 nodePosition = math.lerp(fromStart, fromEnd, Welremex.Math.SCurvePow3(t));
+						RiverNodePositions[i] = nodePosition;
 					}
-					float num4 = WidthWater + WidthLerp;
+					float riverWidth = WidthWater + WidthLerp;
 					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
-					int num5 = -1;
-					float num6 = 1.45f * (num4 + 16f);
-					float num7 = num6 * num6;
+					int chunkIndex = -1;
+					float chunkReach = 1.45f * (riverWidth + 16f);
+					float chunkReachSq = chunkReach * chunkReach;
 					for (int j = 0; j < 128; j += 16)
 					{
 						for (int k = 0; k < 128; k += 16)
 						{
-							num5++;
+							chunkIndex++;
 							float2 pos = math.int2(j, k) + tileMin.Value;
-							float2 float3 = pos + 8f;
-							if (!(ApproxNodeDistsq(ref RiverNodePositions, num, float3) >= num7))
+							float2 chunkCenter = pos + 8f;
+							if (!(ApproxNodeDistsq(ref RiverNodePositions, nodeCount, chunkCenter) >= chunkReachSq))
 							{
-								ref TileHeightMapChunk reference = ref chunks.GetRef(num5);
+								ref TileHeightMapChunk chunk = ref chunks.GetRef(chunkIndex);
 								for (int l = 0; l < 16; l++)
 								{
 									for (int m = 0; m < 16; m++)
 									{
 										float2 position = pos + math.float2(l, m);
-										float num8 = math.sqrt(ApproxNodeDistsq(ref RiverNodePositions, num, position));
-										if (!(num8 > num4))
+										float distance = math.sqrt(ApproxNodeDistsq(ref RiverNodePositions, nodeCount, position));
+										if (!(distance > riverWidth))
 										{
-											float num9 = 161f;
-											int index = reference.GetIndex(l, m);
-											ref float heightRef = ref reference.GetHeight(index);
-											if (num8 < WidthWater)
+											float riverbedHeight = 161f;
+											int index = chunk.GetIndex(l, m);
+											ref float heightRef = ref chunk.GetHeight(index);
+											if (distance < WidthWater)
 											{
-												heightRef = num9;
+												heightRef = riverbedHeight;
 											}
 											else
 											{
-												float num10 = Welremex.Math.SCurvePow3(math.unlerp(WidthWater, num4, num8));
-												heightRef = math.lerp(num9, heightRef, num10);
+												float blend = Welremex.Math.SCurvePow3(math.unlerp(WidthWater, riverWidth, distance));
+												heightRef = math.lerp(riverbedHeight, heightRef, blend);
 											}
 										}
 									}
@@ -2234,9 +2234,9 @@ namespace TerrainGeneration2
 				{
 					if (Positions.Count > 2)
 					{
-						int index = Positions.Count - 1;
+						int lastIndex = Positions.Count - 1;
 						Positions.GetRef(0).Direction = math.normalize(Positions.GetRef(1).Position - Positions.GetRef(0).Position);
-						Positions.GetRef(index).Direction = math.normalize(Positions.GetRef(index).Position - Positions.GetRef(index - 1).Position);
+						Positions.GetRef(lastIndex).Direction = math.normalize(Positions.GetRef(lastIndex).Position - Positions.GetRef(lastIndex - 1).Position);
 					}
 					for (int i = 1; i < Positions.Count - 1; i++)
 					{
@@ -2246,16 +2246,16 @@ namespace TerrainGeneration2
 
 				internal static float ApproxNodeDistsq(ref UnsafeNativeArray<float2, UnsafePersistentAllocator> positions, int nodeCount, float2 position)
 				{
-					float num = math.distancesq(positions[0], position);
+					float minDistSq = math.distancesq(positions[0], position);
 					for (int i = 1; i < nodeCount; i++)
 					{
-						float num2 = math.distancesq(positions[i], position);
-						if (num2 < num)
+						float distSq = math.distancesq(positions[i], position);
+						if (distSq < minDistSq)
 						{
-							num = num2;
+							minDistSq = distSq;
 						}
 					}
-					return num;
+					return minDistSq;
 				}
 
 				public struct RiverPosition
@@ -2305,58 +2305,58 @@ namespace TerrainGeneration2
 
 				public void Draw(MetaTileLocalPosition tilePos, ref PostProcessBlocks postBlocks, int positionY, ushort logType)
 				{
-					int3 @int = math.int3(Position.x - tilePos.Value.x, positionY, Position.y - tilePos.Value.y);
-					float num = BranchMinHeight;
+					int3 basePos = math.int3(Position.x - tilePos.Value.x, positionY, Position.y - tilePos.Value.y);
+					float branchY = BranchMinHeight;
 					Random random = RandomSeeder;
 					do
 					{
-						float num2 = math.remap(0f, Height, BottomRadius, TopRadius, num);
-						int num3 = random.NextInt(2, 5);
-						if (num >= Height)
+						float trunkRadius = math.remap(0f, Height, BottomRadius, TopRadius, branchY);
+						int branchCount = random.NextInt(2, 5);
+						if (branchY >= Height)
 						{
-							num3 = 4;
+							branchCount = 4;
 						}
-						float2 @float = RandomFloat2Direction(ref random);
-						for (int i = 0; i < num3; i++)
+						float2 branchDir = RandomFloat2Direction(ref random);
+						for (int i = 0; i < branchCount; i++)
 						{
-							float num4 = random.NextFloat(2f, 3.3f);
-							if (num >= Height)
+							float leafRadius = random.NextFloat(2f, 3.3f);
+							if (branchY >= Height)
 							{
-								num4 *= 0.75f;
+								leafRadius *= 0.75f;
 							}
-							float num5 = num2 + random.NextFloat(2f, num4);
-							float2 float2 = i switch
+							float branchLength = trunkRadius + random.NextFloat(2f, leafRadius);
+							float2 direction = i switch
 							{
-								0 => @float, 
-								1 => 0f - @float, 
-								2 => math.float2(0f - @float.y, @float.x), 
-								_ => math.float2(@float.y, 0f - @float.x), 
+								0 => branchDir, 
+								1 => 0f - branchDir, 
+								2 => math.float2(0f - branchDir.y, branchDir.x), 
+								_ => math.float2(branchDir.y, 0f - branchDir.x), 
 							};
-							int3 int2 = @int + math.int3(0, (int)num, 0) + math.int3(math.float3(float2.x, 0f, float2.y) * num5 + 0.5f);
-							for (int j = 0 - (int)num4; j <= (int)(num4 + 0.5f); j++)
+							int3 branchEnd = basePos + math.int3(0, (int)branchY, 0) + math.int3(math.float3(direction.x, 0f, direction.y) * branchLength + 0.5f);
+							for (int j = 0 - (int)leafRadius; j <= (int)(leafRadius + 0.5f); j++)
 							{
-								float num7 = math.unlerp(0f - num4, num4, j);
-								num7 = num7 * 2f - 1f;
-								float y = math.sqrt(1f - num7 * num7) * num4;
-								postBlocks.AddBlockCircle(int2 + math.int3(0, j, 0), y, LeavesType);
+								float relY = math.unlerp(0f - leafRadius, leafRadius, j);
+								relY = relY * 2f - 1f;
+								float layerRadius = math.sqrt(1f - relY * relY) * leafRadius;
+								postBlocks.AddBlockCircle(branchEnd + math.int3(0, j, 0), layerRadius, LeavesType);
 							}
-							postBlocks.AddBlock(int2, logType);
+							postBlocks.AddBlock(branchEnd, logType);
 						}
-						if (num >= Height)
+						if (branchY >= Height)
 						{
 							break;
 						}
-						num = math.min(num + BranchInterval, Height);
+						branchY = math.min(branchY + BranchInterval, Height);
 					}
 					while (true);
 					for (int k = 0; k < Height; k++)
 					{
-						float num6 = math.remap(0f, Height, BottomRadius, TopRadius, k);
-						postBlocks.AddBlockCircle(@int + math.int3(0, k, 0), num6, logType);
+						float trunkRadius = math.remap(0f, Height, BottomRadius, TopRadius, k);
+						postBlocks.AddBlockCircle(basePos + math.int3(0, k, 0), trunkRadius, logType);
 					}
 					for (int l = -8; l < 0; l++)
 					{
-						postBlocks.AddBlockCircle(@int + math.int3(0, l, 0), math.lerp(0.5f, BottomRadius, math.unlerp(-8f, 0f, l)), logType);
+						postBlocks.AddBlockCircle(basePos + math.int3(0, l, 0), math.lerp(0.5f, BottomRadius, math.unlerp(-8f, 0f, l)), logType);
 					}
 				}
 			}
@@ -2369,17 +2369,17 @@ namespace TerrainGeneration2
 
 				public void OverlapDraw(ref MetaTile metaTile, TileLocation tilePos, ref TileHeightMap heightMap)
 				{
-					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
-					if (math.all((float2)metaTileLocalPosition.Value + 128f >= PositionMin & (float2)metaTileLocalPosition.Value <= PositionMax))
+					MetaTileLocalPosition tileMin = tilePos.ToMetaTileLocalPosition();
+					if (math.all((float2)tileMin.Value + 128f >= PositionMin & (float2)tileMin.Value <= PositionMax))
 					{
-						Draw(ref metaTile, metaTileLocalPosition, ref heightMap);
+						Draw(ref metaTile, tileMin, ref heightMap);
 					}
 				}
 
 				private void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
 				{
-					int2 @int = (math.int2(math.floor(PositionMin)) - 16) + 1;
-					int2 int2 = (math.int2(math.ceil(PositionMax)) + 16) - 1;
+					int2 areaMin = (math.int2(math.floor(PositionMin)) - 16) + 1;
+					int2 areaMax = (math.int2(math.ceil(PositionMax)) + 16) - 1;
 					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
 					int index = -1;
 					for (int i = 0; i < 128; i += 16)
@@ -2387,39 +2387,39 @@ namespace TerrainGeneration2
 						for (int j = 0; j < 128; j += 16)
 						{
 							index++;
-							int2 int3 = math.int2(i, j) + tileMin.Value;
-							if (math.any(int3 < @int | int3 > int2))
+							int2 chunkOrigin = math.int2(i, j) + tileMin.Value;
+							if (math.any(chunkOrigin < areaMin | chunkOrigin > areaMax))
 							{
 								continue;
 							}
-							ref TileHeightMapChunk reference = ref chunks.GetRef(index);
+							ref TileHeightMapChunk chunk = ref chunks.GetRef(index);
 							for (int k = 0; k < 16; k++)
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)int3 + math.float2(k, l);
-									if (math.any(@float < PositionMin | @float > PositionMax))
+									Unity.Mathematics.float2 pos = (Unity.Mathematics.float2)chunkOrigin + math.float2(k, l);
+									if (math.any(pos < PositionMin | pos > PositionMax))
 									{
 										continue;
 									}
-									float4 float2 = MathNoise.snoise4x(@float * 0.02f + metaTile.RandomOffset7.xy, @float * 0.01f + metaTile.RandomOffset7.yz, @float * 0.007f + metaTile.RandomOffset7.zw, @float * 0.007f + metaTile.RandomOffset7.wx);
-									float num = math.lerp(20f, 100f, math.remap(-1f, 1f, 0f, 1f, float2.z * 0.5f + float2.w * 0.5f));
-									float num2 = math.cmin(math.abs(@float.xyxy - math.float4(PositionMin, PositionMax)));
-									num2 = math.unlerp(0f, num, num2);
-									float num3 = math.saturate(num2);
-									float value = num3 * num3;
-									float num4 = float2.x;
-									float num5 = 164.15f + num4;
-									float num6 = 164.5f + (num4 + 0.3f) * 1.5f;
-									float result = math.lerp(num5, num6, math.saturate((num4 + 0.2f) * 5f + 0.5f));
-									float num7 = 1f - math.saturate(6f * math.abs(0.5f * float2.y + 0.5f * float2.z) - 0.2f);
-									result = math.lerp(result, 163f, num7);
-									int index2 = reference.GetIndex(k, l);
-									ref float heightRef = ref reference.GetHeight(index2);
-									heightRef = math.lerp(heightRef, result, value);
-									if (value > 0.8f)
+									float4 noise = MathNoise.snoise4x(pos * 0.02f + metaTile.RandomOffset7.xy, pos * 0.01f + metaTile.RandomOffset7.yz, pos * 0.007f + metaTile.RandomOffset7.zw, pos * 0.007f + metaTile.RandomOffset7.wx);
+									float fadeWidth = math.lerp(20f, 100f, math.remap(-1f, 1f, 0f, 1f, noise.z * 0.5f + noise.w * 0.5f));
+									float edgeDistance = math.cmin(math.abs(pos.xyxy - math.float4(PositionMin, PositionMax)));
+									edgeDistance = math.unlerp(0f, fadeWidth, edgeDistance);
+									float edgeFactor = math.saturate(edgeDistance);
+									float blend = edgeFactor * edgeFactor;
+									float heightNoise = noise.x;
+									float lowHeight = 164.15f + heightNoise;
+									float highHeight = 164.5f + (heightNoise + 0.3f) * 1.5f;
+									float fenHeight = math.lerp(lowHeight, highHeight, math.saturate((heightNoise + 0.2f) * 5f + 0.5f));
+									float poolBlend = 1f - math.saturate(6f * math.abs(0.5f * noise.y + 0.5f * noise.z) - 0.2f);
+									fenHeight = math.lerp(fenHeight, 163f, poolBlend);
+									int cellIndex = chunk.GetIndex(k, l);
+									ref float heightRef = ref chunk.GetHeight(cellIndex);
+									heightRef = math.lerp(heightRef, fenHeight, blend);
+									if (blend > 0.8f)
 									{
-										reference.GetTerrainType(index2) = 11;
+										chunk.GetTerrainType(cellIndex) = 11;
 									}
 								}
 							}
@@ -2440,17 +2440,17 @@ namespace TerrainGeneration2
 
 				public void OverlapDraw(ref MetaTile metaTile, TileLocation tilePos, ref TileHeightMap heightMap)
 				{
-					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
-					if (math.all((float2)metaTileLocalPosition.Value + 128f >= PositionMin & (float2)metaTileLocalPosition.Value <= PositionMax))
+					MetaTileLocalPosition tileMin = tilePos.ToMetaTileLocalPosition();
+					if (math.all((float2)tileMin.Value + 128f >= PositionMin & (float2)tileMin.Value <= PositionMax))
 					{
-						Draw(ref metaTile, metaTileLocalPosition, ref heightMap);
+						Draw(ref metaTile, tileMin, ref heightMap);
 					}
 				}
 
 				private void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
 				{
-					int2 @int = (math.int2(math.floor(PositionMin)) - 16) + 1;
-					int2 int2 = (math.int2(math.ceil(PositionMax)) + 16) - 1;
+					int2 areaMin = (math.int2(math.floor(PositionMin)) - 16) + 1;
+					int2 areaMax = (math.int2(math.ceil(PositionMax)) + 16) - 1;
 					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
 					int index = -1;
 					for (int i = 0; i < 128; i += 16)
@@ -2458,43 +2458,43 @@ namespace TerrainGeneration2
 						for (int j = 0; j < 128; j += 16)
 						{
 							index++;
-							int2 int3 = math.int2(i, j) + tileMin.Value;
-							if (math.any(int3 < @int | int3 > int2))
+							int2 chunkOrigin = math.int2(i, j) + tileMin.Value;
+							if (math.any(chunkOrigin < areaMin | chunkOrigin > areaMax))
 							{
 								continue;
 							}
-							ref TileHeightMapChunk reference = ref chunks.GetRef(index);
+							ref TileHeightMapChunk chunk = ref chunks.GetRef(index);
 							for (int k = 0; k < 16; k++)
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									Unity.Mathematics.float2 @float = (Unity.Mathematics.float2)int3 + math.float2(k, l);
-									if (math.any(@float < PositionMin | @float > PositionMax))
+									Unity.Mathematics.float2 pos = (Unity.Mathematics.float2)chunkOrigin + math.float2(k, l);
+									if (math.any(pos < PositionMin | pos > PositionMax))
 									{
 										continue;
 									}
-									float4 float2 = MathNoise.snoise4x(@float * 0.003f + metaTile.RandomOffset7.xy, @float * 0.005f + metaTile.RandomOffset7.yz, @float * 0.007f + metaTile.RandomOffset7.zw, @float * 0.007f + metaTile.RandomOffset7.wx);
-									float num = math.lerp(20f, 100f, math.remap(-1f, 1f, 0f, 1f, float2.z * 0.5f + float2.w * 0.5f));
-									float num2 = math.cmin(math.abs(@float.xyxy - math.float4(PositionMin, PositionMax)));
-									num2 = math.unlerp(0f, num, num2);
-									float num3 = math.saturate(num2);
-									float value = num3 * num3;
-									float num4 = float2.x;
-									float num5 = HeightOffsetConstant + HeightOffsetScale * num4;
-									float num6 = 166f + num5;
-									int index2 = reference.GetIndex(k, l);
-									ref float heightRef = ref reference.GetHeight(index2);
-									heightRef = math.lerp(heightRef, num6, value);
-									if (!(value > 0.8f))
+									float4 noise = MathNoise.snoise4x(pos * 0.003f + metaTile.RandomOffset7.xy, pos * 0.005f + metaTile.RandomOffset7.yz, pos * 0.007f + metaTile.RandomOffset7.zw, pos * 0.007f + metaTile.RandomOffset7.wx);
+									float fadeWidth = math.lerp(20f, 100f, math.remap(-1f, 1f, 0f, 1f, noise.z * 0.5f + noise.w * 0.5f));
+									float edgeDistance = math.cmin(math.abs(pos.xyxy - math.float4(PositionMin, PositionMax)));
+									edgeDistance = math.unlerp(0f, fadeWidth, edgeDistance);
+									float edgeFactor = math.saturate(edgeDistance);
+									float blend = edgeFactor * edgeFactor;
+									float heightNoise = noise.x;
+									float heightOffset = HeightOffsetConstant + HeightOffsetScale * heightNoise;
+									float heathHeight = 166f + heightOffset;
+									int cellIndex = chunk.GetIndex(k, l);
+									ref float heightRef = ref chunk.GetHeight(cellIndex);
+									heightRef = math.lerp(heightRef, heathHeight, blend);
+									if (!(blend > 0.8f))
 									{
 										continue;
 									}
-									float num7 = value * float2.y;
-									float num8 = num7 - 0.5f;
-									float num9 = 0f - num7 - 0.5f;
-									float z = float2.z;
-									byte b = (byte)((num8 > num9) ? ((!(num8 > z)) ? 9 : 8) : ((!(num9 > z)) ? 9 : 10));
-									reference.GetTerrainType(index2) = b;
+									float typeNoise = blend * noise.y;
+									float sandScore = typeNoise - 0.5f;
+									float purpleScore = 0f - typeNoise - 0.5f;
+									float grassScore = noise.z;
+									byte terrainType = (byte)((sandScore > purpleScore) ? ((!(sandScore > grassScore)) ? 9 : 8) : ((!(purpleScore > grassScore)) ? 9 : 10));
+									chunk.GetTerrainType(cellIndex) = terrainType;
 								}
 							}
 						}
@@ -2512,17 +2512,17 @@ namespace TerrainGeneration2
 
 				public void OverlapDraw(ref MetaTile metaTile, TileLocation tilePos, ref TileHeightMap heightMap)
 				{
-					MetaTileLocalPosition metaTileLocalPosition = tilePos.ToMetaTileLocalPosition();
-					if (math.all((float2)metaTileLocalPosition.Value + 128f >= PositionMin & (float2)metaTileLocalPosition.Value <= PositionMax))
+					MetaTileLocalPosition tileMin = tilePos.ToMetaTileLocalPosition();
+					if (math.all((float2)tileMin.Value + 128f >= PositionMin & (float2)tileMin.Value <= PositionMax))
 					{
-						Draw(ref metaTile, metaTileLocalPosition, ref heightMap);
+						Draw(ref metaTile, tileMin, ref heightMap);
 					}
 				}
 
 				private void Draw(ref MetaTile metaTile, MetaTileLocalPosition tileMin, ref TileHeightMap heightMap)
 				{
-					int2 @int = (math.int2(math.floor(PositionMin)) - 16) + 1;
-					int2 int2 = (math.int2(math.ceil(PositionMax)) + 16) - 1;
+					int2 areaMin = (math.int2(math.floor(PositionMin)) - 16) + 1;
+					int2 areaMax = (math.int2(math.ceil(PositionMax)) + 16) - 1;
 					ref UnsafeNativeArray<TileHeightMapChunk, UnsafePersistentAllocator> chunks = ref heightMap.Chunks;
 					int index = -1;
 					for (int i = 0; i < 128; i += 16)
@@ -2530,36 +2530,36 @@ namespace TerrainGeneration2
 						for (int j = 0; j < 128; j += 16)
 						{
 							index++;
-							int2 int3 = math.int2(i, j) + tileMin.Value;
-							if (math.any(int3 < @int | int3 > int2))
+							int2 chunkOrigin = math.int2(i, j) + tileMin.Value;
+							if (math.any(chunkOrigin < areaMin | chunkOrigin > areaMax))
 							{
 								continue;
 							}
-							ref TileHeightMapChunk reference = ref chunks.GetRef(index);
+							ref TileHeightMapChunk chunk = ref chunks.GetRef(index);
 							for (int k = 0; k < 16; k++)
 							{
 								for (int l = 0; l < 16; l++)
 								{
-									float2 @float = (float2)int3 + math.float2(k, l);
-									if (math.any(@float < PositionMin | @float > PositionMax))
+									float2 pos = (float2)chunkOrigin + math.float2(k, l);
+									if (math.any(pos < PositionMin | pos > PositionMax))
 									{
 										continue;
 									}
-									float num = math.dot(MathNoise.snoise4x(@float * 0.003f + metaTile.RandomOffset3.xy, @float * 0.01f + metaTile.RandomOffset3.yz, default(float2), default(float2)), math.float4(1f, 0.1f, 0f, 0f));
-									float num2 = math.dot(MathNoise.snoise4x(@float * 0.01f + metaTile.RandomOffset3.zw, @float * 0.02f + metaTile.RandomOffset3.wx, @float * 0.04f + metaTile.RandomOffset4.xy, default(float2)), math.float4(0.5f, 0.4f, 0.1f, 0f));
-									num2 = 0.5f * (num2 + 1f);
-									float num3 = Welremex.Math.SCurvePow3(math.saturate(math.cmin(math.abs(@float.xyxy - math.float4(PositionMin, PositionMax))) * (2f / 700f)));
-									num3 = Welremex.Math.SCurvePow3(num3);
-									num3 = math.min(1f, num3 * num2 + num3);
-									float num4 = math.remap(-1.1f, 1.1f, 0.5f, 1f, num);
-									float num5 = HeightOffset * num4;
-									float num6 = 166f + num5;
-									int index2 = reference.GetIndex(k, l);
-									ref float heightRef = ref reference.GetHeight(index2);
-									heightRef = math.lerp(heightRef, num6, num3);
-									if (num3 > 0.98f)
+									float heightNoise = math.dot(MathNoise.snoise4x(pos * 0.003f + metaTile.RandomOffset3.xy, pos * 0.01f + metaTile.RandomOffset3.yz, default(float2), default(float2)), math.float4(1f, 0.1f, 0f, 0f));
+									float detailNoise = math.dot(MathNoise.snoise4x(pos * 0.01f + metaTile.RandomOffset3.zw, pos * 0.02f + metaTile.RandomOffset3.wx, pos * 0.04f + metaTile.RandomOffset4.xy, default(float2)), math.float4(0.5f, 0.4f, 0.1f, 0f));
+									detailNoise = 0.5f * (detailNoise + 1f);
+									float blend = Welremex.Math.SCurvePow3(math.saturate(math.cmin(math.abs(pos.xyxy - math.float4(PositionMin, PositionMax))) * (2f / 700f)));
+									blend = Welremex.Math.SCurvePow3(blend);
+									blend = math.min(1f, blend * detailNoise + blend);
+									float heightScale = math.remap(-1.1f, 1.1f, 0.5f, 1f, heightNoise);
+									float heightOffset = HeightOffset * heightScale;
+									float hillHeight = 166f + heightOffset;
+									int cellIndex = chunk.GetIndex(k, l);
+									ref float heightRef = ref chunk.GetHeight(cellIndex);
+									heightRef = math.lerp(heightRef, hillHeight, blend);
+									if (blend > 0.98f)
 									{
-										reference.GetTerrainType(index2) = 7;
+										chunk.GetTerrainType(cellIndex) = 7;
 									}
 								}
 							}
