@@ -2673,7 +2673,7 @@ namespace TerrainGeneration2
 
 			private void ProcessChunks(int jobIndex)
 			{
-				ref Tile reference = ref Tile.GetRef();
+				ref Tile tile = ref Tile.GetRef();
 				for (int i = jobIndex; i < Chunks.Count; i += 3)
 				{
 					Chunk chunk = Chunks[i];
@@ -2683,7 +2683,7 @@ namespace TerrainGeneration2
 					}
 					else
 					{
-						FillChunk(chunk, ref reference, jobIndex);
+						FillChunk(chunk, ref tile, jobIndex);
 					}
 				}
 			}
@@ -2699,9 +2699,9 @@ namespace TerrainGeneration2
 				{
 					Chunk chunk = Chunks[i];
 					int priority;
-					bool flag = ChunkUpdating.ShouldKeepChunkLoadedBulk(keepChunkLoadedData, chunk, ChunkUpdating.KeepChunkLoadedData.EChunkLoadedSource.LoadedGenerator, out priority);
-					chunk.DataState = (flag ? Chunk.ChunkDataState.ReadDataReadyFinalizeQueued : Chunk.ChunkDataState.ReadDataReadyCanFinalize);
-					if (flag)
+					bool keepLoaded = ChunkUpdating.ShouldKeepChunkLoadedBulk(keepChunkLoadedData, chunk, ChunkUpdating.KeepChunkLoadedData.EChunkLoadedSource.LoadedGenerator, out priority);
+					chunk.DataState = (keepLoaded ? Chunk.ChunkDataState.ReadDataReadyFinalizeQueued : Chunk.ChunkDataState.ReadDataReadyCanFinalize);
+					if (keepLoaded)
 					{
 						ServerManager.ChunkQueue.EnqueueChunkCompleteLoad(chunk);
 					}
@@ -2717,7 +2717,7 @@ namespace TerrainGeneration2
 			protected unsafe void FillChunk(Chunk chunk, ref Tile tile, int jobIndex)
 			{
 				Vector3Int shiftedPosition = GetShiftedPosition(chunk.Position);
-				int maxHeight = math.max(164, (int)tile.MaxRelevantHeight);
+				int maxHeight = math.max(164, tile.MaxRelevantHeight);
 				if (shiftedPosition.y > maxHeight)
 				{
 					chunk.Data = Chunk.ChunkDataDeduplicator.Get(0);
@@ -2750,46 +2750,46 @@ namespace TerrainGeneration2
 					{
 						for (int j = 0; j < 16; j++)
 						{
-							int num = j + chunkPosition.y;
+							int worldY = j + chunkPosition.y;
 							for (int k = 0; k < 16; k++)
 							{
 								int index = tileChunk.GetIndex(i, k);
-								ushort num2 = (ushort)(tileChunk.GetHeight(index) + 0.5f);
-								byte b = tileChunk.GetTerrainType(index);
-								ushort num3 = 0;
+								ushort surfaceY = (ushort)(tileChunk.GetHeight(index) + 0.5f);
+								byte terrainType = tileChunk.GetTerrainType(index);
+								ushort block = 0;
 								ushort blockType;
-								switch (b)
+								switch (terrainType)
 								{
 								default:
-									if (num < num2)
+									if (worldY < surfaceY)
 									{
-										if (num + 12 < num2)
+										if (worldY + 12 < surfaceY)
 										{
-											num3 = blockTypes.stoneDarkType;
+											block = blockTypes.stoneDarkType;
 										}
-										else if (num + 3 < num2)
+										else if (worldY + 3 < surfaceY)
 										{
-											num3 = blockTypes.stoneType;
+											block = blockTypes.stoneType;
 										}
-										else if (b == 5)
+										else if (terrainType == 5)
 										{
-											num3 = blockTypes.stoneType;
+											block = blockTypes.stoneType;
 										}
-										else if (b == 6)
+										else if (terrainType == 6)
 										{
-											num3 = blockTypes.sandType;
+											block = blockTypes.sandType;
 										}
 										else
 										{
-											num3 = blockTypes.dirtType;
+											block = blockTypes.dirtType;
 										}
 										break;
 									}
-									if (num == num2)
+									if (worldY == surfaceY)
 									{
-										if (num2 > 164)
+										if (surfaceY > 164)
 										{
-											switch (b)
+											switch (terrainType)
 											{
 											case 6:
 												blockType = blockTypes.sandType;
@@ -2813,63 +2813,63 @@ namespace TerrainGeneration2
 												blockType = blockTypes.grassmax;
 												break;
 											}
-											num3 = blockType;
+											block = blockType;
 											break;
 										}
-										num3 = blockTypes.sandType;
+										block = blockTypes.sandType;
 									}
-									else if (num <= 164)
+									else if (worldY <= 164)
 									{
-										num3 = blockTypes.waterType;
+										block = blockTypes.waterType;
 									}
 									break;
 								case 7:
-									if (num == num2)
+									if (worldY == surfaceY)
 									{
-										num3 = blockTypes.snow;
+										block = blockTypes.snow;
 									}
-									else if (num < num2)
+									else if (worldY < surfaceY)
 									{
-										if (num + 12 < num2)
+										if (worldY + 12 < surfaceY)
 										{
-											num3 = blockTypes.stoneDarkType;
+											block = blockTypes.stoneDarkType;
 										}
 										else
 										{
-											num3 = blockTypes.stoneType;
+											block = blockTypes.stoneType;
 										}
 									}
 									break;
 								case 8:
-									if (num == num2)
+									if (worldY == surfaceY)
 									{
-										num3 = blockTypes.sandType;
+										block = blockTypes.sandType;
 									}
-									else if (num < num2)
+									else if (worldY < surfaceY)
 									{
-										if (num + 12 < num2)
+										if (worldY + 12 < surfaceY)
 										{
-											num3 = blockTypes.stoneDarkType;
+											block = blockTypes.stoneDarkType;
 										}
-										else if (num + 9 < num2)
+										else if (worldY + 9 < surfaceY)
 										{
-											num3 = blockTypes.infinitesilicasand;
+											block = blockTypes.infinitesilicasand;
 										}
 										else
 										{
-											num3 = blockTypes.sandType;
+											block = blockTypes.sandType;
 										}
 									}
-									else if (num <= 164)
+									else if (worldY <= 164)
 									{
-										num3 = blockTypes.waterType;
+										block = blockTypes.waterType;
 									}
 									break;
 								case 9:
 								case 10:
-									if (num == num2)
+									if (worldY == surfaceY)
 									{
-										switch (b)
+										switch (terrainType)
 										{
 										case 9:
 											blockType = blockTypes.grassHeath;
@@ -2881,70 +2881,70 @@ namespace TerrainGeneration2
 											blockType = blockTypes.sandType;
 											break;
 										}
-										num3 = blockType;
+										block = blockType;
 									}
-									else if (num < num2)
+									else if (worldY < surfaceY)
 									{
-										if (num + 12 < num2)
+										if (worldY + 12 < surfaceY)
 										{
-											num3 = blockTypes.stoneDarkType;
+											block = blockTypes.stoneDarkType;
 										}
-										else if (num + 3 < num2)
+										else if (worldY + 3 < surfaceY)
 										{
-											num3 = blockTypes.stoneType;
+											block = blockTypes.stoneType;
 										}
 										else
 										{
-											num3 = blockTypes.dirtHeathType;
+											block = blockTypes.dirtHeathType;
 										}
 									}
-									else if (num <= 164)
+									else if (worldY <= 164)
 									{
-										num3 = blockTypes.waterType;
+										block = blockTypes.waterType;
 									}
 									break;
 								case 11:
-									if (num < num2)
+									if (worldY < surfaceY)
 									{
-										if (num + 12 < num2)
+										if (worldY + 12 < surfaceY)
 										{
-											num3 = blockTypes.stoneDarkType;
+											block = blockTypes.stoneDarkType;
 										}
-										else if (num + 3 < num2)
+										else if (worldY + 3 < surfaceY)
 										{
-											num3 = blockTypes.stoneType;
+											block = blockTypes.stoneType;
 										}
 										else
 										{
-											num3 = blockTypes.dirtFenType;
+											block = blockTypes.dirtFenType;
 										}
 									}
-									else if (num == num2)
+									else if (worldY == surfaceY)
 									{
-										num3 = blockTypes.grassFen;
+										block = blockTypes.grassFen;
 									}
-									else if (num <= 164)
+									else if (worldY <= 164)
 									{
-										num3 = blockTypes.waterType;
+										block = blockTypes.waterType;
 									}
 									break;
 								}
-								data[i * 16 * 16 + j * 16 + k] = num3;
+								data[i * 16 * 16 + j * 16 + k] = block;
 							}
 						}
 					}
-					if (!postBlocks.PerColumnBlocks.TryGetValue(chunkPosition.xz & 0x7F, out var value))
+					if (!postBlocks.PerColumnBlocks.TryGetValue(chunkPosition.xz & 0x7F, out var column))
 					{
 						return;
 					}
-					int num4 = chunkPosition.y;
-					int num5 = num4 + 16;
-					for (int l = 0; l < value.Blocks.Count; l++)
+					int minY = chunkPosition.y;
+					int endY = minY + 16;
+					for (int l = 0; l < column.Blocks.Count; l++)
 					{
-						ref PostProcessBlock reference = ref value.Blocks.GetRef(l);
-						if (reference.y >= num4 && reference.y < num5)
+						ref PostProcessBlock postBlock = ref column.Blocks.GetRef(l);
+						if (postBlock.y >= minY && postBlock.y < endY)
 						{
-							data[reference.x * 16 * 16 + (reference.y - num4) * 16 + reference.z] = reference.Type;
+							data[postBlock.x * 16 * 16 + (postBlock.y - minY) * 16 + postBlock.z] = postBlock.Type;
 						}
 					}
 				}
@@ -2952,20 +2952,20 @@ namespace TerrainGeneration2
 
 			public bool FindSpawnPosition(int worldX, int worldZ, out Vector3Int position)
 			{
-				ref Tile reference = ref Tile.GetRef();
-				ref TileHeightMapChunk chunk = ref reference.GetChunk(worldX, worldZ);
-				int num = (int)(chunk.GetHeight(chunk.GetIndex(worldX & 0xF, worldZ & 0xF)) + 1.5f);
-				position = new Vector3Int(worldX, num, worldZ);
-				Vector3Int vector3Int = default(Vector3Int);
-				vector3Int.x = worldX & 0x7F;
-				vector3Int.y = num;
-				vector3Int.z = worldZ & 0x7F;
-				Vector3Int position2 = vector3Int;
-				if (reference.PostBlocks.Exists(position2))
+				ref Tile tile = ref Tile.GetRef();
+				ref TileHeightMapChunk chunk = ref tile.GetChunk(worldX, worldZ);
+				int spawnY = (int)(chunk.GetHeight(chunk.GetIndex(worldX & 0xF, worldZ & 0xF)) + 1.5f);
+				position = new Vector3Int(worldX, spawnY, worldZ);
+				Vector3Int tileLocal = default(Vector3Int);
+				tileLocal.x = worldX & 0x7F;
+				tileLocal.y = spawnY;
+				tileLocal.z = worldZ & 0x7F;
+				Vector3Int tileLocalPos = tileLocal;
+				if (tile.PostBlocks.Exists(tileLocalPos))
 				{
 					return false;
 				}
-				if (reference.PostBlocks.Exists(position2.Add(0, 1, 0)))
+				if (tile.PostBlocks.Exists(tileLocalPos.Add(0, 1, 0)))
 				{
 					return false;
 				}
