@@ -321,7 +321,7 @@ namespace TerrainGeneration2
 				MetaTiles.Insert(metaTileLocation, metaTileTracker);
 				MetaTiles.TryFindInternalEntryIndex(metaTileLocation, out index);
 			}
-			MetaTileLocalPosition metaTileLocalPosition = MetaTileLocalPosition.FromChunk((int3)chunk);
+			MetaTileLocalPosition localPosition = MetaTileLocalPosition.FromChunk((int3)chunk);
 			ref MetaTileTracker metaTile = ref MetaTiles.UnsafeGetValue(index);
 			metaTile.GeneratorJob.Complete();
 			metaTile.LastFrameUsed = UnityEngine.Time.frameCount;
@@ -370,7 +370,7 @@ namespace TerrainGeneration2
 					RoughHeight = 166f
 				});
 			}
-			float2 pos = metaTileLocalPosition.Value;
+			float2 pos = localPosition.Value;
 			for (int m = 0; m < refRO.Rivers.Count; m++)
 			{
 				ref MetaTile.FeatureRiver river = ref refRO.Rivers.GetRef(m);
