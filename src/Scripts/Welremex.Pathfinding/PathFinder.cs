@@ -240,29 +240,29 @@ namespace AI
             public PathFinder.Flowfield.ESingleHeuristicResult TryGetSingleHeuristic(int3 position, out float fieldHeuristic)
             {
                 fieldHeuristic = 0f;
-                int3 @int = position & -16;
+                int3 chunkPosition = position & -16;
                 PathFinder.Flowfield.EntryRange entryRange;
-                if (!this.ChunkHeuristics.TryGetValue(@int, out entryRange))
+                if (!this.ChunkHeuristics.TryGetValue(chunkPosition, out entryRange))
                 {
                     fieldHeuristic = 0f;
                     return PathFinder.Flowfield.ESingleHeuristicResult.NotFound;
                 }
-                bool flag = false;
-                int3 int2 = position & 15;
+                bool found = false;
+                int3 localPosition = position & 15;
                 for (int i = entryRange.IndexStart; i < entryRange.IndexMaxExclusive; i++)
                 {
-                    ref PathFinder.Flowfield.Entry ptr = ref this.Entries.GetRef(i);
-                    if (math.all(int2 >= ptr.Min.Int3 & int2 <= ptr.MaxInclusive.Int3))
+                    ref PathFinder.Flowfield.Entry entry = ref this.Entries.GetRef(i);
+                    if (math.all(localPosition >= entry.Min.Int3 & localPosition <= entry.MaxInclusive.Int3))
                     {
-                        if (flag)
+                        if (found)
                         {
                             return PathFinder.Flowfield.ESingleHeuristicResult.Multiple;
                         }
-                        flag = true;
-                        fieldHeuristic = ptr.Distance;
+                        found = true;
+                        fieldHeuristic = entry.Distance;
                     }
                 }
-                if (!flag)
+                if (!found)
                 {
                     return PathFinder.Flowfield.ESingleHeuristicResult.NotFound;
                 }
@@ -271,29 +271,29 @@ namespace AI
             
             public bool TryGetHeuristic(int3 position, float referenceHeuristic, out float fieldHeuristic)
             {
-                int3 @int = position & -16;
+                int3 chunkPosition = position & -16;
                 PathFinder.Flowfield.EntryRange entryRange;
-                if (this.ChunkHeuristics.TryGetValue(@int, out entryRange))
+                if (this.ChunkHeuristics.TryGetValue(chunkPosition, out entryRange))
                 {
-                    float num = 0f;
-                    float num2 = float.MaxValue;
-                    int3 int2 = position & 15;
+                    float closestDistance = 0f;
+                    float smallestDifference = float.MaxValue;
+                    int3 localPosition = position & 15;
                     for (int i = entryRange.IndexStart; i < entryRange.IndexMaxExclusive; i++)
                     {
-                        ref PathFinder.Flowfield.Entry ptr = ref this.Entries.GetRef(i);
-                        if (math.all(int2 >= ptr.Min.Int3 & int2 <= ptr.MaxInclusive.Int3))
+                        ref PathFinder.Flowfield.Entry entry = ref this.Entries.GetRef(i);
+                        if (math.all(localPosition >= entry.Min.Int3 & localPosition <= entry.MaxInclusive.Int3))
                         {
-                            float num3 = math.abs(ptr.Distance - referenceHeuristic);
-                            if (num3 < num2)
+                            float difference = math.abs(entry.Distance - referenceHeuristic);
+                            if (difference < smallestDifference)
                             {
-                                num2 = num3;
-                                num = ptr.Distance;
+                                smallestDifference = difference;
+                                closestDistance = entry.Distance;
                             }
                         }
                     }
-                    if (num2 != float.MaxValue)
+                    if (smallestDifference != float.MaxValue)
                     {
-                        fieldHeuristic = num;
+                        fieldHeuristic = closestDistance;
                         return true;
                     }
                     fieldHeuristic = 0f;
@@ -308,19 +308,19 @@ namespace AI
             
             public bool TryGetHeuristic(int3 position, Vector3Byte localMin, Vector3Byte localMax, out float fieldHeuristic)
             {
-                int3 @int = position & -16;
+                int3 chunkPosition = position & -16;
                 PathFinder.Flowfield.EntryRange entryRange;
-                if (!this.ChunkHeuristics.TryGetValue(@int, out entryRange))
+                if (!this.ChunkHeuristics.TryGetValue(chunkPosition, out entryRange))
                 {
                     fieldHeuristic = 0f;
                     return false;
                 }
                 for (int i = entryRange.IndexStart; i < entryRange.IndexMaxExclusive; i++)
                 {
-                    ref PathFinder.Flowfield.Entry ptr = ref this.Entries.GetRef(i);
-                    if (localMin == ptr.Min && localMax == ptr.MaxInclusive)
+                    ref PathFinder.Flowfield.Entry entry = ref this.Entries.GetRef(i);
+                    if (localMin == entry.Min && localMax == entry.MaxInclusive)
                     {
-                        fieldHeuristic = ptr.Distance;
+                        fieldHeuristic = entry.Distance;
                         return true;
                     }
                 }
@@ -330,34 +330,34 @@ namespace AI
             
             public bool TryGetAverageHeuristic(int3 position, out float fieldHeuristic)
             {
-                int3 @int = position & -16;
+                int3 chunkPosition = position & -16;
                 PathFinder.Flowfield.EntryRange entryRange;
-                if (this.ChunkHeuristics.TryGetValue(@int, out entryRange))
+                if (this.ChunkHeuristics.TryGetValue(chunkPosition, out entryRange))
                 {
-                    float num = 0f;
-                    int num2 = 0;
-                    int3 int2 = position & 15;
+                    float distanceSum = 0f;
+                    int matchCount = 0;
+                    int3 localPosition = position & 15;
                     for (int i = entryRange.IndexStart; i < entryRange.IndexMaxExclusive; i++)
                     {
-                        ref PathFinder.Flowfield.Entry ptr = ref this.Entries.GetRef(i);
-                        if (math.all(int2 >= ptr.Min.Int3 & int2 <= ptr.MaxInclusive.Int3))
+                        ref PathFinder.Flowfield.Entry entry = ref this.Entries.GetRef(i);
+                        if (math.all(localPosition >= entry.Min.Int3 & localPosition <= entry.MaxInclusive.Int3))
                         {
-                            num += ptr.Distance;
-                            num2++;
+                            distanceSum += entry.Distance;
+                            matchCount++;
                         }
                     }
-                    int num3 = num2;
-                    if (num3 == 1)
+                    int matches = matchCount;
+                    if (matches == 1)
                     {
-                        fieldHeuristic = num;
+                        fieldHeuristic = distanceSum;
                         return true;
                     }
-                    if (num3 == 0)
+                    if (matches == 0)
                     {
                         fieldHeuristic = 0f;
                         return false;
                     }
-                    fieldHeuristic = num / (float)num2;
+                    fieldHeuristic = distanceSum / (float)matchCount;
                     return true;
                 }
                 else
@@ -369,22 +369,22 @@ namespace AI
             
             public void Insert(int3 chunkPosition, PathFinder.Flowfield.Entry entry, ref UnsafeNativeLinearHashmap<int3, short, UnsafeInt3Hasher, UnsafePersistentAllocator> chunkSizes)
             {
-                int num;
-                if (this.ChunkHeuristics.TryFindInternalEntryIndex(chunkPosition, out num))
+                int entryIndex;
+                if (this.ChunkHeuristics.TryFindInternalEntryIndex(chunkPosition, out entryIndex))
                 {
-                    ref PathFinder.Flowfield.EntryRange ptr = ref this.ChunkHeuristics._Entries.GetRef(num).Value;
-                    this.Entries.GetRef(ptr.IndexMaxExclusive++) = entry;
+                    ref PathFinder.Flowfield.EntryRange range = ref this.ChunkHeuristics._Entries.GetRef(entryIndex).Value;
+                    this.Entries.GetRef(range.IndexMaxExclusive++) = entry;
                     return;
                 }
-                short num2;
-                chunkSizes.TryGetValue(chunkPosition, out num2);
+                short chunkEntryCount;
+                chunkSizes.TryGetValue(chunkPosition, out chunkEntryCount);
                 this.ChunkHeuristics.TryInsertNew(chunkPosition, new PathFinder.Flowfield.EntryRange
                 {
                     IndexStart = this._EntriesClaimed,
                     IndexMaxExclusive = this._EntriesClaimed + 1
                 });
                 this.Entries.GetRef(this._EntriesClaimed) = entry;
-                this._EntriesClaimed += (int)num2;
+                this._EntriesClaimed += chunkEntryCount;
             }
             
             public Welremex.Collections.Native.UnsafeNativeLinearHashmap<int3, PathFinder.Flowfield.EntryRange, UnsafeInt3Hasher, UnsafePersistentAllocator> ChunkHeuristics;
