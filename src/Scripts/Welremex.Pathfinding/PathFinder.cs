@@ -558,26 +558,26 @@ namespace AI
                 methodContext.Result = PathFinder.EFlowFieldPathResult.Success;
                 return;
             }
-            PathFinder.EFlowFieldPathResult result = PathFinder.BFind(ref methodContext, ref navWorld, ref nativeContext, ref flowField, out state.goalListPointer, ref state);
-            if (result != PathFinder.EFlowFieldPathResult.Success)
+            PathFinder.EFlowFieldPathResult findResult = PathFinder.BFind(ref methodContext, ref navWorld, ref nativeContext, ref flowField, out state.goalListPointer, ref state);
+            if (findResult != PathFinder.EFlowFieldPathResult.Success)
             {
-                methodContext.Result = result;
+                methodContext.Result = findResult;
                 return;
             }
             state.roughResult = PathFinder.BRoughPath(ref methodContext, ref nativeContext, ref flowField, ref state);
-            bool flag = state.roughResult == PathFinder.EFlowFieldPathResult.SuccessPartial;
-            if (state.roughResult != PathFinder.EFlowFieldPathResult.Success && !flag)
+            bool isPartial = state.roughResult == PathFinder.EFlowFieldPathResult.SuccessPartial;
+            if (state.roughResult != PathFinder.EFlowFieldPathResult.Success && !isPartial)
             {
                 methodContext.Result = state.roughResult;
                 return;
             }
-            PathFinder.EFlowFieldPathResult result2 = PathFinder.BPath(ref methodContext, ref nativeContext, ref state);
-            if (result2 == PathFinder.EFlowFieldPathResult.Success && flag)
+            PathFinder.EFlowFieldPathResult pathResult = PathFinder.BPath(ref methodContext, ref nativeContext, ref state);
+            if (pathResult == PathFinder.EFlowFieldPathResult.Success && isPartial)
             {
                 methodContext.Result = PathFinder.EFlowFieldPathResult.SuccessPartial;
                 return;
             }
-            methodContext.Result = result2;
+            methodContext.Result = pathResult;
         }
         
         [BurstCompile(OptimizeFor = OptimizeFor.Performance)]
@@ -690,15 +690,15 @@ namespace AI
             state.closestNode = default(PathFinder.PathFinderNode);
             state.start = methodContext.start;
             state.goal = methodContext.goal;
-            int num = methodContext.maxRange;
-            float num2 = (float)num;
-            if (num < 1000000000)
+            int maxRange = methodContext.maxRange;
+            float maxHeuristic = (float)maxRange;
+            if (maxRange < 1000000000)
             {
-                if (PathFinder.EstimatedWalkDistance(state.start, state.goal) > num)
+                if (PathFinder.EstimatedWalkDistance(state.start, state.goal) > maxRange)
                 {
                     return PathFinder.EPathFindingResult.OutOfRange;
                 }
-                num2 = (float)((int)(num * state.heuristicAgression * PathFinder.DEFAULT_HEURISTIC_AGRESSION));
+                maxHeuristic = (float)((int)(maxRange * state.heuristicAgression * PathFinder.DEFAULT_HEURISTIC_AGRESSION));
             }
             if (math.all(state.start == state.goal))
             {
@@ -706,23 +706,23 @@ namespace AI
                 pathFinderContext.Path.positions.PrepareAddNoResize() = state.start;
                 return PathFinder.EPathFindingResult.Success;
             }
-            PathFinder.EPathFindingResult result = PathFinder.BFind(ref methodContext, ref pathWorldContext, ref pathFinderContext, out state.goalListPointer, ref state);
-            if (result != PathFinder.EPathFindingResult.Success)
+            PathFinder.EPathFindingResult findResult = PathFinder.BFind(ref methodContext, ref pathWorldContext, ref pathFinderContext, out state.goalListPointer, ref state);
+            if (findResult != PathFinder.EPathFindingResult.Success)
             {
-                return result;
+                return findResult;
             }
-            state.roughResult = PathFinder.BRoughFind(ref methodContext, ref pathFinderContext, num2, ref state);
-            bool flag = state.roughResult == PathFinder.EPathFindingResult.SuccessPartial;
-            if (state.roughResult != PathFinder.EPathFindingResult.Success && !flag)
+            state.roughResult = PathFinder.BRoughFind(ref methodContext, ref pathFinderContext, maxHeuristic, ref state);
+            bool isPartial = state.roughResult == PathFinder.EPathFindingResult.SuccessPartial;
+            if (state.roughResult != PathFinder.EPathFindingResult.Success && !isPartial)
             {
                 return state.roughResult;
             }
-            PathFinder.EPathFindingResult result2 = PathFinder.BPath(ref methodContext, ref pathFinderContext, ref state);
-            if (result2 == PathFinder.EPathFindingResult.Success && flag)
+            PathFinder.EPathFindingResult pathResult = PathFinder.BPath(ref methodContext, ref pathFinderContext, ref state);
+            if (pathResult == PathFinder.EPathFindingResult.Success && isPartial)
             {
                 return PathFinder.EPathFindingResult.SuccessPartial;
             }
-            return result2;
+            return pathResult;
         }
         
         [BurstCompile(OptimizeFor = OptimizeFor.Performance)]
@@ -747,13 +747,13 @@ namespace AI
                 Distance = methodContext.roughMaxRange + 2f
             };
             state.bestNode = default(PathFinder.LandmarkNavMeshNode);
-            ref NavMesh ptr = ref navMeshPointer.GetRef();
-            if (PathFinder.ProcessLandmarks(ref ptr, methodContext.landmarkType, ref pathFinderContext.landmarksPlausible, methodContext.filter, ref filteredLandmark, (Vector3Int)state.start, 0f))
+            ref NavMesh startMesh = ref navMeshPointer.GetRef();
+            if (PathFinder.ProcessLandmarks(ref startMesh, methodContext.landmarkType, ref pathFinderContext.landmarksPlausible, methodContext.filter, ref filteredLandmark, (Vector3Int)state.start, 0f))
             {
                 state.bestNode = new PathFinder.LandmarkNavMeshNode(default(PathFinder.BackPointer), new PathFinder.BackPointer(navMeshPointer, state.start));
             }
             pathFinderContext.navMeshBackPointers.Clear();
-            PathFinder.BLandmarkRoughFindInit(ref ptr, ref pathFinderContext.navMeshNodeHeap, ref pathFinderContext.landmarkNodes, ref pathFinderContext.navMeshBackPointers, ref state);
+            PathFinder.BLandmarkRoughFindInit(ref startMesh, ref pathFinderContext.navMeshNodeHeap, ref pathFinderContext.landmarkNodes, ref pathFinderContext.navMeshBackPointers, ref state);
             state.roughResult = PathFinder.BLandmarkRoughFind(ref methodContext, ref pathFinderContext.navMeshNodeHeap, ref pathFinderContext.landmarkNodes, ref pathFinderContext.navMeshBackPointers, ref filteredLandmark, ref state.bestNode, ref pathFinderContext.landmarksPlausible, ref state);
             if (state.roughResult != PathFinder.ELandmarkPathFindingResult.Success)
             {
