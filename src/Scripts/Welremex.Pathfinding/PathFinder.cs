@@ -780,57 +780,57 @@ namespace AI
         
         static PathFinder.EFlowFieldPathResult BPath(ref PathFinder.InternalPathFlowfieldContext methodContext, ref PathFinder.PathFinderNativeContext pathFinderContext, ref PathFinder.FlowfieldPathState state)
         {
-            ref UnsafeNativeList<PathFinder.RoughDataPortal, UnsafePersistentAllocator> @ref = ref pathFinderContext.roughDataPortals;
-            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> ref2 = ref pathFinderContext.navMeshBackPointers;
-            @ref.Clear();
-            int3 int2;
+            ref UnsafeNativeList<PathFinder.RoughDataPortal, UnsafePersistentAllocator> portals = ref pathFinderContext.roughDataPortals;
+            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> backPointers = ref pathFinderContext.navMeshBackPointers;
+            portals.Clear();
+            int3 pathEnd;
             if (state.roughResult == PathFinder.EFlowFieldPathResult.SuccessPartial)
             {
-                int2 = state.closestNode.current.MeshEntry;
+                pathEnd = state.closestNode.current.MeshEntry;
             }
             else
             {
-                int2 = state.goal;
+                pathEnd = state.goal;
             }
-            PathFinder.RoughDataPortal item = new PathFinder.RoughDataPortal(default(NavMeshPointer), int2, new NavMeshConnectionWorld(int2, int2), 0f, -1);
-            @ref.Add(item);
-            int num = 0;
-            int count = @ref.Count;
+            PathFinder.RoughDataPortal endPortal = new PathFinder.RoughDataPortal(default(NavMeshPointer), pathEnd, new NavMeshConnectionWorld(pathEnd, pathEnd), 0f, -1);
+            portals.Add(endPortal);
+            int layerStart = 0;
+            int count = portals.Count;
             PathFinder.BackPointer current = state.closestNode.current;
             PathFinder.BackPointer previous = state.closestNode.previous;
-            int num2 = 0;
-            while (num2++ < methodContext.NodeIterationLimit)
+            int iterations = 0;
+            while (iterations++ < methodContext.NodeIterationLimit)
             {
                 if (previous.Mesh.IsValid)
                 {
-                    ref NavMesh ptr = ref current.Mesh.GetRef();
+                    ref NavMesh mesh = ref current.Mesh.GetRef();
                     pathFinderContext.meshConnectionsCache.Clear();
-                    ptr.GetNeighbourConnections(previous.Mesh, ref pathFinderContext.meshConnectionsCache);
+                    mesh.GetNeighbourConnections(previous.Mesh, ref pathFinderContext.meshConnectionsCache);
                     for (int i = 0; i < pathFinderContext.meshConnectionsCache.Count; i++)
                     {
-                        NavMeshConnectionWorld navMeshConnectionWorld = pathFinderContext.meshConnectionsCache[i].ToWorld(ptr.ChunkPosition);
+                        NavMeshConnectionWorld navMeshConnectionWorld = pathFinderContext.meshConnectionsCache[i].ToWorld(mesh.ChunkPosition);
                         float internalDistance = navMeshConnectionWorld.InternalDistance;
-                        ref PathFinder.RoughDataPortal ptr2 = ref @ref.GetRef(num);
-                        int num3 = num;
-                        float num4 = ptr2.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, ptr2.PortalOut.end);
-                        for (int j = num + 1; j < count; j++)
+                        ref PathFinder.RoughDataPortal firstPortal = ref portals.GetRef(layerStart);
+                        int bestIndex = layerStart;
+                        float bestDistance = firstPortal.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, firstPortal.PortalOut.end);
+                        for (int j = layerStart + 1; j < count; j++)
                         {
-                            ref PathFinder.RoughDataPortal ptr3 = ref @ref.GetRef(j);
-                            float num5 = ptr3.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, ptr3.PortalOut.end);
-                            if (num5 < num4)
+                            ref PathFinder.RoughDataPortal candidate = ref portals.GetRef(j);
+                            float distance = candidate.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, candidate.PortalOut.end);
+                            if (distance < bestDistance)
                             {
-                                num3 = j;
-                                num4 = num5;
+                                bestIndex = j;
+                                bestDistance = distance;
                             }
                         }
-                        ref PathFinder.RoughDataPortal ptr4 = ref @ref.GetRef(num3);
-                        PathFinder.RoughDataPortal item2 = new PathFinder.RoughDataPortal(current.Mesh, ptr4.PortalOut.end, navMeshConnectionWorld, num4, num3);
-                        @ref.Add(item2);
+                        ref PathFinder.RoughDataPortal bestPortal = ref portals.GetRef(bestIndex);
+                        PathFinder.RoughDataPortal portal = new PathFinder.RoughDataPortal(current.Mesh, bestPortal.PortalOut.end, navMeshConnectionWorld, bestDistance, bestIndex);
+                        portals.Add(portal);
                     }
-                    num = count;
-                    count = @ref.Count;
+                    layerStart = count;
+                    count = portals.Count;
                     PathFinder.BackPointer backPointer;
-                    if (!ref2.TryGetValue(previous.MeshEntry, out backPointer))
+                    if (!backPointers.TryGetValue(previous.MeshEntry, out backPointer))
                     {
                         return PathFinder.EFlowFieldPathResult.Fail;
                     }
@@ -840,45 +840,45 @@ namespace AI
                 else
                 {
                     current.Mesh.GetRef();
-                    NavMeshConnectionWorld navMeshConnectionWorld2 = new NavMeshConnectionWorld(state.start, state.start);
-                    ref PathFinder.RoughDataPortal ptr5 = ref @ref.GetRef(num);
-                    int num6 = num;
-                    float num7 = ptr5.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, ptr5.PortalOut.end);
-                    for (int k = num + 1; k < count; k++)
+                    NavMeshConnectionWorld startConnection = new NavMeshConnectionWorld(state.start, state.start);
+                    ref PathFinder.RoughDataPortal firstPortal = ref portals.GetRef(layerStart);
+                    int bestIndex = layerStart;
+                    float bestDistance = firstPortal.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, firstPortal.PortalOut.end);
+                    for (int k = layerStart + 1; k < count; k++)
                     {
-                        ref PathFinder.RoughDataPortal ptr6 = ref @ref.GetRef(k);
-                        float num8 = ptr6.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, ptr6.PortalOut.end);
-                        if (num8 < num7)
+                        ref PathFinder.RoughDataPortal candidate = ref portals.GetRef(k);
+                        float distance = candidate.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, candidate.PortalOut.end);
+                        if (distance < bestDistance)
                         {
-                            num6 = k;
-                            num7 = num8;
+                            bestIndex = k;
+                            bestDistance = distance;
                         }
                     }
-                    ref PathFinder.RoughDataPortal ptr7 = ref @ref.GetRef(num6);
-                    num = @ref.Count;
-                    PathFinder.RoughDataPortal item3 = new PathFinder.RoughDataPortal(current.Mesh, ptr7.PortalOut.end, navMeshConnectionWorld2, num7, num6);
-                    @ref.Add(item3);
+                    ref PathFinder.RoughDataPortal bestPortal = ref portals.GetRef(bestIndex);
+                    layerStart = portals.Count;
+                    PathFinder.RoughDataPortal startPortal = new PathFinder.RoughDataPortal(current.Mesh, bestPortal.PortalOut.end, startConnection, bestDistance, bestIndex);
+                    portals.Add(startPortal);
                     break;
                 }
             }
-            if (num2 >= methodContext.NodeIterationLimit)
+            if (iterations >= methodContext.NodeIterationLimit)
             {
                 return PathFinder.EFlowFieldPathResult.IterationLimit;
             }
             pathFinderContext.Path.Reset(state.start, state.goal);
-            PathFinder.RoughDataPortal roughDataPortal = @ref[num];
+            PathFinder.RoughDataPortal roughDataPortal = portals[layerStart];
             while (roughDataPortal.NavMesh.IsValid)
             {
-                ref NavMesh ptr8 = ref roughDataPortal.NavMesh.GetRef();
+                ref NavMesh mesh = ref roughDataPortal.NavMesh.GetRef();
                 int3 start = roughDataPortal.PortalOut.start;
                 int3 entry = roughDataPortal.Entry;
                 PathFinder.EFlowFieldPathResult result;
-                if (!PathFinder.FindPathInNavMesh(ref pathFinderContext.PreciseData, start, entry, ref ptr8, ref pathFinderContext.Path))
+                if (!PathFinder.FindPathInNavMesh(ref pathFinderContext.PreciseData, start, entry, ref mesh, ref pathFinderContext.Path))
                 {
                     result = PathFinder.EFlowFieldPathResult.Fail;
                     return result;
                 }
-                roughDataPortal = @ref[roughDataPortal.BackNodeIdx];
+                roughDataPortal = portals[roughDataPortal.BackNodeIdx];
             }
             return PathFinder.EFlowFieldPathResult.Success;
         }
@@ -899,48 +899,48 @@ namespace AI
             {
                 return PathFinder.EFlowFieldPathResult.StartNotFound;
             }
-            float num;
-            if (!PathFinder.BPathFlowfieldHeuristic(ref flowField, out num, ref state, ref startState))
+            float startHeuristic;
+            if (!PathFinder.BPathFlowfieldHeuristic(ref flowField, out startHeuristic, ref state, ref startState))
             {
                 return PathFinder.EFlowFieldPathResult.StartNotFoundFlowField;
             }
-            if (methodContext.MaxDistance > 0f && num + 10f > methodContext.MaxDistance)
+            if (methodContext.MaxDistance > 0f && startHeuristic + 10f > methodContext.MaxDistance)
             {
                 return PathFinder.EFlowFieldPathResult.OutOfRange;
             }
             goalListPointer.GetRef();
-            ref NavMesh ptr = ref startState.startListPointer.GetRef();
-            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> ptr2 = ref native.navMeshNodeHeap;
-            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> ptr3 = ref native.roughNodes;
-            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> ptr4 = ref native.navMeshBackPointers;
-            ptr2.Clear();
-            ptr3.Clear();
-            ptr4.Clear();
+            ref NavMesh startMesh = ref startState.startListPointer.GetRef();
+            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> openNodes = ref native.navMeshNodeHeap;
+            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> nodes = ref native.roughNodes;
+            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> backPointers = ref native.navMeshBackPointers;
+            openNodes.Clear();
+            nodes.Clear();
+            backPointers.Clear();
             if (startState.startListPointer == goalListPointer)
             {
-                ref PathFinder.PathFinderNode ptr5 = ref ptr3.PrepareAdd();
-                ptr5 = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(startState.startListPointer, state.start));
-                ptr2.Add(num * methodContext.HeuristicAgression, 0);
+                ref PathFinder.PathFinderNode startNode = ref nodes.PrepareAdd();
+                startNode = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(startState.startListPointer, state.start));
+                openNodes.Add(startHeuristic * methodContext.HeuristicAgression, 0);
             }
             else
             {
-                PathFinder.PathFinderNode pathFinderNode = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(new NavMeshPointer(ref ptr), state.start));
-                ptr4.TryInsertNew(state.start, new PathFinder.BackPointer(default(NavMeshPointer), default(int3)));
-                for (int i = 0; i < ptr.Neighbours.Count; i++)
+                PathFinder.PathFinderNode pathFinderNode = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(new NavMeshPointer(ref startMesh), state.start));
+                backPointers.TryInsertNew(state.start, new PathFinder.BackPointer(default(NavMeshPointer), default(int3)));
+                for (int i = 0; i < startMesh.Neighbours.Count; i++)
                 {
-                    ref NavMesh.NeighbourPortal ptr6 = ref ptr.Neighbours.GetRef(i);
-                    float num4;
-                    if (flowField.TryGetHeuristic(ptr6.Connection.end, num, out num4))
+                    ref NavMesh.NeighbourPortal portal = ref startMesh.Neighbours.GetRef(i);
+                    float neighbourHeuristic;
+                    if (flowField.TryGetHeuristic(portal.Connection.end, startHeuristic, out neighbourHeuristic))
                     {
-                        float num3 = PathFinder.EstimatedWalkDistance(state.start, ptr6.Connection.start) + ptr6.Connection.InternalDistance;
-                        float pNewSortKey = num3 + num4 * methodContext.HeuristicAgression;
-                        int count = ptr3.Count;
-                        ref PathFinder.PathFinderNode ptr7 = ref ptr3.PrepareAdd();
-                        ptr7 = new PathFinder.PathFinderNode(num3, pathFinderNode.current, new PathFinder.BackPointer(ptr6.Pointer, ptr6.Connection.end));
-                        ptr2.Add(pNewSortKey, count);
+                        float steps = PathFinder.EstimatedWalkDistance(state.start, portal.Connection.start) + portal.Connection.InternalDistance;
+                        float pNewSortKey = steps + neighbourHeuristic * methodContext.HeuristicAgression;
+                        int count = nodes.Count;
+                        ref PathFinder.PathFinderNode node = ref nodes.PrepareAdd();
+                        node = new PathFinder.PathFinderNode(steps, pathFinderNode.current, new PathFinder.BackPointer(portal.Pointer, portal.Connection.end));
+                        openNodes.Add(pNewSortKey, count);
                     }
                 }
-                if (ptr2.Count == 0)
+                if (openNodes.Count == 0)
                 {
                     return PathFinder.EFlowFieldPathResult.GoalNotFound;
                 }
@@ -972,34 +972,34 @@ namespace AI
         
         static PathFinder.EFlowFieldPathResult BRoughPath(ref PathFinder.InternalPathFlowfieldContext methodContext, ref PathFinder.PathFinderNativeContext native, ref PathFinder.Flowfield flowField, ref PathFinder.FlowfieldPathState state)
         {
-            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> ptr = ref native.navMeshNodeHeap;
-            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> ptr2 = ref native.roughNodes;
-            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> ptr3 = ref native.navMeshBackPointers;
-            float num = ptr.PeekMaxKeyRef();
-            float num2 = num;
-            int value = ptr.PeekMax().value;
-            int num3 = 0;
+            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> openNodes = ref native.navMeshNodeHeap;
+            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> nodes = ref native.roughNodes;
+            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> backPointers = ref native.navMeshBackPointers;
+            float startKey = openNodes.PeekMaxKeyRef();
+            float bestKey = startKey;
+            int bestNodeIndex = openNodes.PeekMax().value;
+            int iterations = 0;
             UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator>.Pair pair;
             for (;;)
             {
                 float key;
-                int value2;
-                if (Hint.Likely(ptr.TryExtractMax(out pair)))
+                int nodeIndex;
+                if (Hint.Likely(openNodes.TryExtractMax(out pair)))
                 {
-                    ref PathFinder.PathFinderNode ptr4 = ref ptr2.GetRef(pair.value);
-                    if (!ptr3.TryInsertNew(ref ptr4.current.MeshEntry, ref ptr4.previous))
+                    ref PathFinder.PathFinderNode node = ref nodes.GetRef(pair.value);
+                    if (!backPointers.TryInsertNew(ref node.current.MeshEntry, ref node.previous))
                     {
                         continue;
                     }
                     key = pair.key;
-                    value2 = pair.value;
-                    state.closestNode = ptr4;
+                    nodeIndex = pair.value;
+                    state.closestNode = node;
                 }
                 else
                 {
-                    if (methodContext.AllowPartial && num2 < num)
+                    if (methodContext.AllowPartial && bestKey < startKey)
                     {
-                        state.closestNode = ptr2.GetRef(value);
+                        state.closestNode = nodes.GetRef(bestNodeIndex);
                         return PathFinder.EFlowFieldPathResult.SuccessPartial;
                     }
                     return PathFinder.EFlowFieldPathResult.Fail;
@@ -1008,45 +1008,45 @@ namespace AI
                 {
                     return PathFinder.EFlowFieldPathResult.Success;
                 }
-                if (key < num2)
+                if (key < bestKey)
                 {
-                    num2 = key;
-                    value = value2;
+                    bestKey = key;
+                    bestNodeIndex = nodeIndex;
                 }
-                float num6 = (key - state.closestNode.steps) * methodContext.OneOverHeuristicAgression;
-                ref UnsafeNativeList<NavMesh.NeighbourPortal, UnsafePersistentAllocator> ptr5 = ref state.closestNode.current.Mesh.GetRef().Neighbours;
-                for (int i = 0; i < ptr5.Count; i++)
+                float currentHeuristic = (key - state.closestNode.steps) * methodContext.OneOverHeuristicAgression;
+                ref UnsafeNativeList<NavMesh.NeighbourPortal, UnsafePersistentAllocator> neighbours = ref state.closestNode.current.Mesh.GetRef().Neighbours;
+                for (int i = 0; i < neighbours.Count; i++)
                 {
-                    ref NavMesh.NeighbourPortal ptr6 = ref ptr5.GetRef(i);
-                    if (!(ptr6.Pointer == state.closestNode.previous.Mesh))
+                    ref NavMesh.NeighbourPortal portal = ref neighbours.GetRef(i);
+                    if (!(portal.Pointer == state.closestNode.previous.Mesh))
                     {
-                        float num5;
-                        if (!flowField.TryGetHeuristic(ptr6.Connection.end, num6, out num5))
+                        float neighbourHeuristic;
+                        if (!flowField.TryGetHeuristic(portal.Connection.end, currentHeuristic, out neighbourHeuristic))
                         {
-                            if (!flowField.IsInRadius(ptr6.Connection.end))
+                            if (!flowField.IsInRadius(portal.Connection.end))
                             {
                                 continue;
                             }
-                            num5 = num6;
+                            neighbourHeuristic = currentHeuristic;
                         }
-                        float internalDistance = ptr6.Connection.InternalDistance;
-                        float num7 = PathFinder.EstimatedWalkDistance(state.closestNode.current.MeshEntry, ptr6.Connection.start) + internalDistance;
-                        float num8 = state.closestNode.steps + num7;
-                        float pNewSortKey = num8 + num5 * methodContext.HeuristicAgression;
-                        int count = ptr2.Count;
-                        ref PathFinder.PathFinderNode ptr7 = ref ptr2.PrepareAdd();
-                        ptr7 = new PathFinder.PathFinderNode(num8, state.closestNode.current, new PathFinder.BackPointer(ptr6.Pointer, ptr6.Connection.end));
-                        ptr.Add(ref pNewSortKey, ref count);
+                        float internalDistance = portal.Connection.InternalDistance;
+                        float stepDistance = PathFinder.EstimatedWalkDistance(state.closestNode.current.MeshEntry, portal.Connection.start) + internalDistance;
+                        float steps = state.closestNode.steps + stepDistance;
+                        float pNewSortKey = steps + neighbourHeuristic * methodContext.HeuristicAgression;
+                        int count = nodes.Count;
+                        ref PathFinder.PathFinderNode newNode = ref nodes.PrepareAdd();
+                        newNode = new PathFinder.PathFinderNode(steps, state.closestNode.current, new PathFinder.BackPointer(portal.Pointer, portal.Connection.end));
+                        openNodes.Add(ref pNewSortKey, ref count);
                     }
                 }
-                if (Hint.Unlikely(num3++ >= methodContext.NodeIterationLimit))
+                if (Hint.Unlikely(iterations++ >= methodContext.NodeIterationLimit))
                 {
                     break;
                 }
             }
-            if (methodContext.AllowPartial && num2 < num)
+            if (methodContext.AllowPartial && bestKey < startKey)
             {
-                state.closestNode = ptr2.GetRef(value);
+                state.closestNode = nodes.GetRef(bestNodeIndex);
                 return PathFinder.EFlowFieldPathResult.SuccessPartial;
             }
             return PathFinder.EFlowFieldPathResult.IterationLimit;
