@@ -1054,63 +1054,63 @@ namespace AI
         
         static PathFinder.EPathFindingResult BPath(ref PathFinder.TryFindPathContext methodContext, ref PathFinder.PathFinderNativeContext native, ref PathFinder.PathState state)
         {
-            ref UnsafeNativeList<PathFinder.RoughDataPortal, UnsafePersistentAllocator> ptr = ref native.roughDataPortals;
-            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> ptr2 = ref native.navMeshBackPointers;
-            ptr.Clear();
+            ref UnsafeNativeList<PathFinder.RoughDataPortal, UnsafePersistentAllocator> portals = ref native.roughDataPortals;
+            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> backPointers = ref native.navMeshBackPointers;
+            portals.Clear();
             if (state.roughResult == PathFinder.EPathFindingResult.Success)
             {
-                PathFinder.RoughDataPortal item = new PathFinder.RoughDataPortal(default(NavMeshPointer), state.goal, new NavMeshConnectionWorld(state.goal, state.goal), 0f, -1);
-                ptr.Add(item);
+                PathFinder.RoughDataPortal endPortal = new PathFinder.RoughDataPortal(default(NavMeshPointer), state.goal, new NavMeshConnectionWorld(state.goal, state.goal), 0f, -1);
+                portals.Add(endPortal);
             }
             else
             {
-                ref NavMesh ptr3 = ref state.closestNode.current.Mesh.GetRef();
+                ref NavMesh closestMesh = ref state.closestNode.current.Mesh.GetRef();
                 native.meshConnectionsCache.Clear();
-                ptr3.GetNeighbourConnections(state.closestNode.previous.Mesh, ref native.meshConnectionsCache);
+                closestMesh.GetNeighbourConnections(state.closestNode.previous.Mesh, ref native.meshConnectionsCache);
                 for (int i = 0; i < native.meshConnectionsCache.Count; i++)
                 {
-                    NavMeshConnectionWorld navMeshConnectionWorld = native.meshConnectionsCache[i].ToWorld(ptr3.ChunkPosition);
-                    PathFinder.RoughDataPortal item2 = new PathFinder.RoughDataPortal(default(NavMeshPointer), navMeshConnectionWorld.start, new NavMeshConnectionWorld(navMeshConnectionWorld.start, navMeshConnectionWorld.start), 0f, -1);
-                    ptr.Add(item2);
+                    NavMeshConnectionWorld navMeshConnectionWorld = native.meshConnectionsCache[i].ToWorld(closestMesh.ChunkPosition);
+                    PathFinder.RoughDataPortal endPortal = new PathFinder.RoughDataPortal(default(NavMeshPointer), navMeshConnectionWorld.start, new NavMeshConnectionWorld(navMeshConnectionWorld.start, navMeshConnectionWorld.start), 0f, -1);
+                    portals.Add(endPortal);
                 }
             }
-            int num = 0;
-            int count = ptr.Count;
+            int layerStart = 0;
+            int count = portals.Count;
             PathFinder.BackPointer current = state.closestNode.current;
             PathFinder.BackPointer previous = state.closestNode.previous;
-            int num2 = 0;
-            while (num2++ < state.nodeIterationLimit)
+            int iterations = 0;
+            while (iterations++ < state.nodeIterationLimit)
             {
                 if (previous.Mesh.IsValid)
                 {
-                    ref NavMesh ptr4 = ref current.Mesh.GetRef();
+                    ref NavMesh mesh = ref current.Mesh.GetRef();
                     native.meshConnectionsCache.Clear();
-                    ptr4.GetNeighbourConnections(previous.Mesh, ref native.meshConnectionsCache);
+                    mesh.GetNeighbourConnections(previous.Mesh, ref native.meshConnectionsCache);
                     for (int j = 0; j < native.meshConnectionsCache.Count; j++)
                     {
-                        NavMeshConnectionWorld navMeshConnectionWorld2 = native.meshConnectionsCache[j].ToWorld(ptr4.ChunkPosition);
-                        float internalDistance = navMeshConnectionWorld2.InternalDistance;
-                        ref PathFinder.RoughDataPortal ptr5 = ref ptr.GetRef(num);
-                        int num3 = num;
-                        float num4 = ptr5.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld2.start, ptr5.PortalOut.end);
-                        for (int k = num + 1; k < count; k++)
+                        NavMeshConnectionWorld navMeshConnectionWorld = native.meshConnectionsCache[j].ToWorld(mesh.ChunkPosition);
+                        float internalDistance = navMeshConnectionWorld.InternalDistance;
+                        ref PathFinder.RoughDataPortal firstPortal = ref portals.GetRef(layerStart);
+                        int bestIndex = layerStart;
+                        float bestDistance = firstPortal.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, firstPortal.PortalOut.end);
+                        for (int k = layerStart + 1; k < count; k++)
                         {
-                            ref PathFinder.RoughDataPortal ptr6 = ref ptr.GetRef(k);
-                            float num5 = ptr6.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld2.start, ptr6.PortalOut.end);
-                            if (num5 < num4)
+                            ref PathFinder.RoughDataPortal candidate = ref portals.GetRef(k);
+                            float distance = candidate.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, candidate.PortalOut.end);
+                            if (distance < bestDistance)
                             {
-                                num3 = k;
-                                num4 = num5;
+                                bestIndex = k;
+                                bestDistance = distance;
                             }
                         }
-                        ref PathFinder.RoughDataPortal ptr7 = ref ptr.GetRef(num3);
-                        PathFinder.RoughDataPortal item3 = new PathFinder.RoughDataPortal(current.Mesh, ptr7.PortalOut.end, navMeshConnectionWorld2, num4, num3);
-                        ptr.Add(item3);
+                        ref PathFinder.RoughDataPortal bestPortal = ref portals.GetRef(bestIndex);
+                        PathFinder.RoughDataPortal portal = new PathFinder.RoughDataPortal(current.Mesh, bestPortal.PortalOut.end, navMeshConnectionWorld, bestDistance, bestIndex);
+                        portals.Add(portal);
                     }
-                    num = count;
-                    count = ptr.Count;
+                    layerStart = count;
+                    count = portals.Count;
                     PathFinder.BackPointer backPointer;
-                    if (!ptr2.TryGetValue(previous.MeshEntry, out backPointer))
+                    if (!backPointers.TryGetValue(previous.MeshEntry, out backPointer))
                     {
                         return PathFinder.EPathFindingResult.Fail;
                     }
@@ -1120,45 +1120,45 @@ namespace AI
                 else
                 {
                     current.Mesh.GetRef();
-                    NavMeshConnectionWorld navMeshConnectionWorld3 = new NavMeshConnectionWorld(state.start, state.start);
-                    ref PathFinder.RoughDataPortal ptr8 = ref ptr.GetRef(num);
-                    int num6 = num;
-                    float num7 = ptr8.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, ptr8.PortalOut.end);
-                    for (int l = num + 1; l < count; l++)
+                    NavMeshConnectionWorld startConnection = new NavMeshConnectionWorld(state.start, state.start);
+                    ref PathFinder.RoughDataPortal firstPortal = ref portals.GetRef(layerStart);
+                    int bestIndex = layerStart;
+                    float bestDistance = firstPortal.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, firstPortal.PortalOut.end);
+                    for (int l = layerStart + 1; l < count; l++)
                     {
-                        ref PathFinder.RoughDataPortal ptr9 = ref ptr.GetRef(l);
-                        float num8 = ptr9.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, ptr9.PortalOut.end);
-                        if (num8 < num7)
+                        ref PathFinder.RoughDataPortal candidate = ref portals.GetRef(l);
+                        float distance = candidate.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, candidate.PortalOut.end);
+                        if (distance < bestDistance)
                         {
-                            num6 = l;
-                            num7 = num8;
+                            bestIndex = l;
+                            bestDistance = distance;
                         }
                     }
-                    ref PathFinder.RoughDataPortal ptr10 = ref ptr.GetRef(num6);
-                    num = ptr.Count;
-                    PathFinder.RoughDataPortal item4 = new PathFinder.RoughDataPortal(current.Mesh, ptr10.PortalOut.end, navMeshConnectionWorld3, num7, num6);
-                    ptr.Add(item4);
+                    ref PathFinder.RoughDataPortal bestPortal = ref portals.GetRef(bestIndex);
+                    layerStart = portals.Count;
+                    PathFinder.RoughDataPortal startPortal = new PathFinder.RoughDataPortal(current.Mesh, bestPortal.PortalOut.end, startConnection, bestDistance, bestIndex);
+                    portals.Add(startPortal);
                     break;
                 }
             }
-            if (num2 >= state.nodeIterationLimit)
+            if (iterations >= state.nodeIterationLimit)
             {
                 return PathFinder.EPathFindingResult.IterationLimit;
             }
             native.Path.Reset(state.start, state.goal);
-            PathFinder.RoughDataPortal roughDataPortal = ptr[num];
+            PathFinder.RoughDataPortal roughDataPortal = portals[layerStart];
             while (roughDataPortal.NavMesh.IsValid)
             {
-                ref NavMesh ptr11 = ref roughDataPortal.NavMesh.GetRef();
+                ref NavMesh mesh = ref roughDataPortal.NavMesh.GetRef();
                 int3 start = roughDataPortal.PortalOut.start;
                 int3 entry = roughDataPortal.Entry;
                 PathFinder.EPathFindingResult result;
-                if (!PathFinder.FindPathInNavMesh(ref native.PreciseData, start, entry, ref ptr11, ref native.Path))
+                if (!PathFinder.FindPathInNavMesh(ref native.PreciseData, start, entry, ref mesh, ref native.Path))
                 {
                     result = PathFinder.EPathFindingResult.Fail;
                     return result;
                 }
-                roughDataPortal = ptr[roughDataPortal.BackNodeIdx];
+                roughDataPortal = portals[roughDataPortal.BackNodeIdx];
             }
             return PathFinder.EPathFindingResult.Success;
         }
@@ -1180,35 +1180,35 @@ namespace AI
                 return PathFinder.EPathFindingResult.NotFoundStart;
             }
             goalListPointer.GetRef();
-            ref NavMesh ptr = ref startListPointer.GetRef();
-            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> ptr2 = ref native.navMeshNodeHeap;
-            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> ptr3 = ref native.roughNodes;
-            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> ptr4 = ref native.navMeshBackPointers;
-            ptr2.Clear();
-            ptr3.Clear();
-            ptr4.Clear();
+            ref NavMesh startMesh = ref startListPointer.GetRef();
+            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> openNodes = ref native.navMeshNodeHeap;
+            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> nodes = ref native.roughNodes;
+            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> backPointers = ref native.navMeshBackPointers;
+            openNodes.Clear();
+            nodes.Clear();
+            backPointers.Clear();
             if (startListPointer == goalListPointer)
             {
-                float num = PathFinder.EstimatedWalkDistance(state.start, state.goal) * state.heuristicAgression;
-                ref PathFinder.PathFinderNode ptr5 = ref ptr3.PrepareAdd();
-                ptr5 = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(startListPointer, state.start));
-                ptr2.Add(num, 0);
+                float startSortKey = PathFinder.EstimatedWalkDistance(state.start, state.goal) * state.heuristicAgression;
+                ref PathFinder.PathFinderNode startNode = ref nodes.PrepareAdd();
+                startNode = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(startListPointer, state.start));
+                openNodes.Add(startSortKey, 0);
             }
             else
             {
-                PathFinder.PathFinderNode pathFinderNode = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(new NavMeshPointer(ref ptr), state.start));
-                ptr4.TryInsertNew(state.start, new PathFinder.BackPointer(default(NavMeshPointer), default(int3)));
-                for (int i = 0; i < ptr.Neighbours.Count; i++)
+                PathFinder.PathFinderNode pathFinderNode = new PathFinder.PathFinderNode(0f, default(PathFinder.BackPointer), new PathFinder.BackPointer(new NavMeshPointer(ref startMesh), state.start));
+                backPointers.TryInsertNew(state.start, new PathFinder.BackPointer(default(NavMeshPointer), default(int3)));
+                for (int i = 0; i < startMesh.Neighbours.Count; i++)
                 {
-                    ref NavMesh.NeighbourPortal ptr6 = ref ptr.Neighbours.GetRef(i);
-                    float num2 = PathFinder.EstimatedWalkDistance(state.start, ptr6.Connection.start) + ptr6.Connection.InternalDistance;
-                    float pNewSortKey = num2 + PathFinder.EstimatedWalkDistance(ptr6.Connection.end, state.goal) * state.heuristicAgression;
-                    int count = ptr3.Count;
-                    ref PathFinder.PathFinderNode ptr7 = ref ptr3.PrepareAdd();
-                    ptr7 = new PathFinder.PathFinderNode(num2, pathFinderNode.current, new PathFinder.BackPointer(ptr6.Pointer, ptr6.Connection.end));
-                    ptr2.Add(pNewSortKey, count);
+                    ref NavMesh.NeighbourPortal portal = ref startMesh.Neighbours.GetRef(i);
+                    float steps = PathFinder.EstimatedWalkDistance(state.start, portal.Connection.start) + portal.Connection.InternalDistance;
+                    float pNewSortKey = steps + PathFinder.EstimatedWalkDistance(portal.Connection.end, state.goal) * state.heuristicAgression;
+                    int count = nodes.Count;
+                    ref PathFinder.PathFinderNode node = ref nodes.PrepareAdd();
+                    node = new PathFinder.PathFinderNode(steps, pathFinderNode.current, new PathFinder.BackPointer(portal.Pointer, portal.Connection.end));
+                    openNodes.Add(pNewSortKey, count);
                 }
-                if (ptr2.Count == 0)
+                if (openNodes.Count == 0)
                 {
                     return PathFinder.EPathFindingResult.NotFoundGoal;
                 }
@@ -1218,30 +1218,30 @@ namespace AI
         
         static PathFinder.EPathFindingResult BRoughFind(ref PathFinder.TryFindPathContext methodContext, ref PathFinder.PathFinderNativeContext native, float maxHeuristic, ref PathFinder.PathState state)
         {
-            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> ptr = ref native.navMeshNodeHeap;
-            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> ptr2 = ref native.roughNodes;
-            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> ptr3 = ref native.navMeshBackPointers;
-            float num = ptr.PeekMaxKeyRef();
-            float num2 = num;
-            int value = ptr.PeekMax().value;
-            int num3 = 0;
+            ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> openNodes = ref native.navMeshNodeHeap;
+            ref UnsafeNativeList<PathFinder.PathFinderNode, UnsafePersistentAllocator> nodes = ref native.roughNodes;
+            ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> backPointers = ref native.navMeshBackPointers;
+            float startKey = openNodes.PeekMaxKeyRef();
+            float bestHeuristic = startKey;
+            int bestNodeIndex = openNodes.PeekMax().value;
+            int iterations = 0;
             UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator>.Pair pair;
             for (;;)
             {
-                if (Hint.Likely(ptr.TryExtractMax(out pair)))
+                if (Hint.Likely(openNodes.TryExtractMax(out pair)))
                 {
-                    ref PathFinder.PathFinderNode ptr4 = ref ptr2.GetRef(pair.value);
-                    if (!ptr3.TryInsertNew(ref ptr4.current.MeshEntry, ref ptr4.previous))
+                    ref PathFinder.PathFinderNode node = ref nodes.GetRef(pair.value);
+                    if (!backPointers.TryInsertNew(ref node.current.MeshEntry, ref node.previous))
                     {
                         continue;
                     }
-                    state.closestNode = ptr4;
+                    state.closestNode = node;
                 }
                 else
                 {
-                    if (state.allowPartial && num2 < num)
+                    if (state.allowPartial && bestHeuristic < startKey)
                     {
-                        state.closestNode = ptr2.GetRef(value);
+                        state.closestNode = nodes.GetRef(bestNodeIndex);
                         return PathFinder.EPathFindingResult.SuccessPartial;
                     }
                     return PathFinder.EPathFindingResult.OutOfRange;
@@ -1250,44 +1250,44 @@ namespace AI
                 {
                     return PathFinder.EPathFindingResult.Success;
                 }
-                ref UnsafeNativeList<NavMesh.NeighbourPortal, UnsafePersistentAllocator> ptr5 = ref state.closestNode.current.Mesh.GetRef().Neighbours;
-                for (int i = 0; i < ptr5.Count; i++)
+                ref UnsafeNativeList<NavMesh.NeighbourPortal, UnsafePersistentAllocator> neighbours = ref state.closestNode.current.Mesh.GetRef().Neighbours;
+                for (int i = 0; i < neighbours.Count; i++)
                 {
-                    ref NavMesh.NeighbourPortal ptr6 = ref ptr5.GetRef(i);
-                    if (!(ptr6.Pointer == state.closestNode.previous.Mesh))
+                    ref NavMesh.NeighbourPortal portal = ref neighbours.GetRef(i);
+                    if (!(portal.Pointer == state.closestNode.previous.Mesh))
                     {
-                        float num4 = PathFinder.EstimatedWalkDistance(state.closestNode.current.MeshEntry, ptr6.Connection.start) + ptr6.Connection.InternalDistance;
-                        float num5 = state.closestNode.steps + num4;
-                        float num6 = PathFinder.EstimatedWalkDistance(ptr6.Connection.end, state.goal);
-                        float num7 = num5 + num6 * state.heuristicAgression;
-                        if (Hint.Unlikely(num7 > maxHeuristic))
+                        float stepDistance = PathFinder.EstimatedWalkDistance(state.closestNode.current.MeshEntry, portal.Connection.start) + portal.Connection.InternalDistance;
+                        float steps = state.closestNode.steps + stepDistance;
+                        float goalHeuristic = PathFinder.EstimatedWalkDistance(portal.Connection.end, state.goal);
+                        float sortKey = steps + goalHeuristic * state.heuristicAgression;
+                        if (Hint.Unlikely(sortKey > maxHeuristic))
                         {
-                            if (state.allowPartial && num2 < num)
+                            if (state.allowPartial && bestHeuristic < startKey)
                             {
-                                state.closestNode = ptr2.GetRef(value);
+                                state.closestNode = nodes.GetRef(bestNodeIndex);
                                 return PathFinder.EPathFindingResult.SuccessPartial;
                             }
                             return PathFinder.EPathFindingResult.OutOfRange;
                         }
-                        int count = ptr2.Count;
-                        if (num6 < num2)
+                        int count = nodes.Count;
+                        if (goalHeuristic < bestHeuristic)
                         {
-                            num2 = num6;
-                            value = count;
+                            bestHeuristic = goalHeuristic;
+                            bestNodeIndex = count;
                         }
-                        ref PathFinder.PathFinderNode ptr7 = ref ptr2.PrepareAdd();
-                        ptr7 = new PathFinder.PathFinderNode(num5, state.closestNode.current, new PathFinder.BackPointer(ptr6.Pointer, ptr6.Connection.end));
-                        ptr.Add(ref num7, ref count);
+                        ref PathFinder.PathFinderNode newNode = ref nodes.PrepareAdd();
+                        newNode = new PathFinder.PathFinderNode(steps, state.closestNode.current, new PathFinder.BackPointer(portal.Pointer, portal.Connection.end));
+                        openNodes.Add(ref sortKey, ref count);
                     }
                 }
-                if (Hint.Unlikely(num3++ >= state.nodeIterationLimit))
+                if (Hint.Unlikely(iterations++ >= state.nodeIterationLimit))
                 {
                     break;
                 }
             }
-            if (state.allowPartial && num2 < num)
+            if (state.allowPartial && bestHeuristic < startKey)
             {
-                state.closestNode = ptr2.GetRef(value);
+                state.closestNode = nodes.GetRef(bestNodeIndex);
                 return PathFinder.EPathFindingResult.SuccessPartial;
             }
             return PathFinder.EPathFindingResult.IterationLimit;
