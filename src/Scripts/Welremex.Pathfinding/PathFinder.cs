@@ -1296,61 +1296,61 @@ namespace AI
         static PathFinder.ELandmarkPathFindingResult BLandmarkPath(ref PathFinder.TryFindPathContextLandmark methodContext, ref UnsafeNativeList<PathFinder.RoughDataPortal, UnsafePersistentAllocator> roughDataPortals, ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> meshBackPointers, ref UnsafeNativeList<NavMeshConnectionLocal, UnsafePersistentAllocator> exitConnectionsCache, ref PathFinder.PrecisePathingData preciseContext, ref PathNative path, int3 goal, ref PathFinder.LandmarkState state)
         {
             roughDataPortals.Clear();
-            int num;
+            int layerStart;
             int count;
             PathFinder.BackPointer current;
             PathFinder.BackPointer previous;
             if (state.roughResult == PathFinder.ELandmarkPathFindingResult.Success)
             {
-                PathFinder.RoughDataPortal item = new PathFinder.RoughDataPortal(default(NavMeshPointer), goal, new NavMeshConnectionWorld(goal, goal), 0f, -1);
-                roughDataPortals.Add(item);
+                PathFinder.RoughDataPortal endPortal = new PathFinder.RoughDataPortal(default(NavMeshPointer), goal, new NavMeshConnectionWorld(goal, goal), 0f, -1);
+                roughDataPortals.Add(endPortal);
             }
             else
             {
-                ref NavMesh ptr = ref state.bestNode.current.Mesh.GetRef();
+                ref NavMesh bestMesh = ref state.bestNode.current.Mesh.GetRef();
                 exitConnectionsCache.Clear();
-                ptr.GetNeighbourConnections(state.bestNode.previous.Mesh, ref exitConnectionsCache);
+                bestMesh.GetNeighbourConnections(state.bestNode.previous.Mesh, ref exitConnectionsCache);
                 for (int i = 0; i < exitConnectionsCache.Count; i++)
                 {
-                    NavMeshConnectionWorld navMeshConnectionWorld = exitConnectionsCache[i].ToWorld(ptr.ChunkPosition);
-                    PathFinder.RoughDataPortal item2 = new PathFinder.RoughDataPortal(default(NavMeshPointer), navMeshConnectionWorld.start, new NavMeshConnectionWorld(navMeshConnectionWorld.start, navMeshConnectionWorld.start), 0f, -1);
-                    roughDataPortals.Add(item2);
+                    NavMeshConnectionWorld navMeshConnectionWorld = exitConnectionsCache[i].ToWorld(bestMesh.ChunkPosition);
+                    PathFinder.RoughDataPortal endPortal = new PathFinder.RoughDataPortal(default(NavMeshPointer), navMeshConnectionWorld.start, new NavMeshConnectionWorld(navMeshConnectionWorld.start, navMeshConnectionWorld.start), 0f, -1);
+                    roughDataPortals.Add(endPortal);
                 }
             }
-            num = 0;
+            layerStart = 0;
             count = roughDataPortals.Count;
             current = state.bestNode.current;
             previous = state.bestNode.previous;
-            int num2 = 0;
-            while (num2++ < state.nodeIterationLimit)
+            int iterations = 0;
+            while (iterations++ < state.nodeIterationLimit)
             {
                 if (previous.Mesh.IsValid)
                 {
-                    ref NavMesh ptr2 = ref current.Mesh.GetRef();
+                    ref NavMesh mesh = ref current.Mesh.GetRef();
                     exitConnectionsCache.Clear();
-                    ptr2.GetNeighbourConnections(previous.Mesh, ref exitConnectionsCache);
+                    mesh.GetNeighbourConnections(previous.Mesh, ref exitConnectionsCache);
                     for (int j = 0; j < exitConnectionsCache.Count; j++)
                     {
-                        NavMeshConnectionWorld navMeshConnectionWorld2 = exitConnectionsCache[j].ToWorld(ptr2.ChunkPosition);
-                        float internalDistance = navMeshConnectionWorld2.InternalDistance;
-                        ref PathFinder.RoughDataPortal ptr3 = ref roughDataPortals.GetRef(num);
-                        int num3 = num;
-                        float num4 = ptr3.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld2.start, ptr3.PortalOut.end);
-                        for (int k = num + 1; k < count; k++)
+                        NavMeshConnectionWorld navMeshConnectionWorld = exitConnectionsCache[j].ToWorld(mesh.ChunkPosition);
+                        float internalDistance = navMeshConnectionWorld.InternalDistance;
+                        ref PathFinder.RoughDataPortal firstPortal = ref roughDataPortals.GetRef(layerStart);
+                        int bestIndex = layerStart;
+                        float bestDistance = firstPortal.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, firstPortal.PortalOut.end);
+                        for (int k = layerStart + 1; k < count; k++)
                         {
-                            ref PathFinder.RoughDataPortal ptr4 = ref roughDataPortals.GetRef(k);
-                            float num5 = ptr4.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld2.start, ptr4.PortalOut.end);
-                            if (num5 < num4)
+                            ref PathFinder.RoughDataPortal candidate = ref roughDataPortals.GetRef(k);
+                            float distance = candidate.AccumulatedPathDistance + internalDistance + PathFinder.EstimatedWalkDistance(navMeshConnectionWorld.start, candidate.PortalOut.end);
+                            if (distance < bestDistance)
                             {
-                                num3 = k;
-                                num4 = num5;
+                                bestIndex = k;
+                                bestDistance = distance;
                             }
                         }
-                        ref PathFinder.RoughDataPortal ptr5 = ref roughDataPortals.GetRef(num3);
-                        PathFinder.RoughDataPortal item3 = new PathFinder.RoughDataPortal(current.Mesh, ptr5.PortalOut.end, navMeshConnectionWorld2, num4, num3);
-                        roughDataPortals.Add(item3);
+                        ref PathFinder.RoughDataPortal bestPortal = ref roughDataPortals.GetRef(bestIndex);
+                        PathFinder.RoughDataPortal portal = new PathFinder.RoughDataPortal(current.Mesh, bestPortal.PortalOut.end, navMeshConnectionWorld, bestDistance, bestIndex);
+                        roughDataPortals.Add(portal);
                     }
-                    num = count;
+                    layerStart = count;
                     count = roughDataPortals.Count;
                     PathFinder.BackPointer backPointer;
                     if (!meshBackPointers.TryGetValue(previous.MeshEntry, out backPointer))
@@ -1363,40 +1363,40 @@ namespace AI
                 else
                 {
                     current.Mesh.GetRef();
-                    NavMeshConnectionWorld navMeshConnectionWorld3 = new NavMeshConnectionWorld(state.start, state.start);
-                    ref PathFinder.RoughDataPortal ptr6 = ref roughDataPortals.GetRef(num);
-                    int num6 = num;
-                    float num7 = ptr6.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, ptr6.PortalOut.end);
-                    for (int l = num + 1; l < count; l++)
+                    NavMeshConnectionWorld startConnection = new NavMeshConnectionWorld(state.start, state.start);
+                    ref PathFinder.RoughDataPortal firstPortal = ref roughDataPortals.GetRef(layerStart);
+                    int bestIndex = layerStart;
+                    float bestDistance = firstPortal.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, firstPortal.PortalOut.end);
+                    for (int l = layerStart + 1; l < count; l++)
                     {
-                        ref PathFinder.RoughDataPortal ptr7 = ref roughDataPortals.GetRef(l);
-                        float num8 = ptr7.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, ptr7.PortalOut.end);
-                        if (num8 < num7)
+                        ref PathFinder.RoughDataPortal candidate = ref roughDataPortals.GetRef(l);
+                        float distance = candidate.AccumulatedPathDistance + PathFinder.EstimatedWalkDistance(state.start, candidate.PortalOut.end);
+                        if (distance < bestDistance)
                         {
-                            num6 = l;
-                            num7 = num8;
+                            bestIndex = l;
+                            bestDistance = distance;
                         }
                     }
-                    ref PathFinder.RoughDataPortal ptr8 = ref roughDataPortals.GetRef(num6);
-                    num = roughDataPortals.Count;
-                    PathFinder.RoughDataPortal item4 = new PathFinder.RoughDataPortal(current.Mesh, ptr8.PortalOut.end, navMeshConnectionWorld3, num7, num6);
-                    roughDataPortals.Add(item4);
+                    ref PathFinder.RoughDataPortal bestPortal = ref roughDataPortals.GetRef(bestIndex);
+                    layerStart = roughDataPortals.Count;
+                    PathFinder.RoughDataPortal startPortal = new PathFinder.RoughDataPortal(current.Mesh, bestPortal.PortalOut.end, startConnection, bestDistance, bestIndex);
+                    roughDataPortals.Add(startPortal);
                     break;
                 }
             }
-            if (num2 >= state.nodeIterationLimit)
+            if (iterations >= state.nodeIterationLimit)
             {
                 return PathFinder.ELandmarkPathFindingResult.IterationLimit;
             }
             path.Reset(state.start, goal);
-            PathFinder.RoughDataPortal roughDataPortal = roughDataPortals[num];
+            PathFinder.RoughDataPortal roughDataPortal = roughDataPortals[layerStart];
             while (roughDataPortal.NavMesh.IsValid)
             {
-                ref NavMesh ptr9 = ref roughDataPortal.NavMesh.GetRef();
+                ref NavMesh mesh = ref roughDataPortal.NavMesh.GetRef();
                 int3 start = roughDataPortal.PortalOut.start;
                 int3 entry = roughDataPortal.Entry;
                 PathFinder.ELandmarkPathFindingResult result;
-                if (!PathFinder.FindPathInNavMesh(ref preciseContext, start, entry, ref ptr9, ref path))
+                if (!PathFinder.FindPathInNavMesh(ref preciseContext, start, entry, ref mesh, ref path))
                 {
                     result = PathFinder.ELandmarkPathFindingResult.Fail;
                     return result;
@@ -1408,21 +1408,21 @@ namespace AI
         
         static PathFinder.ELandmarkPathFindingResult BLandmarkRoughFind(ref PathFinder.TryFindPathContextLandmark methodContext, ref UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator> openNodes, ref UnsafeNativeList<PathFinder.LandmarkNavMeshNode, UnsafePersistentAllocator> nodes, ref UnsafeNativeLinearHashmap<int3, PathFinder.BackPointer, UnsafeInt3Hasher, UnsafePersistentAllocator> meshBackPointers, ref PathFinder.FilteredLandmark bestLandmark, ref PathFinder.LandmarkNavMeshNode bestNode, ref UnsafeNativeSortedList<ushort, PlausibleLandmark, LandmarkSorter, UnsafePersistentAllocator> plausibleLandmarks, ref PathFinder.LandmarkState state)
         {
-            int num = 0;
+            int iterations = 0;
             for (;;)
             {
-                float num2;
+                float nodeDistance;
                 PathFinder.LandmarkNavMeshNode navNode;
                 UnsafeNativeMaxHeap<float, int, PathFinder.MinHeuristicHeapComparer, UnsafePersistentAllocator>.Pair pair;
                 if (Hint.Likely(openNodes.TryExtractMax(out pair)))
                 {
-                    ref PathFinder.LandmarkNavMeshNode ptr = ref nodes.GetRef(pair.value);
-                    if (!meshBackPointers.TryInsertNew(ref ptr.current.MeshEntry, ref ptr.previous))
+                    ref PathFinder.LandmarkNavMeshNode node = ref nodes.GetRef(pair.value);
+                    if (!meshBackPointers.TryInsertNew(ref node.current.MeshEntry, ref node.previous))
                     {
                         continue;
                     }
-                    num2 = pair.key;
-                    navNode = ptr;
+                    nodeDistance = pair.key;
+                    navNode = node;
                 }
                 else
                 {
@@ -1432,7 +1432,7 @@ namespace AI
                     }
                     return PathFinder.ELandmarkPathFindingResult.OutOfRange;
                 }
-                if (bestLandmark.Distance <= num2)
+                if (bestLandmark.Distance <= nodeDistance)
                 {
                     if (bestNode.current.Mesh.IsValid)
                     {
@@ -1440,28 +1440,28 @@ namespace AI
                     }
                     return PathFinder.ELandmarkPathFindingResult.OutOfRange;
                 }
-                if (PathFinder.ProcessLandmarks(ref navNode.current.Mesh.GetRef(), methodContext.landmarkType, ref plausibleLandmarks, methodContext.filter, ref bestLandmark, (Vector3Int)navNode.current.MeshEntry, num2))
+                if (PathFinder.ProcessLandmarks(ref navNode.current.Mesh.GetRef(), methodContext.landmarkType, ref plausibleLandmarks, methodContext.filter, ref bestLandmark, (Vector3Int)navNode.current.MeshEntry, nodeDistance))
                 {
                     bestNode = navNode;
                 }
-                ref UnsafeNativeList<NavMesh.NeighbourPortal, UnsafePersistentAllocator> ptr2 = ref navNode.current.Mesh.GetRef().Neighbours;
-                for (int i = 0; i < ptr2.Count; i++)
+                ref UnsafeNativeList<NavMesh.NeighbourPortal, UnsafePersistentAllocator> neighbours = ref navNode.current.Mesh.GetRef().Neighbours;
+                for (int i = 0; i < neighbours.Count; i++)
                 {
-                    ref NavMesh.NeighbourPortal ptr3 = ref ptr2.GetRef(i);
-                    if (!(ptr3.Pointer == navNode.previous.Mesh))
+                    ref NavMesh.NeighbourPortal portal = ref neighbours.GetRef(i);
+                    if (!(portal.Pointer == navNode.previous.Mesh))
                     {
-                        float num3 = PathFinder.EstimatedWalkDistance(navNode.current.MeshEntry, ptr3.Connection.start) + ptr3.Connection.InternalDistance;
-                        float pNewSortKey = num2 + num3;
+                        float stepDistance = PathFinder.EstimatedWalkDistance(navNode.current.MeshEntry, portal.Connection.start) + portal.Connection.InternalDistance;
+                        float pNewSortKey = nodeDistance + stepDistance;
                         if (!(pNewSortKey > bestLandmark.Distance))
                         {
                             int count = nodes.Count;
-                            ref PathFinder.LandmarkNavMeshNode ptr4 = ref nodes.PrepareAdd();
-                            ptr4 = new PathFinder.LandmarkNavMeshNode(navNode.current, new PathFinder.BackPointer(ptr3.Pointer, ptr3.Connection.end));
+                            ref PathFinder.LandmarkNavMeshNode newNode = ref nodes.PrepareAdd();
+                            newNode = new PathFinder.LandmarkNavMeshNode(navNode.current, new PathFinder.BackPointer(portal.Pointer, portal.Connection.end));
                             openNodes.Add(ref pNewSortKey, ref count);
                         }
                     }
                 }
-                if (num++ > state.nodeIterationLimit)
+                if (iterations++ > state.nodeIterationLimit)
                 {
                     break;
                 }
@@ -1475,11 +1475,11 @@ namespace AI
             meshBackPointers.TryInsertNew(state.start, new PathFinder.BackPointer(default(NavMeshPointer), default(int3)));
             for (int i = 0; i < startList.Neighbours.Count; i++)
             {
-                ref NavMesh.NeighbourPortal ptr = ref startList.Neighbours.GetRef(i);
-                float pNewSortKey = PathFinder.EstimatedWalkDistance(state.start, ptr.Connection.start) + ptr.Connection.InternalDistance;
+                ref NavMesh.NeighbourPortal portal = ref startList.Neighbours.GetRef(i);
+                float pNewSortKey = PathFinder.EstimatedWalkDistance(state.start, portal.Connection.start) + portal.Connection.InternalDistance;
                 int count = nodes.Count;
-                ref PathFinder.LandmarkNavMeshNode ptr2 = ref nodes.PrepareAdd();
-                ptr2 = new PathFinder.LandmarkNavMeshNode(pLandmarkNavMeshNode.current, new PathFinder.BackPointer(ptr.Pointer, ptr.Connection.end));
+                ref PathFinder.LandmarkNavMeshNode node = ref nodes.PrepareAdd();
+                node = new PathFinder.LandmarkNavMeshNode(pLandmarkNavMeshNode.current, new PathFinder.BackPointer(portal.Pointer, portal.Connection.end));
                 openNodes.Add(ref pNewSortKey, ref count);
             }
         }
@@ -1491,17 +1491,17 @@ namespace AI
         
         public virtual PathFinder.EPathFindingResult TryFindPath(ref PathingManager.PathingContext context, Vector3Int start, Vector3Int goal, out Path path, int maxRange = 2000000000, float heuristicAgression = 1.1f, int iterationLimit = 7500, bool allowPartial = false)
         {
-            ref PathFinder.PathFinderNativeContext ptr = ref this.pathingContextArray.GetRef();
+            ref PathFinder.PathFinderNativeContext nativeContext = ref this.pathingContextArray.GetRef();
             PathFinder.TryFindPathContext methodContext = new PathFinder.TryFindPathContext
             {
                 goal = (int3)goal,
                 maxRange = maxRange,
                 start = (int3)start
             };
-            PathFinder.EPathFindingResult result = PathFinder.TryFindPathInternal(ref methodContext, ref context.NavWorld, ref ptr, heuristicAgression, iterationLimit, allowPartial);
+            PathFinder.EPathFindingResult result = PathFinder.TryFindPathInternal(ref methodContext, ref context.NavWorld, ref nativeContext, heuristicAgression, iterationLimit, allowPartial);
             if (result == PathFinder.EPathFindingResult.Success || result == PathFinder.EPathFindingResult.SuccessPartial)
             {
-                path = ptr.Path.CopyToManagedPath();
+                path = nativeContext.Path.CopyToManagedPath();
             }
             else
             {
@@ -1512,29 +1512,29 @@ namespace AI
         
         public static float EstimatedWalkDistance(Vector3Int a, Vector3Int b)
         {
-            float num = (float)((a.x >= b.x) ? (a.x - b.x) : (b.x - a.x));
-            float num2 = (float)((a.y >= b.y) ? (a.y - b.y) : (b.y - a.y));
-            float num3 = (float)((a.z >= b.z) ? (a.z - b.z) : (b.z - a.z));
-            if (num2 > num + num3)
+            float dx = (float)((a.x >= b.x) ? (a.x - b.x) : (b.x - a.x));
+            float dy = (float)((a.y >= b.y) ? (a.y - b.y) : (b.y - a.y));
+            float dz = (float)((a.z >= b.z) ? (a.z - b.z) : (b.z - a.z));
+            if (dy > dx + dz)
             {
-                return num2 * 1.42f;
+                return dy * 1.42f;
             }
-            return num + 0.42f * num2 + num3;
+            return dx + 0.42f * dy + dz;
         }
         
         public static float EstimatedWalkDistance(Vector3Byte a, Vector3Byte b)
         {
-            return PathFinder.EstimatedWalkDistance(math.int3((int)a.x, (int)a.y, (int)a.z), math.int3((int)b.x, (int)b.y, (int)b.z));
+            return PathFinder.EstimatedWalkDistance(math.int3(a.x, a.y, a.z), math.int3(b.x, b.y, b.z));
         }
         
         public static float EstimatedWalkDistance(int3 a, int3 b)
         {
-            int3 int2 = math.abs(a - b);
-            if (int2.y > int2.x + int2.z)
+            int3 delta = math.abs(a - b);
+            if (delta.y > delta.x + delta.z)
             {
-                return (float)int2.y * 1.42f;
+                return (float)delta.y * 1.42f;
             }
-            return (float)int2.x + 0.42f * (float)int2.y + (float)int2.z;
+            return (float)delta.x + 0.42f * (float)delta.y + (float)delta.z;
         }
         
         public static bool FindPathInNavMesh(ref PathFinder.PrecisePathingData precisePathingData, int3 entry, int3 exit, ref NavMesh dataList, ref PathNative path)
