@@ -1549,7 +1549,7 @@ namespace AI
             ushort startIndex = (ushort)startLocal.Index;
             precisePathingData.visitedNodes.Clear();
             precisePathingData.nodes.Clear();
-            if (precisePathingData.visitedNodes.TryInsertNew(startIndex, new Vector3Byte((sbyte)(-128), (sbyte)(-128), (sbyte)(-128))))
+            if (precisePathingData.visitedNodes.TryInsertNew(startIndex, new Vector3Byte(-128, -128, -128)))
             {
                 precisePathingData.nodes.Add(PathFinder.EstimatedWalkDistance(startLocal, goalLocal), new PathFinder.PrecisePathingNode(0f, startLocal));
             }
@@ -1584,7 +1584,7 @@ namespace AI
                     ushort nextIndex = (ushort)next.Index;
                     if (precisePathingData.visitedNodes.TryInsertNew(nextIndex, current))
                     {
-                        float steps = pair.value.Steps + 1f + math.abs((int)offset.y) * 0.42f;
+                        float steps = pair.value.Steps + 1f + math.abs(offset.y) * 0.42f;
                         float sortKey = steps + PathFinder.EstimatedWalkDistance(next, goalLocal);
                         precisePathingData.nodes.Add(sortKey, new PathFinder.PrecisePathingNode(steps, next));
                     }
