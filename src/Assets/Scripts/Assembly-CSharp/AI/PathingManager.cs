@@ -832,13 +832,13 @@ namespace AI
                         {
                             for (int k = chunkstart.z; k <= chunkend.z; k += 16)
                             {
-                                Vector3Int chunk2 = new Vector3Int(i, j, k);
-                                if (context.PathingImpactWorld.TryFindInternalEntryIndex((int3)chunk2, out int otherInternalIndex))
+                                Vector3Int nearbyChunk = new Vector3Int(i, j, k);
+                                if (context.PathingImpactWorld.TryFindInternalEntryIndex((int3)nearbyChunk, out int otherInternalIndex))
                                 {
                                     ref PathingImpactChunk valueRef = ref context.PathingImpactWorld.GetInternalValueRef(otherInternalIndex);
                                     if (valueRef.NeighbourCount == 14)
                                     {
-                                        deduper.TryInsert((int3)chunk2);
+                                        deduper.TryInsert((int3)nearbyChunk);
                                     }
                                 }
                             }
@@ -896,13 +896,13 @@ namespace AI
                         {
                             for (int k = chunkstart.z; k <= chunkend.z; k += 16)
                             {
-                                Vector3Int chunk2 = new Vector3Int(i, j, k);
-                                if (context.PathingImpactWorld.TryFindInternalEntryIndex((int3)chunk2, out int otherInternalIndex))
+                                Vector3Int nearbyChunk = new Vector3Int(i, j, k);
+                                if (context.PathingImpactWorld.TryFindInternalEntryIndex((int3)nearbyChunk, out int otherInternalIndex))
                                 {
                                     ref PathingImpactChunk valueRef = ref context.PathingImpactWorld.GetInternalValueRef(otherInternalIndex);
                                     if (valueRef.NeighbourCount == 14)
                                     {
-                                        deduper.TryInsert((int3)chunk2);
+                                        deduper.TryInsert((int3)nearbyChunk);
                                     }
                                 }
                             }
