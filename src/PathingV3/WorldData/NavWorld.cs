@@ -64,10 +64,10 @@ namespace AI
             if (graph.TryFindInternalEntryIndex(worldPosition & -16, out internalEntryIndex))
             {
                 ref var navMeshData = ref graph.GetInternalValueRef(internalEntryIndex).Data;
-                ushort chunkLocalPositionv2 = (ushort)dot((worldPosition & 15), int3(1 << 8, 1 << 4, 1));
+                ushort chunkLocalIndex = (ushort)dot((worldPosition & 15), int3(1 << 8, 1 << 4, 1));
                 for (int i = 0; i < navMeshData.Length; i++)
                 {
-                    if (navMeshData.GetRef(i).ContainsChunkLocal(chunkLocalPositionv2))
+                    if (navMeshData.GetRef(i).ContainsChunkLocal(chunkLocalIndex))
                     {
                         mesh = new NavMeshPointer(ref navMeshData.GetRef(i));
                         return true;
@@ -197,12 +197,12 @@ namespace AI
             {
                 ref var navMeshDataValue = ref graph.GetInternalValueRef(internalEntryIndex).Data;
                 var currentLocalPos = currentPosition & 15;
-                ushort chunkLocalPositionv2 = (ushort)dot(currentLocalPos, int3(1 << 8, 1 << 4, 1));
+                ushort chunkLocalIndex = (ushort)dot(currentLocalPos, int3(1 << 8, 1 << 4, 1));
                 for (int i = 0; i < navMeshDataValue.Length; i++)
                 {
                     ref var navMesh = ref navMeshDataValue.GetRef(i);
                     ref var nodes = ref navMesh.Nodes;
-                    if (nodes.Contains(ref chunkLocalPositionv2, out int mainNodeArrayIndex))
+                    if (nodes.Contains(ref chunkLocalIndex, out int mainNodeArrayIndex))
                     {
                         ENavMeshNodeConnection nodeConnections = nodes.GetValueAtIndex(mainNodeArrayIndex);
                         ENavMeshNodeConnection directionMask = TryTranslateToEnum(int3(attemptedMovement.x, 1, attemptedMovement.z)).Value;
