@@ -28,7 +28,7 @@ namespace AI
         public int Count => pathPrecise.Count;
         public bool IsPartial => pathPrecise.Count > 0 && pathPrecise[pathPrecise.Count - 1] != positionFinal;
         public static Welremex.ThreadedObjectPool<Path> Pool = new Welremex.ThreadedObjectPool<Path>(
-            null, 20, obj => obj.Clear(), null);
+            null, 20, path => path.Clear(), null);
 
         public void Initialize(Vector3Int start, Vector3Int goal)
         {
@@ -76,7 +76,7 @@ namespace AI
             {
                 return true;
             }
-            return IsMovable(index, out var a) & a;
+            return IsMovable(index, out var movable) & movable;
         }
         public Vector3Int GetAt(int index)
         {
