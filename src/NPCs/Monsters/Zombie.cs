@@ -714,7 +714,7 @@ namespace Monsters
             private static readonly CustomSampler samplerZombieGoalMiscFinding = CustomSampler.Create("ZombieGoalMiscFinding");
             private static readonly CustomSampler samplerZombieGoalBannerFinding = CustomSampler.Create("ZombieGoalBannerFinding");
 
-            private static readonly ObjectPool<ZombieGoalFindingJob> Pool = new ObjectPool<ZombieGoalFindingJob>(null, 1000, obj => obj.Reset());
+            private static readonly ObjectPool<ZombieGoalFindingJob> Pool = new ObjectPool<ZombieGoalFindingJob>(null, 1000, job => job.Reset());
             public static ZombieGoalFindingJob Get()
             {
                 return Pool.Get();
@@ -790,14 +790,14 @@ namespace Monsters
                 {
                     if (zombie.decision.GoalType != EZombieGoal.Player || zombie.decision.goalPlayer != closestPlayer)
                     {
-                        bool isPlayerAvailable2 = closestSqrdDistance < Math.Min(pathMax * pathMax, MaxSqrdRadiusToPlayerToConsider)
+                        bool isPlayerAvailable = closestSqrdDistance < Math.Min(pathMax * pathMax, MaxSqrdRadiusToPlayerToConsider)
                             && AI.PathingManager.TryCanStandAt(
                                     closestPlayer.VoxelPosition,
                                     out var canPlayerStand
                                 ) && canPlayerStand
                         ;
 
-                        if (isPlayerAvailable2)
+                        if (isPlayerAvailable)
                         {
                             goals.Add((int)Math.Sqrt(closestSqrdDistance), new PathingGoal()
                             {
