@@ -120,10 +120,10 @@ namespace Welremex.Collections
 
 			public bool Contains(TBorrowed item)
 			{
-				EqualityComparer<TBorrowed> @default = EqualityComparer<TBorrowed>.Default;
+				EqualityComparer<TBorrowed> equalityComparer = EqualityComparer<TBorrowed>.Default;
 				for (int i = 0; i < this.count; i++)
 				{
-					if (@default.Equals(this.array[i], item))
+					if (equalityComparer.Equals(this.array[i], item))
 					{
 						return true;
 					}
@@ -381,20 +381,20 @@ namespace Welremex.Collections
 			{
 				this.Grow();
 			}
-			int num = Array.BinarySearch(this.keys, 0, count, key, this.comparer);
-			if (num < 0)
+			int index = Array.BinarySearch(this.keys, 0, count, key, this.comparer);
+			if (index < 0)
 			{
-				num = ~num;
+				index = ~index;
 			}
-			if (num < this.count)
+			if (index < this.count)
 			{
-				this.keys.Insert(key, num, count);
-				this.vals.Insert(val, num, count);
+				this.keys.Insert(key, index, count);
+				this.vals.Insert(val, index, count);
 			}
 			else
 			{
-				this.keys[num] = key;
-				this.vals[num] = val;
+				this.keys[index] = key;
+				this.vals[index] = val;
 			}
 			this.count++;
 		}
@@ -452,19 +452,19 @@ namespace Welremex.Collections
 			{
 				this.Grow();
 			}
-			int num = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
-			if (num < 0)
+			int index = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
+			if (index < 0)
 			{
-				num = ~num;
-				if (num < this.count)
+				index = ~index;
+				if (index < this.count)
 				{
-					this.keys.Insert(key, num, count);
-					this.vals.Insert(val, num, count);
+					this.keys.Insert(key, index, count);
+					this.vals.Insert(val, index, count);
 				}
 				else
 				{
-					this.keys[num] = key;
-					this.vals[num] = val;
+					this.keys[index] = key;
+					this.vals[index] = val;
 				}
 				this.count++;
 				return true;
@@ -478,26 +478,26 @@ namespace Welremex.Collections
 			{
 				this.Grow();
 			}
-			int num = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
-			if (num < 0)
+			int index = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
+			if (index < 0)
 			{
-				num = ~num;
-				if (num < this.count)
+				index = ~index;
+				if (index < this.count)
 				{
-					this.keys.Insert(key, num, count);
-					this.vals.Insert(val, num, count);
+					this.keys.Insert(key, index, count);
+					this.vals.Insert(val, index, count);
 				}
 				else
 				{
-					this.keys[num] = key;
-					this.vals[num] = val;
+					this.keys[index] = key;
+					this.vals[index] = val;
 				}
 				this.count++;
 			}
 			else
 			{
-				this.keys[num] = key;
-				this.vals[num] = val;
+				this.keys[index] = key;
+				this.vals[index] = val;
 			}
 		}
 
@@ -535,29 +535,29 @@ namespace Welremex.Collections
 			{
 				return 0;
 			}
-			int num = 0;
-			int num2 = 0;
+			int keptCount = 0;
+			int readIndex = 0;
 			do
 			{
-				ref TVal reference = ref this.vals[num2];
-				ref TKey reference2 = ref this.keys[num2];
-				if (func(reference))
+				ref TVal valRef = ref this.vals[readIndex];
+				ref TKey keyRef = ref this.keys[readIndex];
+				if (func(valRef))
 				{
-					reference = default(TVal);
-					reference2 = default(TKey);
+					valRef = default(TVal);
+					keyRef = default(TKey);
 				}
 				else
 				{
-					this.vals[num] = reference;
-					this.keys[num] = reference2;
-					num++;
+					this.vals[keptCount] = valRef;
+					this.keys[keptCount] = keyRef;
+					keptCount++;
 				}
-				num2++;
+				readIndex++;
 			}
-			while (num2 != count);
-			int result = count - num;
-			count = num;
-			return result;
+			while (readIndex != count);
+			int removedCount = count - keptCount;
+			count = keptCount;
+			return removedCount;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -642,10 +642,10 @@ namespace Welremex.Collections
 				val = default(TVal);
 				return false;
 			}
-			int num = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
-			if (num >= 0)
+			int index = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
+			if (index >= 0)
 			{
-				val = this.vals[num];
+				val = this.vals[index];
 				return true;
 			}
 			val = default(TVal);
@@ -697,10 +697,10 @@ namespace Welremex.Collections
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public TVal GetValueOrDefault(TKey key, TVal fallback)
 		{
-			int num = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
-			if (num >= 0)
+			int index = Array.BinarySearch(this.keys, 0, this.count, key, this.comparer);
+			if (index >= 0)
 			{
-				return this.vals[num];
+				return this.vals[index];
 			}
 			return fallback;
 		}
@@ -733,11 +733,11 @@ namespace Welremex.Collections
 
 		public void RemoveAt(int index, int amount = 1)
 		{
-			int num = index + amount;
-			if (num < count)
+			int endIndex = index + amount;
+			if (endIndex < count)
 			{
-				keys.Shift(num, count - num, -amount);
-				vals.Shift(num, count - num, -amount);
+				keys.Shift(endIndex, count - endIndex, -amount);
+				vals.Shift(endIndex, count - endIndex, -amount);
 			}
 			while (amount-- > 0)
 			{
@@ -833,32 +833,32 @@ namespace Welremex.Collections
 
 		public float Sum(Func<KeyValuePair<TKey, TVal>, float> sumFunc)
 		{
-			float num = 0f;
+			float sum = 0f;
 			for (int i = 0; i < this.count; i++)
 			{
-				num += sumFunc(new KeyValuePair<TKey, TVal>(keys[i], vals[i]));
+				sum += sumFunc(new KeyValuePair<TKey, TVal>(keys[i], vals[i]));
 			}
-			return num;
+			return sum;
 		}
 
 		public long Sum(Func<KeyValuePair<TKey, TVal>, long> sumFunc)
 		{
-			long num = 0L;
+			long sum = 0L;
 			for (int i = 0; i < this.count; i++)
 			{
-				num += sumFunc(new KeyValuePair<TKey, TVal>(keys[i], vals[i]));
+				sum += sumFunc(new KeyValuePair<TKey, TVal>(keys[i], vals[i]));
 			}
-			return num;
+			return sum;
 		}
 
 		public int Sum(Func<KeyValuePair<TKey, TVal>, int> sumFunc)
 		{
-			int num = 0;
+			int sum = 0;
 			for (int i = 0; i < this.count; i++)
 			{
-				num += sumFunc(new KeyValuePair<TKey, TVal>(keys[i], vals[i]));
+				sum += sumFunc(new KeyValuePair<TKey, TVal>(keys[i], vals[i]));
 			}
-			return num;
+			return sum;
 		}
 		public System.Collections.Generic.List<TVal> CloneValues()
 		{
