@@ -123,18 +123,18 @@ namespace Welremex.Collections
 			{
 				Grow();
 			}
-			int num = Array.BinarySearch(items, 0, count, item, comparer);
-			if (num < 0)
+			int index = Array.BinarySearch(items, 0, count, item, comparer);
+			if (index < 0)
 			{
-				num = ~num;
+				index = ~index;
 			}
-			if (num < count)
+			if (index < count)
 			{
-				items.Insert(item, num, count);
+				items.Insert(item, index, count);
 			}
 			else
 			{
-				items[num] = item;
+				items[index] = item;
 			}
 			count++;
 		}
@@ -166,17 +166,17 @@ namespace Welremex.Collections
 			{
 				Grow();
 			}
-			int num = Array.BinarySearch(items, 0, count, item, comparer);
-			if (num < 0)
+			int index = Array.BinarySearch(items, 0, count, item, comparer);
+			if (index < 0)
 			{
-				num = ~num;
-				if (num < count)
+				index = ~index;
+				if (index < count)
 				{
-					items.Insert(item, num, count);
+					items.Insert(item, index, count);
 				}
 				else
 				{
-					items[num] = item;
+					items[index] = item;
 				}
 				count++;
 				return true;
@@ -190,23 +190,23 @@ namespace Welremex.Collections
 			{
 				Grow();
 			}
-			int num = Array.BinarySearch(items, 0, count, item, comparer);
-			if (num < 0)
+			int index = Array.BinarySearch(items, 0, count, item, comparer);
+			if (index < 0)
 			{
-				num = ~num;
-				if (num < count)
+				index = ~index;
+				if (index < count)
 				{
-					items.Insert(item, num, count);
+					items.Insert(item, index, count);
 				}
 				else
 				{
-					items[num] = item;
+					items[index] = item;
 				}
 				count++;
 			}
 			else
 			{
-				items[num] = item;
+				items[index] = item;
 			}
 		}
 
@@ -250,10 +250,10 @@ namespace Welremex.Collections
 
 		public void RemoveAt(int index, int amount = 1)
 		{
-			int num = index + amount;
-			if (num < count)
+			int endIndex = index + amount;
+			if (endIndex < count)
 			{
-				items.Shift(num, count - num, -amount);
+				items.Shift(endIndex, count - endIndex, -amount);
 			}
 			while (amount-- > 0)
 			{
