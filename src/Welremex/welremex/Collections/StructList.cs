@@ -43,10 +43,10 @@ namespace Welremex.Collections
 		{
 			if (other.IsAllocated)
 			{
-				int num = count + other.count;
-				if (num > other.items.Length)
+				int totalCount = count + other.count;
+				if (totalCount > other.items.Length)
 				{
-					Array.Resize(ref other.items, num);
+					Array.Resize(ref other.items, totalCount);
 				}
 			}
 			else
@@ -125,8 +125,8 @@ namespace Welremex.Collections
 				items = new T[capacity];
 				return;
 			}
-			int num = items.Length;
-			if (num >= capacity && capacity < num * 2)
+			int currentCapacity = items.Length;
+			if (currentCapacity >= capacity && capacity < currentCapacity * 2)
 			{
 				return;
 			}
@@ -235,8 +235,8 @@ namespace Welremex.Collections
 		public T RemoveLast()
 		{
 			T[] array = items;
-			int num = (count = count - 1);
-			T result = array[num];
+			int lastIndex = (count = count - 1);
+			T result = array[lastIndex];
 			items[count] = default(T);
 			return result;
 		}
@@ -330,10 +330,10 @@ namespace Welremex.Collections
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void RemoveAt(int index, int amount = 1)
 		{
-			int num = index + amount;
-			if (num < count)
+			int endIndex = index + amount;
+			if (endIndex < count)
 			{
-				items.Shift(num, count - num, -amount);
+				items.Shift(endIndex, count - endIndex, -amount);
 			}
 			while (amount-- > 0)
 			{
@@ -396,10 +396,10 @@ namespace Welremex.Collections
 
 		public bool Remove(T item)
 		{
-			int num = IndexOf(item);
-			if (num >= 0)
+			int index = IndexOf(item);
+			if (index >= 0)
 			{
-				RemoveAt(num);
+				RemoveAt(index);
 				return true;
 			}
 			return false;
