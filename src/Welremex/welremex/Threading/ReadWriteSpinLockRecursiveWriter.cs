@@ -68,10 +68,10 @@ namespace Welremex.Threading
 		{
 			while (true)
 			{
-				int num = state;
-				if (num < WriterCountIncrementer)
+				int currentState = state;
+				if (currentState < WriterCountIncrementer)
 				{
-					if (Interlocked.CompareExchange(ref state, num + 1, num) == num)
+					if (Interlocked.CompareExchange(ref state, currentState + 1, currentState) == currentState)
 					{
 						return;
 					}
@@ -81,7 +81,7 @@ namespace Welremex.Threading
 				{
 					break;
 				}
-				if (Interlocked.CompareExchange(ref state, num + 1, num) == num)
+				if (Interlocked.CompareExchange(ref state, currentState + 1, currentState) == currentState)
 				{
 					return;
 				}
@@ -92,13 +92,13 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void EnterWriter()
 		{
-			int num;
+			int currentState;
 			while (true)
 			{
-				num = state;
-				if (num < WriterCountIncrementer)
+				currentState = state;
+				if (currentState < WriterCountIncrementer)
 				{
-					if (Interlocked.CompareExchange(ref state, num + WriterCountIncrementer, num) != num)
+					if (Interlocked.CompareExchange(ref state, currentState + WriterCountIncrementer, currentState) != currentState)
 					{
 						EnterWriterLoop();
 					}
@@ -109,14 +109,14 @@ namespace Welremex.Threading
 					EnterWriterLoop();
 					break;
 				}
-				if (Interlocked.CompareExchange(ref state, num + WriterCountIncrementer, num) == num)
+				if (Interlocked.CompareExchange(ref state, currentState + WriterCountIncrementer, currentState) == currentState)
 				{
 					return;
 				}
 			}
 			// Spin while readers are busy (if someone enters a reader lock while holding a writer we can deadlock!)
 			SpinWait spinner = new SpinWait();
-			for (num = state; (num & ReaderCountMask) != 0; num = state)
+			for (currentState = state; (currentState & ReaderCountMask) != 0; currentState = state)
 			{
 				spinner.SpinOnce();
 			}
@@ -126,7 +126,7 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void ExitReader()
 		{
-			for (int num = state; Interlocked.CompareExchange(ref state, num - 1, num) != num; num = state)
+			for (int currentState = state; Interlocked.CompareExchange(ref state, currentState - 1, currentState) != currentState; currentState = state)
 			{
 			}
 		}
@@ -134,23 +134,23 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void ExitWriter()
 		{
-			int num;
+			int currentState;
 			do
 			{
-				num = state;
-				if (num == WriterCountIncrementer)
+				currentState = state;
+				if (currentState == WriterCountIncrementer)
 				{
 					this.lastWriteThreadID = -1;
 				}
 			}
-			while (Interlocked.CompareExchange(ref state, num - WriterCountIncrementer, num) != num);
+			while (Interlocked.CompareExchange(ref state, currentState - WriterCountIncrementer, currentState) != currentState);
 		}
 
 		private void EnterReaderSpinning()
 		{
 			var spinWait = new SpinWait();
 			uint tickCount = (uint)System.Environment.TickCount;
-			for (int num = state; num >= WriterCountIncrementer || Interlocked.CompareExchange(ref state, num + 1, num) != num; num = state)
+			for (int currentState = state; currentState >= WriterCountIncrementer || Interlocked.CompareExchange(ref state, currentState + 1, currentState) != currentState; currentState = state)
 			{
 				if (spinWait.NextSpinWillYield && (uint)(System.Environment.TickCount - (int)tickCount) > TIMEOUT_MS)
 				{
@@ -166,21 +166,21 @@ namespace Welremex.Threading
 			uint tickCount = (uint)System.Environment.TickCount;
 			while (true)
 			{
-				int num = state;
-				int num2 = num;
-				if (num2 >= WriterCountIncrementer)
+				int currentState = state;
+				int observedState = currentState;
+				if (observedState >= WriterCountIncrementer)
 				{
 					int managedThreadId = Thread.CurrentThread.ManagedThreadId;
 					if (lastWriteThreadID == managedThreadId)
 					{
-						if (Interlocked.CompareExchange(ref state, num + WriterCountIncrementer, num) == num)
+						if (Interlocked.CompareExchange(ref state, currentState + WriterCountIncrementer, currentState) == currentState)
 						{
 							break;
 						}
 						continue;
 					}
 				}
-				else if (Interlocked.CompareExchange(ref state, num + WriterCountIncrementer, num) == num)
+				else if (Interlocked.CompareExchange(ref state, currentState + WriterCountIncrementer, currentState) == currentState)
 				{
 					break;
 				}
