@@ -53,8 +53,8 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void EnterReader()
 		{
-			int num = state;
-			if (num >= WriterCountMask || Interlocked.CompareExchange(ref state, num + 1, num) != num)
+			int currentState = state;
+			if (currentState >= WriterCountMask || Interlocked.CompareExchange(ref state, currentState + 1, currentState) != currentState)
 			{
 				EnterReaderSpinning();
 			}
@@ -63,8 +63,8 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void EnterWriter()
 		{
-			int num = state;
-			if (num >= WriterCountMask || Interlocked.CompareExchange(ref state, num | WriterCountMask, num) != num)
+			int currentState = state;
+			if (currentState >= WriterCountMask || Interlocked.CompareExchange(ref state, currentState | WriterCountMask, currentState) != currentState)
 			{
 				EnterWriterLoop();
 			}
@@ -78,7 +78,7 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void ExitReader()
 		{
-			for (int num = state; Interlocked.CompareExchange(ref state, num - 1, num) != num; num = state)
+			for (int currentState = state; Interlocked.CompareExchange(ref state, currentState - 1, currentState) != currentState; currentState = state)
 			{
 			}
 		}
@@ -86,7 +86,7 @@ namespace Welremex.Threading
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public void ExitWriter()
 		{
-			for (int num = state; Interlocked.CompareExchange(ref state, 0, num) != num; num = state)
+			for (int currentState = state; Interlocked.CompareExchange(ref state, 0, currentState) != currentState; currentState = state)
 			{
 			}
 		}
@@ -95,7 +95,7 @@ namespace Welremex.Threading
 		{
 			var spinWait = new SpinWait();
 			uint tickCount = (uint)System.Environment.TickCount;
-			for (int num = state; num >= WriterCountMask || Interlocked.CompareExchange(ref state, num + 1, num) != num; num = state)
+			for (int currentState = state; currentState >= WriterCountMask || Interlocked.CompareExchange(ref state, currentState + 1, currentState) != currentState; currentState = state)
 			{
 				if (spinWait.NextSpinWillYield && (uint)(System.Environment.TickCount - (int)tickCount) > TIMEOUT_MS)
 				{
@@ -109,7 +109,7 @@ namespace Welremex.Threading
 		{
 			var spinWait = new SpinWait();
 			uint tickCount = (uint)System.Environment.TickCount;
-			for (int num = state; num >= WriterCountMask || Interlocked.CompareExchange(ref state, num | WriterCountMask, num) != num; num = state)
+			for (int currentState = state; currentState >= WriterCountMask || Interlocked.CompareExchange(ref state, currentState | WriterCountMask, currentState) != currentState; currentState = state)
 			{
 				if (spinWait.NextSpinWillYield && (uint)(System.Environment.TickCount - (int)tickCount) > TIMEOUT_MS)
 				{
