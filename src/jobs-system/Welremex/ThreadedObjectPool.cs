@@ -44,8 +44,8 @@ namespace Welremex
 
 		public void Clear()
 		{
-			while (objects.TryDequeue(out T obj))
-				objectDisposer?.Invoke(obj);
+			while (objects.TryDequeue(out T poolObject))
+				objectDisposer?.Invoke(poolObject);
 		}
 
 		private ThreadedSegmentedQueue<T> objects;
