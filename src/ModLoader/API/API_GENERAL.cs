@@ -23,10 +23,10 @@ namespace Welremex
       result = null;
 
       // Attempt to grab the value.
-      if (token.TryGetValue(propertyName, out JToken obj))
+      if (token.TryGetValue(propertyName, out JToken value))
       {
         // Cast it to T if possible.
-        result = obj as T;
+        result = value as T;
         return result != null;
       }
 
@@ -47,18 +47,18 @@ namespace Welremex
     }
     public static T GetAsOrDefault<T>(this JObject token, string propertyName, T defaultValue)
     {
-      if (token != null && token.TryGetValue(propertyName, out JValue obj))
+      if (token != null && token.TryGetValue(propertyName, out JValue value))
       {
-        return obj.Value<T>();
+        return value.Value<T>();
       }
 
       return defaultValue;
     }
     public static bool TryGetAs<T>(this JObject token, string propertyName, out T result)
     {
-      if (token != null && token.TryGetValue(propertyName, out JToken obj))
+      if (token != null && token.TryGetValue(propertyName, out JToken value))
       {
-        result = obj.Value<T>();
+        result = value.Value<T>();
         return true;
       }
       result = default;
