@@ -675,14 +675,14 @@ namespace Welremex {
 				long rem = -1;
 				while (pos < valStr.Length) {
 					char c = char.ToLowerInvariant(valStr[pos]);
-					bool num = c >= '0' && c <= '9';
-					bool chr = c >= 'a' && c <= 'f';
-					if (!(num || chr)) {
+					bool isDigit = c >= '0' && c <= '9';
+					bool isHexLetter = c >= 'a' && c <= 'f';
+					if (!(isDigit || isHexLetter)) {
 						break;
 					}
 
 					int val;
-					if (chr) {
+					if (isHexLetter) {
 						val = c + 10 - 'a';
 					}
 					else {
@@ -725,14 +725,14 @@ namespace Welremex {
 				long rem = -1;
 				while (pos < valStr.Length) {
 					char c = char.ToLowerInvariant(valStr[pos]);
-					bool num = c >= '0' && c <= '9';
-					bool chr = c >= 'a' && c <= 'f';
-					if (!(num || chr)) {
+					bool isDigit = c >= '0' && c <= '9';
+					bool isHexLetter = c >= 'a' && c <= 'f';
+					if (!(isDigit || isHexLetter)) {
 						break;
 					}
 
 					int val;
-					if (chr) {
+					if (isHexLetter) {
 						val = c + 10 - 'a';
 					}
 					else {
