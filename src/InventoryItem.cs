@@ -52,16 +52,16 @@ public struct InventoryItem
 	public static bool TryParseWithNames(JToken token, out InventoryItem result)
 	{
 		result = default;
-		if (token is JObject obj)
+		if (token is JObject itemObject)
 		{
-			string name = obj.Value<string>("type");
-			int amount = obj.GetValue("amount")?.Value<int>() ?? 1;
+			string name = itemObject.Value<string>("type");
+			int amount = itemObject.GetValue("amount")?.Value<int>() ?? 1;
 			if (name != null && ItemTypes.IndexLookup.TryGetIndex(name, out ushort index))
 			{
 				result = new InventoryItem(index, amount);
 				return true;
 			}
-			Log.WriteWarning("Unknown item type in " + obj.ToString(Newtonsoft.Json.Formatting.None));
+			Log.WriteWarning("Unknown item type in " + itemObject.ToString(Newtonsoft.Json.Formatting.None));
 		}
 		return false;
 	}
