@@ -621,9 +621,9 @@ namespace Welremex
         private static ThreadedObjectPool<ByteReader> instancePool = new ThreadedObjectPool<ByteReader>(
             null, 
             MAX_POOL_SIZE, 
-            obj =>
+            reader =>
             {
-                obj.Reset();
+                reader.Reset();
             }, 
             null);
 
@@ -686,9 +686,9 @@ namespace Welremex
                 this.chars = new UnsafeNativeArray<char, UnsafeTempAllocator>(maxCharCount, NativeArrayOptions.UninitializedMemory);
                 unsafe
                 {
-                    fixed (byte* timeToSpin = &internalFlat.data[internalFlat.Position])
+                    fixed (byte* ptr = &internalFlat.data[internalFlat.Position])
                     {
-                        this.charsCount = Encoding.UTF8.GetChars(timeToSpin, countLeft, this.chars.GetPointer(), maxCharCount);
+                        this.charsCount = Encoding.UTF8.GetChars(ptr, countLeft, this.chars.GetPointer(), maxCharCount);
                     }
                 }
             }
@@ -702,7 +702,7 @@ namespace Welremex
                 this.chars = new UnsafeNativeArray<char, UnsafeTempAllocator>(maxCharCount, NativeArrayOptions.UninitializedMemory);
                 unsafe
                 {
-                    var ptr = ((byte*)native.data.GetPointer()) + native.Position;
+                    var ptr = native.data.GetPointer() + native.Position;
                     this.charsCount = Encoding.UTF8.GetChars(ptr, countLeft, this.chars.GetPointer(), maxCharCount);
                 }
             }
