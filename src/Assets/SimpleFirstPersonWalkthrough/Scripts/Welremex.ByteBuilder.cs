@@ -243,9 +243,9 @@ namespace Welremex
         public unsafe void Write(IntPtr ptr, int count)
         {
             EnsureSpaceLeft(count);
-            fixed (byte* ptr2 = storage)
+            fixed (byte* storagePtr = storage)
             {
-                UnsafeUtility.MemCpy(ptr2 + storedCount, ptr.ToPointer(), count);
+                UnsafeUtility.MemCpy(storagePtr + storedCount, ptr.ToPointer(), count);
             }
             storedCount += count;
         }
@@ -659,7 +659,7 @@ namespace Welremex
             instancePool.Return(builder);
         }
 
-        private static ThreadedObjectPool<ByteBuilder> instancePool = new ThreadedObjectPool<ByteBuilder>(null, MAX_POOL_SIZE, obj => obj.Reset());
+        private static ThreadedObjectPool<ByteBuilder> instancePool = new ThreadedObjectPool<ByteBuilder>(null, MAX_POOL_SIZE, builder => builder.Reset());
         private int storedCount;
         private Encoding encoding;
         private Encoder encoder;
