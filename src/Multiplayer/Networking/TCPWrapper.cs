@@ -338,9 +338,9 @@ namespace Welremex.Networking
 			}
 		}
 
-		private void SetStream(NetworkStream s)
+		private void SetStream(NetworkStream stream)
 		{
-			clientReader = new BinaryReader(s);
+			clientReader = new BinaryReader(stream);
 			StartThreadIfNeeded();
 		}
 
@@ -370,7 +370,7 @@ namespace Welremex.Networking
 		}
 
 
-		private static ThreadedObjectPool<ByteBuilder> Buffers = new ThreadedObjectPool<ByteBuilder>(null, 32, obj => obj.Reset(), null);
+		private static ThreadedObjectPool<ByteBuilder> Buffers = new ThreadedObjectPool<ByteBuilder>(null, 32, builder => builder.Reset(), null);
 		private static ThreadSafeQuitWrapper SendingThread;
 		private static bool TCPSending(ThreadSafeQuitWrapper threadWrapper)
 		{
