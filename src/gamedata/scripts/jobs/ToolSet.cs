@@ -30,8 +30,8 @@ namespace Jobs
 		{
 			for (int i = 0; i < Allowed.Count; i++)
 			{
-				ushort num = Allowed[i];
-				if (ItemTypesServer.TryGetToolConfig(num, out ItemTypesServer.ItemToolConfigFull config) && (!config.CoreData.RequiresStockpileItem || stockpile.TryRemoveTool(num, true)))
+				ushort toolType = Allowed[i];
+				if (ItemTypesServer.TryGetToolConfig(toolType, out ItemTypesServer.ItemToolConfigFull config) && (!config.CoreData.RequiresStockpileItem || stockpile.TryRemoveTool(toolType, true)))
 				{
 					foundTool = config;
 					return true;
@@ -45,8 +45,8 @@ namespace Jobs
 		{
 			for (int i = 0; i < Allowed.Count; i++)
 			{
-				ushort num = Allowed[i];
-				if (ItemTypesServer.TryGetToolConfig(num, out ItemTypesServer.ItemToolConfigFull config) && (!config.CoreData.RequiresStockpileItem || stockpile.HasToolsAvailable(num)))
+				ushort toolType = Allowed[i];
+				if (ItemTypesServer.TryGetToolConfig(toolType, out ItemTypesServer.ItemToolConfigFull config) && (!config.CoreData.RequiresStockpileItem || stockpile.HasToolsAvailable(toolType)))
 				{
 					foundTool = config;
 					return true;
