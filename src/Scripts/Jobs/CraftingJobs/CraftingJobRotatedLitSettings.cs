@@ -65,8 +65,8 @@ namespace Jobs
                 && type >= 1 && type <= 4)
             {
                 var litType = this.BlockTypes[type + 5];
-                var flag = ESetBlockFlags.None;
-                if (ServerManager.TryChangeBlock(instance.Position, instance.BlockType, litType, instance.Owner, flag) == EServerChangeBlockResult.Success)
+                var setFlags = ESetBlockFlags.None;
+                if (ServerManager.TryChangeBlock(instance.Position, instance.BlockType, litType, instance.Owner, setFlags) == EServerChangeBlockResult.Success)
                 {
                     instance.BlockType = litType;
                 }
@@ -80,8 +80,8 @@ namespace Jobs
                 && type >= 6 && type <= 9)
             {
                 var unlitType = this.BlockTypes[type - 5];
-                var flag = ESetBlockFlags.None;
-                if (ServerManager.TryChangeBlock(instance.Position, instance.BlockType, unlitType, instance.Owner, flag) == EServerChangeBlockResult.Success)
+                var setFlags = ESetBlockFlags.None;
+                if (ServerManager.TryChangeBlock(instance.Position, instance.BlockType, unlitType, instance.Owner, setFlags) == EServerChangeBlockResult.Success)
                 {
                     instance.BlockType = unlitType;
                 }
