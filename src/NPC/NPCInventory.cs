@@ -114,9 +114,9 @@ namespace NPC
 			}
 			for (int i = 0; i < array.Count; i++)
 			{
-				if (array[i] is JObject obj)
+				if (array[i] is JObject entry)
 				{
-					Add(new InventoryItem(obj.Value<ushort>("type"), obj.Value<int>("amount")));
+					Add(new InventoryItem(entry.Value<ushort>("type"), entry.Value<int>("amount")));
 				}
 			}
 		}
