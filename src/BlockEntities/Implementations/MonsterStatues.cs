@@ -22,12 +22,12 @@ public class MonsterStatues : ILoadedWithDataByPositionType, IChangedWithType, I
         Positions = new InstanceTracker<StatueInstance>(7);
         Types = ItemTypes._TypeByUShort.Select(pair =>
         {
-            pair.Value.HasBehaviour("threatstatue", out JObject jobj);
-            return (pair.Value, jobj);
-        }).Where(pair => pair.jobj != null).Select(pair => new StatueType()
+            pair.Value.HasBehaviour("threatstatue", out JObject statueConfig);
+            return (pair.Value, statueConfig);
+        }).Where(pair => pair.statueConfig != null).Select(pair => new StatueType()
         {
-            ThreatWeight = pair.jobj.GetAsOrDefault("threatweight", 0),
-            Threat = pair.jobj.GetAsOrDefault("threatcaused", 0),
+            ThreatWeight = pair.statueConfig.GetAsOrDefault("threatweight", 0),
+            Threat = pair.statueConfig.GetAsOrDefault("threatcaused", 0),
             Type = pair.Value
         }).ToArray();
     }
@@ -136,14 +136,14 @@ public class MonsterStatues : ILoadedWithDataByPositionType, IChangedWithType, I
 
     public void OnChangedWithType(Chunk chunk, BlockChangeRequestOrigin requestOrigin, Vector3Int blockPosition, ItemTypes.ItemType typeOld, ItemTypes.ItemType typeNew)
     {
-        if(IsMonsterStatue(typeOld, out var box1) && Positions.TryRemove(blockPosition, out var oldInstance))
+        if(IsMonsterStatue(typeOld, out var oldStatueType) && Positions.TryRemove(blockPosition, out var oldInstance))
         {
             chunk.GetEntities()?.Remove(blockPosition);
             Colony ownerColony = oldInstance.OwnerColony;
-            RemoveStatue(ownerColony.ColonyID, box1);
+            RemoveStatue(ownerColony.ColonyID, oldStatueType);
             OnUpdateGroup(ownerColony.ColonyGroup);
         }
-        if(IsMonsterStatue(typeNew, out var box2))
+        if(IsMonsterStatue(typeNew, out var newStatueType))
         {
             Colony? ownerColony = null;
             switch (requestOrigin.Type)
@@ -166,7 +166,7 @@ public class MonsterStatues : ILoadedWithDataByPositionType, IChangedWithType, I
             {
                 Positions.TryAdd(blockPosition, instance);
 
-                AddStatueType(ownerColony.ColonyID, box2);
+                AddStatueType(ownerColony.ColonyID, newStatueType);
 
                 OnUpdateGroup(ownerColony.ColonyGroup);
             }
@@ -185,10 +185,10 @@ public class MonsterStatues : ILoadedWithDataByPositionType, IChangedWithType, I
         Colony colony;
         if(reader == null)
         {
-            if(ServerManager.ColonyTracker.TryGetNearRecovery(blockPosition, 200, out Colony? colony2, out int d))
+            if(ServerManager.ColonyTracker.TryGetNearRecovery(blockPosition, 200, out Colony? recoveredColony, out int distance))
             {
-                colony = colony2;
-                Log.WriteWarning($"Loading monsterstatue with no colony attached at {blockPosition}, recovering colony {colony2.Name}");
+                colony = recoveredColony;
+                Log.WriteWarning($"Loading monsterstatue with no colony attached at {blockPosition}, recovering colony {recoveredColony.Name}");
             }
             else
             {
