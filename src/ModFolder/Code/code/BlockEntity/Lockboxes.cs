@@ -25,12 +25,12 @@ namespace BlockEntities.Implementations
             
             Types = ItemTypes._TypeByUShort.Select(pair =>
             {
-                pair.Value.HasBehaviour("pointstorage", out var jObject);
-                return (pair.Value, jObject);
-            }).Where(pair => pair.jObject != null).Select(pair => new LockboxType
+                pair.Value.HasBehaviour("pointstorage", out var storageConfig);
+                return (pair.Value, storageConfig);
+            }).Where(pair => pair.storageConfig != null).Select(pair => new LockboxType
             {
-                PointStorage = pair.jObject.GetAsOrDefault("points", 0),
-                Threat = pair.jObject.GetAsOrDefault("threat", 0),
+                PointStorage = pair.storageConfig.GetAsOrDefault("points", 0),
+                Threat = pair.storageConfig.GetAsOrDefault("threat", 0),
                 Type = pair.Value
             }).ToArray();
         }
@@ -96,7 +96,7 @@ namespace BlockEntities.Implementations
                 RemoveStorage(colony.ColonyID, lockType);
                 OnUpdateGroup(colony.ColonyGroup);
             }
-            if (IsLockBox(typeNew, out var typeChange))
+            if (IsLockBox(typeNew, out var newLockType))
             {
                 Colony colony = null;
                 switch (requestOrigin.Type)
@@ -120,7 +120,7 @@ namespace BlockEntities.Implementations
                 if (chunk.GetOrAllocateEntities().Add(blockPosition, lockboxInstance))
                 {
                     Positions.TryAdd(blockPosition, lockboxInstance);
-                    AddLockBoxType(colony.ColonyID, typeChange);
+                    AddLockBoxType(colony.ColonyID, newLockType);
                     OnUpdateGroup(colony.ColonyGroup);
                 }
             }
@@ -144,10 +144,10 @@ namespace BlockEntities.Implementations
             Colony colony;
             if (reader == null)
             {
-                if (ServerManager.ColonyTracker.TryGetNearRecovery(blockPosition, 200, out var colony2, out var _))
+                if (ServerManager.ColonyTracker.TryGetNearRecovery(blockPosition, 200, out var recoveredColony, out var _))
                 {
-                    colony = colony2;
-                    Log.WriteWarning($"Loading crate with no colony attached at {blockPosition}, recovering colony {colony2.Name}");
+                    colony = recoveredColony;
+                    Log.WriteWarning($"Loading crate with no colony attached at {blockPosition}, recovering colony {recoveredColony.Name}");
                 }
                 else
                 {
@@ -208,10 +208,10 @@ namespace BlockEntities.Implementations
                 for (int i = 0; i < list.Count; i++)
                 {
                     ref var colony = ref list.GetAt(i);
-                    if (lockboxes.StoragePerColonyGroup.TryGetValue(colony.ColonyID, out var val))
+                    if (lockboxes.StoragePerColonyGroup.TryGetValue(colony.ColonyID, out var lockboxData))
                     {
-                        if (val.TotalCapacity <= 0) continue;
-                        capacityData.Capacity += val.TotalCapacity;
+                        if (lockboxData.TotalCapacity <= 0) continue;
+                        capacityData.Capacity += lockboxData.TotalCapacity;
                     }
                 }
             }
@@ -228,10 +228,10 @@ namespace BlockEntities.Implementations
                 for (int i = 0; i < list.Count; i++)
                 {
                     ref var colony = ref list.GetAt(i);
-                    if (lockboxes.StoragePerColonyGroup.TryGetValue(colony.ColonyID, out var val))
+                    if (lockboxes.StoragePerColonyGroup.TryGetValue(colony.ColonyID, out var lockboxData))
                     {
-                        if (val.TotalThreat <= 0) continue;
-                        colony.ColonyThreat.AddThreatLevel(val.TotalThreat, 0f);
+                        if (lockboxData.TotalThreat <= 0) continue;
+                        colony.ColonyThreat.AddThreatLevel(lockboxData.TotalThreat, 0f);
                     }
                 }
             }
