@@ -47,29 +47,29 @@ namespace BlockEntities.Implementations
 
 		public void OnChangedWithType(Chunk chunk, BlockChangeRequestOrigin requestOrigin, Welremex.Vector3Int blockPosition, ItemTypes.ItemType typeOld, ItemTypes.ItemType typeNew)
 		{
-			int num = -1;
-			int num2 = -1;
+			int oldStageIndex = -1;
+			int newStageIndex = -1;
 			for (int i = 0; i < this.Stages.Length; i++)
 			{
 				ItemTypes.ItemType type = this.Stages[i].Type;
 				if (type == typeOld)
 				{
-					num = i;
+					oldStageIndex = i;
 				}
 				if (type == typeNew)
 				{
-					num2 = i;
+					newStageIndex = i;
 				}
 			}
-			if (num2 >= 0)
+			if (newStageIndex >= 0)
 			{
-				if (num < 0)
+				if (oldStageIndex < 0)
 				{
-					float wallAccumulated = (num2 == 0) ? 0f : this.Stages[num2 - 1].NextStageGrowthHoursAccumulated;
+					float wallAccumulated = (newStageIndex == 0) ? 0f : this.Stages[newStageIndex - 1].NextStageGrowthHoursAccumulated;
 					Colony colony = requestOrigin.AsColony ?? requestOrigin.AsPlayer?.ActiveColony;
 					if (colony != null)
 					{
-						chunk.GetOrAllocateEntities().Add(blockPosition, new Bookcases.BookcaseEntity(colony, this, this.Stages[num2], wallAccumulated));
+						chunk.GetOrAllocateEntities().Add(blockPosition, new Bookcases.BookcaseEntity(colony, this, this.Stages[newStageIndex], wallAccumulated));
 						return;
 					}
 				}
@@ -77,7 +77,7 @@ namespace BlockEntities.Implementations
 			else
 			{
 				BlockEntityTracker.EntityChunk entityChunk;
-				if (num >= 0 && chunk.TryGetEntities(out entityChunk))
+				if (oldStageIndex >= 0 && chunk.TryGetEntities(out entityChunk))
 				{
 					entityChunk.Remove(blockPosition);
 				}
@@ -89,14 +89,14 @@ namespace BlockEntities.Implementations
 			Colony colony;
 			if (reader == null)
 			{
-				Colony colony2;
-				int num;
-				if (!ServerManager.ColonyTracker.TryGetNearRecovery(blockPosition, 200, out colony2, out num))
+				Colony recoveredColony;
+				int distance;
+				if (!ServerManager.ColonyTracker.TryGetNearRecovery(blockPosition, 200, out recoveredColony, out distance))
 				{
 					return;
 				}
-				colony = colony2;
-				Welremex.Log.WriteWarning(string.Format("Loading bookcase type with no colony attached at {0}, recovering colony {1}", blockPosition, colony2.Name));
+				colony = recoveredColony;
+				Welremex.Log.WriteWarning(string.Format("Loading bookcase type with no colony attached at {0}, recovering colony {1}", blockPosition, recoveredColony.Name));
 			}
 			else
 			{
@@ -181,38 +181,38 @@ namespace BlockEntities.Implementations
 
 			public EUpdatableBlockEntityResult OnEntityUpdate(Chunk chunk, Welremex.Vector3Int blockPosition, ServerTimeStamp timeUpdate, out ServerTimeStamp nextUpdate)
 			{
-				float num = 3600f / ServerManager.ServerSettings.Time.GameTimeScale;
-				float num2 = 
+				float secondsPerGameHour = 3600f / ServerManager.ServerSettings.Time.GameTimeScale;
+				float delaySeconds = 
 					Welremex.Math.Min(
-						Welremex.Math.Max(0f, this.Stage.NextStageGrowthHoursAccumulated - this.GrowthAccumulated + 0.001f) * num,
+						Welremex.Math.Max(0f, this.Stage.NextStageGrowthHoursAccumulated - this.GrowthAccumulated + 0.001f) * secondsPerGameHour,
 						this.Tracker.GetRandomUpdateDelay().Seconds
 				);
-				float num3 = num2 / num; //reverse the scaling
-				this.GrowthAccumulated += num3;
+				float hoursGrown = delaySeconds / secondsPerGameHour; //reverse the scaling
+				this.GrowthAccumulated += hoursGrown;
 				chunk.SetDirty();
 				if (this.GrowthAccumulated < this.Stage.NextStageGrowthHoursAccumulated)
 				{
-					nextUpdate = timeUpdate.Add(ServerTimeSpan.FromSeconds((double)num2));
+					nextUpdate = timeUpdate.Add(ServerTimeSpan.FromSeconds(delaySeconds));
 					return EUpdatableBlockEntityResult.KeepUpdating;
 				}
-				Bookcases.GrowthStage growthStage;
-				if (this.Tracker.TryGetNextStage(this.Stage, out growthStage))
+				Bookcases.GrowthStage nextStage;
+				if (this.Tracker.TryGetNextStage(this.Stage, out nextStage))
 				{
-					EServerChangeBlockResult eserverChangeBlockResult = ServerManager.TryChangeBlock(blockPosition, this.Stage.Type, growthStage.Type, new BlockChangeRequestOrigin(this.Owner, ESetBlockFlags.None), ESetBlockFlags.Default);
-					switch (eserverChangeBlockResult)
+					EServerChangeBlockResult changeResult = ServerManager.TryChangeBlock(blockPosition, this.Stage.Type, nextStage.Type, new BlockChangeRequestOrigin(this.Owner, ESetBlockFlags.None), ESetBlockFlags.Default);
+					switch (changeResult)
 					{
 					case EServerChangeBlockResult.CancelledByCallback:
 						break;
 					case EServerChangeBlockResult.ChunkNotReady:
 					case EServerChangeBlockResult.UnexpectedOldType:
-						Log.WriteWarning(string.Format("Unexpected result {0} changing Bookcase min type {1} to {2}", eserverChangeBlockResult, this.Stage.Type.Name, growthStage.Type.Name));
+						Log.WriteWarning(string.Format("Unexpected result {0} changing Bookcase min type {1} to {2}", changeResult, this.Stage.Type.Name, nextStage.Type.Name));
 						break;
 					case EServerChangeBlockResult.Success:
 					default:
-						this.Stage = growthStage;
+						this.Stage = nextStage;
 						if (this.Stage.NextStageGrowthHoursAccumulated > 0f)
 						{
-							nextUpdate = timeUpdate.Add(ServerTimeSpan.FromSeconds((double)num2));
+							nextUpdate = timeUpdate.Add(ServerTimeSpan.FromSeconds(delaySeconds));
 							return EUpdatableBlockEntityResult.KeepUpdating;
 						}
 						nextUpdate = default(ServerTimeStamp);
@@ -239,29 +239,29 @@ namespace BlockEntities.Implementations
 
 			public bool TryConsumeGrowth(Welremex.Vector3Int blockPosition, Chunk chunk)
 			{
-				int num;
-				if (!this.Tracker.TryGetStageIndex(this.Stage.Type, out num))
+				int stageIndex;
+				if (!this.Tracker.TryGetStageIndex(this.Stage.Type, out stageIndex))
 				{
 					return false;
 				}
-				if (num == 0)
+				if (stageIndex == 0)
 				{
 					return false;
 				}
-				Bookcases.GrowthStage growthStage = this.Tracker.Stages[num - 1];
+				Bookcases.GrowthStage lowerStage = this.Tracker.Stages[stageIndex - 1];
 				var blockChangeRequestOrigin = new BlockChangeRequestOrigin(Owner, ESetBlockFlags.None);
-				EServerChangeBlockResult eserverChangeBlockResult = ServerManager.TryChangeBlock(blockPosition, this.Stage.Type, growthStage.Type, blockChangeRequestOrigin, ESetBlockFlags.Default);
-				switch (eserverChangeBlockResult)
+				EServerChangeBlockResult changeResult = ServerManager.TryChangeBlock(blockPosition, this.Stage.Type, lowerStage.Type, blockChangeRequestOrigin, ESetBlockFlags.Default);
+				switch (changeResult)
 				{
 				case EServerChangeBlockResult.ChunkNotReady:
 				case EServerChangeBlockResult.UnexpectedOldType:
-					Welremex.Log.WriteWarning(string.Format("Unexpected result {0} changing Bookcase type {1} to {2}", eserverChangeBlockResult, this.Stage.Type.Name, growthStage.Type.Name));
+					Welremex.Log.WriteWarning(string.Format("Unexpected result {0} changing Bookcase type {1} to {2}", changeResult, this.Stage.Type.Name, lowerStage.Type.Name));
 					this.GrowthAccumulated = 0f;
 					return false;
 				case EServerChangeBlockResult.Success:
-					float num2 = (num >= 2) ? Tracker.Stages[num - 2].NextStageGrowthHoursAccumulated : 0f;
-					this.GrowthAccumulated -= growthStage.NextStageGrowthHoursAccumulated - num2;
-					this.Stage = growthStage;
+					float lowerStageStartHours = (stageIndex >= 2) ? Tracker.Stages[stageIndex - 2].NextStageGrowthHoursAccumulated : 0f;
+					this.GrowthAccumulated -= lowerStage.NextStageGrowthHoursAccumulated - lowerStageStartHours;
+					this.Stage = lowerStage;
 					break;
 				case EServerChangeBlockResult.CancelledByCallback:
 					this.GrowthAccumulated = 0f;
@@ -290,39 +290,39 @@ namespace BlockEntities.Implementations
 			[ModLoader.ModCallbackProvidesFor("welremex.blocknpcs.registerjobs")]
 			public void AfterItemTypesDefined()
 			{
-				Dictionary<string, Bookcases.BookcaseLandmarkSettings> dictionary = new Dictionary<string, Bookcases.BookcaseLandmarkSettings>();
-				List<Bookcases> list = new List<Bookcases>();
+				Dictionary<string, Bookcases.BookcaseLandmarkSettings> settingsByLandmark = new Dictionary<string, Bookcases.BookcaseLandmarkSettings>();
+				List<Bookcases> allBookcases = new List<Bookcases>();
 				foreach (ItemTypes.ItemType itemType in ItemTypes._TypeByUShort.Values)
 				{
 					try
 					{
-						JObject jobject;
-						if (itemType.HasBehaviour("bookcase", out jobject))
+						JObject bookcaseConfig;
+						if (itemType.HasBehaviour("bookcase", out bookcaseConfig))
 						{
-							string text = jobject.Value<string>("landmarktype");
+							string landmarkName = bookcaseConfig.Value<string>("landmarktype");
 							Bookcases.BookcaseLandmarkSettings bookcaseLandmarkSettings;
-							if (!dictionary.TryGetValue(text, out bookcaseLandmarkSettings))
+							if (!settingsByLandmark.TryGetValue(landmarkName, out bookcaseLandmarkSettings))
 							{
 								bookcaseLandmarkSettings = new Bookcases.BookcaseLandmarkSettings
 								{
-									Name = text
+									Name = landmarkName
 								};
-								dictionary[text] = bookcaseLandmarkSettings;
+								settingsByLandmark[landmarkName] = bookcaseLandmarkSettings;
 							}
-							Bookcases.Callbacks.Stage[] array = Welremex.JSONHelper.ToObject<Bookcases.Callbacks.Stage[]>(jobject["stages"]);
-							Bookcases.GrowthStage[] array2 = new Bookcases.GrowthStage[array.Length];
-							for (int i = 0; i < array.Length; i++)
+							Bookcases.Callbacks.Stage[] configStages = Welremex.JSONHelper.ToObject<Bookcases.Callbacks.Stage[]>(bookcaseConfig["stages"]);
+							Bookcases.GrowthStage[] growthStages = new Bookcases.GrowthStage[configStages.Length];
+							for (int i = 0; i < configStages.Length; i++)
 							{
-								array2[i] = new Bookcases.GrowthStage
+								growthStages[i] = new Bookcases.GrowthStage
 								{
-									NextStageGrowthHoursAccumulated = array[i].growthhours,
+									NextStageGrowthHoursAccumulated = configStages[i].growthhours,
 									Index = i,
-									Type = ItemTypes.GetType(array[i].type)
+									Type = ItemTypes.GetType(configStages[i].type)
 								};
 							}
-							Bookcases bookcases = new Bookcases(array2, 14000, 24000);
+							Bookcases bookcases = new Bookcases(growthStages, 14000, 24000);
 							bookcaseLandmarkSettings.Managers.Add(bookcases);
-							list.Add(bookcases);
+							allBookcases.Add(bookcases);
 						}
 					}
 					catch (Exception ex)
@@ -330,15 +330,15 @@ namespace BlockEntities.Implementations
 						Log.WriteException("Error parsing bookcase config for type " + itemType.Name, ex);
 					}
 				}
-				foreach (Bookcases.BookcaseLandmarkSettings bookcaseLandmarkSettings2 in dictionary.Values)
+				foreach (Bookcases.BookcaseLandmarkSettings landmarkSettings in settingsByLandmark.Values)
 				{
-					bookcaseLandmarkSettings2.RegisteredType = ServerManager.PathingManager.LandmarkManager.RegisterLandmark(bookcaseLandmarkSettings2);
-					foreach (Bookcases bookcases2 in bookcaseLandmarkSettings2.Managers)
+					landmarkSettings.RegisteredType = ServerManager.PathingManager.LandmarkManager.RegisterLandmark(landmarkSettings);
+					foreach (Bookcases manager in landmarkSettings.Managers)
 					{
-						bookcases2.LandmarkType = bookcaseLandmarkSettings2.RegisteredType;
+						manager.LandmarkType = landmarkSettings.RegisteredType;
 					}
 				}
-				ServerManager.BlockEntityCallbacks.RegisterEntityManager(list.ToArray());
+				ServerManager.BlockEntityCallbacks.RegisterEntityManager(allBookcases.ToArray());
 			}
 		}
 
