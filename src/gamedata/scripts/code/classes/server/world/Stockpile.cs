@@ -228,12 +228,12 @@ public class Stockpile
 
         if (Items.Contains(type, out int foundAtIndex))
         {
-            int num = Items.GetValueAtIndex(foundAtIndex);
-            if (num > amount)
+            int existingCount = Items.GetValueAtIndex(foundAtIndex);
+            if (existingCount > amount)
             {
-                Items.SetValueAtIndex(foundAtIndex, num - amount);
+                Items.SetValueAtIndex(foundAtIndex, existingCount - amount);
             }
-            else if (num == amount)
+            else if (existingCount == amount)
             {
                 Items.RemoveAt(foundAtIndex, 1);
             }
