@@ -61,12 +61,12 @@ public class ColonyGroup
     {
 		get
         {
-			int num = 0;
+			int followerCount = 0;
 			for (int i = 0; i < this.Colonies.Count; i++)
 			{
-				num += this.Colonies.GetAt(i).FollowerCount;
+				followerCount += this.Colonies.GetAt(i).FollowerCount;
 			}
-			return num;
+			return followerCount;
 		}
 	}
 	public static ColonyGroup New(ColonyGroupID groupID, Colony main)
@@ -92,15 +92,15 @@ public class ColonyGroup
 		colonyGroup.Trading = new ColonyTrading(colonyGroup);
 		colonyGroup.ScienceData = new Science.ColonyScienceState(colonyGroup, -1);
 		colonyGroup.RecipeData = new Recipes.RecipeColony(colonyGroup);
-		ServerManager.ServerSettingsData.ColonySettings colony = ServerManager.ServerSettings.Colony;
+		ServerManager.ServerSettingsData.ColonySettings colonySettings = ServerManager.ServerSettings.Colony;
 		colonyGroup.cachedColonyPointsCapacity = -1L;
 		colonyGroup.cachedSanctifiedPointsCapacity = -1;
-		colonyGroup.ColonistCap = colony.ColonistCapStart;
-		colonyGroup.BuilderSizeLimit = colony.BuilderLimitStart;
-		colonyGroup.DiggerSizeLimit = colony.DiggerLimitStart;
-		colonyGroup.HealthMax = colony.HealthMaxStart;
-		colonyGroup.HealthRegenMax = colony.HealthRegenMaxStart;
-		colonyGroup.HealthRegenSpeed = colony.HealthRegenSpeedStart;
+		colonyGroup.ColonistCap = colonySettings.ColonistCapStart;
+		colonyGroup.BuilderSizeLimit = colonySettings.BuilderLimitStart;
+		colonyGroup.DiggerSizeLimit = colonySettings.DiggerLimitStart;
+		colonyGroup.HealthMax = colonySettings.HealthMaxStart;
+		colonyGroup.HealthRegenMax = colonySettings.HealthRegenMaxStart;
+		colonyGroup.HealthRegenSpeed = colonySettings.HealthRegenSpeedStart;
 		colonyGroup.DifficultySetting = new Difficulty.ColonyGroupDifficulty (ServerManager.WorldSettings);
 		return colonyGroup;
 	}
@@ -137,12 +137,12 @@ public class ColonyGroup
 	}
 	public float GetTotalMonsterThreat()
 	{
-		float num = 0f;
+		float totalThreat = 0f;
 		for (int i = 0; i < this.Colonies.Count; i++)
 		{
-			num += this.Colonies.GetAt(i).ColonyThreat.GetThreatLevel(this);
+			totalThreat += this.Colonies.GetAt(i).ColonyThreat.GetThreatLevel(this);
 		}
-		return num;
+		return totalThreat;
 	}
 	public void ResetThreatLevelCaches()
 	{
@@ -340,10 +340,10 @@ public class ColonyGroup
 	}
 	public void AddColonyPoints(long points)
 	{
-		long num = Welremex.Math.Min(this.ColonyPoints + points, this.ColonyPointsCap);
-		if (this.ColonyPoints != num)
+		long newPoints = Welremex.Math.Min(this.ColonyPoints + points, this.ColonyPointsCap);
+		if (this.ColonyPoints != newPoints)
 		{
-			this.ColonyPoints = num;
+			this.ColonyPoints = newPoints;
 			this.SendPointsUpdate();
 		}
 	}
@@ -545,8 +545,8 @@ public class ColonyGroup
 			
 			foreach(var pair in ItemTypesServer.ItemToolConfigs)
 			{
-				Science.ScienceKey k;
-				if(pair.Value.TryGetUnlockHintScienceKey(out k) && k.IsCompleted(ScienceData)) {
+				Science.ScienceKey unlockHintKey;
+				if(pair.Value.TryGetUnlockHintScienceKey(out unlockHintKey) && unlockHintKey.IsCompleted(ScienceData)) {
 					AddIfNew(pair.Key);
 				}
 			}
@@ -562,7 +562,7 @@ public class ColonyGroup
 	public void ProcessPointRecipe(Players.Player sender, Welremex.ByteReader data)
 	{
 		Recipes.RecipeKey recipeKey = new Recipes.RecipeKey(data.ReadVariableUInt());
-		int count = (int)data.ReadVariableInt();
+		int count = data.ReadVariableInt();
 		this.ProcessPointRecipe(recipeKey, count);
 	}
 	public int ProcessPointRecipe(Recipes.RecipeKey recipeKey, int count)
@@ -583,11 +583,11 @@ public class ColonyGroup
 		{
 			return false;
 		}
-		ushort index = ItemTypes.GetType("points").ItemIndex;
+		ushort pointsType = ItemTypes.GetType("points").ItemIndex;
 		for (int j = 0; j < recipe.Requirements.Count; j++)
 		{
 			InventoryItem inventoryItem = recipe.Requirements[j];
-			if (inventoryItem.Type == index)
+			if (inventoryItem.Type == pointsType)
 			{
 				if (this.ColonyPoints < inventoryItem.Amount)
 				{
@@ -601,7 +601,7 @@ public class ColonyGroup
 		}
 		for (int k = 0; k < recipe.Results.Count; k++)
 		{
-			if (recipe.Results[k].Type == index && this.ColonyPoints >= this.ColonyPointsCap)
+			if (recipe.Results[k].Type == pointsType && this.ColonyPoints >= this.ColonyPointsCap)
 			{
 				return false;
 			}
@@ -609,7 +609,7 @@ public class ColonyGroup
 		for (int l = 0; l < recipe.Requirements.Count; l++)
 		{
 			InventoryItem inventoryItem = recipe.Requirements[l];
-			if (inventoryItem.Type == index)
+			if (inventoryItem.Type == pointsType)
 			{
 				this.AddColonyPoints(-inventoryItem.Amount);
 			}
@@ -621,9 +621,9 @@ public class ColonyGroup
 		for (int m = 0; m < recipe.Results.Count; m++)
 		{
 			Recipes.RecipeResult recipeResult = recipe.Results[m];
-			if (recipeResult.Chance >= 1f || Welremex.Random.NextDouble() < (double)recipeResult.Chance)
+			if (recipeResult.Chance >= 1f || Welremex.Random.NextDouble() < recipeResult.Chance)
 			{
-				if (recipeResult.Type == index)
+				if (recipeResult.Type == pointsType)
 				{
 					this.AddColonyPoints(recipeResult.Amount);
 				}
