@@ -57,7 +57,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
     colony.ColonyGroup = ColonyGroup.New(groupID, colony);
     colony.ColonyGroup.Owners.Add(firstOwner);
     if (pack.Items != null)
-      colony.ColonyGroup.Stockpile.Add((IList<InventoryItem>) pack.Items);
+      colony.ColonyGroup.Stockpile.Add(pack.Items);
     colony.Followers = new List<NPCBase>();
     colony.JobFinder = new Jobs.JobFinder(colony);
     colony.BedTracker = new ColonyBeds(colony);
@@ -67,7 +67,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
 
   private static string ClampName(string name)
   {
-    return name.Length > 512 /*0x0200*/ ? name.Substring(0, 512 /*0x0200*/) : name;
+    return name.Length > 512 ? name.Substring(0, 512) : name;
   }
 
   public static Colony NewMain(ColonyGroup group, ColonyID ID, string colonyName)
@@ -115,49 +115,49 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   public ushort? OnNPCShopVisit(NPCBase npc)
   {
     Stockpile stockpile = this.ColonyGroup.Stockpile;
-    int index1 = -1;
-    ItemTypes.ItemType itemType1 = (ItemTypes.ItemType) null;
-    int num1 = -1;
-    for (int index2 = 0; index2 < stockpile.Items.Count; ++index2)
+    int bestIndex = -1;
+    ItemTypes.ItemType bestMeal = null;
+    int bestAmount = -1;
+    for (int i = 0; i < stockpile.Items.Count; ++i)
     {
-      ushort itemKeyIndex = stockpile.Items.GetKeyAtIndex(index2);
-      ItemTypes.ItemType itemType2 = ItemTypes.GetType(itemKeyIndex);
-      if (itemType2.ColonyPointsMeal != 0)
+      ushort itemKeyIndex = stockpile.Items.GetKeyAtIndex(i);
+      ItemTypes.ItemType mealType = ItemTypes.GetType(itemKeyIndex);
+      if (mealType.ColonyPointsMeal != 0)
       {
-        if (itemType1 == (ItemTypes.ItemType) null || itemType2.ColonyPointsMeal > itemType1.ColonyPointsMeal)
+        if (bestMeal == null || mealType.ColonyPointsMeal > bestMeal.ColonyPointsMeal)
         {
-          itemType1 = itemType2;
-          index1 = index2;
-          num1 = (int) stockpile.Items.GetValueAtIndex(index2);
+          bestMeal = mealType;
+          bestIndex = i;
+          bestAmount = stockpile.Items.GetValueAtIndex(i);
         }
-        else if (itemType2.ColonyPointsMeal == itemType1.ColonyPointsMeal)
+        else if (mealType.ColonyPointsMeal == bestMeal.ColonyPointsMeal)
         {
-          int num2 = (int) stockpile.Items.GetValueAtIndex(index2);
-          if ((int) num2 > num1)
+          int amount = stockpile.Items.GetValueAtIndex(i);
+          if (amount > bestAmount)
           {
-            itemType1 = itemType2;
-            index1 = index2;
-            num1 = num2;
+            bestMeal = mealType;
+            bestIndex = i;
+            bestAmount = amount;
           }
         }
       }
     }
-    if (itemType1 == (ItemTypes.ItemType) null)
+    if (bestMeal == null)
       return new ushort?();
-    this.Statistics.RecordConsumed(new InventoryItem(itemType1.ItemIndex, 1));
+    this.Statistics.RecordConsumed(new InventoryItem(bestMeal.ItemIndex, 1));
     stockpile.MarkDirty();
-    if (num1 == 1)
-      stockpile.Items.RemoveAt(index1, 1);
+    if (bestAmount == 1)
+      stockpile.Items.RemoveAt(bestIndex, 1);
     else
-      stockpile.Items.SetValueAtIndex(index1, (ushort) (num1 - 1));
+      stockpile.Items.SetValueAtIndex(bestIndex, (ushort) (bestAmount - 1));
     TimeCycle.GameTimeSpan totalTime = TimeCycle.TotalTime;
     npc.LastNPCShopVisitSuccessTimeGameTicks = totalTime.Value.Ticks;
-    if (itemType1.SanctifiedPointsMeal > 0)
-      this.ColonyGroup.AddSanctifiedPoints(itemType1.SanctifiedPointsMeal);
-    return new ushort?(itemType1.ItemIndex);
+    if (bestMeal.SanctifiedPointsMeal > 0)
+      this.ColonyGroup.AddSanctifiedPoints(bestMeal.SanctifiedPointsMeal);
+    return new ushort?(bestMeal.ItemIndex);
   }
 
-  public string DebugName => string.Format("{0} ({1})", (object) this.Name, (object) this.ColonyID);
+  public string DebugName => string.Format("{0} ({1})", this.Name, this.ColonyID);
 
   public void ClearAfterRemoval()
   {
@@ -200,13 +200,13 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   {
     if (!this.HasOnlineOwnerWithThisActive())
       return;
-    using (ByteBuilder instance = ByteBuilder.Get())
+    using (ByteBuilder builder = ByteBuilder.Get())
     {
-      instance.Write(ClientMessageType.ColonyData);
-      instance.WriteVariable(4);
-      instance.WriteVariable(this.ColonyID.Value);
-      instance.WriteVariable(this.GetBedCount());
-      this.SendToOnlineOwnersWithThisActive(instance);
+      builder.Write(ClientMessageType.ColonyData);
+      builder.WriteVariable(4);
+      builder.WriteVariable(this.ColonyID.Value);
+      builder.WriteVariable(this.GetBedCount());
+      this.SendToOnlineOwnersWithThisActive(builder);
     }
   }
 
@@ -214,13 +214,13 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   {
     if (!this.HasOnlineOwnerWithThisActive())
       return;
-    using (ByteBuilder instance = ByteBuilder.Get())
+    using (ByteBuilder builder = ByteBuilder.Get())
     {
-      instance.Write(ClientMessageType.ColonyData);
-      instance.WriteVariable(5);
-      instance.WriteVariable(this.ColonyID.Value);
-      instance.Write(this.InSiegeMode);
-      this.SendToOnlineOwnersWithThisActive(instance);
+      builder.Write(ClientMessageType.ColonyData);
+      builder.WriteVariable(5);
+      builder.WriteVariable(this.ColonyID.Value);
+      builder.Write(this.InSiegeMode);
+      this.SendToOnlineOwnersWithThisActive(builder);
     }
   }
 
@@ -228,14 +228,14 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   {
     if (!this.HasOnlineOwnerWithThisActive())
       return;
-    using (ByteBuilder instance = ByteBuilder.Get())
+    using (ByteBuilder builder = ByteBuilder.Get())
     {
-      instance.Write(ClientMessageType.ColonyData);
-      instance.WriteVariable(6);
-      instance.WriteVariable(this.ColonyID.Value);
-      instance.WriteVariable(this.FollowerCount);
-      instance.WriteVariable(-this.JobFinder.LaborerShortageCount);
-      this.SendToOnlineOwnersWithThisActive(instance);
+      builder.Write(ClientMessageType.ColonyData);
+      builder.WriteVariable(6);
+      builder.WriteVariable(this.ColonyID.Value);
+      builder.WriteVariable(this.FollowerCount);
+      builder.WriteVariable(-this.JobFinder.LaborerShortageCount);
+      this.SendToOnlineOwnersWithThisActive(builder);
     }
   }
 
@@ -243,12 +243,12 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   {
     ColonyGroup colonyGroup = this.ColonyGroup;
     colonyGroup.SendFullData(owner);
-    using (ByteBuilder instance = ByteBuilder.Get())
+    using (ByteBuilder builder = ByteBuilder.Get())
     {
-      instance.Write(ClientMessageType.ColonyData);
-      instance.WriteVariable(7);
-      this.GetFullBytes(instance);
-      NetworkWrapper.Send(instance, owner);
+      builder.Write(ClientMessageType.ColonyData);
+      builder.WriteVariable(7);
+      this.GetFullBytes(builder);
+      NetworkWrapper.Send(builder, owner);
     }
   }
 
@@ -272,7 +272,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   {
     if (this.Banners.Count > 1)
       return this.Banners[global::Welremex.Random.Next(0, this.Banners.Count)];
-    return this.Banners.Count == 1 ? this.Banners[0] : (BannerTracker.Banner) null;
+    return this.Banners.Count == 1 ? this.Banners[0] : null;
   }
 
   public void AddBanner(BannerTracker.Banner banner)
@@ -302,7 +302,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
       this.bannerPunches.Dequeue();
     if (this.bannerPunches.Count == 0)
     {
-      this.bannerPunches = (Queue<ServerTimeStamp>) null;
+      this.bannerPunches = null;
     }
     else if (this.bannerPunches.Count >= 8)
     {
@@ -335,11 +335,11 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
       }
       else
       {
-        float num1 = 0.2f * TimeCycle.GameTimeScale / 3600f;
+        float mealsPerSecondPerThreat = 0.2f * TimeCycle.GameTimeScale / 3600f;
         float threatLevel = this.ColonyThreat.GetThreatLevel(this.ColonyGroup);
-        float num6 = num1 * threatLevel * ServerTime.LastDelta * 0.001f;
-        this.siegeModeFoodBuffer += num6;
-        while ((double) this.siegeModeFoodBuffer > 1.0)
+        float mealsThisUpdate = mealsPerSecondPerThreat * threatLevel * ServerTime.LastDelta * 0.001f;
+        this.siegeModeFoodBuffer += mealsThisUpdate;
+        while (this.siegeModeFoodBuffer > 1.0)
         {
           if (this.ColonyGroup.Stockpile.TryTakeMeal(ref this.Statistics))
           {
@@ -415,14 +415,14 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
   {
     for (int index = 0; index < Colony.LastSends.Count; ++index)
     {
-      (Player, ServerTimeStamp) tuple = Colony.LastSends[index];
-      if ((long) tuple.Item2.TimeSinceThis > Colony.SiegeModeAudioCooldown)
+      (Player, ServerTimeStamp) lastSend = Colony.LastSends[index];
+      if (lastSend.Item2.TimeSinceThis > Colony.SiegeModeAudioCooldown)
       {
         Colony.LastSends.RemoveSwapback(index--);
       }
       else
       {
-        if (player == tuple.Item1)
+        if (player == lastSend.Item1)
           return;
       }
     }
@@ -455,13 +455,13 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
 
   private static void LoadAround(BannerTracker.Banner banner)
   {
-    Vector3Int vector3Int1 = banner.Position.ToChunk();
+    Vector3Int bannerChunk = banner.Position.ToChunk();
     int loadedChunksRadius = ServerManager.ServerSettings.Banner.LoadedChunksRadius;
-    Vector3Int min = vector3Int1 - loadedChunksRadius;
-    Vector3Int vector3Int2 = vector3Int1;
-    int num1 = loadedChunksRadius;
-    int num2 = 16 /*0x10*/;
-    Vector3Int max = vector3Int2 + (num1 + num2);
+    Vector3Int min = bannerChunk - loadedChunksRadius;
+    Vector3Int maxOrigin = bannerChunk;
+    int radius = loadedChunksRadius;
+    int chunkSize = TerrainGeneration2.TerrainGenerator2.CHUNK_SIZE;
+    Vector3Int max = maxOrigin + (radius + chunkSize);
     min.y = System.Math.Max(0, min.y);
     ServerManager.ChunkQueue?.QueueBannerBox(min, max);
   }
@@ -484,7 +484,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
     foreach (Player connectedPlayer in Players.ConnectedPlayers)
     {
       string sentence = Localization.GetSentence(connectedPlayer.LastKnownLocale, "chat.colonydied");
-      string message = string.Format(sentence, (object) this.Name);
+      string message = string.Format(sentence, this.Name);
       Chat.Send(connectedPlayer, message, EChatSendOptions.SendToEveryone);
     }
     Log.WriteWarning("Colony " + this.Name + " died");
@@ -506,7 +506,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
     out NPCBase madeNPC,
     Player chatFeedbackPlayer = null)
   {
-    madeNPC = (NPCBase) null;
+    madeNPC = null;
     if (this.Followers.Count >= this.ColonyGroup.ColonistCap)
     {
       if (chatFeedbackPlayer != null)
@@ -519,8 +519,8 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
         Chat.Send(chatFeedbackPlayer, Localization.GetSentence(chatFeedbackPlayer.LastKnownLocale, "colonymanagement.recruitfailedbeds"), EChatSendOptions.SendInConsole);
       return false;
     }
-    int freeNpCs = ServerManager.ServerSettings.NPCs.FreeNPCs;
-    if (this.ColonyGroup.FollowerCountSum >= freeNpCs)
+    int freeNPCs = ServerManager.ServerSettings.NPCs.FreeNPCs;
+    if (this.ColonyGroup.FollowerCountSum >= freeNPCs)
     {
       int recruitmentCost = ServerManager.ServerSettings.NPCs.RecruitmentCost;
       if (!this.ColonyGroup.Stockpile.TryTakeMeal(recruitmentCost, ref this.Statistics))
@@ -561,7 +561,7 @@ public class Colony : IEquatable<Colony>, IComparable<Colony>
           return this.Followers[i];
       }
     }
-    return (NPCBase) null;
+    return null;
   }
 
   private void UpdateScore()
