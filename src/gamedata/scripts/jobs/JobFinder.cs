@@ -75,33 +75,33 @@ namespace Jobs
 				{
 					return;
 				}
-				JArray jArray = new JArray();
+				JArray jobConfig = new JArray();
 				for (int i = 0; i < PerJobData.Count; i++)
 				{
 					int? activatedJobsConfig = PerJobData.GetValueAtIndexRef(i).ActivatedJobsConfig;
 					if (activatedJobsConfig.HasValue)
 					{
 						ushort type = PerJobData.GetKeyAtIndexRef(i).Type;
-						jArray.Add((JToken)type);
-						jArray.Add((JToken)activatedJobsConfig.Value);
+						jobConfig.Add(type);
+						jobConfig.Add(activatedJobsConfig.Value);
 					}
 				}
-				if (jArray.Count > 0)
+				if (jobConfig.Count > 0)
 				{
-					root["jobconfig"] = jArray;
+					root["jobconfig"] = jobConfig;
 				}
 			}
 
 			public void Load(JObject root)
 			{
-				if (root.TryGetValue("jobconfig", out JArray value) && value.Count != 0)
+				if (root.TryGetValue("jobconfig", out JArray jobConfig) && jobConfig.Count != 0)
 				{
-					PerJobData = new Welremex.Collections.SortedList<NPCType, NPCTypeJobData>(value.Count / 2);
-					for (int i = 0; i < value.Count; i += 2)
+					PerJobData = new Welremex.Collections.SortedList<NPCType, NPCTypeJobData>(jobConfig.Count / 2);
+					for (int i = 0; i < jobConfig.Count; i += 2)
 					{
-						ushort type = (ushort)value[i];
-						int value2 = (int)value[i + 1];
-						PerJobData.AddIfUnique(new NPCType(type), new NPCTypeJobData(value2));
+						ushort type = (ushort)jobConfig[i];
+						int activatedJobsConfig = (int)jobConfig[i + 1];
+						PerJobData.AddIfUnique(new NPCType(type), new NPCTypeJobData(activatedJobsConfig));
 					}
 				}
 			}
@@ -136,17 +136,17 @@ namespace Jobs
 				{
 					PerJobData = new Welremex.Collections.SortedList<NPCType, NPCTypeJobData>(4);
 				}
-				NPCType nPCType = job.NPCType;
-				int num;
-				if (PerJobData.Contains(nPCType, out num))
+				NPCType npcType = job.NPCType;
+				int atIndex;
+				if (PerJobData.Contains(npcType, out atIndex))
 				{
-					PerJobData.GetValueAtIndexRef(num).AddJobNew(job);
+					PerJobData.GetValueAtIndexRef(atIndex).AddJobNew(job);
 				}
 				else
 				{
-					NPCTypeJobData item = default(NPCTypeJobData);
-					item.AddJobNew(job);
-					PerJobData.Add(nPCType, item, num);
+					NPCTypeJobData typeJobData = default(NPCTypeJobData);
+					typeJobData.AddJobNew(job);
+					PerJobData.Add(npcType, typeJobData, atIndex);
 				}
 			}
 
@@ -156,17 +156,17 @@ namespace Jobs
 				{
 					PerJobData = new Welremex.Collections.SortedList<NPCType, NPCTypeJobData>(4);
 				}
-				NPCType nPCType = job.NPCType;
-				int num;
-				if (PerJobData.Contains(nPCType, out num))
+				NPCType npcType = job.NPCType;
+				int atIndex;
+				if (PerJobData.Contains(npcType, out atIndex))
 				{
-					PerJobData.GetValueAtIndexRef(num).AddJobLoaded(job);
+					PerJobData.GetValueAtIndexRef(atIndex).AddJobLoaded(job);
 				}
 				else
 				{
-					NPCTypeJobData item = default(NPCTypeJobData);
-					item.AddJobLoaded(job);
-					PerJobData.Add(nPCType, item, num);
+					NPCTypeJobData typeJobData = default(NPCTypeJobData);
+					typeJobData.AddJobLoaded(job);
+					PerJobData.Add(npcType, typeJobData, atIndex);
 				}
 			}
 
@@ -178,9 +178,9 @@ namespace Jobs
 				}
 				if (PerJobData != null && PerJobData.Contains(job.NPCType, out int atIndex))
 				{
-					ref NPCTypeJobData valueAtIndexRef = ref PerJobData.GetValueAtIndexRef(atIndex);
-					valueAtIndexRef.RemoveJob(job);
-					if (valueAtIndexRef.JobCount == 0)
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(atIndex);
+					typeJobData.RemoveJob(job);
+					if (typeJobData.JobCount == 0)
 					{
 						PerJobData.RemoveAt(atIndex, 1);
 					}
@@ -198,13 +198,13 @@ namespace Jobs
 				{
 					return 0;
 				}
-				int num = 0;
+				int unfilledCount = 0;
 				for (int i = 0; i < PerJobData.Count; i++)
 				{
-					ref NPCTypeJobData valueAtIndexRef = ref PerJobData.GetValueAtIndexRef(i);
-					num += valueAtIndexRef.GetActivatedCount() - valueAtIndexRef.GetFilledJobCount();
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(i);
+					unfilledCount += typeJobData.GetActivatedCount() - typeJobData.GetFilledJobCount();
 				}
-				return num;
+				return unfilledCount;
 			}
 
 			public void TryMatchJobs(Colony owner, out bool didChange)
@@ -214,79 +214,79 @@ namespace Jobs
 				{
 					return;
 				}
-				int num = GetLaborerCount(owner);
+				int freeLaborerCount = GetLaborerCount(owner);
 				for (int i = 0; i < PerJobData.Count; i++)
 				{
-					ref NPCTypeJobData valueAtIndexRef = ref PerJobData.GetValueAtIndexRef(i);
-					if (!valueAtIndexRef.ActivatedJobsConfig.HasValue)
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(i);
+					if (!typeJobData.ActivatedJobsConfig.HasValue)
 					{
-						valueAtIndexRef.ActivatedJobsConfig = valueAtIndexRef.JobCount;
+						typeJobData.ActivatedJobsConfig = typeJobData.JobCount;
 					}
-					if (valueAtIndexRef.ActivatedJobsConfig.Value > valueAtIndexRef.JobCount)
+					if (typeJobData.ActivatedJobsConfig.Value > typeJobData.JobCount)
 					{
-						valueAtIndexRef.ActivatedJobsConfig = valueAtIndexRef.JobCount;
+						typeJobData.ActivatedJobsConfig = typeJobData.JobCount;
 					}
-					int filledJobCount = valueAtIndexRef.GetFilledJobCount();
-					int value = valueAtIndexRef.ActivatedJobsConfig.Value;
-					if (filledJobCount <= value)
+					int filledJobCount = typeJobData.GetFilledJobCount();
+					int activatedCount = typeJobData.ActivatedJobsConfig.Value;
+					if (filledJobCount <= activatedCount)
 					{
 						continue;
 					}
-					int num2 = filledJobCount - value;
-					valueAtIndexRef.SetDirty();
-					ref StructList<IJob> jobs = ref valueAtIndexRef.Jobs;
+					int excessCount = filledJobCount - activatedCount;
+					typeJobData.SetDirty();
+					ref StructList<IJob> jobs = ref typeJobData.Jobs;
 					for (int j = 0; j < jobs.Count; j++)
 					{
-						ref IJob at = ref jobs.GetAt(j);
-						if (at.IsValid && at.NPC != null)
+						ref IJob job = ref jobs.GetAt(j);
+						if (job.IsValid && job.NPC != null)
 						{
 							didChange = true;
-							at.NPC.ClearJob();
-							num2--;
-							num++;
-							if (num2 == 0)
+							job.NPC.ClearJob();
+							excessCount--;
+							freeLaborerCount++;
+							if (excessCount == 0)
 							{
 								break;
 							}
 						}
 					}
 				}
-				while (num > 0)
+				while (freeLaborerCount > 0)
 				{
-					int num3 = -1;
-					float num4 = float.MaxValue;
+					int bestIndex = -1;
+					float lowestFillRatio = float.MaxValue;
 					for (int k = 0; k < PerJobData.Count; k++)
 					{
-						ref NPCTypeJobData valueAtIndexRef2 = ref PerJobData.GetValueAtIndexRef(k);
-						int filledJobCount2 = valueAtIndexRef2.GetFilledJobCount();
-						int value2 = valueAtIndexRef2.ActivatedJobsConfig.Value;
-						if (filledJobCount2 < value2)
+						ref NPCTypeJobData candidateJobData = ref PerJobData.GetValueAtIndexRef(k);
+						int candidateFilledCount = candidateJobData.GetFilledJobCount();
+						int candidateActivatedCount = candidateJobData.ActivatedJobsConfig.Value;
+						if (candidateFilledCount < candidateActivatedCount)
 						{
-							float num5 = (float)(filledJobCount2 - 1) / (float)value2;
-							if (num5 < num4)
+							float fillRatio = (float)(candidateFilledCount - 1) / (float)candidateActivatedCount;
+							if (fillRatio < lowestFillRatio)
 							{
-								num4 = num5;
-								num3 = k;
+								lowestFillRatio = fillRatio;
+								bestIndex = k;
 							}
 						}
 					}
-					if (num3 < 0)
+					if (bestIndex < 0)
 					{
 						return;
 					}
-					NPCBase nPCBase = owner.FindLaborer();
-					ref NPCTypeJobData valueAtIndexRef3 = ref PerJobData.GetValueAtIndexRef(num3);
-					ref StructList<IJob> jobs2 = ref valueAtIndexRef3.Jobs;
+					NPCBase laborer = owner.FindLaborer();
+					ref NPCTypeJobData bestJobData = ref PerJobData.GetValueAtIndexRef(bestIndex);
+					ref StructList<IJob> bestJobs = ref bestJobData.Jobs;
 					bool foundJob = false;
-					for (int l = 0; l < jobs2.Count; l++)
+					for (int l = 0; l < bestJobs.Count; l++)
 					{
-						ref IJob at2 = ref jobs2.GetAt(l);
-						if (at2.IsValid && at2.NPC == null)
+						ref IJob openJob = ref bestJobs.GetAt(l);
+						if (openJob.IsValid && openJob.NPC == null)
 						{
 							didChange = true;
-							nPCBase.TakeJob(at2);
-							num--;
-							valueAtIndexRef3.SetDirty();
+							laborer.TakeJob(openJob);
+							freeLaborerCount--;
+							bestJobData.SetDirty();
 							foundJob = true;
 							break;
 						}
@@ -306,44 +306,44 @@ namespace Jobs
 					return;
 				}
 				int followerCount = owner.FollowerCount;
-				int num = 0;
+				int totalJobCount = 0;
 				for (int i = 0; i < PerJobData.Count; i++)
 				{
-					ref NPCTypeJobData valueAtIndexRef = ref PerJobData.GetValueAtIndexRef(i);
-					num += valueAtIndexRef.JobCount;
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(i);
+					totalJobCount += typeJobData.JobCount;
 				}
-				if (followerCount >= num)
+				if (followerCount >= totalJobCount)
 				{
 					SetAllEnabled();
 					return;
 				}
 				SetAllDisabled();
-				float[] array = new float[PerJobData.Count];
+				float[] fillResults = new float[PerJobData.Count];
 				for (int j = 0; j < PerJobData.Count; j++)
 				{
-					ref NPCTypeJobData valueAtIndexRef2 = ref PerJobData.GetValueAtIndexRef(j);
-					array[j] = GetFillResult(0, valueAtIndexRef2.JobCount);
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(j);
+					fillResults[j] = GetFillResult(0, typeJobData.JobCount);
 				}
-				for (int num2 = 0; num2 < followerCount; num2++)
+				for (int i = 0; i < followerCount; i++)
 				{
-					int num3 = 0;
-					float num4 = array[0];
-					for (int k = 1; k < array.Length; k++)
+					int lowestIndex = 0;
+					float lowestFillResult = fillResults[0];
+					for (int k = 1; k < fillResults.Length; k++)
 					{
-						if (array[k] < num4)
+						if (fillResults[k] < lowestFillResult)
 						{
-							num4 = array[k];
-							num3 = k;
+							lowestFillResult = fillResults[k];
+							lowestIndex = k;
 						}
 					}
-					ref NPCTypeJobData valueAtIndexRef3 = ref PerJobData.GetValueAtIndexRef(num3);
-					int num5 = valueAtIndexRef3.ActivatedJobsConfig.Value;
-					if (num5 >= valueAtIndexRef3.JobCount)
+					ref NPCTypeJobData lowestJobData = ref PerJobData.GetValueAtIndexRef(lowestIndex);
+					int activatedCount = lowestJobData.ActivatedJobsConfig.Value;
+					if (activatedCount >= lowestJobData.JobCount)
 					{
 						break;
 					}
-					valueAtIndexRef3.ActivatedJobsConfig = ++num5;
-					array[num3] = GetFillResult(num5, valueAtIndexRef3.JobCount);
+					lowestJobData.ActivatedJobsConfig = ++activatedCount;
+					fillResults[lowestIndex] = GetFillResult(activatedCount, lowestJobData.JobCount);
 				}
 			}
 
@@ -371,8 +371,8 @@ namespace Jobs
 				}
 				for (int i = 0; i < PerJobData.Count; i++)
 				{
-					ref NPCTypeJobData valueAtIndexRef = ref PerJobData.GetValueAtIndexRef(i);
-					valueAtIndexRef.ActivatedJobsConfig = valueAtIndexRef.JobCount;
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(i);
+					typeJobData.ActivatedJobsConfig = typeJobData.JobCount;
 				}
 			}
 
@@ -384,8 +384,8 @@ namespace Jobs
 				}
 				for (int i = 0; i < PerJobData.Count; i++)
 				{
-					ref NPCTypeJobData valueAtIndexRef = ref PerJobData.GetValueAtIndexRef(i);
-					valueAtIndexRef.ActivatedJobsConfig = 0;
+					ref NPCTypeJobData typeJobData = ref PerJobData.GetValueAtIndexRef(i);
+					typeJobData.ActivatedJobsConfig = 0;
 				}
 			}
 
@@ -443,25 +443,25 @@ namespace Jobs
 
 				private void RecalculateCache()
 				{
-					int num = 0;
-					int num2 = 0;
+					int openCount = 0;
+					int filledCount = 0;
 					for (int i = 0; i < Jobs.Count; i++)
 					{
-						ref IJob at = ref Jobs.GetAt(i);
-						if (at.IsValid)
+						ref IJob job = ref Jobs.GetAt(i);
+						if (job.IsValid)
 						{
-							if (at.NPC == null)
+							if (job.NPC == null)
 							{
-								num++;
+								openCount++;
 							}
 							else
 							{
-								num2++;
+								filledCount++;
 							}
 						}
 					}
-					CachedOpenJobCount = num;
-					CachedFilledJobCount = num2;
+					CachedOpenJobCount = openCount;
+					CachedFilledJobCount = filledCount;
 				}
 
 				public void AddJobNew(IJob job)
@@ -596,9 +596,9 @@ namespace Jobs
 			{
 				return false;
 			}
-			NPCBase nPCBase = Owner.FindLaborer();
-			job.SetNPC(nPCBase);
-			nPCBase.TakeJob(job);
+			NPCBase laborer = Owner.FindLaborer();
+			job.SetNPC(laborer);
+			laborer.TakeJob(job);
 			return true;
 		}
 
@@ -632,22 +632,22 @@ namespace Jobs
 			{
 				return false;
 			}
-			Vector3Int position2;
+			Vector3Int jobPosition;
 			if (job is IAreaJob)
 			{
 				IAreaJob areaJob = (IAreaJob)job;
-				position2 = areaJob.Minimum + (areaJob.Maximum - areaJob.Minimum) / 2;
+				jobPosition = areaJob.Minimum + (areaJob.Maximum - areaJob.Minimum) / 2;
 			}
 			else if (job is BlockJobInstance)
 			{
 				BlockJobInstance blockJobInstance = (BlockJobInstance)job;
-				position2 = blockJobInstance.Position;
+				jobPosition = blockJobInstance.Position;
 			}
 			else
 			{
-				position2 = job.GetJobLocation().Location;
+				jobPosition = job.GetJobLocation().Location;
 			}
-			if (!Owner.TryAddLaborer(position2, out NPCBase npc))
+			if (!Owner.TryAddLaborer(jobPosition, out NPCBase npc))
 			{
 				return false;
 			}
