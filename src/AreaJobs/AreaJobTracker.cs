@@ -41,10 +41,10 @@ namespace Jobs
         AreaType = job.Definition.AreaType;
         TriggerLimitsUI = (job is IJobCraftingConfigIndexProvider) || (job is IJobInstanceToolsUser);
         AssociatedNPCType = job.Definition.UsedNPCType.IsValid ? job.Definition.UsedNPCType : default(NPCType);
-        if (job is IAreaJob2 a)
+        if (job is IAreaJob2 overlapJob)
         {
-          OverlapTypeSource = a.OverlapTypeSource;
-          OverlapTypeAllowed = a.OverlapTypeAllowed;
+          OverlapTypeSource = overlapJob.OverlapTypeSource;
+          OverlapTypeAllowed = overlapJob.OverlapTypeAllowed;
         }
         else
         {
@@ -140,10 +140,10 @@ namespace Jobs
 
     public static void ClearAreas(Colony colony)
     {
-      if (jobsByColony.TryGetValue(colony, out var value))
+      if (jobsByColony.TryGetValue(colony, out var colonyJobs))
       {
         jobListCache.Clear();
-        jobListCache.Add(value);
+        jobListCache.Add(colonyJobs);
         for (int i = jobListCache.Count - 1; i >= 0; i--)
         {
           RemoveJob(jobListCache[i]);
@@ -169,9 +169,9 @@ namespace Jobs
         Log.WriteWarning("AreaJobDefinition " + definition.Identifier + " registered with invalid npctype");
       }
 
-      if (jobDefinitionsMapping.TryGetValue(definition.Identifier, out var value))
+      if (jobDefinitionsMapping.TryGetValue(definition.Identifier, out var mappedIndex))
       {
-        definition.IdentifierIndex = new AreaJobDefinitionIndex(value);
+        definition.IdentifierIndex = new AreaJobDefinitionIndex(mappedIndex);
       }
       else
       {
@@ -196,9 +196,9 @@ namespace Jobs
         return null;
       }
 
-      if (jobDefinitionsByIdentifier.TryGetValue(identifier, out var value))
+      if (jobDefinitionsByIdentifier.TryGetValue(identifier, out var definition))
       {
-        var areaJob = value.CreateAreaJob(colony, min, max);
+        var areaJob = definition.CreateAreaJob(colony, min, max);
         if (areaJob is IAreaJobSubArguments subargs)
           subargs.SetArgument(args);
 
@@ -262,10 +262,10 @@ namespace Jobs
       NPCID? npc_id,
       JObject miscToken)
     {
-      if (jobDefinitionsByIndex.TryGetValue(job_type.Value, out var value))
+      if (jobDefinitionsByIndex.TryGetValue(job_type.Value, out var definition))
       {
         var colony = ServerManager.ColonyTracker.Get(colony_id);
-        var job = value.LoadAreaJob(colony, min, max, npc_id, miscToken);
+        var job = definition.LoadAreaJob(colony, min, max, npc_id, miscToken);
         if (job != null)
         {
           job.AreaJobIndex = job_index;
@@ -341,41 +341,41 @@ namespace Jobs
       }
 
       jobsByIndex[job.AreaJobIndex.Value] = job;
-      if (!jobsByColony.TryGetValue(job.Owner, out var list))
+      if (!jobsByColony.TryGetValue(job.Owner, out var colonyJobs))
       {
-        list = new List<IAreaJob>();
-        jobsByColony[job.Owner] = list;
+        colonyJobs = new List<IAreaJob>();
+        jobsByColony[job.Owner] = colonyJobs;
       }
 
-      list.Add(job);
-      var vector = job.Minimum.ToRegion();
-      var vector2 = job.Maximum.ToRegion();
-      for (int i = vector.x; i <= vector2.x; i++)
+      colonyJobs.Add(job);
+      var minRegion = job.Minimum.ToRegion();
+      var maxRegion = job.Maximum.ToRegion();
+      for (int i = minRegion.x; i <= maxRegion.x; i++)
       {
-        for (int j = vector.y; j <= vector2.y; j++)
+        for (int j = minRegion.y; j <= maxRegion.y; j++)
         {
-          for (int k = vector.z; k <= vector2.z; k++)
+          for (int k = minRegion.z; k <= maxRegion.z; k++)
           {
             var key = new Vector3Int(i, j, k);
-            if (!jobsByPosition.TryGetValue(key, out var list2))
+            if (!jobsByPosition.TryGetValue(key, out var regionJobs))
             {
-              list2 = new List<IAreaJob>();
-              jobsByPosition[key] = list2;
+              regionJobs = new List<IAreaJob>();
+              jobsByPosition[key] = regionJobs;
             }
 
-            list2.Add(job);
+            regionJobs.Add(job);
           }
         }
       }
       
-      if (job is IJob j2 && j2.Owner != null)
+      if (job is IJob npcJob && npcJob.Owner != null)
         switch (registerType)
         {
           case ERegisterType.Loaded:
-            j2.Owner.JobFinder.RegisterJobLoaded(j2);
+            npcJob.Owner.JobFinder.RegisterJobLoaded(npcJob);
             break;
           case ERegisterType.Created:
-            j2.Owner.JobFinder.RegisterJobAdded(j2);
+            npcJob.Owner.JobFinder.RegisterJobAdded(npcJob);
             break;
         }
 
@@ -384,14 +384,14 @@ namespace Jobs
 
     public static bool ExistingAreaAt(Vector3Int min, Vector3Int max)
     {
-      IAreaJob value;
-      return ExistingAreaAt(min, max, out value);
+      IAreaJob foundJob;
+      return ExistingAreaAt(min, max, out foundJob);
     }
 
     public static bool ExistingAreaAt(Vector3Int pos)
     {
-      IAreaJob value;
-      return ExistingAreaAt(pos, pos, out value);
+      IAreaJob foundJob;
+      return ExistingAreaAt(pos, pos, out foundJob);
     }
 
     public static bool ExistingAreaAt(Vector3Int pos, out IAreaJob foundJob)
@@ -403,26 +403,26 @@ namespace Jobs
 
     public static bool ExistingAreaAt<T>(Vector3Int min, Vector3Int max, AreaCondition<T> filter, ref T context, out IAreaJob foundJob)
     {
-      var boundsInt = new BoundsInt(min, max);
-      var vector = min.ToRegion();
-      var vector2 = max.ToRegion();
-      for (int i = vector.x; i <= vector2.x; i++)
+      var searchBounds = new BoundsInt(min, max);
+      var minRegion = min.ToRegion();
+      var maxRegion = max.ToRegion();
+      for (int i = minRegion.x; i <= maxRegion.x; i++)
       {
-        for (int j = vector.y; j <= vector2.y; j++)
+        for (int j = minRegion.y; j <= maxRegion.y; j++)
         {
-          for (int k = vector.z; k <= vector2.z; k++)
+          for (int k = minRegion.z; k <= maxRegion.z; k++)
           {
             var key = new Vector3Int(i, j, k);
-            if (!jobsByPosition.TryGetValue(key, out var list))
+            if (!jobsByPosition.TryGetValue(key, out var regionJobs))
             {
               continue;
             }
 
-            for (int l = 0; l < list.Count; l++)
+            for (int l = 0; l < regionJobs.Count; l++)
             {
-              var area = list[l];
-              var rhs = new BoundsInt(area.Minimum, area.Maximum);
-              if (!BoundsInt.Intersects(boundsInt, rhs) || !filter(area, ref context))
+              var area = regionJobs[l];
+              var areaBounds = new BoundsInt(area.Minimum, area.Maximum);
+              if (!BoundsInt.Intersects(searchBounds, areaBounds) || !filter(area, ref context))
               {
                 continue;
               }
@@ -440,26 +440,26 @@ namespace Jobs
 
     public static bool ExistingAreaAt(Vector3Int min, Vector3Int max, System.Func<IAreaJob, bool> filter, out IAreaJob foundJob)
     {
-      var boundsInt = new BoundsInt(min, max);
-      var vector = min.ToRegion();
-      var vector2 = max.ToRegion();
-      for (int i = vector.x; i <= vector2.x; i++)
+      var searchBounds = new BoundsInt(min, max);
+      var minRegion = min.ToRegion();
+      var maxRegion = max.ToRegion();
+      for (int i = minRegion.x; i <= maxRegion.x; i++)
       {
-        for (int j = vector.y; j <= vector2.y; j++)
+        for (int j = minRegion.y; j <= maxRegion.y; j++)
         {
-          for (int k = vector.z; k <= vector2.z; k++)
+          for (int k = minRegion.z; k <= maxRegion.z; k++)
           {
             var key = new Vector3Int(i, j, k);
-            if (!jobsByPosition.TryGetValue(key, out var list))
+            if (!jobsByPosition.TryGetValue(key, out var regionJobs))
             {
               continue;
             }
 
-            for (int l = 0; l < list.Count; l++)
+            for (int l = 0; l < regionJobs.Count; l++)
             {
-              var area = list[l];
-              var rhs = new BoundsInt(area.Minimum, area.Maximum);
-              if (!BoundsInt.Intersects(boundsInt, rhs) || !filter(area))
+              var area = regionJobs[l];
+              var areaBounds = new BoundsInt(area.Minimum, area.Maximum);
+              if (!BoundsInt.Intersects(searchBounds, areaBounds) || !filter(area))
               {
                 continue;
               }
@@ -477,30 +477,30 @@ namespace Jobs
 
     public static bool ExistingAreaAt(Vector3Int min, Vector3Int max, out IAreaJob foundJob)
     {
-      var boundsInt = new BoundsInt(min, max);
-      var vector = min.ToRegion();
-      var vector2 = max.ToRegion();
-      for (int i = vector.x; i <= vector2.x; i++)
+      var searchBounds = new BoundsInt(min, max);
+      var minRegion = min.ToRegion();
+      var maxRegion = max.ToRegion();
+      for (int i = minRegion.x; i <= maxRegion.x; i++)
       {
-        for (int j = vector.y; j <= vector2.y; j++)
+        for (int j = minRegion.y; j <= maxRegion.y; j++)
         {
-          for (int k = vector.z; k <= vector2.z; k++)
+          for (int k = minRegion.z; k <= maxRegion.z; k++)
           {
             var key = new Vector3Int(i, j, k);
-            if (!jobsByPosition.TryGetValue(key, out var list))
+            if (!jobsByPosition.TryGetValue(key, out var regionJobs))
             {
               continue;
             }
 
-            for (int l = 0; l < list.Count; l++)
+            for (int l = 0; l < regionJobs.Count; l++)
             {
-              var rhs = new BoundsInt(list[l].Minimum, list[l].Maximum);
-              if (!BoundsInt.Intersects(boundsInt, rhs))
+              var areaBounds = new BoundsInt(regionJobs[l].Minimum, regionJobs[l].Maximum);
+              if (!BoundsInt.Intersects(searchBounds, areaBounds))
               {
                 continue;
               }
 
-              foundJob = list[l];
+              foundJob = regionJobs[l];
               return true;
             }
           }
@@ -513,28 +513,28 @@ namespace Jobs
 
     public static bool ExistingAreaAt(Vector3Int min, Vector3Int max, List<IAreaJob> foundJobs)
     {
-      var boundsInt = new BoundsInt(min, max);
+      var searchBounds = new BoundsInt(min, max);
       foundJobs.Clear();
-      var vector = min.ToRegion();
-      var vector2 = max.ToRegion();
-      for (int i = vector.x; i <= vector2.x; i++)
+      var minRegion = min.ToRegion();
+      var maxRegion = max.ToRegion();
+      for (int i = minRegion.x; i <= maxRegion.x; i++)
       {
-        for (int j = vector.y; j <= vector2.y; j++)
+        for (int j = minRegion.y; j <= maxRegion.y; j++)
         {
-          for (int k = vector.z; k <= vector2.z; k++)
+          for (int k = minRegion.z; k <= maxRegion.z; k++)
           {
             var key = new Vector3Int(i, j, k);
-            if (!jobsByPosition.TryGetValue(key, out var list))
+            if (!jobsByPosition.TryGetValue(key, out var regionJobs))
             {
               continue;
             }
 
-            for (int l = 0; l < list.Count; l++)
+            for (int l = 0; l < regionJobs.Count; l++)
             {
-              var rhs = new BoundsInt(list[l].Minimum, list[l].Maximum);
-              if (BoundsInt.Intersects(boundsInt, rhs) && !foundJobs.Contains(list[l]))
+              var areaBounds = new BoundsInt(regionJobs[l].Minimum, regionJobs[l].Maximum);
+              if (BoundsInt.Intersects(searchBounds, areaBounds) && !foundJobs.Contains(regionJobs[l]))
               {
-                foundJobs.Add(list[l]);
+                foundJobs.Add(regionJobs[l]);
               }
             }
           }
@@ -546,23 +546,23 @@ namespace Jobs
 
     private static void RemovePositionalTrackingArea(IAreaJob job)
     {
-      var vector = job.Minimum.ToRegion();
-      var vector2 = job.Maximum.ToRegion();
-      for (int i = vector.x; i <= vector2.x; i++)
+      var minRegion = job.Minimum.ToRegion();
+      var maxRegion = job.Maximum.ToRegion();
+      for (int i = minRegion.x; i <= maxRegion.x; i++)
       {
-        for (int j = vector.y; j <= vector2.y; j++)
+        for (int j = minRegion.y; j <= maxRegion.y; j++)
         {
-          for (int k = vector.z; k <= vector2.z; k++)
+          for (int k = minRegion.z; k <= maxRegion.z; k++)
           {
             var key = new Vector3Int(i, j, k);
-            if (jobsByPosition.TryGetValue(key, out var list))
+            if (jobsByPosition.TryGetValue(key, out var regionJobs))
             {
-              if (!list.Remove(job))
+              if (!regionJobs.Remove(job))
               {
                 Log.WriteError("Unexpected removal of job that was untracked ({0} -> {1})", job.Minimum, job.Maximum);
               }
 
-              if (list.Count == 0)
+              if (regionJobs.Count == 0)
               {
                 jobsByPosition.Remove(key);
               }
@@ -583,45 +583,45 @@ namespace Jobs
 
     public static bool TryRemoveJobRequest(Player player, int areaJobIndex)
     {
-      if (!jobsByIndex.TryGetValue(areaJobIndex, out var value))
+      if (!jobsByIndex.TryGetValue(areaJobIndex, out var job))
       {
         return false;
       }
 
-      if (!player.OwnsColony(value.Owner.ColonyID))
+      if (!player.OwnsColony(job.Owner.ColonyID))
       {
         return false;
       }
 
-      RemoveJob(value);
+      RemoveJob(job);
       return true;
     }
 
     public static void RemoveJob(IAreaJob job)
     {
       RemovePositionalTrackingArea(job);
-      if (jobsByColony.TryGetValue(job.Owner, out var list))
+      if (jobsByColony.TryGetValue(job.Owner, out var colonyJobs))
       {
-        int num = -1;
-        for (int num2 = list.Count - 1; num2 >= 0; num2--)
+        int foundIndex = -1;
+        for (int i = colonyJobs.Count - 1; i >= 0; i--)
         {
-          if (list[num2] == job)
+          if (colonyJobs[i] == job)
           {
-            num = num2;
+            foundIndex = i;
             break;
           }
         }
 
-        if (num >= 0)
+        if (foundIndex >= 0)
         {
-          list.RemoveAt(num);
+          colonyJobs.RemoveAt(foundIndex);
         }
         else
         {
           Log.WriteError("Unexpected removal of job that was untracked ({0} -> {1})", job.Minimum, job.Maximum);
         }
 
-        if (list.Count == 0)
+        if (colonyJobs.Count == 0)
         {
           jobsByColony.Remove(job.Owner);
         }
@@ -682,9 +682,9 @@ namespace Jobs
         Patches.Consume(patch => patch.Consume(defs));
         Patches = null;
 
-        foreach (var value in defs.Values)
+        foreach (var definition in defs.Values)
         {
-          RegisterAreaJobDefinition(value);
+          RegisterAreaJobDefinition(definition);
         }
       }
 
@@ -782,16 +782,16 @@ namespace Jobs
           defs[Identifier] = new SimpleFarmJob(
             Identifier,
             NPC.NPCType.GetByKeyNameOrDefault(NPCType),
-            Stages.Select(str =>
+            Stages.Select(stageName =>
             {
-              if (!ItemTypes.IndexLookup.TryGetIndex(str, out var idx))
+              if (!ItemTypes.IndexLookup.TryGetIndex(stageName, out var stageType))
               {
-                Log.WriteError("Can't find area stage type " + str);
+                Log.WriteError("Can't find area stage type " + stageName);
                 return (ushort)0;
               }
-              return idx;
+              return stageType;
             })
-            .Where(idx => idx != 0).ToArray(),
+            .Where(stageType => stageType != 0).ToArray(),
             ShouldTurnArableIntoDirt,
             MaxGathersPerRun,
             FertileRequirement);
@@ -850,7 +850,7 @@ namespace Jobs
         {
           if (ShouldTurnArableIntoDirt)
           {
-            TurnArableIntoDirt(min, max, (BlockChangeRequestOrigin)owner);
+            TurnArableIntoDirt(min, max, owner);
           }
 
           return new FarmAreaJob(this, owner, min, max);
