@@ -430,13 +430,13 @@ public class ColonyTrading {
 		}
 
 		public void SpawnNetworkMenu(ColonyGroup colony, Players.Player requester, Table table) {
-			string text;
+			string description;
 			if (colony == this.ThisColony) {
-				text = Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.science.outgoingdescription2");
+				description = Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.science.outgoingdescription2");
 			} else {
-				text = Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.science.incomingdescription2");
+				description = Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.science.incomingdescription2");
 			}
-			IItem label = new Items.Label(new LabelData(text, ELabelAlignment.Default, 16, LabelData.ELocalizationType.None), -1, 0f, 0f);
+			IItem label = new Items.Label(new LabelData(description, ELabelAlignment.Default, 16, LabelData.ELocalizationType.None), -1, 0f, 0f);
 
 			IItem availableLabel;
 			if (this.IsAccepted) {
@@ -573,17 +573,17 @@ public class ColonyTrading {
 		}
 
 		public void SpawnNetworkMenu(ColonyGroup colony, Players.Player requester, Table table) {
-			string text;
+			string description;
 			if (colony == this.ThisColony) {
-				text = string.Format(Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.trading.ruleoutgoingdescr2"), this.GetItemTypeName(requester.LastKnownLocale), this.ThisThreshold, this.GoalThreshold);
+				description = string.Format(Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.trading.ruleoutgoingdescr2"), this.GetItemTypeName(requester.LastKnownLocale), this.ThisThreshold, this.GoalThreshold);
 			} else {
-				text = string.Format(Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.trading.ruleincomingdescr2"), this.GetItemTypeName(requester.LastKnownLocale), this.ThisThreshold, this.GoalThreshold);
+				description = string.Format(Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.trading.ruleincomingdescr2"), this.GetItemTypeName(requester.LastKnownLocale), this.ThisThreshold, this.GoalThreshold);
 			}
 			if (this.TradedAmountLeft < 1000000000) { //bit of a hack to implement max infinite (or at least ~1,000,000,000 per rule per cooldown), but at saving this is converted back
-				text += string.Format(Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.trading.ruledescriptionlimit"), this.TradedAmountLeft);
+				description += string.Format(Localization.GetSentence(requester.LastKnownLocale, "colonymanagement.trading.ruledescriptionlimit"), this.TradedAmountLeft);
 			}
 			IItem itemIcon = new Items.ItemIcon(this.ItemType, 40);
-			IItem label = new Items.Label(new LabelData(text, ELabelAlignment.Default, 16, LabelData.ELocalizationType.None), -1, 0f, 0f);
+			IItem label = new Items.Label(new LabelData(description, ELabelAlignment.Default, 16, LabelData.ELocalizationType.None), -1, 0f, 0f);
 
 			IItem availableLabel;
 			if (this.IsAccepted) {
