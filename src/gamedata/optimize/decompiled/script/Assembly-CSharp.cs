@@ -50,10 +50,10 @@ public static class ModLoader
 	{
 		for (int i = 0; i < ModLoader.CallbackInstances.Count; i++)
 		{
-			T t = ModLoader.CallbackInstances[i] as T;
-			if (t != null)
+			T candidate = ModLoader.CallbackInstances[i] as T;
+			if (candidate != null)
 			{
-				instance = t;
+				instance = candidate;
 				return true;
 			}
 		}
@@ -80,7 +80,7 @@ public static class ModLoader
 		return Task.Run<ModLoader.ModLoadingState>(delegate()
 		{
 			ModLoader.ModInfoSearch search = new ModLoader.ModInfoSearch();
-			search.modInfos = new List<ValueTuple<ulong, string>>(ModLoader.BUILTIN_INFOS.Select((string item) => new ValueTuple<ulong, string>(0UL, item)));
+			search.modInfos = new List<ValueTuple<ulong, string>>(ModLoader.BUILTIN_INFOS.Select((string infoPath) => new ValueTuple<ulong, string>(0UL, infoPath)));
 			modFolders.AsParallel().ForAll(search.SearchModFolder);
 			search.results = new List<ModLoader.ModLoadingState.ModInfoFile>();
 			search.modInfos.AsParallel().ForAll(search.LoadModInfo);
@@ -106,17 +106,17 @@ public static class ModLoader
 
 	public static void LoadFiles(ModLoader.ModLoadingState modLoadingState)
 	{
-		List<ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string>> list = new List<ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string>>();
-		foreach (ValueTuple<ModLoader.ModLoadingState.ModInfoFile, ModLoader.ModInfoJSONContent.ModDescription> valueTuple in modLoadingState.ModDescriptions)
+		List<ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string>> jsonFileSets = new List<ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string>>();
+		foreach (ValueTuple<ModLoader.ModLoadingState.ModInfoFile, ModLoader.ModInfoJSONContent.ModDescription> modEntry in modLoadingState.ModDescriptions)
 		{
-			ModLoader.ModLoadingState.ModInfoFile item = valueTuple.Item1;
-			ModLoader.ModInfoJSONContent.ModDescription modDescription = valueTuple.Item2;
+			ModLoader.ModLoadingState.ModInfoFile infoFile = modEntry.Item1;
+			ModLoader.ModInfoJSONContent.ModDescription modDescription = modEntry.Item2;
 			try
 			{
 				if (modDescription.isoptional)
 				{
 					WorldConfigFile.Entry entry;
-					modLoadingState.WorldConfigFile.GetEntry(item, modDescription, false, out entry);
+					modLoadingState.WorldConfigFile.GetEntry(infoFile, modDescription, false, out entry);
 					if (entry == null)
 					{
 						Welremex.Log.Write("Not loading " + modDescription.name + " " + modDescription.version + "; no config entry for world");
@@ -128,7 +128,7 @@ public static class ModLoader
 						continue;
 					}
 				}
-				ModLoader.ModDescription modDescription2 = new ModLoader.ModDescription
+				ModLoader.ModDescription loadedMod = new ModLoader.ModDescription
 				{
 					customJSON = modDescription.custom,
 					name = modDescription.name,
@@ -138,14 +138,14 @@ public static class ModLoader
 				if (!VersionTrackerServer.IsModLoadable(from compatibleVersion in modDescription.compatibleversions
 					select new VersionTracker.Version(compatibleVersion)))
 				{
-					Welremex.Log.WriteWarning(string.Format("Mod {0} {1} could not be loaded (out of date / not marked compatible)", modDescription.name, modDescription2.version));
+					Welremex.Log.WriteWarning(string.Format("Mod {0} {1} could not be loaded (out of date / not marked compatible)", modDescription.name, loadedMod.version));
 				}
 				else
 				{
-					Welremex.Log.Write(string.Format("Loading mod {0} {1}", modDescription.name, modDescription2.version));
+					Welremex.Log.Write(string.Format("Loading mod {0} {1}", modDescription.name, loadedMod.version));
 					if (modDescription.dllpath != null)
 					{
-						modDescription2.assemblyPath = Path.Combine(Environment.CurrentDirectory, Path.Combine(Path.GetDirectoryName(item.Path), modDescription.dllpath));
+						loadedMod.assemblyPath = Path.Combine(Environment.CurrentDirectory, Path.Combine(Path.GetDirectoryName(infoFile.Path), modDescription.dllpath));
 					}
 					if (modDescription.marksgamemodded)
 					{
@@ -153,14 +153,14 @@ public static class ModLoader
 					}
 					if (modDescription.jsonFiles != null)
 					{
-						list.Add(new ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string>(modDescription, modDescription.jsonFiles, Path.GetDirectoryName(item.Path)));
+						jsonFileSets.Add(new ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string>(modDescription, modDescription.jsonFiles, Path.GetDirectoryName(infoFile.Path)));
 					}
-					ModLoader.loadedMods.Add(modDescription2);
+					ModLoader.loadedMods.Add(loadedMod);
 				}
 			}
 			catch (Exception exception)
 			{
-				Welremex.Log.WriteException<string, string>("Error loading {0} -> {1}:", exception, (item != null) ? item.Path : null, (modDescription != null) ? modDescription.name : null);
+				Welremex.Log.WriteException<string, string>("Error loading {0} -> {1}:", exception, (infoFile != null) ? infoFile.Path : null, (modDescription != null) ? modDescription.name : null);
 			}
 		}
 		try
@@ -174,80 +174,80 @@ public static class ModLoader
 				mod.loadedSuccesfully = true;
 			});
 		}
-		catch (Exception exception2)
+		catch (Exception exception)
 		{
-			Welremex.Log.WriteException("Error loading some assemblies: ", exception2);
+			Welremex.Log.WriteException("Error loading some assemblies: ", exception);
 		}
 		int i = 0;
 		while (i < ModLoader.loadedMods.Count)
 		{
-			ModLoader.ModDescription modDescription3 = ModLoader.loadedMods[i];
-			if (modDescription3.HasAssembly && modDescription3.LoadedAssembly != Assembly.GetExecutingAssembly())
+			ModLoader.ModDescription mod = ModLoader.loadedMods[i];
+			if (mod.HasAssembly && mod.LoadedAssembly != Assembly.GetExecutingAssembly())
 			{
 				try
 				{
-					ModLoader.ParseAssemblyForCallbackDefinitions(modDescription3);
+					ModLoader.ParseAssemblyForCallbackDefinitions(mod);
 				}
-				catch (Exception exception3)
+				catch (Exception exception)
 				{
-					Welremex.Log.WriteException<string>("Error parsing assembly {0}:", exception3, modDescription3.name);
+					Welremex.Log.WriteException<string>("Error parsing assembly {0}:", exception, mod.name);
 					ModLoader.loadedMods.RemoveAt(i);
 					continue;
 				}
 			}
 			i++;
 		}
-		foreach (ModLoader.ModDescription modDescription4 in ModLoader.LoadedMods)
+		foreach (ModLoader.ModDescription mod in ModLoader.LoadedMods)
 		{
-			if (modDescription4.HasAssembly && !(modDescription4.LoadedAssembly == Assembly.GetExecutingAssembly()))
+			if (mod.HasAssembly && !(mod.LoadedAssembly == Assembly.GetExecutingAssembly()))
 			{
 				try
 				{
-					ModLoader.ParseAssemblyForCallbackInterfaceImplementations(modDescription4);
-					ModLoader.ParseAssemblyForStaticCallbackImplementations(modDescription4);
+					ModLoader.ParseAssemblyForCallbackInterfaceImplementations(mod);
+					ModLoader.ParseAssemblyForStaticCallbackImplementations(mod);
 				}
-				catch (Exception exception4)
+				catch (Exception exception)
 				{
-					Welremex.Log.WriteException<string>("Error parsing assembly {0}:", exception4, modDescription4.name);
+					Welremex.Log.WriteException<string>("Error parsing assembly {0}:", exception, mod.name);
 				}
 			}
 		}
 		ModLoader.Callbacks.SortAll();
 		Welremex.Log.Write(string.Format("Registered {0} & {1} callbackhandlers/interfaces, and {2} implementation instances", ModLoader.CallbackHandlers.Count, ModLoader.CallbackInterfaces.Count, ModLoader.CallbackInstances.Count));
-		List<ModLoader.LoadModJSONFileContext> list2 = new List<ModLoader.LoadModJSONFileContext>();
-		foreach (ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string> valueTuple2 in list)
+		List<ModLoader.LoadModJSONFileContext> jsonFileContexts = new List<ModLoader.LoadModJSONFileContext>();
+		foreach (ValueTuple<ModLoader.ModInfoJSONContent.ModDescription, JObject[], string> jsonFileSet in jsonFileSets)
 		{
 			try
 			{
-				foreach (JObject jobject in valueTuple2.Item2)
+				foreach (JObject fileDescription in jsonFileSet.Item2)
 				{
-					ModLoader.ModInfoJSONContent.ModDescription.JSONFile jsonfile = ((JToken)jobject).ToObject<ModLoader.ModInfoJSONContent.ModDescription.JSONFile>(JSONHelper.DefaultSerializer);
-					string text = null;
+					ModLoader.ModInfoJSONContent.ModDescription.JSONFile jsonfile = fileDescription.ToObject<ModLoader.ModInfoJSONContent.ModDescription.JSONFile>(JSONHelper.DefaultSerializer);
+					string filePath = null;
 					if (jsonfile.relativePath != null)
 					{
-						text = valueTuple2.Item3 + '/' + jsonfile.relativePath;
+						filePath = jsonFileSet.Item3 + '/' + jsonfile.relativePath;
 					}
 					else if (jsonfile.absolutePath != null)
 					{
-						text = jsonfile.absolutePath;
+						filePath = jsonfile.absolutePath;
 					}
-					list2.Add(new ModLoader.LoadModJSONFileContext
+					jsonFileContexts.Add(new ModLoader.LoadModJSONFileContext
 					{
 						ShouldLoad = true,
-						FilePath = text,
+						FilePath = filePath,
 						FileType = jsonfile.fileType,
 						SortIndex = jsonfile.index,
-						FileDescription = jobject,
-						Mod = valueTuple2.Item1
+						FileDescription = fileDescription,
+						Mod = jsonFileSet.Item1
 					});
 				}
 			}
-			catch (Exception message)
+			catch (Exception exception)
 			{
-				Welremex.Log.WriteException(message);
+				Welremex.Log.WriteException(exception);
 			}
 		}
-		ModLoader.Callbacks.OnLoadModJSONFiles.Invoke(list2);
+		ModLoader.Callbacks.OnLoadModJSONFiles.Invoke(jsonFileContexts);
 		ModLoader.Callbacks.AfterModsLoaded.Invoke(ModLoader.loadedMods);
 		Welremex.Log.Write("Mod: AfterModsLoaded");
 	}
@@ -288,9 +288,9 @@ public static class ModLoader
 								Type fieldType = fields[i].FieldType;
 								if (!(fieldType.BaseType == null) && fieldType.BaseType == typeof(ModLoader.ModCallbackHandlerBase))
 								{
-									ModLoader.ModCallbackHandlerBase modCallbackHandlerBase = (ModLoader.ModCallbackHandlerBase)Activator.CreateInstance(fields[i].FieldType, new object[] { fields[i].Name });
-									fields[i].SetValue(null, modCallbackHandlerBase);
-									ModLoader.CallbackHandlers[modCallbackHandlerBase.Type] = modCallbackHandlerBase;
+									ModLoader.ModCallbackHandlerBase handler = (ModLoader.ModCallbackHandlerBase)Activator.CreateInstance(fields[i].FieldType, new object[] { fields[i].Name });
+									fields[i].SetValue(null, handler);
+									ModLoader.CallbackHandlers[handler.Type] = handler;
 								}
 							}
 							catch (Exception exception)
@@ -300,9 +300,9 @@ public static class ModLoader
 						}
 					}
 				}
-				catch (Exception exception2)
+				catch (Exception exception)
 				{
-					Welremex.Log.WriteException<string>("Error loading type: {0}", exception2, type.FullName);
+					Welremex.Log.WriteException<string>("Error loading type: {0}", exception, type.FullName);
 				}
 				try
 				{
@@ -311,17 +311,17 @@ public static class ModLoader
 						ModLoader.CallbackInterfaces[type] = type.Name.Substring(1, type.Name.Length - 1);
 					}
 				}
-				catch (Exception exception3)
+				catch (Exception exception)
 				{
-					Welremex.Log.WriteException<string>("Error loading type: {0}", exception3, type.FullName);
+					Welremex.Log.WriteException<string>("Error loading type: {0}", exception, type.FullName);
 				}
 			}
 		}
-		foreach (KeyValuePair<Type, string> keyValuePair in ModLoader.CallbackInterfaces)
+		foreach (KeyValuePair<Type, string> interfaceEntry in ModLoader.CallbackInterfaces)
 		{
-			if (!ModLoader.CallbackHandlers.ContainsKey(keyValuePair.Value) && !keyValuePair.Value.Contains("OnAssemblyLoaded"))
+			if (!ModLoader.CallbackHandlers.ContainsKey(interfaceEntry.Value) && !interfaceEntry.Value.Contains("OnAssemblyLoaded"))
 			{
-				Welremex.Log.WriteWarning(string.Format("Ran into callback interface definition, but no ModCallbackHandlerBase instance was found; type {0}", keyValuePair.Key));
+				Welremex.Log.WriteWarning(string.Format("Ran into callback interface definition, but no ModCallbackHandlerBase instance was found; type {0}", interfaceEntry.Key));
 			}
 		}
 	}
@@ -338,32 +338,32 @@ public static class ModLoader
 					{
 						continue;
 					}
-					object obj;
+					object consumer;
 					try
 					{
-						obj = Activator.CreateInstance(type);
+						consumer = Activator.CreateInstance(type);
 					}
 					catch (Exception exception)
 					{
 						Welremex.Log.WriteException("Type " + type.Name + " failed to instantiate for modcallback interfaces", exception);
 						continue;
 					}
-					ModLoaderInterfaces.IOnAssemblyLoaded onAssemblyLoaded = obj as ModLoaderInterfaces.IOnAssemblyLoaded;
+					ModLoaderInterfaces.IOnAssemblyLoaded onAssemblyLoaded = consumer as ModLoaderInterfaces.IOnAssemblyLoaded;
 					if (onAssemblyLoaded != null)
 					{
 						onAssemblyLoaded.OnAssemblyLoaded(assembly.assemblyPath);
 					}
-					ModLoader.CallbackInstances.Add(obj);
-					foreach (Type type2 in type.GetInterfaces())
+					ModLoader.CallbackInstances.Add(consumer);
+					foreach (Type interfaceType in type.GetInterfaces())
 					{
-						if (!(type2 == typeof(ModLoaderInterfaces.IOnAssemblyLoaded)))
+						if (!(interfaceType == typeof(ModLoaderInterfaces.IOnAssemblyLoaded)))
 						{
-							string text;
-							if (ModLoader.CallbackInterfaces.TryGetValue(type2, out text))
+							string handlerName;
+							if (ModLoader.CallbackInterfaces.TryGetValue(interfaceType, out handlerName))
 							{
 								try
 								{
-									MethodInfo methodInfo = type.GetInterfaceMap(type2).TargetMethods[0];
+									MethodInfo methodInfo = type.GetInterfaceMap(interfaceType).TargetMethods[0];
 									ModLoader.ModCallbackAttribute modCallbackAttribute;
 									if (methodInfo.IsDefined(typeof(ModLoader.ModCallbackAttribute), true))
 									{
@@ -373,30 +373,30 @@ public static class ModLoader
 									{
 										modCallbackAttribute = new ModLoader.ModCallbackAttribute(string.Format("{0}.{1}", type, methodInfo.Name), 0f);
 									}
-									IEnumerable<ModLoader.ModCallbackProvidesForAttribute> customAttributes = methodInfo.GetCustomAttributes<ModLoader.ModCallbackProvidesForAttribute>();
-									IEnumerable<ModLoader.ModCallbackDependsOnAttribute> customAttributes2 = methodInfo.GetCustomAttributes<ModLoader.ModCallbackDependsOnAttribute>();
-									Delegate @delegate = ModLoader.GetDelegate(methodInfo, obj);
-									ModLoader.ModCallbackHandlerBase modCallbackHandlerBase;
-									if (ModLoader.CallbackHandlers.TryGetValue(text, out modCallbackHandlerBase))
+									IEnumerable<ModLoader.ModCallbackProvidesForAttribute> providesFor = methodInfo.GetCustomAttributes<ModLoader.ModCallbackProvidesForAttribute>();
+									IEnumerable<ModLoader.ModCallbackDependsOnAttribute> dependsOn = methodInfo.GetCustomAttributes<ModLoader.ModCallbackDependsOnAttribute>();
+									Delegate callback = ModLoader.GetDelegate(methodInfo, consumer);
+									ModLoader.ModCallbackHandlerBase handler;
+									if (ModLoader.CallbackHandlers.TryGetValue(handlerName, out handler))
 									{
-										modCallbackHandlerBase.AddCallback(@delegate, modCallbackAttribute, customAttributes, customAttributes2);
+										handler.AddCallback(callback, modCallbackAttribute, providesFor, dependsOn);
 									}
 									else
 									{
-										Welremex.Log.WriteError(string.Format("Unexpected handler type {0} for interface {1} on {2}", text, type2, type.FullName));
+										Welremex.Log.WriteError(string.Format("Unexpected handler type {0} for interface {1} on {2}", handlerName, interfaceType, type.FullName));
 									}
 								}
-								catch (Exception exception2)
+								catch (Exception exception)
 								{
-									Welremex.Log.WriteException(string.Format("Error parsing interface: {0} for {1}", type2, type.FullName), exception2);
+									Welremex.Log.WriteException(string.Format("Error parsing interface: {0} for {1}", interfaceType, type.FullName), exception);
 								}
 							}
 						}
 					}
 				}
-				catch (Exception exception3)
+				catch (Exception exception)
 				{
-					Welremex.Log.WriteException<string>("Error loading type: {0}", exception3, type.FullName);
+					Welremex.Log.WriteException<string>("Error loading type: {0}", exception, type.FullName);
 				}
 			}
 		}
@@ -419,26 +419,26 @@ public static class ModLoader
 							{
 								if (methods[i].IsDefined(typeof(ModLoader.ModCallbackAttribute), true))
 								{
-									ModLoader.ModCallbackAttribute[] array2 = (ModLoader.ModCallbackAttribute[])methods[i].GetCustomAttributes(typeof(ModLoader.ModCallbackAttribute), true);
-									Delegate @delegate = ModLoader.GetDelegate(methods[i]);
-									for (int j = 0; j < array2.Length; j++)
+									ModLoader.ModCallbackAttribute[] callbackAttributes = (ModLoader.ModCallbackAttribute[])methods[i].GetCustomAttributes(typeof(ModLoader.ModCallbackAttribute), true);
+									Delegate callback = ModLoader.GetDelegate(methods[i]);
+									for (int j = 0; j < callbackAttributes.Length; j++)
 									{
-										if (array2[j].CallbackType == ModLoader.EModCallbackType.OnAssemblyLoaded)
+										if (callbackAttributes[j].CallbackType == ModLoader.EModCallbackType.OnAssemblyLoaded)
 										{
-											((Action<string>)@delegate)(assembly.assemblyPath);
+											((Action<string>)callback)(assembly.assemblyPath);
 										}
 										else
 										{
-											IEnumerable<ModLoader.ModCallbackProvidesForAttribute> customAttributes = methods[i].GetCustomAttributes<ModLoader.ModCallbackProvidesForAttribute>();
-											IEnumerable<ModLoader.ModCallbackDependsOnAttribute> customAttributes2 = methods[i].GetCustomAttributes<ModLoader.ModCallbackDependsOnAttribute>();
-											ModLoader.ModCallbackHandlerBase modCallbackHandlerBase;
-											if (ModLoader.Callbacks.TryGetHandler(array2[j].CallbackType, out modCallbackHandlerBase))
+											IEnumerable<ModLoader.ModCallbackProvidesForAttribute> providesFor = methods[i].GetCustomAttributes<ModLoader.ModCallbackProvidesForAttribute>();
+											IEnumerable<ModLoader.ModCallbackDependsOnAttribute> dependsOn = methods[i].GetCustomAttributes<ModLoader.ModCallbackDependsOnAttribute>();
+											ModLoader.ModCallbackHandlerBase handler;
+											if (ModLoader.Callbacks.TryGetHandler(callbackAttributes[j].CallbackType, out handler))
 											{
-												modCallbackHandlerBase.AddCallback(@delegate, array2[j], customAttributes, customAttributes2);
+												handler.AddCallback(callback, callbackAttributes[j], providesFor, dependsOn);
 											}
 											else
 											{
-												Welremex.Log.WriteWarning(string.Format("Unexpected modcallback type: {0} for callback {1} @ method {2}", array2[j].CallbackType, array2[j].Identifier, methods[i]));
+												Welremex.Log.WriteWarning(string.Format("Unexpected modcallback type: {0} for callback {1} @ method {2}", callbackAttributes[j].CallbackType, callbackAttributes[j].Identifier, methods[i]));
 											}
 										}
 									}
@@ -451,9 +451,9 @@ public static class ModLoader
 						}
 					}
 				}
-				catch (Exception exception2)
+				catch (Exception exception)
 				{
-					Welremex.Log.WriteException<string>("Error loading type: {0}", exception2, type.FullName);
+					Welremex.Log.WriteException<string>("Error loading type: {0}", exception, type.FullName);
 				}
 			}
 		}
