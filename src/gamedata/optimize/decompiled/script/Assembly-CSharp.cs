@@ -707,18 +707,18 @@ public static class ModLoader
 
 		public static void SortAll()
 		{
-			foreach (ModLoader.ModCallbackHandlerBase modCallbackHandlerBase in ModLoader.CallbackHandlers.Values)
+			foreach (ModLoader.ModCallbackHandlerBase handler in ModLoader.CallbackHandlers.Values)
 			{
-				modCallbackHandlerBase.Sort();
+				handler.Sort();
 			}
 		}
 
 		private static string GetName(Type type)
 		{
-			string text;
-			if (ModLoader.Callbacks.GetNameMapping.TryGetValue(type, out text))
+			string mappedName;
+			if (ModLoader.Callbacks.GetNameMapping.TryGetValue(type, out mappedName))
 			{
-				return text;
+				return mappedName;
 			}
 			Type[] genericTypeArguments = type.GenericTypeArguments;
 			if (genericTypeArguments == null || genericTypeArguments.Length == 0)
@@ -737,36 +737,36 @@ public static class ModLoader
 				stringBuilder.Append(type.Name);
 				return stringBuilder.ToString();
 			}
-			StringBuilder stringBuilder2 = new StringBuilder();
+			StringBuilder genericNameBuilder = new StringBuilder();
 			for (int i = 0; i < genericTypeArguments.Length; i++)
 			{
 				if (i == 0)
 				{
 					if (type.Namespace != null)
 					{
-						stringBuilder2.Append(type.Namespace);
-						stringBuilder2.Append('.');
+						genericNameBuilder.Append(type.Namespace);
+						genericNameBuilder.Append('.');
 					}
 					if (type.DeclaringType != null)
 					{
-						stringBuilder2.Append(type.DeclaringType.Name);
-						stringBuilder2.Append('.');
+						genericNameBuilder.Append(type.DeclaringType.Name);
+						genericNameBuilder.Append('.');
 					}
 					string name = type.Name;
-					stringBuilder2.Append(name, 0, name.Length - 2);
-					stringBuilder2.Append('<');
+					genericNameBuilder.Append(name, 0, name.Length - 2);
+					genericNameBuilder.Append('<');
 				}
-				stringBuilder2.Append(ModLoader.Callbacks.GetName(genericTypeArguments[i]));
+				genericNameBuilder.Append(ModLoader.Callbacks.GetName(genericTypeArguments[i]));
 				if (i == genericTypeArguments.Length - 1)
 				{
-					stringBuilder2.Append('>');
+					genericNameBuilder.Append('>');
 				}
 				else
 				{
-					stringBuilder2.Append(", ");
+					genericNameBuilder.Append(", ");
 				}
 			}
-			return stringBuilder2.ToString();
+			return genericNameBuilder.ToString();
 		}
 
 		public static void GenerateDocumentation()
@@ -1168,10 +1168,10 @@ public static class ModLoader
 		{
 			this.AsyncPatches.Add(Task.Run<IEnumerable<TPatch>>(delegate
 			{
-				TPatch tpatch = func();
-				if (tpatch.Index != 2147483647)
+				TPatch patch = func();
+				if (patch.Index != 2147483647)
 				{
-					return Enumerable.Repeat<TPatch>(tpatch, 1);
+					return Enumerable.Repeat<TPatch>(patch, 1);
 				}
 				return Enumerable.Empty<TPatch>();
 			}));
@@ -1189,13 +1189,13 @@ public static class ModLoader
 
 		public void Consume(Action<TPatch> action)
 		{
-			foreach (TPatch tpatch in this.PrepareConsume())
+			foreach (TPatch patch in this.PrepareConsume())
 			{
 				try
 				{
-					if (tpatch.Index != 2147483647)
+					if (patch.Index != 2147483647)
 					{
-						action(tpatch);
+						action(patch);
 					}
 				}
 				catch (Exception exception)
@@ -1230,9 +1230,9 @@ public static class ModLoader
 						}
 						return task.Result ?? Enumerable.Empty<TPatch>();
 					}
-					catch (Exception exception2)
+					catch (Exception exception)
 					{
-						Welremex.Log.WriteException("Exception getting the result of an async patch of type " + typeof(TPatch).Name + "!", exception2);
+						Welremex.Log.WriteException("Exception getting the result of an async patch of type " + typeof(TPatch).Name + "!", exception);
 					}
 					return Enumerable.Empty<TPatch>();
 				}));
@@ -1241,7 +1241,7 @@ public static class ModLoader
 			catch (Exception exception)
 			{
 				Welremex.Log.WriteException("Exception gathering patches of type " + typeof(TPatch).Name + "!", exception);
-				result = Enumerable.Empty<TPatch>().OrderBy((TPatch bla) => bla);
+				result = Enumerable.Empty<TPatch>().OrderBy((TPatch patch) => patch);
 			}
 			return result;
 		}
@@ -1324,11 +1324,11 @@ public static class ModLoader
 
 		public bool TryGetModByName(string name, out ValueTuple<ModLoader.ModLoadingState.ModInfoFile, ModLoader.ModInfoJSONContent.ModDescription> foundMod)
 		{
-			foreach (ValueTuple<ModLoader.ModLoadingState.ModInfoFile, ModLoader.ModInfoJSONContent.ModDescription> valueTuple in this.ModDescriptions)
+			foreach (ValueTuple<ModLoader.ModLoadingState.ModInfoFile, ModLoader.ModInfoJSONContent.ModDescription> modEntry in this.ModDescriptions)
 			{
-				if (valueTuple.Item2.name == name)
+				if (modEntry.Item2.name == name)
 				{
-					foundMod = valueTuple;
+					foundMod = modEntry;
 					return true;
 				}
 			}
