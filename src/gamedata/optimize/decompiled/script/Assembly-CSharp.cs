@@ -2052,47 +2052,47 @@ public static class ModLoader
 			List<ModLoader.ModCallbackSorter.Node> nodes = new List<ModLoader.ModCallbackSorter.Node>(array.Length);
 			for (int i = 0; i < array.Length; i++)
 			{
-				ModLoader.ModCallbackDescription modCallbackDescription = descriptions[i];
+				ModLoader.ModCallbackDescription description = descriptions[i];
 				ModLoader.ModCallbackSorter.Node node = new ModLoader.ModCallbackSorter.Node
 				{
 					ArrayIndex = i
 				};
-				nodesLookup[modCallbackDescription.Name] = node;
+				nodesLookup[description.Name] = node;
 				nodes.Add(node);
 			}
 			nodes.Sort(delegate(ModLoader.ModCallbackSorter.Node a, ModLoader.ModCallbackSorter.Node b)
 			{
 				ModLoader.ModCallbackDescription descriptionA = descriptions[a.ArrayIndex];
 				ModLoader.ModCallbackDescription descriptionB = descriptions[b.ArrayIndex];
-				int num = descriptionA.CallbackSortIndex.CompareTo(descriptionB.CallbackSortIndex);
-				if (num != 0)
+				int comparison = descriptionA.CallbackSortIndex.CompareTo(descriptionB.CallbackSortIndex);
+				if (comparison != 0)
 				{
-					return num;
+					return comparison;
 				}
 				return descriptionA.Name.CompareTo(descriptionB.Name);
 			});
 			for (int i = 0; i < nodes.Count; i++)
 			{
-				ModLoader.ModCallbackSorter.Node node2 = nodes[i];
-				ModLoader.ModCallbackDescription modCallbackDescription2 = descriptions[node2.ArrayIndex];
-				if (modCallbackDescription2.Parents != null)
+				ModLoader.ModCallbackSorter.Node node = nodes[i];
+				ModLoader.ModCallbackDescription description = descriptions[node.ArrayIndex];
+				if (description.Parents != null)
 				{
-					for (int j = 0; j < modCallbackDescription2.Parents.Length; j++)
+					for (int j = 0; j < description.Parents.Length; j++)
 					{
-						ModLoader.ModCallbackRelationship modCallbackRelationship = modCallbackDescription2.Parents[j];
-						ModLoader.ModCallbackSorter.Node target;
-						if (nodesLookup.TryGetValue(modCallbackRelationship.Target, out target))
+						ModLoader.ModCallbackRelationship parent = description.Parents[j];
+						ModLoader.ModCallbackSorter.Node parentNode;
+						if (nodesLookup.TryGetValue(parent.Target, out parentNode))
 						{
-							node2.AddParent(target, modCallbackRelationship.IsOptional);
+							node.AddParent(parentNode, parent.IsOptional);
 						}
-						else if (!modCallbackRelationship.IsOptional)
+						else if (!parent.IsOptional)
 						{
 							Welremex.Log.WriteWarning(string.Concat(new string[]
 							{
 								"Could not find parent ",
-								modCallbackRelationship.Target,
+								parent.Target,
 								" for callback ",
-								modCallbackDescription2.Name,
+								description.Name,
 								" of type ",
 								type,
 								", ignoring the reference."
@@ -2100,24 +2100,24 @@ public static class ModLoader
 						}
 					}
 				}
-				if (modCallbackDescription2.Children != null)
+				if (description.Children != null)
 				{
-					for (int k = 0; k < modCallbackDescription2.Children.Length; k++)
+					for (int k = 0; k < description.Children.Length; k++)
 					{
-						ModLoader.ModCallbackRelationship modCallbackRelationship2 = modCallbackDescription2.Children[k];
-						ModLoader.ModCallbackSorter.Node target2;
-						if (nodesLookup.TryGetValue(modCallbackRelationship2.Target, out target2))
+						ModLoader.ModCallbackRelationship child = description.Children[k];
+						ModLoader.ModCallbackSorter.Node childNode;
+						if (nodesLookup.TryGetValue(child.Target, out childNode))
 						{
-							target2.AddParent(node2, modCallbackRelationship2.IsOptional);
+							childNode.AddParent(node, child.IsOptional);
 						}
-						else if (!modCallbackRelationship2.IsOptional)
+						else if (!child.IsOptional)
 						{
 							Welremex.Log.WriteWarning(string.Concat(new string[]
 							{
 								"Could not find child ",
-								modCallbackRelationship2.Target,
+								child.Target,
 								" for callback ",
-								modCallbackDescription2.Name,
+								description.Name,
 								" of type ",
 								type,
 								", ignoring the reference."
@@ -2130,8 +2130,8 @@ public static class ModLoader
 			HashSet<ModLoader.ModCallbackSorter.Node> uniqueParentNodes = new HashSet<ModLoader.ModCallbackSorter.Node>();
 			while (nodes.Count > 0)
 			{
-				ModLoader.ModCallbackSorter.Node node3;
-				if (!ModLoader.ModCallbackSorter.FindUnsortedParentlessElement(nodes, descriptions, uniqueParentNodes, out node3))
+				ModLoader.ModCallbackSorter.Node nextNode;
+				if (!ModLoader.ModCallbackSorter.FindUnsortedParentlessElement(nodes, descriptions, uniqueParentNodes, out nextNode))
 				{
 					Welremex.Log.WriteWarning(string.Concat(new string[]
 					{
@@ -2141,29 +2141,29 @@ public static class ModLoader
 						descriptions[nodes[0].ArrayIndex].Name,
 						". Inserting that one anyway."
 					}));
-					node3 = nodes[0];
+					nextNode = nodes[0];
 				}
-				int index = node3.ArrayIndex;
+				int index = nextNode.ArrayIndex;
 				T swappedItem = array[sorted];
 				ModLoader.ModCallbackDescription swappedDescription = descriptions[sorted];
 				array[sorted] = array[index];
 				descriptions[sorted] = descriptions[index];
 				array[index] = swappedItem;
 				descriptions[index] = swappedDescription;
-				foreach (ModLoader.ModCallbackSorter.Node node4 in nodesLookup.Values)
+				foreach (ModLoader.ModCallbackSorter.Node lookupNode in nodesLookup.Values)
 				{
-					if (node4.ArrayIndex == sorted)
+					if (lookupNode.ArrayIndex == sorted)
 					{
-						node4.ArrayIndex = index;
+						lookupNode.ArrayIndex = index;
 					}
-					else if (node4.ArrayIndex == index)
+					else if (lookupNode.ArrayIndex == index)
 					{
-						node4.ArrayIndex = sorted;
+						lookupNode.ArrayIndex = sorted;
 					}
 				}
 				sorted++;
-				ModLoader.ModCallbackSorter.RemoveNode(nodes, node3);
-				nodes.Remove(node3);
+				ModLoader.ModCallbackSorter.RemoveNode(nodes, nextNode);
+				nodes.Remove(nextNode);
 			}
 		}
 
@@ -2209,14 +2209,14 @@ public static class ModLoader
 		{
 			for (int i = 0; i < nodes.Count; i++)
 			{
-				ModLoader.ModCallbackSorter.Node node2 = nodes[i];
-				if (node2.Parents != null)
+				ModLoader.ModCallbackSorter.Node otherNode = nodes[i];
+				if (otherNode.Parents != null)
 				{
-					for (int j = node2.Parents.Count - 1; j >= 0; j--)
+					for (int j = otherNode.Parents.Count - 1; j >= 0; j--)
 					{
-						if (node2.Parents[j].Target == node)
+						if (otherNode.Parents[j].Target == node)
 						{
-							node2.Parents.RemoveAt(j);
+							otherNode.Parents.RemoveAt(j);
 						}
 					}
 				}
