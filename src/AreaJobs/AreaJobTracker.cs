@@ -288,10 +288,10 @@ namespace Jobs
     private static bool OverlapDisallowed(IAreaJob job, ref (EAreaOverlapType source, EAreaOverlapType allowed) pair)
     {
       EAreaOverlapType source, allowed;
-      if (job is IAreaJob2 ajob2)
+      if (job is IAreaJob2 overlapJob)
       {
-        source = ajob2.OverlapTypeSource;
-        allowed = ajob2.OverlapTypeAllowed;
+        source = overlapJob.OverlapTypeSource;
+        allowed = overlapJob.OverlapTypeAllowed;
       }
       else
       {
@@ -312,9 +312,9 @@ namespace Jobs
       var max = job.Maximum;
 
       (EAreaOverlapType source, EAreaOverlapType allowed) pair;
-      if (job is IAreaJob2 ajob2)
+      if (job is IAreaJob2 overlapJob)
       {
-        pair = (ajob2.OverlapTypeSource, ajob2.OverlapTypeAllowed);
+        pair = (overlapJob.OverlapTypeSource, overlapJob.OverlapTypeAllowed);
       }
       else
       {
