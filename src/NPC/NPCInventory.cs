@@ -94,27 +94,27 @@ namespace NPC
 			{
 				return null;
 			}
-			JArray array = new JArray();
+			JArray itemArray = new JArray();
 			for (int i = 0; i < items.Count; i++)
 			{
-				array.Add(new JObject
+				itemArray.Add(new JObject
 				{
 					{ "type", items[i].Type },
 					{ "amount", items[i].Amount }
 				});
 			}
-			return array;
+			return itemArray;
 		}
 
 		public void AddJSON(JToken token)
 		{
-			if (!(token is JArray array))
+			if (!(token is JArray itemArray))
 			{
 				return;
 			}
-			for (int i = 0; i < array.Count; i++)
+			for (int i = 0; i < itemArray.Count; i++)
 			{
-				if (array[i] is JObject entry)
+				if (itemArray[i] is JObject entry)
 				{
 					Add(new InventoryItem(entry.Value<ushort>("type"), entry.Value<int>("amount")));
 				}
