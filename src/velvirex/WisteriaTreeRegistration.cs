@@ -23,7 +23,7 @@ namespace BlockEntities.Implementations
     public void AfterItemTypesDefined()
     {
       this.TreeSettings = new Dictionary<ItemTypes.ItemType, WisteriaTreeRegistration.TreeSetting>();
-      foreach (ItemTypes.ItemType key in ((IEnumerable<ItemTypes.ItemType>) Enumerable.Where<ItemTypes.ItemType>((IEnumerable<ItemTypes.ItemType>) ItemTypes._TypeByUShort.Values, (Func<ItemTypes.ItemType, bool>) (type => type.HasBehaviour("wisteriatree")))).ToList<ItemTypes.ItemType>())
+      foreach (ItemTypes.ItemType key in Enumerable.Where<ItemTypes.ItemType>(ItemTypes._TypeByUShort.Values, type => type.HasBehaviour("wisteriatree")).ToList<ItemTypes.ItemType>())
       {
         JObject settings;
         if (key.HasBehaviour("wisteriatree", out settings))
@@ -31,11 +31,11 @@ namespace BlockEntities.Implementations
           try
           {
             WisteriaTreeRegistration.TreeSetting treeSetting = new WisteriaTreeRegistration.TreeSetting();
-            treeSetting.HarvestTimeMax = ((JToken) settings).Value<float>((object) "harvestTimeMax");
-            treeSetting.HarvestTimeMin = ((JToken) settings).Value<float>((object) "harvestTimeMin");
-            treeSetting.ReplacementType = ItemTypes.GetType(((JToken) settings).Value<string>((object) "replacementType"));
+            treeSetting.HarvestTimeMax = settings.Value<float>("harvestTimeMax");
+            treeSetting.HarvestTimeMin = settings.Value<float>("harvestTimeMin");
+            treeSetting.ReplacementType = ItemTypes.GetType(settings.Value<string>("replacementType"));
             JObject dropTypeObj = settings["dropType"] as JObject;
-            treeSetting.DropType = new ItemTypes.ItemTypeDrops(ItemTypes.GetType(((JToken) dropTypeObj).Value<string>((object) "type")).ItemIndex, Welremex.Extensions.GetAsOrDefault<int>(dropTypeObj, "amount", 1), Welremex.Extensions.GetAsOrDefault<float>(dropTypeObj, "chance", 1f));
+            treeSetting.DropType = new ItemTypes.ItemTypeDrops(ItemTypes.GetType(dropTypeObj.Value<string>("type")).ItemIndex, Welremex.Extensions.GetAsOrDefault<int>(dropTypeObj, "amount", 1), Welremex.Extensions.GetAsOrDefault<float>(dropTypeObj, "chance", 1f));
             this.TreeSettings[key] = treeSetting;
           }
           catch (Exception ex)
@@ -44,7 +44,7 @@ namespace BlockEntities.Implementations
           }
         }
       }
-      this.TreeLandmarkType = ServerManager.PathingManager.LandmarkManager.RegisterLandmark((ILandmarkSettings) new WisteriaTreeRegistration.WisteriaTreeLandmarkSettings()
+      this.TreeLandmarkType = ServerManager.PathingManager.LandmarkManager.RegisterLandmark(new WisteriaTreeRegistration.WisteriaTreeLandmarkSettings()
       {
         Registration = this,
         Name = "wisteriatree"
@@ -73,7 +73,7 @@ namespace BlockEntities.Implementations
 
       public bool AllowTopAccess => false;
 
-      public IEnumerable<ItemTypes.ItemType> GetItemTypesToBindTo() => (IEnumerable<ItemTypes.ItemType>) this.Registration.TreeSettings.Keys;
+      public IEnumerable<ItemTypes.ItemType> GetItemTypesToBindTo() => this.Registration.TreeSettings.Keys;
     }
   }
 }
