@@ -52,34 +52,34 @@ namespace Recipes
         /// </summary>
         public static bool TryParse(JToken token, out Recipe recipe, bool requireCooldown, Dictionary<string, List<string>> dependencies)
         {
-            JObject obj;
+            JObject recipeJson;
             recipe = null;
-            if (token == null || (obj = token as JObject) == null)
+            if (token == null || (recipeJson = token as JObject) == null)
                 return false;
             recipe = new Recipe
             {
-                name = obj.Value<string>("name"),
-                defaultPriority = obj.GetValue("defaultPriority")?.Value<int>() ?? 0,
-                RequiredResearchCount = obj.GetValue("requiredResearchCount")?.Value<byte>() ?? 0,
-                SortWeight = obj.GetValue("sortWeight")?.Value<float>() ?? float.MaxValue
+                name = recipeJson.Value<string>("name"),
+                defaultPriority = recipeJson.GetValue("defaultPriority")?.Value<int>() ?? 0,
+                RequiredResearchCount = recipeJson.GetValue("requiredResearchCount")?.Value<byte>() ?? 0,
+                SortWeight = recipeJson.GetValue("sortWeight")?.Value<float>() ?? float.MaxValue
             };
-            JToken val;
-            if (obj.TryGetValue("cooldown", out val))
-                recipe.cooldown = val.Value<float>();
+            JToken cooldownToken;
+            if (recipeJson.TryGetValue("cooldown", out cooldownToken))
+                recipe.cooldown = cooldownToken.Value<float>();
             else if (requireCooldown)
             {
                 Welremex.Log.WriteWarning("Recipe " + recipe.name + " missing cooldown!");
                 return false;
             }
-            var requires = obj["requires"] as JArray;
+            var requires = recipeJson["requires"] as JArray;
             recipe.Requirements = new List<InventoryItem>(requires.Count);
             foreach (var req in requires)
             {
-                InventoryItem res;
-                if (InventoryItem.TryParseWithNames(req, out res))
-                    recipe.Requirements.Add(res);
+                InventoryItem requirement;
+                if (InventoryItem.TryParseWithNames(req, out requirement))
+                    recipe.Requirements.Add(requirement);
             }
-            var results = obj["results"] as JArray;
+            var results = recipeJson["results"] as JArray;
             recipe.Results = new List<RecipeResult>(results.Count);
             foreach (var res in results)
             {
@@ -88,7 +88,7 @@ namespace Recipes
                     recipe.Results.Add(result);
             }
             JToken scienceToken;
-            if (obj.TryGetValue("requiresScience", out scienceToken))
+            if (recipeJson.TryGetValue("requiresScience", out scienceToken))
             {
                 List<string> outList;
                 if (!dependencies.TryGetValue(recipe.name, out outList))
@@ -109,15 +109,15 @@ namespace Recipes
                     Log.WriteWarning(string.Format("Unexpected jtoken type for requiresScience of recipe {0}: {1}", recipe.name, scienceToken.Type));
                 }
             }
-            if (obj.ContainsKey("defaultLimit"))
+            if (recipeJson.ContainsKey("defaultLimit"))
             {
-                int val2 = obj.GetValue("defaultLimit").Value<int>();
+                int defaultLimit = recipeJson.GetValue("defaultLimit").Value<int>();
                 if (recipe.Results.Count > 0)
                 {
                     int resultAmount = recipe.Results[0].Amount;
-                    if (2000000000 / resultAmount > val2)
+                    if (2000000000 / resultAmount > defaultLimit)
                     {
-                        recipe.defaultResultLimit = resultAmount * val2;
+                        recipe.defaultResultLimit = resultAmount * defaultLimit;
                     }
                     else
                     {
@@ -126,12 +126,12 @@ namespace Recipes
                 }
                 else
                 {
-                    recipe.defaultResultLimit = val2;
+                    recipe.defaultResultLimit = defaultLimit;
                 }
             }
-            else if (obj.ContainsKey("defaultResultLimit"))
+            else if (recipeJson.ContainsKey("defaultResultLimit"))
             {
-                recipe.defaultResultLimit = obj.GetValue("defaultResultLimit").Value<int>();
+                recipe.defaultResultLimit = recipeJson.GetValue("defaultResultLimit").Value<int>();
             }
             else
             {
@@ -178,7 +178,7 @@ namespace Recipes
                 if (!pile.Contains(Requirements[i]))
                     return Requirements[i].Type;
             }
-            return (ushort)0;
+            return 0;
         }
 
         /// <summary>Returns whether or not the recipe can be done and if the results are not overflowing the stockpile.</summary>
@@ -190,7 +190,7 @@ namespace Recipes
         /// <summary>Returns how many times the npc should perform this recepie for balance.</summary>
         public virtual int ShouldBeMade(Stockpile stockpile, JobConfigManager.GroupEntry recipeGroupSettings)
         {
-            int res = int.MinValue;
+            int timesToMake = int.MinValue;
             bool foundResult = false;
             float limit = recipeGroupSettings.GetResultLimit(Key, defaultResultLimit);
             if (Results.Count > 0)
@@ -209,7 +209,7 @@ namespace Recipes
                 if (neededCount >= contained)
                 {
                     foundResult = true;
-                    res = Welremex.Math.Max((neededCount - contained + itemAmount.Amount - 1) / itemAmount.Amount, res);
+                    timesToMake = Welremex.Math.Max((neededCount - contained + itemAmount.Amount - 1) / itemAmount.Amount, timesToMake);
                 }
             }
             if (!foundResult)
@@ -217,7 +217,7 @@ namespace Recipes
                 //system is full.
                 return 0;
             }
-            return res;
+            return timesToMake;
         }
 
         /// <summary>Serializes out this recipe for sending it to the client.</summary>
@@ -253,11 +253,11 @@ namespace Recipes
             int min = int.MaxValue;
             for (int i = Requirements.Count - 1; i >= 0; i--)
             {
-                InventoryItem kvp = Requirements[i];
-                int containedAmount = pile.AmountContained(kvp.Type);
-                if (containedAmount >= kvp.Amount)
+                InventoryItem requirement = Requirements[i];
+                int containedAmount = pile.AmountContained(requirement.Type);
+                if (containedAmount >= requirement.Amount)
                 {
-                    min = Welremex.Math.Min(containedAmount / kvp.Amount, min);
+                    min = Welremex.Math.Min(containedAmount / requirement.Amount, min);
                 }
                 else
                 {
@@ -505,12 +505,12 @@ namespace Recipes
         public static bool TryParseWithNames(JToken token, out RecipeResult result)
         {
             result = default;
-            if (token != null && token is JObject obj)
+            if (token != null && token is JObject resultJson)
             {
-                string name = obj.Value<string>("type");
-                int amount = obj.GetValue("amount")?.Value<int>() ?? 1;
-                float chance = obj.GetValue("chance")?.Value<float>() ?? 1f;
-                bool isOptional = obj.GetValue("isOptional")?.Value<bool>() ?? false;
+                string name = resultJson.Value<string>("type");
+                int amount = resultJson.GetValue("amount")?.Value<int>() ?? 1;
+                float chance = resultJson.GetValue("chance")?.Value<float>() ?? 1f;
+                bool isOptional = resultJson.GetValue("isOptional")?.Value<bool>() ?? false;
                 result = new RecipeResult(name, amount, chance, isOptional);
                 return true;
             }
