@@ -79,7 +79,7 @@ namespace StarterPacks
             List<InventoryItemUnresolved> GetContents() =>
                 node["contents"]
                     .Children<JObject>()
-                    .Select(obj => InventoryItemUnresolved.FromJSON(obj))
+                    .Select(itemJson => InventoryItemUnresolved.FromJSON(itemJson))
                     .Where(item => item.amount > 0 && item.type != default && item.type != "air").ToList();
 
             // parse the pack patch type
