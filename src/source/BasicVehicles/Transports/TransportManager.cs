@@ -142,9 +142,9 @@ namespace Transport
                 json["transports"] = transports;
                 for (int i = 0; i < TransportVehicles.Count; i++)
                 {
-                    JObject v = TransportVehicles[i].Save();
-                    if (v != null)
-                        transports.Add(v);
+                    JObject vehicleJson = TransportVehicles[i].Save();
+                    if (vehicleJson != null)
+                        transports.Add(vehicleJson);
                 }
             }
 
@@ -219,14 +219,14 @@ namespace Transport
                 return;
             foreach (JToken token in patch.Data)
             {
-                JObject obj = token as JObject;
-                if (obj == null)
+                JObject settingsJson = token as JObject;
+                if (settingsJson == null)
                 {
                     return;
                 }
-                if (obj.TryGetValue("type", out JToken valueToken) && SettingsParsers.TryGetValue(valueToken.Value<string>(), out SettingsParser parser))
+                if (settingsJson.TryGetValue("type", out JToken typeToken) && SettingsParsers.TryGetValue(typeToken.Value<string>(), out SettingsParser parser))
                 {
-                    parser(obj, patch.FilePath);
+                    parser(settingsJson, patch.FilePath);
                 }
             }
         }
