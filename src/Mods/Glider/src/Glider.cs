@@ -283,15 +283,15 @@ namespace Transport
             var lookOGEuler = lookOG.eulerAngles;
             var targetEuler = rotation.eulerAngles;
             targetEuler.x = Mathf.MoveTowardsAngle(targetEuler.x, lookOGEuler.x, Time.fixedDeltaTime * 60);
-            var def = Quaternion.Euler(targetEuler);
-            newRotation = Quaternion.Lerp(def, newRotation, lerpPower);
+            var targetRotation = Quaternion.Euler(targetEuler);
+            newRotation = Quaternion.Lerp(targetRotation, newRotation, lerpPower);
           }
 
           rotation = newRotation;
         }
 
-        Vector3 forward2 = rotation * Vector3.forward;
-        Vector3 useVelocity = Vector3.Project(velocity, forward2);
+        Vector3 forwardDirection = rotation * Vector3.forward;
+        Vector3 useVelocity = Vector3.Project(velocity, forwardDirection);
         Vector3 slipVelocity = velocity - useVelocity;
 
         float slipMagnitude = slipVelocity.magnitude;
@@ -302,7 +302,7 @@ namespace Transport
           forwardReceptionFactor = Math.Lerp(gliderSettings.SpeedConversionEfficiency, 1f, forwardReceptionFactor);
           float convertedToForwardMagnitude = Time.fixedDeltaTime * (slipMagnitude - gliderSettings.SpeedConversionThreshold) * gliderSettings.SpeedConversionFactor;
 
-          velocity += convertedToForwardMagnitude * (forward2 * forwardReceptionFactor - slipVelocity);
+          velocity += convertedToForwardMagnitude * (forwardDirection * forwardReceptionFactor - slipVelocity);
         }
 
         float velocitySqr = velocity.sqrMagnitude;
@@ -394,22 +394,22 @@ namespace Transport
       private static Type[] BoxColliderList = new Type[] { typeof(BoxCollider) };
       private static Transform SpawnRootBox()
       {
-        GameObject p = new GameObject("glider", RigidBodyList);
-        Transform pgo = p.transform;
-        pgo.SetParent(TransportManager.TransportRootTransform);
-        return pgo;
+        GameObject rootObject = new GameObject("glider", RigidBodyList);
+        Transform rootTransform = rootObject.transform;
+        rootTransform.SetParent(TransportManager.TransportRootTransform);
+        return rootTransform;
       }
 
       private static void SpawnChildBox(RotatedBounds box, Transform parent)
       {
-        GameObject p = new GameObject("gider-part", BoxColliderList);
-        Transform pgo = p.transform;
-        pgo.SetParent(parent);
-        pgo.localRotation = box.Rotation;
-        pgo.localPosition = Vector3.zero;
-        BoxCollider col = p.GetComponent<BoxCollider>();
-        col.size = box.Bounds.Size;
-        col.center = box.Bounds.Center;
+        GameObject partObject = new GameObject("gider-part", BoxColliderList);
+        Transform partTransform = partObject.transform;
+        partTransform.SetParent(parent);
+        partTransform.localRotation = box.Rotation;
+        partTransform.localPosition = Vector3.zero;
+        BoxCollider boxCollider = partObject.GetComponent<BoxCollider>();
+        boxCollider.size = box.Bounds.Size;
+        boxCollider.center = box.Bounds.Center;
       }
 
       private static readonly IComparer<EInputKey> KeyComparer = new Welremex.Collections.SortedList<EInputKey, float>.Comparer((a, b) => { return ((uint)a).CompareTo((uint)b); });
@@ -462,20 +462,20 @@ namespace Transport
           if (data.HitType == PlayerClickedData.EHitType.Block)
           {
             var voxelHit = data.GetVoxelHit();
-            if (ItemTypes.GetType(voxelHit.TypeHit).HasBehaviour("gliderlauncher", out JObject jobj))
+            if (ItemTypes.GetType(voxelHit.TypeHit).HasBehaviour("gliderlauncher", out JObject launcherJson))
             {
               data.ConsumedType = PlayerClickedData.EConsumedType.UsedAsTool;
-              var config = JSONHelper.ToObject<GliderLauncherConfig>(jobj);
+              var config = JSONHelper.ToObject<GliderLauncherConfig>(launcherJson);
 
               if (GliderSettingsLUT.TryGetValue(config.vehicleType, out GliderSettings settings))
               {
 
                 Vector3 spawnPos = voxelHit.BlockHit.Vector + config.offset;
-                MeshedVehicleDescription veh = settings.GetNewVehicle(MeshedObjectID.GetNew());
-                var glider = Glider.CreateGlider(spawnPos, Quaternion.LookRotation(config.direction, Vector3.up), veh, sender, settings);
+                MeshedVehicleDescription vehicle = settings.GetNewVehicle(MeshedObjectID.GetNew());
+                var glider = Glider.CreateGlider(spawnPos, Quaternion.LookRotation(config.direction, Vector3.up), vehicle, sender, settings);
                 glider.ForceSendUpdate();
                 glider.CoreRigidBody.AddForce(config.velocity, ForceMode.VelocityChange);
-                MeshedObjectManager.Attach(sender, veh);
+                MeshedObjectManager.Attach(sender, vehicle);
               }
             }
           }
@@ -487,9 +487,9 @@ namespace Transport
       [ModCallback("load_gliders")]
       public void OnLoadWorldMisc(JObject rootObj)
       {
-        Vector3 ReadVector3(JObject obj)
+        Vector3 ReadVector3(JObject vectorJson)
         {
-          return new Vector3(obj.Value<float>("x"), obj.Value<float>("y"), obj.Value<float>("z"));
+          return new Vector3(vectorJson.Value<float>("x"), vectorJson.Value<float>("y"), vectorJson.Value<float>("z"));
         }
 
         if (rootObj.TryGetValue("transports", out JToken transportUncast))
@@ -518,22 +518,22 @@ namespace Transport
                     Quaternion rot = Quaternion.Euler(ReadVector3((JObject)transport["rotation"]));
                     Vector3 vel = default;
                     if (transport.TryGetValue("velocity", out JToken tokenVelocity) &&
-                        tokenVelocity is JObject obj)
-                    { vel = ReadVector3(obj); }
+                        tokenVelocity is JObject velocityJson)
+                    { vel = ReadVector3(velocityJson); }
                     if (!transport.TryGetValue("vehicleType", out JToken vehicleType)) { continue; }
                     if (!GliderSettingsLUT.TryGetValue(vehicleType.Value<string>(), out GliderSettings settings)) { continue; }
 
                     MeshedObjectID meshedObject = MeshedObjectID.GetNew();
-                    MeshedVehicleDescription mveh = settings.GetNewVehicle(meshedObject);
+                    MeshedVehicleDescription vehicle = settings.GetNewVehicle(meshedObject);
 
                     Player player = null;
                     if (transport.TryGetValue("player", out JToken tokenPlayer)
                       && tokenPlayer.Type == JTokenType.Integer
                       && Players.TryGetPlayer(new PlayerIDShort(tokenPlayer.Value<int>()), out player))
                     {
-                      MeshedObjectManager.Attach(player, mveh);
+                      MeshedObjectManager.Attach(player, vehicle);
                     }
-                    GliderTransport glider = Glider.CreateGlider(pos, rot, mveh, player, settings);
+                    GliderTransport glider = Glider.CreateGlider(pos, rot, vehicle, player, settings);
                     if (player != null) { glider.OnPlayerAttached(player); }
                     glider.CoreRigidBody.velocity = vel;
                   }
