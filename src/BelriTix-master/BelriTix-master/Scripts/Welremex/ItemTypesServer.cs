@@ -33,14 +33,14 @@ public static partial class ItemTypesServer
 
   public static ItemTypesServer.ItemToolConfigFull GetToolConfig(ItemTypes.ItemType configuredTool)
   {
-    ItemTypesServer.ItemToolConfigFull itemToolConfigFull;
-    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool.ItemIndex, out itemToolConfigFull) ? itemToolConfigFull : new ItemTypesServer.ItemToolConfigFull();
+    ItemTypesServer.ItemToolConfigFull toolConfig;
+    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool.ItemIndex, out toolConfig) ? toolConfig : new ItemTypesServer.ItemToolConfigFull();
   }
 
   public static ItemTypesServer.ItemToolConfigFull GetToolConfig(ushort configuredTool)
   {
-    ItemTypesServer.ItemToolConfigFull itemToolConfigFull;
-    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool, out itemToolConfigFull) ? itemToolConfigFull : new ItemTypesServer.ItemToolConfigFull();
+    ItemTypesServer.ItemToolConfigFull toolConfig;
+    return ItemTypesServer.ItemToolConfigs.TryGetValue(configuredTool, out toolConfig) ? toolConfig : new ItemTypesServer.ItemToolConfigFull();
   }
 
   public static bool TryGetToolConfig(
@@ -97,8 +97,8 @@ public static partial class ItemTypesServer
     }
     ItemTypesServer.TextureMappingParserSettings settings = new ItemTypesServer.TextureMappingParserSettings(basePath, node["_settings"] as JObject ?? new JObject());
     Dictionary<string, ItemTypesServer.TextureMapping> mappings = new Dictionary<string, ItemTypesServer.TextureMapping>(Welremex.Math.Max(1, node.Count - 1));
-    foreach (JProperty jproperty in node.Properties().Where<JProperty>((Func<JProperty, bool>) (prop => prop.Name != "_settings")))
-      mappings[jproperty.Name] = new ItemTypesServer.TextureMapping(jproperty.Value as JObject, settings);
+    foreach (JProperty mappingProperty in node.Properties().Where<JProperty>((Func<JProperty, bool>) (prop => prop.Name != "_settings")))
+      mappings[mappingProperty.Name] = new ItemTypesServer.TextureMapping(mappingProperty.Value as JObject, settings);
     return mappings;
   }
 
@@ -141,22 +141,22 @@ public static partial class ItemTypesServer
 
   private static byte[] MakeTextureMappingPackage()
   {
-    using (ByteBuilder instance1 = ByteBuilder.Get())
+    using (ByteBuilder package = ByteBuilder.Get())
     {
-      using (ByteBuilder instance2 = ByteBuilder.Get())
+      using (ByteBuilder content = ByteBuilder.Get())
       {
-        instance2.Write(ItemTypesServer.TextureMappings.Count);
+        content.Write(ItemTypesServer.TextureMappings.Count);
         foreach (KeyValuePair<string, ItemTypesServer.TextureMapping> textureMapping in ItemTypesServer.TextureMappings)
         {
-          instance2.Write(textureMapping.Key);
-          instance2.WriteVariable(textureMapping.Value.AlbedoFile.value);
-          instance2.WriteVariable(textureMapping.Value.EmissiveFile.value);
-          instance2.WriteVariable(textureMapping.Value.HeightFile.value);
-          instance2.WriteVariable(textureMapping.Value.NormalFile.value);
+          content.Write(textureMapping.Key);
+          content.WriteVariable(textureMapping.Value.AlbedoFile.value);
+          content.WriteVariable(textureMapping.Value.EmissiveFile.value);
+          content.WriteVariable(textureMapping.Value.HeightFile.value);
+          content.WriteVariable(textureMapping.Value.NormalFile.value);
         }
-        instance1.WriteCompressed(instance2);
+        package.WriteCompressed(content);
       }
-      return instance1.ToArray();
+      return package.ToArray();
     }
   }
 
@@ -171,14 +171,14 @@ public static partial class ItemTypesServer
       switch (patch.Type)
       {
         case ItemTypesServer.EItemTypePatchType.OverrideTypeProperties:
-          ItemTypesServer.ItemTypeRaw itemTypeRaw;
-          if (!types.TryGetValue(patch.ItemName, out itemTypeRaw))
+          ItemTypesServer.ItemTypeRaw patchedType;
+          if (!types.TryGetValue(patch.ItemName, out patchedType))
           {
             Welremex.Log.WriteError("Type " + patch.ItemName + " had patches but is not registered yet");
             break;
           }
           foreach (JProperty child in patch.Data.Properties())
-            itemTypeRaw.description[child.Name] = child.Value.DeepClone();
+            patchedType.description[child.Name] = child.Value.DeepClone();
           break;
         case ItemTypesServer.EItemTypePatchType.AddNewTypes:
           types.Add(patch.ItemName, new ItemTypesServer.ItemTypeRaw(patch.ItemName, patch.Data));
@@ -219,21 +219,21 @@ public static partial class ItemTypesServer
     JObject rootNode)
   {
     string fileFolder = Path.GetDirectoryName(filePath);
-    foreach (JProperty jproperty in rootNode.Properties())
-      ItemTypesServer.ResolveRelativePathsOnTypesJSONOneType(fileFolder, jproperty.Value as JObject);
+    foreach (JProperty typeProperty in rootNode.Properties())
+      ItemTypesServer.ResolveRelativePathsOnTypesJSONOneType(fileFolder, typeProperty.Value as JObject);
   }
 
   public static void ResolveRelativePathsOnTypesJSONOneType(
     string fileFolder,
     JObject typeNode)
   {
-    foreach (JProperty jproperty in typeNode.Properties())
+    foreach (JProperty property in typeNode.Properties())
     {
-      switch (jproperty.Name)
+      switch (property.Name)
       {
         case "icon":
         case "mesh":
-          jproperty.Value = (JToken) IOHelper.SimplifyRelativeDirectory(jproperty.Value as JValue, fileFolder);
+          property.Value = (JToken) IOHelper.SimplifyRelativeDirectory(property.Value as JValue, fileFolder);
           break;
       }
     }
@@ -281,8 +281,8 @@ public static partial class ItemTypesServer
     ItemTypes.IndexLookup.Reset();
     if (existingTypeMapping != null)
     {
-      foreach (KeyValuePair<string, int> keyValuePair in existingTypeMapping)
-        ItemTypes.IndexLookup.Register(keyValuePair.Key, (ushort) keyValuePair.Value, true);
+      foreach (KeyValuePair<string, int> nameToIndex in existingTypeMapping)
+        ItemTypes.IndexLookup.Register(nameToIndex.Key, (ushort) nameToIndex.Value, true);
     }
     ModLoader.Callbacks.AddItemTypes.Invoke(ItemTypesServer.rawByName);
     Welremex.Log.Write("Mod: AddItemTypes");
@@ -292,11 +292,11 @@ public static partial class ItemTypesServer
     {
       if ((int) index != 0)
       {
-        string key;
-        if (ItemTypes.IndexLookup.TryGetName(index, out key))
+        string typeName;
+        if (ItemTypes.IndexLookup.TryGetName(index, out typeName))
         {
-          if (!ItemTypesServer.rawByName.ContainsKey(key))
-            ItemTypesServer.rawByName[key] = new ItemTypesServer.ItemTypeRaw(key, new JObject()
+          if (!ItemTypesServer.rawByName.ContainsKey(typeName))
+            ItemTypesServer.rawByName[typeName] = new ItemTypesServer.ItemTypeRaw(typeName, new JObject()
             {
               {
                 "parentType",
@@ -307,7 +307,7 @@ public static partial class ItemTypesServer
         else
         {
           Welremex.Log.WriteWarning<string>("Missing item type table number {0}", index.ToString());
-          string itemName = string.Format("_MISSING:{0}:{1}", (object) index, (object) key);
+          string itemName = string.Format("_MISSING:{0}:{1}", (object) index, (object) typeName);
           ItemTypesServer.rawByName[itemName] = new ItemTypesServer.ItemTypeRaw(itemName, new JObject()
           {
             {
@@ -334,32 +334,32 @@ public static partial class ItemTypesServer
 
   private static byte[] MakePerClientSettingsPackage()
   {
-    using (ByteBuilder instance1 = ByteBuilder.Get())
+    using (ByteBuilder package = ByteBuilder.Get())
     {
-      using (ByteBuilder instance2 = ByteBuilder.Get())
+      using (ByteBuilder content = ByteBuilder.Get())
       {
-        JSONHelper.SerializeTokenToMemory(instance2, JSONHelper.DeserializeToToken("gamedata/settings/serverperclient.json"));
-        instance1.WriteCompressed(instance2);
+        JSONHelper.SerializeTokenToMemory(content, JSONHelper.DeserializeToToken("gamedata/settings/serverperclient.json"));
+        package.WriteCompressed(content);
       }
-      return instance1.ToArray();
+      return package.ToArray();
     }
   }
 
   private static byte[] MakeItemTypesMappingPackage()
   {
-    using (ByteBuilder instance1 = ByteBuilder.Get())
+    using (ByteBuilder package = ByteBuilder.Get())
     {
-      using (ByteBuilder instance2 = ByteBuilder.Get())
+      using (ByteBuilder content = ByteBuilder.Get())
       {
-        instance2.WriteVariable(ItemTypes.IndexLookup.IndexLookupTable.Count);
+        content.WriteVariable(ItemTypes.IndexLookup.IndexLookupTable.Count);
         foreach (KeyValuePair<ushort, string> indexToName in ItemTypes.IndexLookup.IndexLookupTable)
         {
-          instance2.WriteVariable(indexToName.Key);
-          instance2.Write(indexToName.Value);
+          content.WriteVariable(indexToName.Key);
+          content.Write(indexToName.Value);
         }
-        instance1.WriteCompressed(instance2);
+        package.WriteCompressed(content);
       }
-      return instance1.ToArray();
+      return package.ToArray();
     }
   }
 
@@ -502,18 +502,18 @@ public static partial class ItemTypesServer
           action(types[index]);
       }
 
-      void WriteTypeIndexRef(string str)
+      void WriteTypeIndexRef(string typeName)
       {
-        if (str == null)
+        if (typeName == null)
           b.WriteVariable(-1);
         else
-          b.WriteVariable((int) ItemTypes.IndexLookup.GetIndex(str));
+          b.WriteVariable((int) ItemTypes.IndexLookup.GetIndex(typeName));
       }
 
       void WriteColliders()
       {
         Dictionary<Vector3, int> boxIDs = new Dictionary<Vector3, int>();
-        List<Vector3> vector3List = new List<Vector3>();
+        List<Vector3> boxCorners = new List<Vector3>();
         ForEachType((Action<ItemTypes.ItemType>) (type =>
         {
           if (type.Colliders != null && type.Colliders.Count > 0)
@@ -523,13 +523,13 @@ public static partial class ItemTypesServer
               ItemTypes.ItemType.Collider collider = type.Colliders[index];
               if (!boxIDs.ContainsKey(collider.Box.Min))
               {
-                boxIDs[collider.Box.Min] = vector3List.Count;
-                vector3List.Add(collider.Box.Min);
+                boxIDs[collider.Box.Min] = boxCorners.Count;
+                boxCorners.Add(collider.Box.Min);
               }
               if (!boxIDs.ContainsKey(collider.Box.Max))
               {
-                boxIDs[collider.Box.Max] = vector3List.Count;
-                vector3List.Add(collider.Box.Max);
+                boxIDs[collider.Box.Max] = boxCorners.Count;
+                boxCorners.Add(collider.Box.Max);
               }
             }
           }
@@ -540,13 +540,13 @@ public static partial class ItemTypesServer
               ItemTypes.ItemType.AttachmentProviderCollider attachmentProvider = type.AttachmentProviders[index];
               if (!boxIDs.ContainsKey(attachmentProvider.Box.Min))
               {
-                boxIDs[attachmentProvider.Box.Min] = vector3List.Count;
-                vector3List.Add(attachmentProvider.Box.Min);
+                boxIDs[attachmentProvider.Box.Min] = boxCorners.Count;
+                boxCorners.Add(attachmentProvider.Box.Min);
               }
               if (!boxIDs.ContainsKey(attachmentProvider.Box.Max))
               {
-                boxIDs[attachmentProvider.Box.Max] = vector3List.Count;
-                vector3List.Add(attachmentProvider.Box.Max);
+                boxIDs[attachmentProvider.Box.Max] = boxCorners.Count;
+                boxCorners.Add(attachmentProvider.Box.Max);
               }
             }
           }
@@ -557,19 +557,19 @@ public static partial class ItemTypesServer
             ItemTypes.ItemType.AttachmentRequirementCollider attachmentRequirement = type.AttachmentRequirements[index];
             if (!boxIDs.ContainsKey(attachmentRequirement.Box.Min))
             {
-              boxIDs[attachmentRequirement.Box.Min] = vector3List.Count;
-              vector3List.Add(attachmentRequirement.Box.Min);
+              boxIDs[attachmentRequirement.Box.Min] = boxCorners.Count;
+              boxCorners.Add(attachmentRequirement.Box.Min);
             }
             if (!boxIDs.ContainsKey(attachmentRequirement.Box.Max))
             {
-              boxIDs[attachmentRequirement.Box.Max] = vector3List.Count;
-              vector3List.Add(attachmentRequirement.Box.Max);
+              boxIDs[attachmentRequirement.Box.Max] = boxCorners.Count;
+              boxCorners.Add(attachmentRequirement.Box.Max);
             }
           }
         }));
-        b.WriteVariable(vector3List.Count);
-        for (int index = 0; index < vector3List.Count; ++index)
-          b.Write(vector3List[index]);
+        b.WriteVariable(boxCorners.Count);
+        for (int index = 0; index < boxCorners.Count; ++index)
+          b.Write(boxCorners[index]);
         ForEachType((Action<ItemTypes.ItemType>) (type =>
         {
           if (type.Colliders != null && type.Colliders.Count > 0)
@@ -653,27 +653,27 @@ public static partial class ItemTypesServer
         }));
       }
     }
-    using (ByteBuilder instance1 = ByteBuilder.Get())
+    using (ByteBuilder package = ByteBuilder.Get())
     {
-      using (ByteBuilder instance2 = ByteBuilder.Get())
+      using (ByteBuilder content = ByteBuilder.Get())
       {
-        WriteTypes(instance2);
-        instance1.WriteCompressed(instance2);
+        WriteTypes(content);
+        package.WriteCompressed(content);
       }
-      return instance1.ToArray();
+      return package.ToArray();
     }
   }
 
   public static void WriteTo(Players.Player player)
   {
-    using (ByteBuilder instance = ByteBuilder.Get())
+    using (ByteBuilder message = ByteBuilder.Get())
     {
-      instance.Write(Shared.Networking.ClientMessageType.ReceiveItemTypes);
-      instance.WriteVariable(ItemTypesServer.ItemTypesMappingPackage.value);
-      instance.WriteVariable(ItemTypesServer.ItemTypesPackage.value);
-      instance.WriteVariable(ItemTypesServer.PerClientSettingsPackage.value);
-      instance.WriteVariable(ItemTypesServer.TextureMappingPackage.value);
-      NetworkWrapper.Send(instance, player);
+      message.Write(Shared.Networking.ClientMessageType.ReceiveItemTypes);
+      message.WriteVariable(ItemTypesServer.ItemTypesMappingPackage.value);
+      message.WriteVariable(ItemTypesServer.ItemTypesPackage.value);
+      message.WriteVariable(ItemTypesServer.PerClientSettingsPackage.value);
+      message.WriteVariable(ItemTypesServer.TextureMappingPackage.value);
+      NetworkWrapper.Send(message, player);
     }
   }
 
@@ -847,10 +847,10 @@ public static partial class ItemTypesServer
       string folder,
       string defaultFile)
     {
-      JToken obj;
-      if (node.TryGetValue(key, out obj))
+      JToken pathToken;
+      if (node.TryGetValue(key, out pathToken))
       {
-        string directory = obj.Value<string>();
+        string directory = pathToken.Value<string>();
         if (!directory.EndsWith(".png") && !directory.EndsWith(".jpg") && !directory.EndsWith(".jpeg"))
           directory = Path.GetFullPath(string.Format("{0}{1}{2}", (object) folder, (object) directory, (object) settings.FileExtension)).Replace(Environment.CurrentDirectory, ".");
         else
@@ -1049,11 +1049,11 @@ public static partial class ItemTypesServer
     {
       get
       {
-        JValue property1;
-        if (this.TryGetProperty<JValue>("pathingImpact", out property1))
-          return property1.ToObject<ItemTypes.EPathingImpact>();
-        JValue property2;
-        return this.TryGetProperty<JValue>("blocksPathing", out property2) ? (property2.Value<bool>() ? ItemTypes.EPathingImpact.AsSolid : ItemTypes.EPathingImpact.AsAir) : (!this.IsSolid ? ItemTypes.EPathingImpact.AsAir : ItemTypes.EPathingImpact.AsSolid);
+        JValue pathingImpact;
+        if (this.TryGetProperty<JValue>("pathingImpact", out pathingImpact))
+          return pathingImpact.ToObject<ItemTypes.EPathingImpact>();
+        JValue blocksPathing;
+        return this.TryGetProperty<JValue>("blocksPathing", out blocksPathing) ? (blocksPathing.Value<bool>() ? ItemTypes.EPathingImpact.AsSolid : ItemTypes.EPathingImpact.AsAir) : (!this.IsSolid ? ItemTypes.EPathingImpact.AsAir : ItemTypes.EPathingImpact.AsSolid);
       }
     }
 
@@ -1081,18 +1081,18 @@ public static partial class ItemTypesServer
     {
       get
       {
-        JToken property1;
-        if (this.TryGetProperty<JToken>("attachmentProviders", out property1))
+        JToken providersToken;
+        if (this.TryGetProperty<JToken>("attachmentProviders", out providersToken))
         {
           try
           {
-            if (property1 is JArray property2)
+            if (providersToken is JArray providerArray)
             {
-              StructList<ItemTypes.ItemType.AttachmentProviderCollider> attachmentProviders = new StructList<ItemTypes.ItemType.AttachmentProviderCollider>(property2.Count);
-              for (int index = 0; index < property2.Count; ++index)
+              StructList<ItemTypes.ItemType.AttachmentProviderCollider> attachmentProviders = new StructList<ItemTypes.ItemType.AttachmentProviderCollider>(providerArray.Count);
+              for (int index = 0; index < providerArray.Count; ++index)
               {
-                if (property2[index] is JObject jobject)
-                  attachmentProviders.Add(new ItemTypes.ItemType.AttachmentProviderCollider(jobject));
+                if (providerArray[index] is JObject providerJson)
+                  attachmentProviders.Add(new ItemTypes.ItemType.AttachmentProviderCollider(providerJson));
               }
               return attachmentProviders;
             }
@@ -1110,18 +1110,18 @@ public static partial class ItemTypesServer
     {
       get
       {
-        JToken property1;
-        if (this.TryGetProperty<JToken>("attachmentRequirements", out property1))
+        JToken requirementsToken;
+        if (this.TryGetProperty<JToken>("attachmentRequirements", out requirementsToken))
         {
           try
           {
-            if (property1 is JArray property2)
+            if (requirementsToken is JArray requirementArray)
             {
-              StructList<ItemTypes.ItemType.AttachmentRequirementCollider> attachmentRequirements = new StructList<ItemTypes.ItemType.AttachmentRequirementCollider>(property2.Count);
-              for (int index = 0; index < property2.Count; ++index)
+              StructList<ItemTypes.ItemType.AttachmentRequirementCollider> attachmentRequirements = new StructList<ItemTypes.ItemType.AttachmentRequirementCollider>(requirementArray.Count);
+              for (int index = 0; index < requirementArray.Count; ++index)
               {
-                if (property2[index] is JObject jobject)
-                  attachmentRequirements.Add(new ItemTypes.ItemType.AttachmentRequirementCollider(jobject));
+                if (requirementArray[index] is JObject requirementJson)
+                  attachmentRequirements.Add(new ItemTypes.ItemType.AttachmentRequirementCollider(requirementJson));
               }
               return attachmentRequirements;
             }
@@ -1139,34 +1139,34 @@ public static partial class ItemTypesServer
     {
       get
       {
-        JToken property1;
-        if (this.TryGetProperty<JToken>("colliders", out property1))
+        JToken collidersToken;
+        if (this.TryGetProperty<JToken>("colliders", out collidersToken))
         {
           try
           {
-            if (property1 is JArray property2)
+            if (collidersToken is JArray colliderArray)
             {
-              List<ItemTypes.ItemType.Collider> colliders = new List<ItemTypes.ItemType.Collider>(property2.Count);
-              for (int index = 0; index < property2.Count; ++index)
+              List<ItemTypes.ItemType.Collider> colliders = new List<ItemTypes.ItemType.Collider>(colliderArray.Count);
+              for (int index = 0; index < colliderArray.Count; ++index)
               {
-                if (property2[index] is JObject jobject)
-                  colliders.Add(new ItemTypes.ItemType.Collider(jobject));
+                if (colliderArray[index] is JObject colliderJson)
+                  colliders.Add(new ItemTypes.ItemType.Collider(colliderJson));
               }
               return colliders;
             }
-            if (property1 is JObject jobject1)
+            if (collidersToken is JObject colliderSettings)
             {
-              JArray property3 = jobject1["boxes"] as JArray;
-              bool asOrDefault1 = jobject1.GetAsOrDefault<bool>("collidePlayer", true);
-              bool asOrDefault2 = jobject1.GetAsOrDefault<bool>("collideSelection", true);
-              List<ItemTypes.ItemType.Collider> colliders = new List<ItemTypes.ItemType.Collider>(property3.Count);
-              for (int index = 0; index < property3.Count; ++index)
+              JArray boxes = colliderSettings["boxes"] as JArray;
+              bool collidePlayer = colliderSettings.GetAsOrDefault<bool>("collidePlayer", true);
+              bool collideSelection = colliderSettings.GetAsOrDefault<bool>("collideSelection", true);
+              List<ItemTypes.ItemType.Collider> colliders = new List<ItemTypes.ItemType.Collider>(boxes.Count);
+              for (int index = 0; index < boxes.Count; ++index)
               {
-                if (property3[index] is JObject jobject2)
+                if (boxes[index] is JObject boxJson)
                 {
-                  ItemTypes.ItemType.Collider collider = new ItemTypes.ItemType.Collider(jobject2);
-                  collider.ImpactsPhysics = asOrDefault1;
-                  collider.ImpactsPlayerSelection = asOrDefault2;
+                  ItemTypes.ItemType.Collider collider = new ItemTypes.ItemType.Collider(boxJson);
+                  collider.ImpactsPhysics = collidePlayer;
+                  collider.ImpactsPlayerSelection = collideSelection;
                   colliders.Add(collider);
                 }
               }
@@ -1198,14 +1198,14 @@ public static partial class ItemTypesServer
       get
       {
         ItemTypesServer.ItemTypeRaw parent;
-        ItemTypesServer.ItemTypeRaw itemTypeRaw = this;
+        ItemTypesServer.ItemTypeRaw nextType = this;
         do
         {
-          parent = itemTypeRaw;
+          parent = nextType;
           if (parent.description.ContainsKey("customData"))
             return parent.description["customData"] as JObject;
         }
-        while (parent.TryGetParent(out itemTypeRaw));
+        while (parent.TryGetParent(out nextType));
         return (JObject) null;
       }
     }
@@ -1215,14 +1215,14 @@ public static partial class ItemTypesServer
       get
       {
         ItemTypesServer.ItemTypeRaw parent;
-        ItemTypesServer.ItemTypeRaw itemTypeRaw = this;
+        ItemTypesServer.ItemTypeRaw nextType = this;
         do
         {
-          parent = itemTypeRaw;
+          parent = nextType;
           if (parent.description.ContainsKey("attachBehaviour"))
             return parent.description["attachBehaviour"] as JArray;
         }
-        while (parent.TryGetParent(out itemTypeRaw));
+        while (parent.TryGetParent(out nextType));
         return (JArray) null;
       }
     }
@@ -1261,10 +1261,10 @@ public static partial class ItemTypesServer
         ItemTypesServer.ItemTypeRaw current = this;
         for (; depth > 0; --depth)
           current = ItemTypesServer.rawByName[current.description.Value<string>((object) "parentType")];
-        string str = current.description.Value<string>((object) "sideall");
-        if (str == "SELF")
-          str = current.name;
-        return str;
+        string sideAll = current.description.Value<string>((object) "sideall");
+        if (sideAll == "SELF")
+          sideAll = current.name;
+        return sideAll;
       }
     }
 
@@ -1273,21 +1273,21 @@ public static partial class ItemTypesServer
       get
       {
         int depth = int.MaxValue;
-        int num;
-        if (this.TryGetPropertyDepth("onRemoveType", out num))
-          depth = Welremex.Math.Min(depth, num);
-        if (this.TryGetPropertyDepth("onRemoveAmount", out num))
-          depth = Welremex.Math.Min(depth, num);
-        if (this.TryGetPropertyDepth("onRemoveChance", out num))
-          depth = Welremex.Math.Min(depth, num);
-        if (this.TryGetPropertyDepth("onRemove", out num))
-          depth = Welremex.Math.Min(depth, num);
+        int propertyDepth;
+        if (this.TryGetPropertyDepth("onRemoveType", out propertyDepth))
+          depth = Welremex.Math.Min(depth, propertyDepth);
+        if (this.TryGetPropertyDepth("onRemoveAmount", out propertyDepth))
+          depth = Welremex.Math.Min(depth, propertyDepth);
+        if (this.TryGetPropertyDepth("onRemoveChance", out propertyDepth))
+          depth = Welremex.Math.Min(depth, propertyDepth);
+        if (this.TryGetPropertyDepth("onRemove", out propertyDepth))
+          depth = Welremex.Math.Min(depth, propertyDepth);
         ItemTypesServer.ItemTypeRaw parent = this;
         if (depth == int.MaxValue)
         {
-          ItemTypesServer.ItemTypeRaw itemTypeRaw;
-          while (parent.TryGetParent(out itemTypeRaw))
-            parent = itemTypeRaw;
+          ItemTypesServer.ItemTypeRaw nextType;
+          while (parent.TryGetParent(out nextType))
+            parent = nextType;
           return new List<ItemTypes.ItemTypeDrops>()
           {
             new ItemTypes.ItemTypeDrops(parent.ItemIndex, 1, 1f)
@@ -1298,14 +1298,14 @@ public static partial class ItemTypesServer
           parent = ItemTypesServer.rawByName[parent.description.Value<string>((object) "parentType")];
           --depth;
         }
-        JArray property;
-        if (parent.description.TryGetValue<JArray>("onRemove", out property))
+        JArray dropArray;
+        if (parent.description.TryGetValue<JArray>("onRemove", out dropArray))
         {
-          List<ItemTypes.ItemTypeDrops> onRemoveItems = new List<ItemTypes.ItemTypeDrops>(property.Count);
-          foreach (JToken child in property.Children())
+          List<ItemTypes.ItemTypeDrops> onRemoveItems = new List<ItemTypes.ItemTypeDrops>(dropArray.Count);
+          foreach (JToken child in dropArray.Children())
           {
-            if (child is JObject jobject)
-              onRemoveItems.Add(new ItemTypes.ItemTypeDrops(ItemTypes.IndexLookup.GetOrGenerate(jobject.Value<string>((object) "type")), jobject.GetAsOrDefault<int>("amount", 1), jobject.GetAsOrDefault<float>("chance", 1f)));
+            if (child is JObject dropJson)
+              onRemoveItems.Add(new ItemTypes.ItemTypeDrops(ItemTypes.IndexLookup.GetOrGenerate(dropJson.Value<string>((object) "type")), dropJson.GetAsOrDefault<int>("amount", 1), dropJson.GetAsOrDefault<float>("chance", 1f)));
           }
           return onRemoveItems;
         }
@@ -1329,10 +1329,10 @@ public static partial class ItemTypesServer
 
     public string GetUVSide(string key)
     {
-      int depth;
-      if (!this.TryGetPropertyDepth("sideall", out depth))
-        depth = int.MaxValue;
-      return this.TryGetPropertyDepth(key, out int depth1) && depth1 <= depth ? this.PropertyOrDefault<string>(key, (string) null) : (string) null;
+      int sideAllDepth;
+      if (!this.TryGetPropertyDepth("sideall", out sideAllDepth))
+        sideAllDepth = int.MaxValue;
+      return this.TryGetPropertyDepth(key, out int keyDepth) && keyDepth <= sideAllDepth ? this.PropertyOrDefault<string>(key, (string) null) : (string) null;
     }
 
     private T PropertyOrDefault<T>(string name, T defaultProperty, bool recursion = true)
@@ -1343,11 +1343,11 @@ public static partial class ItemTypesServer
 
     private bool TryGetPropertyDepth(string name, out int depth)
     {
-      ItemTypesServer.ItemTypeRaw itemTypeRaw = this;
+      ItemTypesServer.ItemTypeRaw current = this;
       depth = 0;
-      while (!itemTypeRaw.description.ContainsKey(name))
+      while (!current.description.ContainsKey(name))
       {
-        if (!itemTypeRaw.TryGetParent(out itemTypeRaw))
+        if (!current.TryGetParent(out current))
           return false;
         ++depth;
       }
