@@ -20,7 +20,7 @@ public static partial class ItemTypesServer
   private static FileTable.FileID PerClientSettingsPackage;
   private static FileTable.FileID TextureMappingPackage;
   private static ModLoader.AsyncPatchLoader<ItemTypesServer.TextureMappingPatch> TextureMappingPatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.TextureMappingPatch>();
-  private static ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch> ItemTypePatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch>((Func<IEnumerable<ItemTypesServer.ItemTypePatch>, IOrderedEnumerable<ItemTypesServer.ItemTypePatch>>)(patches => patches.OrderBy<ItemTypesServer.ItemTypePatch, string>((Func<ItemTypesServer.ItemTypePatch, string>)(patch => patch.ItemName)).ThenBy<ItemTypesServer.ItemTypePatch, ItemTypesServer.EItemTypePatchType>((Func<ItemTypesServer.ItemTypePatch, ItemTypesServer.EItemTypePatchType>)(patch => patch.Type)).ThenBy<ItemTypesServer.ItemTypePatch, int>((Func<ItemTypesServer.ItemTypePatch, int>)(patch => patch.Index))));
+  private static ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch> ItemTypePatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch>(patches => patches.OrderBy<ItemTypesServer.ItemTypePatch, string>(patch => patch.ItemName).ThenBy<ItemTypesServer.ItemTypePatch, ItemTypesServer.EItemTypePatchType>(patch => patch.Type).ThenBy<ItemTypesServer.ItemTypePatch, int>(patch => patch.Index));
   private static ModLoader.AsyncPatchLoader<ItemTypesServer.NPCTexturePatch> NPCTexturePatches = new ModLoader.AsyncPatchLoader<ItemTypesServer.NPCTexturePatch>();
   private static Dictionary<string, ItemTypesServer.ItemTypeRaw> rawByName = new Dictionary<string, ItemTypesServer.ItemTypeRaw>();
 
@@ -66,7 +66,7 @@ public static partial class ItemTypesServer
 
   public static void QueueTextureMappingFile(string filePath, int index)
   {
-    ItemTypesServer.TextureMappingPatches.AddPatchAsync((Func<ItemTypesServer.TextureMappingPatch>) (() => new ItemTypesServer.TextureMappingPatch(ItemTypesServer.TextureMappingLoadHelper(filePath), index)));
+    ItemTypesServer.TextureMappingPatches.AddPatchAsync(() => new ItemTypesServer.TextureMappingPatch(ItemTypesServer.TextureMappingLoadHelper(filePath), index));
   }
 
   public static void QueueTextureMappingFile(ItemTypesServer.TextureMappingPatch patch)
@@ -93,11 +93,11 @@ public static partial class ItemTypesServer
     if (node == null)
     {
       Welremex.Log.WriteWarning("Root node was null/non-object for " + basePath);
-      return (Dictionary<string, ItemTypesServer.TextureMapping>) null;
+      return null;
     }
     ItemTypesServer.TextureMappingParserSettings settings = new ItemTypesServer.TextureMappingParserSettings(basePath, node["_settings"] as JObject ?? new JObject());
     Dictionary<string, ItemTypesServer.TextureMapping> mappings = new Dictionary<string, ItemTypesServer.TextureMapping>(Welremex.Math.Max(1, node.Count - 1));
-    foreach (JProperty mappingProperty in node.Properties().Where<JProperty>((Func<JProperty, bool>) (prop => prop.Name != "_settings")))
+    foreach (JProperty mappingProperty in node.Properties().Where<JProperty>(prop => prop.Name != "_settings"))
       mappings[mappingProperty.Name] = new ItemTypesServer.TextureMapping(mappingProperty.Value as JObject, settings);
     return mappings;
   }
@@ -105,10 +105,10 @@ public static partial class ItemTypesServer
   [ModLoader.ModCallback(ModLoader.EModCallbackType.OnAssemblyLoaded, "itemtypesserver.registerjsonfilehandlers")]
   private static void RegisterJSONFileHandlers(string file)
   {
-    ModLoader.RegisterJSONFileHandler("addOrOverrideTextureMappingEntries", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueTextureMappingFile(path, index)));
-    ModLoader.RegisterJSONFileHandler("overrideTypeProperties", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueItemTypePatches(path, ItemTypesServer.EItemTypePatchType.OverrideTypeProperties, index)));
-    ModLoader.RegisterJSONFileHandler("addNewTypes", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueItemTypePatches(path, ItemTypesServer.EItemTypePatchType.AddNewTypes, index)));
-    ModLoader.RegisterJSONFileHandler("setColonistTextures", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.QueueNPCTexturePatch(new ItemTypesServer.NPCTexturePatch(index, path, node.GetAsOrDefault<string>("albedo", (string) null), node.GetAsOrDefault<string>("normal", (string) null), node.GetAsOrDefault<string>("special", (string) null)))));
+    ModLoader.RegisterJSONFileHandler("addOrOverrideTextureMappingEntries", (path, index, node) => ItemTypesServer.QueueTextureMappingFile(path, index));
+    ModLoader.RegisterJSONFileHandler("overrideTypeProperties", (path, index, node) => ItemTypesServer.QueueItemTypePatches(path, ItemTypesServer.EItemTypePatchType.OverrideTypeProperties, index));
+    ModLoader.RegisterJSONFileHandler("addNewTypes", (path, index, node) => ItemTypesServer.QueueItemTypePatches(path, ItemTypesServer.EItemTypePatchType.AddNewTypes, index));
+    ModLoader.RegisterJSONFileHandler("setColonistTextures", (path, index, node) => ItemTypesServer.QueueNPCTexturePatch(new ItemTypesServer.NPCTexturePatch(index, path, node.GetAsOrDefault<string>("albedo", null), node.GetAsOrDefault<string>("normal", null), node.GetAsOrDefault<string>("special", null))));
   }
 
   [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterSelectedWorld, "welremex.server.applytexturemappingpatches")]
@@ -116,7 +116,7 @@ public static partial class ItemTypesServer
   private static void ApplyTextureMappingPatches()
   {
     ItemTypesServer.TextureMappingPatches.Consume(new Action<ItemTypesServer.TextureMappingPatch>(ItemTypesServer.MergeTextureMapping));
-    ItemTypesServer.TextureMappingPatches = (ModLoader.AsyncPatchLoader<ItemTypesServer.TextureMappingPatch>) null;
+    ItemTypesServer.TextureMappingPatches = null;
   }
 
   [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterSelectedWorld, "welremex.server.registertexturemappingtextures", -100f)]
@@ -166,7 +166,7 @@ public static partial class ItemTypesServer
   [ModLoader.ModDocumentation("Waits for itemtype patches to load, then merges/registers them to the dict")]
   private static void ApplyPatches(Dictionary<string, ItemTypesServer.ItemTypeRaw> types)
   {
-    ItemTypesServer.ItemTypePatches.Consume((Action<ItemTypesServer.ItemTypePatch>) (patch =>
+    ItemTypesServer.ItemTypePatches.Consume(patch =>
     {
       switch (patch.Type)
       {
@@ -184,8 +184,8 @@ public static partial class ItemTypesServer
           types.Add(patch.ItemName, new ItemTypesServer.ItemTypeRaw(patch.ItemName, patch.Data));
           break;
       }
-    }));
-    ItemTypesServer.ItemTypePatches = (ModLoader.AsyncPatchLoader<ItemTypesServer.ItemTypePatch>) null;
+    });
+    ItemTypesServer.ItemTypePatches = null;
   }
 
   public static void QueueItemTypePatches(
@@ -193,16 +193,16 @@ public static partial class ItemTypesServer
     ItemTypesServer.EItemTypePatchType type,
     int index)
   {
-    ItemTypesServer.ItemTypePatches.AddPatchAsync((Func<IEnumerable<ItemTypesServer.ItemTypePatch>>) (() =>
+    ItemTypesServer.ItemTypePatches.AddPatchAsync(() =>
     {
       if (!(JSONHelper.DeserializeToToken(filePath) is JObject rootNode) || rootNode.Count == 0)
       {
         Welremex.Log.WriteWarning("Patch " + filePath + " not found, wrong json format, or empty");
-        return (IEnumerable<ItemTypesServer.ItemTypePatch>) null;
+        return null;
       }
       ItemTypesServer.ResolveRelativePathsOnTypesJSONFullFile(filePath, rootNode);
-      return rootNode.Properties().Select<JProperty, ItemTypesServer.ItemTypePatch>((Func<JProperty, ItemTypesServer.ItemTypePatch>) (pair => new ItemTypesServer.ItemTypePatch(pair.Name, type, pair.Value as JObject, index))).ToArray<ItemTypesServer.ItemTypePatch>();
-    }));
+      return rootNode.Properties().Select<JProperty, ItemTypesServer.ItemTypePatch>(pair => new ItemTypesServer.ItemTypePatch(pair.Name, type, pair.Value as JObject, index)).ToArray<ItemTypesServer.ItemTypePatch>();
+    });
   }
 
   public static void QueueItemTypePatch(
@@ -233,7 +233,7 @@ public static partial class ItemTypesServer
       {
         case "icon":
         case "mesh":
-          property.Value = (JToken) IOHelper.SimplifyRelativeDirectory(property.Value as JValue, fileFolder);
+          property.Value = IOHelper.SimplifyRelativeDirectory(property.Value as JValue, fileFolder);
           break;
       }
     }
@@ -247,7 +247,7 @@ public static partial class ItemTypesServer
   [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterSelectedWorld, "registernpctextures", -100f)]
   private static void RegisterNPCTextures()
   {
-    ItemTypesServer.NPCTexturePatches.Consume((Action<ItemTypesServer.NPCTexturePatch>) (patch =>
+    ItemTypesServer.NPCTexturePatches.Consume(patch =>
     {
       if (patch.Albedo != null)
         NPC.NPCTypeStandardSettings.AlbedoTexture = patch.Albedo;
@@ -256,7 +256,7 @@ public static partial class ItemTypesServer
       if (patch.Special == null)
         return;
       NPC.NPCTypeStandardSettings.SpecialTexture = patch.Special;
-    }));
+    });
     NPC.NPCTypeStandardSettings.AlbedoTextureID = ServerManager.FileTable.StartLoading(NPC.NPCTypeStandardSettings.AlbedoTexture, Shared.ECachedFileType.NPCTextureGamma);
     NPC.NPCTypeStandardSettings.NormalTextureID = ServerManager.FileTable.StartLoading(NPC.NPCTypeStandardSettings.NormalTexture, Shared.ECachedFileType.NPCTextureLinear);
     NPC.NPCTypeStandardSettings.SpecialTextureID = ServerManager.FileTable.StartLoading(NPC.NPCTypeStandardSettings.SpecialTexture, Shared.ECachedFileType.NPCTextureGamma);
@@ -290,7 +290,7 @@ public static partial class ItemTypesServer
     Welremex.Log.Write("Mod: AfterAddingBaseTypes");
     for (ushort index = 0; index <= ItemTypes.IndexLookup.MaxRegistered; ++index)
     {
-      if ((int) index != 0)
+      if (index != 0)
       {
         string typeName;
         if (ItemTypes.IndexLookup.TryGetName(index, out typeName))
@@ -300,19 +300,19 @@ public static partial class ItemTypesServer
             {
               {
                 "parentType",
-                (JToken) ItemTypesServer.rawByName["missingerror"].name
+                ItemTypesServer.rawByName["missingerror"].name
               }
             });
         }
         else
         {
           Welremex.Log.WriteWarning<string>("Missing item type table number {0}", index.ToString());
-          string itemName = string.Format("_MISSING:{0}:{1}", (object) index, (object) typeName);
+          string itemName = string.Format("_MISSING:{0}:{1}", index, typeName);
           ItemTypesServer.rawByName[itemName] = new ItemTypesServer.ItemTypeRaw(itemName, new JObject()
           {
             {
               "parentType",
-              (JToken) ItemTypesServer.rawByName["missingerror"].name
+              ItemTypesServer.rawByName["missingerror"].name
             }
           });
         }
@@ -323,12 +323,12 @@ public static partial class ItemTypesServer
       if (ItemTypesServer.rawByName.ContainsKey(priorityBlockIndex))
         ItemTypes.IndexLookup.GetOrGenerate(priorityBlockIndex);
     }
-    ServerManager.ServerSettings.PriorityBlockIndices = (string[]) null;
-    foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>((Func<ItemTypesServer.ItemTypeRaw, bool>) (type => type.IsPlaceable && type.IsSolid)))
+    ServerManager.ServerSettings.PriorityBlockIndices = null;
+    foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>(type => type.IsPlaceable && type.IsSolid))
       TryRegister(raw);
-    foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>((Func<ItemTypesServer.ItemTypeRaw, bool>) (type => !type.IsPlaceable || !type.IsSolid)))
+    foreach (ItemTypesServer.ItemTypeRaw raw in ItemTypesServer.rawByName.Values.Where<ItemTypesServer.ItemTypeRaw>(type => !type.IsPlaceable || !type.IsSolid))
       TryRegister(raw);
-    ItemTypesServer.rawByName = (Dictionary<string, ItemTypesServer.ItemTypeRaw>) null;
+    ItemTypesServer.rawByName = null;
     BlockTypes.BuiltinBlocks.ReadTypes();
   }
 
@@ -369,25 +369,25 @@ public static partial class ItemTypesServer
     {
       ItemTypes.ItemType[] types = ItemTypes._TypeByUShort.Values.ToArray<ItemTypes.ItemType>();
       b.WriteVariable((uint) types.Length);
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.ItemIndex)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.Write(type.Name)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.MaxStackSize)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.Write(type.LightingTransparency)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.Write((byte) type.PathingImpact)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.DestructionTime)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable((ushort) (byte) type.TypeFlags)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable((ushort) (byte) type.BlockFertility)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable((ushort) (byte) type.RequiredFertilityBelow)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.ColonyPointsMeal)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.SanctifiedPointsMeal)));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      ForEachType(type => b.WriteVariable(type.ItemIndex));
+      ForEachType(type => b.Write(type.Name));
+      ForEachType(type => b.WriteVariable(type.MaxStackSize));
+      ForEachType(type => b.Write(type.LightingTransparency));
+      ForEachType(type => b.Write((byte) type.PathingImpact));
+      ForEachType(type => b.WriteVariable(type.DestructionTime));
+      ForEachType(type => b.WriteVariable((ushort) (byte) type.TypeFlags));
+      ForEachType(type => b.WriteVariable((ushort) (byte) type.BlockFertility));
+      ForEachType(type => b.WriteVariable((ushort) (byte) type.RequiredFertilityBelow));
+      ForEachType(type => b.WriteVariable(type.ColonyPointsMeal));
+      ForEachType(type => b.WriteVariable(type.SanctifiedPointsMeal));
+      ForEachType(type =>
       {
         b.Write(type.CustomDataNode != null);
         if (type.CustomDataNode == null)
           return;
         JSONHelper.SerializeTokenToMemory(b, type.CustomDataNode);
-      }));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      });
+      ForEachType(type =>
       {
         b.Write(type.AttachedBehaviours != null);
         if (type.AttachedBehaviours == null)
@@ -406,13 +406,13 @@ public static partial class ItemTypesServer
             b.Write(type.AttachedBehaviours[index].Identifier);
           }
         }
-      }));
+      });
       WriteMeshes();
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteVariable(type.Icon.value)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteOptionalString(type.OnRemoveAudio)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => b.WriteOptionalString(type.OnPlaceAudio)));
-      ForEachType((Action<ItemTypes.ItemType>) (type => WriteTypeIndexRef(type.ParentType)));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      ForEachType(type => b.WriteVariable(type.Icon.value));
+      ForEachType(type => b.WriteOptionalString(type.OnRemoveAudio));
+      ForEachType(type => b.WriteOptionalString(type.OnPlaceAudio));
+      ForEachType(type => WriteTypeIndexRef(type.ParentType));
+      ForEachType(type =>
       {
         if (type.RotatedXPlus != null || type.RotatedXMinus != null || type.RotatedZPlus != null || type.RotatedZMinus != null)
         {
@@ -424,8 +424,8 @@ public static partial class ItemTypesServer
         }
         else
           b.Write(false);
-      }));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      });
+      ForEachType(type =>
       {
         if (type.SideAll != null || type.SideXPlus != null || type.SideXMinus != null || type.SideYPlus != null || type.SideYMinus != null || type.SideZPlus != null || type.SideZMinus != null)
         {
@@ -440,8 +440,8 @@ public static partial class ItemTypesServer
         }
         else
           b.Write(false);
-      }));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      });
+      ForEachType(type =>
       {
         if (type.Categories != null)
         {
@@ -452,10 +452,10 @@ public static partial class ItemTypesServer
         }
         else
           b.Write(false);
-      }));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      });
+      ForEachType(type =>
       {
-        if ((int) type.Color.r != byte.MaxValue || (int) type.Color.g != byte.MaxValue || (int) type.Color.b != byte.MaxValue)
+        if (type.Color.r != byte.MaxValue || type.Color.g != byte.MaxValue || type.Color.b != byte.MaxValue)
         {
           b.Write(true);
           b.Write(type.Color.r);
@@ -465,8 +465,8 @@ public static partial class ItemTypesServer
         }
         else
           b.Write(false);
-      }));
-      ForEachType((Action<ItemTypes.ItemType>) (type =>
+      });
+      ForEachType(type =>
       {
         if (type.OnRemoveItems == null || type.OnRemoveItems.Count <= 0)
         {
@@ -478,7 +478,7 @@ public static partial class ItemTypesServer
           {
             if (type.OnRemoveItems[0].Amount == 1)
             {
-              if ((int) type.OnRemoveItems[0].Type == (int) type.ItemIndex)
+              if (type.OnRemoveItems[0].Type == type.ItemIndex)
               {
                 b.Write((byte) 2);
                 return;
@@ -493,7 +493,7 @@ public static partial class ItemTypesServer
           for (int index = 0; index < type.OnRemoveItems.Count; ++index)
             type.OnRemoveItems[index].ToBytes(b);
         }
-      }));
+      });
       WriteColliders();
 
       void ForEachType(Action<ItemTypes.ItemType> action)
@@ -514,7 +514,7 @@ public static partial class ItemTypesServer
       {
         Dictionary<Vector3, int> boxIDs = new Dictionary<Vector3, int>();
         List<Vector3> boxCorners = new List<Vector3>();
-        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        ForEachType(type =>
         {
           if (type.Colliders != null && type.Colliders.Count > 0)
           {
@@ -566,11 +566,11 @@ public static partial class ItemTypesServer
               boxCorners.Add(attachmentRequirement.Box.Max);
             }
           }
-        }));
+        });
         b.WriteVariable(boxCorners.Count);
         for (int index = 0; index < boxCorners.Count; ++index)
           b.Write(boxCorners[index]);
-        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        ForEachType(type =>
         {
           if (type.Colliders != null && type.Colliders.Count > 0)
           {
@@ -587,8 +587,8 @@ public static partial class ItemTypesServer
           }
           else
             b.Write(false);
-        }));
-        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        });
+        ForEachType(type =>
         {
           if (type.AttachmentProviders.Count > 0)
           {
@@ -603,8 +603,8 @@ public static partial class ItemTypesServer
           }
           else
             b.Write(false);
-        }));
-        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        });
+        ForEachType(type =>
         {
           if (type.AttachmentRequirements.Count > 0)
           {
@@ -622,24 +622,24 @@ public static partial class ItemTypesServer
           }
           else
             b.Write(false);
-        }));
+        });
       }
 
       void WriteMeshes()
       {
         Dictionary<Matrix4x4, int> matriceLUT = new Dictionary<Matrix4x4, int>();
         List<Matrix4x4> matrices = new List<Matrix4x4>();
-        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        ForEachType(type =>
         {
           if (type.Mesh == null || matriceLUT.ContainsKey(type.Mesh.MeshRotation))
             return;
           matriceLUT[type.Mesh.MeshRotation] = matrices.Count;
           matrices.Add(type.Mesh.MeshRotation);
-        }));
+        });
         b.WriteVariable(matrices.Count);
         for (int index = 0; index < matrices.Count; ++index)
           b.Write(matrices[index]);
-        ForEachType((Action<ItemTypes.ItemType>) (type =>
+        ForEachType(type =>
         {
           if (type.Mesh != null)
           {
@@ -650,7 +650,7 @@ public static partial class ItemTypesServer
           }
           else
             b.Write(false);
-        }));
+        });
       }
     }
     using (ByteBuilder package = ByteBuilder.Get())
@@ -687,7 +687,7 @@ public static partial class ItemTypesServer
     {
       type.IconPath = IOHelper.SimplifyRelativeDirectory(type.IconPath, "");
       type.Icon = ServerManager.FileTable.StartLoading(type.IconPath, Shared.ECachedFileType.Icon);
-      type.IconPath = (string) null;
+      type.IconPath = null;
     }
     if (type.Mesh != null)
     {
@@ -718,7 +718,7 @@ public static partial class ItemTypesServer
     public ushort ItemTypeIndex;
     public bool RequiresStockpileItem;
 
-    public bool IsValid => this.ItemTypeIndex > (ushort) 0;
+    public bool IsValid => this.ItemTypeIndex > 0;
 
     public ItemTypes.ItemType ItemType => ItemTypes.GetType(this.ItemTypeIndex);
 
@@ -732,7 +732,7 @@ public static partial class ItemTypesServer
 
     public string ToDebugString()
     {
-      return string.Format("[Tool: {0}; {1} ms of {2}x speed]", (object) this.ItemType.Name, (object) this.DurabilityMS, (object) this.CraftingSpeed);
+      return string.Format("[Tool: {0}; {1} ms of {2}x speed]", this.ItemType.Name, this.DurabilityMS, this.CraftingSpeed);
     }
   }
 
@@ -764,7 +764,7 @@ public static partial class ItemTypesServer
       if (node.TryGetValue<JValue>("scienceHint", out scienceHint))
         this.UnlockHintScienceKey = scienceHint.Value<string>();
       else
-        this.UnlockHintScienceKey = (string) null;
+        this.UnlockHintScienceKey = null;
     }
   }
 
@@ -833,10 +833,10 @@ public static partial class ItemTypesServer
       this.EmissiveFile = ServerManager.FileTable.StartLoading(this.EmissivePath, Shared.ECachedFileType.BlockTextureSpecial2);
       this.HeightFile = ServerManager.FileTable.StartLoading(this.HeightPath, Shared.ECachedFileType.BlockTextureSpecial1);
       this.NormalFile = ServerManager.FileTable.StartLoading(this.NormalPath, Shared.ECachedFileType.BlockTextureNormal);
-      this.AlbedoPath = (string) null;
-      this.EmissivePath = (string) null;
-      this.HeightPath = (string) null;
-      this.NormalPath = (string) null;
+      this.AlbedoPath = null;
+      this.EmissivePath = null;
+      this.HeightPath = null;
+      this.NormalPath = null;
     }
 
     private static void ResolveKey(
@@ -852,7 +852,7 @@ public static partial class ItemTypesServer
       {
         string directory = pathToken.Value<string>();
         if (!directory.EndsWith(".png") && !directory.EndsWith(".jpg") && !directory.EndsWith(".jpeg"))
-          directory = Path.GetFullPath(string.Format("{0}{1}{2}", (object) folder, (object) directory, (object) settings.FileExtension)).Replace(Environment.CurrentDirectory, ".");
+          directory = Path.GetFullPath(string.Format("{0}{1}{2}", folder, directory, settings.FileExtension)).Replace(Environment.CurrentDirectory, ".");
         else
           directory = IOHelper.SimplifyRelativeDirectory(directory, settings.JSONFolder);
         pathResult = directory;
@@ -885,39 +885,39 @@ public static partial class ItemTypesServer
           {
             {
               "defaultAlbedo",
-              (JToken) "gamedata/textures/materials/blocks/albedo/error.png"
+              "gamedata/textures/materials/blocks/albedo/error.png"
             },
             {
               "defaultEmissive",
-              (JToken) "gamedata/textures/materials/blocks/emissiveMaskAlpha/neutral.png"
+              "gamedata/textures/materials/blocks/emissiveMaskAlpha/neutral.png"
             },
             {
               "defaultHeight",
-              (JToken) "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/neutral.png"
+              "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/neutral.png"
             },
             {
               "defaultNormal",
-              (JToken) "gamedata/textures/materials/blocks/normal/neutral.png"
+              "gamedata/textures/materials/blocks/normal/neutral.png"
             },
             {
               "folderAlbedo",
-              (JToken) "gamedata/textures/materials/blocks/albedo/"
+              "gamedata/textures/materials/blocks/albedo/"
             },
             {
               "folderEmissive",
-              (JToken) "gamedata/textures/materials/blocks/emissiveMaskAlpha/"
+              "gamedata/textures/materials/blocks/emissiveMaskAlpha/"
             },
             {
               "folderHeight",
-              (JToken) "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/"
+              "gamedata/textures/materials/blocks/heightSmoothnessSpecularity/"
             },
             {
               "folderNormal",
-              (JToken) "gamedata/textures/materials/blocks/normal/"
+              "gamedata/textures/materials/blocks/normal/"
             },
             {
               "fileExtension",
-              (JToken) ".png"
+              ".png"
             }
           });
         return ItemTypesServer.TextureMappingParserSettings.defaultSettings;
@@ -959,9 +959,9 @@ public static partial class ItemTypesServer
     {
       get
       {
-        string path = this.PropertyOrDefault<string>("mesh", (string) null);
+        string path = this.PropertyOrDefault<string>("mesh", null);
         if (string.IsNullOrWhiteSpace(path))
-          return (ItemTypes.ItemType.ItemMeshSettings) null;
+          return null;
         ItemTypes.ItemType.ItemMeshSettings itemMeshSettings = new ItemTypes.ItemType.ItemMeshSettings()
         {
           MeshPath = path
@@ -996,7 +996,7 @@ public static partial class ItemTypesServer
       }
     }
 
-    public string Icon => this.PropertyOrDefault<string>("icon", (string) null);
+    public string Icon => this.PropertyOrDefault<string>("icon", null);
 
     public bool IsSolid => this.PropertyOrDefault<bool>("isSolid", true);
 
@@ -1019,10 +1019,10 @@ public static partial class ItemTypesServer
       get
       {
         int stackSize = this.PropertyOrDefault<int>("maxStackSize", 50);
-        if (stackSize > (int) ushort.MaxValue)
+        if (stackSize > ushort.MaxValue)
         {
-          Welremex.Log.WriteWarning(string.Format("Lowered stack size for type {0} to {1}, {2} is not supported", (object) this.name, (object) ushort.MaxValue, (object) stackSize));
-          stackSize = (int) ushort.MaxValue;
+          Welremex.Log.WriteWarning(string.Format("Lowered stack size for type {0} to {1}, {2} is not supported", this.name, ushort.MaxValue, stackSize));
+          stackSize = ushort.MaxValue;
         }
         return (ushort) stackSize;
       }
@@ -1037,11 +1037,11 @@ public static partial class ItemTypesServer
       }
     }
 
-    public string ParentType => this.PropertyOrDefault<string>("parentType", (string) null, false);
+    public string ParentType => this.PropertyOrDefault<string>("parentType", null, false);
 
-    public string OnRemoveAudio => this.PropertyOrDefault<string>("onRemoveAudio", (string) null);
+    public string OnRemoveAudio => this.PropertyOrDefault<string>("onRemoveAudio", null);
 
-    public string OnPlaceAudio => this.PropertyOrDefault<string>("onPlaceAudio", (string) null);
+    public string OnPlaceAudio => this.PropertyOrDefault<string>("onPlaceAudio", null);
 
     public int DestructionTime => this.PropertyOrDefault<int>("destructionTime", 400);
 
@@ -1057,9 +1057,9 @@ public static partial class ItemTypesServer
       }
     }
 
-    public ushort ColonyPointsMeal => this.PropertyOrDefault<ushort>("colonyPointsMeal", (ushort) 0, false);
+    public ushort ColonyPointsMeal => this.PropertyOrDefault<ushort>("colonyPointsMeal", 0, false);
 
-    public ushort SanctifiedPointsMeal => this.PropertyOrDefault<ushort>("sanctifiedPointsMeal", (ushort) 0, false);
+    public ushort SanctifiedPointsMeal => this.PropertyOrDefault<ushort>("sanctifiedPointsMeal", 0, false);
 
     public List<string> Categories
     {
@@ -1073,7 +1073,7 @@ public static partial class ItemTypesServer
             categories.Add(property[index].Value<string>());
           return categories;
         }
-        return (List<string>) null;
+        return null;
       }
     }
 
@@ -1178,7 +1178,7 @@ public static partial class ItemTypesServer
             Welremex.Log.WriteException<string>("Exception reading boxColliders of type {0}", ex, this.name);
           }
         }
-        return (List<ItemTypes.ItemType.Collider>) null;
+        return null;
       }
     }
 
@@ -1206,7 +1206,7 @@ public static partial class ItemTypesServer
             return parent.description["customData"] as JObject;
         }
         while (parent.TryGetParent(out nextType));
-        return (JObject) null;
+        return null;
       }
     }
 
@@ -1223,32 +1223,32 @@ public static partial class ItemTypesServer
             return parent.description["attachBehaviour"] as JArray;
         }
         while (parent.TryGetParent(out nextType));
-        return (JArray) null;
+        return null;
       }
     }
 
     public string RotatedXPlus
     {
-      get => this.PropertyOrDefault<string>("rotatablex+", (string) null, false);
-      set => this.description["rotatablex+"] = (JToken) value;
+      get => this.PropertyOrDefault<string>("rotatablex+", null, false);
+      set => this.description["rotatablex+"] = value;
     }
 
     public string RotatedXMinus
     {
-      get => this.PropertyOrDefault<string>("rotatablex-", (string) null, false);
-      set => this.description["rotatablex-"] = (JToken) value;
+      get => this.PropertyOrDefault<string>("rotatablex-", null, false);
+      set => this.description["rotatablex-"] = value;
     }
 
     public string RotatedZPlus
     {
-      get => this.PropertyOrDefault<string>("rotatablez+", (string) null, false);
-      set => this.description["rotatablez+"] = (JToken) value;
+      get => this.PropertyOrDefault<string>("rotatablez+", null, false);
+      set => this.description["rotatablez+"] = value;
     }
 
     public string RotatedZMinus
     {
-      get => this.PropertyOrDefault<string>("rotatablez-", (string) null, false);
-      set => this.description["rotatablez-"] = (JToken) value;
+      get => this.PropertyOrDefault<string>("rotatablez-", null, false);
+      set => this.description["rotatablez-"] = value;
     }
 
     public string SideAll
@@ -1257,11 +1257,11 @@ public static partial class ItemTypesServer
       {
         int depth;
         if (!this.TryGetPropertyDepth("sideall", out depth))
-          return (string) null;
+          return null;
         ItemTypesServer.ItemTypeRaw current = this;
         for (; depth > 0; --depth)
-          current = ItemTypesServer.rawByName[current.description.Value<string>((object) "parentType")];
-        string sideAll = current.description.Value<string>((object) "sideall");
+          current = ItemTypesServer.rawByName[current.description.Value<string>("parentType")];
+        string sideAll = current.description.Value<string>("sideall");
         if (sideAll == "SELF")
           sideAll = current.name;
         return sideAll;
@@ -1295,7 +1295,7 @@ public static partial class ItemTypesServer
         }
         while (depth > 0)
         {
-          parent = ItemTypesServer.rawByName[parent.description.Value<string>((object) "parentType")];
+          parent = ItemTypesServer.rawByName[parent.description.Value<string>("parentType")];
           --depth;
         }
         JArray dropArray;
@@ -1305,7 +1305,7 @@ public static partial class ItemTypesServer
           foreach (JToken child in dropArray.Children())
           {
             if (child is JObject dropJson)
-              onRemoveItems.Add(new ItemTypes.ItemTypeDrops(ItemTypes.IndexLookup.GetOrGenerate(dropJson.Value<string>((object) "type")), dropJson.GetAsOrDefault<int>("amount", 1), dropJson.GetAsOrDefault<float>("chance", 1f)));
+              onRemoveItems.Add(new ItemTypes.ItemTypeDrops(ItemTypes.IndexLookup.GetOrGenerate(dropJson.Value<string>("type")), dropJson.GetAsOrDefault<int>("amount", 1), dropJson.GetAsOrDefault<float>("chance", 1f)));
           }
           return onRemoveItems;
         }
@@ -1313,7 +1313,7 @@ public static partial class ItemTypesServer
         try
         {
           ItemTypes.ItemTypeDrops itemTypeDrops = new ItemTypes.ItemTypeDrops(ItemTypesServer.rawByName[itemName].ItemIndex, parent.PropertyOrDefault<int>("onRemoveAmount", 1, false), parent.PropertyOrDefault<float>("onRemoveChance", 1f, false));
-          if ((int) itemTypeDrops.Amount > 0)
+          if (itemTypeDrops.Amount > 0)
             return new List<ItemTypes.ItemTypeDrops>()
             {
               itemTypeDrops
@@ -1332,7 +1332,7 @@ public static partial class ItemTypesServer
       int sideAllDepth;
       if (!this.TryGetPropertyDepth("sideall", out sideAllDepth))
         sideAllDepth = int.MaxValue;
-      return this.TryGetPropertyDepth(key, out int keyDepth) && keyDepth <= sideAllDepth ? this.PropertyOrDefault<string>(key, (string) null) : (string) null;
+      return this.TryGetPropertyDepth(key, out int keyDepth) && keyDepth <= sideAllDepth ? this.PropertyOrDefault<string>(key, null) : null;
     }
 
     private T PropertyOrDefault<T>(string name, T defaultProperty, bool recursion = true)
@@ -1370,16 +1370,16 @@ public static partial class ItemTypesServer
 
     public bool TryGetParent(out ItemTypesServer.ItemTypeRaw parent)
     {
-      string parentName = this.description.Value<string>((object) "parentType");
+      string parentName = this.description.Value<string>("parentType");
       if (parentName != null)
       {
         if (ItemTypesServer.rawByName.TryGetValue(parentName, out parent))
           return true;
         Welremex.Log.WriteWarning("Could not find parent " + parentName + " for type " + this.name);
-        parent = (ItemTypesServer.ItemTypeRaw) null;
+        parent = null;
         return false;
       }
-      parent = (ItemTypesServer.ItemTypeRaw) null;
+      parent = null;
       return false;
     }
 
@@ -1396,7 +1396,7 @@ public static partial class ItemTypesServer
       {
         {
           "parentType",
-          (JToken) parent.name
+          parent.name
         }
       };
     }
