@@ -15,14 +15,14 @@ public static partial class ItemTypesServer
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnAssemblyLoaded, "blockgenerator.registerjsonfilehandlers")]
     public static void RegisterJSONFileHandlers(string assemblyPath)
     {
-      ModLoader.RegisterJSONFileHandler("generateBlocks", (Action<string, int, JObject>) ((path, index, node) => ItemTypesServer.BlockRotator.Patches.AddPatchAsync((Func<ItemTypesServer.BlockRotator.BlockGeneratePatch>) (() => new ItemTypesServer.BlockRotator.BlockGeneratePatch(path, index, JSONHelper.DeserializeToToken(path) as JArray)))));
+      ModLoader.RegisterJSONFileHandler("generateBlocks", (path, index, node) => ItemTypesServer.BlockRotator.Patches.AddPatchAsync(() => new ItemTypesServer.BlockRotator.BlockGeneratePatch(path, index, JSONHelper.DeserializeToToken(path) as JArray)));
     }
 
     [ModLoader.ModCallback(ModLoader.EModCallbackType.AddItemTypes, "blockgenerator.generateblocks")]
     [ModLoader.ModDocumentation("Processes the generateBlocks patches; furnaces, guard outline blocks etc")]
     public static void AddLitTypes(Dictionary<string, ItemTypesServer.ItemTypeRaw> items)
     {
-      ItemTypesServer.BlockRotator.Patches.Consume((Action<ItemTypesServer.BlockRotator.BlockGeneratePatch>) (patch =>
+      ItemTypesServer.BlockRotator.Patches.Consume(patch =>
       {
         if (patch.Data == null)
           return;
@@ -33,13 +33,13 @@ public static partial class ItemTypesServer
           {
             try
             {
-              switch (jobject.Value<string>((object) "generateType"))
+              switch (jobject.Value<string>("generateType"))
               {
                 case "jobOutline":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterJobOutlineType(newItems, jobject.Value<string>((object) "typeName"), jobject.Value<string>((object) "outlineColor"));
+                  ItemTypesServer.BlockRotator.CreateAndRegisterJobOutlineType(newItems, jobject.Value<string>("typeName"), jobject.Value<string>("outlineColor"));
                   continue;
                 case "rotateBlock":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterRotatedBlocks(newItems, new ItemTypesServer.ItemTypeRaw(jobject.Value<string>((object) "typeName"), child[(object) "baseType"] as JObject), jobject.GetAsOrDefault<string>("sideTopLit", (string) null), jobject.GetAsOrDefault<string>("sideTopUnLit", (string) null), jobject.GetAsOrDefault<string>("sideFrontLit", (string) null), jobject.GetAsOrDefault<string>("sideFrontUnlit", (string) null), jobject.GetAsOrDefault<string>("sideAllLit", (string) null), child[(object) "litTypeCustomData"] as JObject, child[(object) "rotatedTypeJSON"] as JArray);
+                  ItemTypesServer.BlockRotator.CreateAndRegisterRotatedBlocks(newItems, new ItemTypesServer.ItemTypeRaw(jobject.Value<string>("typeName"), child["baseType"] as JObject), jobject.GetAsOrDefault<string>("sideTopLit", null), jobject.GetAsOrDefault<string>("sideTopUnLit", null), jobject.GetAsOrDefault<string>("sideFrontLit", null), jobject.GetAsOrDefault<string>("sideFrontUnlit", null), jobject.GetAsOrDefault<string>("sideAllLit", null), child["litTypeCustomData"] as JObject, child["rotatedTypeJSON"] as JArray);
                   continue;
                 case "trap":
                   ItemTypesServer.BlockRotator.CreateAndRegisterTrapType(newItems, jobject, false);
@@ -69,8 +69,8 @@ public static partial class ItemTypesServer
           ItemTypesServer.ResolveRelativePathsOnTypesJSONOneType(directoryName, keyValuePair.Value.description);
           items[keyValuePair.Key] = keyValuePair.Value;
         }
-      }));
-      ItemTypesServer.BlockRotator.Patches = (ModLoader.AsyncPatchLoader<ItemTypesServer.BlockRotator.BlockGeneratePatch>) null;
+      });
+      ItemTypesServer.BlockRotator.Patches = null;
     }
 
     internal static JObject CreateTrapBehaviour(
@@ -82,19 +82,19 @@ public static partial class ItemTypesServer
       {
         {
           "id",
-          (JToken) "trap"
+          "trap"
         },
         {
           "trapName",
-          (JToken) trapName
+          trapName
         },
         {
           "trapPart",
-          (JToken) trapPart
+          trapPart
         }
       };
       if (trapConfig != null)
-        behaviour["trapConfig"] = (JToken) trapConfig;
+        behaviour["trapConfig"] = trapConfig;
       return behaviour;
     }
 
@@ -102,21 +102,21 @@ public static partial class ItemTypesServer
       Dictionary<string, ItemTypesServer.ItemTypeRaw> newItems,
       JObject dataObj)
     {
-      string typeName = dataObj.Value<string>((object) "typeName");
-      string leavesType = dataObj.Value<string>((object) "leavesType");
-      string logType = dataObj.Value<string>((object) "logType");
-      string color = dataObj.Value<string>((object) "color");
-      int index = dataObj.Value<int>((object) "index");
+      string typeName = dataObj.Value<string>("typeName");
+      string leavesType = dataObj.Value<string>("leavesType");
+      string logType = dataObj.Value<string>("logType");
+      string color = dataObj.Value<string>("color");
+      int index = dataObj.Value<int>("index");
       newItems[typeName] = new ItemTypesServer.ItemTypeRaw(typeName, ItemTypesServer.BlockRotator.NewSaplingType(color));
-      GrowableBlocks.GrowablePatchHandler.QueuePatch((GrowableBlocks.GrowablePatchHandler.IGrowablePatch) new GrowableBlocks.GrowablePatchHandler.SaplingPatch(index, ItemTypesServer.BlockRotator.NewSaplingGrowable(typeName, leavesType, logType)));
+      GrowableBlocks.GrowablePatchHandler.QueuePatch(new GrowableBlocks.GrowablePatchHandler.SaplingPatch(index, ItemTypesServer.BlockRotator.NewSaplingGrowable(typeName, leavesType, logType)));
     }
 
     public static void CreateAndRegisterPlayerSaplingType(
       Dictionary<string, ItemTypesServer.ItemTypeRaw> newItems,
       JObject dataObj)
     {
-      string typeName = dataObj.Value<string>((object) "typeName");
-      string color = dataObj.Value<string>((object) "color");
+      string typeName = dataObj.Value<string>("typeName");
+      string color = dataObj.Value<string>("color");
       float heightMin = dataObj.GetAsOrDefault<float>("heightMin", 3.5f);
       float heightMax = dataObj.GetAsOrDefault<float>("heightMax", 8f);
       float growthMin = dataObj.GetAsOrDefault<float>("growthMin", 18f);
@@ -133,258 +133,258 @@ public static partial class ItemTypesServer
       {
         {
           "blocks",
-          (JToken) new JArray()
+          new JArray()
           {
-            (JToken) new JObject()
+            new JObject()
             {
               {
                 "blocks",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 0
+                      0
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 1
+                      1
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 2
+                      2
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   }
                 }
               },
               {
                 "type",
-                (JToken) logName
+                logName
               }
             },
-            (JToken) new JObject()
+            new JObject()
             {
               {
                 "blocks",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 1
+                      1
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) 1
+                      1
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 1
+                      1
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 1
+                      1
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) (-1)
+                      -1
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) (-1)
+                      -1
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) (-1)
+                      -1
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) (-1)
+                      -1
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) (-1)
+                      -1
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) (-1)
+                      -1
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) 1
+                      1
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 3
+                      3
                     },
                     {
                       "z",
-                      (JToken) 1
+                      1
                     }
                   },
-                  (JToken) new JObject()
+                  new JObject()
                   {
                     {
                       "x",
-                      (JToken) 0
+                      0
                     },
                     {
                       "y",
-                      (JToken) 4
+                      4
                     },
                     {
                       "z",
-                      (JToken) 0
+                      0
                     }
                   }
                 }
               },
               {
                 "type",
-                (JToken) leavesName
+                leavesName
               }
             }
           }
         },
         {
           "growthType",
-          (JToken) "Always"
+          "Always"
         },
         {
           "identifier",
-          (JToken) typeName
+          typeName
         },
         {
           "patchType",
-          (JToken) "saplingType"
+          "saplingType"
         },
         {
           "randomGrowthStartMax",
-          (JToken) 0.42857d
+          0.42857d
         },
         {
           "saplingStage",
-          (JToken) new JObject()
+          new JObject()
           {
             {
               "growthTime",
-              (JToken) 21
+              21
             },
             {
               "type",
-              (JToken) typeName
+              typeName
             }
           }
         }
@@ -402,59 +402,59 @@ public static partial class ItemTypesServer
       {
         {
           "attachBehaviour",
-          (JToken) new JArray()
+          new JArray()
           {
-            (JToken) new JObject()
+            new JObject()
             {
               {
                 "id",
-                (JToken) "playersapling"
+                "playersapling"
               },
               {
                 "growthTimeMin",
-                (JToken) minGrowthHours
+                minGrowthHours
               },
               {
                 "growthTimeMax",
-                (JToken) maxGrowthHours
+                maxGrowthHours
               },
               {
                 "heightMin",
-                (JToken) heightMin
+                heightMin
               },
               {
                 "heightMax",
-                (JToken) heightMax
+                heightMax
               }
             }
           }
         },
         {
           "colliders",
-          (JToken) new JArray()
+          new JArray()
           {
-            (JToken) new JObject()
+            new JObject()
             {
               {
                 "impactsPhysics",
-                (JToken) false
+                false
               },
               {
                 "max",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) 0.25,
-                  (JToken) 0.0,
-                  (JToken) 0.25
+                  0.25,
+                  0.0,
+                  0.25
                 }
               },
               {
                 "min",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) (-0.25),
-                  (JToken) (-0.5),
-                  (JToken) (-0.25)
+                  -0.25,
+                  -0.5,
+                  -0.25
                 }
               }
             }
@@ -462,53 +462,53 @@ public static partial class ItemTypesServer
         },
         {
           "customData",
-          (JToken) new JObject()
+          new JObject()
           {
             {
               "colors",
-              (JToken) new JArray()
+              new JArray()
               {
-                (JToken) "#ff0000->#542909",
-                (JToken) ("#00ff00->#" + color)
+                "#ff0000->#542909",
+                "#00ff00->#" + color
               }
             }
           }
         },
         {
           "icon",
-          (JToken) "gamedata/textures/icons/sapling.png"
+          "gamedata/textures/icons/sapling.png"
         },
         {
           "isSolid",
-          (JToken) false
+          false
         },
         {
           "mesh",
-          (JToken) "gamedata/meshes/sapling.ply"
+          "gamedata/meshes/sapling.ply"
         },
         {
           "needsBase",
-          (JToken) true
+          true
         },
         {
           "onPlaceAudio",
-          (JToken) "woodPlace"
+          "woodPlace"
         },
         {
           "onRemoveAudio",
-          (JToken) "grassDelete"
+          "grassDelete"
         },
         {
           "onRemoveType",
-          (JToken) "sapling"
+          "sapling"
         },
         {
           "requiredFertilityBelow",
-          (JToken) 1
+          1
         },
         {
           "sideall",
-          (JToken) "neutral"
+          "neutral"
         }
       };
     }
@@ -519,38 +519,38 @@ public static partial class ItemTypesServer
       {
         {
           "categories",
-          (JToken) new JArray()
+          new JArray()
           {
-            (JToken) "decorative",
-            (JToken) "sapling"
+            "decorative",
+            "sapling"
           }
         },
         {
           "colliders",
-          (JToken) new JArray()
+          new JArray()
           {
-            (JToken) new JObject()
+            new JObject()
             {
               {
                 "impactsPhysics",
-                (JToken) false
+                false
               },
               {
                 "max",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) 0.25,
-                  (JToken) 0.0,
-                  (JToken) 0.25
+                  0.25,
+                  0.0,
+                  0.25
                 }
               },
               {
                 "min",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) (-0.25),
-                  (JToken) (-0.5),
-                  (JToken) (-0.25)
+                  -0.25,
+                  -0.5,
+                  -0.25
                 }
               }
             }
@@ -558,53 +558,53 @@ public static partial class ItemTypesServer
         },
         {
           "customData",
-          (JToken) new JObject()
+          new JObject()
           {
             {
               "colors",
-              (JToken) new JArray()
+              new JArray()
               {
-                (JToken) "#ff0000->#542909",
-                (JToken) ("#00ff00->#" + color)
+                "#ff0000->#542909",
+                "#00ff00->#" + color
               }
             }
           }
         },
         {
           "icon",
-          (JToken) "gamedata/textures/icons/sapling.png"
+          "gamedata/textures/icons/sapling.png"
         },
         {
           "isSolid",
-          (JToken) false
+          false
         },
         {
           "mesh",
-          (JToken) "gamedata/meshes/sapling.ply"
+          "gamedata/meshes/sapling.ply"
         },
         {
           "needsBase",
-          (JToken) true
+          true
         },
         {
           "onPlaceAudio",
-          (JToken) "woodPlace"
+          "woodPlace"
         },
         {
           "onRemoveAudio",
-          (JToken) "grassDelete"
+          "grassDelete"
         },
         {
           "onRemoveType",
-          (JToken) "sapling"
+          "sapling"
         },
         {
           "requiredFertilityBelow",
-          (JToken) 1
+          1
         },
         {
           "sideall",
-          (JToken) "neutral"
+          "neutral"
         }
       };
     }
@@ -620,18 +620,18 @@ public static partial class ItemTypesServer
         if (!type.TryGetValue<JArray>("attachBehaviour", out behaviours))
         {
           behaviours = new JArray();
-          type["attachBehaviour"] = (JToken) behaviours;
+          type["attachBehaviour"] = behaviours;
         }
-        behaviours.Add((JToken) behaviourType);
+        behaviours.Add(behaviourType);
       }
       void AddDropType(JObject type, string dropType)
       {
         JToken existing;
         if (type.TryGetValue("onRemove", out existing) || type.TryGetValue("onRemoveType", out existing) || type.TryGetValue("onRemoveAmount", out existing))
           return;
-        type["onRemoveType"] = (JToken) dropType;
+        type["onRemoveType"] = dropType;
       }
-      string trapName = dataObj.Value<string>((object) "trapName");
+      string trapName = dataObj.Value<string>("trapName");
       JObject baseType = (JObject) dataObj["baseType"];
       JObject trapConfig = (JObject) dataObj["trapConfig"];
       JObject typeLoaded = (JObject) baseType.DeepClone();
@@ -643,24 +643,24 @@ public static partial class ItemTypesServer
       }
       JToken jtoken;
       if (dataObj.TryGetValue("typeLoaded", out jtoken))
-        typeLoaded.Merge((object) jtoken, new JsonMergeSettings()
+        typeLoaded.Merge(jtoken, new JsonMergeSettings()
         {
           PropertyNameComparison = StringComparison.Ordinal
         });
       if (dataObj.TryGetValue("typePartial", out jtoken))
-        typePartial.Merge((object) jtoken, new JsonMergeSettings()
+        typePartial.Merge(jtoken, new JsonMergeSettings()
         {
           PropertyNameComparison = StringComparison.Ordinal
         });
       if (dataObj.TryGetValue("typeEmpty", out jtoken))
-        typeEmpty.Merge((object) jtoken, new JsonMergeSettings()
+        typeEmpty.Merge(jtoken, new JsonMergeSettings()
         {
           PropertyNameComparison = StringComparison.Ordinal
         });
       if (isSideways)
       {
-        typeLoaded["parentType"] = (JToken) trapName;
-        typePartial["parentType"] = (JToken) trapName;
+        typeLoaded["parentType"] = trapName;
+        typePartial["parentType"] = trapName;
         string loadedName = trapName + "_loaded";
         string partialName = trapName + "_partial";
         string emptyName = trapName;
@@ -670,9 +670,9 @@ public static partial class ItemTypesServer
           JObject rotatedLoaded = ItemTypesServer.BlockRotator.CreateRotatedTypeJObject(typeLoaded, rot);
           JObject rotatedPartial = ItemTypesServer.BlockRotator.CreateRotatedTypeJObject(typePartial, rot);
           JObject rotatedEmpty = ItemTypesServer.BlockRotator.CreateRotatedTypeJObject(typeEmpty, rot);
-          rotatedLoaded["parentType"] = (JToken) loadedName;
-          rotatedPartial["parentType"] = (JToken) partialName;
-          rotatedEmpty["parentType"] = (JToken) emptyName;
+          rotatedLoaded["parentType"] = loadedName;
+          rotatedPartial["parentType"] = partialName;
+          rotatedEmpty["parentType"] = emptyName;
           JObject rotatedConfig = (JObject) trapConfig.DeepClone();
           string style;
           switch (suffix)
@@ -692,7 +692,7 @@ public static partial class ItemTypesServer
             default:
               throw new ArgumentException(suffix);
           }
-          rotatedConfig["style"] = (JToken) style;
+          rotatedConfig["style"] = style;
           AddTrapBehaviour(rotatedLoaded, ItemTypesServer.BlockRotator.CreateTrapBehaviour(rotatedName, "loaded"));
           AddTrapBehaviour(rotatedPartial, ItemTypesServer.BlockRotator.CreateTrapBehaviour(rotatedName, "partial"));
           AddTrapBehaviour(rotatedEmpty, ItemTypesServer.BlockRotator.CreateTrapBehaviour(rotatedName, "empty", rotatedConfig));
@@ -710,11 +710,11 @@ public static partial class ItemTypesServer
         MakeRotatedTrap("x-", Quaternion.Euler(0.0f, 180f, 0.0f));
         MakeRotatedTrap("z+", Quaternion.Euler(0.0f, 270f, 0.0f));
         MakeRotatedTrap("z-", Quaternion.Euler(0.0f, 90f, 0.0f));
-        typeEmpty["isRotatable"] = (JToken) true;
-        typeEmpty["rotatablex+"] = (JToken) (trapName + "x+");
-        typeEmpty["rotatablex-"] = (JToken) (trapName + "x-");
-        typeEmpty["rotatablez+"] = (JToken) (trapName + "z+");
-        typeEmpty["rotatablez-"] = (JToken) (trapName + "z-");
+        typeEmpty["isRotatable"] = true;
+        typeEmpty["rotatablex+"] = trapName + "x+";
+        typeEmpty["rotatablex-"] = trapName + "x-";
+        typeEmpty["rotatablez+"] = trapName + "z+";
+        typeEmpty["rotatablez-"] = trapName + "z-";
         RegisterType(emptyName, new ItemTypesServer.ItemTypeRaw(emptyName, typeEmpty));
         RegisterType(loadedName, new ItemTypesServer.ItemTypeRaw(loadedName, typeLoaded));
         RegisterType(partialName, new ItemTypesServer.ItemTypeRaw(partialName, typePartial));
@@ -749,19 +749,19 @@ public static partial class ItemTypesServer
         Vector3 rotatedMax = typeRotation * max;
         Vector3 newMin = Vector3.Min(rotatedMin, rotatedMax);
         Vector3 newMax = Vector3.Max(rotatedMin, rotatedMax);
-        minArray[0] = (JToken) newMin.x;
-        minArray[1] = (JToken) newMin.y;
-        minArray[2] = (JToken) newMin.z;
-        maxArray[0] = (JToken) newMax.x;
-        maxArray[1] = (JToken) newMax.y;
-        maxArray[2] = (JToken) newMax.z;
+        minArray[0] = newMin.x;
+        minArray[1] = newMin.y;
+        minArray[2] = newMin.z;
+        maxArray[0] = newMax.x;
+        maxArray[1] = newMax.y;
+        maxArray[2] = newMax.z;
       }
       JObject result = new JObject();
       JArray colliders;
       if (parentType.TryGetValue<JArray>("colliders", out colliders))
       {
         JArray clone = colliders.DeepClone() as JArray;
-        result["colliders"] = (JToken) clone;
+        result["colliders"] = clone;
         foreach (JToken child in (IEnumerable<JToken>) clone.Children())
           RotateBox((JObject) child);
       }
@@ -769,7 +769,7 @@ public static partial class ItemTypesServer
       if (parentType.TryGetValue<JArray>("attachmentProviders", out providers))
       {
         JArray clone = providers.DeepClone() as JArray;
-        result["attachmentProviders"] = (JToken) clone;
+        result["attachmentProviders"] = clone;
         foreach (JToken child in (IEnumerable<JToken>) clone.Children())
           RotateBox((JObject) child);
       }
@@ -777,16 +777,16 @@ public static partial class ItemTypesServer
       if (parentType.TryGetValue<JArray>("attachmentRequirements", out requirements))
       {
         JArray clone = requirements.DeepClone() as JArray;
-        result["attachmentRequirements"] = (JToken) clone;
+        result["attachmentRequirements"] = clone;
         foreach (JObject child in (IEnumerable<JToken>) clone.Children())
         {
           RotateBox(child);
           JArray offsetArray = child["offset"] as JArray;
           Vector3 offset = new Vector3((float) offsetArray[0].Value<int>(), (float) offsetArray[1].Value<int>(), (float) offsetArray[2].Value<int>());
           Vector3 v = typeRotation * offset;
-          offsetArray[0] = (JToken) Welremex.Math.RoundToInt(v.x);
-          offsetArray[1] = (JToken) Welremex.Math.RoundToInt(v.y);
-          offsetArray[2] = (JToken) Welremex.Math.RoundToInt(v.z);
+          offsetArray[0] = Welremex.Math.RoundToInt(v.x);
+          offsetArray[1] = Welremex.Math.RoundToInt(v.y);
+          offsetArray[2] = Welremex.Math.RoundToInt(v.z);
         }
       }
       if (parentType.ContainsKey("mesh"))
@@ -799,19 +799,19 @@ public static partial class ItemTypesServer
           z = property1.GetAsOrDefault<float>("z", 0.0f)
         }) : Quaternion.identity;
         Vector3 eulerAngles = (typeRotation * rhs).eulerAngles;
-        result["meshRotationEuler"] = (JToken) new JObject()
+        result["meshRotationEuler"] = new JObject()
         {
           {
             "x",
-            (JToken) eulerAngles.x
+            eulerAngles.x
           },
           {
             "y",
-            (JToken) eulerAngles.y
+            eulerAngles.y
           },
           {
             "z",
-            (JToken) eulerAngles.z
+            eulerAngles.z
           }
         };
         JObject meshOffset;
@@ -819,19 +819,19 @@ public static partial class ItemTypesServer
         {
           Vector3 v = new Vector3(meshOffset.GetAsOrDefault<float>("x", 0.0f), meshOffset.GetAsOrDefault<float>("y", 0.0f), meshOffset.GetAsOrDefault<float>("z", 0.0f));
           Vector3 vector3 = typeRotation * v;
-          result["meshOffset"] = (JToken) new JObject()
+          result["meshOffset"] = new JObject()
           {
             {
               "x",
-              (JToken) vector3.x
+              vector3.x
             },
             {
               "y",
-              (JToken) vector3.y
+              vector3.y
             },
             {
               "z",
-              (JToken) vector3.z
+              vector3.z
             }
           };
         }
@@ -840,19 +840,19 @@ public static partial class ItemTypesServer
         {
           Vector3 v = new Vector3(meshScale.GetAsOrDefault<float>("x", 1f), meshScale.GetAsOrDefault<float>("y", 1f), meshScale.GetAsOrDefault<float>("z", 1f));
           Vector3 vector3 = v;
-          result["meshScale"] = (JToken) new JObject()
+          result["meshScale"] = new JObject()
           {
             {
               "x",
-              (JToken) vector3.x
+              vector3.x
             },
             {
               "y",
-              (JToken) vector3.y
+              vector3.y
             },
             {
               "z",
-              (JToken) vector3.z
+              vector3.z
             }
           };
         }
@@ -868,9 +868,9 @@ public static partial class ItemTypesServer
       string solidTextureFrontSideName = null)
     {
       JObject rotatedDescription = ItemTypesServer.BlockRotator.CreateRotatedTypeJObject(parentDescription, suffixRot);
-      rotatedDescription["parentType"] = (JToken) parentName;
+      rotatedDescription["parentType"] = parentName;
       if (solidTextureFrontSideName != null)
-        rotatedDescription["side" + suffix] = (JToken) solidTextureFrontSideName;
+        rotatedDescription["side" + suffix] = solidTextureFrontSideName;
       return new ItemTypesServer.ItemTypeRaw(parentName + suffix, rotatedDescription);
     }
 
@@ -895,19 +895,19 @@ public static partial class ItemTypesServer
         {
           PropertyNameComparison = StringComparison.Ordinal
         };
-        xPlus.description.Merge((object) rotatedJSON[0], mergeSettings);
-        xMinus.description.Merge((object) rotatedJSON[1], mergeSettings);
-        zPlus.description.Merge((object) rotatedJSON[2], mergeSettings);
-        zMinus.description.Merge((object) rotatedJSON[3], mergeSettings);
+        xPlus.description.Merge(rotatedJSON[0], mergeSettings);
+        xMinus.description.Merge(rotatedJSON[1], mergeSettings);
+        zPlus.description.Merge(rotatedJSON[2], mergeSettings);
+        zMinus.description.Merge(rotatedJSON[3], mergeSettings);
       }
       JObject description = BaseType.description;
-      description["isRotatable"] = (JToken) true;
-      description["rotatablex+"] = (JToken) xPlus.name;
-      description["rotatablex-"] = (JToken) xMinus.name;
-      description["rotatablez+"] = (JToken) zPlus.name;
-      description["rotatablez-"] = (JToken) zMinus.name;
+      description["isRotatable"] = true;
+      description["rotatablex+"] = xPlus.name;
+      description["rotatablex-"] = xMinus.name;
+      description["rotatablez+"] = zPlus.name;
+      description["rotatablez-"] = zMinus.name;
       if (sideTopUnlit != null)
-        description["sidey+"] = (JToken) sideTopUnlit;
+        description["sidey+"] = sideTopUnlit;
       items[xPlus.name] = xPlus;
       items[xMinus.name] = xMinus;
       items[zPlus.name] = zPlus;
@@ -939,9 +939,9 @@ public static partial class ItemTypesServer
             default:
               throw new ArgumentException();
           }
-          node["offsetx"] = (JToken) v.x;
-          node["offsety"] = (JToken) v.y;
-          node["offsetz"] = (JToken) v.z;
+          node["offsetx"] = v.x;
+          node["offsety"] = v.y;
+          node["offsetz"] = v.z;
         }
 
         void RotateInjectionPoint(JObject point)
@@ -964,9 +964,9 @@ public static partial class ItemTypesServer
             default:
               throw new ArgumentException();
           }
-          point["offsetX"] = (JToken) v.x;
-          point["offsetY"] = (JToken) v.y;
-          point["offsetZ"] = (JToken) v.z;
+          point["offsetX"] = v.x;
+          point["offsetY"] = v.y;
+          point["offsetZ"] = v.z;
         }
         ItemTypesServer.ItemTypeRaw rotatedChild = ItemTypesServer.BlockRotator.CreateRotatedChildType(suffix, rot, litBaseName, litItemDescription, rotatedSideLit);
         JObject customData = customDataLitOnly.DeepClone() as JObject;
@@ -982,20 +982,20 @@ public static partial class ItemTypesServer
               RotateInjectionPoint(injectionPoint as JObject);
           }
         }
-        rotatedChild.description["customData"] = (JToken) customData;
+        rotatedChild.description["customData"] = customData;
         return rotatedChild;
       }
-      litItemDescription["parentType"] = (JToken) BaseType.name;
-      litItemDescription["rotatablex+"] = (JToken) (litBaseName + "x+");
-      litItemDescription["rotatablex-"] = (JToken) (litBaseName + "x-");
-      litItemDescription["rotatablez+"] = (JToken) (litBaseName + "z+");
-      litItemDescription["rotatablez-"] = (JToken) (litBaseName + "z-");
+      litItemDescription["parentType"] = BaseType.name;
+      litItemDescription["rotatablex+"] = litBaseName + "x+";
+      litItemDescription["rotatablex-"] = litBaseName + "x-";
+      litItemDescription["rotatablez+"] = litBaseName + "z+";
+      litItemDescription["rotatablez-"] = litBaseName + "z-";
       if (sideTopLit != null)
-        litItemDescription["sidey+"] = (JToken) sideTopLit;
+        litItemDescription["sidey+"] = sideTopLit;
       else
         litItemDescription.Remove("sidey+");
       if (sideAllLit != null)
-        litItemDescription["sideall"] = (JToken) sideAllLit;
+        litItemDescription["sideall"] = sideAllLit;
       ItemTypesServer.ItemTypeRaw litBase = new ItemTypesServer.ItemTypeRaw(litBaseName, litItemDescription);
       ItemTypesServer.ItemTypeRaw litXPlus = RotatedTypeLit("x+", Quaternion.identity);
       ItemTypesServer.ItemTypeRaw litXMinus = RotatedTypeLit("x-", Quaternion.Euler(0.0f, 180f, 0.0f));
@@ -1017,81 +1017,81 @@ public static partial class ItemTypesServer
       {
         {
           "colliders",
-          (JToken) new JArray()
+          new JArray()
           {
-            (JToken) new JObject()
+            new JObject()
             {
               {
                 "min",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) (-0.5f),
-                  (JToken) (-0.5f),
-                  (JToken) (-0.5f)
+                  -0.5f,
+                  -0.5f,
+                  -0.5f
                 }
               },
               {
                 "max",
-                (JToken) new JArray()
+                new JArray()
                 {
-                  (JToken) 0.5f,
-                  (JToken) (-0.35f),
-                  (JToken) 0.5f
+                  0.5f,
+                  -0.35f,
+                  0.5f
                 }
               },
               {
                 "impactsPhysics",
-                (JToken) false
+                false
               }
             }
           }
         },
         {
           "onRemoveAudio",
-          (JToken) "woodDeleteLight"
+          "woodDeleteLight"
         },
         {
           "needsBase",
-          (JToken) true
+          true
         },
         {
           "isSolid",
-          (JToken) false
+          false
         },
         {
           "onRemove",
-          (JToken) new JArray()
+          new JArray()
         },
         {
           "mesh",
-          (JToken) "gamedata/meshes/outlinedblock.ply"
+          "gamedata/meshes/outlinedblock.ply"
         },
         {
           "sideall",
-          (JToken) "outlinedblock"
+          "outlinedblock"
         },
         {
           "customData",
-          (JToken) new JObject()
+          new JObject()
           {
             {
               "renderOnlyIfSelected",
-              (JToken) "commandtool"
+              "commandtool"
             },
             {
               "warnRemoval",
-              (JToken) true
+              true
             },
             {
               "colors",
-              (JToken) new JArray()
+              new JArray()
               {
-                (JToken) new JValue(string.Format("#ff0000->{0}", (object) colorGoal))
+                new JValue(string.Format("#ff0000->{0}", colorGoal))
               }
             }
           }
         }
-      }), (string) null, (string) null, (string) null, (string) null, (string) null, (JObject) null, (JArray) null);
+      }), null, null, null, null, null, null, null);
     }
 
     public struct BlockGeneratePatch : ModLoader.IPatch
