@@ -29,29 +29,29 @@ public static partial class ItemTypesServer
         Dictionary<string, ItemTypesServer.ItemTypeRaw> newItems = new Dictionary<string, ItemTypesServer.ItemTypeRaw>();
         foreach (JToken child in (IEnumerable<JToken>) patch.Data.Children())
         {
-          if (child is JObject jobject)
+          if (child is JObject generateEntry)
           {
             try
             {
-              switch (jobject.Value<string>("generateType"))
+              switch (generateEntry.Value<string>("generateType"))
               {
                 case "jobOutline":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterJobOutlineType(newItems, jobject.Value<string>("typeName"), jobject.Value<string>("outlineColor"));
+                  ItemTypesServer.BlockRotator.CreateAndRegisterJobOutlineType(newItems, generateEntry.Value<string>("typeName"), generateEntry.Value<string>("outlineColor"));
                   continue;
                 case "rotateBlock":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterRotatedBlocks(newItems, new ItemTypesServer.ItemTypeRaw(jobject.Value<string>("typeName"), child["baseType"] as JObject), jobject.GetAsOrDefault<string>("sideTopLit", null), jobject.GetAsOrDefault<string>("sideTopUnLit", null), jobject.GetAsOrDefault<string>("sideFrontLit", null), jobject.GetAsOrDefault<string>("sideFrontUnlit", null), jobject.GetAsOrDefault<string>("sideAllLit", null), child["litTypeCustomData"] as JObject, child["rotatedTypeJSON"] as JArray);
+                  ItemTypesServer.BlockRotator.CreateAndRegisterRotatedBlocks(newItems, new ItemTypesServer.ItemTypeRaw(generateEntry.Value<string>("typeName"), child["baseType"] as JObject), generateEntry.GetAsOrDefault<string>("sideTopLit", null), generateEntry.GetAsOrDefault<string>("sideTopUnLit", null), generateEntry.GetAsOrDefault<string>("sideFrontLit", null), generateEntry.GetAsOrDefault<string>("sideFrontUnlit", null), generateEntry.GetAsOrDefault<string>("sideAllLit", null), child["litTypeCustomData"] as JObject, child["rotatedTypeJSON"] as JArray);
                   continue;
                 case "trap":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterTrapType(newItems, jobject, false);
+                  ItemTypesServer.BlockRotator.CreateAndRegisterTrapType(newItems, generateEntry, false);
                   continue;
                 case "trapSideways":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterTrapType(newItems, jobject, true);
+                  ItemTypesServer.BlockRotator.CreateAndRegisterTrapType(newItems, generateEntry, true);
                   continue;
                 case "sapling":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterSaplingType(newItems, jobject);
+                  ItemTypesServer.BlockRotator.CreateAndRegisterSaplingType(newItems, generateEntry);
                   continue;
                 case "playersapling":
-                  ItemTypesServer.BlockRotator.CreateAndRegisterPlayerSaplingType(newItems, jobject);
+                  ItemTypesServer.BlockRotator.CreateAndRegisterPlayerSaplingType(newItems, generateEntry);
                   continue;
                 default:
                   continue;
@@ -64,10 +64,10 @@ public static partial class ItemTypesServer
           }
         }
         string directoryName = Path.GetDirectoryName(patch.FilePath);
-        foreach (KeyValuePair<string, ItemTypesServer.ItemTypeRaw> keyValuePair in newItems)
+        foreach (KeyValuePair<string, ItemTypesServer.ItemTypeRaw> newItem in newItems)
         {
-          ItemTypesServer.ResolveRelativePathsOnTypesJSONOneType(directoryName, keyValuePair.Value.description);
-          items[keyValuePair.Key] = keyValuePair.Value;
+          ItemTypesServer.ResolveRelativePathsOnTypesJSONOneType(directoryName, newItem.Value.description);
+          items[newItem.Key] = newItem.Value;
         }
       });
       ItemTypesServer.BlockRotator.Patches = null;
@@ -641,19 +641,19 @@ public static partial class ItemTypesServer
       {
         newItems[name] = type;
       }
-      JToken jtoken;
-      if (dataObj.TryGetValue("typeLoaded", out jtoken))
-        typeLoaded.Merge(jtoken, new JsonMergeSettings()
+      JToken typeOverride;
+      if (dataObj.TryGetValue("typeLoaded", out typeOverride))
+        typeLoaded.Merge(typeOverride, new JsonMergeSettings()
         {
           PropertyNameComparison = StringComparison.Ordinal
         });
-      if (dataObj.TryGetValue("typePartial", out jtoken))
-        typePartial.Merge(jtoken, new JsonMergeSettings()
+      if (dataObj.TryGetValue("typePartial", out typeOverride))
+        typePartial.Merge(typeOverride, new JsonMergeSettings()
         {
           PropertyNameComparison = StringComparison.Ordinal
         });
-      if (dataObj.TryGetValue("typeEmpty", out jtoken))
-        typeEmpty.Merge(jtoken, new JsonMergeSettings()
+      if (dataObj.TryGetValue("typeEmpty", out typeOverride))
+        typeEmpty.Merge(typeOverride, new JsonMergeSettings()
         {
           PropertyNameComparison = StringComparison.Ordinal
         });
@@ -696,15 +696,15 @@ public static partial class ItemTypesServer
           AddTrapBehaviour(rotatedLoaded, ItemTypesServer.BlockRotator.CreateTrapBehaviour(rotatedName, "loaded"));
           AddTrapBehaviour(rotatedPartial, ItemTypesServer.BlockRotator.CreateTrapBehaviour(rotatedName, "partial"));
           AddTrapBehaviour(rotatedEmpty, ItemTypesServer.BlockRotator.CreateTrapBehaviour(rotatedName, "empty", rotatedConfig));
-          string name1 = rotatedName + "_loaded";
-          string name2 = rotatedName + "_partial";
-          string str1 = rotatedName;
+          string rotatedLoadedName = rotatedName + "_loaded";
+          string rotatedPartialName = rotatedName + "_partial";
+          string rotatedEmptyName = rotatedName;
           AddDropType(rotatedLoaded, trapName);
           AddDropType(rotatedPartial, trapName);
           AddDropType(rotatedEmpty, trapName);
-          RegisterType(name1, new ItemTypesServer.ItemTypeRaw(name1, rotatedLoaded));
-          RegisterType(name2, new ItemTypesServer.ItemTypeRaw(name2, rotatedPartial));
-          RegisterType(str1, new ItemTypesServer.ItemTypeRaw(str1, rotatedEmpty));
+          RegisterType(rotatedLoadedName, new ItemTypesServer.ItemTypeRaw(rotatedLoadedName, rotatedLoaded));
+          RegisterType(rotatedPartialName, new ItemTypesServer.ItemTypeRaw(rotatedPartialName, rotatedPartial));
+          RegisterType(rotatedEmptyName, new ItemTypesServer.ItemTypeRaw(rotatedEmptyName, rotatedEmpty));
         }
         MakeRotatedTrap("x+", Quaternion.identity);
         MakeRotatedTrap("x-", Quaternion.Euler(0.0f, 180f, 0.0f));
@@ -724,14 +724,14 @@ public static partial class ItemTypesServer
         AddTrapBehaviour(typeLoaded, ItemTypesServer.BlockRotator.CreateTrapBehaviour(trapName, "loaded"));
         AddTrapBehaviour(typePartial, ItemTypesServer.BlockRotator.CreateTrapBehaviour(trapName, "partial"));
         AddTrapBehaviour(typeEmpty, ItemTypesServer.BlockRotator.CreateTrapBehaviour(trapName, "empty", trapConfig));
-        string str1 = trapName + "_loaded";
-        string str2 = trapName + "_partial";
-        string str3 = trapName;
-        AddDropType(typeLoaded, str3);
-        AddDropType(typePartial, str3);
-        newItems[str1] = new ItemTypesServer.ItemTypeRaw(str1, typeLoaded);
-        newItems[str2] = new ItemTypesServer.ItemTypeRaw(str2, typePartial);
-        newItems[str3] = new ItemTypesServer.ItemTypeRaw(str3, typeEmpty);
+        string loadedName = trapName + "_loaded";
+        string partialName = trapName + "_partial";
+        string emptyName = trapName;
+        AddDropType(typeLoaded, emptyName);
+        AddDropType(typePartial, emptyName);
+        newItems[loadedName] = new ItemTypesServer.ItemTypeRaw(loadedName, typeLoaded);
+        newItems[partialName] = new ItemTypesServer.ItemTypeRaw(partialName, typePartial);
+        newItems[emptyName] = new ItemTypesServer.ItemTypeRaw(emptyName, typeEmpty);
       }
     }
 
@@ -783,22 +783,22 @@ public static partial class ItemTypesServer
           RotateBox(child);
           JArray offsetArray = child["offset"] as JArray;
           Vector3 offset = new Vector3((float) offsetArray[0].Value<int>(), (float) offsetArray[1].Value<int>(), (float) offsetArray[2].Value<int>());
-          Vector3 v = typeRotation * offset;
-          offsetArray[0] = Welremex.Math.RoundToInt(v.x);
-          offsetArray[1] = Welremex.Math.RoundToInt(v.y);
-          offsetArray[2] = Welremex.Math.RoundToInt(v.z);
+          Vector3 rotatedOffset = typeRotation * offset;
+          offsetArray[0] = Welremex.Math.RoundToInt(rotatedOffset.x);
+          offsetArray[1] = Welremex.Math.RoundToInt(rotatedOffset.y);
+          offsetArray[2] = Welremex.Math.RoundToInt(rotatedOffset.z);
         }
       }
       if (parentType.ContainsKey("mesh"))
       {
-        JObject property1;
-        Quaternion rhs = parentType.TryGetValue<JObject>("meshRotationEuler", out property1) ? Quaternion.Euler(new Vector3()
+        JObject meshRotationEuler;
+        Quaternion meshRotation = parentType.TryGetValue<JObject>("meshRotationEuler", out meshRotationEuler) ? Quaternion.Euler(new Vector3()
         {
-          x = property1.GetAsOrDefault<float>("x", 0.0f),
-          y = property1.GetAsOrDefault<float>("y", 0.0f),
-          z = property1.GetAsOrDefault<float>("z", 0.0f)
+          x = meshRotationEuler.GetAsOrDefault<float>("x", 0.0f),
+          y = meshRotationEuler.GetAsOrDefault<float>("y", 0.0f),
+          z = meshRotationEuler.GetAsOrDefault<float>("z", 0.0f)
         }) : Quaternion.identity;
-        Vector3 eulerAngles = (typeRotation * rhs).eulerAngles;
+        Vector3 eulerAngles = (typeRotation * meshRotation).eulerAngles;
         result["meshRotationEuler"] = new JObject()
         {
           {
@@ -817,21 +817,21 @@ public static partial class ItemTypesServer
         JObject meshOffset;
         if (parentType.TryGetValue<JObject>("meshOffset", out meshOffset))
         {
-          Vector3 v = new Vector3(meshOffset.GetAsOrDefault<float>("x", 0.0f), meshOffset.GetAsOrDefault<float>("y", 0.0f), meshOffset.GetAsOrDefault<float>("z", 0.0f));
-          Vector3 vector3 = typeRotation * v;
+          Vector3 offset = new Vector3(meshOffset.GetAsOrDefault<float>("x", 0.0f), meshOffset.GetAsOrDefault<float>("y", 0.0f), meshOffset.GetAsOrDefault<float>("z", 0.0f));
+          Vector3 rotatedOffset = typeRotation * offset;
           result["meshOffset"] = new JObject()
           {
             {
               "x",
-              vector3.x
+              rotatedOffset.x
             },
             {
               "y",
-              vector3.y
+              rotatedOffset.y
             },
             {
               "z",
-              vector3.z
+              rotatedOffset.z
             }
           };
         }
@@ -921,52 +921,52 @@ public static partial class ItemTypesServer
       {
         void RotateLegacyOffset(JObject node)
         {
-          Vector3 v = new Vector3(node.GetAsOrDefault<float>("offsetx", 0.0f), node.GetAsOrDefault<float>("offsety", 0.0f), node.GetAsOrDefault<float>("offsetz", 0.0f));
+          Vector3 offset = new Vector3(node.GetAsOrDefault<float>("offsetx", 0.0f), node.GetAsOrDefault<float>("offsety", 0.0f), node.GetAsOrDefault<float>("offsetz", 0.0f));
           switch (suffix)
           {
             case "x+":
-              v = new Vector3(v.x, v.y, v.z);
+              offset = new Vector3(offset.x, offset.y, offset.z);
               break;
             case "x-":
-              v = new Vector3(-v.x, v.y, -v.z);
+              offset = new Vector3(-offset.x, offset.y, -offset.z);
               break;
             case "z+":
-              v = new Vector3(-v.z, v.y, v.x);
+              offset = new Vector3(-offset.z, offset.y, offset.x);
               break;
             case "z-":
-              v = new Vector3(v.z, v.y, -v.x);
+              offset = new Vector3(offset.z, offset.y, -offset.x);
               break;
             default:
               throw new ArgumentException();
           }
-          node["offsetx"] = v.x;
-          node["offsety"] = v.y;
-          node["offsetz"] = v.z;
+          node["offsetx"] = offset.x;
+          node["offsety"] = offset.y;
+          node["offsetz"] = offset.z;
         }
 
         void RotateInjectionPoint(JObject point)
         {
-          Welremex.Vector3Int v = new Welremex.Vector3Int(point.GetAsOrDefault<int>("offsetX", 0), point.GetAsOrDefault<int>("offsetY", 0), point.GetAsOrDefault<int>("offsetZ", 0));
+          Welremex.Vector3Int offset = new Welremex.Vector3Int(point.GetAsOrDefault<int>("offsetX", 0), point.GetAsOrDefault<int>("offsetY", 0), point.GetAsOrDefault<int>("offsetZ", 0));
           switch (suffix)
           {
             case "x+":
-              v = new Welremex.Vector3Int(v.x, v.y, v.z);
+              offset = new Welremex.Vector3Int(offset.x, offset.y, offset.z);
               break;
             case "x-":
-              v = new Welremex.Vector3Int(-v.x, v.y, -v.z);
+              offset = new Welremex.Vector3Int(-offset.x, offset.y, -offset.z);
               break;
             case "z+":
-              v = new Welremex.Vector3Int(-v.z, v.y, v.x);
+              offset = new Welremex.Vector3Int(-offset.z, offset.y, offset.x);
               break;
             case "z-":
-              v = new Welremex.Vector3Int(v.z, v.y, -v.x);
+              offset = new Welremex.Vector3Int(offset.z, offset.y, -offset.x);
               break;
             default:
               throw new ArgumentException();
           }
-          point["offsetX"] = v.x;
-          point["offsetY"] = v.y;
-          point["offsetZ"] = v.z;
+          point["offsetX"] = offset.x;
+          point["offsetY"] = offset.y;
+          point["offsetZ"] = offset.z;
         }
         ItemTypesServer.ItemTypeRaw rotatedChild = ItemTypesServer.BlockRotator.CreateRotatedChildType(suffix, rot, litBaseName, litItemDescription, rotatedSideLit);
         JObject customData = customDataLitOnly.DeepClone() as JObject;
