@@ -838,21 +838,20 @@ public static partial class ItemTypesServer
         JObject meshScale;
         if (parentType.TryGetValue<JObject>("meshScale", out meshScale))
         {
-          Vector3 v = new Vector3(meshScale.GetAsOrDefault<float>("x", 1f), meshScale.GetAsOrDefault<float>("y", 1f), meshScale.GetAsOrDefault<float>("z", 1f));
-          Vector3 vector3 = v;
+          Vector3 scale = new Vector3(meshScale.GetAsOrDefault<float>("x", 1f), meshScale.GetAsOrDefault<float>("y", 1f), meshScale.GetAsOrDefault<float>("z", 1f));
           result["meshScale"] = new JObject()
           {
             {
               "x",
-              vector3.x
+              scale.x
             },
             {
               "y",
-              vector3.y
+              scale.y
             },
             {
               "z",
-              vector3.z
+              scale.z
             }
           };
         }
