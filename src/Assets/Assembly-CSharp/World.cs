@@ -24,13 +24,13 @@ public static class World
 
   public static void RegisterChunk(Chunk chunk) => World.chunks[chunk.Position] = chunk;
 
-  public static Chunk GetChunk(Vector3Int pos) => World.chunks.TryGetValue(pos, out Chunk chunk) ? chunk : (Chunk) null;
+  public static Chunk GetChunk(Vector3Int pos) => World.chunks.TryGetValue(pos, out Chunk chunk) ? chunk : null;
 
   public static bool TryGetChunk(Vector3Int pos, out Chunk chunk) => World.chunks.TryGetValue(pos, out chunk);
 
   public static bool TryGetEntity(Vector3Int pos, out IBlockEntity entity)
   {
-    entity = (IBlockEntity) null;
+    entity = null;
     Chunk chunk;
     BlockEntityTracker.EntityChunk entityChunk;
     return World.TryGetChunk(pos.ToChunk(), out chunk) && chunk.TryGetEntities(out entityChunk) && entityChunk.TryGet(pos.ToChunkLocal(), out entity);
@@ -53,22 +53,22 @@ public static class World
       byteBuilder.Write(player.Rotation.eulerAngles);
       byteBuilder.Write(player.Health);
       byteBuilder.Write(player.HealthMax);
-      int s32 = request.ReadS32();
-      int num = Welremex.Math.Min(ServerManager.HostingSettings.MaxDrawDistance, s32);
-      byteBuilder.Write(num);
-      player.DrawDistance = num;
+      int requestedDrawDistance = request.ReadS32();
+      int drawDistance = Welremex.Math.Min(ServerManager.HostingSettings.MaxDrawDistance, requestedDrawDistance);
+      byteBuilder.Write(drawDistance);
+      player.DrawDistance = drawDistance;
       NetworkWrapper.Send(byteBuilder, player);
     }
   }
 
   public static bool TryGetTypeAt(Vector3Int pos, out ItemTypes.ItemType val)
   {
-    if (World.TryGetTypeAt(pos, out ushort val1))
+    if (World.TryGetTypeAt(pos, out ushort typeIndex))
     {
-      val = ItemTypes.GetType(val1);
+      val = ItemTypes.GetType(typeIndex);
       return true;
     }
-    val = (ItemTypes.ItemType) null;
+    val = null;
     return false;
   }
 
@@ -94,10 +94,10 @@ public static class World
       return false;
     for (int index = 0; index < yCount; ++index)
     {
-      Vector3Int vector3Int = new Vector3Int(bottom.x, bottom.y + index, bottom.z);
-      if (vector3Int.ToChunk() != chunk.Position && !World.TryGetChunk(vector3Int.ToChunk(), out chunk))
+      Vector3Int blockPosition = new Vector3Int(bottom.x, bottom.y + index, bottom.z);
+      if (blockPosition.ToChunk() != chunk.Position && !World.TryGetChunk(blockPosition.ToChunk(), out chunk))
         return false;
-      if (!chunk.TryGetTypeAtLocal(vector3Int.ToChunkLocal(), out results[index + resultsIndex]))
+      if (!chunk.TryGetTypeAtLocal(blockPosition.ToChunkLocal(), out results[index + resultsIndex]))
         return false;
     }
     return true;
@@ -113,41 +113,41 @@ public static class World
   {
     if (list.Count <= 0)
       return 0;
-    int index1 = 0;
-    int index2 = 1;
+    int runStart = 0;
+    int runEnd = 1;
     Vector3Int a = list.GetAt(0).Position.ToChunk();
-    int num = 0;
-    while (index2 < list.Count)
+    int sampledCount = 0;
+    while (runEnd < list.Count)
     {
-      Vector3Int b = list.GetAt(index2).Position.ToChunk();
+      Vector3Int b = list.GetAt(runEnd).Position.ToChunk();
       if (a != b)
       {
         Chunk chunk;
         if (World.TryGetChunk(a, out chunk))
         {
-          num += index2 - index1;
-          chunk.TryGetMultiPreSortedWorld(list, index1, index2);
+          sampledCount += runEnd - runStart;
+          chunk.TryGetMultiPreSortedWorld(list, runStart, runEnd);
         }
-        index1 = index2++;
+        runStart = runEnd++;
         a = b;
       }
       else
-        ++index2;
+        ++runEnd;
     }
-    Chunk chunk1;
-    if (World.TryGetChunk(a, out chunk1))
+    Chunk lastChunk;
+    if (World.TryGetChunk(a, out lastChunk))
     {
-      num += index2 - index1;
-      chunk1.TryGetMultiPreSortedWorld(list, index1, index2);
+      sampledCount += runEnd - runStart;
+      lastChunk.TryGetMultiPreSortedWorld(list, runStart, runEnd);
     }
-    return num;
+    return sampledCount;
   }
 
   public static bool TryIsSolid(Vector3Int pos, out bool result)
   {
     if (World.TryGetTypeAt(pos, out ushort val))
     {
-      result = ItemTypes.Solids[(int) val];
+      result = ItemTypes.Solids[val];
       return true;
     }
     result = false;
@@ -160,7 +160,7 @@ public static class World
     BlockChangeRequestOrigin requestOrigin = new BlockChangeRequestOrigin(),
     ESetBlockFlags flags = ESetBlockFlags.Default)
   {
-    return World.TryChangeBlock(position, (ItemTypes.ItemType) null, ItemTypes.GetType(newType), requestOrigin, flags) == ESetBlockResult.Success;
+    return World.TryChangeBlock(position, null, ItemTypes.GetType(newType), requestOrigin, flags) == ESetBlockResult.Success;
   }
 
   public static bool TryChangeBlock(
@@ -169,7 +169,7 @@ public static class World
     BlockChangeRequestOrigin requestOrigin = new BlockChangeRequestOrigin(),
     ESetBlockFlags flags = ESetBlockFlags.Default)
   {
-    return World.TryChangeBlock(position, (ItemTypes.ItemType) null, type, requestOrigin, flags) == ESetBlockResult.Success;
+    return World.TryChangeBlock(position, null, type, requestOrigin, flags) == ESetBlockResult.Success;
   }
 
   public static ESetBlockResult TryChangeBlock(
@@ -210,14 +210,14 @@ public static class World
     public WorldMultiSampleData(Vector3Int pos)
     {
       this.Position = pos;
-      this.TypeFound = (ushort) 0;
+      this.TypeFound = 0;
       this.Result = World.WorldMultiSampleData.EResult.Default;
     }
 
     public int Compare(World.WorldMultiSampleData x, World.WorldMultiSampleData y)
     {
-      int num = x.Position.ToChunk().CompareTo(y.Position.ToChunk());
-      return num != 0 ? num : x.Position.ToChunkLocal().Index.CompareTo(y.Position.ToChunkLocal().Index);
+      int chunkComparison = x.Position.ToChunk().CompareTo(y.Position.ToChunk());
+      return chunkComparison != 0 ? chunkComparison : x.Position.ToChunkLocal().Index.CompareTo(y.Position.ToChunkLocal().Index);
     }
 
     public enum EResult : ushort
