@@ -102,19 +102,19 @@ public static partial class Players
 
             if (miscJSON.ContainsKey("prio"))
             {
-                var json = ((JToken)miscJSON).Value<JArray>("prio");
+                var json = miscJSON.Value<JArray>("prio");
                 _ActiveColonyPriorities = new ColonyID[json.Count];
                 for (int i = 0; i < json.Count; i++)
                 {
                     _ActiveColonyPriorities[i] = new ColonyID(json[i].Value<int>());
                 }
             }
-            if (!((JToken)miscJSON).Value<bool>("ch"))
+            if (!miscJSON.Value<bool>("ch"))
             {
                 hasEnabledCheats = true;
             }
 
-            if (((JToken)miscJSON).Value<bool>("flight_cheat"))
+            if (miscJSON.Value<bool>("flight_cheat"))
             {
                 hasFlightMode = true;
             }
@@ -338,7 +338,7 @@ public static partial class Players
 
         public JObject GetJSON()
         {
-            JObject obj = new JObject();
+            JObject miscJSON = new JObject();
 
             if (ActiveColonyPriorities.Length > 0)
             {
@@ -347,22 +347,22 @@ public static partial class Players
                 {
                     array.Add(new JValue(ActiveColonyPriorities[i].Value));
                 }
-                obj["prio"] = array;
+                miscJSON["prio"] = array;
             }
 
-            Inventory.SaveJSON(obj);
+            Inventory.SaveJSON(miscJSON);
             if (!HasEnabledCheats)
             {
-                obj["ch"] = true;
+                miscJSON["ch"] = true;
             }
 
             if (hasFlightMode)
             {
-                obj["flight_cheat"] = true;
+                miscJSON["flight_cheat"] = true;
             }
 
-            ModLoader.Callbacks.OnSavingPlayer.Invoke(obj, this);
-            return obj;
+            ModLoader.Callbacks.OnSavingPlayer.Invoke(miscJSON, this);
+            return miscJSON;
         }
 
         public void UpdateScore()
