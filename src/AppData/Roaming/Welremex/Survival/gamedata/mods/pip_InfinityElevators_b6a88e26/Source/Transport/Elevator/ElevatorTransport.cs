@@ -187,7 +187,7 @@ namespace Transport.Elevator
                                 Position.Vector, Rotation, Settings.MeshedSettings, UpdateDelayMS
                                 );
                             LastSendRealTime = Time.SecondsSinceStartDoubleThisFrame;
-                            NextUpdate = NextUpdate.Add((long)UpdateDelayMS);
+                            NextUpdate = NextUpdate.Add(UpdateDelayMS);
                             toUpdate = BlocksPerUpdate;
                         }
                         break;
@@ -198,7 +198,7 @@ namespace Transport.Elevator
                                 Position.Vector, Rotation, Settings.MeshedSettings, UpdateDelayMS
                                 );
                             LastSendRealTime = Time.SecondsSinceStartDoubleThisFrame;
-                            NextUpdate = NextUpdate.Add((long)(UpdateDelayMS * 4));
+                            NextUpdate = NextUpdate.Add(UpdateDelayMS * 4);
                             GatewayArrived = true;
                             break;
                         }
@@ -221,7 +221,7 @@ namespace Transport.Elevator
                             Position.Vector, Rotation, Settings.MeshedSettings, UpdateDelayMS
                             );
                         LastSendRealTime = Time.SecondsSinceStartDoubleThisFrame;
-                        NextUpdate = NextUpdate.Add((long)(UpdateDelayMS * 2));
+                        NextUpdate = NextUpdate.Add(UpdateDelayMS * 2);
                         GatewayArrived = true;
                         break;
                 }
@@ -444,8 +444,8 @@ namespace Transport.Elevator
 
                 ElevatorManager i = ElevatorManager.Instance;
                 for (int it = 0; it < transports.Count; ++it) {
-                    if (transports[it] is not JObject obj
-                        || !obj.TryGetValue("type", out token)
+                    if (transports[it] is not JObject transportJSON
+                        || !transportJSON.TryGetValue("type", out token)
                         || token.Type != JTokenType.String
                         || token.Value<string>() != "elevator"
                         ) continue;
@@ -453,15 +453,15 @@ namespace Transport.Elevator
                     try
                     {
                         if (!TryReadVector("position", out Vector3Int position)) continue;
-                        EELevatorDirection direction = (EELevatorDirection)obj.Value<int>("direction");
-                        if (!TryGetPlayer(new PlayerIDShort(obj.Value<int>("player")), out Player player)
+                        EELevatorDirection direction = (EELevatorDirection)transportJSON.Value<int>("direction");
+                        if (!TryGetPlayer(new PlayerIDShort(transportJSON.Value<int>("player")), out Player player)
                             ) continue;
-                        ItemTypes.ItemType gatewayType = ItemTypes.GetType(obj.Value<ushort>("gatewayItemType"));
+                        ItemTypes.ItemType gatewayType = ItemTypes.GetType(transportJSON.Value<ushort>("gatewayItemType"));
                         if (!i.TryGetGatewayConfig(gatewayType, out GatewayConfig gateCfg)
                             || !i.ElevatorSettingsLUT.TryGetValue(gateCfg.VehicleSettingsID, out ElevatorSettings vSet)
                             ) continue;
                         bool didReverse = false;
-                        if (obj.TryGetValue("didReverse", out JToken value)) {
+                        if (transportJSON.TryGetValue("didReverse", out JToken value)) {
                             didReverse = value.Value<bool>();
                         }
 
@@ -472,7 +472,7 @@ namespace Transport.Elevator
                         
                         bool TryReadVector (string key, out Vector3Int result)
                         {
-                            if (obj.TryGetValue(key, out JToken token)
+                            if (transportJSON.TryGetValue(key, out JToken token)
                                 && token is JArray jArray
                                 ) {
                                 result = new Vector3Int(
