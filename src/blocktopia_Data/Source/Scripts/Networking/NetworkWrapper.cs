@@ -160,12 +160,12 @@ public static class NetworkWrapper
 
             case ServerMessageType.SetName:
                 Players.SetName(sender, data);
-                using (ByteBuilder byteBuilder2 = ByteBuilder.Get())
+                using (ByteBuilder packet = ByteBuilder.Get())
                 {
-                    byteBuilder2.Write(ClientMessageType.SetNetworkedName);
-                    byteBuilder2.WriteVariable(sender.ID.ID.ID);
-                    byteBuilder2.Write(sender.Name);
-                    Players.SendToAllBut(byteBuilder2, sender);
+                    packet.Write(ClientMessageType.SetNetworkedName);
+                    packet.WriteVariable(sender.ID.ID.ID);
+                    packet.Write(sender.Name);
+                    Players.SendToAllBut(packet, sender);
                 }
                 break;
 
@@ -198,10 +198,10 @@ public static class NetworkWrapper
                 
                 Send(NPCType.GetServerPacket(), sender);
 
-                using (ByteBuilder byteBuilder3 = ByteBuilder.Get())
+                using (ByteBuilder packet = ByteBuilder.Get())
                 {
-                    byteBuilder3.Write(ClientMessageType.LoadingFinalized);
-                    Send(byteBuilder3, sender);
+                    packet.Write(ClientMessageType.LoadingFinalized);
+                    Send(packet, sender);
                 }
                 break;
 
@@ -299,9 +299,9 @@ public static class NetworkWrapper
     static void ProcessChangedNetworkUIStorage(ByteReader data, Players.Player player)
     {
         string id = data.ReadString();
-        JObject obj = JSONHelper.DeserializeToToken(data) as JObject;
+        JObject storage = JSONHelper.DeserializeToToken(data) as JObject;
 
-        ModLoader.Callbacks.OnPlayerChangedNetworkUIStorage.Invoke((player, obj, id));
+        ModLoader.Callbacks.OnPlayerChangedNetworkUIStorage.Invoke((player, storage, id));
     }
 
     static void ProcessRequestNPCName(Players.Player player, ByteReader data)
@@ -335,24 +335,24 @@ public static class NetworkWrapper
         {
             case SelectionType.MakeArea:
                 string jobname = data.ReadString();
-                Vector3Int p3 = data.ReadVector3Int();
-                Vector3Int p2 = data.ReadVector3Int();
+                Vector3Int min = data.ReadVector3Int();
+                Vector3Int max = data.ReadVector3Int();
                 var colony = GetColony();
 
-                AreaJobTracker.CreateNewAreaJob(jobname, colony, p3, p2);
+                AreaJobTracker.CreateNewAreaJob(jobname, colony, min, max);
                 break;
             case SelectionType.MakeAreaWithSubArgument:
                 string jobname2 = data.ReadString();
                 JObject arg = JSONHelper.DeserializeToToken(data) as JObject;
-                Vector3Int p4 = data.ReadVector3Int();
-                Vector3Int p5 = data.ReadVector3Int();
+                Vector3Int min2 = data.ReadVector3Int();
+                Vector3Int max2 = data.ReadVector3Int();
                 var colony2 = GetColony();
 
                 if (!arg.ContainsKey("shape"))
                     arg["shape"] = (int)Jobs.CommandToolManager.ConstructionMenuHelper.GetShape(player);
                 Jobs.CommandToolManager.ConstructionMenuHelper.AddSelectedTypes(player, arg);
 
-                AreaJobTracker.CreateNewAreaJob(jobname2, arg, colony2, p4, p5);
+                AreaJobTracker.CreateNewAreaJob(jobname2, arg, colony2, min2, max2);
                 break;
             case SelectionType.AreaDeletion:
                 AreaJobTracker.TryRemoveJobRequest(player, data.ReadVariableInt());
@@ -506,8 +506,8 @@ public static class NetworkWrapper
             {
                 if (weapon.TryGetAs("damage", out float dmg))
                     weapondata.Damage = dmg;
-                if (weapon.TryGetAs("hitForce", out float str))
-                    weapondata.HitForce = str;
+                if (weapon.TryGetAs("hitForce", out float hitForce))
+                    weapondata.HitForce = hitForce;
             }
             WeaponDamages[(ushort)itemIndex] = weapondata;
         }
