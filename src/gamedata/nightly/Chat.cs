@@ -384,11 +384,11 @@ namespace Chatting
 				output.Add(CleanupString(chatItem.Substring(lastIndex, (index - lastIndex))));
 		}
 
-		private static string CleanupString(string str)
+		private static string CleanupString(string token)
 		{
 			bool toClean = false;
-			for (int i = 0; i < str.Length; i++)
-				if (str[i] == '\t' || str[i] == '\n' || str[i] == '\r' || str[i] == '\f')
+			for (int i = 0; i < token.Length; i++)
+				if (token[i] == '\t' || token[i] == '\n' || token[i] == '\r' || token[i] == '\f')
 				{
 					toClean = true;
 					break;
@@ -396,12 +396,12 @@ namespace Chatting
 
 			if (toClean)
 			{
-				str = str.Replace("\t", string.Empty);
-				str = str.Replace("\n", string.Empty);
-				str = str.Replace("\r", string.Empty);
-				str = str.Replace("\f", string.Empty);
+				token = token.Replace("\t", string.Empty);
+				token = token.Replace("\n", string.Empty);
+				token = token.Replace("\r", string.Empty);
+				token = token.Replace("\f", string.Empty);
 			}
-			return str;
+			return token;
 		}
 
 		private static readonly List<string> commandSplits = new List<string>();
@@ -434,7 +434,7 @@ namespace Chatting
 		public static void Initialize()
 		{
 			foreach (System.Type t in
-				ModLoader.LoadedMods.Where(ass => ass.HasAssembly).SelectMany(ass => ass.LoadedAssemblyTypes)
+				ModLoader.LoadedMods.Where(mod => mod.HasAssembly).SelectMany(mod => mod.LoadedAssemblyTypes)
 					.Where(type => type != null && !type.IsAbstract && typeof(IChatCommand).IsAssignableFrom(type) && type.GetCustomAttribute<ChatCommandAutoLoader>(false) != null))
 			{
 				RegisterCommand(System.Activator.CreateInstance(t) as IChatCommand);
