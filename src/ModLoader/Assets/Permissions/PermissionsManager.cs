@@ -25,12 +25,12 @@ public static class PermissionsManager
                 var group = new PermissionsGroup();
                 
                 if(includes != null)
-                    foreach(var str in includes)
-                        group.AddGroupLoading(str);
+                    foreach(var includedGroup in includes)
+                        group.AddGroupLoading(includedGroup);
 
                 if(permissions != null)
-                    foreach(var str in permissions)
-                        group.AddPermission(str);
+                    foreach(var permission in permissions)
+                        group.AddPermission(permission);
 
                 return group;
             }
@@ -145,7 +145,7 @@ public static class PermissionsManager
             public override PermissionsList ReadJson(JsonReader reader, Type objectType, PermissionsList existingValue, bool hasExistingValue, JsonSerializer serializer)
             {
                 var list = serializer.Deserialize<List<string>>(reader);
-                return new PermissionsList(list.Select(str => (Permission)str).ToList());
+                return new PermissionsList(list.Select(permission => (Permission)permission).ToList());
             }
 
             public override void WriteJson(JsonWriter writer, PermissionsList value, JsonSerializer serializer)
@@ -306,23 +306,23 @@ public static class PermissionsManager
 
             Users = new Dictionary<CSteamID, PermissionsGroup>();
 
-            var savegamePath2 = $"gamedata/savegames/{ServerManager.WorldName}/permissionusers.json";
-            if (File.Exists(savegamePath2) &&
-                JSONHelper.Deserialize(savegamePath2, out Dictionary<string, PermissionsGroup> userList))
+            var usersPath = $"gamedata/savegames/{ServerManager.WorldName}/permissionusers.json";
+            if (File.Exists(usersPath) &&
+                JSONHelper.Deserialize(usersPath, out Dictionary<string, PermissionsGroup> userList))
             {
                 foreach (var pair in userList)
                 {
                     try
                     {
-                        UInt64 i = 0;
+                        UInt64 steamID = 0;
                         if (pair.Key.Contains('.'))
-                            i = UInt64.Parse(pair.Key.Split('.')[1]);
+                            steamID = UInt64.Parse(pair.Key.Split('.')[1]);
                         else
-                            i = UInt64.Parse(pair.Key);
+                            steamID = UInt64.Parse(pair.Key);
 
-                        if (i == 0)
+                        if (steamID == 0)
                             continue;
-                        Users.Add(new CSteamID(i), pair.Value);
+                        Users.Add(new CSteamID(steamID), pair.Value);
                     }
                     catch(Exception e)
                     {
@@ -430,9 +430,9 @@ public static class PermissionsManager
             group.AddGroup(newGroup);
         else
         {
-            var newGroup2 = DefaultNormal.Copy();
-            newGroup2.AddGroup(newGroup);
-            Users[player.ID.SteamID] = newGroup2;
+            var userGroup = DefaultNormal.Copy();
+            userGroup.AddGroup(newGroup);
+            Users[player.ID.SteamID] = userGroup;
         }
 
         SaveUsers();
@@ -463,9 +463,9 @@ public static class PermissionsManager
             group.SetGroup(newGroup);
         else
         {
-            var newGroup2 = DefaultNormal.Copy();
-            newGroup2.SetGroup(newGroup);
-            Users[player.ID.SteamID] = newGroup2;
+            var userGroup = DefaultNormal.Copy();
+            userGroup.SetGroup(newGroup);
+            Users[player.ID.SteamID] = userGroup;
         }
 
         SaveUsers();
@@ -496,9 +496,9 @@ public static class PermissionsManager
             group.RemoveGroup(groupToRemove);
         else
         {
-            var newGroup2 = DefaultNormal.Copy();
-            newGroup2.RemoveGroup(groupToRemove);
-            Users[player.ID.SteamID] = newGroup2;
+            var userGroup = DefaultNormal.Copy();
+            userGroup.RemoveGroup(groupToRemove);
+            Users[player.ID.SteamID] = userGroup;
         }
 
         SaveUsers();
