@@ -98,10 +98,10 @@ namespace DebugState
                 List<DamagingItem> list = new List<DamagingItem>();
                 list.AddRange(
                    ServerManager.BlockEntityCallbacks.AutoLoadedInstances
-                                .Select(obj => obj as BlockJobManager<GuardJobInstance>)
-                                .Where(obj => obj != null)
+                                .Select(instance => instance as BlockJobManager<GuardJobInstance>)
+                                .Where(manager => manager != null)
                                 .Select(manager => manager.Settings as GuardJobSettings)
-                                .Where(obj => obj != null && obj.ShootItem.Count > 0)
+                                .Where(settings => settings != null && settings.ShootItem.Count > 0)
                                 .Select(settings => new DamagingItem()
                                 {
                                     Damage = GetDamage(settings),
@@ -273,12 +273,12 @@ namespace DebugState
                         row[2] = CostPerScience.TryGetValue(node.Research.AssignedKey, out float cost) ? ((long)cost).ToString() : " ?? ";
 
                         //now calculate sum cost
-                        (var names, var sum) = GetSumCost(node);
-                        row[3] = sum.HasValue ? ((long)(names.Sum(entry => CostPerScience[entry]))).ToString() : " ?? ";
+                        (var sumKeys, var sum) = GetSumCost(node);
+                        row[3] = sum.HasValue ? ((long)(sumKeys.Sum(entry => CostPerScience[entry]))).ToString() : " ?? ";
 
                         //now calculate max if/or
-                        (var names2, var max) = GetMaxCost(node);
-                        row[4] = max.HasValue ? ((long)(names2.Sum(entry => CostPerScience[entry]))).ToString() : " ?? ";
+                        (var maxKeys, var max) = GetMaxCost(node);
+                        row[4] = max.HasValue ? ((long)(maxKeys.Sum(entry => CostPerScience[entry]))).ToString() : " ?? ";
                     }
                     else
                     {
@@ -387,8 +387,8 @@ namespace DebugState
 
                             for (int i = 0; i < cost.RecursiveSources.Count; i++)
                             {
-                                var row2 = table.GetRow(index++);
-                                row2[0] = cost.RecursiveSources[i].ToString();
+                                var sourceRow = table.GetRow(index++);
+                                sourceRow[0] = cost.RecursiveSources[i].ToString();
                             }
                         }
                         index += 2; //empty space for remaining requirements to look nice in a sheet
@@ -432,7 +432,7 @@ namespace DebugState
                             {
                                 int amountNeeded = manual.ItemsIn.Where(item => item.Node == node).Sum(item => item.Amount);
 
-                                maxpoints = System.Math.Max(points / (float)amountNeeded, maxpoints);
+                                maxpoints = System.Math.Max(points / amountNeeded, maxpoints);
                             }
                         }
                     }
