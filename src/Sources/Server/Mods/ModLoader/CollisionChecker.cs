@@ -331,11 +331,11 @@ namespace Transport
                 source.Object.OnColliderChangeNearby();
             }
 
-            private static void RepurposeObject(GameObject obj, Vector3Int position, BoundsPip box)
+            private static void RepurposeObject(GameObject existingObject, Vector3Int position, BoundsPip box)
             {
-                obj.transform.position = position.Vector + box.Center;
-                var col = obj.GetComponent<BoxCollider>();
-                col.size = box.Size;
+                existingObject.transform.position = position.Vector + box.Center;
+                var collider = existingObject.GetComponent<BoxCollider>();
+                collider.size = box.Size;
             }
 
             static Collider()
