@@ -43,12 +43,12 @@ namespace BlockEntities
         public void SearchAssembliesForAutoLoaders()
         {
             var entities = ModLoader.LoadedMods
-                .Where(ass => ass.HasAssembly)
-                .SelectMany(ass => ass.LoadedAssemblyTypes)
+                .Where(mod => mod.HasAssembly)
+                .SelectMany(mod => mod.LoadedAssemblyTypes)
                 .Where(type => type != null && !type.IsAbstract && type.GetCustomAttribute<BlockEntityAutoLoaderAttribute>(false) != null)
                 .OrderBy(type => type.GetCustomAttribute<BlockEntityAutoLoaderAttribute>(false).CallbackSortIndex)
                 .Select(type => TryCreateInstance(type) as IEntityManager)
-                .Where(obj => obj != null)
+                .Where(manager => manager != null)
                 .ToArray();
 
             RegisterEntityManager(entities);
@@ -179,20 +179,20 @@ namespace BlockEntities
 
         public void TriggerOnChunkLoad(Chunk chunk)
         {
-            BlockEntityCallbacks data_local = this;
-            chunk.ForeachData(Internal_ChunkLoadedDelegate, ref data_local);
+            BlockEntityCallbacks callbacks = this;
+            chunk.ForeachData(Internal_ChunkLoadedDelegate, ref callbacks);
         }
 
         public void TriggerOnChunkLoad(Chunk chunk, ByteReader dataReader)
         {
-            (BlockEntityCallbacks callbacks, ByteReader reader, ushort nextOffset) data_local = (this, dataReader, dataReader.ReadVariableUShort());
-            chunk.ForeachData(Internal_ChunkLoadedWithDataDelegate, ref data_local);
+            (BlockEntityCallbacks callbacks, ByteReader reader, ushort nextOffset) loadState = (this, dataReader, dataReader.ReadVariableUShort());
+            chunk.ForeachData(Internal_ChunkLoadedWithDataDelegate, ref loadState);
         }
 
         public void TriggerOnChunkUnload(Chunk chunk)
         {
-            BlockEntityCallbacks data_local = this;
-            chunk.ForeachData(Internal_ChunkUnloadedDelegate, ref data_local);
+            BlockEntityCallbacks callbacks = this;
+            chunk.ForeachData(Internal_ChunkUnloadedDelegate, ref callbacks);
         }
 
         private static void Internal_ChunkLoadedCallback(ref Chunk.DataIteration iteration, ref BlockEntityCallbacks data)
@@ -275,19 +275,19 @@ namespace BlockEntities
             }
         }
 
-        internal static void DataReadingMover(ref Chunk.DataIteration iteration_local, ref (BlockEntityCallbacks callbacks, ByteReader reader, ushort nextOffset) data_local)
+        internal static void DataReadingMover(ref Chunk.DataIteration iteration, ref (BlockEntityCallbacks callbacks, ByteReader reader, ushort nextOffset) data)
         {
-            int end = iteration_local.DataOffset + iteration_local.DataCount;
-            for (int offset = iteration_local.DataOffset; offset < end; offset++)
+            int end = iteration.DataOffset + iteration.DataCount;
+            for (int offset = iteration.DataOffset; offset < end; offset++)
             {
-                if (offset != data_local.nextOffset)
+                if (offset != data.nextOffset)
                     continue;
 
-                int length = (int)data_local.reader.ReadVariableUInt();
-                data_local.reader.IncrementPosition(length);
+                int length = (int)data.reader.ReadVariableUInt();
+                data.reader.IncrementPosition(length);
 
-                if (!data_local.reader.AtEnd)
-                    data_local.nextOffset += data_local.reader.ReadVariableUShort();
+                if (!data.reader.AtEnd)
+                    data.nextOffset += data.reader.ReadVariableUShort();
             }
         }
 
