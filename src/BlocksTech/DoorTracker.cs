@@ -349,15 +349,15 @@ namespace BlockEntities.Implementations.Door
                                 .ToDictionary(pair => pair.type, pair => pair.door);
 
             DoorPositionCallbackID = ServerManager.BlockEntityCallbacks.EntityPositionCallbacks.RegisterDelegate(
-                (pos, obj) =>
+                (pos, entity) =>
                 {
-                    if (obj is NPC.NPCBase npc)
+                    if (entity is NPC.NPCBase npc)
                     {
                         if (Doors.TryGetValue(pos, out DoorInstance door) && door.Type.IsNPCUsable)
                             door.onNPCEntry(new BlockChangeRequestOrigin(npc.Colony), pos);
                         return;
                     }
-                    else if (obj is Monsters.Zombie zombie)
+                    else if (entity is Monsters.Zombie zombie)
                     {
                         if (Doors.TryGetValue(pos, out DoorInstance door) && door.Type.IsNPCUsable)
                         {
