@@ -19,7 +19,7 @@ namespace Chatting.Commands {
 	[ChatCommandAutoLoader]
 	public class Debug : IChatCommand {
 		public bool TryDoCommand(Players.Player player, string chatItem, List<string> splits) {
-			bool CheckPermission(string str, bool needsAchievementsDisabled) => PermissionsManager.CheckAndWarnPermission(player, (PermissionsManager.Permission)str, needsAchievementsDisabled);
+			bool CheckPermission(string permission, bool needsAchievementsDisabled) => PermissionsManager.CheckAndWarnPermission(player, permission, needsAchievementsDisabled);
 			if (splits.Count <= 1 || splits[0] != "/debug")
 				return false;
 			switch (splits[1]) {
@@ -406,12 +406,12 @@ namespace Chatting.Commands {
 		public static void Drain(Vector3Int start, int chunkrange) {
 			chunkrange = Welremex.Math.Clamp(chunkrange, 0, 10);
 			var chunkPosition = start.ToChunk();
-			var block1 = chunkPosition - new Vector3Int(16, 16, 16) * chunkrange;
-			var block2 = chunkPosition + new Vector3Int(16, 16, 16) * chunkrange;
+			var minChunk = chunkPosition - new Vector3Int(16, 16, 16) * chunkrange;
+			var maxChunk = chunkPosition + new Vector3Int(16, 16, 16) * chunkrange;
 			var actions = new Queue<Func<int>>();
-			for (int x = block1.x; x <= block2.x; x += 16) {
-				for (int y = block1.y; y <= block2.y; y += 16) {
-					for (int z = block1.z; z <= block2.z; z += 16) {
+			for (int x = minChunk.x; x <= maxChunk.x; x += 16) {
+				for (int y = minChunk.y; y <= maxChunk.y; y += 16) {
+					for (int z = minChunk.z; z <= maxChunk.z; z += 16) {
 						int cX = x;
 						int cY = y;
 						int cZ = z;
