@@ -107,14 +107,14 @@ namespace Notifications
 			notif.ID = id;
 
 			JToken inner;
-			if (json is JObject obj && obj.TryGetValue("keys", out inner) && inner is JArray innerArray)
+			if (json is JObject root && root.TryGetValue("keys", out inner) && inner is JArray innerArray)
 			{
 				if (innerArray.Count >= 1)
 				{
 					notif.Entries = new StructList<Entry>(innerArray.Count);
 					for (int i = 0; i < innerArray.Count; i++)
-						if (innerArray[i] is JObject inner2)
-							notif.Entries.Add(new Entry { Date = TimeCycle.GameTimeSpan.FromGameTicks(inner2.Value<long>("date")), Key = new ScienceKey(inner2.Value<uint>("idx")) });
+						if (innerArray[i] is JObject entry)
+							notif.Entries.Add(new Entry { Date = TimeCycle.GameTimeSpan.FromGameTicks(entry.Value<long>("date")), Key = new ScienceKey(entry.Value<uint>("idx")) });
 				}
 			}
 
@@ -229,14 +229,14 @@ namespace Notifications
 			notif.ColonyID = new ColonyID(json.Value<int>("cid"));
 
 			JToken inner;
-			if (json is JObject obj && obj.TryGetValue("states", out inner) && inner is JArray innerArray)
+			if (json is JObject root && root.TryGetValue("states", out inner) && inner is JArray innerArray)
 			{
 				if (innerArray.Count >= 1)
 				{
 					notif.SiegeModes = new StructList<SiegeMode>(innerArray.Count);
 					for (int i = 0; i < innerArray.Count; i++)
-						if (innerArray[i] is JObject inner2)
-							notif.SiegeModes.Add(new SiegeMode { NewStateEnabled = inner2.Value<bool>("state"), Time = TimeCycle.GameTimeSpan.FromGameTicks(inner2.Value<long>("time")) });
+						if (innerArray[i] is JObject entry)
+							notif.SiegeModes.Add(new SiegeMode { NewStateEnabled = entry.Value<bool>("state"), Time = TimeCycle.GameTimeSpan.FromGameTicks(entry.Value<long>("time")) });
 				}
 			}
 
