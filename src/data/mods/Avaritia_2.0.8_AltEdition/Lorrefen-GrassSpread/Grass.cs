@@ -31,20 +31,20 @@ namespace BlockEntities.Implementations
             ICollection<ItemTypes.ItemType> allTypes = ItemTypes._TypeByUShort.Values;
             foreach (ItemTypes.ItemType type in allTypes)
             {
-                if (type.HasBehaviour("grassspread", out var jObject))
+                if (type.HasBehaviour("grassspread", out var config))
                 {
                     try
                     {
                         GrassEntry entry = default(GrassEntry);
-                        entry.DelayGameHours = jObject.GetAsOrDefault("delayGameHours", 10f);
+                        entry.DelayGameHours = config.GetAsOrDefault("delayGameHours", 10f);
                         entry.SourceType = type;
-                        entry.TargetTypes = (from type2 in jObject["targetTypes"].AsJEnumerable()
-                                             select ItemTypes.GetType(type2.Value<string>())).ToArray();
-                        entry.SpreadUp = jObject.GetAsOrDefault("spreadUp", defaultValue: true);
-                        entry.SpreadDown = jObject.GetAsOrDefault("spreadDown", defaultValue: true);
-                        entry.SpreadStraight = jObject.GetAsOrDefault("spreadStraight", defaultValue: true);
-                        entry.RequireAirAbove = jObject.GetAsOrDefault("requireAirAbove", defaultValue: true);
-                        entry.SpreadInDirtFarm = jObject.GetAsOrDefault("spreadInDirtFarm", defaultValue: true);
+                        entry.TargetTypes = (from targetType in config["targetTypes"].AsJEnumerable()
+                                             select ItemTypes.GetType(targetType.Value<string>())).ToArray();
+                        entry.SpreadUp = config.GetAsOrDefault("spreadUp", defaultValue: true);
+                        entry.SpreadDown = config.GetAsOrDefault("spreadDown", defaultValue: true);
+                        entry.SpreadStraight = config.GetAsOrDefault("spreadStraight", defaultValue: true);
+                        entry.RequireAirAbove = config.GetAsOrDefault("requireAirAbove", defaultValue: true);
+                        entry.SpreadInDirtFarm = config.GetAsOrDefault("spreadInDirtFarm", defaultValue: true);
                         Grasses.Add(ref entry);
                     }
                     catch (Exception e)
@@ -68,7 +68,7 @@ namespace BlockEntities.Implementations
                 }
                 if (locations.Add(data.UpdatePosition))
                 {
-                    locationsToCheck.Add(TimeCycle.TotalHours + (double)entry.DelayGameHours, data.UpdatePosition);
+                    locationsToCheck.Add(TimeCycle.TotalHours + entry.DelayGameHours, data.UpdatePosition);
                 }
                 break;
             }
@@ -84,7 +84,7 @@ namespace BlockEntities.Implementations
                 }
                 if (locations.Add(blockPosition))
                 {
-                    locationsToCheck.Add(TimeCycle.TotalHours + (double)entry.DelayGameHours, blockPosition);
+                    locationsToCheck.Add(TimeCycle.TotalHours + entry.DelayGameHours, blockPosition);
                 }
                 break;
             }
@@ -153,13 +153,13 @@ namespace BlockEntities.Implementations
                 {
                     using (ByteReader byteReader = ByteReader.Get(bytes.Array, 0, bytes.Length))
                     {
-                        using (ByteReader byteReader2 = byteReader.ReadCompressed())
+                        using (ByteReader decompressedReader = byteReader.ReadCompressed())
                         {
-                            int num = byteReader2.ReadS32();
-                            for (int i = 0; i < num; i++)
+                            int count = decompressedReader.ReadS32();
+                            for (int i = 0; i < count; i++)
                             {
-                                double key = byteReader2.ReadF64();
-                                Vector3Int location = byteReader2.ReadVariableVector3Int();
+                                double key = decompressedReader.ReadF64();
+                                Vector3Int location = decompressedReader.ReadVariableVector3Int();
                                 if (locations.Add(location))
                                 {
                                     locationsToCheck.Add(key, location);
@@ -172,18 +172,18 @@ namespace BlockEntities.Implementations
 
             public void OnAutoSaveWorld()
             {
-                using (ByteBuilder bb = ByteBuilder.Get())
+                using (ByteBuilder uncompressed = ByteBuilder.Get())
                 {
-                    bb.Write(locationsToCheck.Count);
+                    uncompressed.Write(locationsToCheck.Count);
                     for (int i = 0; i < locationsToCheck.Count; i++)
                     {
-                        bb.Write(locationsToCheck.PeekKeyAtIndex(i));
-                        bb.WriteVariable(locationsToCheck.PeekValueAtIndex(i));
+                        uncompressed.Write(locationsToCheck.PeekKeyAtIndex(i));
+                        uncompressed.WriteVariable(locationsToCheck.PeekValueAtIndex(i));
                     }
-                    using (ByteBuilder byteBuilder = ByteBuilder.Get())
+                    using (ByteBuilder compressed = ByteBuilder.Get())
                     {
-                        byteBuilder.WriteCompressed(bb);
-                        ServerManager.SaveManager.WorldDataBase.SetWorldKeyValue("grassspread", byteBuilder);
+                        compressed.WriteCompressed(uncompressed);
+                        ServerManager.SaveManager.WorldDataBase.SetWorldKeyValue("grassspread", compressed);
                     }
                 }
             }
@@ -201,7 +201,7 @@ namespace BlockEntities.Implementations
                     Vector3Int location = locationsToCheck.ExtractValueMin();
                     if (!World.TryGetTypeAt(location, out ItemTypes.ItemType result))
                     {
-                        locationsToCheck.Add(key + (double)Welremex.Random.NextFloat(3f, 7f), location);
+                        locationsToCheck.Add(key + Welremex.Random.NextFloat(3f, 7f), location);
                         continue;
                     }
                     locations.Remove(location);
