@@ -20,16 +20,16 @@ public static class VersionTracker
 		if (File.Exists(path))
 		{
 			Version previous;
-			string text = null;
+			string versionText = null;
 			try
 			{
-				text = JObject.Parse(File.ReadAllText(path)).Value<string>("version");
+				versionText = JObject.Parse(File.ReadAllText(path)).Value<string>("version");
 			}
 			catch (Exception exception)
 			{
 				Log.WriteException("Could not read version file " + path, exception);
 			}
-			if (Version.TryParse(text, out previous))
+			if (Version.TryParse(versionText, out previous))
 			{
 				updaters.Sort((a, b) => a.version.IsNewerThan(b.version) ? 1 : (b.version.IsNewerThan(a.version) ? -1 : 0));
 				for (int i = 0; i < updaters.Count; i++)
