@@ -119,8 +119,8 @@ namespace Networking
                             Task[] toWait = new Task[ExistingMappings.Count];
                             for (int i = 0; i < ExistingMappings.Count; i++)
                             {
-                                var (device, mp) = ExistingMappings[i];
-                                toWait[i] = device.DeletePortMapAsync(mp);
+                                var (device, mapping) = ExistingMappings[i];
+                                toWait[i] = device.DeletePortMapAsync(mapping);
                             }
 
                             // Calculate the remaining time after the game has deleted their existing mappings
@@ -612,7 +612,7 @@ namespace Networking
                 SteamNetConnectionRealTimeLaneStatus_t laneStat = new SteamNetConnectionRealTimeLaneStatus_t();
                 EResult result = SteamGameServerNetworkingSockets.GetConnectionRealTimeStatus(connection, ref stat, 0/*lanes*/, ref laneStat);
                 // buffer the stream to usefill it up to our in-progress sending buffer size (and a bit extra to account for odd timing)
-                int maxBufferToAdd = (int)(SEND_BYTES_BUFFER - (stat.m_cbPendingReliable + stat.m_cbPendingUnreliable) - (32 * 1024));
+                int maxBufferToAdd = SEND_BYTES_BUFFER - (stat.m_cbPendingReliable + stat.m_cbPendingUnreliable) - (32 * 1024);
 
                 if (result == EResult.k_EResultNoConnection)
                 {
@@ -646,7 +646,7 @@ namespace Networking
                 SteamNetConnectionRealTimeStatus_t stat = new SteamNetConnectionRealTimeStatus_t();
                 SteamNetConnectionRealTimeLaneStatus_t laneStat = new SteamNetConnectionRealTimeLaneStatus_t();
                 EResult result = SteamGameServerNetworkingSockets.GetConnectionRealTimeStatus(connection, ref stat, 0/*lanes*/, ref laneStat);
-                int maxBufferToAdd = (int)(SEND_BYTES_BUFFER - (stat.m_cbPendingReliable + stat.m_cbPendingUnreliable) - (32 * 1024));
+                int maxBufferToAdd = SEND_BYTES_BUFFER - (stat.m_cbPendingReliable + stat.m_cbPendingUnreliable) - (32 * 1024);
 
                 if (result == EResult.k_EResultNoConnection)
                 {
