@@ -189,9 +189,9 @@ public static class Localization
 		{
 			return;
 		}
-		if (token is JObject obj)
+		if (token is JObject group)
 		{
-			foreach (JProperty property in obj.Properties())
+			foreach (JProperty property in group.Properties())
 			{
 				AddEntries(section, property.Value, prefix == null ? property.Name : prefix + "." + property.Name);
 			}
