@@ -819,7 +819,7 @@ public static class ServerManager {
         else
             seed = WorldSettings.Seed;
 
-        JObject value = new JObject() {
+        JObject worldObject = new JObject() {
             { "version", 1 },
             { "difficultyKey", WorldSettings.DifficultyKey },
             { "difficultyIsLocked", WorldSettings.DifficultyIsLocked },
@@ -827,9 +827,9 @@ public static class ServerManager {
             { "spawnPosition", GetToken(WorldSettings.SpawnPosition) },
             { "spawnRotation", GetToken(WorldSettings.SpawnRotation) }
         };
-        value["seed"] = seed;
+        worldObject["seed"] = seed;
 
-        SaveManager.WorldDataBase.SetWorldKeyValue("world", value);
+        SaveManager.WorldDataBase.SetWorldKeyValue("world", worldObject);
 
 
 
@@ -1188,9 +1188,9 @@ public static class ServerManager {
         if (SaveManager?.WorldDataBase == null)
             return;
         
-        JObject value = new JObject();
-        ModLoader.Callbacks.OnSaveWorldMisc.Invoke(value);
-        SaveManager.WorldDataBase.SetWorldKeyValue("misc", value);
+        JObject miscObject = new JObject();
+        ModLoader.Callbacks.OnSaveWorldMisc.Invoke(miscObject);
+        SaveManager.WorldDataBase.SetWorldKeyValue("misc", miscObject);
     }
 
     [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterItemTypesDefined, "welremex.server.completeloadmiscworld")]
@@ -1200,9 +1200,9 @@ public static class ServerManager {
     {
         if (SaveManager.WorldDataBase.TryGetWorldKeyValue("misc", out JToken token))
         {
-            if (token is JObject obj)
+            if (token is JObject miscObject)
             {
-                ModLoader.Callbacks.OnLoadWorldMisc.Invoke(obj);
+                ModLoader.Callbacks.OnLoadWorldMisc.Invoke(miscObject);
             }
         }
     }
