@@ -122,9 +122,9 @@ namespace Notifications
             notification.ColonyID = new ColonyID(json.Value<int>("cid"));
             notification.ExcessDeaths = json.Value<int>("excess");
 
-            if (json is JObject obj)
+            if (json is JObject root)
             {
-                if (obj.TryGetValue("deaths", out JToken deaths) && deaths is JArray arr && arr.Count >= 1)
+                if (root.TryGetValue("deaths", out JToken deaths) && deaths is JArray arr && arr.Count >= 1)
                 {
                     notification.Deaths = new StructList<NPCDeath>(arr.Count);
                     for (int i = 0; i < arr.Count; i++)
