@@ -194,8 +194,8 @@ public static class AudioManager
         }
 
         packet.AudioNameMapping = AudioLookupTable.ToDictionary(
-            key => key.Key,
-            val => val.Value.Index
+            pair => pair.Key,
+            pair => pair.Value.Index
         );
 
         AudioAmbientPatches.Consume(patch =>
