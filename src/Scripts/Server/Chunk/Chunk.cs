@@ -239,8 +239,8 @@ public class Chunk
 							entityRes = ESerializeEntityResult.None;
 						}
 						builderCompressed.WriteCompressed(builderStart);
-						byte[] b = builderCompressed.ToArray();
-						job = SaveManager.SaveJob.NewSave(this.Position, b, entityRes);
+						byte[] compressedBytes = builderCompressed.ToArray();
+						job = SaveManager.SaveJob.NewSave(this.Position, compressedBytes, entityRes);
 					}
 				}
 				ClearDirty();
@@ -373,7 +373,7 @@ public class Chunk
 			}
 			else
 			{
-				storage.Add((ushort)4096, (ushort)simplestType);
+				storage.Add(4096, (ushort)simplestType);
 			}
 		}
 
@@ -787,7 +787,7 @@ public class Chunk
 		[ModCallback(EModCallbackType.AfterItemTypesDefined, "chunk_dedupe_initializer")]
 		static void Initialize()
 		{
-			LookupTable = new ChunkDataSimplest[(int)ItemTypes.IndexLookup.MaxRegistered];
+			LookupTable = new ChunkDataSimplest[ItemTypes.IndexLookup.MaxRegistered];
 			for (int i = 0; i < LookupTable.Length; i++)
 			{
 				LookupTable[i] = new ChunkDataSimplest((ushort)i);
