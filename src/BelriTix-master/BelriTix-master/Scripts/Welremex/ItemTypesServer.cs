@@ -1197,15 +1197,15 @@ public static partial class ItemTypesServer
     {
       get
       {
-        ItemTypesServer.ItemTypeRaw parent;
+        ItemTypesServer.ItemTypeRaw current;
         ItemTypesServer.ItemTypeRaw nextType = this;
         do
         {
-          parent = nextType;
-          if (parent.description.ContainsKey("customData"))
-            return parent.description["customData"] as JObject;
+          current = nextType;
+          if (current.description.ContainsKey("customData"))
+            return current.description["customData"] as JObject;
         }
-        while (parent.TryGetParent(out nextType));
+        while (current.TryGetParent(out nextType));
         return null;
       }
     }
@@ -1214,15 +1214,15 @@ public static partial class ItemTypesServer
     {
       get
       {
-        ItemTypesServer.ItemTypeRaw parent;
+        ItemTypesServer.ItemTypeRaw current;
         ItemTypesServer.ItemTypeRaw nextType = this;
         do
         {
-          parent = nextType;
-          if (parent.description.ContainsKey("attachBehaviour"))
-            return parent.description["attachBehaviour"] as JArray;
+          current = nextType;
+          if (current.description.ContainsKey("attachBehaviour"))
+            return current.description["attachBehaviour"] as JArray;
         }
-        while (parent.TryGetParent(out nextType));
+        while (current.TryGetParent(out nextType));
         return null;
       }
     }
