@@ -250,10 +250,10 @@ public static class TimeCycle
         var timeStampLast = TimeCycle.timeStampLast;
         var timeStampNow = ServerTimeStamp.Now;
 
-        var deltaTicks = timeStampNow.Milliseconds - timeStampLast.Milliseconds;
+        var deltaMilliseconds = timeStampNow.Milliseconds - timeStampLast.Milliseconds;
         TimeCycle.timeStampLast = timeStampNow;
 
-        var gameDelta = deltaTicks * Settings.GameTimeScale;
+        var gameDelta = deltaMilliseconds * Settings.GameTimeScale;
 
         if (timeStampLast != default(ServerTimeStamp)) //I've seen the timestamp being 0 on first frames, so take that into account
         {
