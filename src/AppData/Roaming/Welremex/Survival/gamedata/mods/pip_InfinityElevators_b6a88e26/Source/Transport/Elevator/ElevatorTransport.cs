@@ -391,13 +391,13 @@ namespace Transport.Elevator
             bool hasForward = keyTimes.TryGetValue(EInputKey.MoveForward, out float forwardHeld);
             bool hasBack = keyTimes.TryGetValue(EInputKey.MoveBack, out float backHeld);
             if (hasForward | hasBack) {
-                float foalSpeed;
+                float goalSpeed;
                 if (forwardHeld > backHeld) {
-                    foalSpeed = Mathf.Lerp(Settings.SpeedDefault, Settings.SpeedMax, forwardHeld / deltaTime);
+                    goalSpeed = Mathf.Lerp(Settings.SpeedDefault, Settings.SpeedMax, forwardHeld / deltaTime);
                 } else {
-                    foalSpeed = Mathf.Lerp(Settings.SpeedDefault, Settings.SpeedMin, backHeld / deltaTime);
+                    goalSpeed = Mathf.Lerp(Settings.SpeedDefault, Settings.SpeedMin, backHeld / deltaTime);
                 }
-                SetPlayerInputSpeed(foalSpeed, deltaTime);
+                SetPlayerInputSpeed(goalSpeed, deltaTime);
             } else {
                 SetPlayerInputSpeed(Settings.SpeedDefault, deltaTime);
             }
