@@ -53,8 +53,8 @@ namespace Welremex {
 
 		public void Stop() {
 			if (this._isRunning) {
-				long num = ProfilerUnsafeUtility.Timestamp;
-				this._elapsedTicks += num - this._startedTicks;
+				long timestamp = ProfilerUnsafeUtility.Timestamp;
+				this._elapsedTicks += timestamp - this._startedTicks;
 				if (this._elapsedTicks < 0L) {
 					this._elapsedTicks = 0L;
 				}
