@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Networking;
@@ -104,6 +106,14 @@ namespace ColonyServer.Tests
 						Assert.True(server.WaitFor("[]: /tps"), server.Log);
 					}
 					Assert.True(server.WaitFor("Disconnected player:"), server.Log);
+					int rejoin = server.Mark();
+					using (var socket = new TcpClient())
+					{
+						socket.Connect(IPAddress.Loopback, ServerProcess.LocalHostPort);
+						Assert.True(server.WaitFor("Connected player:", 30, rejoin), server.Log);
+						socket.GetStream().Write(BitConverter.GetBytes(-1));
+						Assert.True(server.WaitFor("Disconnected player:", 30, rejoin), server.Log);
+					}
 				}, "+server.rconpassword", "secret");
 				Assert.Contains("RCON connection authentication from", text);
 				Assert.Contains("[]: /stopserver", text);

@@ -257,6 +257,10 @@ namespace Welremex.Networking
 						
 						// Got good header, read it in
 						IncomingPacketSize = clientReader.ReadInt32();
+						if (IncomingPacketSize < 0 || IncomingPacketSize > SocketWrapper.MAX_SIZE)
+						{
+							return ESocketReadResult.Disconnected;
+						}
 						if (IncomingPacket == null)
 						{
 							IncomingPacket = ByteBuilder.Get();
