@@ -68,7 +68,7 @@ public static class TimeCycle
 
         public static GameTimeSpan FromRealTicks(long ticks)
         {
-            return new GameTimeSpan(new TimeSpan((long)(ticks / Settings.GameTimeScale)));
+            return new GameTimeSpan(new TimeSpan((long)(ticks * Settings.GameTimeScale)));
         }
 
         public static GameTimeSpan FromGameSeconds(long seconds)
@@ -88,7 +88,7 @@ public static class TimeCycle
 
         public static GameTimeSpan FromRealHours(double hours)
         {
-            return new GameTimeSpan(TimeSpan.FromHours(hours / Settings.GameTimeScale));
+            return new GameTimeSpan(TimeSpan.FromHours(hours * Settings.GameTimeScale));
         }
 
         public static GameTimeSpan FromGameDays(double days)
@@ -103,7 +103,7 @@ public static class TimeCycle
 
         public static GameTimeSpan FromRealTimeSpan(TimeSpan timeSpan)
         {
-            return new GameTimeSpan(TimeSpan.FromTicks((long)(timeSpan.Ticks / Settings.GameTimeScale)));
+            return new GameTimeSpan(TimeSpan.FromTicks((long)(timeSpan.Ticks * Settings.GameTimeScale)));
         }
 
         public TimeSpan GetRealTimeSpan()
