@@ -70,7 +70,7 @@ namespace Welremex
 		{
 			float result = default;
 			int* f = (int*)&result;
-			*f = (int)(Next() & 0x0FFFFE00u) >> 9 | 0x40000000;
+			*f = (int)((Next() & 0xFFFFFE00u) >> 9 | 0x40000000u);
 			return result - 3f;
 		}
 
