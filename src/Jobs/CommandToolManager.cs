@@ -280,23 +280,23 @@ namespace Jobs
 
         public static void AddAreaJobSettings(AreaToolDescriptionSettings settings)
         {
-            AreaDescriptions[settings.TranslationKey] = settings;
+            AreaDescriptions[settings.Key] = settings;
         }
 
         public static void AddAreaJobSettings(BlockToolDescriptionSettings settings)
         {
-            AreaDescriptions[settings.TranslationKey] = settings;
+            AreaDescriptions[settings.Key] = settings;
         }
 
         
         public static void AddAreaJobSettings(ConstructionAreaToolSettings settings)
         {
-            AreaDescriptions[settings.TranslationKey] = settings;
+            AreaDescriptions[settings.Key] = settings;
         }
 
         public static void AddAreaJobSettings(GenericCommandToolSettings settings)
         {
-            AreaDescriptions[settings.TranslationKey] = settings;
+            AreaDescriptions[settings.Key] = settings;
         }
 
         public void OnConstructTooltipUI(Player player, ConstructTooltipUIData data)
