@@ -25,6 +25,8 @@ namespace TMPro
 
 		public int value { get; set; }
 
+		public bool interactable { get; set; } = true;
+
 		public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
 	}
 }

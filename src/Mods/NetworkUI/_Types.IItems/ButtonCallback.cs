@@ -84,6 +84,7 @@ namespace NetworkUI.Items{
             var newButtonTF = newButton.GetComponent<RectTransform>();
             CommonMethods.SetInsetAndSize(newButtonTF, insetLeft, insetTop, width, Height);
             var newButtonComponent = newButton.GetComponent<Button>();
+            newButtonComponent.interactable = Enabled;
             var textData = Text;
             if (textData.color.a <= 0) textData.color = Color.white;
             if (textData.alignment == ELabelAlignment.Default) textData.alignment = ELabelAlignment.MiddleCenter;

@@ -118,6 +118,7 @@ namespace NetworkUI.Items{
             var dropdownComponent = newDropdown.GetComponent<TMP_Dropdown>();
             dropdownComponent.options = Options.ConvertAll((string str) => new TMP_Dropdown.OptionData(str));
             dropdownComponent.value = rootMenu.LocalStorage.Value<int>(StorageIndexer);
+            dropdownComponent.interactable = Enabled;
             if (rootMenu.IsInteractive) dropdownComponent.onValueChanged.AddListener(delegate(int index){
                 if (rootMenu.LocalStorage.Value<int>(StorageIndexer) != index){
                     rootMenu.LocalStorage.SetAs(StorageIndexer, index);
